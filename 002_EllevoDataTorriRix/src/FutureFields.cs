@@ -1,0 +1,14 @@
+using System;
+using QuadeRex;
+using QuadeRex.ObjectPersistence;
+using Ellevo.Data;
+using Ellevo.Data.TorriRix;
+
+namespace Ellevo.Data.TorriRix
+{
+    public static class FutureFields
+    {
+        public static readonly Field<Nullable<Date>> ExpirationDate = new Field<Nullable<Date>>("ExpirationDate", FieldDataType.Date);
+        public static readonly Field<Nullable<Date>> DisplayDate = new Field<Nullable<Date>>("DisplayDate", FieldDataType.Date);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Ellevo.Data.TorriRix.Tests
+{
+	public static class FixedNewsMockup
+	{
+		public static ConnectionMock WrapConnection(NewsFacet facet) => new ConnectionMock(facet);
+	}
+}

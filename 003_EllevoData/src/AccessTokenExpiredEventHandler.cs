@@ -1,0 +1,4 @@
+namespace Ellevo.Data
+{
+	public delegate void AccessTokenExpiredEventHandler (RenewAccessTokenFacet renewAccessTokenFacet);
+}

@@ -1,0 +1,58 @@
+namespace Ellevo.Data
+{
+	/// <summary>
+	/// Bar aggregation types.
+	/// </summary>
+	public enum AggregationType
+	{
+		/// <summary>
+		///	Daily bars.
+		/// </summary>
+		Daily = 0,
+
+		/// <summary>
+		/// Weekly bars.
+		/// </summary>
+		Weekly = 1,
+
+		/// <summary>
+		/// Monthly bars.
+		/// </summary>
+		Monthly = 2,
+
+		/// <summary>
+		/// Forward curve bar aggregation settings.
+		/// </summary>
+		ForwardCurve = 3,
+
+		/// <summary>
+		/// Quarterly bars.
+		/// </summary>
+		Quarterly = 4,
+
+		/// <summary>
+		/// Yearly bars.
+		/// </summary>
+		Yearly = 5,
+
+		/// <summary>
+		/// Intraday (minute) bars.
+		/// </summary>
+		Intraday = 6,
+
+		/// <summary>
+		/// Tick bars.
+		/// </summary>
+		Tick = 7,
+
+		/// <summary>
+		/// Block trades.
+		/// </summary>
+		Block = 8,
+
+		/// <summary>
+		/// Seasonal bars.
+		/// </summary>
+		Seasonal = 9
+	}
+}

@@ -1,0 +1,17 @@
+using System;
+using static Ellevo.Data.StandardFields;
+using static System.FormattableString;
+
+namespace Ellevo.Data
+{
+    /// <summary>
+    /// Consolidates methods for reading fields, values, and times.
+    /// </summary>
+    public interface BarDescriptor : FieldReader, TimeReader, FieldValueReader
+    {
+        /// <summary>
+        /// Returns a description for the current bar.
+        /// </summary>
+        string GetBarDescription(object context);
+    }
+}

@@ -1,0 +1,8 @@
+namespace Ellevo.Data
+{
+    public enum CloseAggregationMethod
+    {
+        Average = 0,
+        Last = 1,
+    }
+}

@@ -1,0 +1,7 @@
+namespace Ellevo.Data.Curve
+{
+  public enum ContractPeriod
+  {
+    Week, Month, Quarter, Season, Year, Summer, Winter, Cycle, GasYear
+  }
+}

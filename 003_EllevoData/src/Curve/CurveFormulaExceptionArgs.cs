@@ -1,0 +1,11 @@
+using QuadeRex;
+
+namespace Ellevo.Data.Curve
+{
+    public class CurveFormulaExceptionArgs : ExceptionArgs
+    {
+        public CurveFormulaExceptionArgs()
+        {
+        }
+    }
+}

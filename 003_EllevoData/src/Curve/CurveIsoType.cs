@@ -1,0 +1,8 @@
+namespace Ellevo.Data.Curve
+{
+  public enum CurveIsoType
+  {
+    Business,
+    Holiday
+  }
+}

@@ -1,0 +1,12 @@
+namespace Ellevo.Data.Curve
+{
+  public enum RollRuleFunction
+  {
+    Day,
+    Business,
+    Month,
+    PrevDay,
+    PrevBusiness,
+    PrevMonth
+  }
+}

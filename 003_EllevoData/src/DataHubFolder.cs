@@ -1,0 +1,13 @@
+namespace Ellevo.Data
+{
+    /// <summary>
+    /// Provides permissions-based Data Hub folder description.
+    /// </summary>
+    public interface DataHubFolder : SymbolTreeBranchInfo
+    {
+        /// <summary>
+        /// Folder name without parent path and postfix.
+        /// </summary>
+        string BareName { get; }
+    }
+}

@@ -1,0 +1,13 @@
+namespace Ellevo.Data
+{
+    /// <summary>
+    /// Provides symbol information suitable for particular user's permissioning set.
+    /// </summary>
+    public interface DataHubLeaf : MarketSymbolLeaf, SymbolTreeLeaf
+    {
+        /// <summary>
+        /// A bare symbol without postfixes. 
+        /// </summary>
+        string BareSymbol { get; }
+    }
+}

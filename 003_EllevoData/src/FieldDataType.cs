@@ -1,0 +1,55 @@
+using System;
+
+namespace Ellevo.Data
+{
+    /// <summary>
+    /// Provides hints about how a field value should be interpreted.
+    /// </summary>
+    public enum FieldDataType
+    {
+        /// <summary>
+        /// No hints. This is the default.
+        /// </summary>
+        General,
+
+        /// <summary>
+        /// Metadata field, e.g. name of a symbol.
+        /// </summary>
+        Metadata,
+
+        /// <summary>
+        /// Valuation field, such as price.
+        /// </summary>
+        Valuation,
+
+        /// <summary>
+        /// Quantity field, such as volume.
+        /// </summary>
+        Quantity,
+
+        /// <summary>
+        /// Time (of day) field.
+        /// </summary>
+        Time,
+
+        /// <summary>
+        /// A date.
+        /// </summary>
+        Date,
+
+        /// <summary>
+        /// A date and time.
+        /// </summary>
+        DateTime,
+
+        /// <summary>
+        /// Month and year.
+        /// </summary>
+        MonthAndYear,
+
+        /// <summary>
+        /// Annual date, e.g. December 25. Used for holidays, etc.
+        /// </summary>
+        AnnualDate
+    }
+}

@@ -1,0 +1,6 @@
+using QuadeRex.Collections;
+using QuadeRex.Extensions;
+
+namespace Ellevo.Data
+{
+}

@@ -1,0 +1,17 @@
+using QuadeRex.Reflection;
+
+namespace Ellevo.Data
+{
+    /// <summary>
+    /// Unit of a lead or lag
+    /// </summary>
+    public enum LeadLagType
+    {
+        [DisplayNameEx("calendar days")]
+        CalendarDays,
+        [DisplayNameEx("quoted days")]
+        QuotedDays,
+        [DisplayNameEx("weeks")]
+        Weeks,
+    }
+}

@@ -1,0 +1,34 @@
+using System;
+using QuadeRex.Helpers.Data;
+
+namespace Ellevo.Data
+{
+	public class LocalSymbolsAccessPermission
+	{
+		[Flags]
+		public enum AccessPermission
+		{
+			NotSet = 0,
+			Read = 1,
+			Modify = 2,
+		}
+
+		public readonly string Entity;
+		public readonly AccessPermission Permissions;
+
+		public LocalSymbolsAccessPermission(string entity)
+			: this(entity, AccessPermission.NotSet)
+		{
+		}
+
+		public LocalSymbolsAccessPermission(string entity, AccessPermission permission)
+		{
+			if (string.IsNullOrEmpty(entity))
+			{
+				throw new ArgumentNullException("entity must be a valid group identifier");
+			}
+			Entity = entity;
+			Permissions = permission;
+		}
+	}
+}

@@ -1,0 +1,4 @@
+namespace Ellevo.Data
+{
+    public delegate void PasswordExpiredEventHandler(ChangePasswordFacet changePasswordFacet, string message);
+}

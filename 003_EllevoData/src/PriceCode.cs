@@ -1,0 +1,42 @@
+namespace Ellevo.Data
+{
+    public enum PriceCode
+    {
+        base_first = 0,
+        base_none = 0,
+        base_ones,
+        base_tens,
+        base_hundreds,
+        base_thousands,
+        base_ten_thousands,
+        base_hundred_thousands,
+        base_millions,
+        base_ten_millions,
+        base_hundred_millions,
+        base_billions,
+        base_tenths,
+        base_tenths_of_quarters,
+        base_hundredths,
+        base_thousandths,
+        base_ten_thousandths,
+        base_hundred_thousandths,
+        base_millionths,
+        base_ten_millionths,
+        base_hundred_millionths,
+        base_billionths,
+        base_halves,
+        base_quarters,
+        base_eigths,
+        base_sixteenths,
+        base_thirtyseconds,
+        base_sixtyfourths,
+        base_halves_of_thirtyseconds,
+        base_hundred_twentyeighths,
+        base_quarters_of_thirtyseconds,
+        base_halves_of_sixtyfourths,
+        base_twohundred_fiftysixths,
+        base_fivehundred_twelveths,
+        base_threehundred_twentieths,
+        base_last
+    }
+}

@@ -1,0 +1,7 @@
+namespace Ellevo.Data
+{
+    public interface PriceFormatFacet : MarketConnection
+    {
+        LivePriceFormat GetFormat(string symbol);
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace Ellevo.Data
+{
+    [Flags]
+    public enum QuantityFormatType
+    {
+        None = 0,
+        DigitGrouping = 0x1,
+        Suffix = 0x2,
+    }
+}

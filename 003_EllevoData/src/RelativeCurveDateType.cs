@@ -1,0 +1,13 @@
+namespace Ellevo.Data
+{
+    /// <summary>
+    /// Describes the unit for the relative date
+    /// </summary>
+    public enum RelativeCurveDateType
+    {
+        Days,
+        Weeks,
+        Months,
+        Years,
+    }
+}

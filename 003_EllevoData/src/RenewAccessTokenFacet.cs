@@ -1,0 +1,7 @@
+namespace Ellevo.Data
+{
+	public interface RenewAccessTokenFacet : MarketConnection, System.IDisposable
+	{
+		void RenewAccessToken(string accessToken);
+	}
+}

@@ -1,0 +1,17 @@
+namespace Ellevo.Data
+{
+    /// <summary>
+    /// Push mode to undo/redo stack
+    /// </summary>
+    public enum StatePushMode
+    {
+        /// <summary>
+        /// Push if it was executed; this includes undo and redo
+        /// </summary>
+        Executed,
+        /// <summary>
+        /// Push if it was posted; this is effectively a new action
+        /// </summary>
+        Posted,
+    }
+}

@@ -1,0 +1,7 @@
+namespace Ellevo.Data
+{
+  public interface SymbolResolutionResult : MarketSymbol, ForCurveBuilder, WithSynchronizationStatus
+  {
+    bool? IsValidSymbol { get; }
+  }
+}

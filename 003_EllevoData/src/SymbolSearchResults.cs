@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Ellevo.Data
+{
+  public interface SymbolSearchResults : WithSynchronizationStatus
+  {
+    System.Collections.Generic.IEnumerable<Ellevo.Data.SymbolSearchResult> Results { get; }
+  }
+}

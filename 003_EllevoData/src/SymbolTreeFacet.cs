@@ -1,0 +1,7 @@
+namespace Ellevo.Data
+{
+  public interface SymbolTreeFacet : MarketConnection
+  {
+    SymbolTreeBranch SymbolTreeRoot { get; }
+  }
+}

@@ -1,0 +1,7 @@
+namespace Ellevo.Data
+{
+  public interface SymbolTreeLeaf : MarketSymbol, UserPermissioning, WithTableSupported, WithNodeAttributes, ForCurveBuilder, WithParentId
+  {
+    bool IsEditable { get; }
+  }
+}

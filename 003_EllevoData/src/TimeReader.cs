@@ -1,0 +1,9 @@
+using System;
+
+namespace Ellevo.Data
+{
+  public interface TimeReader
+  {
+    System.DateTime Time { get; }
+  }
+}

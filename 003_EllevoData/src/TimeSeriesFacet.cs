@@ -1,0 +1,7 @@
+namespace Ellevo.Data
+{
+  public interface TimeSeriesFacet : MarketConnection
+  {
+    Ellevo.Data.TimeSeries GetTimeSeries(SymbolEntity symbol, Ellevo.Data.Aggregation aggregation);
+  }
+}

@@ -1,0 +1,9 @@
+namespace Ellevo.Data
+{
+  public enum TimeSeriesFiltering
+  {
+    None,
+    DateRange,
+    RecordsBack
+  }
+}

@@ -1,0 +1,7 @@
+namespace Ellevo.Data
+{
+  public interface TimeSeriesMultiWrapper : TimeSeries, WithFields
+  {
+    System.Collections.Generic.IEnumerable<Ellevo.Data.TimeSeries> Real { get; }
+  }
+}

@@ -1,0 +1,13 @@
+using QuadeRex.Reflection;
+
+namespace Ellevo.Data
+{
+  public enum TradingSession
+  {
+    None,
+    [DisplayNameEx("Globex")]
+    Night,
+    [DisplayNameEx("Main")]
+    Day
+  }
+}

@@ -1,0 +1,7 @@
+namespace Ellevo.Data
+{
+  public interface TypedParameter<T> : Parameter
+  {
+    T Value { get; }
+  }
+}

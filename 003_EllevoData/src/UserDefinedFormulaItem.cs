@@ -1,0 +1,7 @@
+namespace Ellevo.Data
+{
+  public interface UserDefinedFormulaItem : WithNamespace
+  {
+    Ellevo.Data.UserDefinedFormulaVisibility? Visibility { get; }
+  }
+}

@@ -1,0 +1,8 @@
+namespace Ellevo.Data
+{
+  public enum UserDefinedFormulaSearchType
+  {
+    Exact,
+    StartsWith
+  }
+}

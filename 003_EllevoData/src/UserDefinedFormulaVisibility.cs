@@ -1,0 +1,9 @@
+namespace Ellevo.Data
+{
+  public enum UserDefinedFormulaVisibility
+  {
+    Public,
+    Private,
+    Company
+  }
+}

@@ -1,0 +1,7 @@
+namespace Ellevo.Data
+{
+  public interface UserPermissioning
+  {
+    bool IsUserPermissioned { get; }
+  }
+}

@@ -1,0 +1,7 @@
+namespace Ellevo.Data
+{
+  public interface VolumeAtPriceFacet : MarketConnection
+  {
+    Ellevo.Data.TimeSeries GetVolumeAtPrice(SymbolEntity symbol, int interval);
+  }
+}

@@ -1,0 +1,7 @@
+namespace Ellevo.Data
+{
+  public interface WithDescription
+  {
+    string Description { get; }
+  }
+}

@@ -1,0 +1,9 @@
+using QuadeRex;
+
+namespace Ellevo.Data
+{
+  public interface WithExchangeCode
+  {
+    string ExchangeCode { get; }
+  }
+}

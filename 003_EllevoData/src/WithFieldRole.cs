@@ -1,0 +1,8 @@
+namespace Ellevo.Data
+{
+  public interface WithFieldRole
+  {
+    Ellevo.Data.FieldRole Role { get; }
+    string RoleGroup { get; }
+  }
+}

@@ -1,0 +1,10 @@
+using QuadeRex;
+using System;
+
+namespace Ellevo.Data
+{
+  public interface WithId
+  {
+    Nullable<Suid> Id { get; }
+  }
+}

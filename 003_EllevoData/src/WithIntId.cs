@@ -1,0 +1,7 @@
+namespace Ellevo.Data
+{
+  public interface WithIntId 
+  {
+    int Id { get; }
+  }
+}

@@ -1,0 +1,7 @@
+namespace Ellevo.Data
+{
+  public interface WithIntParentId
+  {
+    int ParentId { get; }
+  }
+}

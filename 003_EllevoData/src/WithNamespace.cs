@@ -1,0 +1,7 @@
+namespace Ellevo.Data
+{
+  public interface WithNamespace
+  {
+    string Namespace { get; }
+  }
+}

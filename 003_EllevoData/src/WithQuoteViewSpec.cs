@@ -1,0 +1,7 @@
+namespace Ellevo.Data
+{
+  public interface WithQuoteViewSpec 
+  {
+    Ellevo.Data.SynchronizedResult<Ellevo.Data.QuoteViewSpec> GetViewSpec();
+  }
+}

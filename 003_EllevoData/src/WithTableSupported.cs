@@ -1,0 +1,7 @@
+namespace Ellevo.Data
+{
+  public interface WithTableSupported
+  {
+    bool TableSupported { get; }
+  }
+}

@@ -1,0 +1,7 @@
+namespace Ellevo.Data
+{
+  public interface WrappableMarketConnection : MarketConnection
+  {
+    MarketConnection GetDisposableWrapper(bool isHibernationAllowed);
+  }
+}

@@ -1,0 +1,16 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq.Expressions;
+using QuadeRex.Collections;
+using Ellevo.Connectivity.IpcClient;
+
+namespace Ellevo.Connectivity.AvalancheClient
+{
+    // Storage of csv deserializers
+    internal static class CsvDeserializerStorage<T,R>
+    {
+        public static readonly AssociativeCache<Expression<Func<T, R>>, Func<System.IO.Stream, int, IEnumerable<R>>> Cache = 
+            new AssociativeCache<Expression<Func<T, R>>, Func<Stream, int, IEnumerable<R>>>(50, ExpressionComparer.Instance);
+    }
+}

@@ -1,0 +1,58 @@
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Ellevo
+{
+    internal static class TaskEx
+    {
+        public static Task<Task> WhenAny(params Task[] tasks)
+        {
+            return Task.WhenAny(tasks);
+        }
+
+        public static Task<TResult> FromResult<TResult>(TResult result)
+        {
+            return Task.FromResult(result);
+        }
+
+        public static Task Run(System.Action action)
+        {
+            return Task.Run(action);
+        }
+
+        public static Task<TResult> Run<TResult>(System.Func<TResult> function)
+        {
+            return Task.Run(function);
+        }
+
+        public static Task<TResult> Run<TResult>(System.Func<Task<TResult>> function)
+        {
+            return Task.Run(function);
+        }
+
+        public static Task Delay(int millisecondsDelay)
+        {
+            return Task.Delay(millisecondsDelay);
+        }
+
+        public static Task Delay(int millisecondsDelay, CancellationToken token)
+        {
+            return Task.Delay(millisecondsDelay, token);
+        }
+
+        public static Task Delay(System.TimeSpan delay)
+        {
+            return Task.Delay(delay);
+        }
+
+        public static Task Delay(System.TimeSpan delay, CancellationToken token)
+        {
+            return Task.Delay(delay, token);
+        }
+
+        public static System.Runtime.CompilerServices.YieldAwaitable Yield()
+        {
+            return Task.Yield();
+        }
+    }
+}

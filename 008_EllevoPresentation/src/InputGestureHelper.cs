@@ -1,0 +1,25 @@
+using System.Windows.Input;
+
+namespace Ellevo.Presentation
+{
+    public static class InputGestureHelper
+    {
+        static readonly KeyGestureConverter __keyGestureConverter = new KeyGestureConverter();
+        static readonly MouseGestureConverter __mouseGestureConverter = new MouseGestureConverter();
+
+        public static string GetDisplayText(InputGesture gesture)
+        {
+            if (gesture is KeyGesture keyGesture)
+            {
+                return keyGesture.DisplayString
+                    ?? __keyGestureConverter.ConvertToString(keyGesture);
+            }
+            else if (gesture is MouseGesture mouseGesture)
+            {
+                return __mouseGestureConverter.ConvertToString(mouseGesture);
+            }
+
+            return null;
+        }
+    }
+}

@@ -1,0 +1,216 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Threading;
+using System.Timers;
+using System.Runtime.CompilerServices;
+using Avalanche;
+
+using Thunder.DataSource;
+using Thunder.GvIpcDataSource;
+using GvIpc;
+using GvIpc.Metamarket;
+using Avalanche.StaticData;
+using GvIpc.Metamarket.Queue;
+
+// Until we build against .NET 4.0 we will use Task-based Asynchronous Pattern using nuget from Microsoft.
+using Tasks =  System.Threading.Tasks;
+
+namespace Storm {
+    // Design note. The exposure of some statics is needed since we create an instance internally when initializing the StormRtd
+    // We don't have control over its lifetime without uncessarily a lot of code.
+
+    public class DataSourceManager : AvalancheListener {
+
+        internal static void FireCredentialsNeeded() {
+            if (!IsConnectionCreated && CredentialsNeeded != null && !credentialsFired) {
+                // Fire it once
+                CredentialsNeeded("");                
+                credentialsFired = true;
+            }
+        }
+
+        public static GvIpc.AsyncServerConnection GetAsyncServerConnection() {
+            return connection.Connection;
+        }
+
+        public static IAvalancheConnection GetAvalancheConnection() {
+            return connection.AvalancheConnection;
+        }
+
+        public static MarketConnection GetMarketConnection() {
+            return connection;
+        }
+
+        public static ServerSet GetServerSet() {
+            return serverSet;
+        }
+
+        private static void SetCanceled() {
+            if (!tcs.TrySetCanceled()) {
+                // Already triggered, replace it. 
+                tcs = new Tasks.TaskCompletionSource<bool>();
+                tcs.TrySetCanceled();
+            }
+        }
+
+        private static void SetResult(bool result) {
+            if (!tcs.TrySetResult(result)) {
+                // Already triggered, replace it
+                tcs = new Tasks.TaskCompletionSource<bool>();
+                tcs.TrySetResult(result);
+            }
+        }
+
+        public async void SupplyServerSet(ServerSet set, string username, string password) {
+            if (username == null && password == null) {
+                SetCanceled();
+                return;
+            }
+            if (!connectionStarted) {
+                tcs = new Tasks.TaskCompletionSource<bool>();
+                connectionStarted = true;
+                if (set == null) {
+                    set = await GetServerSetFromBootstrap(username, password);
+                }
+                connection = GvIpcMarketConnection.FromServerSetAndProductIds(set, new Avalanche.AsyncSemaphore(), new string[] { "MVXLT" });
+                var credentials = connection.AsFacet<CredentialsFacet>();
+                if (credentials != null) {
+                    credentials.SetCredentials("BraveTia", username, password);
+                }
+                string clientId = String.Format("ExcelTools/{0}", typeof(DataSourceManager).Assembly.GetName().Version);
+                string clientDetails = String.Format("Excel={0}", String.Format("Excel.{0}", Process.GetCurrentProcess().MainModule.FileVersionInfo.ProductMajorPart));
+                clientDetails += ";User=" + Environment.UserName;
+                clientDetails += ";Machine=" + Environment.MachineName;
+                clientDetails += ";OS=" + Environment.OSVersion;
+                clientDetails += ";x64=" + Environment.Is64BitOperatingSystem;
+                clientDetails += ";CPU#=" + Environment.ProcessorCount;
+                clientDetails += ";Domain=" + Environment.UserDomainName;
+                clientDetails += ";.NET=" + Environment.Version;
+                connection.SetUserAgent(clientId, clientDetails);
+                connection.StatusChanged += OnStatusChanged;
+                connection.CredentialsNeeded += OnCredentialsNeeded;
+                connection.PasswordExpired += OnPasswordExpiredInternal;
+                DataSourceManager.serverSet = set;
+            }
+        }
+
+        private void OnPasswordExpiredInternal(ChangePasswordFacet changePasswordFacet, string message) {
+            if (changePasswordFacet == null)
+                return;
+
+            bool shouldRetry;
+            do
+            {
+                var changePasswordDialog = new Thunder.Windows.Controls.ChangeCredentialsDialog(message + " You can change your password later via Settings.");
+                new System.Windows.Interop.WindowInteropHelper(changePasswordDialog);
+                changePasswordDialog.WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner;
+                if (changePasswordDialog.ShowDialog() != true)
+                {
+                    SetCanceled();
+                    connectionStarted = false;
+                    return;
+                }
+
+                var passwordChangeResult = changePasswordFacet.ChangePassword("BraveTia", changePasswordDialog.OldPassword, changePasswordDialog.NewPassword);
+                var passwordChangeProgress = new Thunder.Windows.PasswordChangeProgressDisplay() { StatusSource = passwordChangeResult };
+                new System.Windows.Interop.WindowInteropHelper(passwordChangeProgress);
+                passwordChangeProgress.WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner;
+                shouldRetry = passwordChangeProgress.ShowDialog() == false;
+            } while (shouldRetry);
+
+            SetResult(true);
+            DataSourceCreated();
+        }
+
+        public void OnUserCredentialsNeeded() {
+            OnCredentialsNeeded(null, "Invalid username/password.");            
+        }
+
+        private static void OnCredentialsNeeded(string dummy, string errorMessage) {
+            SetCanceled();
+            connectionStarted = false;
+            tcs = new Tasks.TaskCompletionSource<bool>();
+            CredentialsNeeded(errorMessage);
+        }
+
+        private static void OnStatusChanged() {
+            if (connection.AllOk) {
+                if (DataSourceCreated != null) {
+                    tcs.SetResult(true);
+                    DataSourceCreated();
+                }
+                connection.StatusChanged -= OnStatusChanged;
+            }
+        }
+
+        private async Tasks.Task<ServerSet> GetServerSetFromBootstrap(string username, string password) {
+            var avalancheConnection = new AvalancheConnection(username, password, null);
+            avalancheConnection.AddListener(this, SynchronizationContext.Current);
+            var query = BootstrapQueries.GetBootstrapParameters(avalancheConnection, username, null);
+
+            await query.WaitAsync();
+
+            IEnumerable<string> avalancheAddresses = null, gvipcAddresses = null;
+            bool? useLocalSymbols = null;
+            foreach (var parameter in query) {
+                if (parameter.Key == "AVALANCHE")
+                    avalancheAddresses = SplitAddresses(parameter.Value.Trim());
+                else if (parameter.Key == "MT")
+                    gvipcAddresses = SplitAddresses(parameter.Value.Trim());
+                else if (parameter.Key == "LOCAL_SYMBOLS") {
+                    int localSymbols;
+                    int.TryParse(parameter.Value, out localSymbols);
+                    useLocalSymbols = localSymbols != 0;
+                }
+            }
+            return new ServerSet(null, avalancheAddresses, gvipcAddresses, useLocalSymbols);
+        }
+
+        private static IEnumerable<string> SplitAddresses(string mt) {
+            if (String.IsNullOrEmpty(mt)) {
+                return null;
+            }
+            var firstTry = mt.Split(";".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+            return firstTry.Length > 0 ? (IEnumerable<string>)firstTry : null;            
+        }
+
+        public static bool IsCurrentlyConnected {
+            get {
+                return connection != null && connection.AllOk;
+            }
+        }
+
+        public static bool IsConnectionCreated {
+            get {
+                return connection != null;
+            }
+        }
+
+        // Fires another, new instance than the one called by Excel (that could cause support nightmares).
+        public static event System.Action DataSourceCreated;
+
+        public static event System.Action<string> CredentialsNeeded;               
+
+        public static Tasks.Task WaitForConnection() {
+            return tcs.Task;
+        }        
+
+        public static DataSourceManager Get() {
+            lock (Lock) {
+                if (instance == null) {
+                    instance = new DataSourceManager();
+                }
+                return instance;
+            }
+        }
+
+        private static bool credentialsFired = false;
+        private static Tasks.TaskCompletionSource<bool> tcs = new Tasks.TaskCompletionSource<bool>();
+        private static bool connectionStarted = false;
+        private static GvIpcMarketConnection connection;
+        private static ServerSet serverSet;
+        private static DataSourceManager instance;
+        private static object Lock = new object();
+    }
+}

@@ -1,0 +1,19 @@
+using Ellevo.Connectivity.IpcClient;
+using QuadeRex;
+using QuadeRex.Collections;
+using QuadeRex.Extensions;
+using Ellevo.Data;
+using Storm.Layout;
+using QuadeRex.Diagnostics;
+using QuadeRex.Functional;
+using Ellevo.Data.TorriRix;
+
+namespace Storm {
+    public sealed class OptionAnalytics : Quote {
+        public int? AtmIndex { get; init; } = default;
+        public CallPut? CallPut { get; init; } = default;
+        public override string ToString() {
+            return string.Format("[{0}] index: {1} strike: {2}", CallPut, AtmIndex, Strike);
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace QuadeRex.Collections
+{
+    using System.Collections;
+
+    public interface IReadOnlyCollection : IEnumerable
+    {
+        int Count { get; }
+    }
+}

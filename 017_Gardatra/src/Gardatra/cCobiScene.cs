@@ -1,0 +1,12 @@
+using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework;
+
+namespace Gardatra
+{
+	class cCobiScene
+	{
+		public cCobiScene ()
+		{
+		}
+	}
+}

@@ -1,0 +1,13 @@
+using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework;
+
+namespace Gardatra
+{
+	class cMultiMesh
+	{
+		public cMultiMesh ()
+		{
+		}
+	
+	}
+}

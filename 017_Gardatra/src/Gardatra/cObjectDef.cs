@@ -1,0 +1,11 @@
+namespace Gardatra
+{
+    class cObjectDef
+    {
+        ~cObjectDef()
+        {
+            name = null;
+        }
+        public string name;
+    }
+}

@@ -1,0 +1,26 @@
+using System.Collections.Generic;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Media;
+
+namespace Gardatra
+{
+	// <summary>
+	// cSoundHolder Class, a simple class that holds and deletes sounds/.
+	// </summary>	
+	class cSoundHolder : List<cSound>
+	{
+		public void deleteAll()
+		{	for( int i=0; i<Count; i++ )
+			{
+				this[i] = null;
+			}
+			Clear();
+		}
+		
+		public cSound rand_element()
+		{ return ElementAt( GardatraMath.Rand(Count) ); }
+		
+		public new void add( cSound p ) { Add(p); }
+	};
+	
+}

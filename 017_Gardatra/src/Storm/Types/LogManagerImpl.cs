@@ -1,0 +1,30 @@
+using System;
+namespace Storm.Types
+{
+    public class LogManagerImpl
+    {
+        [Serializable]
+        internal sealed class RichTextLogManager<T> : LogManager
+            where T : System.Windows.Forms.RichTextBox
+        {
+            public override string Header
+            {
+                get
+                {
+
+                    return "Started on : ";
+                }
+            }
+
+
+            public override string Footer
+            {
+                get
+                {
+
+                    return "Elapsed (sec) : ";
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,246 @@
+using Microsoft.FSharp.Core;
+using Microsoft.FSharp.Control;
+using Microsoft.FSharp.Primitives;
+using Microsoft.FSharp.Collections;
+using Microsoft.FSharp.Text;
+
+namespace ad.Ui
+{
+    using System;
+    using System.Configuration;
+    using System.Reflection;
+    using System.Windows.Forms;
+    using System.Xml.Xsl;
+    using Microsoft.FSharp.Core;
+    using ad.Types;
+
+    using ad.Type;
+    using Storm.UI;
+    using Storm.Types;
+
+    internal class formmain
+    {
+        internal static nint _init;
+
+        internal static readonly Storm.UI.Forms.FFormMain mainForm;
+
+        internal static readonly Storm.UI.Forms.FFormMain createdMainForm;
+
+        internal static readonly Storm.UI.Forms.FFormAddWS addWsForm;
+
+        internal static readonly Storm.UI.Forms.FFormQuickEdit quickEditForm;
+
+        internal static readonly Storm.UI.Forms.FFormConfig configForm;
+
+        internal static readonly Storm.Types.LogManager logManager;
+
+        internal static readonly string defaultXsl;
+
+        internal static readonly Microsoft.FSharp.Core.Tuple<Microsoft.FSharp.Core.FastFunc<Storm.Types.LogMessage, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Control.IEvent<Storm.Types.LogMessage>> addWsFormLogEvt;
+
+        internal static readonly Microsoft.FSharp.Control.IEvent<Storm.Types.LogMessage> logOutputEvent;
+
+        internal static readonly Microsoft.FSharp.Core.Tuple<Microsoft.FSharp.Core.FastFunc<Storm.Types.LogMessage, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Control.IEvent<Storm.Types.LogMessage>> mainFormLogEvt;
+
+        internal static readonly Microsoft.FSharp.Control.IEvent<Storm.Types.LogMessage> defaultOutputEvent;
+
+        internal static readonly Microsoft.FSharp.Core.FastFunc<Storm.Types.LogMessage, Microsoft.FSharp.Core.Unit> defaultOutputTrigger;
+
+        internal static readonly Microsoft.FSharp.Core.Unit addWsFormEvtWired;
+
+        internal static readonly Microsoft.FSharp.Core.Unit thisFormEvtWired;
+
+        internal static readonly Microsoft.FSharp.Core.Unit afterSelectWired;
+
+        internal static readonly Microsoft.FSharp.Control.IEvent<System.Windows.Forms.TreeViewEventArgs> filteredAfterSelectEvent;
+
+        internal static readonly Microsoft.FSharp.Control.IEvent<System.Windows.Forms.TreeViewEventArgs> afterSelectEvent;
+
+        internal static readonly Microsoft.FSharp.Core.Unit quickEditSelectWired;
+
+        internal static readonly System.EventHandler clickHandler;
+
+        internal static readonly System.EventHandler secondClickHandler;
+
+        internal static readonly Microsoft.FSharp.Core.Unit invHandlerWired;
+
+        internal static readonly Microsoft.FSharp.Core.Unit eventWired1;
+
+        internal static readonly Microsoft.FSharp.Core.Unit eventWired2;
+
+        internal static readonly Microsoft.FSharp.Core.Unit webMethodSelectWired;
+
+        internal static readonly Microsoft.FSharp.Core.Unit eventWired3;
+
+        internal static readonly Microsoft.FSharp.Core.Unit propertyChangeWired1;
+
+        internal static readonly Microsoft.FSharp.Core.Unit propertyChangeWired2;
+
+        internal static readonly Microsoft.FSharp.Core.Unit propertyChangeWired3;
+
+        internal static readonly Microsoft.FSharp.Core.Unit eventWired4;
+
+        internal static readonly Microsoft.FSharp.Core.Unit eventWired5;
+
+        internal static readonly Microsoft.FSharp.Core.Unit eventWired6;
+
+        internal static readonly Microsoft.FSharp.Core.Unit eventWired7;
+
+        internal static readonly Microsoft.FSharp.Core.Unit eventWired8;
+
+        internal static readonly Microsoft.FSharp.Core.Unit eventWired9;
+
+        internal static readonly Microsoft.FSharp.Core.Unit eventWired10;
+
+        internal static readonly Microsoft.FSharp.Core.Unit eventWired11;
+
+        internal static readonly Microsoft.FSharp.Core.Unit eventWired12;
+
+        internal static readonly Microsoft.FSharp.Core.Unit eventWired13;
+
+        internal static readonly Microsoft.FSharp.Core.Unit eventWired14;
+
+        internal static readonly Microsoft.FSharp.Core.Unit eventWired15;
+
+        internal static readonly Microsoft.FSharp.Core.Unit eventWired16;
+
+        internal static readonly Microsoft.FSharp.Core.Unit eventWired17;
+
+        internal static readonly Microsoft.FSharp.Core.Unit eventWired18;
+
+        internal static readonly Microsoft.FSharp.Core.Unit eventWired19;
+
+        internal static readonly Microsoft.FSharp.Core.Unit eventWired20;
+
+        internal static readonly System.Threading.ThreadExceptionEventHandler threadExceptionHandler;
+
+        internal static readonly Microsoft.FSharp.Core.Unit globalHandlerWired;
+
+        internal static void addWebServiceToTree(Storm.UI.Forms.FFormMain form, Storm.Types.IWebSvc webService) {
+            System.Windows.Forms.TreeNode rootNode = form.tvWebServices.Nodes[0];
+            bool exists = (((System.Array)(rootNode.Nodes.Find(webService.bdi, true))).Length > 0);
+            if (exists) {
+                rootNode.Nodes.RemoveByKey(webService.bdi);
+            }
+            System.Windows.Forms.TreeNode serviceNode = new System.Windows.Forms.TreeNode(webService.bdi, 6, 6);
+            serviceNode.Name = webService.bdi;
+            serviceNode.Tag = Storm.Types.TreeNodeType.WebService;
+            System.Windows.Forms.TreeNode[] methodNodes;
+            Microsoft.FSharp.Collections.List<Microsoft.FSharp.Core.Tuple<string, System.Reflection.MethodInfo>> methods = webService.ReflectedWebMethods;
+            methodNodes = Microsoft.FSharp.Primitives.Basics.List.to_array<System.Windows.Forms.TreeNode>(methods.Map<System.Windows.Forms.TreeNode>(new formmain.MethodToTreeNode()));
+            serviceNode.Nodes.AddRange(methodNodes);
+            int index = rootNode.Nodes.Add(serviceNode);
+            form.tvWebServices.ExpandAll();
+            ((System.Windows.Forms.Control)(form.tabQuickEditRawData)).Enabled = true;
+        }
+
+        [System.Serializable]internal class MethodToTreeNode : FastFunc<Microsoft.FSharp.Core.Tuple<string, MethodInfo>, TreeNode> {
+            public MethodToTreeNode(){
+            }
+            public override TreeNode Invoke( Microsoft.FSharp.Core.Tuple<string, System.Reflection.MethodInfo> method) {
+                string name = method.Item1;
+                System.Reflection.MethodInfo info = method.Item2;
+                System.Windows.Forms.TreeNode node = new System.Windows.Forms.TreeNode(name, 0, 0);
+                node.Name = name;
+                node.Tag = Storm.Types.TreeNodeType.WebMethod;
+                return node;
+            }
+        }
+
+        [System.Serializable]internal class UrlMatches : FastFunc<IWebSvc, bool> {
+            public string url;
+
+            public UrlMatches(string url){
+                this.url = url;
+            }
+            public override bool Invoke( Storm.Types.IWebSvc service) {
+                string serviceUrl = service.bdi;
+                return string.Equals(serviceUrl, url);
+            }
+        }
+        static formmain()
+        {
+            mainForm = new Storm.UI.Forms.FormMainOps.er();
+            createdMainForm = Storm.UI.Forms.FormMainOps.createFormMain;
+            addWsForm = Storm.UI.Forms.FormAddWsOps.thisForm;
+            quickEditForm = Storm.UI.Forms.FFormQuickEditOps.thisForm;
+            configForm = Storm.UI.Forms.FFormConfigOps.thisForm;
+            logManager = Storm.Types.LogManagerImpl.createLogManager<System.Windows.Forms.RichTextBox>(Storm.UI.Forms.FormMainOps.createFormMain.rtbLog);
+            Storm.UI.Forms.FormMainOps.ayg = new Microsoft.FSharp.Core.Tuple<string,Microsoft.FSharp.Core.Option<Microsoft.FSharp.Core.Tuple<string, System.Reflection.MethodInfo>>>("", null);
+            Storm.UI.Forms.FormMainOps.ayh = null;
+            defaultXsl = System.Configuration.ConfigurationManager.AppSettings["defaultssXsl"];
+            addWsFormLogEvt = ((Storm.Types.ILog)Storm.UI.Forms.FormAddWsOps.thisForm).LogEvt;
+            logOutputEvent = Storm.UI.Forms.FormMainOps.csi.Item2;
+            mainFormLogEvt = ((Storm.Types.ILog)Storm.UI.Forms.FormMainOps.createFormMain).LogEvt;
+            defaultOutputEvent = Storm.UI.Forms.FormMainOps.csf.Item2;
+            defaultOutputTrigger = Storm.UI.Forms.FormMainOps.csf.Item1;
+            Storm.UI.Forms.FormMainOps.addwsFormEvt.Add(new Storm.UI.Forms.FormMainOps.fe());
+            addWsFormEvtWired = null;
+            Storm.UI.Forms.FormMainOps.thisFormEvt.Add(new Storm.UI.Forms.FormMainOps.fc());
+            thisFormEvtWired = null;
+            Microsoft.FSharp.Core.FastFunc<System.Windows.Forms.TreeViewEventArgs, Microsoft.FSharp.Core.Unit> afterSelectHandler = new Storm.UI.Forms.FormMainOps.dl();
+            Microsoft.FSharp.Control.IEventModule.filter<System.Windows.Forms.TreeViewEventArgs, Microsoft.FSharp.Control.IEvent<System.Windows.Forms.TreeViewEventArgs>>(new Storm.UI.Forms.FormMainOps.dr(), Microsoft.FSharp.Control.IEventModule.filter<System.Windows.Forms.TreeViewEventArgs, Microsoft.FSharp.Control.IDelegateEvent<System.Windows.Forms.TreeViewEventHandler, System.Windows.Forms.TreeViewEventArgs>>(new Storm.UI.Forms.FormMainOps.dz(), new Storm.UI.Forms.FormMainOps.ew())).Add(afterSelectHandler);
+            afterSelectWired = null;
+            filteredAfterSelectEvent = Microsoft.FSharp.Control.IEventModule.filter<System.Windows.Forms.TreeViewEventArgs, Microsoft.FSharp.Control.IEvent<System.Windows.Forms.TreeViewEventArgs>>(new Storm.UI.Forms.FormMainOps.cy(), Microsoft.FSharp.Control.IEventModule.filter<System.Windows.Forms.TreeViewEventArgs, Microsoft.FSharp.Control.IDelegateEvent<System.Windows.Forms.TreeViewEventHandler, System.Windows.Forms.TreeViewEventArgs>>(new Storm.UI.Forms.FormMainOps.ds(), new Storm.UI.Forms.FormMainOps.dv()));
+            afterSelectEvent = Microsoft.FSharp.Control.IEventModule.filter<System.Windows.Forms.TreeViewEventArgs, Microsoft.FSharp.Control.IDelegateEvent<System.Windows.Forms.TreeViewEventHandler, System.Windows.Forms.TreeViewEventArgs>>(new Storm.UI.Forms.FormMainOps.bm(), new Storm.UI.Forms.FormMainOps.bq());
+            Storm.UI.Forms.FormMainOps.tvQuickEdit_AfterSelect_Event.Add(new Storm.UI.Forms.FormMainOps.fz());
+            quickEditSelectWired = null;
+            clickHandler = new System.EventHandler(new Storm.UI.Forms.FormMainOps.bp().Invoke);
+            secondClickHandler = new System.EventHandler(new Storm.UI.Forms.FormMainOps.da().Invoke);
+            ((Microsoft.FSharp.Control.IPrimitiveDelegateEvent<System.EventHandler>)(new Storm.UI.Forms.FormMainOps.cz())).AddHandler(Storm.UI.Forms.FormMainOps.invHandler);
+            invHandlerWired = null;
+            ((Microsoft.FSharp.Control.IEvent<System.EventArgs>)(new Storm.UI.Forms.FormMainOps.cu())).Add(new Storm.UI.Forms.FormMainOps.cn());
+            eventWired1 = null;
+            ((Microsoft.FSharp.Control.IEvent<System.EventArgs>)(new Storm.UI.Forms.FormMainOps.bb())).Add(new Storm.UI.Forms.FormMainOps.gk());
+            eventWired2 = null;
+            Storm.UI.Forms.FormMainOps.tvWebService_webMethodNode_AfterSelect_Event.Add(new Storm.UI.Forms.FormMainOps.ec());
+            webMethodSelectWired = null;
+            ((Microsoft.FSharp.Control.IEvent<System.EventArgs>)(new Storm.UI.Forms.FormMainOps.dg())).Add(new Storm.UI.Forms.FormMainOps.fh());
+            eventWired3 = null;
+            ((Microsoft.FSharp.Control.IEvent<System.Windows.Forms.PropertyValueChangedEventArgs>)(new Storm.UI.Forms.FormMainOps.de())).Add(new Storm.UI.Forms.FormMainOps.db());
+            propertyChangeWired1 = null;
+            ((Microsoft.FSharp.Control.IEvent<System.Windows.Forms.PropertyValueChangedEventArgs>)(new Storm.UI.Forms.FormMainOps.bo())).Add(new Storm.UI.Forms.FormMainOps.bl());
+            propertyChangeWired2 = null;
+            ((Microsoft.FSharp.Control.IEvent<System.Windows.Forms.PropertyValueChangedEventArgs>)(new Storm.UI.Forms.FormMainOps.fx())).Add(new Storm.UI.Forms.FormMainOps.fv());
+            propertyChangeWired3 = null;
+            ((Microsoft.FSharp.Control.IEvent<System.EventArgs>)(new Storm.UI.Forms.FormMainOps.ft())).Add(new Storm.UI.Forms.FormMainOps.ge());
+            eventWired4 = null;
+            ((Microsoft.FSharp.Control.IEvent<System.EventArgs>)(new Storm.UI.Forms.FormMainOps.fm())).Add(new Storm.UI.Forms.FormMainOps.fk());
+            eventWired5 = null;
+            ((Microsoft.FSharp.Control.IEvent<System.EventArgs>)(new Storm.UI.Forms.FormMainOps.eg())).Add(new Storm.UI.Forms.FormMainOps.cp());
+            eventWired6 = null;
+            ((Microsoft.FSharp.Control.IEvent<System.EventArgs>)(new Storm.UI.Forms.FormMainOps.dw())).Add(new Storm.UI.Forms.FormMainOps.dp());
+            eventWired7 = null;
+            ((Microsoft.FSharp.Control.IEvent<System.EventArgs>)(new Storm.UI.Forms.FormMainOps.df())).Add(new Storm.UI.Forms.FormMainOps.dc());
+            eventWired8 = null;
+            ((Microsoft.FSharp.Control.IEvent<System.EventArgs>)(new Storm.UI.Forms.FormMainOps.cq())).Add(new Storm.UI.Forms.FormMainOps.cm());
+            eventWired9 = null;
+            ((Microsoft.FSharp.Control.IEvent<System.EventArgs>)(new Storm.UI.Forms.FormMainOps.bf())).Add(new Storm.UI.Forms.FormMainOps.bc());
+            eventWired10 = null;
+            ((Microsoft.FSharp.Control.IEvent<System.EventArgs>)(new Storm.UI.Forms.FormMainOps.gf())).Add(new Storm.UI.Forms.FormMainOps.fn());
+            eventWired11 = null;
+            ((Microsoft.FSharp.Control.IEvent<System.EventArgs>)(new Storm.UI.Forms.FormMainOps.fb())).Add(new Storm.UI.Forms.FormMainOps.eh());
+            eventWired12 = null;
+            ((Microsoft.FSharp.Control.IEvent<System.EventArgs>)(new Storm.UI.Forms.FormMainOps.bu())).Add(new Storm.UI.Forms.FormMainOps.ed());
+            eventWired13 = null;
+            ((Microsoft.FSharp.Control.IEvent<System.EventArgs>)(new Storm.UI.Forms.FormMainOps.bs())).Add(new Storm.UI.Forms.FormMainOps.fu());
+            eventWired14 = null;
+            ((Microsoft.FSharp.Control.IEvent<System.EventArgs>)(new Storm.UI.Forms.FormMainOps.cx())).Add(new Storm.UI.Forms.FormMainOps.cr());
+            eventWired15 = null;
+            ((Microsoft.FSharp.Control.IEvent<System.EventArgs>)(new Storm.UI.Forms.FormMainOps.gm())).Add(new Storm.UI.Forms.FormMainOps.gj());
+            eventWired16 = null;
+            ((Microsoft.FSharp.Control.IEvent<System.EventArgs>)(new Storm.UI.Forms.FormMainOps.ce())).Add(new Storm.UI.Forms.FormMainOps.ex());
+            eventWired17 = null;
+            ((Microsoft.FSharp.Control.IEvent<System.EventArgs>)(new Storm.UI.Forms.FormMainOps.cb())).Add(new Storm.UI.Forms.FormMainOps.gc());
+            eventWired18 = null;
+            ((Microsoft.FSharp.Control.IEvent<System.EventArgs>)(new Storm.UI.Forms.FormMainOps.bz())).Add(new Storm.UI.Forms.FormMainOps.ch());
+            eventWired19 = null;
+            ((Microsoft.FSharp.Control.IEvent<System.EventArgs>)(new Storm.UI.Forms.FormMainOps.bw())).Add(new Storm.UI.Forms.FormMainOps.du());
+            eventWired20 = null;
+            threadExceptionHandler = new System.Threading.ThreadExceptionEventHandler(new Storm.UI.Forms.FormMainOps.eu().Invoke);
+            System.Windows.Forms.Application.ThreadException += Storm.UI.Forms.FormMainOps.globalHandler;
+            globalHandlerWired = null;
+        }
+    }
+
+}

@@ -1,0 +1,312 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using QuadeRex;
+using Storm.Functional;
+using Storm.Layout.Formulas;
+using Storm.Layout.Formulas.Extensions;
+using Storm.Layout.SymbolProvider;
+using Thunder.DataSource;
+using Thunder.Functional;
+using EnumerableHelpers = Thunder.Functional.EnumerableHelpers;
+using StringUtilities = Thunder.Functional.StringUtilities;
+
+namespace Storm.Layout
+{
+	public abstract class AbstractDataLayoutManager : LayoutManager
+	{
+		protected ReferenceMapper _mapper;
+		private readonly IPreferences _preferences;
+		private readonly IDateOptions _dateOptions;
+		protected readonly IList<Field> _fields;
+		private readonly IList<int> _movingAverageIntervals;
+
+		private readonly Column _datesRange;
+		private readonly IList<DateTime> _dates;
+		protected readonly SymbolData _symbol;
+		private readonly TimeSeries _timeSeries;
+		private readonly FormulaFilling _filling;
+		private readonly IEnumerable<WithValue> _parameters;
+	    private readonly FormatMaker _formatMaker;
+		private static readonly Dictionary<HistoryRequestPeriod, int> _numberOfLiveCells = new Dictionary<HistoryRequestPeriod, int>
+		{
+			{ HistoryRequestPeriod.Daily, 15 },
+			{ HistoryRequestPeriod.Weekly, 8 },
+			{ HistoryRequestPeriod.Monthly, 2 },
+			{ HistoryRequestPeriod.Quarterly, 2 },
+			{ HistoryRequestPeriod.Yearly, 2 }
+		};
+
+		protected abstract List<Field> GetFields(SymbolData symbol);
+		protected abstract void FormatData(Column dataRange, int dataRangeIndex);
+
+		public AbstractDataLayoutManager(IHistoryOptions historyOptions, Column datesRange, IList<DateTime> dates, SymbolData symbol, MarketSymbol metadata, TimeSeries timeSeries, FormulaFilling filling)
+		{
+			this._preferences = historyOptions.Preferences;
+			this._dateOptions = historyOptions.DateOptions;
+			this._fields = this.GetFields(symbol);
+			this._movingAverageIntervals = historyOptions.MovingAverageIntervals;
+			this._datesRange = datesRange;
+			this._dates = dates;
+			this._symbol = symbol;
+			this._timeSeries = timeSeries;
+			this._filling = filling;
+			var parameters = new Parameters(symbol, _preferences, metadata);
+			this._parameters = parameters.History(_dateOptions).ToList();
+		    this._formatMaker = new FormatMaker(_preferences);
+		}
+
+		public IEnumerable<IRange> RangesFor(Point cell)
+		{
+			IEnumerable<IRange> history = RangesForImpl(cell).ToList();
+			if(_preferences.QuotesDirection == QuotesDirection.SymbolsInColumns)
+			{
+				history = history.Select(range => range.Transpose(cell));
+			}
+			return history;
+		}
+
+		internal IEnumerable<IRange> RangesForImpl(Point cell)
+		{
+			var dataRanges = this.FillData().ToList();
+			var lastValues = GetLastNonEmptyCells(dataRanges).ToList();
+			dataRanges.Iteri((dataRange, dataRangeIndex) =>
+			{
+				this.FillFormulasImpl(dataRange, dataRangeIndex, this._filling, lastValues[dataRangeIndex]);
+				this.FillBlanks(dataRange);
+				this.FormatData(dataRange, dataRangeIndex);
+				if(_preferences.StaticData != StaticData.None && _preferences.MarkStaticData)
+                {
+                    dataRange.Format.FontColor = Colors.StaticForeground;
+                }
+			});
+			if(this._preferences.Order == TimeSeriesOrder.NewerToOlder)
+			{
+				dataRanges.Iter(dataRange => dataRange.Rotate());
+			}
+			dataRanges = this.InsertMovingAverages(dataRanges).ToList();
+			dataRanges.Iteri((dataRange, dataRangeIndex) => { dataRange.Position = cell.Offset(0, dataRangeIndex); });
+
+			return dataRanges;
+		}
+
+		private IEnumerable<Cell> GetLastNonEmptyCells(List<Column> dataRanges)
+		{
+			foreach (var dataRange in dataRanges)
+			{
+				yield return dataRange.LastOrDefault(x => !x.IsEmpty) ?? Cell.Empty();
+			}
+		}
+
+		private IEnumerable<Column> FillData()
+		{
+			return this._fields.Select(field =>
+			{
+				var reader = this.GetFieldReader(field);
+
+				return new Column(this._dates.Select(date =>
+				{
+					var figiHistoryIterator = this._timeSeries.From(date);
+					return !figiHistoryIterator.IsOnHead && figiHistoryIterator.Current.Time == date
+						? reader(figiHistoryIterator.Current)
+						: Cell.Empty();
+				}));
+			});
+		}
+
+		private Func<FieldReader, Cell> GetFieldReader(Field field)
+		{
+			if (field.Type == typeof (double?))
+			{
+				if (field as Field<double?> is Field<double?> doubleField)
+				{
+					return reader => Cell.FromDouble(new DoubleValue(reader.Get(doubleField)));
+				}
+			}
+			if (field.Type == typeof (long?))
+			{
+				if (field as Field<long?> is Field<long?> longField)
+				{
+					return reader => Cell.FromLong(new LongValue(reader.Get(longField)));
+				}
+			}
+			if (field.Type == typeof (Date?))
+			{
+				if (field as Field<Date?> is Field<Date?> dateField)
+				{
+					return reader => Cell.FromDate(reader.Get(dateField));
+				}
+			}
+			return reader => Cell.From(PrimitiveValue.From(reader.GetSlow(field)));
+		}
+
+		private void FillFormulasImpl(Column dataRange, int columnIndex, FormulaFilling formulaFilling, Cell lastValue)
+		{
+			var indices = this.GetFormulaIndices(dataRange, formulaFilling);
+
+			var shouldUseLastBarHack = formulaFilling.HasFlag(FormulaFilling.LastBar);
+			var lastReferenceShouldPointToStart = this._preferences.Order == TimeSeriesOrder.OlderToNewer;
+			foreach (var cellIndex in indices)
+			{
+				var cell = dataRange[cellIndex];
+				if (!cell.IsValue && !cell.IsFormula)
+				{
+					continue;
+				}
+
+				if (cell.IsEmpty && this._preferences.BlanksStrategy == BlanksStrategy.UsePreviousProjected)
+				{
+					cell = lastValue;
+				}
+				var period = this._dateOptions.SelectedPeriod.ToString().ToLowerInvariant();
+
+				var resultCellIndex = shouldUseLastBarHack && !lastReferenceShouldPointToStart
+					? dataRange.Height - cellIndex - 1
+					: cellIndex;
+
+				var formula = new RtdHistoryFormula(period, cell)
+				{
+					Symbol = StringUtilities.Escape(this._symbol.Symbol),
+					Field = Cell.From(this._fields[columnIndex].Name),
+					Date = new CellReference(_datesRange[resultCellIndex], _mapper.Type(ReferenceType.Floating)),
+					Parameters = _parameters
+				};
+
+				if (this._preferences.BlanksStrategy == BlanksStrategy.NotAvailable)
+				{
+					var formulaWithCheck = new GenericFormula("IF");
+					formulaWithCheck.Add(new ExcelNotEqualFormula(formula, "\"\""));
+					formulaWithCheck.Add(formula);
+					formulaWithCheck.Add(new PrimitiveValue<string>("#N/A"));
+					dataRange[cellIndex] = new Cell(formulaWithCheck);
+				}
+				else
+				{
+					dataRange[cellIndex] = new Cell(formula);
+				}
+			}
+		}
+
+		private IEnumerable<int> GetFormulaIndices(Column dataRange, FormulaFilling formulaFilling)
+		{
+			return new SortedSet<int>(this.GetFormulaIndicesImpl(dataRange, formulaFilling));
+		}
+
+		private IEnumerable<int> GetFormulaIndicesImpl(Column dataRange, FormulaFilling formulaFilling)
+		{
+			if (dataRange.Length == 0)
+			{
+				yield break;
+			}
+
+			if (formulaFilling.HasFlag(FormulaFilling.FirstCell))
+			{
+				yield return 0;
+			}
+
+			if (formulaFilling.HasFlag(FormulaFilling.LastCell))
+			{
+				yield return dataRange.Length - 1;
+			}
+			if (formulaFilling.HasFlag(FormulaFilling.LastBar))
+			{
+				var numberOfLiveCells = _numberOfLiveCells[this._dateOptions.SelectedPeriod];
+
+				var liveCellsIndices = dataRange
+					.Select((cell, cellIndex) => cellIndex)
+					.Reverse()
+					.Where(index => !dataRange[index].IsEmpty)
+					.Take(numberOfLiveCells);
+
+				if (liveCellsIndices.Any())
+				{
+					liveCellsIndices = Enumerable.Range(liveCellsIndices.First() + 1, numberOfLiveCells)
+						.TakeWhile(index => index < dataRange.Length)
+						.Reverse().Concat(liveCellsIndices);
+				}
+
+				foreach (var index in liveCellsIndices)
+				{
+					yield return index;
+				}
+			}
+		}
+
+		private void FillBlanks(Column dataRange)
+		{
+			switch (this._preferences.BlanksStrategy)
+			{
+				case BlanksStrategy.NotAvailable:
+					this.FillNA(dataRange);
+					break;
+				case BlanksStrategy.UsePreviousProjected:
+					this.FillPrevious(dataRange);
+					break;
+			}
+		}
+
+		private void FillPrevious(Column dataRange)
+		{
+			for (var index = Math.Max(dataRange.SkipLast(1).LastIndexOf(cell => !cell.IsEmpty), 0) + 1;
+				index < dataRange.Length - 1;
+				index++)
+			{
+				var formula = new Cell(new CellReference(dataRange[index - 1], ReferenceType.Floating));
+				dataRange[index] = formula;
+			}
+		}
+
+		private void FillNA(Column dataRange)
+		{
+			for (int index = 0; index < dataRange.Length; index++)
+			{
+				if (dataRange[index].IsEmpty)
+				{
+					dataRange[index] = new Cell(new PrimitiveValue<string>("#N/A"));
+				}
+			}
+		}
+
+		private IEnumerable<Column> InsertMovingAverages(IEnumerable<Column> dataRanges)
+		{
+			var dataRangesList = dataRanges.ToList();
+
+			var closeIndex = Math.Max(0, this._fields.IndexOf(Fields.Close));
+
+			var movingAverageColumns = GetMovingAverageColumns(dataRangesList[closeIndex]);
+
+			var insertedDataRanges = dataRangesList.Concat(movingAverageColumns);
+			return insertedDataRanges;
+		}
+
+		private IEnumerable<Column> GetMovingAverageColumns(Column column)
+		{
+			foreach (var interval in this._movingAverageIntervals)
+			{
+				var ranges = Enumerable.Range(
+					0, 
+					column.Height - interval + 1)
+				       .Select(index =>
+				       {
+					       var rangeStart = new CellReference(column[index],     _mapper.Type(ReferenceType.Column));
+					       var rangeEnd =   new CellReference(column[index + interval - 1], _mapper.Type(ReferenceType.Column));
+					       return new Cell(new ExcelAggregationFormula(
+						       aggregationMaker: ExcelAggregationMaker.Average, 
+						       from: rangeStart, 
+						       to: rangeEnd));
+				       });
+
+				var firstRange = Enumerable.Range(0, interval - 1).Select(index => Cell.From(string.Empty));
+
+				ranges = this._preferences.Order == TimeSeriesOrder.OlderToNewer
+					? firstRange.Concat(ranges)
+					: ranges.Concat(firstRange);
+
+				yield return new Column(ranges)
+				{
+					Format = column.Format
+				};
+			}
+		}
+	}
+}

@@ -1,0 +1,18 @@
+using QuadeRex;
+using Thunder.DataSource;
+using Thunder.DataSource.Extensions;
+
+namespace Storm.Layout
+{
+    public class MoneynessInfo
+    {
+        [Saveable(SaveType.Shallow)]
+        public string SymbolString { get; set; }
+
+        [Saveable(SaveType.Shallow)]
+        public int ShowNumberOfContracts { get; set; }
+
+        [Saveable(SaveType.Deep)]
+        public IInsertQuoteOptions Options { get; set; }
+    }
+}

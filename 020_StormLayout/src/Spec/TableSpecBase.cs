@@ -1,0 +1,7 @@
+namespace Storm.Layout.Spec
+{
+    public abstract class TableSpecBase
+    {
+        public abstract string TableType { get; }
+    }
+}

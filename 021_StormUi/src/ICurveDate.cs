@@ -1,0 +1,7 @@
+namespace Storm.Ui
+{
+    public interface ICurveDate
+    {
+        string DateString { get; }
+    }
+}

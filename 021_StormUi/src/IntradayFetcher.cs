@@ -1,0 +1,100 @@
+using System;
+using System.Collections.Generic;
+using GvIpc;
+using Thunder.DataSource;
+
+namespace Storm.Ui
+{
+    internal class IntradayFetcher : ChainedBarrier<SelectedSymbol, string, DateTime, DateTime>
+    {
+        public IntradayFetcher(
+            AsyncServerConnection connection,
+            IEnumerable<SelectedSymbol> symbols,
+            DateTime startDateTime,
+            DateTime stopDateTime,
+            int minutes)
+            : base
+            (
+                new ChainedBarrier<SelectedSymbol, SelectedSymbol, SelectedSymbol, string>(
+                    new SymbolSearchFetcher<SelectedSymbol>(symbols),
+                    new SymbolPrecisionFetcher<SelectedSymbol>(symbols),
+                    x => ((MarketSymbol)x.Leaf).Symbol),
+                new IntradayCombinedFetcher(
+                    connection,
+                    symbols,
+                    startDateTime,
+                    stopDateTime,
+                    minutes),
+                x => x
+            )
+        {
+        }
+
+        public IntradayFetcher(
+            AsyncServerConnection connection,
+            IEnumerable<SymbolData> symbols,
+            DateTime startDateTime,
+            DateTime stopDateTime,
+            int minutes)
+            : base
+            (
+                new MockReadyBarrier<SelectedSymbol, SymbolData, string>(symbols, x => x.Symbol),
+                new IntradayCombinedFetcher(
+                    connection,
+                    symbols,
+                    startDateTime,
+                    stopDateTime,
+                    minutes),
+                x => x
+            )
+        {
+        }
+
+        public IntradayFetcher(
+            AsyncServerConnection connection,
+            IEnumerable<SelectedSymbol> symbols,
+            DateTime startDateTime,
+            DateTime stopDateTime,
+            int minutes,
+            TimeZoneInfo info)
+            : base
+            (
+                new ChainedBarrier<SelectedSymbol, SelectedSymbol, SelectedSymbol, string>(
+                    new SymbolSearchFetcher<SelectedSymbol>(symbols),
+                    new SymbolPrecisionFetcher<SelectedSymbol>(symbols),
+                    x => ((MarketSymbol)x.Leaf).Symbol),
+                new IntradayCombinedFetcher(
+                    connection,
+                    symbols,
+                    startDateTime,
+                    stopDateTime,
+                    minutes,
+                    info),
+                x => x
+            )
+        {
+        }
+
+        public IntradayFetcher(
+            AsyncServerConnection connection,
+            IEnumerable<SymbolData> symbols,
+            DateTime startDateTime,
+            DateTime stopDateTime,
+            int minutes,
+            TimeZoneInfo info)
+            : base
+            (
+                new MockReadyBarrier<SelectedSymbol, SymbolData, string>(symbols, x => x.Symbol),
+                new IntradayCombinedFetcher(
+                    connection,
+                    symbols,
+                    startDateTime,
+                    stopDateTime,
+                    minutes,
+                    info),
+                x => x
+            )
+        {
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Storm.Ui
+{
+    public class NotEnoughSpaceException : Exception
+    {
+        public NotEnoughSpaceException(string message) : base(message)
+        {
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Storm.Ui.VeldeliaConversion
+{
+    public class GdmRangeUriException : ApplicationException
+    {
+        public GdmRangeUriException() : base()
+        {
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Storm.Ui.VeldeliaConversion
+{
+    public class HistoryConfigException : ApplicationException
+    {
+        public HistoryConfigException()
+        {
+        }
+    }
+}
