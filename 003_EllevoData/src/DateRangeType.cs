@@ -1,4 +1,3 @@
-using QuadeRex.Reflection;
 
 namespace Ellevo.Data
 {

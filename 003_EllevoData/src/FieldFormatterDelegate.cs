@@ -1,5 +1,4 @@
 using QuadeRex.Collections;
-using QuadeRex.Extensions;
 
 namespace Ellevo.Data
 {

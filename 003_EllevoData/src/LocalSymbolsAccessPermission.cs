@@ -1,5 +1,4 @@
 using System;
-using QuadeRex.Helpers.Data;
 
 namespace Ellevo.Data
 {

@@ -2,8 +2,6 @@ using System.Xml.Serialization;
 
 using Ellevo.Connectivity.IpcClient;
 using QuadeRex;
-using QuadeRex.Model;
-using Ellevo.Data.Option;
 using QuadeRex.Authentication;
 //---------------------------------------------------------------------
 namespace Ellevo.Data

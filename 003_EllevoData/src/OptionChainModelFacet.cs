@@ -1,5 +1,4 @@
 using QuadeRex;
-using QuadeRex.Reflection;
 
 namespace Ellevo.Data
 {

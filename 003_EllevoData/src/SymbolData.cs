@@ -8,9 +8,9 @@ using System.Text;
 namespace Ellevo.Data
 {
 	using Base;
-	using Core;
-	using Core.Collections;
-	using Core.Extensions;
+	using QuadeRex;
+	using QuadeRex.Collections;
+	using QuadeRex.Extensions;
 
 	using static Core.HashCodeUtils;
 

@@ -1,8 +1,5 @@
 using System;
 using QuadeRex;
-using QuadeRex.Extensions;
-using QuadeRex.Converters;
-using QuadeRex.Helpers.Data;
 
 namespace Ellevo.Data
 {

@@ -17,7 +17,7 @@ namespace Ellevo.Presentation
         /// <summary>Gets the first bound data context of the the specified object or its visual parents.</summary>
         /// <param name="obj">The start object.</param>
         /// <returns>The data context if found, otherwise <see langword="null"/>.</returns>
-        public static object GetDataContext(object obj)
+        public static object GetDataContext(this object obj)
         {
             if (obj is null) return null;
             if (obj is FrameworkElement fe) return fe.DataContext ?? GetDataContext(fe.Parent);
@@ -65,7 +65,7 @@ namespace Ellevo.Presentation
         /// but this argument can be used to restrict the maximum search depth when calling this method.</param>
         /// <typeparam name="T">The generic type parameter that describes the expected visual child type.</typeparam>
         /// <returns>A visual child or <c>null</c>.</returns>
-        public static T? FindVisualChild<T>(DependencyObject obj, int maxDepth = int.MaxValue) where T : DependencyObject
+        public static T? FindVisualChild<T>(this DependencyObject obj, int maxDepth = int.MaxValue) where T : DependencyObject
         {
             if (maxDepth >= 0) // >= is ok, because if we are searching only children, no children < 0 children are available anyway!
             {
@@ -105,7 +105,7 @@ namespace Ellevo.Presentation
         /// <c>System.Predicate&lt;T&gt;</c>.</param>
         /// <typeparam name="T">The generic type parameter that describes the expected visual child type.</typeparam>
         /// <returns>A visual child or <c>null</c>.</returns>
-        public static T? FindVisualChild<T>(DependencyObject obj, Predicate<T> predicate) where T : class
+        public static T? FindVisualChild<T>(this DependencyObject obj, Predicate<T> predicate) where T : class
         {
             var num = VisualTreeHelper.GetChildrenCount(obj); // full children including TextBlock, this ist NOT the visual Content property of a control!
 
@@ -130,7 +130,7 @@ namespace Ellevo.Presentation
         /// <param name="obj">The source dependency object to search from.</param>
         /// <param name="name">The expected name of the child element.</param>
         /// <returns>The found element or <c>null</c> if no element was found with the given type and name.</returns>
-        public static T? FindVisualChild<T>(DependencyObject obj, string name) where T : FrameworkElement
+        public static T? FindVisualChild<T>(this DependencyObject obj, string name) where T : FrameworkElement
         {
             var num = VisualTreeHelper.GetChildrenCount(obj);
 
@@ -153,7 +153,7 @@ namespace Ellevo.Presentation
         /// <param name="element">The element.</param>
         /// <param name="tag">The tag to find.</param>
         /// <returns>The element with the given tag or <c>null</c> if the tag could not be found.</returns>
-        public static T? FindVisualChildByTagRecursive<T>(DependencyObject element, string tag) where T : class
+        public static T? FindChildByTagRecursive<T>(this DependencyObject element, string tag) where T : class
         {
             for (var i = 0; i < VisualTreeHelper.GetChildrenCount(element); i++)
             {
@@ -164,7 +164,7 @@ namespace Ellevo.Presentation
                     if (childElement.Tag != null && childElement.Tag.ToString() == tag)
                         return childElement as T;
 
-                    var searchResult = FindVisualChildByTagRecursive<T>(childElement, tag);
+                    var searchResult = FindChildByTagRecursive<T>(childElement, tag);
                     if (searchResult != null) return searchResult;
                 }
             }
@@ -191,7 +191,7 @@ namespace Ellevo.Presentation
         ///   or logical parent is equal to the given <paramref name="stopAt"/>
         ///   instance, the search will end and <c>null</c> will be returned.</param>
         /// <returns>The visual parent of the given specific type or <c>null</c>.</returns>
-        public static T? FindVisualParent<T>(object obj, int maxSteps = int.MaxValue, object stopAt = null) where T : class
+        public static T? FindVisualParent<T>(this object obj, int maxSteps = int.MaxValue, object stopAt = null) where T : class
         {
             int steps = 0;
             for (var element = obj as DependencyObject; element != null; steps++)
@@ -345,7 +345,7 @@ namespace Ellevo.Presentation
         /// <param name="parent">The parent of the visual or logical child.</param>
         /// <returns><c>true</c> if the specified instance is a visual or logical child of the given parent instance,
         /// otherwise <c>false</c>.</returns>
-        public static bool IsChildOf<T>(object obj, T parent) where T : FrameworkElement
+        public static bool IsChildOf<T>(this object obj, T parent) where T : FrameworkElement
         {
             if (parent is null) return false;
 
@@ -390,7 +390,7 @@ namespace Ellevo.Presentation
         /// visual or logical tree. If the root window is reached or if the visual parent could not be found
         /// <c>null</c> will be returned.</param>
         /// <returns>The visual parent of the object, or <c>null</c>.</returns>
-        public static T? SourceOrVisualParent<T>(object source, object? stopAt = null)
+        public static T? SourceOrVisualParent<T>(this object source, object? stopAt = null)
           where T : Visual => source as T ?? FindVisualParent<T>(source, stopAt: stopAt);
 
         /// <summary>Uses the original source as visual parent, if the original source is not a visual,
@@ -491,7 +491,7 @@ namespace Ellevo.Presentation
         /// <param name="obj">The visual parent element to search from.</param>
         /// <returns>The first child element with <see cref="P:System.Windows.Media.Visual.Focusable"/> = <c>true</c>,
         /// or <c>null</c> if no focusable child element was found.</returns>
-        public static IInputElement? FindFocusableChild(DependencyObject? obj)
+        public static IInputElement? FindFocusableChild(this DependencyObject? obj)
         {
             for (int i = 0, cnt = VisualTreeHelper.GetChildrenCount(obj); i < cnt; i++)
             {

@@ -8,7 +8,7 @@ namespace Ellevo.Windows.Controls
     using System.Windows;
     using System.Windows.Controls;
     using System.Windows.Controls.Primitives;
-    using Core.Functional;
+    using QuadeRex.Functional;
     using Ellevo.Presentation;
     using Ellevo.Presentation.Telemetry;
     using Ellevo.Theming;

@@ -1,4 +1,4 @@
-using Thunder.DataSource;
+using Ellevo.Data;
 
 namespace Storm
 {

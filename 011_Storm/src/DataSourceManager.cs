@@ -4,14 +4,14 @@ using System.Diagnostics;
 using System.Threading;
 using System.Timers;
 using System.Runtime.CompilerServices;
-using Avalanche;
+using Ellevo.Connectivity.AvalancheClient;
 
-using Thunder.DataSource;
-using Thunder.GvIpcDataSource;
-using GvIpc;
-using GvIpc.Metamarket;
-using Avalanche.StaticData;
-using GvIpc.Metamarket.Queue;
+using Ellevo.Data;
+using Ellevo.Data.TorriRix;
+using Ellevo.Connectivity.IpcClient;
+using Ellevo.Connectivity.IpcClient;
+using Ellevo.Connectivity.IpcClient;
+using Ellevo.Connectivity.IpcClient;
 
 // Until we build against .NET 4.0 we will use Task-based Asynchronous Pattern using nuget from Microsoft.
 using Tasks =  System.Threading.Tasks;

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using GvIpc;
+using Ellevo.Connectivity.IpcClient;
 using System.Timers;
 
 namespace Storm {

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using GvIpc;
-using Thunder.Functional;
+using Ellevo.Connectivity.IpcClient;
+using QuadeRex;
 
 namespace Storm
 {

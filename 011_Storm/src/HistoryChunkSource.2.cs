@@ -2,13 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;
 using System.Reflection;
-using GvIpc;
-using Thunder.DataSource;
+using Ellevo.Connectivity.IpcClient;
+using Ellevo.Data;
 using Thunder.DataSource.Logging;
 using CrashReporter;
-using Thunder.Functional;
-using Thunder.GvIpcDataSource;
-using Avalanche.ThundatorT;
+using QuadeRex;
+using Ellevo.Data.TorriRix;
+using Ellevo.Connectivity.IpcClient;
 using System.Linq;
 
 namespace Storm

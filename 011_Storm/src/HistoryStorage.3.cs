@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Collections;
 using System.Windows;
-using Thunder.Functional;
-using Thunder.DataSource;
+using QuadeRex;
+using Ellevo.Data;
 using System.Linq;
 
 namespace Storm

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Thunder.DataSource;
+using Ellevo.Data;
 
 namespace Storm
 {

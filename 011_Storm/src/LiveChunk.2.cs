@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using GvIpc;
-using Thunder.Functional;
+using Ellevo.Connectivity.IpcClient;
+using QuadeRex;
 
 namespace Storm
 {

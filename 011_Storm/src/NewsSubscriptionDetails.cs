@@ -9,9 +9,9 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using Thunder;
-using Thunder.GvIpcDataSource;
-using GvIpc;
-using Thunder.DataSource;
+using Ellevo.Data.TorriRix;
+using Ellevo.Connectivity.IpcClient;
+using Ellevo.Data;
 
 namespace Storm
 {

@@ -2,11 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using Avalanche.Utilities.DataStructs;
-using Avalanche.Utilities.ObjectMember;
-using GvIpc;
-using GvIpc.DataSource;
-using Avalanche.Utilities;
+using Ellevo.Connectivity.IpcClient;
+using Ellevo.Connectivity.IpcClient;
+using Ellevo.Connectivity.IpcClient;
+using Ellevo.Connectivity.IpcClient;
+using Ellevo.Connectivity.IpcClient;
 
 namespace Storm
 {

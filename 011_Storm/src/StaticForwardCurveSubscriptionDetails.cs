@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using GvIpc;
+using Ellevo.Connectivity.IpcClient;
 
 namespace Storm {
 	internal class StaticForwardCurveSubscriptionDetails : ForwardCurveSubscriptionDetails

@@ -1,7 +1,7 @@
 using System;
-using Thunder.DataSource;
-using Thunder.Functional;
-using GvIpc;
+using Ellevo.Data;
+using QuadeRex;
+using Ellevo.Connectivity.IpcClient;
 
 namespace Storm
 {

@@ -1,3 +1,4 @@
+using System;
 using QuadeRex.Diagnostics;
 
 namespace QuadeRex;

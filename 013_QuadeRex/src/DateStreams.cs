@@ -1,3 +1,5 @@
+using System;
+
 namespace QuadeRex;
 
 public class DailyDateStream : DateStream

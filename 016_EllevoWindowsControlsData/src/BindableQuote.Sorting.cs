@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Windows.Controls;
-using QuadeRex.Functional;
 using Ellevo.Presentation;
 
 namespace Ellevo.Windows.Controls.Data

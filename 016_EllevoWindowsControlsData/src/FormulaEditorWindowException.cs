@@ -1,5 +1,4 @@
 using System;
-using Ellevo.Presentation.Exceptions;
 
 namespace Ellevo.Windows.Controls.Data
 {

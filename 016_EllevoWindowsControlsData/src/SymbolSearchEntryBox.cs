@@ -13,8 +13,8 @@ namespace Ellevo.Windows.Controls.Data
     using System.Windows.Controls.Primitives;
     using System.Windows.Data;
     using System.Windows.Input;
-    using Core;
-    using Core.Collections;
+    using QuadeRex;
+    using QuadeRex.Collections;
     using Ellevo.Data;
     using JetBrains.Annotations;
     using Presentation;

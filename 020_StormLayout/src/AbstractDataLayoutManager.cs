@@ -6,8 +6,8 @@ using Storm.Functional;
 using Storm.Layout.Formulas;
 using Storm.Layout.Formulas.Extensions;
 using Storm.Layout.SymbolProvider;
-using Thunder.DataSource;
-using Thunder.Functional;
+using Ellevo.Data;
+using QuadeRex;
 using EnumerableHelpers = Thunder.Functional.EnumerableHelpers;
 using StringUtilities = Thunder.Functional.StringUtilities;
 

@@ -9,8 +9,8 @@
  */
 using System;
 using System.Collections.Generic;
-using Thunder.DataSource;
-using Thunder.Functional;
+using Ellevo.Data;
+using QuadeRex;
 using System.Linq;
 
 namespace Storm.Layout

@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using Thunder.DataSource;
-using Thunder.Functional;
+using Ellevo.Data;
+using QuadeRex;
 using StringUtilities = Thunder.Functional.StringUtilities;
 
 namespace Storm.Layout

@@ -2,8 +2,8 @@ namespace Storm.Layout {
     using System;
     using System.Collections.Generic;
     using System.Linq;
-    using Thunder.DataSource;
-    using Thunder.Functional;
+    using Ellevo.Data;
+    using QuadeRex;
 
     public abstract class AbstractStaticTimeSeriesLayoutManager : LayoutManager {
         protected ReferenceMapper _mapper;

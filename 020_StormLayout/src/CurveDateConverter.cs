@@ -3,7 +3,7 @@
  * dates become a period count with a unit, and a missing date means today.
  */
 using System;
-using Thunder.DataSource;
+using Ellevo.Data;
 
 namespace Storm.Layout
 {

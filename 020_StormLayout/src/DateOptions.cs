@@ -7,8 +7,8 @@
 using System;
 using System.Collections.Generic;
 using QuadeRex;
-using Thunder.DataSource;
-using Thunder.Functional;
+using Ellevo.Data;
+using QuadeRex;
 
 namespace Storm.Layout
 {

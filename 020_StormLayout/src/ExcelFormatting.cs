@@ -1,5 +1,4 @@
 using Ellevo.Data;
-using QuadeRex.Reflection;
 
 namespace Storm.Layout
 {

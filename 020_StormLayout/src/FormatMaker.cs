@@ -1,6 +1,6 @@
 using System;
-using Thunder.DataSource;
-using Thunder.Functional;
+using Ellevo.Data;
+using QuadeRex;
 
 namespace Storm.Layout
 {

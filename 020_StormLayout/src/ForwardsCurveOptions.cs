@@ -1,6 +1,6 @@
 using System;
 using QuadeRex;
-using Thunder.DataSource;
+using Ellevo.Data;
 
 namespace Storm.Layout
 {

@@ -7,8 +7,8 @@
  */
 using System;
 using System.Linq;
-using Thunder.DataSource;
-using Thunder.Functional;
+using Ellevo.Data;
+using QuadeRex;
 using static System.Linq.Enumerable;
 
 namespace Storm.Layout

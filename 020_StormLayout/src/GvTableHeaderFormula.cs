@@ -3,8 +3,8 @@
  * else the date as yyyy-MM-dd, else a null string, and the description comes last.
  */
 using System;
-using Thunder.DataSource;
-using Thunder.Functional;
+using Ellevo.Data;
+using QuadeRex;
 
 namespace Storm.Layout
 {

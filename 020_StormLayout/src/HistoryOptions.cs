@@ -1,4 +1,4 @@
-using Thunder.Functional;
+using QuadeRex;
 
 namespace Storm.Layout
 {

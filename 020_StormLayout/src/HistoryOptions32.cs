@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
-using Thunder.DataSource;
-using Thunder.Functional;
+using Ellevo.Data;
+using QuadeRex;
 
 namespace Storm.Layout
 {

@@ -1,5 +1,5 @@
 using System;
-using Thunder.DataSource;
+using Ellevo.Data;
 
 namespace Storm.Layout {
     public abstract class HistoryPreferences : IPreferences, MutualPreferences, IEquatable<IPreferences> {

@@ -1,6 +1,6 @@
 using QuadeRex;
-using Thunder.DataSource;
-using Thunder.Functional;
+using Ellevo.Data;
+using QuadeRex;
 using System;
 using System.Collections.Generic;
 

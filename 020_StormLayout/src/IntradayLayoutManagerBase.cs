@@ -10,8 +10,8 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using Thunder.DataSource;
-using Thunder.Functional;
+using Ellevo.Data;
+using QuadeRex;
 
 namespace Storm.Layout
 {

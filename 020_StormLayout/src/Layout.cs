@@ -2,8 +2,8 @@ using System;
 using QuadeRex;
 using System.Collections.Generic;
 using Point = Ellevo.Point;
-using Thunder.DataSource;
-using Thunder.Functional;
+using Ellevo.Data;
+using QuadeRex;
 
 
 namespace Storm.Layout {

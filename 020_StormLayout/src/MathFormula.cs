@@ -1,5 +1,5 @@
 using System;
-using Thunder.Functional;
+using QuadeRex;
 
 namespace Storm.Layout {
     public class MathFormula : WithValue {

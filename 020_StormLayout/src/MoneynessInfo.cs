@@ -1,5 +1,5 @@
 using QuadeRex;
-using Thunder.DataSource;
+using Ellevo.Data;
 using Thunder.DataSource.Extensions;
 
 namespace Storm.Layout

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
-using Thunder.DataSource;
-using Thunder.Functional;
+using Ellevo.Data;
+using QuadeRex;
 
 namespace Storm.Layout
 {

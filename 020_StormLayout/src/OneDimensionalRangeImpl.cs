@@ -1,7 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using Thunder.Functional;
+using QuadeRex;
 
 namespace Storm.Layout
 {

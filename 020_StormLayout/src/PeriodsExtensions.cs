@@ -6,7 +6,7 @@
  * DefaultConversions builds unit and currency conversions from a market symbol.
  */
 using System;
-using Thunder.DataSource;
+using Ellevo.Data;
 
 namespace Storm.Layout
 {

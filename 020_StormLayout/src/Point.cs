@@ -3,7 +3,7 @@
  * Transpose always return a new Point.
  */
 using System.Text;
-using Thunder.Functional;
+using QuadeRex;
 
 namespace Storm.Layout {
 	public sealed class Point {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using Thunder.Functional;
+using QuadeRex;
 
 namespace Storm.Layout
 {

@@ -3,8 +3,8 @@
  * through PropertyChanged; with the defaults its summary reads 0-23 Hr.
  */
 using System.ComponentModel;
-using Thunder.DataSource;
-using Thunder.Functional;
+using Ellevo.Data;
+using QuadeRex;
 
 namespace Storm.Layout
 {

@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Thunder.DataSource;
+using Ellevo.Data;
 using Thunder.DataSource.Bloomberg;
 using Thunder.DataSource.Bloomberg.Parameters;
-using Thunder.Functional;
+using QuadeRex;
 
 namespace Storm.Layout
 {

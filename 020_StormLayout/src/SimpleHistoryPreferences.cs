@@ -1,6 +1,6 @@
 using System;
 using System.Reflection;
-using Thunder.DataSource;
+using Ellevo.Data;
 using Thunder.DataSource.Bloomberg;
 namespace Storm.Layout
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Thunder.DataSource;
+using Ellevo.Data;
 
 namespace Storm.Layout
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
-using Thunder.DataSource;
+using Ellevo.Data;
 
 namespace Storm.Ui
 {

@@ -1,7 +1,7 @@
 using System;
 using Range = Microsoft.Office.Interop.Excel.Range;
-using Thunder.DataSource;
-using Thunder.Functional;
+using Ellevo.Data;
+using QuadeRex;
 using Storm.Layout;
 
 namespace Storm.Ui

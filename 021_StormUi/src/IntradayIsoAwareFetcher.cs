@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
-using GvIpc;
-using Thunder.DataSource;
+using Ellevo.Connectivity.IpcClient;
+using Ellevo.Data;
 
 namespace Storm.Ui
 {

@@ -1,5 +1,5 @@
 using System.Threading.Tasks;
-using Thunder.DataSource;
+using Ellevo.Data;
 
 namespace Storm.Ui
 {

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
-using Thunder.GvIpcDataSource;
+using Ellevo.Data.TorriRix;
 
 namespace Storm.Ui
 {

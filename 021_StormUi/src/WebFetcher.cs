@@ -2,7 +2,7 @@ using System;
 using System.Net;
 using System.Threading.Tasks;
 using System.Timers;
-using Thunder.DataSource;
+using Ellevo.Data;
 
 namespace Storm.Ui
 {

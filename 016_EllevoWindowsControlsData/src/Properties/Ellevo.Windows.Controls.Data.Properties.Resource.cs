@@ -26,20 +26,16 @@ using System.Windows.Markup;
 using System.Windows.Threading;
 using System.Xml.Serialization;
 using IdentityModel.OidcClient;
-using Microsoft.Toolkit.Wpf.UI.Controls;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using Ellevo;
 using QuadeRex;
 using QuadeRex.Authentication;
 using QuadeRex.Authentication.OidcClient;
-using QuadeRex.Functional;
 using Ellevo.Data;
 using Ellevo.Data.TorriRix;
 using Ellevo.Theming;
 using Ellevo.Windows.Controls;
-using Ellevo.Windows.Controls.Internal;
-using Ellevo.Windows.Controls.Trading;
 
 namespace Ellevo.Windows.Controls.Data.Properties
 {

@@ -4,7 +4,6 @@ using Microsoft.Xna.Framework.Input;
 
 using Box2D.XNA;
 
-using Storm;
 
 namespace Gardatra
 {

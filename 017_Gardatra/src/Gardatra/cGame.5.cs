@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using Box2D.XNA;
-using Microsoft.Phone.Info;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.GamerServices;

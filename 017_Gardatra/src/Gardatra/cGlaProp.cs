@@ -3,13 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using Box2D;
-using Box2D.Collision;
-using Box2D.Collision.Shapes;
-using Box2D.Common;
-using Box2D.Dynamics;
-using Box2D.Dynamics.Contacts;
-using Box2D.Dynamics.Joints;
 
 namespace Gardatra
 {

@@ -65,46 +65,46 @@ namespace Gardatra
         private cRayTraceCallback rotateToGroundCallback2;
         private cRayTraceCallback updatePhysicsCallback;
 
-        private int stateWaiting(cStateManager<cStorm>.eStateAction action, Int32 param)
+        private int stateWaiting(eStateAction action, Int32 param)
         {
             switch (action)
             {
-                case cStateManager<cStorm>.eStateAction.ACTION_UPDATE:
+                case eStateAction.ACTION_UPDATE:
                     {
                         updatePhysics();
                         stormAnim.updateAnimation();
                         anim_startFirst.updateAnimation();
                     } break;
-                case cStateManager<cStorm>.eStateAction.ACTION_DRAW:
+                case eStateAction.ACTION_DRAW:
                     {
                         stormAnim.draw(gfx2D);
                     } break;
-                case cStateManager<cStorm>.eStateAction.ACTION_START:
+                case eStateAction.ACTION_START:
                     {
                     } break;
-                case cStateManager<cStorm>.eStateAction.ACTION_END:
+                case eStateAction.ACTION_END:
                     {
                     } break;
             }
             return 0;
         }
 
-        private int stateDying(cStateManager<cStorm>.eStateAction action, Int32 param)
+        private int stateDying(eStateAction action, Int32 param)
         {
             switch (action)
             {
-                case cStateManager<cStorm>.eStateAction.ACTION_START:
+                case eStateAction.ACTION_START:
                 {
                     getGameObj().getRigidBodyController().setLinearVelocity(new cVec2f(0, 0));
                     getGameObj().getRigidBodyController().enablePhysics(false);
                     break;
                 }
-                case cStateManager<cStorm>.eStateAction.ACTION_UPDATE:
+                case eStateAction.ACTION_UPDATE:
                 {
                     stormAnim.updateAnimation();
                     break;
                 }
-                case cStateManager<cStorm>.eStateAction.ACTION_DRAW:
+                case eStateAction.ACTION_DRAW:
                 {
                     break;
                 }
@@ -112,11 +112,11 @@ namespace Gardatra
             return 0;
         }
 
-        private int stateRespawn(cStateManager<cStorm>.eStateAction action, Int32 param)
+        private int stateRespawn(eStateAction action, Int32 param)
         {
             switch (action)
             {
-                case cStateManager<cStorm>.eStateAction.ACTION_START:
+                case eStateAction.ACTION_START:
                 {
                     getGameObj().getRigidBodyController().enablePhysics(false);
                     startState = 3;
@@ -124,7 +124,7 @@ namespace Gardatra
                     startProgress = 0;
                     break;
                 }
-                case cStateManager<cStorm>.eStateAction.ACTION_UPDATE:
+                case eStateAction.ACTION_UPDATE:
                 {
                     frame++;
 
@@ -189,7 +189,7 @@ namespace Gardatra
                     }
                 } break;
 
-                case cStateManager<cStorm>.eStateAction.ACTION_DRAW:
+                case eStateAction.ACTION_DRAW:
                 {
                     stormAnim.draw(gfx2D);
                     break;
@@ -199,11 +199,11 @@ namespace Gardatra
             return 0;
         }
 
-        private int stateComplete(cStateManager<cStorm>.eStateAction action, Int32 param)
+        private int stateComplete(eStateAction action, Int32 param)
         {
             switch (action)
             {
-                case cStateManager<cStorm>.eStateAction.ACTION_START:
+                case eStateAction.ACTION_START:
                 {
                     this.bInControl = false;
                     cVec2f newVel = getGameObj().getRigidBodyController().getLinearVelocity();
@@ -212,7 +212,7 @@ namespace Gardatra
                     this.endX = this.getGameObj().getPosition().x;
                     break;
                 }
-                case cStateManager<cStorm>.eStateAction.ACTION_UPDATE:
+                case eStateAction.ACTION_UPDATE:
                 {
                     cVec2f newVel = getGameObj().getRigidBodyController().getLinearVelocity();
                     newVel.x = 0;
@@ -231,7 +231,7 @@ namespace Gardatra
 
                     break;
                 }
-                case cStateManager<cStorm>.eStateAction.ACTION_DRAW:
+                case eStateAction.ACTION_DRAW:
                 {
                     stormAnim.draw(gfx2D);
                     break;
@@ -241,11 +241,11 @@ namespace Gardatra
             return 0;
         }
 
-        private int stateStart(cStateManager<cStorm>.eStateAction action, Int32 param)
+        private int stateStart(eStateAction action, Int32 param)
         {
             switch (action)
             {
-                case cStateManager<cStorm>.eStateAction.ACTION_START:
+                case eStateAction.ACTION_START:
                 {
                     getGameObj().getRigidBodyController().enablePhysics(false);
                     startState = 0;
@@ -256,7 +256,7 @@ namespace Gardatra
                     
 					break;
                 }
-                case cStateManager<cStorm>.eStateAction.ACTION_UPDATE:
+                case eStateAction.ACTION_UPDATE:
                 {
                     if (anim_startFirst.getFrame() < 20)
                     {
@@ -321,7 +321,7 @@ namespace Gardatra
                         states.gotoState(stateWaiting);
                     }                        
                 } break;
-                case cStateManager<cStorm>.eStateAction.ACTION_DRAW:
+                case eStateAction.ACTION_DRAW:
                 {
                     stormAnim.draw(gfx2D);
                     break;

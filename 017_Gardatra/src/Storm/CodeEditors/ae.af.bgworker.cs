@@ -5,8 +5,6 @@ using System.Web;
 using System.Xml.Xsl;
 using System.Xml.XPath;
 using Storm.Types;
-using Storm.Plugin;
-using Ascend.Windows.Forms;
 using Storm.UI;
 using System.ComponentModel;
 using Microsoft.FSharp.Control;

@@ -1,7 +1,7 @@
 using System;
 namespace Storm.Types
 {
-    public class LogManagerImpl
+    public partial class LogManagerImpl
     {
         [Serializable]
         internal sealed class RichTextLogManager<T> : LogManager

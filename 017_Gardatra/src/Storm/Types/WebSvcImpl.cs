@@ -1,7 +1,6 @@
 using System;
 using System.Reflection;
 using System.Web.Services;
-using Ascend.Windows.Forms;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Core;
 using Storm.UI;

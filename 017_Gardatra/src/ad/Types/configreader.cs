@@ -3,7 +3,6 @@ namespace ad.Types
     using System;
     using System.Configuration;
     using Microsoft.FSharp.Core;
-    using Microsoft.FSharp.Text;
     using Storm.Types.Configuration;
 
     internal class configreader

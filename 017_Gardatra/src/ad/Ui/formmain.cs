@@ -2,7 +2,6 @@ using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Primitives;
 using Microsoft.FSharp.Collections;
-using Microsoft.FSharp.Text;
 
 namespace ad.Ui
 {

@@ -194,6 +194,8 @@ namespace FSoapBits.Types
     }
 }
 
+// Older build of Storm.CodeEditors.bgworker, Storm.Types.LogManagerImpl and Storm.Types.WebSvcImpl.ReflectedWebSvc: kept out of the build (README).
+#if FSOAPBITS_OLDER_BUILD
 namespace b.Type
 {
     internal partial class bgworker
@@ -411,3 +413,4 @@ namespace FSoapBits.Types
         }
     }
 }
+#endif

@@ -81,7 +81,7 @@ namespace QuadeRex.Authentication.OidcClient
         {
             var dictionary = ObjectToDictionary(extraParameters);
 
-            return OidcClient.RefreshTokenAsync(refreshToken, extraParameters: new Parameters(dictionary), cancellationToken: cancellationToken);
+            return OidcClient.RefreshTokenAsync(refreshToken, backChannelParameters: new Parameters(dictionary), cancellationToken: cancellationToken);
         }
 
         private Dictionary<string, string> ObjectToDictionary(object values)

@@ -1,8 +1,6 @@
 namespace Microsoft.FSharp.Tools.FsYacc
 {
     using Microsoft.FSharp.Core;
-    using Microsoft.FSharp.Text.Lex;
-    using Microsoft.FSharp.Text.Parse;
     using System;
 
     [CompilationMapping(SourceLevelConstruct.Exception)]

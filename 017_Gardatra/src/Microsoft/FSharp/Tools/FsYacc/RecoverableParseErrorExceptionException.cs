@@ -24,7 +24,7 @@ namespace Microsoft.FSharp.Tools.FsYacc
             return 0;
         }
 
-        public override int GetStructuralHashCode(ref int nRemainingNodes)
+        public int GetStructuralHashCode(ref int nRemainingNodes)
         {
             int res = 0;
             nRemainingNodes--;

@@ -1,0 +1,43 @@
+namespace Ellevo.Windows.Native;
+
+/// <summary>WM_NCHITTEST results (winuser.h), under their SDK names and readable ones.</summary>
+public enum HitTestValue
+{
+    HTERROR = -2,
+    HTTRANSPARENT = -1,
+    HTNOWHERE = 0,
+    HTCLIENT = 1,
+    HTCAPTION = 2,
+    HTSYSMENU = 3,
+    HTGROWBOX = 4,
+    HTMENU = 5,
+    HTHSCROLL = 6,
+    HTVSCROLL = 7,
+    HTMINBUTTON = 8,
+    HTMAXBUTTON = 9,
+    HTLEFT = 10,
+    HTRIGHT = 11,
+    HTTOP = 12,
+    HTTOPLEFT = 13,
+    HTTOPRIGHT = 14,
+    HTBOTTOM = 15,
+    HTBOTTOMLEFT = 16,
+    HTBOTTOMRIGHT = 17,
+    HTBORDER = 18,
+    HTOBJECT = 19,
+    HTCLOSE = 20,
+    HTHELP = 21,
+
+    Error = HTERROR,
+    Transparent = HTTRANSPARENT,
+    Nowhere = HTNOWHERE,
+    Client = HTCLIENT,
+    Caption = HTCAPTION,
+    SysMenu = HTSYSMENU,
+    Menu = HTMENU,
+    Reduce = HTMINBUTTON,
+    MinimizeButton = HTMINBUTTON,
+    MaximizeButton = HTMAXBUTTON,
+    Border = HTBORDER,
+    CloseButton = HTCLOSE,
+}

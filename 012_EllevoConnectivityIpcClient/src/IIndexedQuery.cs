@@ -1,0 +1,9 @@
+namespace Ellevo.Connectivity.IpcClient
+{
+    public interface IIndexedQuery<R>
+    {
+        int Count { get; }
+
+        R this[int index] { get; }
+    }
+}

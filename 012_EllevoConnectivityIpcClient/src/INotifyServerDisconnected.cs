@@ -1,0 +1,7 @@
+namespace Ellevo.Connectivity.IpcClient
+{
+    public interface INotifyServerDisconnected
+    {
+        event ServerDisconnectedEventHandler ServerDisconnected;
+    }
+}

@@ -1,0 +1,7 @@
+namespace Ellevo.Connectivity.IpcClient
+{
+    public interface IWithConditionString
+    {
+        string GetConditionString();
+    }
+}

@@ -1,0 +1,4 @@
+namespace Ellevo.Connectivity.IpcClient
+{
+    public delegate void ResponseMessageCallback(in ResponseMessage message);
+}

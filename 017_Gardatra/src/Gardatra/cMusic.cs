@@ -1,0 +1,27 @@
+using System;
+using System.IO;
+using Microsoft.Xna.Framework.Media;
+
+namespace Gardatra
+{
+    // <summary>
+    // cMusic - a music track streamed by the MediaPlayer; a missing file gives no song.
+    // </summary>
+    public class cMusic : cResource
+    {
+        public Song music;
+
+        public cMusic(string FileName)
+        {
+            try
+            {
+                if (File.Exists(FileName))
+                    music = Song.FromUri(Path.GetFileNameWithoutExtension(FileName), new Uri(Path.GetFullPath(FileName)));
+            }
+            catch (Exception)
+            {
+                music = null;
+            }
+        }
+    }
+}

@@ -1,0 +1,61 @@
+using System;
+using System.ComponentModel;
+using System.Threading;
+using Microsoft.FSharp.Core;
+using Storm.CodeEditors;
+
+namespace Storm.Types
+{
+    // Runs A -> B once on a background worker, hands the argument's log messages to the UI thread and
+    // answers the result with the seconds it took.
+    public class DelegatingBgWorker<A, B>
+    {
+        internal readonly SynchronizationContext bmb;
+        internal readonly BackgroundWorker bmc = new BackgroundWorker();
+        internal DateTime bmd;
+        internal DateTime bme;
+        internal Option<B> bly;
+        internal readonly FastFunc<A, B> bml;
+        internal readonly FastFunc<RunWorkerCompletedEventArgs, Unit> bmh;
+        internal readonly FastFunc<LogMessage, Unit> bmj;
+        internal readonly FastFunc<LogMessage, Unit> blz;
+
+        public DelegatingBgWorker(FastFunc<A, B> work, FastFunc<Microsoft.FSharp.Core.Tuple<Option<B>, double>, Unit> completed, FastFunc<LogMessage, Unit> log)
+        {
+            this.bmb = SynchronizationContext.Current ?? new SynchronizationContext();
+            this.bml = work;
+            this.bmj = log;
+            this.blz = new bgworker.LogPoster<A, B> { @this = this };
+            this.bmh = new Completed(this, completed);
+        }
+
+        public void Run(A arg)
+        {
+            this.bme = DateTime.Now;
+            new bgworker.StartWorker<A, B> { @this = this }.Invoke(new Option<A>(arg));
+        }
+
+        [Serializable]
+        private sealed class Completed : FastFunc<RunWorkerCompletedEventArgs, Unit>
+        {
+            private readonly DelegatingBgWorker<A, B> worker;
+            private readonly FastFunc<Microsoft.FSharp.Core.Tuple<Option<B>, double>, Unit> completed;
+
+            public Completed(DelegatingBgWorker<A, B> worker, FastFunc<Microsoft.FSharp.Core.Tuple<Option<B>, double>, Unit> completed)
+            {
+                this.worker = worker;
+                this.completed = completed;
+            }
+
+            public override Unit Invoke(RunWorkerCompletedEventArgs complArgs)
+            {
+                if (complArgs.Error == null)
+                {
+                    return this.completed.Invoke((Microsoft.FSharp.Core.Tuple<Option<B>, double>)complArgs.Result);
+                }
+                this.worker.bmj.Invoke(new LogMessage(LogTypeEnum.Error, complArgs.Error.ToString()));
+                return this.completed.Invoke(new Microsoft.FSharp.Core.Tuple<Option<B>, double>(null, (DateTime.Now - this.worker.bme).TotalSeconds));
+            }
+        }
+    }
+}
