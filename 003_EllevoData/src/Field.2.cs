@@ -1,6 +1,5 @@
 using System;
 using QuadeRex.Collections;
-using QuadeRex.Extensions;
 
 namespace Ellevo.Data
 {

@@ -503,7 +503,7 @@ namespace Ellevo.Presentation
 
         public static Thickness ZeroThickness { get; } = new Thickness(0.0);
 
-        public static string ToInvariantString(Thickness thickness)
+        public static string ToInvariantString(this Thickness thickness)
         {
 			return __thicknessConverter.ConvertToInvariantString(thickness);
 		}

@@ -107,7 +107,7 @@ namespace Ellevo.Presentation
     {
         private static readonly BrushConverter __converter = new BrushConverter();
 
-        public static string ToStringInvariant(Brush brush) => __converter.ConvertToInvariantString(brush);
+        public static string ToStringInvariant(this Brush brush) => __converter.ConvertToInvariantString(brush);
 
         public static TBrush ParseInvariant<TBrush>(string s, bool freeze = true) where TBrush : Brush
         {
@@ -253,7 +253,7 @@ namespace Ellevo.Presentation
     {
         private static readonly ColorConverter __colorConverter = new ColorConverter();
 
-        public static string ToStringInvariant(Color color) => __colorConverter.ConvertToInvariantString(color);
+        public static string ToStringInvariant(this Color color) => __colorConverter.ConvertToInvariantString(color);
 
         public static Color? FromInvariantString(string colorStr) => !String.IsNullOrEmpty(colorStr)
             ? (Color?)__colorConverter.ConvertFromInvariantString(colorStr)
@@ -283,7 +283,7 @@ namespace Ellevo.Presentation
             return color.A != alpha ? Color.FromArgb(alpha, color.R, color.G, color.B) : color;
         }
 
-        public static Color AdjustBrightness(Color color, double amount)
+        public static Color AdjustBrightness(this Color color, double amount)
         {
             var hsb = HsbColor.FromColor(color);
             hsb = hsb.AdjustBrightness(amount);
@@ -291,7 +291,7 @@ namespace Ellevo.Presentation
             return hsb.ToColor();
         }
 
-        public static Color AdjustSaturation(Color color, double amount)
+        public static Color AdjustSaturation(this Color color, double amount)
         {
             var hsb = HsbColor.FromColor(color);
             hsb = hsb.AdjustSaturation(amount);
@@ -475,9 +475,9 @@ namespace Ellevo.Presentation
             return color;
         }
 
-        public static Color ColorFrom(int color) => ColorFrom((uint)color);
+        public static Color ColorFrom(this int color) => ColorFrom((uint)color);
 
-        public static Color ColorFrom(uint color)
+        public static Color ColorFrom(this uint color)
         {
             byte alpha = (byte)((color & 0xFF000000) >> 24);
             return Color.FromArgb(alpha == 0 ? (byte)0xff : alpha, (byte)((color & 0xFF0000) >> 16), (byte)((color & 0xFF00) >> 8), (byte)(color & 0xFF));

@@ -261,6 +261,23 @@ namespace Ellevo.Presentation
             prop = propKey.DependencyProperty;
             return this;
         }
+        // The static forms take the property type from the owner's CLR property of the same name.
+        public static void Register(ref DependencyProperty prop, String name, PropertyMetadata metadata = null)
+        {
+            prop = DependencyProperty.Register(name, _ownerType.GetProperty(name).PropertyType, _ownerType, metadata);
+        }
+
+        public static void Register(ref DependencyProperty prop, String name, object defaultVal)
+        {
+            prop = DependencyProperty.Register(name, _ownerType.GetProperty(name).PropertyType, _ownerType, new FrameworkPropertyMetadata(defaultVal));
+        }
+
+        public static void RegisterReadOnly(ref DependencyPropertyKey propKey, ref DependencyProperty property, String name)
+        {
+            propKey = DependencyProperty.RegisterReadOnly(name, _ownerType.GetProperty(name).PropertyType, _ownerType, new FrameworkPropertyMetadata());
+            property = propKey.DependencyProperty;
+        }
+
         public static DependencyProperty Register<PT>(String name)
         {
             return DependencyProperty.Register(name, typeof(PT), _ownerType);

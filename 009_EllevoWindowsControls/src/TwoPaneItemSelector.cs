@@ -43,6 +43,8 @@ namespace Ellevo.Windows.Controls {
                         ModelPropertyValueChangedCallback))
                 .Register<ViewBase>(ref SourceItemsViewProperty, "SourceItemsView")
                 .Register<ViewBase>(ref SelectedItemsViewProperty, "SelectedItemsView")
+                .Register<IEnumerable>(ref SourceItemsSourceProperty, "SourceItemsSource", new FrameworkPropertyMetadata(OnItemsSourceChanged))
+                .Register<IEnumerable>(ref SelectedItemsSourceProperty, "SelectedItemsSource", new FrameworkPropertyMetadata(OnItemsSourceChanged))
                 .Register<Predicate<object>>(
                     ref AvailableFieldsFilterProperty,
                     "AvailableFieldsFilter",
@@ -100,6 +102,28 @@ namespace Ellevo.Windows.Controls {
             set {
                 this.SetValue(SelectedItemsViewProperty, value);
             }
+        }
+
+        /// <summary>The values to select from; with <see cref="SelectedItemsSource"/> it makes the <see cref="Model"/>.</summary>
+        public IEnumerable SourceItemsSource {
+            get => (IEnumerable) GetValue(SourceItemsSourceProperty);
+            set => SetValue(SourceItemsSourceProperty, value);
+        }
+
+        /// <summary>The selected values; selecting and removing items changes this list.</summary>
+        public IEnumerable SelectedItemsSource {
+            get => (IEnumerable) GetValue(SelectedItemsSourceProperty);
+            set => SetValue(SelectedItemsSourceProperty, value);
+        }
+
+        public ViewBase SourceView {
+            get => SourceItemsView;
+            set => SourceItemsView = value;
+        }
+
+        public ViewBase SelectedView {
+            get => SelectedItemsView;
+            set => SelectedItemsView = value;
         }
 
         public IEnumerable SourceItems {
@@ -491,6 +515,12 @@ namespace Ellevo.Windows.Controls {
             (obj as TwoPaneItemSelector)?.ModelChanged((ITwoPaneItemSelectorModel) e.OldValue, (ITwoPaneItemSelectorModel) e.NewValue);
         }
 
+        private static void OnItemsSourceChanged(DependencyObject d, DependencyPropertyChangedEventArgs e) {
+            TwoPaneItemSelector tween = (TwoPaneItemSelector) d;
+            (tween.Model as IDisposable)?.Dispose();
+            tween.Model = new TwoPaneItemSelectorModel(tween.SourceItemsSource as IList, tween.SelectedItemsSource as IList);
+        }
+
         private static void OnSourceItemsChanged(DependencyObject d, DependencyPropertyChangedEventArgs e) {
             TwoPaneItemSelector tween = (TwoPaneItemSelector) d;
             tween._sourceCollectionView = e.NewValue as ICollectionView;
@@ -507,6 +537,8 @@ namespace Ellevo.Windows.Controls {
         public static readonly DependencyProperty SourceItemsProperty;
         public static readonly DependencyProperty SourceItemsViewProperty;
         public static readonly DependencyProperty SelectedItemsViewProperty;
+        public static readonly DependencyProperty SourceItemsSourceProperty;
+        public static readonly DependencyProperty SelectedItemsSourceProperty;
         public static readonly DependencyProperty SelectedItemsViewPropert;
         public static readonly DependencyProperty AvailableFieldsFilterProperty;
 

@@ -1,4 +1,4 @@
-using Ellevo.Connectivity.IpcClient.Core;
+using QuadeRex;
 
 namespace Ellevo.Connectivity.IpcClient
 {

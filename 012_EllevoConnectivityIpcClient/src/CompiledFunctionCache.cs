@@ -24,8 +24,8 @@ namespace Ellevo.Connectivity.IpcClient
 
         private static class CompiledFunctionCache<A, B>
         {
-            public static readonly Core.Collections.AssociativeCache<Expression<Func<A, B>>, Func<A, B>> Cache = 
-                new Core.Collections.AssociativeCache<Expression<Func<A, B>>, Func<A, B>>(50, ExpressionComparer.Instance);
+            public static readonly QuadeRex.Collections.AssociativeCache<Expression<Func<A, B>>, Func<A, B>> Cache = 
+                new QuadeRex.Collections.AssociativeCache<Expression<Func<A, B>>, Func<A, B>>(50, ExpressionComparer.Instance);
         }
     }
 }

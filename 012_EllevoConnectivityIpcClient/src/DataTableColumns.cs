@@ -18,5 +18,14 @@ namespace Ellevo.Connectivity.IpcClient
 		public DataTableColumnEnumerator<TKey> GetEnumerator() =>
 			new DataTableColumnEnumerator<TKey>(_columns);
 		IEnumerator<DataTableColumn<TKey>> IEnumerable<DataTableColumn<TKey>>.GetEnumerator() => GetEnumerator();
+		IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+		public int Count => _columns.Length;
+
+		public DataTableColumn<TKey> this[int index] => new DataTableColumn<TKey>(_columns[index]);
+
+		public int IndexOf(DataTableColumn<TKey> item) => _columns.IndexOf(item.Column);
+
+		public bool Contains(DataTableColumn<TKey> item) => IndexOf(item) >= 0;
 	}
 }

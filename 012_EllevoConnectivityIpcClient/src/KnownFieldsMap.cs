@@ -4,7 +4,6 @@
  * returns null without any lookup.
  */
 using QuadeRex;
-using QuadeRex.Grammar;
 using System.Reflection;
 
 namespace Ellevo.Connectivity.IpcClient

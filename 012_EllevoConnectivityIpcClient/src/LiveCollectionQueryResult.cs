@@ -13,7 +13,6 @@ using System.Diagnostics;
 using System.Reflection;
 using System.Collections;
 using QuadeRex;
-using Ellevo.Connectivity.Utility;
 
 namespace Ellevo.Connectivity.IpcClient
 {

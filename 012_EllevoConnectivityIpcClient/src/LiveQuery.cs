@@ -31,7 +31,7 @@ namespace Ellevo.Connectivity.IpcClient
             _fieldsOverride = fieldsOverride;
         }
 
-        [ObjectInvariantMethod]
+        [ContractInvariantMethod]
         private void ObjectInvariant()
         {
             Contract.Invariant(_connection is object);

@@ -73,7 +73,7 @@ namespace Ellevo.Connectivity.IpcClient
             }
         }
 
-        void AsyncServerConnectionListener.OnConnected(AsyncServerConnectionInstance connectionInstance, Core.ReconnectReason reason)
+        void AsyncServerConnectionListener.OnConnected(AsyncServerConnectionInstance connectionInstance, QuadeRex.ReconnectReason reason)
         {
             _connectionInstance = connectionInstance;
             SendRequestMessage();
@@ -105,7 +105,7 @@ namespace Ellevo.Connectivity.IpcClient
             _result.OnPropertyChanged(null);
         }
 
-        void AsyncServerConnectionListener.OnDisconnected(Core.ReconnectReason reason)
+        void AsyncServerConnectionListener.OnDisconnected(QuadeRex.ReconnectReason reason)
         {
             _connectionInstance = null;
             _result.DownloadStatus = DownloadStatus.Waiting;

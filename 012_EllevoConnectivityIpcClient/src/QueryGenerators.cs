@@ -8,9 +8,7 @@
  * table helpers instead wrap a KnownFields predicate in a table result object, and nothing is
  * cached: each call constructs a new object.
  */
-using Ellevo.Connectivity.ServerConnectivityXml;
 using QuadeRex;
-using QuadeRex.Grammar;
 using System;
 using System.Linq.Expressions;
 

@@ -21,11 +21,11 @@ namespace Ellevo.Connectivity.IpcClient
 
             var connectionPointSet1 = new ConnectionPointSet(
                 new ConnectionPoint[] { connectionPoint1, connectionPoint2, connectionPoint3, connectionPoint4, connectionPoint5, connectionPoint6 },
-                environmentId: null);
+                environment: null);
 
             var connectionPointSet2 = new ConnectionPointSet(
                 new ConnectionPoint[] { connectionPoint1, connectionPoint2, connectionPoint3, connectionPoint6, connectionPoint5, connectionPoint4 },
-                environmentId: null);
+                environment: null);
 
             Default1 = new ServerSettings(connectionPointSet1);
             Default2 = new ServerSettings(connectionPointSet2);

@@ -1,10 +1,5 @@
-using Ellevo.Connectivity.IpcClient.ServiceBackups;
-using Ellevo.Connectivity.IpcClient.SimpleQueries;
-using Ellevo.Connectivity.IpcClient.TableData;
 using QuadeRex;
 using QuadeRex.Collections;
-using QuadeRex.Collections.Specialized;
-using QuadeRex.Extentions;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -52,6 +52,8 @@ public static class DateTimeHelpers
       return DateTime.TryParse( s, CultureInfo.CurrentCulture, DateTimeStyles.AllowWhiteSpaces, out DateTime dt ) ? dt : null;
    }
 
+   public static string ToLoggingString( this DateTime dt ) => ToLoggingString( (DateTimeOffset) dt );
+
    public static string ToLoggingString( this DateTimeOffset dt )
    {
       return dt.Offset < TimeSpan.Zero

@@ -65,7 +65,7 @@ namespace StormTest.Calc
                 catch (Exception ex)
                 {
                     response.StatusCode = 500;
-                    body = Envelope("<soap:Fault><faultcode>soap:Client</faultcode><faultstring>" + SecurityElement(ex.Message) + "</faultstring></soap:Fault>");
+                    body = Envelope("<soap:Fault><faultcode>soap:Client</faultcode><faultstring>" + Escape(ex.Message) + "</faultstring></soap:Fault>");
                 }
             }
             byte[] bytes = Encoding.UTF8.GetBytes(body);
@@ -93,7 +93,7 @@ namespace StormTest.Calc
                     return Result("Add", XmlConvert.ToString(a + b));
                 case "Reverse":
                     XmlNode text = call.SelectSingleNode("c:text", names);
-                    return text == null ? Result("Reverse", null) : Result("Reverse", SecurityElement(new string(text.InnerText.Reverse().ToArray())));
+                    return text == null ? Result("Reverse", null) : Result("Reverse", Escape(new string(text.InnerText.Reverse().ToArray())));
                 default:
                     throw new InvalidOperationException("Unknown operation " + call.LocalName);
             }
@@ -110,7 +110,7 @@ namespace StormTest.Calc
             return "<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"" + SoapNs + "\"><soap:Body>" + content + "</soap:Body></soap:Envelope>";
         }
 
-        private static string SecurityElement(string text)
+        private static string Escape(string text)
         {
             return System.Security.SecurityElement.Escape(text);
         }

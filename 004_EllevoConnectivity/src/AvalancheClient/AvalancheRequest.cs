@@ -22,7 +22,8 @@ namespace Ellevo.Connectivity.AvalancheClient
             string command,
             RequestFormat format,
             RequestMethod method,
-            bool requireAuthentication = true)
+            bool requireAuthentication = true,
+            bool throwOnError = true)
         {
             _connection = connection;
             _command = command;
@@ -123,7 +124,8 @@ namespace Ellevo.Connectivity.AvalancheClient
             string command,
             RequestFormat format,
             string bodyFormat,
-            bool requireAuthentication = true)
+            bool requireAuthentication = true,
+            bool throwOnError = true)
         {
             _connection = connection;
             _command = command;

@@ -3,6 +3,11 @@ using Ellevo.Connectivity.IpcClient;
 
 namespace Ellevo.Connectivity.AvalancheClient
 {
+    internal interface ParameterNode
+    {
+        T Match<T>(System.Func<ParameterName, T> name, System.Func<ParameterValue, T> value, System.Func<Parameter, T> parameter, System.Func<Parameters, T> parameters);
+    }
+
     internal class ParameterName : ParameterNode
     {
         public string Name { get; private set; }

@@ -42,15 +42,15 @@ namespace Ellevo.Connectivity.AvalancheClient
         /// </summary>
         /// <param name="method">The method.</param>
         /// <returns>The method in plain text.</returns>
-        public static string AsString(this Structured.RequestMethod method)
+        public static string AsString(this RequestMethod method)
         {
             switch (method)
             {
-                case Structured.RequestMethod.Get:
+                case RequestMethod.Get:
                     return "GET";
-                case Structured.RequestMethod.Post:
+                case RequestMethod.Post:
                     return "POST";
-                case Structured.RequestMethod.Auto:
+                case RequestMethod.Auto:
                     return "AUTO";
                 default:
                     throw new Exception($"Unknown method {method}");

@@ -162,6 +162,7 @@ namespace Ellevo.CrashReporting
         #region Configuration
 
         private const string _serverAddress = @"https://www.pricescope.example/crashreports/";
+        private const string _settingsFileName = @"CrashReporterSettings.xml";
         private const string _errorMessageTitle = @"Application error";
         private const string _reportFileExtension = @".report";
         private const string _quickReportFileExtension = @".quick.report";
@@ -176,7 +177,32 @@ namespace Ellevo.CrashReporting
 
         public static bool PreventUI { get; set; }
 
-        public String ServerAddress { get { return _serverAddress; } }
+        /// <summary>
+        /// The upload address: the ServerAddress element of CrashReporterSettings.xml in the user's data folder, else the built-in one.
+        /// </summary>
+        public String ServerAddress
+        {
+            get
+            {
+                try
+                {
+                    var fileName = MvEnvironment.GetUserFilePath(_settingsFileName, false);
+                    if (File.Exists(fileName))
+                    {
+                        var address = XElement.Load(fileName).Element(@"ServerAddress")?.Value;
+                        if (!String.IsNullOrWhiteSpace(address))
+                        {
+                            return address.Trim();
+                        }
+                    }
+                }
+                catch
+                {
+                }
+
+                return _serverAddress;
+            }
+        }
 
         #endregion
 
@@ -267,7 +293,7 @@ namespace Ellevo.CrashReporting
                 {
                     if (showUi && !PreventUI)
                     {
-                        MessageBox.Show(_errorMessageText, _errorMessageTitle, MessageBoxButton.OK);
+                        ShowErrorMessage();
                     }
 
                     if (terminateOnUnhandled)
@@ -279,6 +305,12 @@ namespace Ellevo.CrashReporting
             catch
             {
             }
+        }
+
+        // MessageBox is a WPF type: it is shown from a method of its own, so that the report is made where WPF is absent.
+        private void ShowErrorMessage()
+        {
+            MessageBox.Show(_errorMessageText, _errorMessageTitle, MessageBoxButton.OK);
         }
 
         #endregion
@@ -329,8 +361,9 @@ namespace Ellevo.CrashReporting
 
         private WebClient GetWebClient()
         {
-            var server = new Uri(_serverAddress);
-            var webclient = new WebClient { BaseAddress = _serverAddress, Encoding = Encoding.UTF8 };
+            var serverAddress = ServerAddress;
+            var server = new Uri(serverAddress);
+            var webclient = new WebClient { BaseAddress = serverAddress, Encoding = Encoding.UTF8 };
             webclient.UseDefaultCredentials = false;
             webclient.Credentials = new NetworkCredential(__uploadUsername, __uploadPassword);
             webclient.Proxy = ProxySettings.GetProxy(server);
@@ -439,8 +472,6 @@ namespace Ellevo.CrashReporting
                     new XElement(@"Time", DateTime.UtcNow),
                     new XElement(@"UserName", Environment.UserName),
                     new XElement(@"RuntimeVersion", Environment.Version),
-                    new XElement(@"GDIHandles", GetGuiResourcesGdiCount()),
-                    new XElement(@"UserHandles", GetGuiResourcesUserCount()),
                     new XElement(@"Is64BitProcess", Environment.Is64BitProcess),
                     new XElement(@"Is64BitOS", Environment.Is64BitOperatingSystem),
                     new XElement(@"ExceptionMethod", ex.TargetSite == null ? @"???" : ex.TargetSite.Name),
@@ -460,6 +491,8 @@ namespace Ellevo.CrashReporting
 
             try
             {
+                docRootElement.Add(new XElement(@"GDIHandles", GetGuiResourcesGdiCount()));
+                docRootElement.Add(new XElement(@"UserHandles", GetGuiResourcesUserCount()));
                 docRootElement.Add(new XElement(@"OSVersion", Environment.OSVersion.VersionString));
                 docRootElement.Add(new XElement(@"UserDomainName", Environment.UserDomainName));
                 docRootElement.Add(new XElement(@"ExceptionModuleVersion", ex.TargetSite == null ? @"???" : ex.TargetSite.Module.Assembly.FullName));
@@ -533,16 +566,16 @@ namespace Ellevo.CrashReporting
                         element.Add(new XElement(@"Message", exception.Message));
                     }
 
-                    if (ex is XamlParseException xamlException)
+                    if (TryGetXamlParseDetail(ex, out var baseUri, out var keyContext))
                     {
-                        if (xamlException.BaseUri != null)
+                        if (baseUri != null)
                         {
-                            element.Add(new XElement(@"BaseUri", xamlException.BaseUri));
+                            element.Add(new XElement(@"BaseUri", baseUri));
                         }
 
-                        if (xamlException.KeyContext != null)
+                        if (keyContext != null)
                         {
-                            element.Add(new XElement(@"KeyContext", xamlException.KeyContext));
+                            element.Add(new XElement(@"KeyContext", keyContext));
                         }
                     }
 
@@ -566,6 +599,29 @@ namespace Ellevo.CrashReporting
                     containerElement.Add(element);
                 }
             }
+        }
+
+        // XamlParseException is a WPF type: it is read in a method of its own, so that the rest runs where WPF is absent.
+        private static bool TryGetXamlParseDetail(Exception ex, out Uri baseUri, out object keyContext)
+        {
+            try
+            {
+                return GetXamlParseDetail(ex, out baseUri, out keyContext);
+            }
+            catch (FileNotFoundException)
+            {
+                baseUri = null;
+                keyContext = null;
+                return false;
+            }
+        }
+
+        private static bool GetXamlParseDetail(Exception ex, out Uri baseUri, out object keyContext)
+        {
+            var xamlException = ex as XamlParseException;
+            baseUri = xamlException?.BaseUri;
+            keyContext = xamlException?.KeyContext;
+            return xamlException != null;
         }
 
         private static IEnumerable<string> ReadLines(string str)
@@ -616,16 +672,16 @@ namespace Ellevo.CrashReporting
                     sb.Append(indent).Append(exception.GetType().Name).Append(": ").AppendLine(exception.Message);
                 }
 
-                if (ex is XamlParseException xamlException)
+                if (TryGetXamlParseDetail(ex, out var baseUri, out var keyContext))
                 {
-                    if (xamlException.BaseUri != null)
+                    if (baseUri != null)
                     {
-                        sb.Append(indent).AppendFormat(" > BaseUri: ").AppendLine(xamlException.BaseUri.ToString());
+                        sb.Append(indent).AppendFormat(" > BaseUri: ").AppendLine(baseUri.ToString());
                     }
 
-                    if (xamlException.KeyContext != null)
+                    if (keyContext != null)
                     {
-                        sb.Append(indent).AppendFormat(" > KeyContext: ").AppendLine(xamlException.KeyContext.ToString());
+                        sb.Append(indent).AppendFormat(" > KeyContext: ").AppendLine(keyContext.ToString());
                     }
                 }
 

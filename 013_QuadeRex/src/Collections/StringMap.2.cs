@@ -1,4 +1,3 @@
-#if (NET30 || NET35 || NET40 || NET45 || NET451 || NET452 || NET46 || NET461 || NET462 || NET47 || NET471 || NET472)
 using System.Collections.Generic;
 using System.Globalization;
 
@@ -81,4 +80,3 @@ namespace QuadeRex.Collections
         }
     }
 }
-#endif

@@ -273,8 +273,8 @@ namespace QuadeRex.Parsing
 
         static readonly Parser<char, Func<IExpr, IExpr, IExpr>> Dot = Binary(Tok(".").ThenReturn(BinaryOperatorType.Dot));
 
-        static readonly Func<char, SourcePos, SourcePos> _ignoreLinesPositionCalc =
-            (t, p) => p.IncrementCol();
+        static readonly Pidgin.Configuration.IConfiguration<char> _ignoreLinesPositionCalc =
+            Pidgin.Configuration.Configuration.WithPosCalculator(Pidgin.Configuration.CharDefaultConfiguration.Instance, _ => new SourcePosDelta(0, 1));
 
         /// <summary>
         /// Parses input string. Ignores any non MarketScript code e.g. after the line terminated.
@@ -378,7 +378,7 @@ namespace QuadeRex.Parsing
          => Colon.Then(DoubleConstant.Select(x => x.ToString()));
 
         static Parser<char, string> CurrencySourceSpecifier
-            => Colon.Then(ManyString(Letter));
+            => Colon.Then(Letter.ManyString());
 
         static Parser<char, string> ConversionSpecifier
             => OneOf(
@@ -387,7 +387,7 @@ namespace QuadeRex.Parsing
                );
 
         static Parser<char, IExpr> ConversionAttribute
-            => WithPosition(Tok(Char('@')).Then(Tok(ManyString(Letter)))
+            => WithPosition(Tok(Char('@')).Then(Tok(Letter.ManyString()))
                            .Then(ConversionSpecifier.Optional(), (value, spec) => (value, spec))
                            .Select<IExpr>(x => new ConversionSpecifier(x.value, x.spec.GetValueOrDefault(string.Empty)))
                            .Labelled("currency-unit-currency source"));

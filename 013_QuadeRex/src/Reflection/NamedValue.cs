@@ -24,7 +24,7 @@ namespace QuadeRex.Reflection
         }
 
         public static NamedValue<T> FromValue(T value, string displayName = null, string description = null, bool isHidden = false) =>
-            new NamedValue<T>(value, displayName, description, isHidden);
+            new NamedValue<T>(value, value?.ToString(), displayName, description, isHidden);
 
         public T Value { get; }
         public string Name { get; }

@@ -41,7 +41,7 @@ namespace QuadeRex.Reflection
             var assemblyName = new System.Reflection.AssemblyName("QuadeRex.Reflection.SizeOfDynamicAssembly");
 
             AppDomain currentDomain = AppDomain.CurrentDomain;
-            AssemblyBuilder assemblyBuilder = currentDomain.DefineDynamicAssembly(assemblyName,
+            AssemblyBuilder assemblyBuilder = AssemblyBuilder.DefineDynamicAssembly(assemblyName,
                 AssemblyBuilderAccess.Run);
             ModuleBuilder moduleBuilder = assemblyBuilder.DefineDynamicModule(assemblyName.Name);
             TypeBuilder typeBuilder = moduleBuilder.DefineType("SizeOfProviderImpl", TypeAttributes.Public, typeof(object), new Type[] { typeof(ISizeOfProvider) });

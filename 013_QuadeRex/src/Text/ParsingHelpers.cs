@@ -13,7 +13,7 @@ namespace QuadeRex.Text
         /// </summary>
         /// <param name="intStr">String to parse.</param>
         /// <returns>Parsed value or <see langword="null"/> if input string is <see langword="null"/> or does not represent a valid value.</returns>
-        public static int? TryParseInvariantIntString(string intStr)
+        public static int? TryParseInvariantIntString(this string intStr)
          => intStr != null && int.TryParse(intStr, NumberStyles.Integer, CultureInfo.InvariantCulture, out var result)
             ? result
             : (int?)null;
@@ -23,7 +23,7 @@ namespace QuadeRex.Text
         /// </summary>
         /// <param name="longStr">String to parse.</param>
         /// <returns>Parsed value or <see langword="null"/> if input string is <see langword="null"/> or does not represent a valid value.</returns>
-        public static long? TryParseInvariantLongString(string longStr)
+        public static long? TryParseInvariantLongString(this string longStr)
          => longStr != null && long.TryParse(longStr, NumberStyles.Integer, CultureInfo.InvariantCulture, out var result)
             ? result
             : (long?)null;
@@ -33,7 +33,7 @@ namespace QuadeRex.Text
         /// </summary>
         /// <param name="doubleStr">String to parse.</param>
         /// <returns>Parsed value or <see langword="null"/> if input string is <see langword="null"/> or does not represent a valid value.</returns>
-        public static double? TryParseInvariantDoubleString(string doubleStr)
+        public static double? TryParseInvariantDoubleString(this string doubleStr)
          => doubleStr != null && double.TryParse(doubleStr, NumberStyles.Float, CultureInfo.InvariantCulture, out var result)
             ? result
             : (double?)null;
@@ -44,12 +44,12 @@ namespace QuadeRex.Text
         /// <param name="guidStr">String to parse.</param>
         /// <param name="guidFormatString">Format string used to parse.</param>
         /// <returns>Parsed value or <see langword="null"/> if input string is <see langword="null"/> or does not represent a valid value.</returns>
-        public static Guid? TryParseExactGuidString(string guidStr, string guidFormatString)
+        public static Guid? TryParseExactGuidString(this string guidStr, string guidFormatString)
          => guidStr != null && Guid.TryParseExact(guidStr, guidFormatString, out var result)
             ? result
             : (Guid?)null;
 
-        public static bool? TryParseInvariantBoolString(string boolStr, bool relaxedParse = false)
+        public static bool? TryParseInvariantBoolString(this string boolStr, bool relaxedParse = false)
         {
             bool IsYes(string s)
             {
@@ -74,22 +74,22 @@ namespace QuadeRex.Text
                 : (bool?)null;
         }
 
-        public static DateTime? TryParseInvariantDateTimeString(string dateTimeStr)
+        public static DateTime? TryParseInvariantDateTimeString(this string dateTimeStr)
          => dateTimeStr != null && DateTime.TryParse(dateTimeStr, CultureInfo.InvariantCulture, DateTimeStyles.None, out var result)
             ? result
             : (DateTime?)null;
 
-        public static DateTime? TryParseInvariantDateTimeUtcString(string dateTimeStr)
+        public static DateTime? TryParseInvariantDateTimeUtcString(this string dateTimeStr)
          => dateTimeStr != null && DateTime.TryParse(dateTimeStr, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal|DateTimeStyles.AdjustToUniversal, out var result)
             ? result
             : (DateTime?)null;
 
-        public static T? TryParseEnumString<T>(string enumStr, bool ignoreCase) where T: struct
+        public static T? TryParseEnumString<T>(this string enumStr, bool ignoreCase) where T: struct
         => enumStr != null && Enum.TryParse<T>(enumStr, ignoreCase, out var result)
            ? result
            : (T?)null;
 
-        public static Version TryParseVersionString(string versionStr)
+        public static Version TryParseVersionString(this string versionStr)
             => versionStr != null && Version.TryParse(versionStr, out var result)
                ? result
                : null;

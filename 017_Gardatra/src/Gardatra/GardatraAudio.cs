@@ -158,7 +158,7 @@ namespace Gardatra
             return pChannel;
         }
 
-        public static cChannel PlaySfxOnChannel( int channel, cSound pSound, float volume, float pitch, int flags )
+        public static cChannel PlaySfxOnChannel( int channel, cSound pSound, float volume = 1.0f, float pitch = 1.0f, int flags = 0 )
         {
 
             if ( pSound != null && channel < NumSfxChannels )

@@ -198,4 +198,21 @@ namespace Gardatra
 			order = o.order;
 		}
 	}
+
+	// <summary>
+	// GardatraImage - makes surfaces (CPU-side pixels) from images.
+	// </summary>
+	static class GardatraImage
+	{
+		public static cSurface LoadSurface(String filename, uint flags)
+		{
+			Texture2D texture = cResourceSet.LoadTexture(filename, flags);
+			return texture == null ? null : new cSurface(texture);
+		}
+
+		public static cSurface LoadSurface(Texture2D texture)
+		{
+			return new cSurface(texture);
+		}
+	}
 }

@@ -9,6 +9,7 @@ namespace Gardatra
         private static Random rand = new Random();
 
         public const int CE_RAND_MAX = 32767;
+        public const float TWO_PI = (float)(Math.PI * 2.0);
 
         public static int Rand()
         {

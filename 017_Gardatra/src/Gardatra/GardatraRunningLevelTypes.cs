@@ -35,5 +35,24 @@ namespace Gardatra
         public int trackNumber1;
         public int trackNumberUnder;
         public bool bFadeMusicIn;
+        public int level;
+        public int chapterConversation;
+        public int introConversation;
+        public int altLevel;
+
+        public LevelInfo(int lvl, int chapter, int intro, string name) : this(lvl, chapter, intro, -1, name) { }
+
+        public LevelInfo(int lvl, int chapter, int intro, int alt, string name)
+        {
+            map = null;
+            mapName = name;
+            trackNumber1 = 0;
+            trackNumberUnder = 0;
+            bFadeMusicIn = false;
+            level = lvl;
+            chapterConversation = chapter;
+            introConversation = intro;
+            altLevel = alt;
+        }
     };
 }

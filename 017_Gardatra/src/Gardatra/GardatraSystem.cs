@@ -523,6 +523,11 @@ namespace Gardatra
 			return FormatTime(milliseconds, formatFlags, seperator);			
 		}
 		
+		public static string FormatTime(float seconds, uint formatFlags)
+		{
+			return FormatTime((uint)(seconds * 1000.0f), formatFlags, ':');
+		}
+
 		public static string FormatTime(uint milliseconds, uint formatFlags, char seperator)
 		{
 			// convert the flags bitfield into a simpler internal format

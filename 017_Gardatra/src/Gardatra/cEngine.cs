@@ -6,9 +6,11 @@ namespace Gardatra
 {
     internal enum eAlign
     {
-        ALIGN_LEFT,
-        ALIGN_RIGHT,
-        ALIGN_CENTRE,
+        ALIGN_LEFT = 1,
+        ALIGN_RIGHT = 2,
+        ALIGN_CENTRE = 0,
+        ALIGN_TOP = 16,
+        ALIGN_SCALE = 64,
     };
 
     internal enum eCorner
@@ -71,6 +73,9 @@ namespace Gardatra
 	    CE_TOUCH_4,
 	    CE_TOUCH_5,
 	    CE_KEY_F1,
+	    KEY_OK,
+	    KEY_MOUSE,
+	    KEY_1 = CE_TOUCH_1,
     };
 
     internal enum ePlayerHoleType
@@ -121,7 +126,9 @@ namespace Gardatra
 	    CE_CULL_FACE,
 	    CE_MATRIX_PALETTE,
 	    CE_SCISSOR_TEST,
-	    CE_RENDER_STATE_MAX
+	    CE_RENDER_STATE_MAX,
+	    CE_WRITE_DEPTH = CE_DEPTH_WRITE,
+	    CE_MAX = CE_RENDER_STATE_MAX,
     };
 
     internal enum eGlaElement
@@ -155,7 +162,8 @@ namespace Gardatra
 	    VIEW_CENTER_POINT,//refactor point
 	    VIEW_ZOOM,
 	    VIEW_CENTER_X,//move only
-	    VIEW_CENTER_Y//move only
+	    VIEW_CENTER_Y,//move only
+	    VIEW_TRACKING,
     };
 
     internal enum eTexMax
@@ -191,6 +199,21 @@ namespace Gardatra
         RT_COLOR_888		= ( 1 << 5 ),
         RT_COLOR_8888		= ( 1 << 6 ),
         RT_STENCIL_BUFFER	= ( 1 << 7 ),
+        ALPHA = ( 1 << 8 ),
+        LUM,
+        LUM_ALPHA,
+        RGB,
+        RGBX,
+        RGB565,
+        RGBA,
+        RGBA4444,
+        RGBA_DXT3,
+        DXT1,
+        DXT3,
+        DXT5,
+        PVRTC2,
+        PVRTC4,
+        INVALID,
     };
 
     internal enum eWrite
@@ -226,6 +249,12 @@ namespace Gardatra
         ATTRIB_BONE_WEIGHTS,
         ATTRIB_BONE_INDICIES,
         ATTRIB_MAX,
+        ATRIB_NORMAL = ATTRIB_NORMAL,
+        ATRIB_COLOUR = ATTRIB_COLOR,
+        ATRIB_TEXCOORDS_0 = ATTRIB_TEXCOORD0,
+        ATRIB_TEXCOORDS_4 = ATTRIB_TEXCOORD4,
+        ATRIB_BONE_WIEGHTS = ATTRIB_BONE_WEIGHTS,
+        ATRIB_BONE_IDS = ATTRIB_BONE_INDICIES,
     };
 
     internal enum eVertexAtributeFlag
@@ -282,6 +311,8 @@ namespace Gardatra
         LNG_JA,
         LNG_ZH,
         LNG_ZHT,
+        LNG_CH = LNG_BR,
+        LNG_ID = LNG_KO,
     };
 
     internal enum eAnchor
@@ -318,6 +349,7 @@ namespace Gardatra
         LEADERBOARD_SURVIVAL_3,
         LEADERBOARD_SURVIVAL_4,
         LEADERBOARD_SURVIVAL_5,
+        LEADERBOARD_BONUS_SCORE,
     };
 
     internal enum eJointType

@@ -186,7 +186,7 @@ namespace Gardatra {
             viewPos = new cVec2f(0, 0);
             viewDelta = viewPos;
             viewPosTarget = viewPos;
-            viewType = eViewType.VIEW_TRACKING;
+            viewType = (int)eViewType.VIEW_TRACKING;
             lastViewPos = viewPos;
             viewMoveFrames = 0;
             bDefaultViewSet = true;

@@ -8,6 +8,28 @@ namespace Gardatra
 
     class cGameObj : cGardatraObj
     {
+        // the spawned objects' types, as the level data names them
+        public const int TYPE_WOOD_CRATE_SPAWN = 0;
+        public const int TYPE_WOOD_BARREL_EXPLOSIVE_SPAWN = 1;
+        public const int TYPE_WOOD_PLANK_SPAWN = 2;
+        public const int TYPE_ROCK_CRATE_SPAWN = 3;
+        public const int TYPE_ROCK_BARREL_EXPLOSIVE_SPAWN = 4;
+        public const int TYPE_ROCK_DYNAMITE_SPAWN = 5;
+        public const int TYPE_WATER_CLOUD_PARTICLE_SPAWN = 6;
+        public const int TYPE_ICE_LOG_SPAWN = 7;
+        public const int TYPE_WOOD_ROPE_SPAWN = 8;
+        public const int TYPE_WOOD_BEANBAG_SPAWN = 9;
+        public const int TYPE_LAVA_CRATE_SPAWN = 10;
+        public const int TYPE_LAVA_BARREL_SPAWN = 11;
+        public const int TYPE_SPACE_CIRCLE_SPAWN = 12;
+        public const int TYPE_SPACE_SQUARE_SPAWN = 13;
+        public const int TYPE_SPACE_TRIANGLE_SPAWN = 14;
+        public const int TYPE_SPACE_HEXAGON_SPAWN = 15;
+        public const int TYPE_FIRE_SPAWN = 16;
+        public const int TYPE_HEARTS_PARTICLE_SPAWN = 17;
+        public const int TYPE_WOOD_SAW_SPAWN = 18;
+        public const int TYPE_METAL_SAW_SPAWN = 19;
+
         protected cGame pGame;
         protected cGameObj pAttached;
         protected List<cGameObj> attachments = new List<cGameObj>();

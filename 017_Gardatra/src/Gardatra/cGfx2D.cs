@@ -7,6 +7,12 @@ namespace Gardatra{
 
         private const int MAX_SPRITES_PER_BATCH = 768;
 
+        public const int HORZ_LEFT = 1;
+        public const int VERT_TOP = 16;
+        public const uint BLEND_MODE_NONE = (uint)ceBlendMode.CE_COLOR;
+        public const uint BLEND_MODE_ALPHA = (uint)ceBlendMode.CE_ALPHA;
+        public const uint BLEND_MODE_ADD = (uint)ceBlendMode.CE_ALPHA_ADD;
+
         private SpriteBatch spriteBatch;
         cMesh renderMesh;
         UInt32 maxVerts;
@@ -131,7 +137,7 @@ namespace Gardatra{
             }
 
             pIndicies = new IndexBuffer(cMainGame.get().GraphicsDevice, IndexElementSize.SixteenBits, 512 * 9 * 2, BufferUsage.None);
-            vertexBuffer = new VertexBuffer(cMainGame.get().GraphicsDevice, typeof(VertexPositionColorTexture), 512 * 6, BufferUsage.None);
+            vertexBuffer = new VertexBuffer(cMainGame.get().GraphicsDevice, VertexPositionColorTexture.VertexDeclaration, 512 * 6, BufferUsage.None);
             pIndicies.SetData(indices);
 
             translate(-500.0f / 2, -300.0f / 2);
@@ -774,7 +780,7 @@ namespace Gardatra{
          * @param	spaceOffset The distance in pixel between two sprites.
          * @param	chars The number of chars to output (with blank spaces to align).
          */
-        public float drawNumber(cSprite[] ppNumbers, UInt32 number, float x, float y, UInt32 flags, float spaceOffset, UInt32 chars)
+        public float drawNumber(cSprite[] ppNumbers, UInt32 number, float x, float y, UInt32 flags, float spaceOffset, UInt32 chars = 0)
         {
             bool more = false;
             if (number == 0)

@@ -185,6 +185,11 @@ namespace Gardatra {
         }
     };
     class cGlaElementSprite : cGlaElementPos {
+        public const int eGlaType_STATIC_STRIPPED = 2;
+        public const int eBlendMode_NONE = 0;
+        public const int eBlendMode_ALPHA = 1;
+        public const int eBlendMode_ADD = 2;
+
         public int spriteType;
         public int layer;
         public bool bClipping;

@@ -30,19 +30,19 @@ namespace Gardatra
             code = pData.getPropEnum("KeyCode");
             if (code == 1)
             {
-                code = (int)Keys.Down;
+                code = (int)cGlobalPersist.KEY_DOWN;
             }
             else if (code == 2)
             {
-                code = (int)Keys.Up;
+                code = (int)cGlobalPersist.KEY_UP;
             }
             else if (code == 3)
             {
-                code = (int)Keys.Left;
+                code = (int)cGlobalPersist.KEY_LEFT;
             }
             else if (code == 4)
             {
-                code = (int)Keys.Right;
+                code = (int)cGlobalPersist.KEY_RIGHT;
             }
             
             if (pPath != null)

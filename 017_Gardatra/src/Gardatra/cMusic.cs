@@ -15,8 +15,9 @@ namespace Gardatra
         {
             try
             {
-                if (File.Exists(FileName))
-                    music = Song.FromUri(Path.GetFileNameWithoutExtension(FileName), new Uri(Path.GetFullPath(FileName)));
+                string path = Path.Combine(AppContext.BaseDirectory, FileName);
+                if (File.Exists(path))
+                    music = Song.FromUri(Path.GetFileNameWithoutExtension(FileName), new Uri(path));
             }
             catch (Exception)
             {

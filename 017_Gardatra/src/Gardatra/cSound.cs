@@ -1,4 +1,4 @@
-using System.IO;
+using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 
 namespace Gardatra
@@ -18,8 +18,8 @@ namespace Gardatra
             priority = pri;
             try
             {
-                if (File.Exists(FileName))
-                    effect = SoundEffect.FromFile(FileName);
+                using (System.IO.Stream stream = TitleContainer.OpenStream(FileName))
+                    effect = SoundEffect.FromStream(stream);
             }
             catch (System.Exception)
             {

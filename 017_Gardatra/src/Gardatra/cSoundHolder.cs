@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Media;
 
@@ -18,7 +19,7 @@ namespace Gardatra
 		}
 		
 		public cSound rand_element()
-		{ return ElementAt( GardatraMath.Rand(Count) ); }
+		{ return this.ElementAt( GardatraMath.Rand(Count) ); }
 		
 		public new void add( cSound p ) { Add(p); }
 	};

@@ -135,7 +135,7 @@ namespace Gardatra
                 gfx.setColor(new Microsoft.Xna.Framework.Color(0, 0, 0, splashAlpha));
                 gfx.pushMatrix();
                 gfx.translate(new cVec2f(-0.5f, 0.0f));
-                gfx.fillRect(0, 0, GardatraSystem.GetScreenWidth(), GardatraSystem.GetScreenHeight(), eAlign.ALIGN_LEFT | eAlign.ALIGN_TOP | eAlign.ALIGN_SCALE);
+                gfx.fillRect(0, 0, GardatraSystem.GetScreenWidth(), GardatraSystem.GetScreenHeight(), (int)(eAlign.ALIGN_LEFT | eAlign.ALIGN_TOP | eAlign.ALIGN_SCALE));
                 gfx.popMatrix();
             }
 

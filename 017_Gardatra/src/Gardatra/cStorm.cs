@@ -464,7 +464,7 @@ namespace Gardatra
                         ((cRigidBodyController)updatePhysicsCallback.m_fixture.GetBody().GetUserData()).getGameObj().getLogicController() is cDynamicObject &&
                         v.y > -16)
                     {
-                        cGameObject rCont = ((cRigidBodyController)updatePhysicsCallback.m_fixture.GetBody().GetUserData()).getGameObj();
+                        cGameObj rCont = ((cRigidBodyController)updatePhysicsCallback.m_fixture.GetBody().GetUserData()).getGameObj();
 
                         cDynamicObject rObj = (cDynamicObject)rCont.getLogicController();
 
@@ -473,7 +473,7 @@ namespace Gardatra
                             if (rObj.isPlayerForce())
                             {
                                 {
-                                    Vec2 wPoint;
+                                    Microsoft.Xna.Framework.Vector2 wPoint;
                                     wPoint = Globals.vec2(getGameObj().getPosition());
                                     updatePhysicsCallback.m_fixture.GetBody().ApplyForce(Globals.vec2(grav), wPoint);
                                 }

@@ -25,6 +25,11 @@ namespace Gardatra
             y = iy;
         }
 
+        public Vector2 vec2()
+        {
+            return new Vector2(x, y);
+        }
+
         #region Operators
         public static cVec2f operator -(cVec2f v)
         {

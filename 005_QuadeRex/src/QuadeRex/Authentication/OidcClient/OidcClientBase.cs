@@ -26,21 +26,32 @@ namespace QuadeRex.Authentication.OidcClient
         }
 
         OpenIdConnectConfiguration _openIdConnectConfiguration = null;
+        readonly string _ssoprovider;
 
         public OidcClientBase(OidcClientOptions options, string ssoprovider)
         {
             this._options = options;
+            this._ssoprovider = ssoprovider;
+        }
 
-            var configurationManager = new ConfigurationManager<OpenIdConnectConfiguration>(
-                _options.Authority + "/.well-known/openid-configuration",
-                new OpenIdConnectConfigurationRetriever());
-            _openIdConnectConfiguration = configurationManager.GetConfigurationAsync().Result;
-
-            if (_openIdConnectConfiguration.EndSessionEndpoint == null &&
-                string.Equals(ssoprovider, OidcConstants.Auth0Provider, StringComparison.CurrentCultureIgnoreCase))
+        // The well-known configuration is read when the end-session URL is first needed, not when the client is made.
+        private async Task<OpenIdConnectConfiguration> GetOpenIdConnectConfigurationAsync(CancellationToken cancellationToken)
+        {
+            if (_openIdConnectConfiguration == null)
             {
-                _openIdConnectConfiguration.EndSessionEndpoint = _options.Authority + "/v2/logout";
+                var configurationManager = new ConfigurationManager<OpenIdConnectConfiguration>(
+                    _options.Authority + "/.well-known/openid-configuration",
+                    new OpenIdConnectConfigurationRetriever());
+                var configuration = await configurationManager.GetConfigurationAsync(cancellationToken);
+
+                if (configuration.EndSessionEndpoint == null &&
+                    string.Equals(_ssoprovider, OidcConstants.Auth0Provider, StringComparison.CurrentCultureIgnoreCase))
+                {
+                    configuration.EndSessionEndpoint = _options.Authority + "/v2/logout";
+                }
+                _openIdConnectConfiguration = configuration;
             }
+            return _openIdConnectConfiguration;
         }
 
         public async Task<LoginResult> LoginAsync(Dictionary<string, string> parameters, CancellationToken cancellationToken = default)
@@ -60,7 +71,7 @@ namespace QuadeRex.Authentication.OidcClient
             var parameters = ObjectToDictionary(extraParameters);
             parameters["client_id"] = OidcClient.Options.ClientId;
             parameters["redirect_uri"] = OidcClient.Options.PostLogoutRedirectUri;
-            var endSessionUrl = new RequestUrl(_openIdConnectConfiguration.EndSessionEndpoint).Create(new Parameters(parameters));
+            var endSessionUrl = new RequestUrl((await GetOpenIdConnectConfigurationAsync(cancellationToken)).EndSessionEndpoint).Create(new Parameters(parameters));
             if (federated)
             {
                 endSessionUrl = endSessionUrl + "&federated";

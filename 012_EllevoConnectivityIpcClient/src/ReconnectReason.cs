@@ -1,7 +1,7 @@
-namespace Ellevo.Connectivity.IpcClient.Core
+namespace QuadeRex
 {
     /// <summary>
-    /// Why the connection (re)connected or dropped; handed to the listeners.
+    /// Why the server connection (re)connected or dropped; handed to its listeners.
     /// </summary>
     public enum ReconnectReason
     {

@@ -1,0 +1,8 @@
+namespace Ellevo.Connectivity.AvalancheClient.FileStore
+{
+	public enum StoredFileContentType
+	{
+		Text,
+		Xml
+	}
+}

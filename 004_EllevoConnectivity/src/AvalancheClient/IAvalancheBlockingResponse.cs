@@ -1,0 +1,8 @@
+using System.Collections.Generic;
+
+namespace Ellevo.Connectivity.AvalancheClient
+{
+    public interface IAvalancheBlockingResponse<out R> : IAvalancheResponse<IEnumerable<R>>, IEnumerable<R>
+    {
+    }
+}

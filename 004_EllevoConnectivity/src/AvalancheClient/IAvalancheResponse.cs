@@ -1,0 +1,11 @@
+using System;
+
+namespace Ellevo.Connectivity.AvalancheClient
+{
+    public interface IAvalancheResponse<out TResult> : IDisposable
+    {
+        void Refresh();
+
+        TResult GetResult();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Ellevo.Connectivity.AvalancheClient
+{
+    public interface IRefreshableQueryResponse
+    {
+        void Refresh();
+    }
+}

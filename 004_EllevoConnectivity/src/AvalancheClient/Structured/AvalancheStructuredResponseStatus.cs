@@ -1,0 +1,12 @@
+namespace Ellevo.Connectivity.AvalancheClient.Structured
+{
+    public enum AvalancheStructuredResponseStatus
+    {
+        Success,
+        GeneralError,
+        CredentialsError,
+        ProtocolError,
+        Timeout,
+        Cancelled
+    }
+}

@@ -1,0 +1,10 @@
+namespace Ellevo.Presentation
+{
+    public enum ArrowDirection
+    {
+        Left,
+        Up,
+        Right,
+        Down
+    }
+}

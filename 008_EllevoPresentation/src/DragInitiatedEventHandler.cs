@@ -1,0 +1,4 @@
+namespace Ellevo.Presentation
+{
+    public delegate void DragInitiatedEventHandler(object sender, DragInitiatedEventArgs e);
+}

@@ -1,0 +1,4 @@
+namespace Ellevo.Presentation
+{
+    public delegate void DragOverStateChangedEventHandler(object sender, DragOverMonitorStateEventArgs args);
+}

@@ -1,0 +1,7 @@
+namespace Ellevo.Presentation
+{
+    public interface ITelemetryLogger
+    {
+        void Trace(ITelemetryEvent tevent);
+    }
+}

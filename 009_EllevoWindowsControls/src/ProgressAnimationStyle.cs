@@ -1,0 +1,11 @@
+namespace Ellevo.Windows.Controls
+{
+    public enum ProgressAnimationStyle
+    {
+        Disabled,
+        Static,
+        Linear,
+        Revolving,
+        Bouncing,
+    }
+}

@@ -1,0 +1,4 @@
+namespace Ellevo.Windows.Controls
+{
+    public delegate void SendTransactionRequestHandler(object sender, SendTransactionRequestEventArgs e);
+}

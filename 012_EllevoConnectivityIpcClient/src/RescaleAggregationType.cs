@@ -1,0 +1,13 @@
+namespace Ellevo.Connectivity.IpcClient
+{
+    public enum RescaleAggregationType
+    {
+        Average = 0,
+        First,
+        Last,
+        High,
+        Low,
+        Mid,
+        Sum
+    }
+}

@@ -1,0 +1,11 @@
+namespace Ellevo.Connectivity.IpcClient
+{
+    public enum RescaleInterpolation
+    {
+        ForwardFill = 0,
+        ForwardFillToEnd,
+        BackwardFill,
+        Linear,
+        Cubic
+    }
+}

@@ -1,0 +1,174 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace QuadeRex.Collections
+{
+    /// <summary>
+    /// A test on an item passed by reference.
+    /// </summary>
+    public delegate bool PredicateByRef<T>(in T item);
+
+    /// <summary>
+    /// Operations on sequences.
+    /// </summary>
+    public static class EnumerableExtensions
+    {
+        public static ReadOnlyArray<T> ToReadOnlyArray<T>(this IEnumerable<T> items) => new ReadOnlyArray<T>(items);
+
+        public static ReadOnlyMap<TKey, TValue> ToReadOnlyMap<TKey, TValue>(this IEnumerable<KeyValuePair<TKey, TValue>> entries) =>
+            new ReadOnlyMap<TKey, TValue>(entries, (entries as Dictionary<TKey, TValue>)?.Comparer);
+
+        public static T? FirstOrNull<T>(this IEnumerable<T> items) where T : struct
+        {
+            foreach (var item in items)
+                return item;
+
+            return null;
+        }
+
+        public static T? FirstOrNull<T>(this IEnumerable<T> items, Func<T, bool> predicate) where T : struct
+        {
+            foreach (var item in items)
+            {
+                if (predicate(item))
+                    return item;
+            }
+
+            return null;
+        }
+
+        public static T? LastOrNull<T>(this IEnumerable<T> items) where T : struct
+        {
+            T? last = null;
+            foreach (var item in items)
+                last = item;
+
+            return last;
+        }
+
+        /// <summary>
+        /// The sequence, or an empty one for null.
+        /// </summary>
+        public static IEnumerable<T> Safe<T>(this IEnumerable<T> items) => items ?? EmptyEnumerable<T>.Instance;
+
+        /// <summary>
+        /// The string, or an empty one for null.
+        /// </summary>
+        public static string Safe(this string s) => s ?? string.Empty;
+
+        public static bool IsNonEmpty<T>(this IEnumerable<T> items) => items != null && items.Any();
+
+        /// <summary>
+        /// Takes the only item of the sequence. An empty sequence fails unless <paramref name="failIfEmpty"/> is false,
+        /// in which case it succeeds with the default value.
+        /// </summary>
+        public static bool TakeIfSingle<T>(this IEnumerable<T> items, out T single, bool failIfEmpty = true)
+        {
+            single = default;
+            using (var enumerator = items.GetEnumerator())
+            {
+                if (!enumerator.MoveNext())
+                    return !failIfEmpty;
+
+                var first = enumerator.Current;
+                if (enumerator.MoveNext())
+                    return false;
+
+                single = first;
+                return true;
+            }
+        }
+
+        /// <summary>
+        /// Compares two sequences item by item; two nulls are equal.
+        /// </summary>
+        public static bool SequenceEqualEx<T>(this IEnumerable<T> first, IEnumerable<T> second)
+        {
+            if (ReferenceEquals(first, second))
+                return true;
+
+            return first != null && second != null && first.SequenceEqual(second);
+        }
+
+        public static IEnumerable<T> WhereByRef<T>(this ReadOnlyArray<T> items, PredicateByRef<T> predicate)
+        {
+            for (int i = 0; i < items.Length; i++)
+            {
+                var item = items[i];
+                if (predicate(in item))
+                    yield return item;
+            }
+        }
+
+        public static int IndexOf<T>(this IEnumerable<T> items, Func<T, bool> predicate)
+        {
+            int index = 0;
+            foreach (var item in items)
+            {
+                if (predicate(item))
+                    return index;
+
+                index++;
+            }
+
+            return -1;
+        }
+
+        public static int IndexOfKey<TKey, TValue>(this IEnumerable<KeyValuePair<TKey, TValue>> entries, TKey key)
+        {
+            var comparer = EqualityComparer<TKey>.Default;
+            return entries.IndexOf(entry => comparer.Equals(entry.Key, key));
+        }
+
+        /// <summary>
+        /// The item followed by the others, each once.
+        /// </summary>
+        public static IEnumerable<T> Merge<T>(this T first, IEnumerable<T> others) => new[] { first }.Concat(others).Distinct();
+
+        /// <summary>
+        /// Disposes of all items of the sequence; returns how many were disposed of, or null for a null sequence.
+        /// </summary>
+        public static int? DisposeAll<T>(this IEnumerable<T> items)
+            where T : IDisposable
+        {
+            if (items == null)
+                return null;
+
+            int count = 0;
+            foreach (var item in items.ToArray())
+            {
+                if (item != null)
+                {
+                    item.Dispose();
+                    ++count;
+                }
+            }
+
+            return count;
+        }
+
+        public static SingleEnumerable<T> AsEnumerable<T>(this T item) => new SingleEnumerable<T>(item);
+
+        /// <summary>
+        /// A sequence of one item.
+        /// </summary>
+        public sealed class SingleEnumerable<T> : IEnumerable<T>
+        {
+            private readonly T _item;
+
+            public SingleEnumerable(T item)
+            {
+                _item = item;
+            }
+
+            public IEnumerator<T> GetEnumerator()
+            {
+                yield return _item;
+            }
+
+            IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace QuadeRex.Collections
+{
+    public interface IReadOnlyCollectionEx<T> : IReadOnlyCollection<T>
+    {
+        bool Contains(T item);
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace QuadeRex.Collections
+{
+    public interface IReadOnlyListEx<T> : IReadOnlyList<T>, IReadOnlyCollectionEx<T>
+    {
+        int IndexOf(T item);
+    }
+}

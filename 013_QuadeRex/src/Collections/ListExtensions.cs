@@ -1,0 +1,32 @@
+using System.Collections.Generic;
+
+namespace QuadeRex.Collections
+{
+    public static class ListExtensions
+    {
+        /// <summary>
+        /// Searches a sorted range of the list as <see cref="List{T}.BinarySearch(int, int, T, IComparer{T})"/> does:
+        /// the index of the item, or the bitwise complement of the index where it would be inserted.
+        /// </summary>
+        public static int BinarySearch<T>(IList<T> list, int index, int count, T item, IComparer<T> comparer)
+        {
+            comparer ??= Comparer<T>.Default;
+            int low = index;
+            int high = index + count - 1;
+            while (low <= high)
+            {
+                int middle = low + (high - low) / 2;
+                int order = comparer.Compare(list[middle], item);
+                if (order == 0)
+                    return middle;
+
+                if (order < 0)
+                    low = middle + 1;
+                else
+                    high = middle - 1;
+            }
+
+            return ~low;
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace QuadeRex.Collections
+{
+	public readonly partial struct ReadOnlySlice<T>
+	{
+		public partial struct Enumerator
+		{
+			public T Current => _array[_currentIndex];
+		}
+	}
+}

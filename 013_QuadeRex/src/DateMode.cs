@@ -1,0 +1,15 @@
+namespace QuadeRex
+{
+    /// <summary>
+    /// The period that a date stands for.
+    /// </summary>
+    public enum DateMode
+    {
+        Date,
+        Daily,
+        Weekly,
+        Monthly,
+        Quarterly,
+        Yearly,
+    }
+}

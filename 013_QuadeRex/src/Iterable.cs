@@ -1,0 +1,8 @@
+using System.Collections.Generic;
+
+namespace QuadeRex;
+
+public interface Iterable<T> : IEnumerable<T>
+{
+   Iterator<T> GetIterator( );
+}

@@ -1,0 +1,8 @@
+namespace QuadeRex.Parsing
+{
+    public enum UnaryOperatorType
+    {
+        Negate,
+        Not,
+    }
+}

@@ -1,0 +1,7 @@
+namespace Storm.UI.Forms
+{
+    internal static class FFormQuickEditOps
+    {
+        internal static readonly FFormQuickEdit thisForm = new FFormQuickEdit();
+    }
+}

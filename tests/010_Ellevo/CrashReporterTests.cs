@@ -1,0 +1,115 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using System.Xml.Linq;
+using Ellevo.CrashReporting;
+using QuadeRex;
+using Xunit;
+
+namespace Storm.Tests.Ellevo
+{
+    public class CrashReporterTests
+    {
+        private sealed class Upload
+        {
+            public string Method;
+            public string Path;
+            public string Authorization;
+            public string Body;
+        }
+
+        // A report server on loopback: asks for basic credentials, then takes one report.
+        private static async Task<Upload> ReceiveOneReport(HttpListener listener)
+        {
+            while (true)
+            {
+                var context = await listener.GetContextAsync();
+                var authorization = context.Request.Headers["Authorization"];
+                if (authorization == null)
+                {
+                    context.Response.StatusCode = 401;
+                    context.Response.AddHeader("WWW-Authenticate", "Basic realm=\"crashreports\"");
+                    context.Response.Close();
+                    continue;
+                }
+                using (var reader = new StreamReader(context.Request.InputStream))
+                {
+                    var upload = new Upload
+                    {
+                        Method = context.Request.HttpMethod,
+                        Path = context.Request.Url.AbsolutePath,
+                        Authorization = Encoding.UTF8.GetString(Convert.FromBase64String(authorization.Substring("Basic ".Length))),
+                        Body = await reader.ReadToEndAsync(),
+                    };
+                    context.Response.StatusCode = 200;
+                    context.Response.Close();
+                    return upload;
+                }
+            }
+        }
+
+        private static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        [Fact]
+        public async Task QuickReportIsSavedAndUploadedOnceIn30Seconds()
+        {
+            const string app = "StormCrashReporterTest";
+            var port = FreePort();
+            var settings = MvEnvironment.GetUserFilePath("CrashReporterSettings.xml");
+            var reports = MvEnvironment.GetUserFolderPath("Crash Reports");
+            using (var listener = new HttpListener())
+            {
+                listener.Prefixes.Add($"http://127.0.0.1:{port}/crashreports/");
+                listener.Start();
+                new XElement("Settings", new XElement("ServerAddress", $"http://127.0.0.1:{port}/crashreports/")).Save(settings);
+                try
+                {
+                    var received = ReceiveOneReport(listener);
+                    var reporter = new CrashReporter(app, false, false) { GVUsernameGetter = () => "alice" };
+                    Trace.TraceInformation("loading the chain");
+
+                    reporter.QuickReport(new InvalidOperationException("outer", new ArgumentException("inner")));
+
+                    var upload = await received.WaitAsync(TimeSpan.FromSeconds(30));
+                    var sent = Directory.GetFiles(reports, app + ".*").Single();
+                    Assert.EndsWith(".quick.report.sent", sent);
+                    Assert.Equal("PUT", upload.Method);
+                    Assert.Equal("/crashreports/" + Path.GetFileName(sent).Replace(".sent", ""), upload.Path);
+                    Assert.StartsWith("crashreport:", upload.Authorization);
+
+                    var report = XElement.Parse(upload.Body);
+                    Assert.Equal(File.ReadAllText(sent), upload.Body);
+                    Assert.Equal(app, (string)report.Element("ApplicationName"));
+                    Assert.Equal("alice", (string)report.Element("LoginCredentials"));
+                    Assert.Equal(Environment.UserName, (string)report.Element("UserName"));
+                    Assert.Equal(new[] { "ArgumentException", "InvalidOperationException" },
+                        report.Element("ExceptionDetails").Elements("Exception").Select(e => (string)e.Attribute("Type")));
+                    Assert.Contains("loading the chain", (string)report.Element("Trace"));
+
+                    reporter.QuickReport(new InvalidOperationException("again"));
+                    Assert.Single(Directory.GetFiles(reports, app + ".*"));
+                }
+                finally
+                {
+                    File.Delete(settings);
+                    foreach (var file in Directory.GetFiles(reports, app + ".*"))
+                    {
+                        File.Delete(file);
+                    }
+                }
+            }
+        }
+    }
+}

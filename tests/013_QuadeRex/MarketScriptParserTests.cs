@@ -1,0 +1,37 @@
+using System.Collections.Immutable;
+using System.Linq;
+using QuadeRex.Parsing;
+using Xunit;
+
+namespace Storm.Tests.QuadeRex
+{
+    public class MarketScriptParserTests
+    {
+        [Fact]
+        public void ParsesOperatorsByPrecedence()
+        {
+            var result = MarketScriptParser.Parse("close + 2 * avg(high, 10)");
+
+            Assert.True(result.Success);
+            var expected = new BinaryOp(BinaryOperatorType.Add,
+                new Identifier("close"),
+                new BinaryOp(BinaryOperatorType.Multiply,
+                    new IntConstant(2),
+                    new FunctionCall(new Identifier("avg"), new IExpr[] { new Identifier("high"), new IntConstant(10) }.ToImmutableArray())));
+            var statement = Assert.IsType<Statement>(result.Value);
+            Assert.True(expected.Equals(statement.Expression));
+            Assert.Equal(1, statement.StartPos.Col);
+            Assert.Equal(26, statement.EndPos.Col);
+        }
+
+        [Fact]
+        public void ReportsASyntaxErrorWithItsPosition()
+        {
+            var result = MarketScriptParser.Parse("avg(high, 10");
+
+            Assert.False(result.Success);
+            Assert.Equal(1, result.Error.ErrorPos.Line);
+            Assert.Equal(13, result.Error.ErrorPos.Col);
+        }
+    }
+}
