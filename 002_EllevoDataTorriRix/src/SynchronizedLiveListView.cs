@@ -7,10 +7,6 @@ using QuadeRex.Collections;
 
 namespace Ellevo.Data.TorriRix
 {
-    public interface DisposableLiveList<T> : LiveList<T>, IDisposable
-    {
-    }
-
     internal class SynchronizedLiveListView<T> : RefCountedImpl, DisposableLiveList<T>
     {
         private readonly LiveList<T> _real;

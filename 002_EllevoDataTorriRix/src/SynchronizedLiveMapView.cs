@@ -10,10 +10,6 @@ using QuadeRex.Collections;
 
 namespace Ellevo.Data.TorriRix
 {
-    public interface DisposableLiveMap<K, V> : LiveMap<K, V>, IDisposable
-    {
-    }
-
     internal class SynchronizedLiveMapView<K, V> : SynchronizedLiveListView<V>, DisposableLiveMap<K, V>
     {
         private Dictionary<K, V> _map;

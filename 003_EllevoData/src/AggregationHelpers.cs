@@ -121,23 +121,23 @@ namespace Ellevo.Data
       }
     }
 
-    public static DateRange NormalizeDateRange(DateRange dateRange, Core.DateMode dateMode)
+    public static DateRange NormalizeDateRange(DateRange dateRange, QuadeRex.DateMode dateMode)
     {
       switch(dateMode)
       {
-        case Core.DateMode.Daily:
+        case QuadeRex.DateMode.Daily:
           return dateRange;
 
-        case Core.DateMode.Weekly:
+        case QuadeRex.DateMode.Weekly:
           return dateRange.NormalizeToWeek(DayOfWeek.Sunday);
 
-        case Core.DateMode.Monthly:
+        case QuadeRex.DateMode.Monthly:
           return dateRange.NormalizeToMonth();
 
-        case Core.DateMode.Quarterly:
+        case QuadeRex.DateMode.Quarterly:
           return dateRange.NormalizeToQuarter();
 
-        case Core.DateMode.Yearly:
+        case QuadeRex.DateMode.Yearly:
           return dateRange.NormalizeToYear();
 
         default:

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using QuadeRex;
-using QuadeRex.Enums;
 
 namespace Ellevo.Data
 {

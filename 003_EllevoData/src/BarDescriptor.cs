@@ -1,5 +1,4 @@
 using System;
-using static Ellevo.Data.StandardFields;
 using static System.FormattableString;
 
 namespace Ellevo.Data

@@ -64,7 +64,7 @@ namespace Ellevo.Data
             return result;
         }
 
-        public override int GetHashCode() => Core.HashCodeUtils.Combine(Type, _data);
+        public override int GetHashCode() => QuadeRex.HashCodeUtils.Combine(Type, _data);
 
         private static byte[]? AsBytes(string? data)
         {

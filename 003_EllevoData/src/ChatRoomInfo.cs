@@ -31,7 +31,7 @@ namespace Ellevo.Data
 
         public override bool Equals(object? obj) => obj is ChatRoomInfo && Equals((ChatRoomInfo)obj);
 
-        public override int GetHashCode() => Core.HashCodeUtils.Combine(Name, Type);
+        public override int GetHashCode() => QuadeRex.HashCodeUtils.Combine(Name, Type);
 
         public override string ToString() => $"{Name} ({Type})";
     }

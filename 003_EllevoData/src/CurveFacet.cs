@@ -1,4 +1,3 @@
-using Veldelia;
 using QuadeRex;
 
 namespace Ellevo.Data

@@ -3,7 +3,7 @@ namespace Ellevo.Data
     /// <summary>
     /// Provides symbol information suitable for particular user's permissioning set.
     /// </summary>
-    public interface DataHubLeaf : MarketSymbolLeaf, SymbolTreeLeaf
+    public interface DataHubLeaf : MarketSymbolLeaf, SymbolTreeLeaf, WithNamespace
     {
         /// <summary>
         /// A bare symbol without postfixes. 

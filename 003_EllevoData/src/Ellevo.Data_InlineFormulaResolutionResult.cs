@@ -6,7 +6,6 @@ using QuadeRex;
 using QuadeRex.Collections;
 using QuadeRex.Functional;
 using Ellevo.Data.Curve;
-using Ellevo.Util;
 
 namespace Ellevo.Data;
 

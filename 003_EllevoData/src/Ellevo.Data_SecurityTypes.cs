@@ -1,7 +1,6 @@
 using System;
 using QuadeRex;
 using Ellevo.Data.Curve;
-using Ellevo.Util;
 
 namespace Ellevo.Data;
 

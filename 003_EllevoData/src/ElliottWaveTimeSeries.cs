@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Linq;
 using QuadeRex;
 using QuadeRex.Collections;
-using QuadeRex.Identification;
 
 namespace Ellevo.Data
 {
@@ -286,14 +285,14 @@ namespace Ellevo.Data
         private struct ElliottWaveBar
         {
             public ElliottWaveBar(DateTime date, double price, bool isPeak)
-                : this(date, price, isPeak ? ElliottWavePointType.H : ElliottWavePointType.L,
+                : this(date, price, isPeak ? ElliottWavePointType.Peak : ElliottWavePointType.Trough,
                     null, null, null)
             {
             }
 
             public ElliottWaveBar(DateTime date, double price, bool isPeak,
                 string mark, int factorIndex = 0)
-                : this(date, price, isPeak ? ElliottWavePointType.H : ElliottWavePointType.L,
+                : this(date, price, isPeak ? ElliottWavePointType.Peak : ElliottWavePointType.Trough,
                     factorIndex == 0 ? mark : null,
                     factorIndex == 1 ? mark : null,
                     factorIndex == 2 ? mark : null)
@@ -654,7 +653,6 @@ namespace Ellevo.Data
                     switch (_aggregation.SeasonalType)
                     {
                         case SeasonalType.Monthly:
-                        case SeasonalType.MonthlyRepeating:
                             return 31;
                         default:
                             return 93;

@@ -116,6 +116,6 @@ namespace Ellevo.Data
         /// returns roots and MD items that match filter clause
         /// or return all roots that additionaly have a match with any MD</param>
         /// <returns>root result that signal if results need to be fetched</returns>
-        RootSymbolSearchResult RootSymbolSearch(string searchString, RootSymbolType? rootSymbolType, bool? proprietary, int criteria = 0, string selectedFolderIds = null);
+        RootSymbolSearchResult RootSymbolSearch(string searchString, RootSymbolType? rootSymbolType, bool? proprietary = null, int criteria = 0, string selectedFolderIds = null);
     }
 }

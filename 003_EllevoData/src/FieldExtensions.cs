@@ -402,7 +402,7 @@ namespace Ellevo.Data
         /// <param name="timeSeries"></param>
         /// <param name="fieldName"></param>
         /// <returns></returns>
-        public static Field TryFindNumericFieldWithFallback(TimeSeries timeSeries, string fieldName)
+        public static Field TryFindNumericFieldWithFallback(this TimeSeries timeSeries, string fieldName)
         {
             if (timeSeries == null) return null;
 

@@ -27,7 +27,7 @@ namespace Ellevo.Data
 	        field switch
 	        {
 		        Field<double?> => __doubleFormatterDelegate,
-		        Field<Core.FixedPoint?> => __fixedPointFormatterDelegate,
+		        Field<QuadeRex.FixedPoint?> => __fixedPointFormatterDelegate,
 		        Field<short?> => __shortFormatterDelegate,
 		        Field<int?> => __intFormatterDelegate,
 		        Field<uint?> => __uintFormatterDelegate,
@@ -35,9 +35,9 @@ namespace Ellevo.Data
 		        Field<string?> => __stringFormatterDelegate,
 		        Field<bool?> => __boolFormatterDelegate,
 		        Field<DateTime?> => __dateTimeFormatterDelegate,
-		        Field<Core.Date?> => __dateFormatterDelegate,
-		        Field<Core.TimeOfDay?> => __timeOfDayFormatterDelegate,
-		        Field<Core.AnnualDate?> => __annualDateFormatterDelegate,
+		        Field<QuadeRex.Date?> => __dateFormatterDelegate,
+		        Field<QuadeRex.TimeOfDay?> => __timeOfDayFormatterDelegate,
+		        Field<QuadeRex.AnnualDate?> => __annualDateFormatterDelegate,
 		        null => throw new NullReferenceException(),
 		        _ => __defaultFormatterDelegate
 	        };
@@ -68,7 +68,7 @@ namespace Ellevo.Data
             bool separateThousands,
             CultureInfo? cultureInfo)
         {
-            var value = reader.Get((Field<Core.FixedPoint?>)field);
+            var value = reader.Get((Field<QuadeRex.FixedPoint?>)field);
             return value is { } vv
 	            ? (priceFormat ?? PriceFormatUtils.DefaultFormatting).FormatEx(
 		            (double) vv, formatType, effectiveOverride, separateThousands)
@@ -217,7 +217,7 @@ namespace Ellevo.Data
             bool separateThousands,
             CultureInfo? cultureInfo)
         {
-	        var value = reader.Get((Field<Core.Date?>)field);
+	        var value = reader.Get((Field<QuadeRex.Date?>)field);
 	        return value is { } vv
 		        ? vv.ToString((cultureInfo ?? CultureInfo.CurrentCulture))
 		        : null;
@@ -234,7 +234,7 @@ namespace Ellevo.Data
             bool separateThousands,
             CultureInfo? cultureInfo)
         {
-	        var value = reader.Get((Field<Core.TimeOfDay?>)field);
+	        var value = reader.Get((Field<QuadeRex.TimeOfDay?>)field);
 	        return value is { } vv
 		        ? vv.ToString((cultureInfo ?? CultureInfo.CurrentCulture))
 		        : null;
@@ -252,7 +252,7 @@ namespace Ellevo.Data
             bool separateThousands,
             CultureInfo? cultureInfo)
         {
-            var value = reader.Get((Field<Core.AnnualDate?>)field);
+            var value = reader.Get((Field<QuadeRex.AnnualDate?>)field);
             return value is { } vv
 	            ? vv.ToString((cultureInfo ?? CultureInfo.CurrentCulture))
 	            : null;

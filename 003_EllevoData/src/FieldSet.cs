@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using QuadeRex;
 using QuadeRex.Collections;
-using QuadeRex.ComponentModel;
-using Veldelia;
 
 namespace Ellevo.Data
 {

@@ -148,7 +148,53 @@ namespace Ellevo.Data
         /// <summary>
         /// Specifies aggregation that considers data-points in the Query interval as weighted over a given weighting column, gated by change field being one.
         /// </summary>
-        WeightedGated
+        WeightedGated,
+
+        /// <summary>
+        /// Specifies aggregation that returns the first value in the Query interval.
+        /// </summary>
+        First,
+
+        /// <summary>
+        /// Specifies aggregation that returns the last value in the Query interval.
+        /// </summary>
+        Last,
+
+        /// <summary>
+        /// Specifies aggregation that keeps the values of the source fields.
+        /// </summary>
+        SourceFields,
+
+        /// <summary>
+        /// Specifies aggregation that returns the value at the end of each day.
+        /// </summary>
+        Eod,
+
+        /// <summary>
+        /// Specifies aggregation that returns the value at the end of each month.
+        /// </summary>
+        Eom,
+
+        /// <summary>
+        /// No aggregation method could be determined.
+        /// </summary>
+        Undefined,
+
+        // Other names callers use for the values above.
+        Default = None,
+        Avg = Average,
+        AverageValue = Average,
+        Accumulated = Sum,
+        Cumulation = Sum,
+        Total = Sum,
+        High = Max,
+        MaxValue = Max,
+        Low = Min,
+        MinValue = Min,
+        Open = OpenValue,
+        Close = CloseValue,
+        Settle = CloseValue,
+        VolumeWeightedAveragePrice = Weighted
     }
 
     /// <summary>
@@ -512,7 +558,7 @@ namespace Ellevo.Data
                 primary.Add(role);
             }
 
-            return primary ?? Core.Collections.EmptyEnumerable<FieldRole>.Instance;
+            return primary ?? QuadeRex.Collections.EmptyEnumerable<FieldRole>.Instance;
         }
     }
 }

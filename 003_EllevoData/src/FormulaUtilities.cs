@@ -5,7 +5,6 @@ using QuadeRex;
 using QuadeRex.Collections;
 using QuadeRex.Diagnostics;
 using QuadeRex.Text;
-using QuadeRex.Xml.Linq;
 
 namespace Ellevo.Data
 {
@@ -236,7 +235,7 @@ namespace Ellevo.Data
             T leaf2,
             string searchNamespace,
             string ownerNamespace)
-            where T : UserDefinedFormulaInfo
+            where T : class, UserDefinedFormulaInfo
         {
             if (leaf1 == leaf2) return leaf1;
             if (leaf1 == null) return leaf2;

@@ -1,8 +1,6 @@
 using QuadeRex;
-using QuadeRex.Model;
 using Ellevo.Data.Curve;
 using Ellevo.Connectivity.IpcClient;
-using AtsDateTimeUtil = QuadeRex.AtsDateTimeUtil;
 
 namespace Ellevo.Data
 {

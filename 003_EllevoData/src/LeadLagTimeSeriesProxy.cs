@@ -115,7 +115,7 @@ namespace Ellevo.Data
 
             if (dt != DateTime.MinValue && dt != DateTime.MaxValue)
             {
-                if (_options.Type == LeadLagType.Days)
+                if (_options.Type == LeadLagType.CalendarDays)
                     dt = dt.AddDays(- _options.Periods);
                 else if (_options.Type == LeadLagType.Weeks)
                     dt = dt.AddDays(- 7 * _options.Periods);

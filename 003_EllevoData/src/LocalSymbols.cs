@@ -5,7 +5,7 @@ namespace Ellevo.Data
     /// <summary>
     /// Folder of the local symbols tree
     /// </summary>
-    public interface LocalSymbolTreeBranch : SymbolTreeBranch
+    public interface LocalSymbolTreeBranch : SymbolTreeBranch, WithId, WithParentId, WithDescription
     {
         string Name { get; }
         bool CanCreateSymbol { get; }

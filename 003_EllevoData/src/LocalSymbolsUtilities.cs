@@ -1,6 +1,4 @@
 using System;
-using QuadeRex.Helpers.Data;
-using QuadeRex.Extensions;
 
 namespace Ellevo.Data
 {

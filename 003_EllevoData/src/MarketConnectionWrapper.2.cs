@@ -4,9 +4,7 @@ using System.Linq;
 using QuadeRex;
 using System.Threading.Tasks;
 using QuadeRex.Collections;
-using QuadeRex.Facets;
 using Ellevo.Connectivity.IpcClient;
-using Ellevo.Data.FacetCache;
 using System.Text.Json;
 
 namespace Ellevo.Data

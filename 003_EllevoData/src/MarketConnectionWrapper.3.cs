@@ -12,7 +12,6 @@ using QuadeRex.Collections;
 using QuadeRex.Diagnostics;
 using QuadeRex.Functional;
 using Ellevo.Connectivity.IpcClient;
-using Ellevo.Connectivity.IpcClient.Extensions;
 
 namespace Ellevo.Data
 {
@@ -311,7 +310,7 @@ namespace Ellevo.Data
             }
             else
             {
-                return SynchronizedResultHelpers.MakeStatic(SynchronizationStatus.Downloaded, __calendarsFacetUnavailableStr, (int?)null, EmptyReadOnlyArray<CalendarInfo>.Instance);
+                return SynchronizedResultHelpers.MakeStatic(SynchronizationStatus.Error, __calendarsFacetUnavailableStr, (int?)null, EmptyReadOnlyArray<CalendarInfo>.Instance);
             }
         }
 
@@ -328,11 +327,11 @@ namespace Ellevo.Data
             }
             else
             {
-                return SynchronizedResultHelpers.MakeStatic(SynchronizationStatus.Downloaded, __calendarsFacetUnavailableStr, (int?)null, EmptyReadOnlyArray<CalendarInfo>.Instance);
+                return SynchronizedResultHelpers.MakeStatic(SynchronizationStatus.Error, __calendarsFacetUnavailableStr, (int?)null, EmptyReadOnlyArray<CalendarInfo>.Instance);
             }
         }
 
-        public CalendarDaysResult GetCalendarDays(CalendarEntity calendarSymbol, Core.Date startDate, Core.Date endDate)
+        public CalendarDaysResult GetCalendarDays(CalendarEntity calendarSymbol, QuadeRex.Date startDate, QuadeRex.Date endDate)
         {
             var calendarsFacet = _connection.AsFacet<CalendarsFacet>();
             if (calendarsFacet != null)

@@ -200,7 +200,7 @@ namespace Ellevo.Data
 
             public Iterator<FieldReader> From(DateTime dt)
             {
-                if (!IsAlive || _hibernationLevel != MarketConnectionHibernationLevel.Enabled)
+                if (!IsAlive || _hibernationLevel != MarketConnectionHibernationLevel.None)
                 {
                     return EmptyIterator<FieldReader>.Instance;
                 }
@@ -266,7 +266,7 @@ namespace Ellevo.Data
 
             void OnRealTimeSeriesChanged(object sender, TimeSeriesChangedEventArgs e)
             {
-                if (_hibernationLevel != MarketConnectionHibernationLevel.Enabled)
+                if (_hibernationLevel != MarketConnectionHibernationLevel.None)
                 {
                     return;
                 }
@@ -313,7 +313,7 @@ namespace Ellevo.Data
 
             public Iterator<FieldReader> GetIterator()
             {
-                if (!IsAlive || _hibernationLevel != MarketConnectionHibernationLevel.Enabled)
+                if (!IsAlive || _hibernationLevel != MarketConnectionHibernationLevel.None)
                 {
                     return EmptyIterator<FieldReader>.Instance;
                 }
@@ -323,7 +323,7 @@ namespace Ellevo.Data
 
             public IEnumerator<FieldReader> GetEnumerator()
             {
-                if (_hibernationLevel != MarketConnectionHibernationLevel.Enabled)
+                if (_hibernationLevel != MarketConnectionHibernationLevel.None)
                 {
                     return EmptyEnumerator<FieldReader>.Instance;
                 }
@@ -422,9 +422,9 @@ namespace Ellevo.Data
             {
                 base.OnRealPropertyChanged(sender, e);
 
-                if (e.IsAllPropertiesArgs(alsoWithEmptyPropertyName: true, alsoWithNullPropertyName: true))
+                if (e.IsAllPropertiesArgs(allowNullPropertyName: true))
                 {
-                    DisconnectPropertyChanged(alsoFire: true);
+                    DisconnectPropertyChanged(true);
                 }
             }
         }

@@ -41,7 +41,7 @@ namespace Ellevo.Data {
             }
 
             protected override void OnRealPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e) {
-                if (e.MatchesWith(nameof(Results), ignoreCase: true)) {
+                if (e.MatchesWith(nameof(Results), true)) {
                     _results?.Reset(true);
                 }
                 base.OnRealPropertyChanged(sender, e);
@@ -72,7 +72,7 @@ namespace Ellevo.Data {
             }
 
             protected override void OnRealPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e) {
-                if (e.MatchesWith(nameof(Paths), ignoreCase: true) && _paths != null) {
+                if (e.MatchesWith(nameof(Paths), true) && _paths != null) {
                     _paths.Reset();
                 }
                 base.OnRealPropertyChanged(sender, e);
@@ -146,7 +146,7 @@ namespace Ellevo.Data {
             }
 
             protected override void OnRealPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e) {
-                if (e.MatchesWith(nameof(Items), ignoreCase: true)) _symbols?.Reset(true);
+                if (e.MatchesWith(nameof(Items), true)) _symbols?.Reset(true);
                 base.OnRealPropertyChanged(sender, e);
             }
 
@@ -174,11 +174,11 @@ namespace Ellevo.Data {
             }
 
             public T Get<T>(Field<T> field) {
-                if (_hibernationLevel != MarketConnectionHibernationLevel.Live) return default;
+                if (_hibernationLevel != MarketConnectionHibernationLevel.None) return default;
                 return Real.Get(field);
             }
             public object GetSlow(Field field) {
-                if (_hibernationLevel != MarketConnectionHibernationLevel.Live) return null;
+                if (_hibernationLevel != MarketConnectionHibernationLevel.None) return null;
                 return Real.GetSlow(field);
             }
             public IEnumerable<Field> Fields => Real.Fields;
@@ -202,7 +202,7 @@ namespace Ellevo.Data {
                 }
             }
             private void OnRealChanged(Quote sender, Field field) {
-                if (_hibernationLevel != MarketConnectionHibernationLevel.Live) return;
+                if (_hibernationLevel != MarketConnectionHibernationLevel.None) return;
                 _changed?.Invoke(this, field);
             }
             protected override void OnDispose(bool disposing) {

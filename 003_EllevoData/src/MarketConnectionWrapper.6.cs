@@ -9,10 +9,6 @@ using System.Xml.Linq;
 using QuadeRex;
 using QuadeRex.Collections;
 using QuadeRex.Diagnostics;
-using Ellevo.Data.Constants;
-using static QuadeRex.IDispatcherHelpers;
-using static QuadeRex.Result;
-using static Ellevo.Data.MarketConnectionErrors;
 
 namespace Ellevo.Data
 {
@@ -743,7 +739,7 @@ namespace Ellevo.Data
                     OnSynchronizationStatusChangedInternal(status);
                 }
                 base.OnRealPropertyChanged(sender, e);
-                if (DisconnectOnStable && status != SynchronizationStatus.Undefined)
+                if (DisconnectOnStable && status != SynchronizationStatus.Synchronizing)
                 {
                     DisconnectPropertyChanged(true);
                 }

@@ -7,15 +7,10 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Runtime.CompilerServices;
 using QuadeRex;
-using QuadeRex.Async;
 using QuadeRex.Collections;
-using QuadeRex.ConnectionPool;
-using QuadeRex.String;
-using QuadeRex.Time;
 
 namespace Ellevo.Data
 {
-	using static Guards;
 
 	public partial class MarketConnectionWrapper : MarketConnection
 	{
@@ -693,9 +688,9 @@ namespace Ellevo.Data
 			{
 				get
 				{
-					foreach(var field in _fields)
+					foreach(var @field in _fields)
 					{
-						yield return field.Item2;
+						yield return @field.Item2;
 					}
 				}
 			}

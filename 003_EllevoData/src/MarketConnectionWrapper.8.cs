@@ -64,6 +64,10 @@ namespace Ellevo.Data {
         private interface IWrapper<out T> : IWrapper {
             T Real { get; }
         }
+        private interface ISymbolTreeLeafWrapper : IWrapper<SymbolTreeLeaf>, SymbolTreeLeaf {
+        }
+        private interface ISymbolSearchResultWrapper : IWrapper<SymbolSearchResult>, SymbolSearchResult {
+        }
 
         private enum SymbolSearchType {
             Smart,

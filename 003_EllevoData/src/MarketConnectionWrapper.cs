@@ -6,7 +6,6 @@ using QuadeRex.Collections;
 using System.Linq;
 using Ellevo.Connectivity.IpcClient;
 using System.Runtime.CompilerServices;
-using QuadeRex.Threading;
 using QuadeRex.Authentication;
 using System.Threading.Tasks;
 using System.Security.Claims;

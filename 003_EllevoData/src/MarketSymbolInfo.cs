@@ -1,8 +1,6 @@
 using System;
 using QuadeRex;
 using Ellevo.Data.Curve;
-using Ellevo.Data.Indicator;
-using Ellevo.Data.Option;
 using Ellevo.Connectivity.IpcClient;
 
 namespace Ellevo.Data

@@ -102,7 +102,7 @@ namespace Ellevo.Data
             var name = metadata is { } md ? md.Description : symbol.Expression;
             var list = string.Empty;
             if (symbol is ParametrizedSymbolEntity e && e.Count > 0)
-                list = string.Join(", ", e);
+                list = string.Join(", ", (IEnumerable<Parameter>)e);
             if (!string.IsNullOrEmpty(list))
                 return string.Format("{0} [{1}]", name, list);
             return name;

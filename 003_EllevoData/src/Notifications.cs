@@ -26,6 +26,6 @@ namespace Ellevo.Data
             == (other.Enabled, other.Frequency, other.Message, other.Sound, other.ShowPopup, other.TextToSpeech);
 
         public override int GetHashCode()
-            => Core.HashCodeUtils.Combine(Enabled, Frequency, Message, Sound, ShowPopup, TextToSpeech);
+            => QuadeRex.HashCodeUtils.Combine(Enabled, Frequency, Message, Sound, ShowPopup, TextToSpeech);
     }
 }

@@ -35,6 +35,6 @@ namespace Ellevo.Data
             && object.Equals(Notifications, other.Notifications);
 
         public override int GetHashCode()
-            => Core.HashCodeUtils.Combine(Id, DateCreated, Symbol, Field, Above, Below, Notifications);
+            => QuadeRex.HashCodeUtils.Combine(Id, DateCreated, Symbol, Field, Above, Below, Notifications);
     }
 }

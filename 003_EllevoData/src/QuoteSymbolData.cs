@@ -1,5 +1,4 @@
 using System;
-using QuadeRex.Extensions;
 
 namespace Ellevo.Data;
 

@@ -608,7 +608,7 @@ namespace Ellevo.Data
                 ResetBuffer();
             }
 
-            return _buffer ?? EmptyArray<RealizedFields>.Instance;
+            return (IList<RealizedFields>)_buffer ?? EmptyArray<RealizedFields>.Instance;
         }
 
         public Iterator<FieldReader> GetIterator()

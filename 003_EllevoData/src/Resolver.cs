@@ -115,6 +115,19 @@ namespace Ellevo.Data
 		private static readonly Func<T, bool> __stableConditionDelegate = t => t.IsStable();
 		private static readonly Func<T, bool> __errorConditionDelegate = t => t.IsError();
 		private static readonly Func<T, bool> __stableOrErrorConditionDelegate = t => t.IsStableOrError();
+
+		public StatusResolver(T status, Action onResolved)
+			: base(status, __stableOrErrorConditionDelegate, VerifyDelegate(onResolved, nameof(onResolved)))
+		{}
+
+		public StatusResolver(T status, Action<T> onResolved)
+			: base(status, __stableOrErrorConditionDelegate, onResolved ?? throw new ArgumentNullException(nameof(onResolved)))
+		{}
+
+		public StatusResolver(T status, Action<T> onResolved, Action<T> onError)
+			: base(status, __stableConditionDelegate, onResolved ?? throw new ArgumentNullException(nameof(onResolved)),
+				__errorConditionDelegate, onError ?? throw new ArgumentNullException(nameof(onError)))
+		{}
 	}
 
 	public sealed class SymbolResolver : Resolver<SymbolResolutionResult>

@@ -21,7 +21,7 @@ namespace Ellevo.Data
 		/// session, then x wins if it is Night, else y wins. For example, x Night against y Day
 		/// returns y.
 		/// </summary>
-		public static T PreferDailySession<T>(T x, T y) where T : RootSymbolInfo
+		public static T PreferDailySession<T>(this T x, T y) where T : RootSymbolInfo
 		{
 			if (x == null)
 				return y;

@@ -7,12 +7,10 @@ using System.Text;
 
 namespace Ellevo.Data
 {
-	using Base;
 	using QuadeRex;
 	using QuadeRex.Collections;
-	using QuadeRex.Extensions;
 
-	using static Core.HashCodeUtils;
+	using static QuadeRex.HashCodeUtils;
 
 	public sealed partial class SymbolData : IComparable<SymbolData>
 	{
@@ -52,7 +50,7 @@ namespace Ellevo.Data
 			this._weekStartDay = builder.WeekStartDay;
 			this._skipWeekendsWhenAggregating = builder.SkipWeekendsWhenAggregating;
 			this._aggregationMethods = builder.AggregationMethods;
-			this._fieldAggregations = new FieldAggregations(builder);
+			this._fieldAggregations = new FieldAggregations(builder.FieldsAggregationMethods);
 			this._optionVolatility = builder.OptionVolatility;
 			this._underlier = builder.Underlier;
 			this._session = builder.TradingSession;
@@ -120,19 +118,29 @@ namespace Ellevo.Data
 
 		public RescaleAggregationType? RescaleAggregation { get; init; }
 
-		public override int GetHashCode() => Combine(this.GetHashCodeNoField(), GetHashCodeSafe(this._field));
+		public override int GetHashCode() => Combine(this.GetHashCodeNoField(), HashCodeUtils.GetHashCodeSafe(this._field));
 
-		public int GetHashCodeNoField() => Combine(GetHashCodeSafe(this._symbol), GetHashCodeSafe(this._conversions), GetHashCodeSafe(this._leadLag), GetHashCodeSafe(this._rollover), GetHashCodeSafe(_isoParams), GetHashCodeSafe(_daysIntoAccount), GetHashCodeSafe(_weekStartDay),
-			_skipWeekendsWhenAggregating.GetHashCode(), GetHashCodeSafe(_aggregationMethods), GetHashCodeSafe(_optionVolatility), GetHashCodeSafe(_underlier), GetHashCodeSafe(_session), GetHashCodeSafe(_forDate), GetHashCodeSafe(_valueType),
-			GetHashCodeSafe(_curveDate),
-			GetHashCodeSafe(_curveDateTo),
+		public int GetHashCodeNoField() => Combine(HashCodeUtils.GetHashCodeSafe(this._symbol), HashCodeUtils.GetHashCodeSafe(this._conversions), HashCodeUtils.GetHashCodeSafe(this._leadLag), HashCodeUtils.GetHashCodeSafe(this._rollover), HashCodeUtils.GetHashCodeSafe(_isoParams), HashCodeUtils.GetHashCodeSafe(_daysIntoAccount), HashCodeUtils.GetHashCodeSafe(_weekStartDay),
+			_skipWeekendsWhenAggregating.GetHashCode(), HashCodeUtils.GetHashCodeSafe(_aggregationMethods), HashCodeUtils.GetHashCodeSafe(_optionVolatility), HashCodeUtils.GetHashCodeSafe(_underlier), HashCodeUtils.GetHashCodeSafe(_session), HashCodeUtils.GetHashCodeSafe(_forDate), HashCodeUtils.GetHashCodeSafe(_valueType),
+			HashCodeUtils.GetHashCodeSafe(_curveDate),
+			HashCodeUtils.GetHashCodeSafe(_curveDateTo),
 			CurveVersion.GetHashCode(),
-			GetHashCodeSafe(_settleForClose),
-			GetHashCodeSafe(_calendar),
-			GetHashCodeSafe(IncludeEmptyTenors),
-			GetHashCodeSafe(RescaleInterpolation),
-			GetHashCodeSafe(RescaleAggregation)
+			HashCodeUtils.GetHashCodeSafe(_settleForClose),
+			HashCodeUtils.GetHashCodeSafe(_calendar),
+			HashCodeUtils.GetHashCodeSafe(IncludeEmptyTenors),
+			HashCodeUtils.GetHashCodeSafe(RescaleInterpolation),
+			HashCodeUtils.GetHashCodeSafe(RescaleAggregation)
 		);
+
+		public bool EqualsNoField(SymbolData other) =>
+			other != null && _symbol == other._symbol && Equals(_conversions, other._conversions) && Equals(_leadLag, other._leadLag) &&
+			Equals(_rollover, other._rollover) && Equals(_isoParams, other._isoParams) && _daysIntoAccount == other._daysIntoAccount &&
+			_weekStartDay == other._weekStartDay && _skipWeekendsWhenAggregating == other._skipWeekendsWhenAggregating &&
+			Equals(_aggregationMethods, other._aggregationMethods) && _optionVolatility == other._optionVolatility && _underlier == other._underlier &&
+			_session == other._session && _forDate == other._forDate && _valueType == other._valueType && _curveDate == other._curveDate &&
+			_curveDateTo == other._curveDateTo && Equals(CurveVersion, other.CurveVersion) && _settleForClose == other._settleForClose &&
+			_calendar == other._calendar && IncludeEmptyTenors == other.IncludeEmptyTenors && RescaleInterpolation == other.RescaleInterpolation &&
+			RescaleAggregation == other.RescaleAggregation;
 
 		public override bool Equals(object obj) => obj is SymbolData data && EqualsNoField(data) && this._field == data.Field;
 

@@ -87,7 +87,7 @@ namespace Ellevo.Data {
             public string Name => Real.Name;
             public SymbolTreeBranch Parent => Real.Parent;
             public string OriginalId => Real.OriginalId;
-            public Core.Collections.ReadOnlyArray<SymbolTreeNodeAttribute> NodeAttributes => Real.NodeAttributes;
+            public QuadeRex.Collections.ReadOnlyArray<SymbolTreeNodeAttribute> NodeAttributes => Real.NodeAttributes;
             public HashSet<string> Exchanges => Real.Exchanges;
             public HashSet<string> SecurityTypes => Real.SecurityTypes;
             public HashSet<string> DataProviders => Real.DataProviders;
@@ -100,7 +100,7 @@ namespace Ellevo.Data {
             }
         }
 
-        public sealed class NaturalFolderComparer<TFolder> : IComparer<TFolder> where TFolder : SymbolTreeBranchInfo {
+        public sealed class NaturalFolderComparer<TFolder> : IComparer<TFolder> where TFolder : class, SymbolTreeBranchInfo {
             public int Compare(TFolder x, TFolder y) {
                 if (x == y) return 0;
                 if (x == null) return 1;
@@ -112,7 +112,7 @@ namespace Ellevo.Data {
             public static IComparer<TFolder> Default { get; } = new NaturalFolderComparer<TFolder>();
         }
 
-        public sealed class NaturalLeafComparer<TLeaf> : IComparer<TLeaf> where TLeaf : MarketSymbol {
+        public sealed class NaturalLeafComparer<TLeaf> : IComparer<TLeaf> where TLeaf : class, MarketSymbol {
             public int Compare(TLeaf x, TLeaf y) {
                 if (x == y) return 0;
                 if (x == null) return 1;

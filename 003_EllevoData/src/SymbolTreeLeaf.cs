@@ -1,6 +1,6 @@
 namespace Ellevo.Data
 {
-  public interface SymbolTreeLeaf : MarketSymbol, UserPermissioning, WithTableSupported, WithNodeAttributes, ForCurveBuilder, WithParentId
+  public interface SymbolTreeLeaf : System.ComponentModel.INotifyPropertyChanged, MarketSymbol, UserPermissioning, WithTableSupported, WithNodeAttributes, ForCurveBuilder, WithParentId
   {
     bool IsEditable { get; }
   }

@@ -659,7 +659,7 @@ namespace Ellevo.Data
 
         public static SynchronizedResult<TResult> MakeStatic<TResult>(TResult result)
         {
-            return new StaticSynchronizedResult<TResult>(result);
+            return new StaticSynchronizedResult<TResult>(SynchronizationStatus.Stable, result: result);
         }
 
         public static SynchronizedResult<TResult> MakeStatic<TResult>(

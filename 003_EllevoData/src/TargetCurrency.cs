@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Text;
 using QuadeRex;
-using QuadeRex.Globalization;
 using QuadeRex.Text;
 using QuadeRex.Reflection;
 

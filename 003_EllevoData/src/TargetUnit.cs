@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using QuadeRex;
-using QuadeRex.Globalization;
 using QuadeRex.Text;
 using QuadeRex.Reflection;
 

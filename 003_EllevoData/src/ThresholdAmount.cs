@@ -51,6 +51,6 @@ namespace Ellevo.Data
             && (Value, Type) == (other.Value, other.Type);
 
         public override int GetHashCode()
-            => Core.HashCodeUtils.Combine(Value, Type);
+            => QuadeRex.HashCodeUtils.Combine(Value, Type);
     }
 }

@@ -1,8 +1,6 @@
 using System;
-using Utilities;
 
 using QuadeRex;
-using static Utilities.Dbg;
 
 
 namespace Ellevo.Data

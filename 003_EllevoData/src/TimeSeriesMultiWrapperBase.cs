@@ -80,7 +80,7 @@ namespace Ellevo.Data
                     return SynchronizationStatus.Error;
                 }
                 WithSynchronizationStatus[] statusItems = _real;
-                return statusItems.GetAggregatedStatus();
+                return WithSynchronizationStatusHelpers.GetAggregatedStatus(statusItems);
             }
         }
 
@@ -96,7 +96,7 @@ namespace Ellevo.Data
                     return "Object disposed.";
                 }
                 WithSynchronizationStatus[] statusItems = _real;
-                return statusItems.GetAggregatedErrorMessage();
+                return WithSynchronizationStatusHelpers.GetAggregatedErrorMessage(statusItems);
             }
         }
 

@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Linq;
 using QuadeRex;
 using QuadeRex.Collections;
-using Ellevo.Data.MscriptNuggets;
 
 namespace Ellevo.Data
 {

@@ -39,6 +39,6 @@ namespace Ellevo.Data
             && object.Equals(_field, other._field);
 
         public override int GetHashCode()
-            => Core.HashCodeUtils.Combine(_tag, _value, _field);
+            => QuadeRex.HashCodeUtils.Combine(_tag, _value, _field);
     }
 }

@@ -3,7 +3,6 @@ using JetBrains.Annotations;
 using QuadeRex;
 using QuadeRex.Collections;
 using QuadeRex.Diagnostics;
-using QuadeRex.Extensions;
 
 namespace Ellevo.Data
 {
@@ -141,7 +140,7 @@ namespace Ellevo.Data
             result = null;
 
             var match = System.Text.RegularExpressions.Regex.Match(rawString, __frequencyRegex, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-            if (match.Success && match.Groups is var { } groups)
+            if (match.Success && match.Groups is { } groups)
             {
                 var shortNameGroup = groups["short_name"];
                 var intervalGroup = groups["interval"];

@@ -1,10 +1,9 @@
 using System;
-using Utilities;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using QuadeRex;
-using static Utilities.Dbg;
+using static System.Diagnostics.Debug;
 namespace Ellevo.Data
 {
     public class ViewTimeLine : TimeLine

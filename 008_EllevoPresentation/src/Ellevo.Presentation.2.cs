@@ -379,7 +379,7 @@ namespace Ellevo.Presentation
 
     public static class SelectorHelpers
     {
-        public static bool FocusSelectedItem(Selector selector)
+        public static bool FocusSelectedItem(this Selector selector)
         {
             if (selector == null)
             {

@@ -299,7 +299,7 @@ namespace Ellevo.Presentation
             return hsb.ToColor();
         }
 
-        public static bool IsLightColor(Color color)
+        public static bool IsLightColor(this Color color)
         {
             var hsb = HsbColor.FromColor(color);
             return hsb.B >= 0.5;

@@ -9,6 +9,7 @@ namespace Ellevo.Presentation
         private static readonly Type _ownerType = typeof(T);
 
         public static PropertyHelper<T> Instance => _instance;
+        public static PropertyHelper<T> New => _instance;
         private static readonly PropertyHelper<T> _instance = default(PropertyHelper<T>);
 
         public PropertyHelper<T> Register<PT>(ref DependencyProperty prop, String name)

@@ -3,6 +3,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
+using Ellevo.Windows.Native;
 
 namespace Ellevo.Windows.Controls
 {

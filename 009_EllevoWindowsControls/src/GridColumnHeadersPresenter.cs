@@ -183,10 +183,10 @@ namespace Ellevo.Windows.Controls
             }
 
             var dragFeedbackData = new DragFeedbackData(
-                dataValue: dragText,
-                dataTemplate: dataTemplate,
-                simplifyFeedback: true,
-                location: default);
+                data: dragText,
+                template: dataTemplate,
+                useDefaultCursors: true,
+                offset: default);
 
             return dragFeedbackData;
         }

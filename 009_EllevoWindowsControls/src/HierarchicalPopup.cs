@@ -106,7 +106,7 @@ namespace Ellevo.Windows.Controls
             base.OnPreviewMouseDown(e);
             if (!e.Handled) 
             {
-                var popupAncestor = VisualTreeUtils.OriginalSourceOrVisualParent<Popup>(e, null);
+                var popupAncestor = VisualTreeUtils.OriginalSourceOrVisualParent<Popup>(e);
                 if(popupAncestor == this)
                 {
                     ChildPopup = null;

@@ -111,7 +111,7 @@ namespace Ellevo.Windows.Controls
 
         private RenderTargetBitmap GenerateBitmap(Geometry geometry, Color color)
         {
-            var size = ImageSize.ToDeviceSizeRounded();
+            var size = PixelConverter.ToDeviceSizeRounded(ImageSize);
             var bitmap = new RenderTargetBitmap((int)size.Width, (int)size.Height, PixelConverter.SystemDpiX, PixelConverter.SystemDpiY, PixelFormats.Pbgra32);
 
             var visual = new DrawingVisual();

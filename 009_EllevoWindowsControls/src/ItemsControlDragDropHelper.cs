@@ -754,12 +754,12 @@ namespace Ellevo.Windows.Controls
         {
             var ownerType = typeof(ItemsControlDragDropHelper);
             new PropertyHelper<ItemsControlDragDropHelper>()
-               .RegisterAttached(ref IsDropTargetProperty, nameof(IsDropTarget), false, FrameworkPropertyMetadataOptions.None, OnIsDropTargetPropertyChanged)
-               .RegisterAttached(ref UsePreviewDragEventsProperty, nameof(UsePreviewDragEvents), false, FrameworkPropertyMetadataOptions.None, OnUsePreviewDragEventsPropertyChanged)
-               .RegisterAttached(ref IsAutoScrollProperty, nameof(IsAutoScroll), false, FrameworkPropertyMetadataOptions.None)
-               .RegisterAttached(ref AutoScrollIntervalProperty, nameof(AutoScrollInterval), 250L, FrameworkPropertyMetadataOptions.None)
-               .RegisterAttached(ref AutoScrollStepProperty, nameof(AutoScrollStep), 1d, FrameworkPropertyMetadataOptions.None)
-               .RegisterAttached(ref DefaultDropOrientationProperty, nameof(DefaultDropOrientation), Orientation.Vertical, FrameworkPropertyMetadataOptions.None);
+               .RegisterAttached(ref IsDropTargetProperty, "IsDropTarget", false, FrameworkPropertyMetadataOptions.None, OnIsDropTargetPropertyChanged)
+               .RegisterAttached(ref UsePreviewDragEventsProperty, "UsePreviewDragEvents", false, FrameworkPropertyMetadataOptions.None, OnUsePreviewDragEventsPropertyChanged)
+               .RegisterAttached(ref IsAutoScrollProperty, "IsAutoScroll", false, FrameworkPropertyMetadataOptions.None)
+               .RegisterAttached(ref AutoScrollIntervalProperty, "AutoScrollInterval", 250L, FrameworkPropertyMetadataOptions.None)
+               .RegisterAttached(ref AutoScrollStepProperty, "AutoScrollStep", 1d, FrameworkPropertyMetadataOptions.None)
+               .RegisterAttached(ref DefaultDropOrientationProperty, "DefaultDropOrientation", Orientation.Vertical, FrameworkPropertyMetadataOptions.None);
    
             DragDropHelperInstanceProperty = DragDropHelperInstancePropertyKey.DependencyProperty;
             DropLocationEvent = EventManager.RegisterRoutedEvent("DropLocation", RoutingStrategy.Direct, typeof(DropTargetLocationEventHandler), ownerType);

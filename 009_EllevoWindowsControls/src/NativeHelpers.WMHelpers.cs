@@ -10,7 +10,7 @@ namespace Ellevo.Windows.Controls
         /// <summary>
         ///     Gets the <see cref="Point" /> that is encoded in <paramref name="lParam"/>.
         /// </summary>
-        public static Point PointFromLParam(IntPtr lParam, bool convertToLogical = false)
+        public static Point PointFromLParam(this IntPtr lParam, bool convertToLogical = false)
         {
             uint unsigned = (uint) lParam.ToInt32();
             if (unsigned >= 0)
@@ -29,7 +29,7 @@ namespace Ellevo.Windows.Controls
         /// <summary>
         ///     Gets the <see cref="Size" /> (width and height/x and y) that is encoded in <paramref name="lParam"/>.
         /// </summary>
-        public static Size SizeFromLParam(IntPtr lParam, bool convertToLogical = false)
+        public static Size SizeFromLParam(this IntPtr lParam, bool convertToLogical = false)
         {
             uint lParama = (uint) lParam.ToInt32();
             if (lParama >= 0)

@@ -1,5 +1,4 @@
 using QuadeRex;
-using QuadeRex.Contracts;
 using QuadeRex.Diagnostics;
 using Ellevo.Presentation;
 using System;

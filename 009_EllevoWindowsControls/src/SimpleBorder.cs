@@ -245,7 +245,7 @@ namespace Ellevo.Windows.Controls {
                 if (gradientStops?.Count == 2 && gradientStops[0].Color == topBrush.Color && gradientStops[1].Color == bottomBrush.Color) {
                     return _verticalGradientBrush;
                 }
-                _verticalGradientBrush = new LinearGradientBrush(topBrush.Color, bottomBrush.Color, new Point(0, 0), new Point(0, Theme.DropDownGradientIntrusion)).GetFrozenOrSealed(true);
+                _verticalGradientBrush = ResourceHelpers.GetFrozenOrSealed(new LinearGradientBrush(topBrush.Color, bottomBrush.Color, new Point(0, 0), new Point(0, Theme.DropDownGradientIntrusion)), true);
                 return _verticalGradientBrush;
             }
             _verticalGradientBrush = null;

@@ -11,7 +11,6 @@ using System.Windows.Input;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Ellevo.Presentation;
-using Ellevo.Windows.Controls.Primitives;
 
 namespace Ellevo.Windows.Controls
 {
@@ -675,7 +674,7 @@ namespace Ellevo.Windows.Controls
                 int dragOverIndex = this.ItemContainerGenerator.IndexFromContainer(tabItem);
                 if (tabIndex < 0)
                 {
-                    if (e.EventType == ItemsControlDragDropHelper.DropTargetLocationEventArgs.EventTypes.Enter)
+                    if (e.EventType == ItemsControlDragDropHelper.DragEventType.Enter)
                     {
                         UpdatePageSwitchOnDragOverTimer( dragOverIndex );
                         return;

@@ -1,56 +1,61 @@
 namespace Ellevo.Connectivity.IpcClient
 {
     /// <summary>
-    /// State of a query's download. The IPC queries go Waiting, Synchronizing, then OK or Error; the
-    /// other names are those the HTTP client and the data layer report.
+    /// State of a query's download: Waiting (not sent, or waiting for the connection), Synchronizing
+    /// (sent), OK (done) or Error. The other names are those the HTTP client and the data layer use;
+    /// the names of these four states are aliases of them (the awaiters take None and Ready as done),
+    /// the rest are states of their own.
     /// </summary>
     public enum DownloadStatus
     {
         Waiting = 0,
-        Synchronizing,
-        OK,
-        Error,
-        Ready,
-        None,
-        // HTTP client
-        Idle,
-        InProgress,
-        ConnectionLost,
-        // data layer
-        AbortedWithError,
-        Active,
-        Complete,
-        Completed,
-        Connected,
+        Synchronizing = 1,
+        OK = 2,
+        Error = 3,
+
+        Pending = Waiting,
+        Queued = Waiting,
+        NotStarted = Waiting,
+        NotInitialized = Waiting,
+        Idle = Waiting,
+
+        Downloading = Synchronizing,
+        Loading = Synchronizing,
+        InProgress = Synchronizing,
+        Running = Synchronizing,
+        Sent = Synchronizing,
+
+        Ready = OK,
+        None = OK,
+        Ok = OK,
+        Success = OK,
+        Succeeded = OK,
+        SuccessfullyCompleted = OK,
+        Complete = OK,
+        Completed = OK,
+        Done = OK,
+        Loaded = OK,
+
+        Failed = Error,
+        Faulted = Error,
+        FailedWithServerError = Error,
+        AbortedWithError = Error,
+        UnrecoverableError = Error,
+
+        ConnectionLost = 4,
         ConnectionError,
+        Connected,
         Disconnected,
-        Done,
-        Downloading,
-        Failed,
-        FailedWithServerError,
-        Faulted,
+        NotConnected,
+        Active,
+        Live,
+        Subscribed,
+        Unsubscribed,
         Incomplete,
         Interrupt,
-        Live,
-        Loaded,
-        Loading,
         NoDownload,
-        NotConnected,
-        NotInitialized,
-        NotStarted,
-        Ok,
-        Pending,
-        Queued,
-        Running,
         SearchingCache,
-        Sent,
-        Subscribed,
-        Succeeded,
-        Success,
-        SuccessfullyCompleted,
         Terminated,
-        Unavailable,
-        UnrecoverableError,
-        Unsubscribed
+        Unavailable
     }
 }

@@ -48,7 +48,7 @@ namespace Ellevo.Connectivity.IpcClient
 
             __fieldMap = new ReadOnlyMap<FieldInfo, string>(fields);
             __fieldNameMap = new ReadOnlyMap<string, string>(fields.Select(field => new KeyValuePair<string, string>(field.Key.Name, field.Value)));
-            __mtfieldNameMap = new ReadOnlyMap<string, FieldInfo>(fields.Select(field => new KeyValuePair<string, FieldInfo>(field.Value, field.Key)));
+            __mtfieldNameMap = new ReadOnlyMap<string, FieldInfo>(fields.GroupBy(field => field.Value).Select(group => new KeyValuePair<string, FieldInfo>(group.Key, group.First().Key)));
         }
 
         public static string GetFieldName(FieldInfo fieldInfo)

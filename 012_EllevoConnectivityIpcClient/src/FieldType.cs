@@ -1,8 +1,9 @@
 namespace Ellevo.Connectivity.IpcClient
 {
     /// <summary>
-    /// The kind of value a <see cref="FieldValue"/> holds. The members from <see cref="Decimal"/> on
-    /// are kinds of field the server's field registry names; they hold no value of their own here.
+    /// The kind of value a <see cref="FieldValue"/> holds. The members from <see cref="Decimal"/> on are
+    /// the names callers give these kinds (aliases), or kinds of field the server's registry names that
+    /// hold no value of their own here.
     /// </summary>
     public enum FieldType
     {
@@ -35,18 +36,18 @@ namespace Ellevo.Connectivity.IpcClient
         MonthDayArray,
         BoolArray,
 
-        Decimal,
-        FixedPoint,
-        Int32,
-        Real64,
-        SByte,
+        Decimal = PbcValue,
+        FixedPoint = PbcValue,
+        PriceRaw = PbcValue,
+        Int32 = Integer,
+        Real64 = Double,
+        SByte = BoolArray + 1,
         UInt8,
         UInt64,
         NonNullableDouble,
         NonNullableInt32,
         NonNullableInt64,
         NonNullableUInt32,
-        PriceRaw,
         PriceBaseCode,
         PresentationDate,
         MilitaryTime,

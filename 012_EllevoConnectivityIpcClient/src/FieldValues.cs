@@ -92,7 +92,6 @@ namespace Ellevo.Connectivity.IpcClient
                 case FieldType.Int16Array:
                     return FieldValue.FromArray(Column(r => r._values[0].ToInt16Direct(0, ref hasMore)));
                 case FieldType.Integer:
-                case FieldType.Int32:
                 case FieldType.IntArray:
                     return FieldValue.FromArray(Column(r => r._values[0].ToIntDirect(0, ref hasMore)));
                 case FieldType.UInt32:

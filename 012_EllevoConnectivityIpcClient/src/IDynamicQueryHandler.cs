@@ -1,3 +1,4 @@
+using System;
 using System.Threading;
 
 using QuadeRex.Collections;
@@ -8,7 +9,7 @@ namespace Ellevo.Connectivity.IpcClient
     /// The subscription behind a <see cref="LiveDynamicObjectBase"/>: the fields it asked for and
     /// the context its updates come in.
     /// </summary>
-    internal interface IDynamicQueryHandler
+    internal interface IDynamicQueryHandler : IDisposable
     {
         ReadOnlyArray<string> QueryFields { get; }
 

@@ -25,7 +25,7 @@ namespace Ellevo.Connectivity.IpcClient
         private readonly LiveQueryUpdateStrategy _updateStrategy;
 
         internal LiveCollectionQuery(IAsyncServerConnection connection, string serviceName, string adviseRequest, string unadviseRequest,
-                                                          string? condition, System.Linq.Expressions.Expression<Func<T, K>> key, IComparer<K>? comparer,
+                                                          string? condition, System.Linq.Expressions.Expression<Func<T, K>> key, IComparer<K>? keyValueComparer,
                                                           int? maxItems, int? queryVersion, string? fieldsOverride, LiveQueryUpdateStrategy updateStrategy)
         {
             _connection = connection;
@@ -34,7 +34,7 @@ namespace Ellevo.Connectivity.IpcClient
             _unadviseRequest = unadviseRequest;
             _condition = condition;
             _orderKey = key;
-            _comparer = comparer;
+            _comparer = keyValueComparer;
             _maxItems = maxItems;
             _queryVersion = queryVersion;
             _fieldsOverride = fieldsOverride;

@@ -139,7 +139,7 @@ namespace Ellevo.Connectivity.IpcClient
 		/// <param name="key">A function to extract a key from an element.</param>
 		public LiveCollectionQuery<T, K> OrderByDescending<K>(Expression<Func<T, K>> key)
 		{
-			return new LiveCollectionQuery<T, K>(_connection, _serviceName, _adviseRequest, _unadviseRequest, GetConditionString(), key, new LiveCollectionQueryUtils.DescendingComparer<K>(), _maxItems, _queryVersion, _fieldsOverride, _updateStrategy);
+			return new LiveCollectionQuery<T, K>(_connection, _serviceName, _adviseRequest, _unadviseRequest, GetConditionString(), key, new LiveCollectionQueryHelpers.DescendingComparer<K>(), _maxItems, _queryVersion, _fieldsOverride, _updateStrategy);
 		}
 
 		/// <summary>

@@ -93,7 +93,7 @@ namespace Ellevo.Connectivity.IpcClient
 
             _result.DownloadStatus = DownloadStatus.Synchronizing;
             _result.ErrorDescription = null;
-            _result.OnPropertyChanged(null);
+            _result.OnPropertyChanged((string)null);
 
             _cauterized = false;
         }
@@ -102,7 +102,7 @@ namespace Ellevo.Connectivity.IpcClient
         {
             _result.DownloadStatus = DownloadStatus.Error;
             _result.ErrorDescription = new LoginFailedErrorMessage(errorMessage);
-            _result.OnPropertyChanged(null);
+            _result.OnPropertyChanged((string)null);
         }
 
         void AsyncServerConnectionListener.OnDisconnected(QuadeRex.ReconnectReason reason)

@@ -6,7 +6,7 @@ namespace Ellevo.Connectivity.IpcClient
     public static class PredicateUtils
     {
         public static Expression<Func<T, bool>> And<T>(
-            Expression<Func<T, bool>> left, Expression<Func<T, bool>> right)
+            this Expression<Func<T, bool>> left, Expression<Func<T, bool>> right)
         {
             if (left is null && right is null)
                 return null;

@@ -7,11 +7,11 @@ namespace Ellevo.Connectivity.IpcClient
     {
         public QueryErrorMessage(string message)
         {
-            Message = message;
+            ErrorMessage = message;
         }
 
-        public string Message { get; }
+        public string ErrorMessage { get; }
 
-        public override string ToString() => Message;
+        public override string ToString() => ErrorMessage;
     }
 }

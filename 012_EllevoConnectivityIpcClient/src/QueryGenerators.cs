@@ -68,7 +68,7 @@ namespace Ellevo.Connectivity.IpcClient
                                     def.Service,
                                     def.Advise,
                                     def.Unadvise,
-                                    overrideSendFields: def.DontSendFields,
+                                    dontSendFields: def.DontSendFields,
                                     queryVersion: def.QueryVersion);
         }
 
@@ -286,8 +286,8 @@ namespace Ellevo.Connectivity.IpcClient
         /// rather than a compiled delegate, so the result object receives its structure as data,
         /// and expandMetadataFieldsToColumns defaults to false.
         /// </summary>
-        public static TableQueryResult AdviseTable<T>(this IAsyncServerConnection connection, Expression<Func<KnownFields, bool>> predicate, bool expandMetadataFieldsToColumns = false)
-            => new AdviseTableQueryResult<KnownFields>(connection, KnownRequests.AdviseTable, predicate, expandMetadataFieldsToColumns);
+        public static TableQueryResult AdviseTable(this IAsyncServerConnection connection, Expression<Func<KnownFields, bool>> predicate, bool expandMetadataToColumns = false)
+            => new AdviseTableQueryResult<KnownFields>(connection, KnownRequests.AdviseTable, predicate, expandMetadataToColumns);
         /// <summary>
         /// The batch variant returns TableBatchQueryResult instead of TableQueryResult and uses the
         /// GetTableBatch definition. The predicate and metadata flag are passed the same way as in

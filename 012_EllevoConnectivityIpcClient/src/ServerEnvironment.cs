@@ -17,6 +17,11 @@ namespace Ellevo.Connectivity.IpcClient
 
         public string Id { get; }
 
+        public ServerEnvironment(string nameAndId)
+            : this(nameAndId, nameAndId)
+        {
+        }
+
         public ServerEnvironment(string name, string id)
         {
             Name = name ?? throw new ArgumentNullException(paramName: nameof(name));

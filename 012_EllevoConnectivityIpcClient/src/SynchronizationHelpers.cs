@@ -30,6 +30,9 @@ namespace Ellevo.Connectivity.IpcClient
                 context.Post(_ => Run(), null);
         }
 
+        public static void SafePost(SynchronizationContext context, SendOrPostCallback callback, object state)
+            => SafePost(context, () => callback(state));
+
         public static void SafePost<T1, T2>(SynchronizationContext context, Action<T1, T2> action, T1 arg1, T2 arg2)
             => SafePost(context, () => action(arg1, arg2));
 

@@ -29,7 +29,7 @@ namespace Ellevo.Connectivity.IpcClient
 
                 public int GetHashCode(IEnumerable<MemberInfo> obj)
                 {
-                    return obj.Combine();
+                    return HashCodeUtils.Combine(obj);
                 }
             }
         }
@@ -107,12 +107,12 @@ namespace Ellevo.Connectivity.IpcClient
                 {
                     if (x == null) return y == null;
 
-                    return x.SequenceEqual(y, KeyValuePairComparer<MemberInfo, int>.Instance);
+                    return x.SequenceEqual(y);
                 }
 
                 public int GetHashCode(IEnumerable<KeyValuePair<MemberInfo, int>> obj)
                 {
-                    return obj.CombineSequence(KeyValuePairComparer<MemberInfo, int>.Instance);
+                    return HashCodeUtils.Combine(obj);
                 }
             }
         }
@@ -393,7 +393,7 @@ namespace Ellevo.Connectivity.IpcClient
 
                 public int GetHashCode(IEnumerable<CustomField> fields)
                 {
-                    return fields.Combine();
+                    return HashCodeUtils.Combine(fields);
                 }
             }
         }

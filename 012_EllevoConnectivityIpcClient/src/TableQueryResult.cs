@@ -11,7 +11,7 @@ namespace Ellevo.Connectivity.IpcClient
     /// A table request whose answer is a JSON table (<see cref="JsonDeserializer"/>); for a
     /// subscription every message replaces <see cref="Result"/> and raises <see cref="TableChanged"/>.
     /// </summary>
-    public abstract class TableQueryResult : AsyncServerConnectionListener, IDownloadStatus, IDisposable
+    public abstract class TableQueryResult : AsyncServerConnectionListener, IAsyncQueryResponse<TableStorage>
     {
         private readonly IAsyncServerConnection _connection;
         private readonly string _serviceName;
@@ -45,6 +45,21 @@ namespace Ellevo.Connectivity.IpcClient
         public event PropertyChangedEventHandler PropertyChanged;
 
         public event Action TableChanged;
+
+        public event AsyncQueryResponseReceived<TableStorage> ResponseReceived;
+
+        public TableStorage GetResult() => Result;
+
+        public void Refresh()
+        {
+            if (_disposed)
+                throw new ObjectDisposedException(nameof(TableQueryResult));
+            if (_done)
+            {
+                _done = false;
+                _connection.AddListener(this, SynchronizationContext.Current);
+            }
+        }
 
         void AsyncServerConnectionListener.OnConnected(AsyncServerConnectionInstance connectionInstance, ReconnectReason reason)
         {
@@ -82,22 +97,25 @@ namespace Ellevo.Connectivity.IpcClient
             if (message.ResponseCode.IsError)
             {
                 SetStatus(DownloadStatus.Error, ErrorMessageHelper.FromResponse(in message));
-                return;
+            }
+            else
+            {
+                try
+                {
+                    var json = message.Payload as JsonPayload;
+                    if (json != null)
+                        Result = JsonDeserializer.Deserialize(json.Data, _expandMetadataFieldsToColumns);
+                    SetStatus(DownloadStatus.OK, null);
+                    if (json != null)
+                        TableChanged?.Invoke();
+                }
+                catch (Exception ex)
+                {
+                    SetStatus(DownloadStatus.Error, new QueryErrorMessage(ex.Message));
+                }
             }
 
-            try
-            {
-                if (message.Payload is JsonPayload json)
-                {
-                    Result = JsonDeserializer.Deserialize(json.Data, _expandMetadataFieldsToColumns);
-                    TableChanged?.Invoke();
-                }
-                SetStatus(DownloadStatus.OK, null);
-            }
-            catch (Exception ex)
-            {
-                SetStatus(DownloadStatus.Error, new QueryErrorMessage(ex.Message));
-            }
+            ResponseReceived?.Invoke(this);
         }
 
         private void SetStatus(DownloadStatus status, ErrorMessage error)
@@ -121,6 +139,7 @@ namespace Ellevo.Connectivity.IpcClient
             if (_unadviseRequest != null && !_done && _instance != null && _streamId >= 0)
                 _instance.SendUnadvise(_streamId, _serviceName, _unadviseRequest, string.Empty, _condition);
             TableChanged = null;
+            ResponseReceived = null;
             PropertyChanged = null;
         }
     }

@@ -13,6 +13,6 @@ namespace QuadeRex
 
         public static object False => FalseBox;
 
-        public static object Box( bool value ) => value ? TrueBox : FalseBox;
+        public static object Box( this bool value ) => value ? TrueBox : FalseBox;
     }
 }

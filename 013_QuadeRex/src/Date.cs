@@ -7,7 +7,7 @@ namespace QuadeRex;
 // A date without a time of day: the number of days since January 1, 0001.
 //
 
-public readonly struct Date : IEquatable<Date>, IComparable<Date>, IComparable
+public readonly struct Date : IEquatable<Date>, IComparable<Date>
 {
    //
    // Gets the number of days since January 1, 0001.
@@ -65,8 +65,6 @@ public readonly struct Date : IEquatable<Date>, IComparable<Date>, IComparable
    public override int GetHashCode( ) => Value;
 
    public int CompareTo( Date other ) => Value.CompareTo( other.Value );
-
-   int IComparable.CompareTo( object obj ) => obj is Date other ? CompareTo( other ) : 1;
 
    public override string ToString( ) => AsDateTime.ToString( "d" );
 

@@ -6,7 +6,7 @@ namespace QuadeRex;
 // A time of day: the number of ticks since midnight.
 //
 
-public readonly struct TimeOfDay : IEquatable<TimeOfDay>, IComparable<TimeOfDay>
+public readonly struct TimeOfDay : IEquatable<TimeOfDay>
 {
    public long Ticks { get; }
 
@@ -49,8 +49,6 @@ public readonly struct TimeOfDay : IEquatable<TimeOfDay>, IComparable<TimeOfDay>
    public override bool Equals( object obj ) => obj is TimeOfDay other && Equals( other );
 
    public override int GetHashCode( ) => Ticks.GetHashCode( );
-
-   public int CompareTo( TimeOfDay other ) => Ticks.CompareTo( other.Ticks );
 
    public override string ToString( ) => AsTimeSpan.ToString( );
 

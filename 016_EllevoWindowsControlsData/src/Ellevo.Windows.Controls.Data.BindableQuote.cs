@@ -25,7 +25,6 @@ using System.Xml.Serialization;
 using IdentityModel.OidcClient;
 using Microsoft.CSharp.RuntimeBinder;
 using Microsoft.IdentityModel.Tokens;
-using Microsoft.Toolkit.Wpf.UI.Controls;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using Ellevo;
@@ -38,8 +37,6 @@ using Ellevo.Data.TorriRix;
 using Ellevo.Theming;
 using Ellevo.Windows.Controls;
 using Ellevo.Windows.Controls.Data.Properties;
-using Ellevo.Windows.Controls.Internal;
-using Ellevo.Windows.Controls.Trading;
 using Newtonsoft.Json;
 
 namespace Ellevo.Windows.Controls.Data

@@ -38,8 +38,6 @@ using Ellevo.Data.TorriRix;
 using Ellevo.Theming;
 using Ellevo.Windows.Controls;
 using Ellevo.Windows.Controls.Data.Properties;
-using Ellevo.Windows.Controls.Internal;
-using Ellevo.Windows.Controls.Trading;
 
 namespace Ellevo.Windows.Controls.Data
 {

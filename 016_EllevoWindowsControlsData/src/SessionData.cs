@@ -18,7 +18,7 @@ public sealed class SessionData {
     private const string __environmentNameTag = "EnvironmentName";
 
     public static string UserFilePath { get; } =
-        MvEnvironment.GetUserFilePath("Credentials.xml", createFolder: true);
+        MvEnvironment.GetUserFilePath("Credentials.xml", tryCreateFoldersOnPath: true);
 
     private static readonly AuthenticationData __authenticationData = new(UserFilePath);
 

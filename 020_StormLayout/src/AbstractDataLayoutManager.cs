@@ -2,14 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using QuadeRex;
-using Storm.Functional;
-using Storm.Layout.Formulas;
-using Storm.Layout.Formulas.Extensions;
-using Storm.Layout.SymbolProvider;
 using Ellevo.Data;
 using QuadeRex;
-using EnumerableHelpers = Thunder.Functional.EnumerableHelpers;
-using StringUtilities = Thunder.Functional.StringUtilities;
+using StringUtilities = QuadeRex.Text.StringUtilities;
 
 namespace Storm.Layout
 {
@@ -28,13 +23,13 @@ namespace Storm.Layout
 		private readonly FormulaFilling _filling;
 		private readonly IEnumerable<WithValue> _parameters;
 	    private readonly FormatMaker _formatMaker;
-		private static readonly Dictionary<HistoryRequestPeriod, int> _numberOfLiveCells = new Dictionary<HistoryRequestPeriod, int>
+		private static readonly Dictionary<AggregationType, int> _numberOfLiveCells = new Dictionary<AggregationType, int>
 		{
-			{ HistoryRequestPeriod.Daily, 15 },
-			{ HistoryRequestPeriod.Weekly, 8 },
-			{ HistoryRequestPeriod.Monthly, 2 },
-			{ HistoryRequestPeriod.Quarterly, 2 },
-			{ HistoryRequestPeriod.Yearly, 2 }
+			{ AggregationType.Daily, 15 },
+			{ AggregationType.Weekly, 8 },
+			{ AggregationType.Monthly, 2 },
+			{ AggregationType.Quarterly, 2 },
+			{ AggregationType.Yearly, 2 }
 		};
 
 		protected abstract List<Field> GetFields(SymbolData symbol);
@@ -291,9 +286,9 @@ namespace Storm.Layout
 					       var rangeStart = new CellReference(column[index],     _mapper.Type(ReferenceType.Column));
 					       var rangeEnd =   new CellReference(column[index + interval - 1], _mapper.Type(ReferenceType.Column));
 					       return new Cell(new ExcelAggregationFormula(
-						       aggregationMaker: ExcelAggregationMaker.Average, 
-						       from: rangeStart, 
-						       to: rangeEnd));
+						       ExcelAggregationMaker.Average, 
+						       rangeStart, 
+						       rangeEnd));
 				       });
 
 				var firstRange = Enumerable.Range(0, interval - 1).Select(index => Cell.From(string.Empty));

@@ -134,7 +134,7 @@ namespace Storm.Layout
 				header.Add(symbol.CurveDate.DateValue);
 				header.Add(new StringValue(symbol.Leaf.Description.Escape()));
 
-				Parameters mi = new Parameters(symbol.AsSymbolData());
+				Parameters mi = new Parameters(symbol.AsSymbolData(QueryContexts.Curve));
 				var quote = mi.Quotes();
 
 				GenericFormula cph = new GenericFormula("GvCurveDate");
@@ -202,7 +202,7 @@ namespace Storm.Layout
 			foreach (ISelectedForwardCurveSymbol symbol in _symbols)
 			{
 				colPos++;
-				Parameters mi = new Parameters(symbol.AsSymbolData());
+				Parameters mi = new Parameters(symbol.AsSymbolData(QueryContexts.Curve));
 				var quote = mi.Quotes();
 
 				var col = new Column(_expirationDates.Count);

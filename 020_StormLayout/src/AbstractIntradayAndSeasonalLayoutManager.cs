@@ -4,7 +4,7 @@ using System.Globalization;
 using System.Linq;
 using Ellevo.Data;
 using QuadeRex;
-using StringUtilities = Thunder.Functional.StringUtilities;
+using StringUtilities = QuadeRex.Text.StringUtilities;
 
 namespace Storm.Layout
 {
@@ -48,7 +48,7 @@ namespace Storm.Layout
 			}
 
 			_fieldRows = new List<Row>(_selectedSymbols.Count);
-			var seasonalPeriod = _dateOptions.SelectedPeriod == HistoryRequestPeriod.Seasonal;
+			var seasonalPeriod = _dateOptions.SelectedPeriod == AggregationType.Seasonal;
 			foreach (var sym in _selectedSymbols)
 			{
 				var row = new Row(10);
@@ -58,7 +58,7 @@ namespace Storm.Layout
 
 			_formats = new FormatMaker(_preferences);
 
-			_seasonalDateMaker = _dateOptions.SelectedPeriod == HistoryRequestPeriod.Intraday ? null : SeasonalDateMaker.For(_dateOptions);
+			_seasonalDateMaker = _dateOptions.SelectedPeriod == AggregationType.Intraday ? null : SeasonalDateMaker.For(_dateOptions);
 			_numberOfDates = _seasonalDateMaker != null ? _seasonalDateMaker.GetDates().Count() : GetIntradayNumberOfPeriods();
 			_allRanges = new List<IRange>();
 			_dataRanges = new List<IRange>();
@@ -176,7 +176,7 @@ namespace Storm.Layout
 
 		private bool IsUTC()
 		{
-			return _dateOptions.SelectedPeriod == HistoryRequestPeriod.Intraday
+			return _dateOptions.SelectedPeriod == AggregationType.Intraday
 				&& !_dateOptions.UseLocalTime
 				&& _preferences.TimeZoneDisplay == TimeZoneDisplay.UTC;
 		}
@@ -215,7 +215,7 @@ namespace Storm.Layout
 
 		private int GetNumberOfFields(SymbolData symbol)
 		{
-			if (_historyOptions.DateOptions.SelectedPeriod == HistoryRequestPeriod.Seasonal)
+			if (_historyOptions.DateOptions.SelectedPeriod == AggregationType.Seasonal)
 			{
 				return _historyOptions.DateOptions.SeasonalYears.Count() * (_movingAverageIntervals.Count + 1);
 			}
@@ -336,7 +336,7 @@ namespace Storm.Layout
 
 			IEnumerable<WithValue> parametersHistory = parameters.History(_dateOptions);
 			var symbolSelectedFields = _selectedSymbols[index].SelectedFields;
-			var isSeasonal = _dateOptions.SelectedPeriod == HistoryRequestPeriod.Seasonal;
+			var isSeasonal = _dateOptions.SelectedPeriod == AggregationType.Seasonal;
 			int fieldStep = isSeasonal ? (1 + _movingAverageIntervals.Count) : 1;
 			var numberOfFieldsInSymbol = isSeasonal ? _dateOptions.SeasonalYears.Length : symbolSelectedFields.Count;
 			for (int fieldIndex = 0; fieldIndex < numberOfFieldsInSymbol; fieldIndex++)
@@ -489,7 +489,7 @@ namespace Storm.Layout
 
 		private void InsertDates()
 		{
-		    if (_dateOptions.SelectedPeriod == HistoryRequestPeriod.Intraday)
+		    if (_dateOptions.SelectedPeriod == AggregationType.Intraday)
 				FillIntradayDates();
 			else
 				FillDateRange();
@@ -570,7 +570,7 @@ namespace Storm.Layout
 				                     ? "GvPublisher"
 				                     : "GvLocal";
 
-			if (_dateOptions.SelectedSpecType == DateSpecificationType.Relative)
+			if (_dateOptions.SelectedSpecType == HistoryRequestSpecType.Relative)
 			{
 				WithIndex tempFormula = (_selectedSymbols.Count == 1) ? GetBaseFormulaForSingleSymbol() : GetBaseFormulaForMultipleSymbols();
 
@@ -583,7 +583,7 @@ namespace Storm.Layout
 						formula.Add(StringValue.From(_selectedSymbols.First().Symbol));
 					}
 					formula.Add(currentPoint);
-					var displayPoint = _dateOptions.SkipCurrentBar ? RoundForYesterday(formula).WithIndex(stepsBackInTime - _numberOfDates - 1) : formula;
+					var displayPoint = _dateOptions.SkipCurrentBar ? RoundForYesterday(formula).WithIndex(stepsBackInTime - _numberOfDates - 1) : (WithValue)formula;
 
 					var utcPoint = _dateOptions.SkipCurrentBar ? CutOffUTC(formula, currentPoint).WithIndex(stepsBackInTime - _numberOfDates - 1) : currentPoint;
 					_datesUTC.Add(new Cell(utcPoint));

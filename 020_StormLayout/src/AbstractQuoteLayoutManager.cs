@@ -158,7 +158,7 @@ namespace Storm.Layout
                     formula.Add(new CellReference(_symbols[j], _mapper.Type(ReferenceType.Row)));
                     formula.Add(new CellReference(_fields[i], _mapper.Type(ReferenceType.Column)));
                     
-                    var par = new Parameters(_selectedSymbols[j].AsSymbolData());
+                    var par = new Parameters(_selectedSymbols[j].AsSymbolData(QueryContexts.Quote));
                     foreach (var p in RemoveIfOldVersion(par.Quotes(), _selectedFields[i]))
                         formula.Add(p);
 

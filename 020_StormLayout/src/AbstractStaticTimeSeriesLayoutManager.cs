@@ -98,7 +98,7 @@ namespace Storm.Layout {
             IRange description = GetDescriptions();
             IRange fields = GetFields();
 
-            if (_preferences.ColumnDisplay != ColumnDisplayStyle.Intraday || 
+            if (_preferences.ColumnDisplay != ColumnDisplay.Intraday || 
                     _preferences.ShowSymbolNameInHeader ||
                     _preferences.ShowDescriptionsInHeader) {
                 Point position = cell.Offset(0, 1);
@@ -106,14 +106,14 @@ namespace Storm.Layout {
                 yield return description;
             }
 
-            if (_preferences.ColumnDisplay != ColumnDisplayStyle.Intraday) {
+            if (_preferences.ColumnDisplay != ColumnDisplay.Intraday) {
                 fields.Position = cell.Offset(1, 0);
                 yield return fields;
             }
         }
 
         private Point GetDataPosition(Point cell) {
-            if (_preferences.ColumnDisplay != ColumnDisplayStyle.Intraday) {
+            if (_preferences.ColumnDisplay != ColumnDisplay.Intraday) {
                 cell = cell.Offset(1, 0);
                 if (_preferences.ShowEmptyLineBelowHeader) {
                     cell = cell.Offset(1, 0);
@@ -141,7 +141,7 @@ namespace Storm.Layout {
             if (_preferences.UnitCurrencyAlwaysVisible) {
                 metadata.DefaultConversions();
             }
-            field = _preferences.ColumnDisplay == ColumnDisplayStyle.Intraday && _preferences.ShowDescriptionsInHeader ? field : null;
+            field = _preferences.ColumnDisplay == ColumnDisplay.Intraday && _preferences.ShowDescriptionsInHeader ? field : null;
 
             var parameters = new Parameters(_symbols[index], _preferences, null);
             if (_preferences.ShowSymbolNameInHeader && !_preferences.ShowDescriptionsInHeader) {

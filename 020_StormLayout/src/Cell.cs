@@ -28,7 +28,7 @@ namespace Storm.Layout
 
         #region Static Members
 
-        public bool IsValue { get; private set; }
+        public bool IsValue { get; internal set; }
         public bool IsEmpty { get; private set; }
         public bool IsFormula { get; private set; }
 

@@ -25,7 +25,7 @@ namespace Storm.Layout
 
 				var pos = _type == ReferenceType.Relative ? new Point(parentRange.Position.X, _cell.Position.X) : parentRange.Position.Offset(_cell.Position);
 				var type = parentRange.IsTransposed ? _type.Transpose() : _type;
-				return pos.AddressOf(type);
+				return LayoutUtils.AddressOf(pos, type);
 			}
 		}
 		#endregion

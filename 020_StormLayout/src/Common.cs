@@ -127,6 +127,8 @@ namespace Storm.Layout
             _name = name;
         }
 
+        private readonly String _name;
+
         public CellReference Symbol { get; set; }
 
         public int? Compression { get; set; }

@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using Ellevo.Data;
 
 namespace Storm.Layout
 {
@@ -28,10 +29,10 @@ namespace Storm.Layout
 
 		public static String DateFormat(IDateOptions dateOptions)
 		{
-			if (dateOptions.SelectedPeriod == HistoryRequestPeriod.Seasonal)
+			if (dateOptions.SelectedPeriod == AggregationType.Seasonal)
 				return "@";
 
-			if (dateOptions.SelectedPeriod == HistoryRequestPeriod.Intraday)
+			if (dateOptions.SelectedPeriod == AggregationType.Intraday)
 			{
 				var dateFormat = CultureInfo.CurrentCulture.DateTimeFormat;
 				var date = dateFormat.ShortDatePattern;

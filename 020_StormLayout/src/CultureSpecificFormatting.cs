@@ -2,7 +2,6 @@ using Ellevo.Data;
 using QuadeRex.Reflection;
 using System.Globalization;
 using System.Text.RegularExpressions;
-using QuadeRex.Culture;
 
 namespace Storm.Layout;
 

@@ -187,5 +187,10 @@ namespace Storm.Layout
 		{
 			get { return Address; }
 		}
+
+		public static string FormatDate(DateTime date)
+		{
+			return date.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture);
+		}
 	}
 }

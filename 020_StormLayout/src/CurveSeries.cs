@@ -241,7 +241,7 @@ namespace Storm.Layout
 
             dates = arranger.Arrange(dates, i, 0);
 
-            if (Settings.StaticBehavior != default(StaticBehavior) && Settings.MarkStatic)
+            if (Settings.StaticBehavior != default(StaticDataBehavior) && Settings.MarkStatic)
             {
                 dates.Format.FontColor = Colors.StaticForeground;
             }
@@ -349,7 +349,7 @@ namespace Storm.Layout
 
                 ISelectedCurveSeriesSymbol symbol = symbolData.Symbol;
 
-                IEnumerable<WithValue> curveParams = new Parameters(symbol.AsSymbolData(QueryContexts.Curve)).Quotes(false);
+                IEnumerable<WithValue> curveParams = new Parameters(symbol.AsSymbolData(QueryContexts.Curve)).Quotes();
 
                 string escapedSymbol = symbol.Leaf.Symbol.Escape();
                 var cellSymbol = StringValue.From(escapedSymbol);
@@ -472,7 +472,7 @@ namespace Storm.Layout
 
                         header.Add(new Cell(headerFormula));
 
-                        if (Settings.StaticBehavior == default(StaticBehavior))
+                        if (Settings.StaticBehavior == default(StaticDataBehavior))
                         {
                             GenericFormula dt = new GenericFormula("GvCurveSeriesLastUpdateTime");
                             dt.Add(cellSymbol);
@@ -559,7 +559,7 @@ namespace Storm.Layout
         private IRange MakeDatesColumn()
         {
             var values = ExpirationDates.Dates;
-            IRange range = new Column(ExpirationDates.Count);
+            var range = new Column(ExpirationDates.Count);
 
             IEnumerable<WithValue> dates = EmptyEnumerable<WithValue>.Instance;
             if (ExpirationDates.IsIntraday)

@@ -1,6 +1,5 @@
 using QuadeRex;
 using Ellevo.Data;
-using Mv.IPC.Client;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;

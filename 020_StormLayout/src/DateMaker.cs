@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using QuadeRex;
+using Ellevo.Data;
 
 namespace Storm.Layout
 {
@@ -25,7 +26,7 @@ namespace Storm.Layout
 			var endDate = _dateOptions.Normalize(_dateOptions.EndDate.GetValueOrDefault(DateTime.Today));
 			var result = HistoryDateMaker.GetDateStream(startDate, endDate, _dateOptions.SelectedPeriod);
 
-			if( _dateOptions.SelectedPeriod == HistoryRequestPeriod.Daily )
+			if( _dateOptions.SelectedPeriod == AggregationType.Daily )
 			{
 				// When weekends are included, calendar days win, so weekends are dropped only when
 				// the effective mode is LastTradeableDay.

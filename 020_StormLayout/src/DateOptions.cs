@@ -62,7 +62,7 @@ namespace Storm.Layout
 			Holidays = other.Holidays;
 		}
 
-		public HistoryRequestPeriod SelectedPeriod { get; set; }
+		public AggregationType SelectedPeriod { get; set; }
 		public HistoryRequestSpecType SelectedSpecType { get; set; }
 		public DailyLastMode DailyLastMode { get; set; }
 		public DateTime? StartDate { get; set; }
@@ -73,7 +73,7 @@ namespace Storm.Layout
 		[Saveable(SaveType.Shallow, false)] public bool SkipCurrentBar { get; set; }
 		[Saveable(SaveType.Shallow, null)] public int? WeeklyStartDay { get; set; }
 		[Saveable(SaveType.Shallow, null)] public int? IntradayCompression { get; set; }
-		[Saveable(SaveType.Shallow, SeasonalRange.Daily)] public SeasonalRange SelectedSeasonalRange { get; set; }
+		[Saveable(SaveType.Shallow, SeasonalType.Daily)] public SeasonalType SelectedSeasonalRange { get; set; }
 		[Saveable(SaveType.Shallow, null)] public int[] SeasonalYears { get; set; }
 		[Saveable(SaveType.Shallow, null)] public AnnualDate? SeasonalStart { get; set; }
 		[Saveable(SaveType.Shallow, null)] public AnnualDate? SeasonalEnd { get; set; }

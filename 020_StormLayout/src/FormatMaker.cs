@@ -1,6 +1,7 @@
 using System;
 using Ellevo.Data;
 using QuadeRex;
+using QuadeRex.Reflection;
 
 namespace Storm.Layout
 {
@@ -63,7 +64,7 @@ namespace Storm.Layout
             get
             {
                 var format = RangeFormat.GetDefault();
-                if ((_preferences.StaticData != StaticPreference.None) && _preferences.MarkStaticData)
+                if ((_preferences.StaticData != StaticDataBehavior.None) && _preferences.MarkStaticData)
                 {
                     format.FontColor = Colors.StaticForeground;
                 }
@@ -74,7 +75,7 @@ namespace Storm.Layout
         public RangeFormat GetDates(string numberFormat)
         {
             var default_ = RangeFormat.GetDefault();
-            if ((_preferences.StaticData != StaticPreference.None) && _preferences.MarkStaticData)
+            if ((_preferences.StaticData != StaticDataBehavior.None) && _preferences.MarkStaticData)
             {
                 default_.FontColor = Colors.StaticForeground;
             }
@@ -89,7 +90,7 @@ namespace Storm.Layout
             {
                 var format = RangeFormat.GetDefault();
                 format.NumberFormat = ((Enum)_preferences.Precision).ToDisplayName(null);
-                if ((_preferences.StaticData != StaticPreference.None) && _preferences.MarkStaticData)
+                if ((_preferences.StaticData != StaticDataBehavior.None) && _preferences.MarkStaticData)
                 {
                     format.FontColor = Colors.StaticForeground;
                 }

@@ -9,6 +9,7 @@ namespace Storm.Layout
         string SelectedField { get; }
         ForwardCurveValueType? SelectedValueType { get; }
         ICurveDate CurveDate { get; }
+        ICurveDate CurveDateTo { get; }
     }
 
     public interface ISelectedSymbolWithDate : ISelectedSymbol

@@ -10,6 +10,7 @@ using System.Linq;
 using Ellevo.Data;
 using QuadeRex;
 using static System.Linq.Enumerable;
+using QuadeRex.Text;
 
 namespace Storm.Layout
 {
@@ -79,7 +80,7 @@ namespace Storm.Layout
         /// <summary>
         /// Period argument, rendered from its ToString text in lower case.
         /// </summary>
-        private readonly SeasonalRange _period;
+        private readonly SeasonalType _period;
 
         /// <summary>
         /// Combines date to calculation available by GVC.
@@ -89,7 +90,7 @@ namespace Storm.Layout
         /// <param name="field">Field to be filled with calculated values.</param>
         /// <param name="period">Period to be filledtered.</param>
         public GvCombineDate(
-            Column dates, int current, LazyValue field, SeasonalRange period,
+            Column dates, int current, LazyValue field, SeasonalType period,
             ReferenceType type)
         {
             // Both references take the same ReferenceType, so the pair is written in one reference

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using QuadeRex;
+using Ellevo.Data;
 
 namespace Storm.Layout
 {
@@ -11,7 +12,7 @@ namespace Storm.Layout
 		{
 			bool isPeriodsRange = dateOptions.SelectedSpecType == HistoryRequestSpecType.Periods;
 			bool isDailyTraded = dateOptions.IsDailyTradedDays();
-			bool isUsingPrefetch = dateOptions.SelectedPeriod != HistoryRequestPeriod.Daily
+			bool isUsingPrefetch = dateOptions.SelectedPeriod != AggregationType.Daily
                                 || dateOptions.DailyLastMode == DailyLastMode.TradedDays 
                                 || dateOptions.DailyLastMode == DailyLastMode.CommonPricing;
 
@@ -43,7 +44,7 @@ namespace Storm.Layout
 			return new FixedDateMaker(dateGenerator.Reverse());
 		}
 
-		internal static IEnumerable<DateTime> GetDateStream(DateTime startDate, DateTime endDate, HistoryRequestPeriod period)
+		internal static IEnumerable<DateTime> GetDateStream(DateTime startDate, DateTime endDate, AggregationType period)
 		{
 			if (startDate > endDate)
 				LayoutUtils.Swap(ref startDate, ref endDate);
@@ -54,19 +55,19 @@ namespace Storm.Layout
 				yield return date.Date;
 				switch (period)
 				{
-					case HistoryRequestPeriod.Daily:
+					case AggregationType.Daily:
 						date = date.AddDays(1);
 						break;
-					case HistoryRequestPeriod.Weekly:
+					case AggregationType.Weekly:
 						date = date.AddDays(7);
 						break;
-					case HistoryRequestPeriod.Monthly:
+					case AggregationType.Monthly:
 						date = date.AddMonths(1);
 						break;
-					case HistoryRequestPeriod.Quarterly:
+					case AggregationType.Quarterly:
 						date = date.AddMonths(3);
 						break;
-					case HistoryRequestPeriod.Yearly:
+					case AggregationType.Yearly:
 						date = date.AddYears(1);
 						break;
 					default:

@@ -1,4 +1,5 @@
 using QuadeRex;
+using QuadeRex.Reflection;
 
 namespace Storm.Layout
 {
@@ -29,6 +30,32 @@ namespace Storm.Layout
 
         [DisplayNameEx("Show #N/A")]
         NotAvailable,
+
+        InsertBlankRows,
+        CompressTimeline,
+        DontUse,
+        IncludingMissingData,
+        SkipAllCell,
+        UsingCustomValue,
+
+        Default = LeaveBlanks,
+        NoFilling = LeaveBlanks,
+        Blank = LeaveBlanks,
+        AsBlanks = LeaveBlanks,
+        UseBlanks = LeaveBlanks,
+        Gaps = LeaveBlanks,
+        FillForward = UsePrevious,
+        PrevValue = UsePrevious,
+        LastValue = UsePrevious,
+        ValueFromThePreviousCell = UsePrevious,
+        RowAbove = UsePrevious,
+        FillBackward = UseNext,
+        NextValue = UseNext,
+        ValueFromTheNextCell = UseNext,
+        RowBelow = UseNext,
+        Interpolation = Interpolate,
+        ReturnNA = NotAvailable,
+        NaN = NotAvailable
     };
 
     public enum ColumnDisplay
@@ -40,7 +67,26 @@ namespace Storm.Layout
         Plain,
 
         [DisplayNameEx("Bold headers")]
-        Bold
+        Bold,
+
+        Default,
+        Headings,
+        Fields,
+        FieldNames,
+        FieldLabel,
+        FieldsAndTimeStamps,
+        Date,
+        ExpirationDate,
+        Ticker,
+        Bid,
+        Horizontal,
+        Intraday,
+
+        None = NotDisplayed,
+        Hide = NotDisplayed,
+        Never = NotDisplayed,
+        DontShowColumns = NotDisplayed,
+        ColumnHeadersBold = Bold
     };
 
     public enum DateDisplayMode
@@ -68,7 +114,26 @@ namespace Storm.Layout
         SymbolsInRows,
 
         [DisplayNameEx("Symbols in columns")]
-        SymbolsInColumns
+        SymbolsInColumns,
+
+        Historic,
+        Instruments,
+        None,
+        Vertical,
+        VerticalBackward,
+        Horizontal,
+        HorizontalForward,
+        Down,
+
+        SymbolsInRow = SymbolsInRows,
+        InRows = SymbolsInRows,
+        Rows = SymbolsInRows,
+        Row = SymbolsInRows,
+        RowWise = SymbolsInRows,
+        SymbolsInColumn = SymbolsInColumns,
+        InColumns = SymbolsInColumns,
+        Columns = SymbolsInColumns,
+        Column = SymbolsInColumns
     };
 
     public enum StaticDataBehavior

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Ellevo.Data;
 using QuadeRex;
+using QuadeRex.Reflection;
 
 namespace Storm.Layout
 {
@@ -68,37 +69,37 @@ namespace Storm.Layout
 
     public interface IPreferences : MutualPreferences, IEquatable<IPreferences>
     {
-        TimeSeriesOrder Order { get; }
+        TimeSeriesOrder Order { get; set; }
 
-        BlanksStrategy BlanksStrategy { get; }
+        BlanksStrategy BlanksStrategy { get; set; }
 
-        bool IncludeAverage { get; }
+        bool IncludeAverage { get; set; }
 
-        bool IncludeStandardDeviation { get; }
+        bool IncludeStandardDeviation { get; set; }
 
-        bool IncludeMinimum { get; }
+        bool IncludeMinimum { get; set; }
 
-        bool IncludeMaximum { get; }
+        bool IncludeMaximum { get; set; }
 
-        bool UnitCurrencyAlwaysVisible { get; }
+        bool UnitCurrencyAlwaysVisible { get; set; }
 
-        bool ShowDates { get; }
+        bool ShowDates { get; set; }
 
-        bool ShowSymbolNameInHeader { get; }
+        bool ShowSymbolNameInHeader { get; set; }
 
-        bool ShowDescriptionsInHeader { get; }
+        bool ShowDescriptionsInHeader { get; set; }
 
-        StaticDataBehavior StaticData { get; }
+        StaticDataBehavior StaticData { get; set; }
 
-        bool MarkStaticData { get; }
+        bool MarkStaticData { get; set; }
 
-        bool SkipWeekendsWhenAggregating { get; }
+        bool SkipWeekendsWhenAggregating { get; set; }
 
         HighLowAggregationMethod HighLowAggregationMethod { get; }
 
         CloseAggregationMethod CloseAggregationMethod { get; }
 
-        bool SettleForClose { get; }
+        bool SettleForClose { get; set; }
     }
 
     public interface MutualPreferences
@@ -123,7 +124,9 @@ namespace Storm.Layout
         [DisplayNameEx("-")] Substraction,
         [DisplayNameEx("+")] Addition,
         [DisplayNameEx("/")] Division,
-        [DisplayNameEx("*")] Multiplication
+        [DisplayNameEx("*")] Multiplication,
+
+        Subtract = Substraction
     }
 
 }

@@ -1,4 +1,5 @@
 using QuadeRex;
+using QuadeRex.Reflection;
 using Ellevo.Data;
 using QuadeRex;
 using System;
@@ -25,7 +26,25 @@ namespace Storm.Layout
     {
         Periods,
         DataRange,
-        DynamicDataRange
+        DynamicDataRange,
+
+        Count,
+        Dates,
+        Last,
+        LastNBars,
+        ExtendedRange,
+        IntradayDateRange,
+        SpecifyDates,
+        SpecifyReferences,
+        StartAndEnd,
+        EXPLICIT,
+
+        Relative = Periods,
+        Period = Periods,
+        NumOfPeriods = Periods,
+        NumberOfPeriods = Periods,
+        DateRange = DataRange,
+        Dynamic = DynamicDataRange
     }
 
     public enum DailyLastMode
@@ -37,7 +56,24 @@ namespace Storm.Layout
         [DisplayNameEx("traded days")]
         TradedDays,
         [DisplayNameEx("common pricing days")]
-        CommonPricing
+        CommonPricing,
+
+        LastTradeableDay,
+        Executable,
+        ClosingPrice,
+        Current,
+        Previous,
+        DailyOnly,
+        LastDay,
+        LastOHLC,
+        IncludeAll,
+        IncludeData,
+        ShowingAll,
+        ShowingOnlyLast,
+
+        ExcludingWeekends = Weekdays,
+        IncludingWeekends = CalendarDays,
+        TradingDays = TradedDays
     }
 
     public enum SeasonalRange
@@ -56,7 +92,7 @@ namespace Storm.Layout
 
     public interface IDateOptions : IEquatable<IDateOptions>
     {
-        HistoryRequestPeriod SelectedPeriod { get; }
+        AggregationType SelectedPeriod { get; }
         HistoryRequestSpecType SelectedSpecType { get; }
         DailyLastMode DailyLastMode { get; }
 
@@ -77,7 +113,7 @@ namespace Storm.Layout
         bool SkipCurrentBar { get; }
         bool? DailyRangeIncludeWeekends { get; }
 
-        SeasonalRange SelectedSeasonalRange { get; }
+        SeasonalType SelectedSeasonalRange { get; }
         int[] SeasonalYears { get; }
         AnnualDate? SeasonalStart { get; }
         AnnualDate? SeasonalEnd { get; }

@@ -3,6 +3,7 @@ using System.Linq;
 using QuadeRex;
 using Ellevo.Data;
 using QuadeRex;
+using QuadeRex.Reflection;
 
 namespace Storm.Layout
 {

@@ -12,6 +12,7 @@ using System.Globalization;
 using System.Linq;
 using Ellevo.Data;
 using QuadeRex;
+using QuadeRex.Text;
 
 namespace Storm.Layout
 {
@@ -37,7 +38,7 @@ namespace Storm.Layout
         /// </summary>
         protected IntradayLayoutManagerBase(IHistoryOptions historyOptions) : base(historyOptions)
         {
-            if (_dateOptions.SelectedPeriod != HistoryRequestPeriod.Intraday)
+            if (_dateOptions.SelectedPeriod != AggregationType.Intraday)
             {
                 throw new ArgumentException(string.Format("Invalid aggregation specified in {0}: expected {1}, received {2}", "DateOptions", "Intraday", _dateOptions.SelectedPeriod), "historyOptions");
             }
@@ -317,7 +318,7 @@ namespace Storm.Layout
             // conversion takes only the date.
             string method = _preferences.TimeZoneDisplay == TimeZoneDisplay.Publisher ? "GvPublisher" : "GvLocal";
 
-            if (_dateOptions.SelectedSpecType == SpecifiedDateType.Relative)
+            if (_dateOptions.SelectedSpecType == HistoryRequestSpecType.Relative)
             {
                 var dateRef = _selectedSymbols.Count == 1 ? GetBaseFormulaForSingleSymbol() : GetBaseFormulaForMultipleSymbols();
 

@@ -1,7 +1,6 @@
 using System;
 using QuadeRex;
 using System.Collections.Generic;
-using Point = Ellevo.Point;
 using Ellevo.Data;
 using QuadeRex;
 
@@ -57,7 +56,19 @@ namespace Storm.Layout {
     {
         Shallow,
         Deep,
-        Skip
+        Skip,
+
+        Normal = Shallow,
+        Simple = Shallow,
+        Property = Shallow,
+        SP = Shallow,
+        Datagrid = Shallow,
+        PreferredMerge = Shallow,
+        Complex = Deep,
+        Settings = Deep,
+        Preferences = Deep,
+        PreferredReplace = Deep,
+        Ignore = Skip
     }
 
     public interface ISelectedSymbol
@@ -70,7 +81,7 @@ namespace Storm.Layout {
         LeadLagOptions LeadLag { get; }
         RolloverOptions Rollover { get; }
         BasicIsoOption EndIsoOption { get; }
-        SymbolData AsSymbolData();
+        SymbolData AsSymbolData(in QueryContext queryContext);
         double? SelectedOptionVolatility { get; set; }
         SymbolPrecision SelectedPrecision { get; set; }
     }

@@ -1,5 +1,6 @@
 using System;
 using QuadeRex;
+using QuadeRex.Reflection;
 
 namespace Storm.Layout {
     public class MathFormula : WithValue {

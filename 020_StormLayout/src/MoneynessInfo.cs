@@ -1,6 +1,5 @@
 using QuadeRex;
 using Ellevo.Data;
-using Thunder.DataSource.Extensions;
 
 namespace Storm.Layout
 {

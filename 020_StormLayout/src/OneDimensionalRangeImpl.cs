@@ -5,7 +5,7 @@ using QuadeRex;
 
 namespace Storm.Layout
 {
-    public class OneDimensionalRangeImpl : TransformableRange, OneDimensionalRange
+    public class OneDimensionalRangeImpl : TransformableRange, OneDimensionalRange, IEnumerable<Cell>
     {
         private readonly Direction _direction;
         private readonly List<Cell> _cells;

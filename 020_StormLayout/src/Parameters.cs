@@ -24,7 +24,7 @@ namespace Storm.Layout
 
         public IEnumerable<WithValue> History(IDateOptions dateOptions)
         {
-            return dateOptions.SelectedPeriod == HistoryRequestPeriod.Intraday ?
+            return dateOptions.SelectedPeriod == AggregationType.Intraday ?
                 IntradayParameters(dateOptions) :
                 HistoryParameters(dateOptions);
         }
@@ -70,7 +70,7 @@ namespace Storm.Layout
             yield return GetBlanksStrategy(dateOptions.IsDailyTradedDays(), dateOptions.DailyLastMode == DailyLastMode.Weekdays);
             yield return GetRollover();
 
-            if (dateOptions.SelectedPeriod == HistoryRequestPeriod.Weekly)
+            if (dateOptions.SelectedPeriod == AggregationType.Weekly)
             {
                 yield return GetWeeklyStartDay();
             }
@@ -79,9 +79,9 @@ namespace Storm.Layout
                 yield return null;
             }
                 
-            yield return (dateOptions.SelectedPeriod != HistoryRequestPeriod.Daily) ? GetSkipWeekendsWhenAggregating() : null;
+            yield return (dateOptions.SelectedPeriod != AggregationType.Daily) ? GetSkipWeekendsWhenAggregating() : null;
 
-            bool isEnableAggregation = dateOptions.SelectedPeriod != HistoryRequestPeriod.Daily;
+            bool isEnableAggregation = dateOptions.SelectedPeriod != AggregationType.Daily;
 
             yield return isEnableAggregation ? GetAggregationMethods() : null;
 
@@ -185,7 +185,7 @@ namespace Storm.Layout
                     case BlanksStrategy.NotAvailable: value = "na"; break;
                 }
 
-                if (_preferences.StaticData)
+                if (_preferences.StaticData != StaticDataBehavior.None)
                 {
                     if (value == null) value = string.Empty;
                     value += "#";

@@ -14,7 +14,7 @@ namespace Storm.Layout
     {
         public static DateTime Normalize(this IDateOptions dateOptions, DateTime date)
         {
-            var period = HistoryRequestPeriodConverter.Convert(dateOptions.SelectedPeriod);
+            var period = dateOptions.SelectedPeriod;
             // A null WeeklyStartDay becomes 0, which DayOfWeek reads as Sunday.
             var weeklyStartDay = (DayOfWeek)dateOptions.WeeklyStartDay.GetValueOrDefault();
 
@@ -54,10 +54,10 @@ namespace Storm.Layout
         }
         public static bool IsAggregatedPeriod(this IDateOptions dateOptions)
         {
-            return dateOptions.SelectedPeriod == HistoryRequestPeriod.Weekly ||
-                   dateOptions.SelectedPeriod == HistoryRequestPeriod.Monthly ||
-                   dateOptions.SelectedPeriod == HistoryRequestPeriod.Quarterly ||
-                   dateOptions.SelectedPeriod == HistoryRequestPeriod.Yearly;
+            return dateOptions.SelectedPeriod == AggregationType.Weekly ||
+                   dateOptions.SelectedPeriod == AggregationType.Monthly ||
+                   dateOptions.SelectedPeriod == AggregationType.Quarterly ||
+                   dateOptions.SelectedPeriod == AggregationType.Yearly;
         }
         public static bool UsesTradedPeriods(this IDateOptions dateOptions)
         {
@@ -69,7 +69,7 @@ namespace Storm.Layout
         }
         public static bool IsDailyTradedDays(this IDateOptions dateOptions)
         {
-            return dateOptions.SelectedPeriod == HistoryRequestPeriod.Daily &&
+            return dateOptions.SelectedPeriod == AggregationType.Daily &&
                    (dateOptions.DailyLastMode == DailyLastMode.TradedDays || dateOptions.DailyLastMode == DailyLastMode.CommonPricing);
         }
     }

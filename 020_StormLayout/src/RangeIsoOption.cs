@@ -30,8 +30,8 @@ namespace Storm.Layout
                     return;
                 }
                 _from = value;
-                NotifyPropertyChanged.FirePropertyChanged(this, PropertyChanged, "From");
-                NotifyPropertyChanged.FirePropertyChanged(this, PropertyChanged, "To");
+                NotifyPropertyChangedHelpers.FirePropertyChanged(this, PropertyChanged, "From");
+                NotifyPropertyChangedHelpers.FirePropertyChanged(this, PropertyChanged, "To");
             }
         }
 
@@ -46,8 +46,8 @@ namespace Storm.Layout
                     return;
                 }
                 _to = value;
-                NotifyPropertyChanged.FirePropertyChanged(this, PropertyChanged, "From");
-                NotifyPropertyChanged.FirePropertyChanged(this, PropertyChanged, "To");
+                NotifyPropertyChangedHelpers.FirePropertyChanged(this, PropertyChanged, "From");
+                NotifyPropertyChangedHelpers.FirePropertyChanged(this, PropertyChanged, "To");
             }
         }
 

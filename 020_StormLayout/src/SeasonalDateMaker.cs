@@ -1,16 +1,17 @@
 namespace Storm.Layout {
     using System;
+    using Ellevo.Data;
 
     public static class SeasonalDateMaker {
         public static IHistoryDateMaker For(IDateOptions dateOptions) 
         {
             switch (dateOptions.SelectedSeasonalRange) 
             {
-                case SeasonalRange.Daily:
+                case SeasonalType.Daily:
                     return new DailySeasonalData(dateOptions);
-                case SeasonalRange.Weekly:
+                case SeasonalType.Weekly:
                     return new WeeklySeasonalData(dateOptions);
-                case SeasonalRange.Monthly:
+                case SeasonalType.Monthly:
                     return new MonthlySeasonalData(dateOptions);
                 default:
                     throw new Exception("Invalid seasonal range.");

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Ellevo.Data;
-using Thunder.DataSource.Bloomberg;
-using Thunder.DataSource.Bloomberg.Parameters;
 using QuadeRex;
 
 namespace Storm.Layout
@@ -39,7 +37,7 @@ namespace Storm.Layout
 			return GetFieldCellsSeasonal();
 		}
 
-		protected override int GetNumberOfSymbolColumns(Thunder.DataSource.SymbolData symbol)
+		protected override int GetNumberOfSymbolColumns(SymbolData symbol)
 		{
 			return _historyOptions.DateOptions.SeasonalYears.Count()
 			       * (_movingAverageIntervals.Count + 1);

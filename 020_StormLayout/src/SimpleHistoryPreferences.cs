@@ -1,7 +1,6 @@
 using System;
 using System.Reflection;
 using Ellevo.Data;
-using Thunder.DataSource.Bloomberg;
 namespace Storm.Layout
 {
 

@@ -22,6 +22,14 @@ namespace Storm.Layout
 		{
 			return s == null ? null : new StringValue(s);
 		}
+		public static StringValue Empty { get; } = new StringValue(string.Empty);
+
+		public static StringValue NoValue { get; } = new StringValue(null);
+
+		public StringValue Append(string s)
+		{
+			return new StringValue(_value + s);
+		}
 		#endregion
 	}
 }

@@ -26,6 +26,8 @@ namespace Microsoft.Office.Interop.Excel
         private readonly List<(DateTime When, string Macro)> _timers = new List<(DateTime, string)>();
         private readonly Dictionary<string, RtdConnection> _rtd = new Dictionary<string, RtdConnection>(StringComparer.OrdinalIgnoreCase);
         private readonly Stack<RangeClass> _thisCell = new Stack<RangeClass>();
+        private readonly Stack<List<(RtdConnection, int)>> _topicsUsed = new Stack<List<(RtdConnection, int)>>();
+        private readonly Dictionary<(WorksheetClass, int, int), List<(RtdConnection, int)>> _cellTopics = new Dictionary<(WorksheetClass, int, int), List<(RtdConnection, int)>>();
         private readonly WindowClass _window;
         private readonly CommandBarsClass _commandBars = new CommandBarsClass();
         private readonly WorksheetFunctionClass _functions;
@@ -232,7 +234,10 @@ namespace Microsoft.Office.Interop.Excel
                     : p.ParameterType.IsValueType ? Activator.CreateInstance(p.ParameterType) : null;
             }
             if (cell != null)
+            {
                 _thisCell.Push(cell);
+                _topicsUsed.Push(new List<(RtdConnection, int)>());
+            }
             try
             {
                 var result = method.Invoke(target, call);
@@ -248,7 +253,10 @@ namespace Microsoft.Office.Interop.Excel
             finally
             {
                 if (cell != null)
+                {
                     _thisCell.Pop();
+                    ReleaseTopics(cell.Sheet, cell.Row, cell.Column, _topicsUsed.Pop());
+                }
             }
         }
 
@@ -295,8 +303,26 @@ namespace Microsoft.Office.Interop.Excel
                 if (!connection.Cells.TryGetValue(id, out var users))
                     connection.Cells[id] = users = new HashSet<(WorksheetClass, int, int)>();
                 users.Add((cell.Sheet, cell.Row, cell.Column));
+                _topicsUsed.Peek().Add((connection, id));
             }
             return connection.Values[id];
+        }
+
+        /// <summary>A cell now uses only these topics: a topic that no cell uses any more is disconnected (DisconnectData).</summary>
+        internal void ReleaseTopics(WorksheetClass sheet, int row, int column, List<(RtdConnection Connection, int Id)> used)
+        {
+            var key = (sheet, row, column);
+            if (_cellTopics.TryGetValue(key, out var before))
+                foreach (var (connection, id) in before.Except(used))
+                {
+                    if (!connection.Cells.TryGetValue(id, out var users) || !users.Remove(key) || users.Count > 0)
+                        continue;
+                    connection.Cells.Remove(id);
+                    connection.Values.Remove(id);
+                    connection.Topics.Remove(connection.Topics.First(t => t.Value == id).Key);
+                    connection.Server.DisconnectData(id);
+                }
+            if (used.Count > 0) _cellTopics[key] = used; else _cellTopics.Remove(key);
         }
 
         public void EnumConnectionPoints(out IEnumConnectionPoints ppEnum) => throw new NotSupportedException();
@@ -323,7 +349,7 @@ namespace Microsoft.Office.Interop.Excel
             public void EnumConnections(out IEnumConnections ppEnum) => throw new NotSupportedException();
         }
 
-        private sealed class RtdConnection : IRTDUpdateEvent
+        internal sealed class RtdConnection : IRTDUpdateEvent
         {
             public readonly IRtdServer Server;
             public readonly Dictionary<string, int> Topics = new Dictionary<string, int>();

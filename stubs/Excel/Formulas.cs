@@ -24,9 +24,19 @@ namespace Microsoft.Office.Interop.Excel
             return true;
         }
 
+        // The cells each formula refers to, kept since every change asks it of every formula.
+        private static readonly Dictionary<(string, WorksheetClass), List<RangeClass>> References = new Dictionary<(string, WorksheetClass), List<RangeClass>>();
+
         public static bool RefersTo(string formula, WorksheetClass formulaSheet, WorksheetClass changedSheet, CellBlock changed)
-            => TryParse(formula, formulaSheet, out _, out var args)
-               && args.OfType<RangeClass>().Any(r => r.Sheet == changedSheet && r.Rects.Any(x => x.Intersects(changed)));
+        {
+            if (!References.TryGetValue((formula, formulaSheet), out var ranges))
+            {
+                if (!TryParse(formula, formulaSheet, out _, out var args))
+                    return false;
+                References[(formula, formulaSheet)] = ranges = args.OfType<RangeClass>().ToList();
+            }
+            return ranges.Any(r => r.Sheet == changedSheet && r.Rects.Any(x => x.Intersects(changed)));
+        }
 
         private static bool TryParse(string formula, WorksheetClass sheet, out string name, out List<object> args)
         {

@@ -179,7 +179,7 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic Value { get => Get(c => c.Value); set => Set((object)value, Enter); }
         public dynamic Value2 { get => Get(c => c.Value is DateTime d ? d.ToOADate() : c.Value); set => Set((object)value, Enter); }
         public dynamic Formula { get => Get(c => c.Formula ?? Convert.ToString(c.Value is DateTime d ? d.ToOADate() : c.Value, System.Globalization.CultureInfo.InvariantCulture) ?? ""); set => Set((object)value, Enter); }
-        public dynamic Text => CellRefs.Text((Get(c => c) as CellData)?.Value, (Get(c => c) as CellData)?.NumberFormat);
+        public dynamic Text => Get(c => c) is CellData cell ? CellRefs.Text(cell.Value, cell.NumberFormat) : null;
         public dynamic NumberFormat { get => Same(c => c.NumberFormat); set => Set((object)value, (c, v) => c.NumberFormat = Convert.ToString(v), false); }
         public dynamic NumberFormatLocal { get => NumberFormat; set => NumberFormat = value; }
         public dynamic HorizontalAlignment { get => Same(c => c.HorizontalAlignment ?? XlHAlign.xlHAlignGeneral); set => Set((object)value, (c, v) => c.HorizontalAlignment = v, false); }

@@ -75,6 +75,7 @@ namespace Microsoft.Office.Interop.Excel
             {
                 if (Indexed<string>.IsMissing(Filename)) Save(); else SaveAs(Filename);
             }
+            SheetList.ForEach(sheet => sheet.ReleaseTopics());
             App.Books.Remove(this);
         }
 

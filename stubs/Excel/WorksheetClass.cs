@@ -109,6 +109,7 @@ namespace Microsoft.Office.Interop.Excel
 
         public void Delete()
         {
+            ReleaseTopics();
             Book.SheetList.Remove(this);
             if (Book.Active == this)
                 Book.Active = Book.SheetList.FirstOrDefault();
@@ -134,12 +135,21 @@ namespace Microsoft.Office.Interop.Excel
                         sheet.Calculate(cell.Key.Row, cell.Key.Column, true);
         }
 
+        internal void ReleaseTopics()
+        {
+            foreach (var cell in Data.Keys.ToList())
+                App.ReleaseTopics(this, cell.Row, cell.Column, new List<(ApplicationClass.RtdConnection, int)>());
+        }
+
         /// <summary>Evaluates one cell's formula where it calls an add-in function; other formulas stay as text.</summary>
         internal void Calculate(int row, int column, bool cascade)
         {
             var cell = Cell(row, column, false);
             if (cell?.Formula == null || !AddInFormulas.TryEvaluate(cell.Formula, At(new CellBlock(row, column, row, column)), out var value))
+            {
+                App.ReleaseTopics(this, row, column, new List<(ApplicationClass.RtdConnection, int)>());
                 return;
+            }
             cell.Value = value;
             if (cascade && App.Depth < 32)
             {

@@ -21,6 +21,8 @@ namespace Storm.Tests.EllevoWindowsControls
             Assert.Equal(new[] { "Ask" }, source);
             Assert.Equal(new[] { "Bid", "Last", "Open" }, selected);
             Assert.Equal(new[] { "Bid", "Last", "Open" }, Values(model.SelectedItems));
+            // the panes' columns bind to the value's properties through the entry
+            Assert.Equal(3, ((dynamic)model.SelectedItems.Cast<TwoPaneItemSelectorItem>().First()).Length);
 
             // the owner may put a removed value back itself: it is not added twice
             source.Add("Bid");

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text;
 using QuadeRex;
 using QuadeRex.Collections;
-using QuadeRex.Functional.Lexer;
+using static QuadeRex.Functional.Lexer;
 using QuadeRex.Text;
 
 namespace Ellevo.Data.Curve

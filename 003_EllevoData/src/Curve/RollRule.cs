@@ -1,7 +1,7 @@
 namespace Ellevo.Data.Curve
 {
-  public interface RollRule
+  public abstract class RollRule
   {
-    T Accept<T>(Ellevo.Data.Curve.RollRuleVisitor<T> visitor);
+    public abstract T Accept<T>(Ellevo.Data.Curve.RollRuleVisitor<T> visitor);
   }
 }

@@ -33,7 +33,7 @@ namespace Ellevo.Data.Curve
             Extrapolation = builder.Extrapolation;
         }
 
-        public static Term MakeSymbol(int position, string name, bool isActive, double? priceOverride)
+        public static Term MakeSymbol(int position, string name, bool isActive, double? priceOverride = null)
         {
             return new Symbol(name, position, isActive, priceOverride);
         }

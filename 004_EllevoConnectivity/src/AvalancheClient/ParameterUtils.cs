@@ -17,7 +17,7 @@ namespace Ellevo.Connectivity.AvalancheClient
         // <param name="predicate">Predicate expression or null.</param> 
         // <typeparam name="T">DTO type for the predicate expression.</typeparam>
         // <returns>Collection of Avalanche query string parameters</returns>
-        public static IEnumerable<QueryParameter> ParametersFromExpression<T>(Expression<Func<T, bool>> predicate, RequestFormat format)
+        public static IEnumerable<QueryParameter> ParametersFromExpression<T>(this Expression<Func<T, bool>> predicate, RequestFormat format)
         {
             IEnumerable<QueryParameter> parameters = Enumerable.Empty<QueryParameter>();
 

@@ -149,6 +149,30 @@ namespace QuadeRex.Collections
             return count;
         }
 
+        /// <summary>
+        /// The items' texts, joined by the delimiter.
+        /// </summary>
+        public static string AsDelimitedString<T>(this IEnumerable<T> items, string delimiter) => string.Join(delimiter, items);
+
+        /// <summary>
+        /// Runs the action on each item.
+        /// </summary>
+        public static void Iter<T>(this IEnumerable<T> items, Action<T> action)
+        {
+            foreach (var item in items)
+                action(item);
+        }
+
+        /// <summary>
+        /// Runs the action on each item and its index.
+        /// </summary>
+        public static void Iteri<T>(this IEnumerable<T> items, Action<T, int> action)
+        {
+            int index = 0;
+            foreach (var item in items)
+                action(item, index++);
+        }
+
         public static SingleEnumerable<T> AsEnumerable<T>(this T item) => new SingleEnumerable<T>(item);
 
         /// <summary>

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace QuadeRex.Collections
@@ -17,6 +18,29 @@ namespace QuadeRex.Collections
             {
                 int middle = low + (high - low) / 2;
                 int order = comparer.Compare(list[middle], item);
+                if (order == 0)
+                    return middle;
+
+                if (order < 0)
+                    low = middle + 1;
+                else
+                    high = middle - 1;
+            }
+
+            return ~low;
+        }
+
+        /// <summary>
+        /// Searches a range of the list, sorted by the key, for the key.
+        /// </summary>
+        public static int BinarySearch<T, TKey>(this IList<T> list, int index, int count, TKey key, Func<T, TKey> keySelector, IComparer<TKey> comparer)
+        {
+            int low = index;
+            int high = index + count - 1;
+            while (low <= high)
+            {
+                int middle = low + (high - low) / 2;
+                int order = comparer.Compare(keySelector(list[middle]), key);
                 if (order == 0)
                     return middle;
 

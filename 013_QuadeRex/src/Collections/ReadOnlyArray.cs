@@ -33,7 +33,7 @@ namespace QuadeRex.Collections
 
         public bool IsEmpty => _array.Length == 0;
 
-        public ReadOnlyArray<T>? AsNullable => _array == null ? null : this;
+        public ReadOnlyArray<T>? AsNullable => _array == null ? (ReadOnlyArray<T>?)null : this;
 
         public int Length => _array.Length;
 
@@ -65,6 +65,8 @@ namespace QuadeRex.Collections
 
         bool ICollection<T>.Remove(T item) => throw new NotSupportedException();
 
+        public IEnumerable<T> AsEnumerable() => this;
+
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)(_array ?? EmptyArray<T>.Instance)).GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -88,6 +90,6 @@ namespace QuadeRex.Collections
         /// <summary>
         /// Wraps the array without copying it: the caller must not change it afterwards.
         /// </summary>
-        public static explicit operator ReadOnlyArray<T>(T[] array) => new ReadOnlyArray<T>(array);
+        public static implicit operator ReadOnlyArray<T>(T[] array) => new ReadOnlyArray<T>(array);
     }
 }

@@ -6,7 +6,5 @@ namespace QuadeRex.Parsing
     {
         public override bool Equals(IExpr other) =>
             other is Constant<T> rhs && EqualityComparer<T>.Default.Equals(Value, rhs.Value);
-
-        public override string ToString() => Value?.ToString();
     }
 }

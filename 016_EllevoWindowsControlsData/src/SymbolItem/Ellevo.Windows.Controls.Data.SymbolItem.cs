@@ -40,8 +40,6 @@ using Ellevo.Data.TorriRix;
 using Ellevo.Theming;
 using Ellevo.Windows.Controls;
 using Ellevo.Windows.Controls.Data.Properties;
-using Ellevo.Windows.Controls.Internal;
-using Ellevo.Windows.Controls.Trading;
 using Newtonsoft.Json;
 
 namespace Ellevo.Windows.Controls.Data.SymbolItem

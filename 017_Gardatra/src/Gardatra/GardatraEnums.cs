@@ -93,26 +93,26 @@ namespace Gardatra
 		public const uint MESH_TEXCOORDS_0 = ( 1 << 7 );
 	}
 
-	// the pickups' types, as cPickupObject.getType() returns them
+	// the pickups' types, as cPickupObject.getType() returns them: 1 sugar, 2 to 5 the keys, 6 on stickers (as cGame.9 counts them)
 	static class eHolePickupType
 	{
-		public const int HOLE_SUGAR = 0;
-		public const int HOLE_KEY_BASE = 1;
+		public const int HOLE_SUGAR = 1;
+		public const int HOLE_KEY_BASE = 2;
 		public const int HOLE_KEY_LEFT = HOLE_KEY_BASE;
 		public const int HOLE_KEY_RIGHT = HOLE_KEY_BASE + 1;
 		public const int HOLE_KEY_UP = HOLE_KEY_BASE + 2;
 		public const int HOLE_KEY_DOWN = HOLE_KEY_BASE + 3;
 		public const int HOLE_KEY_END = HOLE_KEY_DOWN;
 		public const int HOLE_STICKER_BASE = HOLE_KEY_END + 1;
-		public const int HOLE_STICKER_END = HOLE_STICKER_BASE + 5;
+		public const int HOLE_STICKER_END = int.MaxValue;
 	}
 
-	// a respawning object's state, as cRespawnObject.getState() returns it
+	// a checkpoint's state, as cRespawnObject.setState() shows it: 0 ready, 1 used (animates), 2 just touched (bursts)
 	static class eRespawnActivity
 	{
 		public const int ACTIVE = 0;
-		public const int SENTINEL = 1;
-		public const int INACTIVE = 2;
+		public const int INACTIVE = 1;
+		public const int SENTINEL = 2;
 	}
 
 	// drawNumber's alignment flags

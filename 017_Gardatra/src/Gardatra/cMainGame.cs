@@ -61,8 +61,13 @@ namespace Gardatra
             Exit();
         }
 
+        // while a level loads, the screen is cleared once, so the last screen doesn't stay frozen
         public void loadCallback(int currentFile, int filesToLoad)
         {
+            if (bDrawnLoading)
+                return;
+            GraphicsDevice.Clear(Color.Black);
+            GraphicsDevice.Present();
             bDrawnLoading = true;
         }
 

@@ -51,11 +51,29 @@ namespace Gardatra
 
 		public bool isAlive() { return life < 1.0f || bEndless; }
 
+		// back to a still, white, unscaled particle, for the pool to hand out again
 		public void reset()
 		{
-			cParticle2D fresh = new cParticle2D();
-			foreach ( System.Reflection.FieldInfo f in typeof( cParticle2D ).GetFields() )
-				f.SetValue( this, f.GetValue( fresh ) );
+			flags = 0;
+			renderFlags = 0;
+			renderMode = 0;
+			life = 0.0f;
+			lifeDelta = 0.0f;
+			bEndless = false;
+			bWind = false;
+			preDelay = 0;
+			depth = 0;
+			velocity = gravity = new cVec2f( 0, 0 );
+			velocityDragInv = sizeVelDragInv = 1.0f;
+			rotation = rotationSpeed = 0.0f;
+			hsize = startSize = endSize = sizeVel = 0.0f;
+			scaleFizz = alphaFizz = 0.0f;
+			color = startColor = endColor = Color.White;
+			colorEndFrames = colorEndFramesDelta = colorEndLifeStart = 0.0f;
+			sinMove = sinMoveDrag = sinSpeed = sinProgress = 0.0f;
+			sinGravityMove = sinGravityMoveDrag = sinGravitySpeed = sinGravityProgress = 0.0f;
+			sinGravityDelay = 0;
+			sinScaleSpeed = sinScaleProgress = 0.0f;
 		}
 
 		public void setSprite( cSprite s ) { pSprite = s; }

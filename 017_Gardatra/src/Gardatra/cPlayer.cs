@@ -8,8 +8,8 @@ namespace Gardatra
 		public enum eControllerHoleType
 		{
 			HOLE_MOVE = ePlayerHoleType.PLAYER_HOLE_MOVE_ZONE,
-			HOLE_BOOST = ePlayerHoleType.PLAYER_HOLE_UP_DYNAMIC,
-			HOLE_TILT = ePlayerHoleType.PLAYER_HOLE_CONTROL_ZONE,
+			HOLE_BOOST = ePlayerHoleType.PLAYER_HOLE_CONTROL_ZONE,
+			HOLE_TILT = ePlayerHoleType.PLAYER_HOLE_FOLLOW_ZONE,
 		}
 	}
 }

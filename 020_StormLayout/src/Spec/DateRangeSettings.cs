@@ -1,8 +1,6 @@
 using System;
 using System.Text.Json.Serialization;
-using QuadeRex.Extensions;
 using Ellevo.Data;
-using Mv.Extensions;
 
 namespace Storm.Layout.Spec
 {

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using QuadeRex.Collections;
 using Ellevo.Data;
-using Mv.Extensions;
-using Storm.Layout.Extensions;
 
 namespace Storm.Layout.Spec
 {

@@ -45,6 +45,12 @@ namespace Storm.Layout.Spec {
 		/// <summary>Gets or sets a value indicating whether to skip weekends when aggregating data.</summary>
 		public bool SkipWeekendsWhenAggregating { get; set; }
 
+		/// <summary>Specifies how high and low values are aggregated.</summary>
+		[JsonConverter(typeof(JsonStringEnumConverter<HighLowAggregationMethod>))]
+		public HighLowAggregationMethod HighLowAggregationMethod { get; set; }
+		/// <summary>Specifies how close values are aggregated.</summary>
+		[JsonConverter(typeof(JsonStringEnumConverter<CloseAggregationMethod>))]
+		public CloseAggregationMethod CloseAggregationMethod { get; set; }
 		/// <summary>Gets or sets a value indicating whether settle time is changed to closing time.</summary>
 		public bool SettleForClose { get; set; }
 

@@ -110,7 +110,7 @@ namespace Ellevo.Connectivity {
 		}
 
 		private static string GetFileName()
-			=> MvEnvironment.GetUserFilePath(SettingsFileName, forceRootOn410: true);
+			=> MvEnvironment.GetUserFilePath(SettingsFileName, true);
 
 		/// <summary>
 		/// Gets the default User Agent, as defined by URLMon

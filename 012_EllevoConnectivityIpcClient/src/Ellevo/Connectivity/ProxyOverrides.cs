@@ -50,7 +50,7 @@ namespace Ellevo.Connectivity {
 		public Uri Uri =>
 			Address.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || Address.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ? new Uri(Address) : new Uri("http://" + Address);
 
-		private static string FileName => MvEnvironment.GetUserFilePath(OverridesFileName, forceRootOn410: true);
+		private static string FileName => MvEnvironment.GetUserFilePath(OverridesFileName, true);
 
 		public static void Save(ProxyOverrides proxy) {
 			try {

@@ -1,0 +1,8 @@
+using System;
+
+namespace Ellevo.Data
+{
+    public interface DisposableLiveMap<K, V> : LiveMap<K, V>, IDisposable
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Ellevo.Data
+{
+    /// <summary>
+    /// Column of a history view.
+    /// </summary>
+    public interface HistoryViewColumnSpec : TabularViewColumnSpec
+    {
+    }
+}

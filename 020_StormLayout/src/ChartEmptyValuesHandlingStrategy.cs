@@ -1,0 +1,15 @@
+namespace Storm.Layout
+{
+    /// <summary>
+    /// How a chart shows empty cells.
+    /// </summary>
+    public enum ChartEmptyValuesHandlingStrategy
+    {
+        Empty,
+        PlotAsZeros,
+        InterpolateValues,
+
+        Zero = PlotAsZeros,
+        Interpolate = InterpolateValues
+    }
+}

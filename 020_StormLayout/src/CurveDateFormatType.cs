@@ -1,0 +1,11 @@
+namespace Storm.Layout
+{
+    public enum CurveDateFormatType
+    {
+        Short,
+        Long,
+        YearMonth,
+        MonthDay,
+        Custom
+    }
+}

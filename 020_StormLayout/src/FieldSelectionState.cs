@@ -1,0 +1,8 @@
+namespace Storm.Layout
+{
+    public enum FieldSelectionState
+    {
+        Ok,
+        Error
+    }
+}

@@ -1,0 +1,11 @@
+namespace Storm.Layout
+{
+    public enum GetResponseStatus
+    {
+        Ok,
+        Fail,
+
+        Success = Ok,
+        Error = Fail
+    }
+}

@@ -1,0 +1,12 @@
+namespace Storm.Layout
+{
+    /// <summary>
+    /// The outcome of a data request.
+    /// </summary>
+    public interface IGetResponse
+    {
+        GetResponseStatus Status { get; }
+
+        string StatusDescription { get; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Storm.Layout
+{
+    public interface ILayoutManagersConfig
+    {
+        bool ShouldTimeStampRefresh { get; }
+
+        bool UseLegacyDescriptionFormula { get; }
+    }
+}
