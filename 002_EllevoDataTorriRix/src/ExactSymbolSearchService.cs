@@ -109,7 +109,7 @@ namespace Ellevo.Data.TorriRix
 				_onReleased = onReleased;
 			}
 
-			public override SynchronizedResult<MarketSymbol> GetPerContextView(SyncContextKey syncContext)
+			public SynchronizedResult<MarketSymbol> GetPerContextView(SyncContextKey syncContext)
 			{
 				lock (_syncRoot)
 				{

@@ -53,6 +53,15 @@ namespace Ellevo.Data
 		/// <summary>
 		/// Seasonal bars.
 		/// </summary>
-		Seasonal = 9
+		Seasonal = 9,
+
+		// Continuation chart aggregations (ContinuationChartEntity.IsSupported).
+		Price = 10,
+
+		Volume = 11,
+
+		OpenInterest = 12,
+
+		Bar = 13
 	}
 }

@@ -51,6 +51,8 @@ public partial class CurveVersion : IEquatable<CurveVersion>
 
     private static bool TextMatch(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 
+    private bool EqualsSafe(CurveVersion other) => Label.Equals(other.Label) && TextMatch(Field!, other.Field!) && ModifiedDate == other.ModifiedDate;
+
 #endregion
 
     #region Private constants

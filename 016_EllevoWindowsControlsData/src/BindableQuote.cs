@@ -1,7 +1,5 @@
 using QuadeRex;
-using QuadeRex.Exceptions;
 using QuadeRex.Reflection;
-using QuadeRex.Extensions;
 using QuadeRex.Collections;
 using Ellevo.Data;
 using Ellevo.Data.TorriRix;
@@ -17,7 +15,7 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Data;
-using Ellevo.Data.QuoteViewDerivations;
+using static Ellevo.Data.QuoteViewDerivations;
 using QuadeRex.Text;
 using QuadeRex.Diagnostics;
 

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows.Threading;
-using Ellevo.Windows.Controls.Data.Documents;
 using QuadeRex;
 using QuadeRex.Collections;
 

@@ -123,11 +123,13 @@ namespace Ellevo.Windows.Controls.Data
 		Unauthorized
 	}
 
+#if NAME_PROMPT_MODE_COPY // NamePromptMode builds from NamePromptDialog.cs
 	public enum NamePromptMode
 	{
 		SymbolNameChooser,
 		SimpleNameChooser
 	}
+#endif
 
 	public enum QuoteChainPosition
 	{

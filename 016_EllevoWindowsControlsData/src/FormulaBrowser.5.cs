@@ -12,8 +12,6 @@ namespace Ellevo.Windows.Controls.Data
     using Ellevo.Data;
     using Ellevo.Data.TorriRix;
     using Ellevo.Presentation;
-    using Ellevo.Windows.Controls.Text;
-    using Ellevo.Windows.Controls.TreeView;
 
     public partial class FormulaBrowser : System.Windows.Controls.Control
     {
@@ -293,6 +291,7 @@ namespace Ellevo.Windows.Controls.Data
             return newFolderId;
         }
 
+#if FORMULA_BROWSER_5_COPIES // HandleCopyFolder and TryCopyFormula build from FormulaBrowser.6.cs
         private async Task<string> TryCopyFormula(
             UserDefinedSymbolsFacet connection, 
             UserDefinedFormulaSymbolTreeLeaf formula, 
@@ -315,6 +314,7 @@ namespace Ellevo.Windows.Controls.Data
             var result = await HandleCreateFormula(connection, formulaCopy, parentId);
             return result;
         }
+#endif
 
         private async Task<string> TryMoveFormula(
             UserDefinedSymbolsFacet connection,
@@ -408,6 +408,7 @@ namespace Ellevo.Windows.Controls.Data
             return null;
         }
 
+#if FORMULA_BROWSER_5_COPIES // HandleCopyFolder and TryCopyFormula build from FormulaBrowser.6.cs
         private async Task<Suid?> HandleCopyFolder(
             UserDefinedSymbolsFacet connection,
             UserDefinedFormulaSymbolTreeBranch branch,
@@ -436,6 +437,7 @@ namespace Ellevo.Windows.Controls.Data
 
             return folder;
         }
+#endif
 
         private async Task<Suid?> TryCopyFolder(
             UserDefinedSymbolsFacet connection,

@@ -9,7 +9,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using QuadeRex.Extensions;
 using System.Runtime.CompilerServices;
 using Ellevo.Data;
 using QuadeRex.Collections;
@@ -17,7 +16,6 @@ using QuadeRex.Functional;
 using Ellevo.Data.TorriRix;
 using Ellevo.Presentation;
 using Ellevo.Theming;
-using Ellevo.Windows.Core;
 using Ellevo.Windows.Controls;
 using System.Windows.Media.Animation;
 

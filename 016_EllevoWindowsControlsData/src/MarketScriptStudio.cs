@@ -21,7 +21,9 @@ using RoutedEventArgs = System.Windows.RoutedEventArgs;
 
 namespace Ellevo.Windows.Controls.Data
 {
+#if SHOW_REVISION_HISTORY_HANDLER_COPY // the delegate builds from Ellevo.Windows.Controls.Data.ErrorResolution.cs
     public delegate void ShowRevisionHistoryRequestedHandler(object sender, ShowRevisionHistoryRequestedEventArgs args);
+#endif
 
     public class MarketScriptStudio : WindowEx
     {

@@ -82,13 +82,13 @@ namespace Ellevo.Windows.Controls.Data
     }
     [Serializable]
     [DisplayNameEx("Symbols", "List of symbol entities")]
-    public class SymbolEntityCollection : ContentSpec, Core.Collections.IReadOnlyListEx<Ellevo.Data.SymbolEntity>
+    public class SymbolEntityCollection : ContentSpec, QuadeRex.Collections.IReadOnlyListEx<Ellevo.Data.SymbolEntity>
     {
         private readonly IList<Ellevo.Data.SymbolEntity> _entities;
         private readonly Ellevo.Data.Aggregation _aggregation;        
         public SymbolEntityCollection(params Ellevo.Data.SymbolEntity[] entities)
         {
-            _entities = Core.Collections.CollectionExtensions.ToArray<Ellevo.Data.SymbolEntity>(entities);
+            _entities = QuadeRex.Collections.CollectionExtensions.ToArray<Ellevo.Data.SymbolEntity>(entities);
         }
         public SymbolEntityCollection(IEnumerable<Ellevo.Data.SymbolEntity> entities, Ellevo.Data.Aggregation aggregation = null)
         {

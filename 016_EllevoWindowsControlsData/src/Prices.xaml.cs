@@ -13,19 +13,19 @@ namespace Ellevo.Windows.Controls.Data
     {
         public const PriceFormatType Default = PriceFormatType.Default;
 
-        public static System.Collections.ObjectModel.ReadOnlyCollection<Core.Reflection.NamedValue<PriceFormatType>> Values { get; } =
-            new System.Collections.ObjectModel.ReadOnlyCollection<Core.Reflection.NamedValue<PriceFormatType>>(
-                                new Core.Reflection.NamedValue<PriceFormatType>[]
+        public static System.Collections.ObjectModel.ReadOnlyCollection<QuadeRex.Reflection.NamedValue<PriceFormatType>> Values { get; } =
+            new System.Collections.ObjectModel.ReadOnlyCollection<QuadeRex.Reflection.NamedValue<PriceFormatType>>(
+                                new QuadeRex.Reflection.NamedValue<PriceFormatType>[]
                                 {
-                                    new Core.Reflection.NamedValue<PriceFormatType>(
+                                    new QuadeRex.Reflection.NamedValue<PriceFormatType>(
                                                                     PriceFormatType.Default,
                                                                     "Default",
                                                                     description: "Use automatic best fit formatting."),
-                                    new Core.Reflection.NamedValue<PriceFormatType>(
+                                    new QuadeRex.Reflection.NamedValue<PriceFormatType>(
                                                                     PriceFormatType.ForceDecimal,
                                                                     "Force decimal",
                                                                     description: "Use decimal formatting for all prices."),
-                                    new Core.Reflection.NamedValue<PriceFormatType>(
+                                    new QuadeRex.Reflection.NamedValue<PriceFormatType>(
                                                                     PriceFormatType.ForceFractions,
                                                                     "Force fractions",
                                                                     description: "Use fractions for fractional prices.")
@@ -163,14 +163,14 @@ namespace Ellevo.Windows.Controls.Data
     public static class PriceSelections
     {
 
-        public static System.Collections.ObjectModel.ReadOnlyCollection<Core.Reflection.NamedValue<Ellevo.Data.AggregatedPriceSelection>> Values { get; }
-                        = new System.Collections.ObjectModel.ReadOnlyCollection<Core.Reflection.NamedValue<Ellevo.Data.AggregatedPriceSelection>>(
-                                                        new Core.Reflection.NamedValue<Ellevo.Data.AggregatedPriceSelection>[]
+        public static System.Collections.ObjectModel.ReadOnlyCollection<QuadeRex.Reflection.NamedValue<Ellevo.Data.AggregatedPriceSelection>> Values { get; }
+                        = new System.Collections.ObjectModel.ReadOnlyCollection<QuadeRex.Reflection.NamedValue<Ellevo.Data.AggregatedPriceSelection>>(
+                                                        new QuadeRex.Reflection.NamedValue<Ellevo.Data.AggregatedPriceSelection>[]
                                                         {
-                                                            new Core.Reflection.NamedValue<Ellevo.Data.AggregatedPriceSelection>(
+                                                            new QuadeRex.Reflection.NamedValue<Ellevo.Data.AggregatedPriceSelection>(
                                                                                                     Ellevo.Data.AggregatedPriceSelection.Average,
                                                                                                     "Average Price"),
-                                                            new Core.Reflection.NamedValue<Ellevo.Data.AggregatedPriceSelection>(
+                                                            new QuadeRex.Reflection.NamedValue<Ellevo.Data.AggregatedPriceSelection>(
                                                                                                     Ellevo.Data.AggregatedPriceSelection.Last,
                                                                                                     "Last Price"),
                                                         });

@@ -10,7 +10,6 @@ using System.Windows.Controls.Primitives;
 
 using QuadeRex;
 using QuadeRex.Collections;
-using QuadeRex.Extensions;
 using Ellevo.Data;
 using Ellevo.Presentation;
 

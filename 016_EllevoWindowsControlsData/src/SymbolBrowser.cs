@@ -269,7 +269,7 @@ namespace Ellevo.Windows.Controls.Data
 				{
 					e.Handled = TryNavigateBackInTreeView(listBox);
 				}
-				else if (TreeDisplayMode == SymbolBrowserTreeDisplayMode.Sliding)
+				else if (TreeDisplayMode == SymbolBrowserTreeDisplayMode.Slider)
 				{
 					e.Handled = GoToParent();
 				}
@@ -397,7 +397,7 @@ namespace Ellevo.Windows.Controls.Data
 				return;
 			}
 
-			if (TreeDisplayMode == SymbolBrowserTreeDisplayMode.Sliding && (_treeView?.IsVisible ?? false))
+			if (TreeDisplayMode == SymbolBrowserTreeDisplayMode.Slider && (_treeView?.IsVisible ?? false))
 			{
 				SelectedItem = TryGetSelectedItem(_treeView.SelectedItem);
 				return;
@@ -421,7 +421,7 @@ namespace Ellevo.Windows.Controls.Data
 				return _searchResults;
 			}
 
-			if (TreeDisplayMode == SymbolBrowserTreeDisplayMode.Sliding && _sliderView?.IsVisible == true)
+			if (TreeDisplayMode == SymbolBrowserTreeDisplayMode.Slider && _sliderView?.IsVisible == true)
 			{
 				return _sliderView;
 			}
@@ -436,7 +436,7 @@ namespace Ellevo.Windows.Controls.Data
 
 		private void TryFocusCurrentViewItem()
 		{
-			if (TreeDisplayMode == SymbolBrowserTreeDisplayMode.Sliding && _sliderView?.IsVisible == true)
+			if (TreeDisplayMode == SymbolBrowserTreeDisplayMode.Slider && _sliderView?.IsVisible == true)
 			{
 				TryFocusListBoxItem(_sliderView);
 			}

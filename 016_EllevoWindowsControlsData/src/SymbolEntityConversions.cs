@@ -1,6 +1,5 @@
 using QuadeRex.Collections;
 using QuadeRex.Diagnostics;
-using QuadeRex.Extensions;
 using QuadeRex.Text;
 using Ellevo.Data;
 using Ellevo.Presentation;

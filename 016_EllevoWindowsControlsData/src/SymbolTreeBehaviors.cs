@@ -108,8 +108,8 @@ namespace Ellevo.Windows.Controls.Data
 						b => !b.ChildLeaves.Any(childLeaf => leaves.Contains(childLeaf.Symbol)));
 
 					return branchesContainsLeaversCount > 0 ?
-						(symbolsCountInLeaves > 0 ? SymbolTreeItemsComposition.Combined : SymbolTreeItemsComposition.Branches) :
-						(symbolsCountInLeaves > 1 ? SymbolTreeItemsComposition.Combined : SymbolTreeItemsComposition.Leaves);
+						(symbolsCountInLeaves > 0 ? SymbolTreeItemsComposition.MultipleSymbolsOrMixed : SymbolTreeItemsComposition.FoldersOnly) :
+						(symbolsCountInLeaves > 1 ? SymbolTreeItemsComposition.MultipleSymbolsOrMixed : SymbolTreeItemsComposition.SingleSymbol);
 				}
 
 				return SymbolTreeItemsComposition.None;

@@ -13,7 +13,6 @@ using QuadeRex.Collections;
 using QuadeRex.Diagnostics;
 using QuadeRex.Functional;
 using Ellevo.Data;
-using Ellevo.Windows.Controls.Dialogs;
 
 namespace Ellevo.Windows.Controls.Data
 {

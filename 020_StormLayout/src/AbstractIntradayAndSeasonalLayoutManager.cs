@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using Ellevo.Data;
 using QuadeRex;
+using QuadeRex.Collections;
 using StringUtilities = QuadeRex.Text.StringUtilities;
 
 namespace Storm.Layout

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Ellevo.Data;
 using QuadeRex;
+using QuadeRex.Collections;
 using QuadeRex.Text;
 
 namespace Storm.Layout

@@ -2,6 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using QuadeRex;
+using QuadeRex.Collections;
 
 namespace Storm.Layout
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using QuadeRex;
+using QuadeRex.Collections;
 using QuadeRex.Text;
 
 namespace Storm.Layout

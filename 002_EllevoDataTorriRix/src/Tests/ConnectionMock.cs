@@ -34,10 +34,13 @@ namespace Ellevo.Data.TorriRix.Tests
 
 		#region Definitions
 
+		/// <summary>Address of the random-text service the mock reads; this machine unless a test sets it.</summary>
+		public static string RandomTextAddress { get; set; } = "http://127.0.0.1/jokes/random";
+
 		string GetRandomChuckNorrisJoke(string defaultValue = "Some random text ...")
 		{
 			string JsonResponse = "";
-			WebRequest request = WebRequest.Create("https://api.chucknorris.io/jokes/random");
+			WebRequest request = WebRequest.Create(RandomTextAddress);
 			request.Timeout = 5000;
 			try
 			{

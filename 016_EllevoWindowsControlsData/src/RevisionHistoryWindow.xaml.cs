@@ -11,7 +11,7 @@ using QuadeRex.Diagnostics;
 using Ellevo.Data;
 using Ellevo.Presentation;
 
-namespace Storm.Ui
+namespace Ellevo.Windows.Controls.Data
 {
     public partial class RevisionHistoryWindow : Window, WithSynchronizationStatus
     {

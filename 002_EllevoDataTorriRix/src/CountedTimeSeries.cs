@@ -1,0 +1,11 @@
+using QuadeRex;
+
+namespace Ellevo.Data.TorriRix
+{
+    /// <summary>
+    /// A time series shared by reference count between the callers of the timed request caches.
+    /// </summary>
+    public interface CountedTimeSeries : TimeSeries, IRefCounted
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Ellevo.Data.TorriRix
+{
+    public interface WithDataHubNodeType
+    {
+        DataHubNodeType? NodeType { get; }
+    }
+}

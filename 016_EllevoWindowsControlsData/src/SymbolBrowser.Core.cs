@@ -1,0 +1,455 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Media;
+using System.Windows.Threading;
+using QuadeRex;
+using QuadeRex.Collections;
+using Ellevo.Data;
+using Ellevo.Presentation;
+
+#nullable enable
+
+namespace Ellevo.Windows.Controls.Data
+{
+	using TreeBranch = Ellevo.Data.SymbolTreeBranch;
+	using TreeFolder = Ellevo.Data.SymbolTreeFolder;
+
+	/// <summary>
+	/// The class core of the symbol browser: its properties, routed events, template parts and state;
+	/// the behaviour is in SymbolBrowser.cs and SymbolBrowser.2-4.cs.
+	/// </summary>
+	[TemplatePart(Name = "PART_TreeViewListBox", Type = typeof(ListBox))]
+	[TemplatePart(Name = "PART_SliderViewListBox", Type = typeof(ListBox))]
+	[TemplatePart(Name = "PART_SearchResultsListBox", Type = typeof(ListBox))]
+	[TemplatePart(Name = "PART_FolderResultsBox", Type = typeof(ListBox))]
+	public partial class SymbolBrowser : Control
+	{
+		#region Dependency properties and routed events
+
+		public static readonly DependencyProperty DataSourceProperty;
+		public static readonly DependencyProperty RootProviderProperty;
+		public static readonly DependencyProperty TreeDisplayModeProperty;
+		public static readonly DependencyProperty AllowSelectionDragProperty;
+		public static readonly DependencyProperty AllowRevisionHistoryProperty;
+		public static readonly DependencyProperty SearchStringProperty;
+		public static readonly DependencyProperty SearchCriteriaProperty;
+		public static readonly DependencyProperty FolderFilterTextProperty;
+		public static readonly DependencyProperty FilterProperty;
+		public static readonly DependencyProperty UseCurrentBranchToLimitSearchProperty;
+		public static readonly DependencyProperty SelectedItemProperty;
+		public static readonly DependencyProperty CurrentBranchProperty;
+		public static readonly DependencyProperty CurrentBranchExpandedProperty;
+		public static readonly DependencyProperty BrandedProductNameProperty;
+		public static readonly DependencyProperty HierarchyProperty;
+		public static readonly DependencyProperty SearchResultsRawProperty;
+
+		public static readonly RoutedEvent AddSymbolRequestedEvent = EventManager.RegisterRoutedEvent(
+			"AddSymbolRequested", RoutingStrategy.Bubble, typeof(AddSymbolRequestedEventHandler), typeof(SymbolBrowser));
+
+		public static readonly RoutedEvent ShowRevisionHistoryRequestedEvent = EventManager.RegisterRoutedEvent(
+			"ShowRevisionHistoryRequested", RoutingStrategy.Bubble, typeof(ShowRevisionHistoryRequestedHandler), typeof(SymbolBrowser));
+
+		public static readonly RoutedEvent CancelFiltersEvent = EventManager.RegisterRoutedEvent(
+			"CancelFilters", RoutingStrategy.Bubble, typeof(CancelFiltersHandler), typeof(SymbolBrowser));
+
+		static SymbolBrowser()
+		{
+			DefaultStyleKeyProperty.OverrideMetadata(typeof(SymbolBrowser), new FrameworkPropertyMetadata(typeof(SymbolBrowser)));
+			default(PropertyHelper<SymbolBrowser>)
+				.Register<MarketConnection>(ref DataSourceProperty, nameof(DataSource), FrameworkPropertyMetadataOptions.Inherits, OnDataSourceOrRootProviderChanged)
+				.Register(ref RootProviderProperty, nameof(RootProvider), SymbolBrowserTreeRootProviders.SymbolTreeProvider, FrameworkPropertyMetadataOptions.None, OnDataSourceOrRootProviderChanged)
+				.Register(ref TreeDisplayModeProperty, nameof(TreeDisplayMode), SymbolBrowserTreeDisplayMode.Slider)
+				.Register(ref AllowSelectionDragProperty, nameof(AllowSelectionDrag), true)
+				.Register(ref AllowRevisionHistoryProperty, nameof(AllowRevisionHistory), false)
+				.Register<string>(ref SearchStringProperty, nameof(SearchString))
+				.Register(ref SearchCriteriaProperty, nameof(SearchCriteria), SearchMode.SearchInSymbol)
+				.Register<string>(ref FolderFilterTextProperty, nameof(FolderFilterText), FrameworkPropertyMetadataOptions.None,
+					(d, e) => ((SymbolBrowser)d).OnFolderFilterTextChanged((string)e.OldValue, (string)e.NewValue))
+				.Register<object>(ref FilterProperty, nameof(Filter))
+				.Register(ref UseCurrentBranchToLimitSearchProperty, nameof(UseCurrentBranchToLimitSearch), false)
+				.Register<object>(ref SelectedItemProperty, nameof(SelectedItem))
+				.Register<TreeBranch>(ref CurrentBranchProperty, nameof(CurrentBranch))
+				.Register(ref CurrentBranchExpandedProperty, nameof(CurrentBranchExpanded), false)
+				.Register(ref BrandedProductNameProperty, nameof(BrandedProductName), "TorriRix")
+				.Register<HierarchicalCollection>(ref HierarchyProperty, nameof(Hierarchy))
+				.Register<SymbolSearchResult>(ref SearchResultsRawProperty, nameof(SearchResultsRaw));
+		}
+
+		public SymbolBrowser()
+		{
+			_selectedItems = new SuppressableObservableCollection<object>();
+			OpeningPathStatus = new SynchronizationDummy();
+		}
+
+		/// <summary>The market connection whose symbol tree is browsed.</summary>
+		public MarketConnection? DataSource
+		{
+			get => (MarketConnection?)GetValue(DataSourceProperty);
+			set => SetValue(DataSourceProperty, value);
+		}
+
+		/// <summary>Which tree of the data source is browsed.</summary>
+		public ISymbolBrowserTreeRootProvider? RootProvider
+		{
+			get => (ISymbolBrowserTreeRootProvider?)GetValue(RootProviderProperty);
+			set => SetValue(RootProviderProperty, value);
+		}
+
+		public SymbolBrowserTreeDisplayMode TreeDisplayMode
+		{
+			get => (SymbolBrowserTreeDisplayMode)GetValue(TreeDisplayModeProperty);
+			set => SetValue(TreeDisplayModeProperty, value);
+		}
+
+		public bool AllowSelectionDrag
+		{
+			get => (bool)GetValue(AllowSelectionDragProperty);
+			set => SetValue(AllowSelectionDragProperty, value);
+		}
+
+		public bool AllowRevisionHistory
+		{
+			get => (bool)GetValue(AllowRevisionHistoryProperty);
+			set => SetValue(AllowRevisionHistoryProperty, value);
+		}
+
+		public string? SearchString
+		{
+			get => (string?)GetValue(SearchStringProperty);
+			set => SetValue(SearchStringProperty, value);
+		}
+
+		public SearchMode SearchCriteria
+		{
+			get => (SearchMode)GetValue(SearchCriteriaProperty);
+			set => SetValue(SearchCriteriaProperty, value);
+		}
+
+		public string? FolderFilterText
+		{
+			get => (string?)GetValue(FolderFilterTextProperty);
+			set => SetValue(FolderFilterTextProperty, value);
+		}
+
+		public object? Filter
+		{
+			get => GetValue(FilterProperty);
+			set => SetValue(FilterProperty, value);
+		}
+
+		public bool UseCurrentBranchToLimitSearch
+		{
+			get => (bool)GetValue(UseCurrentBranchToLimitSearchProperty);
+			set => SetValue(UseCurrentBranchToLimitSearchProperty, value);
+		}
+
+		/// <summary>The leaf or branch selected in the view that is shown.</summary>
+		public object? SelectedItem
+		{
+			get => GetValue(SelectedItemProperty);
+			set => SetValue(SelectedItemProperty, value);
+		}
+
+		public TreeBranch? CurrentBranch
+		{
+			get => (TreeBranch?)GetValue(CurrentBranchProperty);
+			private set => SetValue(CurrentBranchProperty, value);
+		}
+
+		public bool CurrentBranchExpanded
+		{
+			get => (bool)GetValue(CurrentBranchExpandedProperty);
+			private set => SetValue(CurrentBranchExpandedProperty, value);
+		}
+
+		public string BrandedProductName
+		{
+			get => (string)GetValue(BrandedProductNameProperty);
+			set => SetValue(BrandedProductNameProperty, value);
+		}
+
+		public event AddSymbolRequestedEventHandler AddSymbolRequested
+		{
+			add => AddHandler(AddSymbolRequestedEvent, value);
+			remove => RemoveHandler(AddSymbolRequestedEvent, value);
+		}
+
+		public event ShowRevisionHistoryRequestedHandler ShowRevisionHistoryRequested
+		{
+			add => AddHandler(ShowRevisionHistoryRequestedEvent, value);
+			remove => RemoveHandler(ShowRevisionHistoryRequestedEvent, value);
+		}
+
+		public event CancelFiltersHandler CancelFilters
+		{
+			add => AddHandler(CancelFiltersEvent, value);
+			remove => RemoveHandler(CancelFiltersEvent, value);
+		}
+
+		/// <summary>The tree as the flat list that PART_TreeViewListBox shows.</summary>
+		public HierarchicalCollection? Hierarchy
+		{
+			get => (HierarchicalCollection?)GetValue(HierarchyProperty);
+			private set => SetValue(HierarchyProperty, value);
+		}
+
+		/// <summary>The search for <see cref="SearchString"/>, whose results PART_SearchResultsListBox shows.</summary>
+		public SymbolSearchResult? SearchResultsRaw
+		{
+			get => (SymbolSearchResult?)GetValue(SearchResultsRawProperty);
+			private set => SetValue(SearchResultsRawProperty, value);
+		}
+
+		/// <summary>Selected items of the view that is shown.</summary>
+		public ReadOnlyObservableCollection<object> SelectedItems => new ReadOnlyObservableCollection<object>(_selectedItems);
+
+		#endregion
+
+		#region State
+
+		/// <summary>Status of opening a path or refreshing a branch, shown by the template.</summary>
+		public WithSynchronizationStatus OpeningPathStatus { get; }
+
+		private SynchronizationStatus OpeningPathStatusValue
+		{
+			get => _openingPathStatusValue;
+			set
+			{
+				_openingPathStatusValue = value;
+				UpdateGlobalStatusValue();
+			}
+		}
+
+		private int RefreshStatusDepth
+		{
+			get => _refreshStatusDepth;
+			set
+			{
+				_refreshStatusDepth = value;
+				_refreshingStatusValue = value > 0 ? SynchronizationStatus.UnStable : SynchronizationStatus.Stable;
+				UpdateGlobalStatusValue();
+			}
+		}
+
+		private TreeBranch? CurrentRoot => RootProvider is { } provider && DataSource is { } dataSource ? provider.GetRootBranch(dataSource) : null;
+
+		private IEnumerable<LeafReference> SelectedTreeViewItems => _treeView?.SelectedItems.OfType<LeafReference>() ?? EmptyEnumerable<LeafReference>.Instance;
+
+		private IEnumerable<SymbolTreeLeaf> SelectedSliderViewItems => _sliderView?.SelectedItems.OfType<SymbolTreeLeaf>() ?? EmptyEnumerable<SymbolTreeLeaf>.Instance;
+
+		private static void OnDataSourceOrRootProviderChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+		{
+			((SymbolBrowser)d).OnEnvironmentChangedInternal(null!);
+		}
+
+		private static readonly object __selectMenuItemTag = new object();
+		private static readonly object __editMenuItemTag = new object();
+		private static readonly object __renameMenuItemTag = new object();
+		private static readonly object __deleteMenuItemTag = new object();
+		private static readonly object __udfExportMenuItemTag = new object();
+		private static readonly object __openInDataHubManagerTag = new object();
+		private static readonly object __revisionHistoryMenuItemTag = new object();
+		private static readonly object __toggleExpandedMenuItemTag = new object();
+		private static readonly object __refreshMenuItemTag = new object();
+		private static readonly object __addFolderMenuItemTag = new object();
+		private static readonly object __editingSegmentSeparatorTag = new object();
+		private static readonly object __deleteSegmentSeparatorTag = new object();
+		private static readonly object __newItemsSegmentSeparatorTag = new object();
+		private static readonly object __openInDataHubManagerSeparatorTag = new object();
+		private static readonly object __revisionHistorySegmentSeparatorTag = new object();
+
+		private static readonly FontFamily? __marlettFontFamily = new FontFamily("Marlett");
+
+		/// <summary>The branch last shown for each tree, so reopening a browser returns to it.</summary>
+		private static readonly Dictionary<ISymbolBrowserTreeRootProvider, LastAccessedBranch> __lastUsedBranches = new Dictionary<ISymbolBrowserTreeRootProvider, LastAccessedBranch>();
+
+		private readonly SuppressableObservableCollection<object> _selectedItems;
+		private readonly List<string> _pinnedFolders = new List<string>();
+
+		private ListBox? _sliderView;
+		private ListBox? _treeView;
+		private ListBox? _folderResultsListBox;
+		private ListBox? _searchResults;
+		private Popup? _settingsPopup;
+		private Popup? _foldersListPopup;
+		private ButtonBase? _newFormulaButton;
+		private ButtonBase? _newFolderButton;
+		private ButtonBase? _homeButton;
+		private ButtonBase? _backButton;
+		private ItemsControl? _pathControl;
+		private RadioToggleButton? _toggleTreeView;
+		private RadioToggleButton? _toggleSliderView;
+		private Button? _collapseAllButton;
+		private Button? _pathOpenerCancellationButton;
+		private Border? _searchBox;
+		private DispatcherTimer? _cancellationTimer;
+		private ModalContextMenu? _leafContextMenu;
+		private ModalContextMenu? _branchContextMenu;
+		private PathOpenerTree? _pathOpenerTree;
+		private bool _allowSelectFirstInSliderView = true;
+		private SynchronizationStatus _openingPathStatusValue = SynchronizationStatus.Stable;
+		private SynchronizationStatus _refreshingStatusValue = SynchronizationStatus.Stable;
+		private int _refreshStatusDepth;
+
+		#endregion
+
+		#region Navigation state
+
+		private TreeBranch? GetTreeRoot() => Hierarchy?.Root;
+
+		/// <summary>Names of the folders from below <paramref name="root"/> down to <paramref name="branch"/>.</summary>
+		private static string GetBranchPath(TreeBranch branch, TreeBranch? root, char separator)
+		{
+			var names = new List<string>();
+			for (var b = branch; b != null && !ReferenceEquals(b, root); b = b.Parent)
+			{
+				names.Add(b.Name);
+			}
+			names.Reverse();
+			return string.Join(separator.ToString(), names);
+		}
+
+		/// <summary>Shows <paramref name="branch"/> and remembers it as the last branch of this tree.</summary>
+		private void SetCurrentBranch(TreeBranch? branch, bool expanded)
+		{
+			CurrentBranch = branch;
+			CurrentBranchExpanded = expanded;
+			if (branch != null && RootProvider is { } provider && GetTreeRoot() is { } root)
+			{
+				__lastUsedBranches[provider] = new LastAccessedBranch(branch, root, expanded);
+			}
+		}
+
+		/// <summary>Goes to the branch last shown for this tree, else to the root.</summary>
+		private void SetInitialCurrentBranch(LastAccessedBranch? lastBranch, TreeBranch root)
+		{
+			SetCurrentBranch(root, true);
+			if (lastBranch != null)
+			{
+				CascadeOpenFolder(lastBranch.Segments, (isFolderReached, deepestReachedBranch) =>
+				{
+					if (deepestReachedBranch != null)
+					{
+						SetCurrentBranch(deepestReachedBranch, lastBranch.IsExpanded);
+						GoTo(deepestReachedBranch);
+					}
+				});
+			}
+		}
+
+		/// <summary>Lists the tree of <paramref name="provider"/> in <paramref name="dataSource"/>.</summary>
+		private void ResetHierarchyProvider(MarketConnection? dataSource, ISymbolBrowserTreeRootProvider? provider)
+		{
+			var root = dataSource != null && provider != null ? provider.GetRootBranch(dataSource) : null;
+			Hierarchy = root != null ? new HierarchicalCollection(root) : null;
+			if (root != null)
+			{
+				SetInitialCurrentBranch(__lastUsedBranches.TryGetValue(provider!, out var lastBranch) ? lastBranch : null, root);
+			}
+		}
+
+		/// <summary>
+		/// Walks <paramref name="pathSegments"/> (a leading "Home" names the root) down the tree, waiting for folders to load,
+		/// and reports whether the folder was reached and the deepest folder that was.
+		/// </summary>
+		private void CascadeOpenFolder(IEnumerable<string> pathSegments, Action<bool, TreeBranch?> finished)
+		{
+			var root = GetTreeRoot();
+			if (root == null)
+			{
+				finished(false, null);
+				return;
+			}
+
+			var segments = pathSegments.ToList();
+			if (segments.Count > 0 && segments[0] == "Home")
+			{
+				segments.RemoveAt(0);
+			}
+
+			var opener = new PathOpener(root, segments);
+			if (opener.Result is bool isFolderReached)
+			{
+				var deepestReachedBranch = opener.DeepestReachedBranch;
+				opener.Dispose();
+				finished(isFolderReached, deepestReachedBranch);
+			}
+			else
+			{
+				opener.Finished += (o, reached, deepest) => finished(reached, deepest);
+			}
+		}
+
+		/// <summary>Shows <paramref name="branch"/>: opens it in the tree view, or slides to it.</summary>
+		private void GoTo(TreeBranch? branch)
+		{
+			if (branch == null)
+			{
+				return;
+			}
+			if (TreeDisplayMode == SymbolBrowserTreeDisplayMode.Tree)
+			{
+				for (var parent = branch.Parent; parent != null; parent = parent.Parent)
+				{
+					Hierarchy?.ToggleExpanded(parent, true);
+				}
+				ToggleExpanded(branch, true);
+				TrySelectTreeViewItem(branch, true);
+			}
+			else
+			{
+				SlideRightToLeft();
+				SetCurrentBranch(branch, true);
+				TrySelectFirstSliderViewItem();
+			}
+		}
+
+		/// <summary>Shows the folder at <paramref name="path"/> (folder names separated by '\').</summary>
+		private void GoTo(string path)
+		{
+			OpenFolder(new TreeFolder(path));
+		}
+
+		#endregion
+
+		/// <summary>The fields and the start of <see cref="PathOpener"/>, which walks a folder path down the tree.</summary>
+		private sealed partial class PathOpener
+		{
+			private readonly string[] _segments;
+			private int _currentSegmentIndex;
+			private TreeBranch _currentBranch;
+
+			public PathOpener(TreeBranch symbolTreeRoot, IEnumerable<string> segments)
+			{
+				_segments = segments.ToArray();
+				_currentSegmentIndex = 0;
+				_currentBranch = symbolTreeRoot;
+
+				Result = RecurseWhileAvailable();
+			}
+
+			public bool? Result { get; private set; }
+
+			public TreeBranch DeepestReachedBranch => _currentBranch;
+
+			public event FinishedHandler? Finished;
+
+			public void Dispose()
+			{
+				_currentSegmentIndex = -1;
+				Finished = null;
+
+				if (_currentBranch != null)
+				{
+					_currentBranch.PropertyChanged -= OnCurrentBranchPropertyChanged;
+					_currentBranch = null!;
+				}
+			}
+		}
+	}
+}

@@ -1,0 +1,61 @@
+using Ellevo.Data;
+using Xunit;
+
+namespace Storm.Tests.EllevoData
+{
+    public class TargetConversionTests
+    {
+        [Fact]
+        public void TargetCurrencyParsesCodeAndExchangeRateSource()
+        {
+            Assert.True(TargetCurrency.TryParse(" @eur:ECB", out var currency));
+
+            Assert.Equal("EUR", currency.Value);
+            Assert.Equal("ECB", currency.Source);
+            Assert.Equal("EUR:ECB", currency.Serialize());
+            Assert.Equal(currency, new TargetCurrency("EUR", "ECB"));
+        }
+
+        [Fact]
+        public void TargetCurrencyWithoutSourceUsesTheDefaultOne()
+        {
+            Assert.True(TargetCurrency.TryParse("@GBP", out var currency));
+
+            Assert.True(currency.IsDefaultSource);
+            Assert.Equal("GBP:" + ExchangeRateSource.DefaultCode, currency.ToString());
+        }
+
+        [Theory]
+        [InlineData("@EU")]
+        [InlineData("@EURO")]
+        [InlineData("@EUR:EC")]
+        [InlineData(null)]
+        public void TargetCurrencyRejectsMalformedText(string text)
+        {
+            Assert.False(TargetCurrency.TryParse(text, out var currency));
+            Assert.Null(currency);
+        }
+
+        [Fact]
+        public void TargetUnitParsesCodeAndConversionFactor()
+        {
+            Assert.True(TargetUnit.TryParse("@bbl:0.5", out var unit));
+
+            Assert.Equal("BBL", unit.Value);
+            Assert.Equal(0.5, unit.ConversionFactor);
+            Assert.Equal("BBL:0.5", unit.Serialize());
+            Assert.True(TargetUnit.TryParse("MT", out var plain));
+            Assert.Null(plain.ConversionFactor);
+        }
+
+        [Theory]
+        [InlineData("@")]
+        [InlineData("@:2")]
+        [InlineData("@BBL:two")]
+        public void TargetUnitRejectsMalformedText(string text)
+        {
+            Assert.False(TargetUnit.TryParse(text, out var unit));
+            Assert.Null(unit);
+        }
+    }
+}
