@@ -3,7 +3,6 @@ using QuadeRex;
 using QuadeRex.Diagnostics;
 using QuadeRex.Text;
 using QuadeRex.Collections;
-using QuadeRex.Text.Rich;
 
 namespace Ellevo.Data.TorriRix
 {

@@ -6,6 +6,7 @@ using System.Linq.Expressions;
 using Ellevo.Connectivity.AvalancheClient;
 using Ellevo.Connectivity.IpcClient;
 using QuadeRex;
+using JetBrains.Annotations;
 using QuadeRex.Collections;
 using QuadeRex.Generic;
 using QuadeRex.Strings;

@@ -10,6 +10,7 @@ namespace Ellevo.Data.TorriRix
     using Ellevo.Connectivity.AvalancheClient;
     using Ellevo.Connectivity.IpcClient;
     using QuadeRex;
+    using JetBrains.Annotations;
     using QuadeRex.Authentication;
     using QuadeRex.Collections;
     using QuadeRex.Diagnostics;

@@ -267,7 +267,7 @@ namespace Ellevo.Data.TorriRix
                 PerThreadLiveList<Unit> result = null;
                 if (!_cachedSymbolUnits.TryGetValue(symbol, out result))
                 {
-                    result = new PerThreadLiveList<Unit>(() => _avalancheConnection.SendRequest(new AskedForRequest(symbol), CommandFactory.DataProvidersExchangesAndSessions(), StreamReceiver.AskedExpression1(AvalancheConnection.AskedFor, symbol)));
+                    result = new PerThreadLiveList<Unit>(new UnitConversionScope { owner = this, symbol = symbol }.QueryUnits);
                     _cachedSymbolUnits[symbol] = result;
                     if (_lastSymbolUnitsCacheUpdate == null)
                         _lastSymbolUnitsCacheUpdate = DateTime.UtcNow.Ticks;
@@ -310,10 +310,10 @@ namespace Ellevo.Data.TorriRix
                 if (_optionGroups.TryGetValue(underlier, out PerThreadLiveList<OptionGroupInfo> value))
                     return value.Value;
 
-                value = new PerThreadLiveList<OptionGroupInfo>(() => _avalancheConnection.SendRequest(
-                     new OptionGroupsRequest { Underlier = underlier },
-                     CommandFactory.DataProvidersExchangesAndSessions(),
-                     OptionGroupsStreamer.SetRootComponentAndReceive(OptionGroupsStreamer.Instance, StreamReceiver.GetAppropriateErrorFactory(underlier + " Option Groups"))));
+                var scope = new UnderlierScope { owner = this, underlier = underlier };
+                value = new PerThreadLiveList<OptionGroupInfo>(() => AvalancheQueries.GetOptionGroups(scope.owner._avalancheConnection)
+                     .Where(row => row.Underlier == scope.underlier)
+                     .Select(row => (OptionGroupInfo)new OptionGroupInfoImpl { Underlier = row.Underlier, GroupName = row.Name, ExpirationDate = row.ExpirationDate, DisplayDate = row.DisplayDate }));
                 _optionGroups[underlier] = value;
                 return value.Value;
             }
@@ -687,7 +687,10 @@ namespace Ellevo.Data.TorriRix
                 if (_holidays.TryGetValue(symbol, out PerThreadLiveList<DateTime> result))
                     return result.Value;
 
-                result = new PerThreadLiveList<DateTime>(() => _avalancheConnection.SendRequest(new HolidaysRequest { Symbol = symbol }, StreamReceiver.Holidays(_avalancheConnection.Holidays, symbol)));
+                var scope = new SymbolScope { owner = this, symbol = symbol };
+                result = new PerThreadLiveList<DateTime>(() => AvalancheQueries.GetHolidays(scope.owner._avalancheConnection)
+                    .Where(row => row.Symbol == scope.symbol)
+                    .Select(row => DateTime.Parse(row.OnDate, CultureInfo.InvariantCulture)));
                 _holidays[symbol] = result;
                 return result.Value;
             }

@@ -9,7 +9,6 @@ using Ellevo.Connectivity.IpcClient;
 using QuadeRex;
 using QuadeRex.Authentication;
 using QuadeRex.Collections;
-using Ellevo.Data.Alerts.Price;
 
 namespace Ellevo.Data.TorriRix
 {
@@ -382,8 +381,21 @@ namespace Ellevo.Data.TorriRix
         public SymbolSearchResult SmartSymbolSearch(string searchString, int criteria = 0, string searchRootFolder = null)
         {
             var scope = new SymbolSearchScope { searchString = searchString, searchRootFolder = searchRootFolder };
-            scope.request = AvalancheQueries.SymbolSearch(_avalancheConnection).Where(row => row.Symbol == scope.searchString);
-            var query = new PerThreadLiveList<SymbolInfoData>(() => scope.request.Execute());
+            scope.request = AvalancheQueries.SymbolSearch(_avalancheConnection).Where(row => row.Search == scope.searchString);
+            var query = new PerThreadLiveList<SymbolInfoData>(() => scope.request.Select(row => new SymbolInfoData
+            {
+                Symbol = row.Symbol,
+                Description = row.Description,
+                SecurityType = row.SecurityType,
+                ExchangeCode = row.ExchangeCode,
+                ExchangeCurrency = row.Currency,
+                LotUnit = row.LotUnits,
+                ConversionFactor = row.ConversionFactor,
+                Underlier = row.Underlier,
+                FidGroup = row.FidGroup,
+                DataProvider = row.DataSource,
+                NodeAttributes = NodeAttributeProviders.SymbolAttributes
+            }));
             return new PlainSymbolSearchResult(searchString, TimeZones, query.Value, EnabledExchanges, _exactSymbolSearchService);
         }
 
@@ -392,7 +404,7 @@ namespace Ellevo.Data.TorriRix
             var scope = new SymbolNameScope { owner = this, symbolName = symbolName };
             var query = new PerThreadLiveList<SymbolTreeFolder>(() => AvalancheQueries.GetSymbolTreePath(_avalancheConnection)
                 .Where(row => row.Symbol == scope.symbolName)
-                .Select(row => (SymbolTreeFolder)new SymbolTreeFolderImpl(row.Symbol, row.TreePath)));
+                .Select(row => new SymbolTreeFolder(row.Treepath.Split('/'))));
             return new SymbolTreePathQueryResultImpl(symbolName, query.Value);
         }
 

@@ -7,7 +7,7 @@ using QuadeRex.Collections;
 
 namespace Ellevo.Data.TorriRix
 {
-    internal static class MarketScriptQueries
+    internal static partial class MarketScriptQueries
     {
         public static IAsyncQueryResult<UserDefinedFormulaInfo> GetFormula(IAvalancheConnection connection, string formulaName)
         {

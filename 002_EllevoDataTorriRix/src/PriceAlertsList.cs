@@ -13,7 +13,7 @@ namespace Ellevo.Data.TorriRix
     /// <summary>
     /// Implementation of a live-updating priceAlert item list. 
     /// </summary>
-    internal class PriceAlertsList : LiveList<Alerts.Price.PriceAlert>
+    internal class PriceAlertsList : LiveList<PriceAlert>
     {
         private readonly IAvalancheConnection _connection;
         private readonly ThreadPoolSynchronizationContext _context;
@@ -26,13 +26,13 @@ namespace Ellevo.Data.TorriRix
             _connection = connection;
             _context = new ThreadPoolSynchronizationContext();
 
-            Items = EmptyEnumerable<Alerts.Price.PriceAlert>.Instance;
+            Items = EmptyEnumerable<PriceAlert>.Instance;
             Status = SynchronizationStatus.Loading;
 
             GetPriceAlerts();
         }
 
-        public IEnumerable<Alerts.Price.PriceAlert> Items { get; private set; }
+        public IEnumerable<PriceAlert> Items { get; private set; }
         public SynchronizationStatus Status { get; private set; }
         public string ErrorMessage { get; private set; }
         public int? ErrorCode { get; private set; }
@@ -56,7 +56,7 @@ namespace Ellevo.Data.TorriRix
         {
             using (await _requestLock.LockAsync())
             {
-                Items = EmptyEnumerable<Alerts.Price.PriceAlert>.Instance;
+                Items = EmptyEnumerable<PriceAlert>.Instance;
                 Status = SynchronizationStatus.Loading;
                 ErrorMessage = null;
                 ErrorCode = null;
@@ -66,7 +66,7 @@ namespace Ellevo.Data.TorriRix
             _refreshEvent.Set();
         }
 
-        public Task<SynchronizationStatus> Save(Alerts.Price.PriceAlert alert)
+        public Task<SynchronizationStatus> Save(PriceAlert alert)
         {
             return ExecuteUpdateQuery<object>(() => PriceAlertQueries.SavePriceAlert(_connection, alert), response =>
             {
@@ -95,7 +95,7 @@ namespace Ellevo.Data.TorriRix
 
             var initial = true;
 
-            Items = EmptyEnumerable<Alerts.Price.PriceAlert>.Instance;
+            Items = EmptyEnumerable<PriceAlert>.Instance;
             Status = SynchronizationStatus.Loading;
             ErrorMessage = null;
             ErrorCode = null;
@@ -167,7 +167,7 @@ namespace Ellevo.Data.TorriRix
             }
         }
 
-        private static IEnumerable<Alerts.Price.PriceAlert> Order(IEnumerable<Alerts.Price.PriceAlert> items)
+        private static IEnumerable<PriceAlert> Order(IEnumerable<PriceAlert> items)
         {
             return items.OrderBy(alert => alert.DateCreated).ToList();
         }

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using Ellevo.Connectivity.AvalancheClient;
 using QuadeRex;
+using JetBrains.Annotations;
 using QuadeRex.Collections;
 using QuadeRex.Diagnostics;
 using QuadeRex.Strings;

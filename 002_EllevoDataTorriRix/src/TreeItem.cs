@@ -2,7 +2,6 @@ using System;
 using QuadeRex;
 using QuadeRex.Authentication;
 using QuadeRex.Diagnostics;
-using Ellevo.Data.CoreAsync;
 
 namespace Ellevo.Data.TorriRix;
 

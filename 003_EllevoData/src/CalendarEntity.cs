@@ -60,11 +60,11 @@ namespace Ellevo.Data
 
         public static CalendarEntity? XDeserialize(XElement element)
         {
-            string? symbol = XmlHelper.GetAttributeAsString(element, nameof(Symbol), throwIfMissing: false);
+            string? symbol = XmlHelper.GetAttributeAsString(element, nameof(Symbol));
             if (symbol == null)
                 return null;
 
-            CalendarType? type = XmlHelper.GetAttributeAsEnum<CalendarType>(element, TypeAttributeName, throwIfMissing: false);
+            CalendarType? type = XmlHelper.GetAttributeAsEnum<CalendarType>(element, TypeAttributeName);
             return new CalendarEntity(symbol, type.GetValueOrDefault());
         }
 

@@ -89,7 +89,7 @@ namespace Ellevo.Data
             {
                 if (Name.Equals(other.Name))
                 {
-                    return Filters.ListsEqual(other.Filters);
+                    return CollectionUtils.ListsEqual(Filters, other.Filters);
                 }
             }
 

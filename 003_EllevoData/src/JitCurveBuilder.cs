@@ -381,7 +381,7 @@ namespace Ellevo.Data
 
 					var results = _searchResult.Results;
 
-					if (results.IsEmpty())
+					if (!results.Any())
 						Result	= __dummyResult;
 					else
 					{

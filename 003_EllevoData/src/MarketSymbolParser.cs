@@ -196,7 +196,7 @@ namespace Ellevo.Data
             {
                 var c = expression[i];
                 // single-quote strings are not recognized in feeds
-                sb.AppendIf(c != '\'', c, '"' /* double-quote*/);
+                sb.AppendIf(c != '\'', c, (char?)'"' /* double-quote*/);
             }
             return sb.ToString();
         }

@@ -3,7 +3,16 @@ namespace Ellevo.Data
     /// <summary>
     /// Folder of the user defined formula tree as a branch of the symbol tree.
     /// </summary>
-    public interface UserDefinedFormulaSymbolTreeBranch : SymbolTreeBranch, WithId, WithParentId, WithNamespace, WithDescription
+    public interface UserDefinedFormulaSymbolTreeBranch : SymbolTreeBranch, UserDefinedFormulaFolderInfo
     {
+        /// <summary>
+        /// Name of the folder (both a branch and a folder have one).
+        /// </summary>
+        new string Name { get; }
+
+        /// <summary>
+        /// Visibility of the folder (both a branch and a folder have one).
+        /// </summary>
+        new UserDefinedFormulaVisibility? Visibility { get; }
     }
 }

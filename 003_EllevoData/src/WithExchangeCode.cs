@@ -103,8 +103,8 @@ namespace Ellevo.Data
     /// </returns>
     public static bool EqualAltExchanges(WithAltExchanges x, WithAltExchanges y)
     {
-      var xx = (x?.AltExchanges).NullIfEmpty();
-      var yy = (y?.AltExchanges).NullIfEmpty();
+      var xx = (x?.AltExchanges)?.ToList().NullIfEmpty();
+      var yy = (y?.AltExchanges)?.ToList().NullIfEmpty();
       if (xx == null)
         return yy == null;
       if (yy == null)

@@ -9,6 +9,7 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using QuadeRex.Functional;
+using JetBrains.Annotations;
 using Ellevo.Presentation;
 using Ellevo.Presentation.Telemetry;
 using Ellevo.Theming;

@@ -306,6 +306,8 @@ namespace Storm
 
         public bool? EOD { get { return _liveChunk.EOD; } }
 
+        public DateTime? GetEODCheckResult() { return _liveChunk.GetEODCheckResult(); }
+
         public bool Current{get { return _liveChunk.Current; }}
 
 		List<HistoryBar> _barsBefore = new List<HistoryBar>();

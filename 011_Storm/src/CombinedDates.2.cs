@@ -123,7 +123,7 @@ namespace Storm
                 }
             }
             if (!storagesReady)
-                return UpdateValue.WaitingForData;
+                return UpdateValues.WaitingForData;
 
             // If one is ready and the timeline isn't calculated, do so now. We don't have to do the same
             // process on the storages themselves, because getting the data from them (e.g. via Get()) will do
@@ -209,7 +209,7 @@ namespace Storm
             if (!AreStoragesReady())
                 return;
 
-            if (args.ChangeType == StorageChangeType.Refresh)
+            if (args.ChangeType == StorageChangeType.Reset)
             {
                 // A refresh rebuilds the whole timeline and forces every subscriber to be
                 // recalculated, including those asking for a fixed date.

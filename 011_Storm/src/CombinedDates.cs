@@ -92,7 +92,7 @@ namespace Storm
             }
             if (!storagesReady)
             {
-                return UpdateValue.WaitingForData;
+                return UpdateValues.WaitingForData;
             }
 
             // The timeline is built lazily, on the first subscription that finds all storages

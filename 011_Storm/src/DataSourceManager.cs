@@ -16,11 +16,11 @@ using Ellevo.Connectivity.IpcClient;
 // Until we build against .NET 4.0 we will use Task-based Asynchronous Pattern using nuget from Microsoft.
 using Tasks =  System.Threading.Tasks;
 
-namespace Storm {
+namespace Storm.DataSource {
     // Design note. The exposure of some statics is needed since we create an instance internally when initializing the StormRtd
     // We don't have control over its lifetime without uncessarily a lot of code.
 
-    public class DataSourceManager : AvalancheListener {
+    public partial class DataSourceManager : AvalancheListener {
 
         internal static void FireCredentialsNeeded() {
             if (!IsConnectionCreated && CredentialsNeeded != null && !credentialsFired) {
@@ -30,7 +30,7 @@ namespace Storm {
             }
         }
 
-        public static GvIpc.AsyncServerConnection GetAsyncServerConnection() {
+        public static AsyncServerConnection GetAsyncServerConnection() {
             return connection.Connection;
         }
 
@@ -73,7 +73,7 @@ namespace Storm {
                 if (set == null) {
                     set = await GetServerSetFromBootstrap(username, password);
                 }
-                connection = GvIpcMarketConnection.FromServerSetAndProductIds(set, new Avalanche.AsyncSemaphore(), new string[] { "MVXLT" });
+                connection = GvIpcMarketConnection.FromServerSetAndProductIds(set, new QuadeRex.AsyncSemaphore(), new string[] { "MVXLT" });
                 var credentials = connection.AsFacet<CredentialsFacet>();
                 if (credentials != null) {
                     credentials.SetCredentials("BraveTia", username, password);
@@ -102,7 +102,7 @@ namespace Storm {
             bool shouldRetry;
             do
             {
-                var changePasswordDialog = new Thunder.Windows.Controls.ChangeCredentialsDialog(message + " You can change your password later via Settings.");
+                var changePasswordDialog = new Ellevo.Windows.Controls.ChangeCredentialsDialog(message + " You can change your password later via Settings.");
                 new System.Windows.Interop.WindowInteropHelper(changePasswordDialog);
                 changePasswordDialog.WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner;
                 if (changePasswordDialog.ShowDialog() != true)
@@ -164,7 +164,7 @@ namespace Storm {
                     useLocalSymbols = localSymbols != 0;
                 }
             }
-            return new ServerSet(null, avalancheAddresses, gvipcAddresses, useLocalSymbols);
+            return new ServerSet(ServerSetSource.Bootstrap, null, gvipcAddresses, avalancheAddresses, null, null, localSymbols: useLocalSymbols);
         }
 
         private static IEnumerable<string> SplitAddresses(string mt) {
@@ -195,6 +195,21 @@ namespace Storm {
         public static Tasks.Task WaitForConnection() {
             return tcs.Task;
         }        
+
+        // Closes the connection so that the next SupplyServerSet logs in again; used by Logout.
+        internal static void Disconnect() {
+            lock (Lock) {
+                if (connection != null) {
+                    connection.StatusChanged -= OnStatusChanged;
+                    connection.CredentialsNeeded -= OnCredentialsNeeded;
+                    connection.Dispose();
+                    connection = null;
+                }
+                connectionStarted = false;
+                credentialsFired = false;
+                tcs = new Tasks.TaskCompletionSource<bool>();
+            }
+        }
 
         public static DataSourceManager Get() {
             lock (Lock) {

@@ -29,7 +29,7 @@ namespace Storm {
             _timer.Dispose();
 		}
 
-		public override void RefreshData()
+		protected override void RefreshData()
 		{
 			Query.Refresh();
 		}

@@ -8,7 +8,6 @@ using System.Runtime.InteropServices;
 using QuadeRex.Functional;
 using System.Runtime.CompilerServices;
 using System.Linq;
-using Ellevo.CrashReporting.Reporter;
 using Ellevo.Data;
 using Storm.Layout;
 using Ellevo.Data.TorriRix;

@@ -76,7 +76,7 @@ namespace Storm
             var subscription = SubscribeIfNeeded(symbol, type, forDate, conversions, timeZone, alwaysShowSettle);
 
             var retVal = UpdateExisting(ref topicID, fieldName, date, subscription);
-            if (retVal.Equals(UpdateValue.WaitingForData))
+            if (retVal.Equals(UpdateValues.WaitingForData))
                 retVal = new UpdateValue(" ");
 
             OnNewUpdate(topicID, retVal);
@@ -94,9 +94,9 @@ namespace Storm
             }
             else if (details.Status == DownloadStatus.Error)
             {
-                return UpdateValue.Error;
+                return UpdateValues.Error;
             }
-            return UpdateValue.WaitingForData;
+            return UpdateValues.WaitingForData;
         }
 
         void OnPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
@@ -131,7 +131,7 @@ namespace Storm
             {
                 foreach (var subscribed in subscription.Subscribed)
                 {
-                    OnNewUpdate(subscribed.Key, UpdateValue.Error);
+                    OnNewUpdate(subscribed.Key, UpdateValues.Error);
                 }
             }
         }
@@ -162,28 +162,28 @@ namespace Storm
             if (curve != null)
             {
                 if (field == "low")
-                    return curve.Low.HasValue ? new UpdateValue(curve.Low) : UpdateValue.Empty;
+                    return curve.Low.HasValue ? new UpdateValue(curve.Low) : UpdateValues.Empty;
                 else if (field == "open interest")
-                    return curve.OpenInterest.HasValue ? new UpdateValue(curve.OpenInterest) : UpdateValue.Empty;
+                    return curve.OpenInterest.HasValue ? new UpdateValue(curve.OpenInterest) : UpdateValues.Empty;
                 else if (field == "volume")
-                    return curve.Volume.HasValue ? new UpdateValue(curve.Volume) : UpdateValue.Empty;
+                    return curve.Volume.HasValue ? new UpdateValue(curve.Volume) : UpdateValues.Empty;
                 else if (field == "high")
-                    return curve.High.HasValue ? new UpdateValue(curve.High) : UpdateValue.Empty;
+                    return curve.High.HasValue ? new UpdateValue(curve.High) : UpdateValues.Empty;
                 else if (field == "close")
-                    return curve.Close.HasValue ? new UpdateValue(curve.Close) : UpdateValue.Empty;
+                    return curve.Close.HasValue ? new UpdateValue(curve.Close) : UpdateValues.Empty;
                 else if (field == "last")
-                    return curve.Last.HasValue ? new UpdateValue(curve.Last) : UpdateValue.Empty;
+                    return curve.Last.HasValue ? new UpdateValue(curve.Last) : UpdateValues.Empty;
                 else if (field == "settle")
                 {
                     if(alwaysShowSettle)
                         return curve.Settle.HasValue ? new UpdateValue(curve.Settle) : GetValue(curve, "close");
                     else
-                        return curve.Settle.HasValue ? new UpdateValue(curve.Settle) : UpdateValue.Empty;
+                        return curve.Settle.HasValue ? new UpdateValue(curve.Settle) : UpdateValues.Empty;
                 }
-                else return curve.Open.HasValue ? new UpdateValue(curve.Open) : UpdateValue.Empty;
+                else return curve.Open.HasValue ? new UpdateValue(curve.Open) : UpdateValues.Empty;
             }
 
-            return UpdateValue.Empty;
+            return UpdateValues.Empty;
         }
 
         #region ICanBeProbed Members

@@ -5,7 +5,6 @@ using System.Reflection;
 using Ellevo.Connectivity.IpcClient;
 using Ellevo.Data;
 using Thunder.DataSource.Logging;
-using CrashReporter;
 using QuadeRex;
 using Ellevo.Data.TorriRix;
 using Ellevo.Connectivity.IpcClient;

@@ -3,13 +3,14 @@ namespace Storm {
     using System.Collections.Generic;
     using Ellevo.Data;
     using Ellevo.Connectivity.IpcClient;
+    using Storm.Rtd;
 
     class HistoryManager : IDisposable, ICanBeProbed {
         Dictionary<RTD.RequestType, HistorySubscriptionManager<HistoryBar>> _managers;
         MarketConnection _marketConnection;
         LiveUserDefinedSymbolsList _userSymbols;
 
-        public event Action<RequestID, UpdateValue> NewUpdate;
+        public event RequestUpdateHandler NewUpdate;
 
         Dictionary<RequestID, (string symbol, Action action)> _perRequestData = new Dictionary<RequestID, (string symbol, Action action)>();
         Dictionary<string, List<RequestID>> _perSymbolRequests = new Dictionary<string, List<RequestID>>();

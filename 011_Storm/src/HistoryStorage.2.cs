@@ -19,7 +19,7 @@ namespace Storm
     {
         DateTime Begin { get;}
         DateTime? End { get; }
-        GvIpc.AsyncQueryResult<HistoryBar> MakeCheckQuery();
+        Ellevo.Connectivity.IpcClient.AsyncQueryResult<HistoryBar> MakeCheckQuery();
     }
 
     internal interface ILiveChunk : IHistoryChunk, IIndexable<HistoryBar>, IDisposable

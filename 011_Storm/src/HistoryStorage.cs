@@ -489,7 +489,7 @@ namespace Storm
 
         public BarHolder<T> Get(DateInput date, int? index)
         {
-            if (date.Option == DateInputOption.Unknown)
+            if (date.Option == DateInputOption.None)
                 return new BarHolder<T>(BarFindResult.OutOfBounds);
 
             DateTime? dateTime = (date.Option == DateInputOption.Date) ? date.Date : null;

@@ -193,7 +193,7 @@ namespace Storm
             if (Status == BarFindResult.Ok)
             {
                 if (!_barIndex.HasValue || _chunk == null)
-                    return UpdateValue.Error;
+                    return UpdateValues.Error;
 
                 Object res = null;
 
@@ -228,18 +228,18 @@ namespace Storm
             else
             {
                 if (Status == BarFindResult.OutOfBounds)
-                    return UpdateValue.OutOfBounds;
+                    return UpdateValues.OutOfBounds;
 
                 if (Status == BarFindResult.EmptyDate)
-                    return UpdateValue.Empty;
+                    return UpdateValues.Empty;
 
                 if (Status == BarFindResult.WaitingForData)
-                    return UpdateValue.WaitingForData;
+                    return UpdateValues.WaitingForData;
 
-                return UpdateValue.Error;
+                return UpdateValues.Error;
             }
 
-            return UpdateValue.Empty;
+            return UpdateValues.Empty;
         }
 
         

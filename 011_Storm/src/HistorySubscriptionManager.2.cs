@@ -80,7 +80,7 @@ namespace Storm
             if (!HistoryBar.Aliases.TryGetValue(field.Replace(" ", "").ToLowerInvariant(), out historyField))
             {
                 Log(string.Format("ERROR: Undefined field {0} for symbol {1} id {2}", field, symbol.Symbol, topicID));
-                return UpdateValue.Error;
+                return UpdateValues.Error;
             }
             HistorySubscriptions hsub;
             var symbolKey = new SymbolAndFillData(symbol, barDate.MissingDaysOptions);

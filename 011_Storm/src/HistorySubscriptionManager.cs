@@ -111,7 +111,7 @@ namespace Storm
 			{
 				Log(String.Format("ERROR: Undefined field {0} for symbol {1} id {2}",
 					field, symbol.Symbol, topicID));
-				return UpdateValue.Error;
+				return UpdateValues.Error;
 			}
 
 			HistorySubscriptions<T> hist;
@@ -155,7 +155,7 @@ namespace Storm
 
 		private UpdateValue FormatPrecision(RequestID requestId, UpdateValue updateValue)
 		{
-			if (updateValue.RetCode == ReturnCode.Normal || updateValue.RetCode == ReturnCode.InitialUpdate)
+			if (updateValue.RetCode == ReturnCode.Ok || updateValue.RetCode == ReturnCode.InitialUpdate)
 			{
 				
 				if (updateValue.Value is double)

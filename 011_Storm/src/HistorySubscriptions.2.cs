@@ -209,19 +209,19 @@ namespace Storm
 			if(Status != BarFindResult.Success)
 			{
 				if(Status == BarFindResult.OutOfBounds)
-					return UpdateValue.OutOfBounds;
+					return UpdateValues.OutOfBounds;
 				else if(Status == BarFindResult.EmptyDate)
-					return UpdateValue.Empty;
+					return UpdateValues.Empty;
 				else if(Status == BarFindResult.WaitingForData)
-					return UpdateValue.WaitingForData;
+					return UpdateValues.WaitingForData;
 				else
-					return UpdateValue.Error;
+					return UpdateValues.Error;
 			}
 
 			// Success with no cached chunk or bar position is treated as an error instead of
 			// indexing.
 			if(!_barIndex.HasValue || _chunk == null)
-				return UpdateValue.Error;
+				return UpdateValues.Error;
 
 			object val = null;
 
@@ -253,7 +253,7 @@ namespace Storm
 			if(val != null)
 				return new UpdateValue(val);
 			else
-				return UpdateValue.Empty;
+				return UpdateValues.Empty;
 		}
 
 		struct Subscription
@@ -446,7 +446,7 @@ namespace Storm
 		public UpdateValue Subscribe( RequestID topicID, HistoryBarField field, DateInput dateTime, Nullable<int> index )
 		{
 			if(_storage == null)
-				return UpdateValue.Error;
+				return UpdateValues.Error;
 
 			var sub = (HistorySub)null;
 			// Interned so one shared key instance serves the date index and later lookups.
@@ -549,7 +549,7 @@ namespace Storm
 		{
 			// A full rebuild drops every cached bar and the whole date index, so the recheck below
 			// refetches all entries from scratch.
-			if(args.ChangeType == StorageChangeType.FullRecalculation)
+			if(args.ChangeType == StorageChangeType.Reset)
 			{
 				foreach(var sub in _subscriptions.Values)
 					sub.Reset();

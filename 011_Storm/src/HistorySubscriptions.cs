@@ -62,7 +62,7 @@ namespace Storm
         /// </summary>
         public UpdateValue Subscribe(RequestID topicID, HistoryBarField field, DateInput dateTime, int? index)
         {
-            if (_storage == null) return UpdateValue.Error;
+            if (_storage == null) return UpdateValues.Error;
 
             HistorySub<T> sub = null;
             DateAndIndex da = ImmutableHelpers<DateAndIndex>.Intern(new DateAndIndex(dateTime, index));
@@ -179,7 +179,7 @@ namespace Storm
 
         void OnStorageChanged(StorageChangeEventArgs<T> args)
         {
-            if (args.ChangeType == StorageChangeType.DataReset)
+            if (args.ChangeType == StorageChangeType.Reset)
             {
                 foreach (var sub in _subscriptions.Values)
                 {

@@ -13,7 +13,7 @@ namespace Storm
         private AsyncServerConnection _connection;
         private ILogger _logger;
 
-        public event Action<RequestID, UpdateValue> NewUpdate;
+        public event RequestUpdateHandler NewUpdate;
 
         public IntradayManager(AsyncServerConnection conn, ILogger log)
         {

@@ -4,6 +4,7 @@ using Ellevo.Connectivity.IpcClient;
 using QuadeRex;
 using QuadeRex.Diagnostics;
 using Ellevo.Data;
+using Storm.Rtd;
 
 namespace Storm
 {

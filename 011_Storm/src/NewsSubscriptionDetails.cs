@@ -8,7 +8,6 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using Thunder;
 using Ellevo.Data.TorriRix;
 using Ellevo.Connectivity.IpcClient;
 using Ellevo.Data;
@@ -22,12 +21,12 @@ namespace Storm
         : WithSynchronizationStatus
         , INotifyPropertyChanged
     {
-        GvIpc.LiveCollectionQueryResult<GvIpc.KnownFields, DateTime?, NewsRow> _result;
+        LiveCollectionQueryResult<KnownFields, DateTime?, NewsRow> _result;
         public Dictionary<RequestID, Tuple<string, int>> Subscribed;
         public string Key { get; set; }
 
         public NewsSubscriptionDetails(
-                       GvIpc.LiveCollectionQueryResult<GvIpc.KnownFields, DateTime?, NewsRow> result
+                       LiveCollectionQueryResult<KnownFields, DateTime?, NewsRow> result
                        )
         {
             _result = result;
@@ -64,7 +63,7 @@ namespace Storm
         /// <summary>
         /// Requested news.
         /// </summary>
-        public GvIpc.LiveCollectionQueryResult<GvIpc.KnownFields, DateTime?, NewsRow> Result
+        public LiveCollectionQueryResult<KnownFields, DateTime?, NewsRow> Result
         {
             get
             {

@@ -114,7 +114,7 @@ namespace Storm
                 if (field == "date")
                 {
                     if (!row.Date.HasValue)
-                        return UpdateValue.Empty;
+                        return UpdateValues.Empty;
                     return new UpdateValue(row.Date);
                 }
                 if (field == "headline")
@@ -125,7 +125,7 @@ namespace Storm
                     return new UpdateValue(row.Source);
             }
 
-            return UpdateValue.Empty;
+            return UpdateValues.Empty;
         }
 
         LiveCollectionQueryResult<KnownFields,DateTime?,NewsRow> Query (string source, int rows)

@@ -51,7 +51,7 @@ namespace Storm {
 			get { return _result.DownloadStatus; }
 		}
 
-		public override void RefreshData()
+		protected override void RefreshData()
 		{
 		    SendRequest();
 		}

@@ -41,7 +41,7 @@ namespace Storm
                 if (AppDomain.CurrentDomain.IsFinalizingForUnload())
                     return;
 
-                _reporter.QuickReport(args.Exception, showMsgBox: true);
+                _reporter.QuickReport(args.Exception, showUi: true);
                 args.Handled = true;
             }
             catch
@@ -56,7 +56,7 @@ namespace Storm
             {
                 {
                     if (_reporter == null)
-                        _reporter = new CrashReporter("TorriRix ExcelTools RTD", alwaysLog: true, false, TryGetVersion());
+                        _reporter = new CrashReporter("TorriRix ExcelTools RTD", showUi: true, false, TryGetVersion());
 
                     return _reporter;
                 }

@@ -17,7 +17,7 @@ namespace Storm {
 			Query = null;
 		}
 
-		public override void RefreshData()
+		protected override void RefreshData()
 		{
 			Query.Refresh();
 		}

@@ -11,8 +11,8 @@ namespace Storm
     internal class SubscriptionManagerHolder
     {
         private static QuoteSubscriptionManager _quoteManager;
-        private static NewRtd.DailySubscriptionManager _historyManager;
-        private static NewRtd.IntradaySubscriptionManager _intradayManager;
+        private static HistoryManager _historyManager;
+        private static IntradayManager _intradayManager;
         private static MetadataSubscriptionManager _metadataManager;
         private static OptionChainSubscriptionManager _optionChainManager;
         private static OptionAnalyticsSubscriptionManager _optionAnalyticsManager;
@@ -38,8 +38,8 @@ namespace Storm
             if (!_isCreated)
             {
                 _quoteManager = new QuoteSubscriptionManager(connections, eventsLog, synchronizationContext);
-                _historyManager = new NewRtd.DailySubscriptionManager(connections, eventsLog);
-                _intradayManager = new NewRtd.IntradaySubscriptionManager();
+                _historyManager = new HistoryManager(connections.IpcConnection, connections.MarketConnection, eventsLog);
+                _intradayManager = new IntradayManager(connections.IpcConnection, eventsLog);
                 _metadataManager = new MetadataSubscriptionManager(connections, eventsLog);
                 _optionChainManager = new OptionChainSubscriptionManager(connections, eventsLog);
                 _optionAnalyticsManager = new OptionAnalyticsSubscriptionManager(connections, eventsLog);
@@ -67,8 +67,6 @@ namespace Storm
                 _dataTableManager.NewUpdate += newUpdateCallback;
                 _curveTableManager.NewUpdates += singleValueUpdatesCallback;
                 _curveTableManager.NewMultipleUpdates += newUpdatesCallback;
-                _historyManager.NewUpdates += newUpdatesCallback;
-                _intradayManager.NewUpdates += newUpdatesCallback;
                 _manualTriggerManager.NewUpdates += singleValueUpdatesCallback;
                 _isCreated = true;
             }
@@ -82,9 +80,9 @@ namespace Storm
 
         public static QuoteSubscriptionManager QuoteManager => _quoteManager;
 
-        public static NewRtd.DailySubscriptionManager HistoryManager => _historyManager;
+        public static HistoryManager HistoryManager => _historyManager;
 
-        public static NewRtd.IntradaySubscriptionManager IntradayManager => _intradayManager;
+        public static IntradayManager IntradayManager => _intradayManager;
 
         public static MetadataSubscriptionManager MetadataManage => _metadataManager;
 
@@ -205,7 +203,6 @@ namespace Storm
             if (_historyManager != null)
             {
                 _historyManager.NewUpdate -= newUpdateCallback;
-                _historyManager.NewUpdates -= newUpdatesCallback;
             }
 
             if (_intradayManager != null)
@@ -279,7 +276,6 @@ namespace Storm
             if (_historyManager != null)
             {
                 _historyManager.NewUpdate += newUpdateCallback;
-                _historyManager.NewUpdates += newUpdatesCallback;
             }
 
             if (_intradayManager != null)

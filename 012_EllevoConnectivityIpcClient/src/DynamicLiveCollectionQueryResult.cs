@@ -278,7 +278,7 @@ namespace Ellevo.Connectivity.IpcClient
     {
       foreach (ReadOnlySlice<FieldValue> readOnlySlice in ExtractRows(payload))
       {
-        if (readOnlySlice.Count != 0)
+        if (readOnlySlice.Length != 0)
           yield return readOnlySlice;
       }
     }

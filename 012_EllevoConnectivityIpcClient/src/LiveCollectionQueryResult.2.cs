@@ -481,7 +481,7 @@ namespace Ellevo.Connectivity.IpcClient
 						{
 							var r = _selectorDeserializer(rawValues, index, ref hasMore);
 							if (TraceSwitches.DecodedResponses.TraceInfo)
-								Trace.TraceInformation("Val = " + r.ToStructuralString(", "));
+								Trace.TraceInformation("Val = " + QuadeRex.Diagnostics.DebuggingHelper.ToStructuralString(r, ", "));
 							yield return r;
 						}
 						index++;
@@ -510,7 +510,7 @@ namespace Ellevo.Connectivity.IpcClient
 						hasMore = false;
 						var r = _selectorDeserializer(rawValues, index, ref hasMore);
 						if (TraceSwitches.DecodedResponses.TraceInfo)
-							Trace.TraceInformation("Val = " + r.ToStructuralString(", "));
+							Trace.TraceInformation("Val = " + QuadeRex.Diagnostics.DebuggingHelper.ToStructuralString(r, ", "));
 						yield return r;
 						index++;
 					}
@@ -570,7 +570,7 @@ namespace Ellevo.Connectivity.IpcClient
 						hasMoreValues = false; // Throwaway for the deserializer to set.
 						var r = _selectorDeserializer(values, index, ref hasMoreValues);
 						if (TraceSwitches.DecodedResponses.TraceInfo)
-							Trace.TraceInformation("Val = " + r.ToStructuralString(", "));
+							Trace.TraceInformation("Val = " + QuadeRex.Diagnostics.DebuggingHelper.ToStructuralString(r, ", "));
 						yield return r;
 						index++;
 					}

@@ -407,7 +407,7 @@ namespace Ellevo.Connectivity.IpcClient
                         key = _keyDeserializer(record, 0, ref unused);
                         if (TraceSwitches.DecodedResponses.TraceInfo)
                         {
-                            Trace.TraceInformation(@"Key = " + key.ToStructuralString(", "));
+                            Trace.TraceInformation(@"Key = " + QuadeRex.Diagnostics.DebuggingHelper.ToStructuralString(key, ", "));
                         }
                         key ??= _results.LastKey;
                         if (key!=null && _results.TryGetValue(key, out value))
@@ -457,7 +457,7 @@ namespace Ellevo.Connectivity.IpcClient
                         }
                         if (TraceSwitches.DecodedResponses.TraceInfo && typeof(R) != typeof(FieldValues))
                         {
-                            Trace.TraceInformation(@"Val = " + value.ToStructuralString(", "));
+                            Trace.TraceInformation(@"Val = " + QuadeRex.Diagnostics.DebuggingHelper.ToStructuralString(value, ", "));
                         }
                     }
                     return; // all done
@@ -547,7 +547,7 @@ namespace Ellevo.Connectivity.IpcClient
                         var value = _selectorDeserializer(record, index, ref hasMoreValues)!;
                         if (TraceSwitches.DecodedResponses.TraceInfo)
                         {
-                            Trace.TraceInformation(@"Key = " + key.ToStructuralString(", ") + ", Val = " + value.ToStructuralString(", "));
+                            Trace.TraceInformation(@"Key = " + QuadeRex.Diagnostics.DebuggingHelper.ToStructuralString(key, ", ") + ", Val = " + QuadeRex.Diagnostics.DebuggingHelper.ToStructuralString(value, ", "));
                         }
                         if (key != null)
                         {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace QuadeRex;
 
@@ -40,5 +41,17 @@ public static class DaysOfWeekHelpers
       bits = forward ? (bits << 1) | (bits >> 6) : (bits >> 1) | (bits << 6);
 
       return (DaysOfWeek) bits & DaysOfWeek.All;
+   }
+
+   public static DaysOfWeek ToDaysOfWeek( this DayOfWeek day ) => (DaysOfWeek) (1 << (int) day);
+
+   //
+   // Each day of the week, Sunday first.
+   //
+
+   public static IEnumerable<DaysOfWeek> GetDaysOfWeek( )
+   {
+      for ( var day = DayOfWeek.Sunday; day <= DayOfWeek.Saturday; day++ )
+         yield return day.ToDaysOfWeek( );
    }
 }

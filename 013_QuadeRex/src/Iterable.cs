@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace QuadeRex;
 
-public interface Iterable<T> : IEnumerable<T>
+public interface Iterable<out T> : IEnumerable<T>
 {
    Iterator<T> GetIterator( );
 }

@@ -6,7 +6,7 @@ namespace QuadeRex;
 // A cursor that moves both ways over a sequence and can be copied.
 //
 
-public interface Iterator<T> : IEnumerator<T>
+public interface Iterator<out T> : IEnumerator<T>
 {
    //
    // True when the cursor stands before the first item.

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using QuadeRex;
@@ -47,6 +48,7 @@ namespace Ellevo.Windows.Controls.Data
 		public static readonly DependencyProperty BrandedProductNameProperty;
 		public static readonly DependencyProperty HierarchyProperty;
 		public static readonly DependencyProperty SearchResultsRawProperty;
+		public static readonly DependencyProperty FolderSearchResultsProperty;
 
 		public static readonly RoutedEvent AddSymbolRequestedEvent = EventManager.RegisterRoutedEvent(
 			"AddSymbolRequested", RoutingStrategy.Bubble, typeof(AddSymbolRequestedEventHandler), typeof(SymbolBrowser));
@@ -77,7 +79,8 @@ namespace Ellevo.Windows.Controls.Data
 				.Register(ref CurrentBranchExpandedProperty, nameof(CurrentBranchExpanded), false)
 				.Register(ref BrandedProductNameProperty, nameof(BrandedProductName), "TorriRix")
 				.Register<HierarchicalCollection>(ref HierarchyProperty, nameof(Hierarchy))
-				.Register<SymbolSearchResult>(ref SearchResultsRawProperty, nameof(SearchResultsRaw));
+				.Register<SymbolSearchResult>(ref SearchResultsRawProperty, nameof(SearchResultsRaw))
+				.Register(ref FolderSearchResultsProperty, nameof(FolderSearchResults), FolderSearchResult.EmptyResult);
 		}
 
 		public SymbolBrowser()
@@ -205,6 +208,13 @@ namespace Ellevo.Windows.Controls.Data
 			private set => SetValue(SearchResultsRawProperty, value);
 		}
 
+		/// <summary>The loaded folders under the current branch whose name holds <see cref="FolderFilterText"/> (PART_FolderResultsBox).</summary>
+		public FolderSearchResult FolderSearchResults
+		{
+			get => (FolderSearchResult)GetValue(FolderSearchResultsProperty);
+			private set => SetValue(FolderSearchResultsProperty, value);
+		}
+
 		/// <summary>Selected items of the view that is shown.</summary>
 		public ReadOnlyObservableCollection<object> SelectedItems => new ReadOnlyObservableCollection<object>(_selectedItems);
 
@@ -303,7 +313,7 @@ namespace Ellevo.Windows.Controls.Data
 		private TreeBranch? GetTreeRoot() => Hierarchy?.Root;
 
 		/// <summary>Names of the folders from below <paramref name="root"/> down to <paramref name="branch"/>.</summary>
-		private static string GetBranchPath(TreeBranch branch, TreeBranch? root, char separator)
+		internal static string GetBranchPath(TreeBranch branch, TreeBranch? root, char separator)
 		{
 			var names = new List<string>();
 			for (var b = branch; b != null && !ReferenceEquals(b, root); b = b.Parent)
@@ -413,6 +423,228 @@ namespace Ellevo.Windows.Controls.Data
 		private void GoTo(string path)
 		{
 			OpenFolder(new TreeFolder(path));
+		}
+
+		#endregion
+
+		#region Selection, keyboard and search
+
+		/// <summary>The folder or symbol behind a list item (items of the tree view are references to them).</summary>
+		private static object? TryGetSelectedItem(object? item) => item switch
+		{
+			BranchReference branchReference => branchReference.Branch,
+			LeafReference leafReference => leafReference.Leaf,
+			_ => item,
+		};
+
+		private static SymbolTreeLeaf? LeafFromContext(object? dataContext) => TryGetSelectedItem(dataContext) as SymbolTreeLeaf;
+
+		/// <summary>Moves the selection <paramref name="count"/> items down; -1 moves it to the last item.</summary>
+		private bool SelectNext(ListBox listBox, int count)
+		{
+			if (listBox.Items.Count == 0)
+			{
+				return false;
+			}
+			int index = count < 0 ? listBox.Items.Count - 1 : Math.Min(listBox.Items.Count - 1, listBox.SelectedIndex + count);
+			TrySelectListBoxItem(listBox, listBox.Items[index]);
+			return true;
+		}
+
+		/// <summary>Moves the selection <paramref name="count"/> items up; -1 moves it to the first item.</summary>
+		private bool SelectPrevious(ListBox listBox, int count)
+		{
+			if (listBox.Items.Count == 0)
+			{
+				return false;
+			}
+			int index = count < 0 ? 0 : Math.Max(0, listBox.SelectedIndex - count);
+			TrySelectListBoxItem(listBox, listBox.Items[index]);
+			return true;
+		}
+
+		/// <summary>Asks to add the selected symbol; false when a folder or nothing is selected.</summary>
+		private bool TryAddCurrentLeaf(ListBox listBox)
+		{
+			if (LeafFromContext(listBox.SelectedItem) is { } leaf)
+			{
+				OnAddLeafRequested(leaf);
+				return true;
+			}
+			return false;
+		}
+
+		/// <summary>Opens the selected folder, or, on Return, adds the selected symbol.</summary>
+		private void TryExpandCurrentBranch(ListBox listBox, KeyEventArgs e)
+		{
+			if (ReferenceEquals(listBox, _treeView))
+			{
+				e.Handled = TryDrillDownOrSelectInTreeView(listBox, e.Key == Key.Return);
+			}
+			else if (TryGetSelectedItem(listBox.SelectedItem) is TreeBranch branch)
+			{
+				GoTo(branch);
+				e.Handled = true;
+			}
+			else if (e.Key == Key.Return)
+			{
+				e.Handled = TryAddCurrentLeaf(listBox);
+			}
+		}
+
+		/// <summary>Refreshes a folder that can be refreshed.</summary>
+		private bool TryRefresh(object? node)
+		{
+			if (node is IRefreshable refreshable)
+			{
+				using (GetRefreshingStatusToken())
+				{
+					refreshable.Refresh();
+				}
+				return true;
+			}
+			return false;
+		}
+
+		private static bool IsUdfNode(TreeBranch? branch) => branch is UserDefinedFormulaSymbolTreeBranch;
+
+		/// <summary>Searches for <see cref="SearchString"/> now.</summary>
+		private void DirectSearch()
+		{
+			SearchResultsRaw = TryGetSymbolSearch(SearchString!);
+		}
+
+		/// <summary>Leaves the search results and shows the tree again.</summary>
+		private void CancelSearchResultView()
+		{
+			SearchString = null;
+			SearchResultsRaw = null;
+		}
+
+		private void ResetFolderFilter()
+		{
+			FolderFilterText = null;
+		}
+
+		private void OnHomeButtonClick(object sender, RoutedEventArgs e)
+		{
+			GoToRoot();
+		}
+
+		private void OnBackButtonClick(object sender, RoutedEventArgs e)
+		{
+			if (TreeDisplayMode == SymbolBrowserTreeDisplayMode.Tree && _treeView != null)
+			{
+				TryNavigateBackInTreeView(_treeView);
+			}
+			else
+			{
+				GoToParent();
+			}
+		}
+
+		private void OnTreeViewSelectionChanged(object sender, SelectionChangedEventArgs e)
+		{
+			UpdateSelectedItem();
+			OnSelectionChanged(sender, e);
+		}
+
+		private void OnSearchResultsSelectionChanged(object sender, SelectionChangedEventArgs e)
+		{
+			UpdateSelectedItem();
+			OnSelectionChanged(sender, e);
+		}
+
+		private void OnTreeViewPreviewKeyDown(object sender, KeyEventArgs e)
+		{
+			HandleExternalKeyEvent(e);
+		}
+
+		private void OnSearchBoxKeyDown(object sender, KeyEventArgs e)
+		{
+			HandleExternalKeyEvent(e);
+		}
+
+		#endregion
+
+		#region Context menu commands
+
+		/// <summary>Calls <paramref name="onBranch"/> for a folder, <paramref name="onLeaf"/> for a symbol (or their references).</summary>
+		private static bool Match(object? dataContext, FrameworkElement item,
+			Func<TreeBranch, FrameworkElement, bool> onBranch, Func<SymbolTreeLeaf, FrameworkElement, bool> onLeaf)
+		{
+			switch (TryGetSelectedItem(dataContext))
+			{
+				case TreeBranch branch:
+					return onBranch(branch, item);
+				case SymbolTreeLeaf leaf:
+					return onLeaf(leaf, item);
+				default:
+					return false;
+			}
+		}
+
+		/// <summary>Deletes a formula after the user confirms; false for a symbol that is not a formula.</summary>
+		private bool TryHandleDeleteLeaf(SymbolTreeLeaf? leaf)
+		{
+			if (leaf is not UserDefinedFormulaSymbolTreeLeaf formula || !formula.IsEditable || DataSource?.AsFacetSafe<UserDefinedSymbolsFacet>() is not { } facet)
+			{
+				return false;
+			}
+			_ = DeleteFormulaAsync(facet, formula);
+			return true;
+		}
+
+		private void HandleDeleteBranch(TreeBranch branch)
+		{
+			if (IsUdfNode(branch))
+			{
+				_ = ShowDeleteFolderDialogAsync(branch);
+			}
+		}
+
+		/// <summary>Asks the owner to show the formula's revisions; when nobody does, shows them in a <see cref="RevisionHistoryWindow"/>.</summary>
+		private void HandleRevisionHistory(SymbolTreeLeaf leaf)
+		{
+			if (this.RaiseRoutedEvent(new ShowRevisionHistoryRequestedEventArgs(this, leaf)))
+			{
+				return;
+			}
+			if (leaf is UserDefinedFormulaSymbolTreeLeaf formulaLeaf && DataSource is { } dataSource)
+			{
+				new RevisionHistoryWindow(dataSource, ((MarketSymbol)formulaLeaf).Symbol, ((UserDefinedFormulaInfo)formulaLeaf).Definition, ((MarketSymbol)formulaLeaf).Description)
+				{
+					Owner = Window.GetWindow(this)
+				}.ShowDialog();
+			}
+		}
+
+		#endregion
+
+		#region Folder filter
+
+		/// <summary>Lists the loaded folders under the current branch whose name holds <paramref name="newText"/>.</summary>
+		private void OnFolderFilterTextChanged(string? oldText, string? newText)
+		{
+			var root = GetTreeRoot();
+			var branch = CurrentBranch ?? root;
+			if (string.IsNullOrEmpty(newText) || branch == null)
+			{
+				FolderSearchResults = FolderSearchResult.EmptyResult;
+				return;
+			}
+
+			static IEnumerable<TreeBranch> LoadedFolders(TreeBranch parent) =>
+				parent.IsLoaded ? parent.ChildBranches.SelectMany(child => LoadedFolders(child).Prepend(child)) : Enumerable.Empty<TreeBranch>();
+
+			var folders = LoadedFolders(branch).Where(folder => folder.Name?.IndexOf(newText, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
+			FolderSearchResults = new FolderSearchResult(folders, root!);
+		}
+
+		/// <summary>Applies the filters again, as after the view or the tree changed.</summary>
+		private void OnFilterInputsChanged()
+		{
+			OnFolderFilterTextChanged(FolderFilterText, FolderFilterText);
 		}
 
 		#endregion

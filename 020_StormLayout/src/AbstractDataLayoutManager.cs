@@ -33,6 +33,7 @@ namespace Storm.Layout
 			{ AggregationType.Yearly, 2 }
 		};
 
+		protected abstract ReferenceMapper CreateMapper();
 		protected abstract List<Field> GetFields(SymbolData symbol);
 		protected abstract void FormatData(Column dataRange, int dataRangeIndex);
 
@@ -50,7 +51,12 @@ namespace Storm.Layout
 			var parameters = new Parameters(symbol, _preferences, metadata);
 			this._parameters = parameters.History(_dateOptions).ToList();
 		    this._formatMaker = new FormatMaker(_preferences);
+			this._mapper = this.CreateMapper();
 		}
+
+		protected IList<Field> Fields => _fields;
+
+		protected SymbolData Symbol => _symbol;
 
 		public IEnumerable<IRange> RangesFor(Point cell)
 		{
@@ -71,7 +77,7 @@ namespace Storm.Layout
 				this.FillFormulasImpl(dataRange, dataRangeIndex, this._filling, lastValues[dataRangeIndex]);
 				this.FillBlanks(dataRange);
 				this.FormatData(dataRange, dataRangeIndex);
-				if(_preferences.StaticData != StaticData.None && _preferences.MarkStaticData)
+				if(_preferences.StaticData != StaticDataBehavior.None && _preferences.MarkStaticData)
                 {
                     dataRange.Format.FontColor = Colors.StaticForeground;
                 }
@@ -267,7 +273,7 @@ namespace Storm.Layout
 		{
 			var dataRangesList = dataRanges.ToList();
 
-			var closeIndex = Math.Max(0, this._fields.IndexOf(Fields.Close));
+			var closeIndex = Math.Max(0, this._fields.IndexOf(Ellevo.Data.Fields.Close));
 
 			var movingAverageColumns = GetMovingAverageColumns(dataRangesList[closeIndex]);
 

@@ -2,8 +2,8 @@
  * Lays out a live quote block on a sheet grid. It puts a GvQuoteInfo marker cell at the anchor,
  * the field names across the row to its right, the symbols down the first column, and one GvQuote
  * or GvOptionAnalytics formula for each symbol and field. Subclasses choose each field's formula
- * type, prune parameters per field, adjust time formulas and format cells, and must set _mapper
- * before RangesFor is called. Every positioned range is collected in _allRanges, and for
+ * type, prune parameters per field, adjust time formulas and format cells, and supply the reference
+ * mapper through CreateMapper. Every positioned range is collected in _allRanges, and for
  * SymbolsInColumns all of them are transposed about the anchor at the end.
  */
 using System;
@@ -25,8 +25,7 @@ namespace Storm.Layout
         private readonly Row _fields;
         private readonly string _description;
         /// <summary>
-        /// Not assigned in this class; InsertData dereferences it to choose the row and column
-        /// reference types.
+        /// Made by CreateMapper; InsertData uses it to choose the row and column reference types.
         /// </summary>
         protected ReferenceMapper _mapper;
         protected readonly IInsertQuoteOptions _preferences;
@@ -36,8 +35,13 @@ namespace Storm.Layout
         protected enum QuoteFieldType
         {
             OptionAnalytics,
-            QuoteValue
+            QuoteValue,
+
+            Option = OptionAnalytics,
+            Single = QuoteValue
         }
+
+        protected abstract ReferenceMapper CreateMapper();
 
         protected abstract QuoteFieldType GetQuoteFieldType(string field);
 
@@ -72,7 +76,12 @@ namespace Storm.Layout
             _selectedSymbols = symbols.ToArray();
             _selectedFields = fields.ToArray();
             _description = description;
+            _mapper = CreateMapper();
         }
+
+        protected IInsertQuoteOptions Preferences => _preferences;
+
+        protected string[] SelectedFields => _selectedFields;
 
         /// <summary>
         /// Assumes each selected symbol's Leaf is a MarketSymbol, because the cast throws

@@ -30,7 +30,16 @@ namespace Storm.Layout {
             _parameters = _symbols.Select(symbol => new Parameters(symbol, _preferences, null).History(_dateOptions)).ToList();
 
             _formatMaker = new FormatMaker(_preferences);
+            _mapper = CreateMapper();
         }
+
+        protected IHistoryOptions HistoryOptions => _historyOptions;
+
+        protected IPreferences Preferences => _preferences;
+
+        protected IDateOptions DateOptions => _dateOptions;
+
+        protected FormatMaker FormatMaker => _formatMaker;
 
         public IEnumerable<IRange> RangesFor(Point cell) {
             IEnumerable<IRange> ranges = RangesForImpl(cell).ToList();
@@ -194,6 +203,8 @@ namespace Storm.Layout {
             fields.Iter(field => range.Add(Cell.From(field)));
             return range;
         }
+
+        protected abstract ReferenceMapper CreateMapper();
 
         protected abstract List<DateTime> GetDates();
 

@@ -59,8 +59,14 @@ namespace Storm.Layout
 
             _allRanges = new List<IRange>();
             _dataRanges = new List<IRange>();
+			_mapper = CreateMapper();
 		}
 
+		protected IPreferences Preferences => _preferences;
+
+		protected IDateOptions DateOptions => _dateOptions;
+
+		protected abstract ReferenceMapper CreateMapper();
 		protected abstract int GetNumberOfDates();
 		protected abstract Column GetDatesColumn();
 		protected abstract IEnumerable<Column> GetSymbolFieldColumns(int idxSymbol);

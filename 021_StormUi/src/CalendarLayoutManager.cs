@@ -4,7 +4,6 @@ using System.Linq;
 using QuadeRex.Collections;
 using Ellevo.Data;
 using Storm.Layout;
-using Range = Microsoft.Office.Interop.Excel.Range;
 
 namespace Storm.Ui
 {

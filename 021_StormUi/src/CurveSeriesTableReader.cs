@@ -3,7 +3,6 @@ using Microsoft.Office.Interop.Excel;
 using QuadeRex.Diagnostics;
 using Ellevo.Data;
 using Storm.Layout;
-using Range = Microsoft.Office.Interop.Excel.Range;
 
 namespace Storm.Ui
 {
@@ -42,7 +41,7 @@ namespace Storm.Ui
         {
             ExceptionHelpers.ThrowIfNull(range, nameof(range));
 
-            if (TableFinder.TryGetCurveSeriesInfo(ExcelUtilities.FirstCell(range), out var info))
+            if (TableFinder.TryGetCurveSeriesInfo(ExcelUtilities.FirstCell(range), out CurveSeriesInfo info))
                 return ReaderFrom(range, info);
 
             throw ExceptionHelpers.CreateArgument(

@@ -22,7 +22,7 @@ namespace Storm.Ui
             ExceptionHelpers.ThrowIfNull(tableRange, nameof(tableRange));
 
             if (!TableFinder.TryGetForwardCurveInfo(ExcelUtilities.FirstCell(tableRange),
-                out var curveInfo)) throw ExceptionHelpers
+                out Layout.ForwardCurveAndMatrixInfo curveInfo)) throw ExceptionHelpers
                 .Create(
                     $"Given range {tableRange.Address[Type.Missing, Type.Missing, XlReferenceStyle.xlA1, true]} is not a Forward curve table.");
             return ReaderFrom(tableRange, curveInfo);

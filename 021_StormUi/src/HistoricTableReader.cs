@@ -52,7 +52,7 @@ namespace Storm.Ui
             ExceptionHelpers.ThrowIfNull(range, nameof(range));
 
             var firstCell = ExcelUtilities.FirstCell(range);
-            if (TableFinder.TryGetTableInfo(firstCell, out var info) ||
+            if (TableFinder.TryGetTableInfo(firstCell, out TableInfo info) ||
                 TableFinder.TryGetChartInfo(firstCell, out info))
                 return From(range, info);
             else

@@ -1,5 +1,4 @@
 using System;
-using Range = Microsoft.Office.Interop.Excel.Range;
 using Ellevo.Data;
 using QuadeRex;
 using Storm.Layout;

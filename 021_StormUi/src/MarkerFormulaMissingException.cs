@@ -1,5 +1,4 @@
 using Microsoft.Office.Interop.Excel;
-using Storm.ExcelTools.Helper;
 using Storm.Layout;
 using Storm.Ui.Properties;
 using System;

@@ -22,7 +22,7 @@ namespace Storm.Ui
         {
             ExceptionHelpers.ThrowIfNull(range, nameof(range));
 
-            if (TableFinder.TryGetMatrixInfo(ExcelUtilities.FirstCell(range), out var info))
+            if (TableFinder.TryGetMatrixInfo(ExcelUtilities.FirstCell(range), out ForwardCurveAndMatrixInfo info))
                 return From(range, info);
 
             throw ExceptionHelpers.CreateArgument(

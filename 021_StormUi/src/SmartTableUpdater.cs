@@ -308,7 +308,7 @@ namespace Storm.Ui
             var result = new ExcelInserter(cell, layoutManager).Insert(true, false, insertOptions);
             try
             {
-                Inserter.Insert(_application, result, subscribe: false, progressBarTitle: "Insertion in progress", progressBarDescription: "Inserting history data");
+                Inserter.Insert(_application, result, showProgress: false, title: "Insertion in progress", message: "Inserting history data");
                 Utilities.GetExcelRange(result.Range, _sheet);
             }
             catch

@@ -4,7 +4,6 @@ using System.Linq;
 using Ellevo.Data;
 using Microsoft.Office.Interop.Excel;
 using Storm.DataSource;
-using Range = Microsoft.Office.Interop.Excel.Range;
 using Point = Storm.Layout.Point;
 using Storm.Layout;
 

@@ -25,7 +25,6 @@ using Newtonsoft.Json;
 using Storm.DataSource;
 using Storm.Layout;
 using Application = Microsoft.Office.Interop.Excel.Application;
-using Range = Microsoft.Office.Interop.Excel.Range;
 using Task = System.Threading.Tasks.Task;
 using Trace = System.Diagnostics.Trace;
 using TraceSource = System.Diagnostics.TraceSource;

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Office.Interop.Excel;
 using Storm.DataSource;
-using Range = Microsoft.Office.Interop.Excel.Range;
 
 namespace Storm.Ui
 {

@@ -804,7 +804,7 @@ namespace Storm.Ui
 
                 Microsoft.Office.Interop.Excel.Range tableRange = null;
                 Microsoft.Office.Interop.Excel.ChartObject chartObject = null;
-                var tableInfoExists = TableFinder.TryGetForwardCurveInfo(location, out var options);
+                var tableInfoExists = TableFinder.TryGetForwardCurveInfo(location, out string options);
 
                 if (tableInfoExists)
                 {

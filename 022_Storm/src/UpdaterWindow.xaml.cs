@@ -258,10 +258,10 @@ namespace Storm
         {
             base.OnClosing(e);
             // When Working, closing prompts first, and a Yes kills the child processes before the
-            // window goes away.
-            if (!VerifyCancelInProgress())
+            // window goes away; a No keeps it open.
+            if (Status == SynchronizationStatus.Working && !VerifyCancelInProgress())
             {
-                e.Cancel = false;
+                e.Cancel = true;
             }
         }
 
@@ -320,6 +320,7 @@ namespace Storm
         {
             // The flag is set before the prompt so an uninstaller that exits while the prompt is
             // open does not start the installer.
+            var working = Status == SynchronizationStatus.Working;
             _cancelClicked = true;
             if (VerifyCancelInProgress())
             {
@@ -329,6 +330,15 @@ namespace Storm
                 SetStatus(SynchronizationStatus.Success);
                 _cancelBtn.Content = "Close";
                 _cancelBtn.IsDefault = true;
+            }
+            else if (working)
+            {
+                // A No lets the update go on: an uninstaller that exited meanwhile hands on to the installer.
+                _cancelClicked = false;
+                if (_installerProcess == null && _uninstallerProcess.HasExited)
+                {
+                    OnUninstallerExit(_uninstallerProcess, EventArgs.Empty);
+                }
             }
             else
             {

@@ -107,6 +107,8 @@ namespace Microsoft.Office.Interop.Excel
         public int ScrollColumn { get; set; } = 1;
         public int ScrollRow { get; set; } = 1;
 
+        public dynamic Zoom { get; set; } = 100d;
+
         /// <summary>What a window of 40 rows by 20 columns shows from its scroll position.</summary>
         public Range VisibleRange => _app.ActiveBook?.Active?.At(new CellBlock(ScrollRow, ScrollColumn, ScrollRow + 39, ScrollColumn + 19));
     }

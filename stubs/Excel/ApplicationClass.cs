@@ -51,6 +51,9 @@ namespace Microsoft.Office.Interop.Excel
         public Application Application => this;
         public CommandBars CommandBars => _commandBars;
         public bool DisplayAlerts { get; set; } = true;
+        public XlCalculation Calculation { get; set; } = XlCalculation.xlCalculationAutomatic;
+        public bool EnableEvents { get; set; } = true;
+        public bool ScreenUpdating { get; set; } = true;
         public int Hwnd => 0;
         public bool Ready => _thisCell.Count == 0;
         public dynamic Selection => Selected ?? ActiveCell;

@@ -3,6 +3,7 @@ namespace Microsoft.Office.Interop.Excel
 {
     public enum XlReferenceStyle { xlA1, xlR1C1 }
     public enum XlApplicationInternational { xlYearCode, xlMonthCode, xlDayCode, xlDateSeparator, xl4DigitYears, xlMonthLeadingZero, xlDayLeadingZero, xlDateOrder, xl24HourClock, xlHourCode, xlMinuteCode, xlSecondCode, xlTimeLeadingZero, xlTimeSeparator }
+    public enum XlCalculation { xlCalculationAutomatic = -4105, xlCalculationManual = -4135, xlCalculationSemiautomatic = 2 }
     public enum XlCellType { xlCellTypeLastCell }
     public enum XlDirection { xlDown, xlToLeft, xlToRight, xlUp }
     public enum XlInsertShiftDirection { xlShiftDown, xlShiftToRight }

@@ -84,6 +84,16 @@ namespace Microsoft.Office.Interop.Excel
             return parts;
         }
 
+        internal static object Evaluate(string text, WorksheetClass sheet)
+        {
+            text = text.Trim().TrimStart('=');
+            if (TryArgument(text, sheet, out var value) && value != Type.Missing)
+                return value is RangeClass range ? range.Value : value;
+            if (TryParse("=" + text, sheet, out var name, out var args) && sheet.App.FindFunction(name).Method is var method && method != null)
+                return sheet.App.Call(sheet.App.FindFunction(name).Target, method, args, sheet.At(new CellBlock(1, 1, 1, 1)));
+            return -2146826259;
+        }
+
         private static bool TryArgument(string text, WorksheetClass sheet, out object value)
         {
             value = Type.Missing;

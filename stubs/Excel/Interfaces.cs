@@ -12,14 +12,17 @@ namespace Microsoft.Office.Interop.Excel
         Window ActiveWindow { get; }
         AddIns AddIns { get; }
         Application Application { get; }
+        XlCalculation Calculation { get; set; }
         CommandBars CommandBars { get; }
         XlCutCopyMode CutCopyMode { get; set; }
         bool DisplayAlerts { get; set; }
+        bool EnableEvents { get; set; }
         int Hwnd { get; }
         Indexed<dynamic> International { get; }
         bool Ready { get; }
         dynamic Selection { get; }
         Sheets Sheets { get; }
+        bool ScreenUpdating { get; set; }
         Range ThisCell { get; }
         string Version { get; }
         Workbooks Workbooks { get; }
@@ -97,6 +100,7 @@ namespace Microsoft.Office.Interop.Excel
         dynamic ChartObjects(object Index = null);
         void Copy(object Before = null, object After = null);
         void Delete();
+        dynamic Evaluate(object Name);
         Range get_Range(object Cell1, object Cell2 = null);
         void Move(object Before = null, object After = null);
         void Paste(object Destination = null, object Link = null);
@@ -148,6 +152,8 @@ namespace Microsoft.Office.Interop.Excel
         dynamic ClearContents();
         dynamic ClearFormats();
         dynamic Copy(object Destination = null);
+        dynamic Delete(object Shift = null);
+        dynamic Insert(object Shift = null, object CopyOrigin = null);
         string get_Address(object RowAbsolute = null, object ColumnAbsolute = null, XlReferenceStyle ReferenceStyle = XlReferenceStyle.xlA1, object External = null, object RelativeTo = null);
         Range get_Offset(object RowOffset = null, object ColumnOffset = null);
         Range get_Resize(object RowSize = null, object ColumnSize = null);
@@ -211,6 +217,7 @@ namespace Microsoft.Office.Interop.Excel
         int ScrollColumn { get; set; }
         int ScrollRow { get; set; }
         Range VisibleRange { get; }
+        dynamic Zoom { get; set; }
     }
 
     public interface AddIns : IEnumerable

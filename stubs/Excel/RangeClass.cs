@@ -114,6 +114,41 @@ namespace Microsoft.Office.Interop.Excel
 
         public dynamic WrapText { get => Same(c => c.WrapText); set => Set((object)value, (c, v) => c.WrapText = (bool)v, false); }
 
+        /// <summary>Removes the cells; those below move up (or those to the right move left). Formulas are not rewritten.</summary>
+        public dynamic Delete(object Shift = null)
+        {
+            var r = Area;
+            bool up = Indexed<Range>.IsMissing(Shift) ? r.Columns >= r.Rows : (XlDeleteShiftDirection)Convert.ToInt32(Shift) == XlDeleteShiftDirection.xlShiftUp;
+            var moved = Sheet.Data.Keys.Where(k => up ? k.Column >= r.Left && k.Column <= r.Right && k.Row >= r.Top : k.Row >= r.Top && k.Row <= r.Bottom && k.Column >= r.Left)
+                .OrderBy(k => up ? k.Row : k.Column).ToList();
+            foreach (var key in moved)
+            {
+                var cell = Sheet.Data[key];
+                Sheet.Data.Remove(key);
+                if (r.Contains(key.Row, key.Column))
+                    App.ReleaseTopics(Sheet, key.Row, key.Column, new List<(ApplicationClass.RtdConnection, int)>());
+                else
+                    Sheet.Data[up ? (key.Row - r.Rows, key.Column) : (key.Row, key.Column - r.Columns)] = cell;
+            }
+            return true;
+        }
+
+        /// <summary>Moves the cells from here on down (or right) to make room; the new cells are empty. Formulas are not rewritten.</summary>
+        public dynamic Insert(object Shift = null, object CopyOrigin = null)
+        {
+            var r = Area;
+            bool down = Indexed<Range>.IsMissing(Shift) ? r.Columns >= r.Rows : (XlInsertShiftDirection)Convert.ToInt32(Shift) == XlInsertShiftDirection.xlShiftDown;
+            var moved = Sheet.Data.Keys.Where(k => down ? k.Column >= r.Left && k.Column <= r.Right && k.Row >= r.Top : k.Row >= r.Top && k.Row <= r.Bottom && k.Column >= r.Left)
+                .OrderByDescending(k => down ? k.Row : k.Column).ToList();
+            foreach (var key in moved)
+            {
+                var cell = Sheet.Data[key];
+                Sheet.Data.Remove(key);
+                Sheet.Data[down ? (key.Row + r.Rows, key.Column) : (key.Row, key.Column + r.Columns)] = cell;
+            }
+            return true;
+        }
+
         internal static RangeClass AtPoint(WorksheetClass sheet, double left, double top)
         {
             int row = 1, column = (int)(left / ColumnWidth) + 1;

@@ -2,6 +2,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace Microsoft.Office.Interop.Excel
@@ -85,6 +86,9 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         public void Select(object Replace = null) => Activate();
+
+        /// <summary>A literal, a reference (its value) or an add-in call; anything else is #NAME?.</summary>
+        public dynamic Evaluate(object Name) => AddInFormulas.Evaluate(Convert.ToString(Name, CultureInfo.InvariantCulture), this);
 
         public dynamic ChartObjects(object Index = null) => Indexed<Range>.IsMissing(Index) ? Charts : Charts.Item(Index);
 

@@ -250,7 +250,7 @@ public sealed class HttpServer
     /// <summary>A data set symbol as the query service names its columns.</summary>
     private static Row SearchRow(Row s) => new(StringComparer.OrdinalIgnoreCase)
     {
-        ["symbol"] = s["pricesymbol"], ["description"] = s["description"], ["security_type"] = s["securitytype"], ["type"] = s["symboltype"],
+        ["symbol"] = s["pricesymbol"], ["description"] = s["description"], ["security_type"] = s["securitytype"],
         ["exchange_code"] = s["exchangecode"], ["alt_exchange"] = string.Empty, ["session"] = s["session"], ["currency"] = s["currency"],
         ["lotUnits"] = s["lotunits"], ["conversionFactor"] = s["conversionfactor"], ["expirationDate"] = s["expirationdate"],
         ["displayDate"] = s["displaycontractexpdate"], ["strikePrice"] = s["strike"], ["putCall"] = s["putcall"], ["underlier"] = s["underlier"],
@@ -264,7 +264,7 @@ public sealed class HttpServer
         var list = (p.GetValueOrDefault("symbollist") ?? string.Empty).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         var text = p.GetValueOrDefault("search") ?? p.GetValueOrDefault("pattern") ?? p.GetValueOrDefault("symbol");
         var rows = _data.Symbols.Select(SearchRow).Concat(_data.Scripts.Select(s => new Row(StringComparer.OrdinalIgnoreCase)
-            { ["symbol"] = s["symbol"], ["description"] = s["description"], ["type"] = "Formula", ["security_type"] = "UDF", ["currency"] = s["currency"] }));
+            { ["symbol"] = s["symbol"], ["description"] = s["description"], ["security_type"] = "UDF", ["currency"] = s["currency"] }));
         if (list.Length > 0) rows = rows.Where(r => list.Contains((string)r["symbol"], StringComparer.OrdinalIgnoreCase));
         else if (exact) rows = rows.Where(r => Eq(r["symbol"], text));
         else if (!string.IsNullOrEmpty(text)) rows = rows.Where(r => Contains(r["symbol"], text) || Contains(r["description"], text));

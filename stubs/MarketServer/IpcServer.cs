@@ -76,6 +76,8 @@ public sealed class IpcServer
             ["GET_CURRENCY_CODES"] = (c, r) => new Answer(Currencies()), ["GET_EXCHANGE_RATE_CURRENCY_LIST"] = (c, r) => new Answer(Currencies()),
             ["GET_EXCHANGE_RATE_SOURCE_CURRENCY_LIST"] = (c, r) => new Answer(Currencies()),
             ["GET_SYMBOL_UNIT_CONVERSIONS"] = (c, r) => Rows(_data.Symbols.Select(s => new Row { ["pricesymbol"] = s["pricesymbol"], ["units"] = s["lotunits"], ["lotunits"] = s["lotunits"], ["convfactor"] = s["conversionfactor"] }).ToList(), c),
+            ["GET_PERMISSIONED_ITEMS"] = (c, r) => new Answer(_data.Symbols.Select(s => (string)s["exchangecode"]).Distinct()
+                .Select(e => new Row { ["permissionitem"] = e, ["permissiontype"] = "EXCHANGE" }).ToList()),
             ["GET_OPTION_ANALYTICS_MODELS"] = (c, r) => new Answer(new List<Row> { new() { ["optionmodel"] = "Black76", ["description"] = "Black-Scholes on the underlier's price" } }),
             ["MarketScript"] = (c, r) => new Answer(Formula(c)),
             ["PUT_PRICE"] = PutPrice,
@@ -109,7 +111,14 @@ public sealed class IpcServer
             while ((frame = Wire.ReadFrame(session.Stream)) != null)
             {
                 var request = Wire.ParseRequest(frame);
-                lock (_data.Lock) Handle(session, request);
+                try
+                {
+                    lock (_data.Lock) Handle(session, request);
+                }
+                catch (Exception ex) when (ex is not (IOException or SocketException or ObjectDisposedException))
+                {
+                    session.Send(Wire.Error(request.StreamId, 500, ex.Message));
+                }
             }
         }
         catch (Exception ex) when (ex is IOException or SocketException or ObjectDisposedException)
@@ -192,8 +201,7 @@ public sealed class IpcServer
             foreach (var (stream, sub) in session.Subscriptions.ToArray())
             {
                 try { Update(session, stream, sub); }
-                catch (IOException) { }
-                catch (InvalidOperationException) { }
+                catch (Exception ex) when (ex is IOException or SocketException or ObjectDisposedException or InvalidOperationException) { }
             }
         }
     }

@@ -183,7 +183,7 @@ public sealed class MarketData
         row["bid"] = Math.Round(price - tick, 6);
         row["ask"] = Math.Round(price + tick, 6);
         row["closedate"] = last["tradedate"];
-        row["tradedatetimegmt"] = LastTick;
+        row["tradedatetimegmt"] = last.ContainsKey("uploaded") ? ((DateOnly)last["tradedate"]).ToDateTime(TimeOnly.MinValue, DateTimeKind.Utc) : LastTick;
         return row;
     }
 

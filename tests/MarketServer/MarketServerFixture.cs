@@ -47,7 +47,9 @@ namespace Storm.Tests.MarketServer
         {
             if (!_process.HasExited)
                 _process.Kill();
+            _process.WaitForExit();
             _process.Dispose();
+            try { Directory.Delete(OutputFolder, true); } catch (IOException) { }
         }
 
         private static string FindProject()

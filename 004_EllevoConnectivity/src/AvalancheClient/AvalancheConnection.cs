@@ -879,6 +879,11 @@ namespace Ellevo.Connectivity.AvalancheClient
                 return WriteMultipartRequest(request, _content, token);
             }
 
+            public override void WriteRequestBlocking(HttpWebRequest request, CancellationToken token)
+            {
+                WriteMultipartRequest(request, _content, token).GetAwaiter().GetResult();
+            }
+
             public override string ContentDebugDescription
             {
                 get

@@ -67,7 +67,7 @@ namespace Ellevo.Connectivity.AvalancheClient
             };
 
             // Read settings.
-            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(
+            using (RegistryKey key = Registry.CurrentUser?.OpenSubKey(
                 @"Software\" + MvEnvironment.RegistryRootKey + @"\Diagnostics\TraceSwitches", false))
             {
                 Configure(key, AvalancheDecodedResponses);

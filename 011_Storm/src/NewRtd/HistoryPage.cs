@@ -13,6 +13,7 @@ using Ellevo.Data;
 using Ellevo.Data.TorriRix;
 
 using Storm.DataSource;
+using Storm.DataSource.Series;
 
 namespace Storm.NewRtd;
 

@@ -1,6 +1,7 @@
 using System;
 
 using Ellevo.Data;
+using Storm.DataSource.Options;
 
 namespace Storm.NewRtd
 {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Storm.DataSource.Options;
 
 namespace Storm.NewRtd
 {

@@ -9,6 +9,8 @@ using QuadeRex.Functional;
 using Ellevo.Data;
 using Ellevo.Data.TorriRix;
 using Storm.DataSource;
+using Storm.DataSource.Series;
+using Storm.Rtd;
 using TorriRixField = Ellevo.Data.FieldValueType;
 using MissingBarOptions = Ellevo.Data.MissingBarOptions;
 

@@ -176,6 +176,47 @@ namespace QuadeRex.Collections
         public static SingleEnumerable<T> AsEnumerable<T>(this T item) => new SingleEnumerable<T>(item);
 
         /// <summary>
+        /// The items in a new list, sorted by the comparison or else by their default order.
+        /// </summary>
+        public static List<T> ToSortedList<T>(this IEnumerable<T> items, Comparison<T> comparison = null)
+        {
+            var list = new List<T>(items);
+            if (comparison == null)
+                list.Sort();
+            else
+                list.Sort(comparison);
+            return list;
+        }
+
+        public static SortedDictionary<TKey, TValue> ToSortedDictionary<TKey, TValue>(this IEnumerable<KeyValuePair<TKey, TValue>> entries)
+        {
+            var dictionary = new SortedDictionary<TKey, TValue>();
+            foreach (var entry in entries)
+                dictionary.Add(entry.Key, entry.Value);
+            return dictionary;
+        }
+
+        /// <summary>
+        /// The items that are in every sequence, in the order of the first; none when there is no sequence.
+        /// </summary>
+        public static IEnumerable<T> IntersectMany<T>(this IEnumerable<IEnumerable<T>> sequences)
+        {
+            IEnumerable<T> result = null;
+            foreach (var sequence in sequences)
+                result = result == null ? sequence.Distinct() : result.Intersect(sequence);
+            return result?.ToList() ?? (IEnumerable<T>)EmptyEnumerable<T>.Instance;
+        }
+
+        /// <summary>
+        /// Enumerates the items as the type they derive from.
+        /// </summary>
+        public static IEnumerator<TTo> Downcast<TFrom, TTo>(this IEnumerable<TFrom> items) where TFrom : TTo
+        {
+            foreach (var item in items)
+                yield return item;
+        }
+
+        /// <summary>
         /// A sequence of one item.
         /// </summary>
         public sealed class SingleEnumerable<T> : IEnumerable<T>

@@ -7,7 +7,7 @@ namespace QuadeRex.Collections
     /// <summary>
     /// A sequence that gets its items from a function on first use and keeps them until <see cref="Reset"/>.
     /// </summary>
-    public class EnumerableProxy<TEnumerable, T> : IEnumerable<T>
+    public class EnumerableProxy<TEnumerable, T> : IEnumerable<T>, IDisposable
         where TEnumerable : IEnumerable<T>
     {
         private readonly Func<TEnumerable> _factory;
@@ -27,6 +27,11 @@ namespace QuadeRex.Collections
                 _items = default;
             }
         }
+
+        /// <summary>
+        /// Lets go of the items; the next use gets them again.
+        /// </summary>
+        public void Dispose() => Reset();
 
         public IEnumerator<T> GetEnumerator()
         {

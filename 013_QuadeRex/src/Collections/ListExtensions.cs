@@ -52,5 +52,27 @@ namespace QuadeRex.Collections
 
             return ~low;
         }
+
+        /// <summary>
+        /// Removes the first item that is the very object given (not one equal to it).
+        /// </summary>
+        public static bool RemoveByRef<T>(this List<T> list, T item) where T : class
+        {
+            int index = list.FindIndex(x => ReferenceEquals(x, item));
+            if (index < 0)
+                return false;
+
+            list.RemoveAt(index);
+            return true;
+        }
+
+        /// <summary>
+        /// Removes the items whose key is greater than the given key; returns how many went.
+        /// </summary>
+        public static int RemoveGreaterThan<T, TKey>(this List<T> list, Func<T, TKey> keySelector, TKey key)
+        {
+            var comparer = Comparer<TKey>.Default;
+            return list.RemoveAll(x => comparer.Compare(keySelector(x), key) > 0);
+        }
     }
 }

@@ -1,7 +1,6 @@
 using Microsoft.Office.Interop.Excel;
 using QuadeRex.Collections;
 using QuadeRex.Diagnostics;
-using Ellevo.Excel;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -162,7 +162,7 @@ namespace Storm
                 return "*";
             }
 
-            if (TableFinder.TryGetTableInfo(cell, out var tableInfo))
+            if (TableFinder.TryGetTableInfo(cell, out Storm.Ui.TableInfo tableInfo))
             {
                 var layoutDt = tableInfo.DateOptions;
                 if (layoutDt.SelectedSpecType == HistoryRequestSpecType.DateRange)
@@ -278,7 +278,7 @@ namespace Storm
             var isChanged = false;
             var lastUpdateTime = DateTime.MinValue;
             //See if we can find an existing table info, so we have the right timestamp
-            if (optional.Length > 1 && TableFinder.TryGetCurveSeriesInfo(cell, out var tableInfo))
+            if (optional.Length > 1 && TableFinder.TryGetCurveSeriesInfo(cell, out CurveSeriesInfo tableInfo))
             {
                 lastUpdateTime = tableInfo.LastUpdateTime;
 

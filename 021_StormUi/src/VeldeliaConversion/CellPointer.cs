@@ -1,6 +1,5 @@
 namespace Storm.Ui.VeldeliaConversion
 {
-    using Excel;
 
     public class CellPointer
     {

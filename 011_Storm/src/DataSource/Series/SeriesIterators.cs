@@ -6,6 +6,8 @@ using QuadeRex;
 using QuadeRex.Collections;
 using QuadeRex.Diagnostics;
 using Ellevo.Data;
+using Storm.NewRtd;
+using Storm.DataSource.Options;
 
 namespace Storm.DataSource.Series
 {

@@ -1,0 +1,8 @@
+using System;
+
+namespace QuadeRex;
+
+public interface ICloneable<out T> : ICloneable
+{
+   new T Clone( );
+}
