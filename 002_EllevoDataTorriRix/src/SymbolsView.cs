@@ -1,6 +1,5 @@
 using System.Collections;
 using System.Collections.Generic;
-using Ellevo.Connectivity.AvalancheClient.Implementation;
 using QuadeRex.Collections;
 
 namespace Ellevo.Data.TorriRix

@@ -295,8 +295,8 @@ namespace Storm
 			} while (date.CompareTo(lastDate) <= 0);
 
 			var validList = filledCollection.Where(IsDailyBarValid);
-			_firstDailyBar = EnumerableHelpers.FirstOrNull(validList);
-			_lastDailyBar = EnumerableHelpers.LastOrNull(validList);
+			_firstDailyBar = QuadeRex.Collections.EnumerableExtensions.FirstOrNull(validList);
+			_lastDailyBar = QuadeRex.Collections.EnumerableExtensions.LastOrNull(validList);
 			_filledCollection = filledCollection;
 			// Returns at most the last 7 valid filled bars.
 			return validList.Skip(validList.Count() - 7);
@@ -351,8 +351,8 @@ namespace Storm
 			} while (absDate.CompareTo(DateTime.Today) <= 0);
 
 			var validList = _filledCollection.Where(IsDailyBarValid);
-			_firstDailyBar = EnumerableHelpers.FirstOrNull(validList);
-			_lastDailyBar = EnumerableHelpers.LastOrNull(validList);
+			_firstDailyBar = QuadeRex.Collections.EnumerableExtensions.FirstOrNull(validList);
+			_lastDailyBar = QuadeRex.Collections.EnumerableExtensions.LastOrNull(validList);
 			this._filledCollection = _filledCollection;
 			// Returns at most the first 7 valid filled bars.
 			return validList.Take(7);
@@ -425,8 +425,8 @@ namespace Storm
 
 
 			var validList = filledCollection.Where(IsDailyBarValid);
-			_firstDailyBar = EnumerableHelpers.FirstOrNull(validList);
-			_lastDailyBar = EnumerableHelpers.LastOrNull(validList);
+			_firstDailyBar = QuadeRex.Collections.EnumerableExtensions.FirstOrNull(validList);
+			_lastDailyBar = QuadeRex.Collections.EnumerableExtensions.LastOrNull(validList);
 			_filledCollection = filledCollection;
 			return validList.Skip(validList.Count() - 7);
 		}

@@ -26,6 +26,11 @@ public readonly struct TimeOfDay : IEquatable<TimeOfDay>
       Ticks = ticks;
    }
 
+   internal TimeOfDay( bool invalid )
+   {
+      Ticks = invalid ? -1 : 0;
+   }
+
    public TimeOfDay( int hours, int minutes, int seconds, int milliseconds = 0 )
       : this( new TimeSpan( 0, hours, minutes, seconds, milliseconds ).Ticks )
    {

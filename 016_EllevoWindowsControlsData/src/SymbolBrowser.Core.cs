@@ -560,6 +560,40 @@ namespace Ellevo.Windows.Controls.Data
 			HandleExternalKeyEvent(e);
 		}
 
+		/// <summary>As in the sliding view: the back button goes up, a double click opens a folder or adds a symbol.</summary>
+		private void OnTreeViewPreviewMouseDown(object sender, MouseButtonEventArgs e)
+		{
+			if (e.Handled)
+			{
+				return;
+			}
+			if (e.XButton1 == MouseButtonState.Pressed)
+			{
+				e.Handled = true;
+				if (_treeView != null)
+				{
+					TryNavigateBackInTreeView(_treeView);
+				}
+			}
+			else if (e.LeftButton == MouseButtonState.Pressed && e.ClickCount >= 2)
+			{
+				var item = VisualTreeUtils.SourceOrVisualParent<ListBoxItem>(e.OriginalSource);
+				if (item != null)
+				{
+					if (item.DataContext is BranchReference branchReference)
+					{
+						ToggleExpanded(branchReference.Branch, branchReference.IsOpen != true);
+						ResetFolderFilter();
+					}
+					else if (item.DataContext is LeafReference leafReference)
+					{
+						OnAddLeafRequested(leafReference.Leaf);
+					}
+					e.Handled = true;
+				}
+			}
+		}
+
 		private void OnSearchBoxKeyDown(object sender, KeyEventArgs e)
 		{
 			HandleExternalKeyEvent(e);

@@ -5,7 +5,7 @@ using QuadeRex;
 using Ellevo.Data;
 using QuadeRex;
 using QuadeRex.Collections;
-using StringUtilities = QuadeRex.Text.StringUtilities;
+using StringUtilities = QuadeRex.Text.StringExtensions;
 
 namespace Storm.Layout
 {

@@ -11,6 +11,7 @@ using System;
 using System.Collections.Generic;
 using Ellevo.Data;
 using QuadeRex;
+using QuadeRex.Text;
 using System.Linq;
 
 namespace Storm.Layout

@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Ellevo.Data;
 using QuadeRex;
+using QuadeRex.Text;
 
 namespace Storm.Layout
 {

@@ -4,6 +4,7 @@ namespace Storm.Layout {
     using System.Linq;
     using Ellevo.Data;
     using QuadeRex;
+    using QuadeRex.Text;
     using QuadeRex.Collections;
 
     public abstract class AbstractStaticTimeSeriesLayoutManager : LayoutManager {

@@ -32,7 +32,7 @@ namespace Storm.Layout
 				// the effective mode is LastTradeableDay.
 				if((_dateOptions.DailyRangeIncludeWeekends.GetValueOrDefault()?DailyLastMode.CalendarDays:_dateOptions.DailyLastMode) == DailyLastMode.LastTradeableDay )
 				{
-					result = result.Where(DateUtils.IsWeekday);
+					result = result.Where(DateTimeHelpers.IsWeekday);
 				}
 
 				if( _dateOptions.SkipCurrentBar )

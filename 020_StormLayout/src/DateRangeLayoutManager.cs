@@ -43,7 +43,7 @@ namespace Storm.Layout
 			foreach (var symbol in _selectedSymbols)
 			{
 				var row = new Row(1);
-                row.Add(Cell.From(StringUtilities.Escape(symbol.Symbol)));
+                row.Add(Cell.From(StringExtensions.Escape(symbol.Symbol)));
                 _symbols.Add(row);
 			}
 

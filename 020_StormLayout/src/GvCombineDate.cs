@@ -109,12 +109,12 @@ namespace Storm.Layout
             get
             {
                 // The references come first, then the field, then the period. The period's
-                // ToString text is lowercased before StringUtilities.Quote is applied, so a period
+                // ToString text is lowercased before StringExtensions.Enquote is applied, so a period
                 // whose text is "Quarter" is passed as "quarter". The result has no leading equals
                 // sign.
                 return
                     $"GvCombineDate({_dayAndMonth.Value}, {_firstDayAndMonth.Value}, " +
-                    $"{_field.Value}, {StringUtilities.Quote(_period.ToString().ToLower())})";
+                    $"{_field.Value}, {StringExtensions.Enquote(_period.ToString().ToLower())})";
             }
         }
     }

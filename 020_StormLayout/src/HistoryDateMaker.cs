@@ -28,7 +28,7 @@ namespace Storm.Layout
 			var dateGenerator = GetDailyDateStream(endDate, -1);
 
 			if (dateOptions.DailyLastMode == DailyLastMode.Executable)
-                dateGenerator = dateGenerator.Where(DateUtils.IsWeekday);
+                dateGenerator = dateGenerator.Where(DateTimeHelpers.IsWeekday);
 
 		    if (dateOptions.EndDate == null && dateOptions.SkipCurrentBar)
 		    {

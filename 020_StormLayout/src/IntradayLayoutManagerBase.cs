@@ -12,6 +12,7 @@ using System.Globalization;
 using System.Linq;
 using Ellevo.Data;
 using QuadeRex;
+using QuadeRex.Collections;
 using QuadeRex.Text;
 
 namespace Storm.Layout
@@ -335,7 +336,7 @@ namespace Storm.Layout
 
                     if (_preferences.TimeZoneDisplay == TimeZoneDisplay.Publisher)
                     {
-                        gv.Add(StringValue.From(StringUtilities.Escape(_selectedSymbols.First().Symbol)));
+                        gv.Add(StringValue.From(StringExtensions.Escape(_selectedSymbols.First().Symbol)));
                     }
                     gv.Add(subdateUTC);
 
@@ -362,7 +363,7 @@ namespace Storm.Layout
 
                     if (_preferences.TimeZoneDisplay == TimeZoneDisplay.Publisher)
                     {
-                        gv.Add(StringValue.From(StringUtilities.Escape(_selectedSymbols.First().Symbol)));
+                        gv.Add(StringValue.From(StringExtensions.Escape(_selectedSymbols.First().Symbol)));
                     }
 
                     gv.Add(gIdentity);

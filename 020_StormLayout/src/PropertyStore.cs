@@ -47,7 +47,7 @@ namespace Storm.Layout
                 return list
                    .Select(x => x + ';')
                    .SelectMany(Split)
-                   .Select(StringUtilities.Quote)
+                   .Select(StringExtensions.Enquote)
                    .Aggregate((x, y) => x + '&' + y);
             }
 

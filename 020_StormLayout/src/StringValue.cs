@@ -1,4 +1,5 @@
 using QuadeRex;
+using QuadeRex.Text;
 
 namespace Storm.Layout
 {
@@ -15,7 +16,7 @@ namespace Storm.Layout
 
 		public string Value
 		{
-			get { return _value == null ? null : _value.Quote(); }
+			get { return _value == null ? null : _value.Enquote(); }
 		}
 
 		public static StringValue From(string s)

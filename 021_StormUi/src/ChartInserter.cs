@@ -9,7 +9,6 @@ using Excel = Microsoft.Office.Interop.Excel;
 using QuadeRex.Collections;
 using QuadeRex.Diagnostics;
 using Ellevo.Data;
-using Mv.Interop;
 using Storm.Layout;
 
 namespace Storm.Ui

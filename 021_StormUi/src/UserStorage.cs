@@ -98,7 +98,7 @@ namespace Storm.Ui {
 
         private static string GetStorePath (string storeFileName) {
             // the file will always be written to a location within the users documents
-            return MvEnvironment.GetUserFilePath (Path.Combine ("Storm", storeFileName + ".json"), createIfDoesNotExist: true);
+            return MvEnvironment.GetUserFilePath (Path.Combine ("Storm", storeFileName + ".json"), tryCreateFoldersOnPath: true);
         }
 
         private static UserDataStore<T> LoadStore<T> (string path, Lazy<T> fallback, Action<T> initializer = null) {

@@ -57,5 +57,30 @@ namespace Storm.Tests.EllevoData
             Assert.False(TargetUnit.TryParse(text, out var unit));
             Assert.Null(unit);
         }
+
+        [Fact]
+        public void TargetRolloverIsADayCountOrASymbol()
+        {
+            var days = (TargetRollover)ParameterHelpers.TryDeserialize(nameof(TargetRollover), "Roll 5");
+            var symbol = (TargetRollover)ParameterHelpers.TryDeserialize(nameof(TargetRollover), "Roll CLZ26");
+
+            Assert.Equal(5, days.NumberOfDays);
+            Assert.Null(days.RolloverSymbol);
+            Assert.Equal("CLZ26", symbol.RolloverSymbol);
+            Assert.Null(symbol.NumberOfDays);
+            Assert.Equal("Roll 5", days.Serialize());
+            Assert.Equal(new TargetRollover(5), days);
+        }
+
+        [Theory]
+        [InlineData("Roll ")]
+        [InlineData("Rollover 5")]
+        [InlineData("5")]
+        [InlineData(null)]
+        public void TargetRolloverRejectsMalformedText(string text)
+        {
+            Assert.False(TargetRollover.TryParse(text, out var rollover));
+            Assert.Null(rollover);
+        }
     }
 }

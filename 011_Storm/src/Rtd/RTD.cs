@@ -4,7 +4,8 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
 using System.Runtime.InteropServices;
-using System.Threading.Tasks;
+using System.Threading;
+using Ellevo.Connectivity.IpcClient;
 using Ellevo.Data;
 using Microsoft.Office.Interop.Excel;
 using QuadeRex;
@@ -47,6 +48,7 @@ namespace Storm.Rtd
 		private readonly Dictionary<int, UpdateValue> _updates = new Dictionary<int, UpdateValue>();
 		private readonly LogBuffer _log = new LogBuffer(LogCapacity, "RTD");
 		private IRTDUpdateEvent _callback;
+		private SynchronizationContext _context;
 		private bool _managersReady;
 		private bool _notified;
 
@@ -55,6 +57,7 @@ namespace Storm.Rtd
 		public int ServerStart(IRTDUpdateEvent callbackObject)
 		{
 			_callback = callbackObject;
+			_context = SharedProperties.SynchronizationContext;
 			lock (Instances)
 				Instances.Add(this);
 			_log.Register();
@@ -217,7 +220,13 @@ namespace Storm.Rtd
 
 		private void InitManagers(ConnectionSet connections)
 		{
-			SubscriptionManagerHolder.InitManagers(connections, SharedProperties.SynchronizationContext, _log,
+			lock (_lock)
+			{
+				if (_managersReady)
+					return;
+			}
+
+			SubscriptionManagerHolder.InitManagers(connections, _context, _log,
 				OnNewUpdate, OnNewUpdates, OnMultipleUpdates);
 			KeyValuePair<int, string[]>[] topics;
 			lock (_lock)
@@ -239,7 +248,7 @@ namespace Storm.Rtd
 
 		private void OnConnectionCreated(ConnectionSet connections)
 		{
-			InitManagers(connections);
+			_context?.Post(_ => InitManagers(connections), null);
 		}
 
 		private void RefreshTopics(Func<string[], bool> predicate)
@@ -297,7 +306,7 @@ namespace Storm.Rtd
 			var callback = _callback;
 			if (callback == null)
 				return;
-			SharedProperties.SynchronizationContext.Post(_ => callback.UpdateNotify(), null);
+			_context.Post(_ => callback.UpdateNotify(), null);
 		}
 
 		#endregion
@@ -306,13 +315,12 @@ namespace Storm.Rtd
 
 		private static string[] ToArgs(Array strings)
 		{
-			var args = new string[strings?.Length ?? 0];
+			var args = new string[Math.Max(strings?.Length ?? 0, 1)];
 			int i = 0;
 			if (strings != null)
 				foreach (object s in strings)
 					args[i++] = s as string ?? Convert.ToString(s, CultureInfo.InvariantCulture);
-			if (args.Length > 0)
-				args[0] = args[0]?.Trim().ToLowerInvariant() ?? string.Empty;
+			args[0] = args[0]?.Trim().ToLowerInvariant() ?? string.Empty;
 			return args;
 		}
 
@@ -327,6 +335,22 @@ namespace Storm.Rtd
 				case "monthly": requestType = RequestType.Monthly; return true;
 				case "quarterly": requestType = RequestType.Quarterly; return true;
 				case "yearly": requestType = RequestType.Yearly; return true;
+				default: requestType = default; return false;
+			}
+		}
+
+		/// <summary>
+		/// A period of combined dates is known by its first letter: d(ay), w(eek), m(onth), q(uarter), y(ear).
+		/// </summary>
+		private static bool TryGetPeriod(string period, out RequestType requestType)
+		{
+			switch (char.ToLowerInvariant(period.Trim().FirstOrDefault()))
+			{
+				case 'd': requestType = RequestType.Daily; return true;
+				case 'w': requestType = RequestType.Weekly; return true;
+				case 'm': requestType = RequestType.Monthly; return true;
+				case 'q': requestType = RequestType.Quarterly; return true;
+				case 'y': requestType = RequestType.Yearly; return true;
 				default: requestType = default; return false;
 			}
 		}
@@ -364,7 +388,7 @@ namespace Storm.Rtd
 				case "combinedates":
 				{
 					CombinedDatesFormula formula = FormulaParser.ParseCombinedDates(args);
-					if (!TryGetRequestType(formula.Period, out RequestType period))
+					if (!TryGetPeriod(formula.Period, out RequestType period))
 						return UpdateValue.MakeError("ERROR: invalid period");
 					return SubscriptionManagerHolder.HistoryManager.SubscribeToCombinedDates(period, id, formula.Symbols, formula.BarDate, formula.Index);
 				}

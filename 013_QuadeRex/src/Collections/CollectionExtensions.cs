@@ -26,6 +26,14 @@ namespace QuadeRex.Collections
         }
 
         /// <summary>
+        /// Tests if specified sequence does not contain any items.
+        /// </summary>
+        public static bool IsEmpty<T>(this IEnumerable<T> items)
+        {
+            return ! (items != null && items.Any());
+        }
+
+        /// <summary>
         /// Tests if specified collection contains at least one item.
         /// </summary>
         /// <typeparam name="T">Type of items.</typeparam>
