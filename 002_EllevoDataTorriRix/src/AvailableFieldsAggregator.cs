@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using QuadeRex.Collections;
-using QuadeRex.Functional.Predicates;
 
 
 namespace Ellevo.Data.TorriRix

@@ -5,7 +5,6 @@ using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Linq;
-using Ellevo.Avalanche;
 using Ellevo.Connectivity.AvalancheClient;
 using Ellevo.Connectivity.IpcClient;
 using QuadeRex;

@@ -1,16 +1,11 @@
 using System;
 using System.ComponentModel;
 using System.Security;
-using Ellevo.Common.Data;
 using Ellevo.Connectivity.IpcClient;
 using QuadeRex;
 using QuadeRex.Diagnostics;
-using QuadeRex.Enums;
 using QuadeRex.Functional;
 using QuadeRex.Security;
-using QuadeRex.Serialization;
-using QuadeRex.Values;
-using Ellevo.Resources;
 
 namespace Ellevo.Data.TorriRix
 {

@@ -2,7 +2,6 @@ using QuadeRex;
 using QuadeRex.Collections;
 using QuadeRex.Functional;
 using QuadeRex.Diagnostics;
-using Ellevo.Connectivity.IpcClient.CurveSupplyApi.Messages;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -4,7 +4,6 @@ namespace Ellevo.Data.TorriRix
   using QuadeRex;
   using QuadeRex.Collections;
   using QuadeRex.Diagnostics;
-  using QuadeRex.Eqi;
   using QuadeRex.Functional;
   using static QuadeRex.Functional.Functional;
   using QuadeRex.Text;

@@ -9,7 +9,6 @@ using Ellevo.Connectivity.IpcClient;
 using QuadeRex;
 using QuadeRex.Collections;
 using QuadeRex.Diagnostics;
-using QuadeRex.Interfaces;
 
 namespace Ellevo.Data.TorriRix
 {

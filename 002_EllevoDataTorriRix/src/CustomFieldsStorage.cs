@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using Ellevo.Connectivity.IpcClient;
 using QuadeRex;
-using QuadeRex.Arithmetic;
 using QuadeRex.Collections;
 using QuadeRex.Diagnostics;
 

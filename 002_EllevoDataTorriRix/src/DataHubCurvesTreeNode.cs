@@ -2,7 +2,6 @@ using System;
 using Ellevo.Connectivity.IpcClient;
 using QuadeRex;
 using QuadeRex.Collections;
-using QuadeRex.Interfaces;
 using QuadeRex.Text;
 
 namespace Ellevo.Data.TorriRix

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using QuadeRex;
 using QuadeRex.Functional;
-using Ellevo.Data.TorriRix.DelayedCommit;
 
 namespace Ellevo.Data.TorriRix
 {

@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using Ellevo.Connectivity.IpcClient;
 using QuadeRex;
-using QuadeRex.AsyncCommands;
 using QuadeRex.Collections;
 using QuadeRex.Diagnostics;
 

@@ -11,13 +11,10 @@ using System.Threading;
 using Ellevo.Connectivity.AvalancheClient;
 using Ellevo.Connectivity.IpcClient;
 using QuadeRex;
-using QuadeRex.Aspects;
 using QuadeRex.Collections;
 using QuadeRex.Diagnostics;
 using QuadeRex.Strings;
 using QuadeRex.Text;
-using QuadeRex.Time;
-using Ellevo.Data.TorriRix.LiveCache;
 
 
 namespace Ellevo.Data.TorriRix

@@ -8,7 +8,6 @@ using Ellevo.Connectivity.IpcClient;
 using QuadeRex;
 using JetBrains.Annotations;
 using QuadeRex.Collections;
-using QuadeRex.Generic;
 using QuadeRex.Strings;
 using Ellevo.Data.Curve;
 

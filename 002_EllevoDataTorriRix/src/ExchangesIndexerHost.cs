@@ -6,7 +6,6 @@ using System.Threading;
 using Ellevo.Connectivity.IpcClient;
 using QuadeRex;
 using QuadeRex.Functional;
-using Ellevo.Data.TorriRix.DelayedCommit;
 
 namespace Ellevo.Data.TorriRix
 {

@@ -3,7 +3,6 @@ using System.Linq.Expressions;
 using Ellevo.Connectivity.IpcClient;
 using QuadeRex;
 using QuadeRex.Text;
-using QuadeRex.Xml;
 using static Ellevo.Connectivity.IpcClient.QueryGenerators;
 
 namespace Ellevo.Data.TorriRix

@@ -3,14 +3,8 @@ using System.Diagnostics.CodeAnalysis;
 using System.Collections.Generic;
 using System.Linq;
 using QuadeRex;
-using QuadeRex.Base;
 using QuadeRex.Diagnostics;
-using QuadeRex.Explicit;
-using QuadeRex.Linq;
-using QuadeRex.Meta;
-using QuadeRex.SmartObject;
 using QuadeRex.Collections;
-using QuadeRex.Enums;
 
 namespace Ellevo.Data.TorriRix
 {

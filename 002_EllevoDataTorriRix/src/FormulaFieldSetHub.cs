@@ -1,7 +1,6 @@
 using System;
 using Ellevo.Connectivity.IpcClient;
 using QuadeRex;
-using QuadeRex.Xml;
 
 namespace Ellevo.Data.TorriRix
 {

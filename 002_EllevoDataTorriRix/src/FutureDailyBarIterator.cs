@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using System.Linq.Expressions;
 using QuadeRex;
 using QuadeRex.Collections;
-using QuadeRex.Configuration;
-using Ellevo.Data.Indicators;
 using Ellevo.Data.TorriRix;
-using QuadeRex.Reports;
 
 namespace Ellevo.Data.TorriRix
 {

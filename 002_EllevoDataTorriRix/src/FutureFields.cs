@@ -1,6 +1,5 @@
 using System;
 using QuadeRex;
-using QuadeRex.ObjectPersistence;
 using Ellevo.Data;
 using Ellevo.Data.TorriRix;
 

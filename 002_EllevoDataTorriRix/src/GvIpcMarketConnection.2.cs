@@ -14,14 +14,6 @@ namespace Ellevo.Data.TorriRix
     using QuadeRex.Authentication;
     using QuadeRex.Collections;
     using QuadeRex.Diagnostics;
-    using QuadeRex.Events;
-    using QuadeRex.Operations;
-    using QuadeRex.Particles;
-    using QuadeRex.Session;
-    using QuadeRex.Subscriptions;
-    using QuadeRex.Synchronization;
-    using QuadeRex.Threading;
-    using static Ellevo.Data.TorriRix.Diagnostics.MvLogger.InstanceId;
 
     partial class GvIpcMarketConnection
     {

@@ -11,31 +11,9 @@ using QuadeRex.Authentication;
 using QuadeRex.Collections;
 using QuadeRex.Diagnostics;
 using QuadeRex.Functional;
-using QuadeRex.Hash;
 using Ellevo.Data.CurveBuilderLink;
-using Ellevo.Data.MarketData;
-using Ellevo.Data.MarketData.ChainSynchronization;
-using Ellevo.Data.MarketData.History;
-using Ellevo.Data.MarketData.News;
-using Ellevo.Data.MarketData.OptionAnalytics;
-using Ellevo.Data.MarketData.Query;
-using Ellevo.Data.MarketData.Redux;
-using Ellevo.Data.MarketData.SymbolTrees;
-using Ellevo.Data.MarketData.Utilities;
-using Ellevo.Data.MarketData.Utility;
-using Ellevo.Data.TorriRix.Chat;
-using Ellevo.Data.TorriRix.ConversionRates;
-using Ellevo.Data.TorriRix.SymbolTrees;
-using Ellevo.Data.TorriRix.SymbolTrees.Curve;
-using Ellevo.Data.TorriRix.SymbolTrees.Curve.Local;
-using Ellevo.Data.TorriRix.SymbolTrees.Curve.DataHub;
-using Ellevo.Data.TorriRix.SymbolTrees.PerThread;
-using Ellevo.Data.TorriRix.Utilities;
-using Ellevo.Data.TorriRix.Utility;
-using Ellevo.Data.Query;
-using Ellevo.Data.Query.PortableProtocol;
 using static Ellevo.Data.TorriRix.RootsQueryHelper;
-using static Ellevo.Data.TorriRix.SymbolTrees.SymbolTreeHelpers;
+using static Ellevo.Data.SymbolTreeHelpers;
 
 
 namespace Ellevo.Data.TorriRix
@@ -666,7 +644,7 @@ namespace Ellevo.Data.TorriRix
             return _chatServiceHub;
         }
 
-        public Data.TorriRix.Chat.ChatService GetChatService()
+        public Data.ChatService GetChatService()
         {
             lock (_chatServiceLock)
             {

@@ -32,8 +32,6 @@ using QuadeRex;
 using QuadeRex.Authentication;
 using QuadeRex.Collections;
 using QuadeRex.Diagnostics;
-using QuadeRex.Transactions;
-using QuadeRex.Transactions.Operations;
 using Ellevo.Data.CurveBuilderLink;
 
 namespace Ellevo.Data.TorriRix {

@@ -7,24 +7,11 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Ellevo.Connectivity.AvalancheClient;
-using Ellevo.Connectivity.AvalancheClient.Documents.SymbolSearch;
 using Ellevo.Connectivity.IpcClient;
 using QuadeRex;
 using QuadeRex.Collections;
-using QuadeRex.Extensions;
 using QuadeRex.Functional;
-using QuadeRex.Functional.Collections;
-using QuadeRex.Functional.Records;
-using QuadeRex.Tuples;
-using Ellevo.Data.TorriRix.Deserialization;
 using Ellevo.Data.TorriRix.Extensions;
-using Ellevo.Data.TorriRix.MarketConnectionInterface;
-using Ellevo.Data.TorriRix.Model;
-using Ellevo.Data.TorriRix.Plugins;
-using Ellevo.TorriRix.Gateway.DomainModel.Chat;
-using ContentChunk = Ellevo.Connectivity.AvalancheClient.Documents.ContentChunk;
-using OrderType = Ellevo.Data.TorriRix.Algo.CancelReplace.OrderType;
-using StaticPseudoClientEntity = Ellevo.Data.TorriRix.Model.StaticPseudoClientEntity;
 
 namespace Ellevo.Data.TorriRix
 {

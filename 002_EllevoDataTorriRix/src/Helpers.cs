@@ -9,7 +9,6 @@ using Ipc = Ellevo.Connectivity.IpcClient;
 using QuadeRex;
 using QuadeRex.Functional;
 using QuadeRex.Collections;
-using QuadeRex.Strings.Auto;
 using QuadeRex.Strings;
 using Tz = System.TimeZoneInfo;
 using Ellevo.Data.Curve;

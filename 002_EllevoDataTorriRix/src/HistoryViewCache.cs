@@ -1,7 +1,6 @@
 using Ellevo.Connectivity.AvalancheClient;
 using QuadeRex;
 using QuadeRex.Collections;
-using QuadeRex.Threading;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using QuadeRex;
 using QuadeRex.Collections;
-using Ellevo.Data.TorriRix.SymbolTreeNodeAttributes;
 
 namespace Ellevo.Data.TorriRix
 {

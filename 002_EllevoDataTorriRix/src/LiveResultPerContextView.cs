@@ -4,9 +4,6 @@ using System.ComponentModel;
 using System.Threading;
 using QuadeRex;
 using QuadeRex.Functional;
-using QuadeRex.Reports;
-using QuadeRex.Threading;
-using QuadeRex.TypeBasedDispatching;
 
 namespace Ellevo.Data.TorriRix
 {

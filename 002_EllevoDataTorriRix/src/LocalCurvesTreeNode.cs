@@ -3,7 +3,6 @@ using QuadeRex;
 using QuadeRex.Collections;
 using QuadeRex.Diagnostics;
 using QuadeRex.Text;
-using Ellevo.Data.TorriRix.SymbolTreeNodeAttributes;
 
 namespace Ellevo.Data.TorriRix
 {

@@ -9,8 +9,6 @@ using QuadeRex;
 using QuadeRex.Collections;
 using QuadeRex.Diagnostics;
 using QuadeRex.Text;
-using QuadeRex.Windows.ViewModel;
-using Ellevo.Data.TorriRix.SymbolTreeNodeAttributes;
 
 namespace Ellevo.Data.TorriRix
 {

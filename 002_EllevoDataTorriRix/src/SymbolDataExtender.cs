@@ -6,11 +6,8 @@ using System.Linq.Expressions;
 using Ellevo.Connectivity.IpcClient;
 using QuadeRex;
 using QuadeRex.Diagnostics;
-using QuadeRex.Interface;
-using QuadeRex.Streaming;
 using QuadeRex.Text;
 using Ellevo.Data.TorriRix.Extensions;
-using Ellevo.Data.TorriRix.Source;
 
 
 namespace Ellevo.Data.TorriRix

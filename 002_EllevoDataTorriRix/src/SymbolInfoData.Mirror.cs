@@ -7,7 +7,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 namespace Ellevo.Data.TorriRix
 {
-	public partial class SymbolInfoData : global::Ellevo.Data.TorriRix.MarketSymbolInfo, global::Ellevo.Data.TorriRix.MarketSymbol, global::Ellevo.Data.TorriRix.WithFidGroup, global::Ellevo.Data.TorriRix.WithAltExchanges, global::Ellevo.Data.TorriRix.WithExchangeCode, global::Ellevo.Data.TorriRix.WithTableSupported, global::Ellevo.Data.TorriRix.WithNodeAttributes, global::Ellevo.Data.TorriRix.ForCurveBuilder, global::Ellevo.Data.TorriRix.WithDataHubNodeType
+	public partial class SymbolInfoData : global::Ellevo.Data.MarketSymbolInfo, global::Ellevo.Data.MarketSymbol, global::Ellevo.Data.WithFidGroup, global::Ellevo.Data.WithAltExchanges, global::Ellevo.Data.WithExchangeCode, global::Ellevo.Data.WithTableSupported, global::Ellevo.Data.WithNodeAttributes, global::Ellevo.Data.ForCurveBuilder, global::Ellevo.Data.TorriRix.WithDataHubNodeType
 	{
 		/// <summary>
 		/// Internal direct access to the Symbol property.

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq.Expressions;
 using QuadeRex;
 using QuadeRex.Collections;
-using QuadeRex.Configuration;
 using Ellevo.Data;
-using Ellevo.Data.Indicators;
 using Ellevo.Data.TorriRix;
 
 using System.Diagnostics;

@@ -10,31 +10,9 @@ using QuadeRex;
 using QuadeRex.Collections;
 using QuadeRex.Functional;
 using static QuadeRex.NotifyPropertyChangedHelpers;
-using QuadeRex.Strings.Auto;
 
 namespace Ellevo.Data.TorriRix
 {
-    /// <summary>
-    /// Signals the current synchronization status of a portion of data.
-    /// </summary>
-    public enum SynchronizationStatus
-    {
-        /// <summary>
-        /// Awaiting the asynchornous operation to reply.
-        /// </summary>
-        Loading,
-
-        /// <summary>
-        /// The synchronization/network operation has succeeded.
-        /// </summary>
-        OK,
-
-        /// <summary>
-        /// The synchronization/network operation has failed.
-        /// </summary>
-        Error
-    }
-
     /// <summary>
     /// Synchronizable <typeparamref name="T"/> portion of data.
     /// </summary>

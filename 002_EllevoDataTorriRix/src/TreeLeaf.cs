@@ -1,6 +1,5 @@
 using QuadeRex;
 using QuadeRex.Collections;
-using Ellevo.Data.TorriRix.SymbolTreeNodeAttributes;
 
 namespace Ellevo.Data.TorriRix
 {

@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
 using QuadeRex;
 using QuadeRex.Collections;
-using QuadeRex.Interfaces;
 
 namespace Ellevo.Data.TorriRix
 {

@@ -13,6 +13,11 @@ namespace Ellevo.Data
 		/// <summary>
 		/// Specifies to show a single price from the set of available prices. This option is the only option valid for non-assessments.
 		/// </summary>
-		LastPrice = 1
+		LastPrice = 1,
+
+		/// <summary>
+		/// The settlement price: the single last price of the period.
+		/// </summary>
+		Settlement = LastPrice
 	}
 }

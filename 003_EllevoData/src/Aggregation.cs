@@ -42,7 +42,7 @@ namespace Ellevo.Data
     //The seasonal type of the aggregation.
     //priceSelection:
     //The price selection applied to the specified seasonal Aggregation.
-    public static Aggregation Seasonal(SeasonalType seasonalType, AggregatedPriceSelection priceSelection)
+    public static Aggregation Seasonal(SeasonalType seasonalType, AggregatedPriceSelection priceSelection = AggregatedPriceSelection.AveragePrice)
     {
       if (seasonalType == SeasonalType.Daily)
       {
@@ -88,7 +88,7 @@ namespace Ellevo.Data
     //Prams:
     //priceSelection:
     //The price selection applied in Weekly aggregation.
-    public static Aggregation Weekly(AggregatedPriceSelection priceSelection)
+    public static Aggregation Weekly(AggregatedPriceSelection priceSelection = AggregatedPriceSelection.AveragePrice)
     {
       if (priceSelection == AggregatedPriceSelection.AveragePrice) return __weeklyAvg;
       if (priceSelection == AggregatedPriceSelection.LastPrice) return __weeklyLast;
@@ -102,7 +102,7 @@ namespace Ellevo.Data
     //Params:
     //priceSelection
     //The price selection applied in Monthly aggregation.
-    public static Aggregation Monthly(AggregatedPriceSelection priceSelection)
+    public static Aggregation Monthly(AggregatedPriceSelection priceSelection = AggregatedPriceSelection.AveragePrice)
     {
       if (priceSelection == AggregatedPriceSelection.AveragePrice) return __monthlyAvg;
       if (priceSelection == AggregatedPriceSelection.LastPrice) return __monthlyLast;
@@ -111,7 +111,7 @@ namespace Ellevo.Data
       return null;
     }
 
-    public static Aggregation Quarterly(AggregatedPriceSelection priceSelection)
+    public static Aggregation Quarterly(AggregatedPriceSelection priceSelection = AggregatedPriceSelection.AveragePrice)
     {
       if (priceSelection == AggregatedPriceSelection.AveragePrice) return __quarterlyAvg;
       if (priceSelection == AggregatedPriceSelection.LastPrice) return __quarterlyLast;
@@ -120,7 +120,7 @@ namespace Ellevo.Data
       return null;
     }
 
-    public static Aggregation Yearly(AggregatedPriceSelection priceSelection)
+    public static Aggregation Yearly(AggregatedPriceSelection priceSelection = AggregatedPriceSelection.AveragePrice)
     {
       if (priceSelection == AggregatedPriceSelection.AveragePrice) return __yearlyAvg;
       if (priceSelection == AggregatedPriceSelection.LastPrice) return __yearlyLast;

@@ -62,6 +62,15 @@ namespace Ellevo.Data
 
 		OpenInterest = 12,
 
-		Bar = 13
+		Bar = 13,
+
+		// Names the layouts give to the values above, and two aggregations of their own.
+		Curve = ForwardCurve,
+
+		SeasonalRange = Seasonal,
+
+		Weighted = 14,
+
+		Linear = 15
 	}
 }

@@ -4,5 +4,7 @@ namespace Ellevo.Data
     {
         Average = 0,
         Last = 1,
+        LastValue = Last,
+        Daily = 2,
     }
 }

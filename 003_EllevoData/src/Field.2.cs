@@ -58,6 +58,7 @@ namespace Ellevo.Data
         Volume = 6,
         OpenInterest = 7,
         MidPoint = 8,
-        Weight = 9
+        Weight = 9,
+        Timeframe = 10
     }
 }

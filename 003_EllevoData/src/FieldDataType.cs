@@ -50,6 +50,41 @@ namespace Ellevo.Data
         /// <summary>
         /// Annual date, e.g. December 25. Used for holidays, etc.
         /// </summary>
-        AnnualDate
+        AnnualDate,
+
+        /// <summary>
+        /// A value shown with the symbol's precision.
+        /// </summary>
+        Value,
+
+        /// <summary>
+        /// A whole number.
+        /// </summary>
+        Numeric,
+
+        /// <summary>
+        /// A fiscal year.
+        /// </summary>
+        FiscalYear,
+
+        /// <summary>
+        /// Text.
+        /// </summary>
+        String,
+
+        /// <summary>
+        /// A floating-point number.
+        /// </summary>
+        Double,
+
+        /// <summary>
+        /// A number that may also stand for a boolean.
+        /// </summary>
+        NumberAndBoolean,
+
+        /// <summary>
+        /// A long integer.
+        /// </summary>
+        Long
     }
 }

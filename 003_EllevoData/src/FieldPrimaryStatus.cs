@@ -18,6 +18,7 @@ namespace Ellevo.Data
         Intraday = 0x02,
         Daily = 0x04,
         Curve = 0x08,
-        All = 0x0F
+        All = 0x0F,
+        Unknown = None
     }
 }

@@ -14,6 +14,8 @@ namespace Ellevo.Data
         Intraday = 0x1 << 2,
         Tick = 0x1 << 3,
         Curve = 0x1 << 4,
-        All = 0x1F
+        All = 0x1F,
+        ForwardCurve = Curve,
+        RequestLine = 0x1 << 5
     }
 }

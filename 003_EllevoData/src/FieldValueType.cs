@@ -19,5 +19,25 @@ namespace Ellevo.Data
         TimeOfDay = 11,
         DateTime = 12,
         AnnualDate = 13,
+
+        // The display kinds the layouts format by.
+        Time = TimeOfDay,
+        IntegerNumber = 14,
+        StandardNumber = 15,
+        IntradayNumber = 16,
+        TickNumber = 17,
+        NumericLabel = 18,
+        DecimalNumber = 19,
+        CurvePrice = 20,
+        DateLabel = 21,
+        TimeLabel = 22,
+        DateTimeLabel = 23,
+        MonthAndYearLabel = 24,
+        Quotation = 25,
+        Rational = 26,
+        SessionTime = 27,
+        TimeSpan = 28,
+        Volatility = 29,
+        YearlyVolatility = 30,
     }
 }

@@ -8,5 +8,6 @@ namespace Ellevo.Data
     {
         MinMax = 0,
         Average,
+        Daily,
     }
 }

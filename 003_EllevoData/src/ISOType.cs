@@ -28,5 +28,23 @@ namespace Ellevo.Data
         _5X24,
         [DisplayNameEx("2X24")]
         _2X24,
+
+        // The layouts' names of the blocks above.
+        Offpeak = OffPeak,
+        Custom = Range,
+        Peak216 = _2X16,
+        OffPeak78 = _7X8,
+        OffPeak716 = _7X16,
+        Peak58 = _5X8,
+        Peak28 = _2X8,
+        Peak524 = _5X24,
+        Peak224 = _2X24,
+        SchedC_2_16 = _2X16,
+        SchedE_2_24 = _2X24,
+        SchedJ_2_8 = _2X8,
+        SchedK_5_24 = _5X24,
+        SchedM_5_8 = _5X8,
+        SchedN_7_16 = _7X16,
+        SchedO_7_8 = _7X8,
     }
 }

@@ -13,5 +13,10 @@ namespace Ellevo.Data
         QuotedDays,
         [DisplayNameEx("weeks")]
         Weeks,
+        Week = Weeks,
+        [DisplayNameEx("quarters")]
+        Quarter,
+        [DisplayNameEx("years")]
+        Year,
     }
 }

@@ -9,5 +9,9 @@ namespace Ellevo.Data
         Weeks,
         Months,
         Years,
+        Day = Days,
+        CalendarWeek = Weeks,
+        CalendarMonth = Months,
+        CalendarYear = Years,
     }
 }

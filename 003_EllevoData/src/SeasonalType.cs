@@ -7,6 +7,14 @@ namespace Ellevo.Data
     {
         Daily,
         Weekly,
-        Monthly
+        Monthly,
+
+        // The layouts' names of the ranges above, and the curve series' seasonal studies.
+        Day = Daily,
+        Week = Weekly,
+        Month = Monthly,
+        Seasonal,
+        CrossSeasonal,
+        OneDay
     }
 }

@@ -43,5 +43,13 @@ namespace Ellevo.Data
         /// </summary>
         [DisplayNameEx("0.000000")]
         Millionths,
+        /// <summary>
+        /// The symbol's own precision
+        /// </summary>
+        Normal,
+        /// <summary>
+        /// The symbol's own precision, with more digits
+        /// </summary>
+        Precise,
     }
 }

@@ -20,6 +20,29 @@ namespace Ellevo.Data
     // this client instance of IMarketDepthScope and the remote instance.
     //
     // Try to "Reconnect();" the IMarketDepthScope again.
-    Error
+    Error,
+    // States of their own that callers tell apart from the three above.
+    Idle,
+    NotStarted,
+    None,
+    Unknown,
+    UnStable,
+    StableWithError,
+    Incomplete,
+    RecentlyUpdated,
+    // Other names callers use for the three states above.
+    Loading = Synchronizing, Working = Synchronizing, Busy = Synchronizing, InProgress = Synchronizing,
+    InProcess = Synchronizing, Processing = Synchronizing, Updating = Synchronizing, Pending = Synchronizing,
+    Started = Synchronizing, Registered = Synchronizing, Activity = Synchronizing, Wait = Synchronizing,
+    Final = UnStable, NotSynced = Synchronizing, NotSynchronized = Synchronizing,
+    Uninitialized = NotStarted, NotInitialized = NotStarted, Initial = NotStarted, Unsubscribed = Idle,
+    Synchronized = Stable, Syncrhonized = Stable, Synced = Stable, InSync = Stable, UpToDate = Stable, Cached = Stable,
+    Success = Stable, Succeeded = Stable, Successful = Stable, OK = Stable, Ok = Stable, Ready = Stable, Done = Stable,
+    Loaded = Stable, Complete = Stable, Completed = Stable, FullyCompleted = Stable, Finished = Stable, Resolved = Stable,
+    Available = Stable, Valid = Stable, Initialized = Stable, Fresh = Stable, Live = Stable, Active = Stable,
+    Normal = Stable, Attained = Stable,
+    Failed = Error, FailedWithError = Error, Faulted = Error, Erroneous = Error, DataError = Error, LoadingError = Error,
+    Corrupted = Error, InvalidState = Error, InvalidRequest = Error, Rejected = Error, UnExpectedError = Error,
+    OutOfSync = Error, Unavailable = Error
   }
 }

@@ -44,6 +44,16 @@ namespace Ellevo.Data
         /// <summary>
         /// Specifies minutely intraday frequency.
         /// </summary>
-        Minutely = 1
+        Minutely = 1,
+
+        /// <summary>
+        /// Specifies intraday frequency in bars of a fixed length.
+        /// </summary>
+        Intraday = 9,
+
+        /// <summary>
+        /// Specifies intraday frequency in a number of bars per session.
+        /// </summary>
+        IntradayByBarsInSession = 10
     }
 }

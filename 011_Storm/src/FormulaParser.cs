@@ -478,7 +478,7 @@ namespace Storm
             }
         }
 
-        public static CurveSeriesHeaderFormula ParseCurveSeriesHeaderFormula(string formula, Func<string, string> evaluator, SymbolPrecision fallbackPrecision = SymbolPrecision.Default)
+        public static CurveSeriesHeaderFormula ParseCurveSeriesHeaderFormula(string formula, Func<string, string> evaluator, SymbolPrecision fallbackPrecision = SymbolPrecision.Hundredths)
         {
             var (args, insideCsvFormula, rawDate) = SplitCurveFormulaParams(formula, 2, evaluator);
             var symbol = args[0];

@@ -8,6 +8,7 @@ using QuadeRex.Diagnostics;
 using Ellevo.Data;
 using Ellevo.Data.TorriRix;
 using Storm.Layout;
+using PriceSelection = Ellevo.Data.PriceSelection;
 
 namespace Storm
 {

@@ -6,6 +6,7 @@ using QuadeRex.Collections;
 using Ellevo.Connectivity.IpcClient;
 using QuadeRex;
 using Ellevo.Data;
+using Storm.Layout;
 
 namespace Storm
 {

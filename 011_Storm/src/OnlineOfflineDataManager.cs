@@ -24,7 +24,7 @@ namespace Storm
         /// This class gets called when we connect to a data server.
         /// </summary>
         /// <param name="connectionInstance">the asynchServerConnectionInstance which has information regarding the server name & port</param>
-        public void OnConnected(AsyncServerConnectionInstance connectionInstance)
+        public void OnConnected(AsyncServerConnectionInstance connectionInstance, ReconnectReason reason)
         {
             _client.GoOnline();
             System.Console.WriteLine(connectionInstance + " connected");            
@@ -45,7 +45,7 @@ namespace Storm
         /// <summary>
         /// Called when the application gets disconnected from the quotedat server
         /// </summary>
-        public void OnDisconnected()
+        public void OnDisconnected(ReconnectReason reason)
         {
             _client.GoOffline();
             System.Console.WriteLine("Disconnected");

@@ -1,12 +1,12 @@
 using Ellevo.Connectivity.IpcClient;
 using QuadeRex;
 using QuadeRex.Collections;
-using QuadeRex.Extensions;
 using Ellevo.Data;
 using Storm.Layout;
 using QuadeRex.Diagnostics;
 using QuadeRex.Functional;
 using Ellevo.Data.TorriRix;
+using CallPut = Ellevo.Data.CallPut;
 
 namespace Storm {
     public sealed class OptionAnalytics : Quote {

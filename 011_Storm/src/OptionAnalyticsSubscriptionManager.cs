@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Ellevo.Connectivity.IpcClient;
-using Ellevo.Connectivity.IpcClient.LinqProvider;
 using Ellevo.Data;
 using Storm.DataSource;
 

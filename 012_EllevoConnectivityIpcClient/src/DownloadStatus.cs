@@ -17,7 +17,6 @@ namespace Ellevo.Connectivity.IpcClient
         Queued = Waiting,
         NotStarted = Waiting,
         NotInitialized = Waiting,
-        Idle = Waiting,
 
         Downloading = Synchronizing,
         Loading = Synchronizing,
@@ -26,6 +25,7 @@ namespace Ellevo.Connectivity.IpcClient
         Sent = Synchronizing,
 
         Ready = OK,
+        Idle = OK,
         None = OK,
         Ok = OK,
         Success = OK,

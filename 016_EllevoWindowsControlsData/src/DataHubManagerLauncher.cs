@@ -203,7 +203,7 @@ namespace Ellevo.Windows.Controls.Data
 		{
 			switch (folder.Status)
 			{
-				case SynchronizationStatus.Ready:
+				case SynchronizationStatus.Synchronizing:
 					TraceInfo("Waiting on folder " + folder.Name + " in DH symbol tree to finish loading...");
 					await folder.EnsureLoaded(cancellationToken);
 					TraceInfo("Target DH folder finished loading.");

@@ -11,6 +11,8 @@ namespace Ellevo.Windows.Controls.Data
     {
         public const string GroupsElementTag = "groups";
 
+        public SlideGroups(IEnumerable<SlideGroup> groups) : base(groups.ToList()) { }
+
         public static SlideGroups FromXml(XElement element)
         {
             ExceptionHelpers.ThrowIfNull(element, nameof(element));

@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Collections.Generic;
+using System.Linq;
 using System.Xml.Linq;
 using QuadeRex;
 using QuadeRex.Diagnostics;
@@ -10,6 +11,8 @@ namespace Ellevo.Windows.Controls.Data
         : ReadOnlyCollection<Slide>
     {
         public const string SlidesElementTag = "slides";
+
+        public Slides(IEnumerable<Slide> slides) : base(slides.ToList()) { }
 
         public static Slides FromXml(XElement element, string dataReleaseId = null)
         {

@@ -203,7 +203,7 @@ public sealed class HttpServer
         return output.ToArray();
     }
 
-    // ---- formats: CSV with a header row of field ids, XML Result/Row/Field, JSON {"result":[..]} ----
+    // ---- formats: CSV with a header row of field ids, XML Results/Result/Row/Field, JSON {"result":[..]} ----
 
     private static string Format(List<Row> rows, string format)
     {
@@ -213,8 +213,8 @@ public sealed class HttpServer
             case "json":
                 return JsonSerializer.Serialize(new { result = rows.Select(r => r.ToDictionary(kv => kv.Key, kv => kv.Value is DateOnly d ? Text(d) : kv.Value)) });
             case "xml":
-                return new XElement("Result", rows.Select(r => new XElement("Row",
-                    r.Select(kv => new XElement("Field", new XAttribute("Name", kv.Key), Text(kv.Value)))))).ToString(SaveOptions.DisableFormatting);
+                return new XElement("Results", new XElement("Result", rows.Select(r => new XElement("Row",
+                    r.Select(kv => new XElement("Field", new XAttribute("Name", kv.Key), Text(kv.Value))))))).ToString(SaveOptions.DisableFormatting);
             default:
                 var csv = new StringBuilder();
                 csv.Append(string.Join(",", columns.Select(Quote))).Append("\r\n");

@@ -4,7 +4,7 @@ using System.Windows.Threading;
 
 namespace Ellevo.Data.TorriRix.Tests
 {
-	public sealed class ArticleNewsMock : Data.TorriRix.FixedPageNewsArticle
+	public sealed class ArticleNewsMock : Data.FixedPageNewsArticle
 	{
 		public ArticleNewsMock(string source, string page, DateTime date, string headline, string story, string storyNumber, string prevPage, string nextPage)
 		{
@@ -34,7 +34,7 @@ namespace Ellevo.Data.TorriRix.Tests
 			StoryNumber = _storyNumber;
 			PrevPage = _prevPage;
 			NextPage = _nextPage;
-			Status = Data.TorriRix.SynchronizationStatus.Success;
+			Status = Data.SynchronizationStatus.Success;
 			OnProperyChanged(nameof(Status));
 
 		}
@@ -115,7 +115,7 @@ namespace Ellevo.Data.TorriRix.Tests
 			}
 		}
 
-		public Data.TorriRix.SynchronizationStatus Status { get; set; }
+		public Data.SynchronizationStatus Status { get; set; }
 
 		string _errorMessage;
 		public string ErrorMessage

@@ -9,9 +9,9 @@ namespace Ellevo.Data.TorriRix.Tests
 {
 	public sealed class ArticlesNewsMock : FixedPageNewsArticles
 	{
-		private List<Data.TorriRix.FixedPageNewsArticle> _articles;
+		private List<Data.FixedPageNewsArticle> _articles;
 
-		public Data.TorriRix.FixedPageNewsArticle this[int index] { get => _articles[index]; set => _articles[index] = value; }
+		public Data.FixedPageNewsArticle this[int index] { get => _articles[index]; set => _articles[index] = value; }
 
 		public ArticlesNewsMock(string source, string page, System.DateTime date)
 		{
@@ -93,7 +93,7 @@ namespace Ellevo.Data.TorriRix.Tests
 				CollectionChanged(this, new System.Collections.Specialized.NotifyCollectionChangedEventArgs(System.Collections.Specialized.NotifyCollectionChangedAction.Reset));
 		}
 
-		public bool Contains(Data.TorriRix.FixedPageNewsArticle item) => _articles.Contains(item);
+		public bool Contains(Data.FixedPageNewsArticle item) => _articles.Contains(item);
 
 		public void CopyTo(FixedPageNewsArticle[] array, int arrayIndex)
 		{

@@ -617,6 +617,8 @@ namespace Ellevo.Connectivity.AvalancheClient
                         case WebExceptionStatus.NameResolutionFailure:
                         // The remote service could not be contacted
                         case WebExceptionStatus.ConnectFailure:
+                        // (.NET reports a refused connection as an unknown error with no response)
+                        case WebExceptionStatus.UnknownError when exception.Response == null:
                         // The request timed out.
                         case WebExceptionStatus.Timeout:
                             _lastException = exception;

@@ -4,6 +4,7 @@ namespace Storm.LiveCollectionQueryCaching
 	using System.Collections.Generic;
 	using System.Linq;
 	using System.Linq.Expressions;
+	using Ellevo;
 
 	internal class AdviseCache
 	{
@@ -22,7 +23,7 @@ namespace Storm.LiveCollectionQueryCaching
 			Expression<Func<T, R>> selector)
 			where T : new()
 		{
-			var cacheKey = new CacheKey<T>(query.Original.OrderKey, query.Original.Condition, selector);
+			var cacheKey = new CacheKey<T>(query.Original.OrderKey, query.Original.GetConditionString(), selector);
 
 			ResultReference reference = null;
 			if (!cache.TryGetValue(cacheKey, out reference))

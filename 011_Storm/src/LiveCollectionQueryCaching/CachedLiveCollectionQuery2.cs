@@ -50,10 +50,10 @@ namespace Storm.LiveCollectionQueryCaching
 	}
 	public static class LiveCollectionQueryUtils
 	{
-		public static CachedLiveCollectionQuery<KnownFields> AdviseDailyCached(
+		public static CachedLiveCollectionQuery2<KnownFields> AdviseDailyCached(
 			this AsyncServerConnection connection)
 		{
-			return new CachedLiveCollectionQuery<KnownFields>(
+			return new CachedLiveCollectionQuery2<KnownFields>(
 				QueryGenerators.RequestAsync<KnownFields>(connection, KnownRequests.AdviseDaily));
 		}
 
@@ -109,7 +109,7 @@ namespace Storm.LiveCollectionQueryCaching
 					knownFieldsQuery = knownFieldsQuery.Where(r => r.DontIncludeCurrentDay == settleForClose);
 				}
 
-				return new CachedLiveCollectionQuery<KnownFields>(knownFieldsQuery)
+				return new CachedLiveCollectionQuery2<KnownFields>(knownFieldsQuery)
 					.OrderBy(row => row.TradeDateTimeUtc)
 					.Select(Selector<BarType>(symbol, interval));
 			}

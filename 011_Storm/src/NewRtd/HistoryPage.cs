@@ -7,7 +7,6 @@ using Ellevo.Connectivity.IpcClient;
 using QuadeRex;
 using QuadeRex.Collections;
 using QuadeRex.Diagnostics;
-using QuadeRex.Extensions;
 using QuadeRex.Functional;
 using Ellevo.Data;
 using Ellevo.Data.TorriRix;

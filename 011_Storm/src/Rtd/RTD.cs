@@ -374,7 +374,7 @@ namespace Storm.Rtd
 			string type = args.Length > 0 ? args[0] : string.Empty;
 			if (TryGetRequestType(type, out RequestType requestType))
 			{
-				HistoryFormula formula = FormulaParser.ParseHistory(args, SymbolPrecision.Default);
+				HistoryFormula formula = FormulaParser.ParseHistory(args, SymbolPrecision.Hundredths);
 				return SubscriptionManagerHolder.HistoryManager.Subscribe(requestType, id, formula.SymbolData, formula.Field, formula.BarDate);
 			}
 
@@ -399,7 +399,7 @@ namespace Storm.Rtd
 				}
 				case "quote":
 				{
-					QuoteSymbolData symbol = FormulaParser.ParseQuoteSymbolData(args[1], SymbolPrecision.Default, args.Skip(3).ToArray());
+					QuoteSymbolData symbol = FormulaParser.ParseQuoteSymbolData(args[1], SymbolPrecision.Hundredths, args.Skip(3).ToArray());
 					return SubscriptionManagerHolder.QuoteManager.Subscribe(id, symbol, args[2]);
 				}
 				case "updatablequote":

@@ -116,6 +116,20 @@ namespace QuadeRex.Collections
             return -1;
         }
 
+        public static int LastIndexOf<T>(this IEnumerable<T> items, Func<T, bool> predicate)
+        {
+            int index = 0, last = -1;
+            foreach (var item in items)
+            {
+                if (predicate(item))
+                    last = index;
+
+                index++;
+            }
+
+            return last;
+        }
+
         public static int IndexOfKey<TKey, TValue>(this IEnumerable<KeyValuePair<TKey, TValue>> entries, TKey key)
         {
             var comparer = EqualityComparer<TKey>.Default;

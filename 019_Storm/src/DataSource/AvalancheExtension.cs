@@ -2,6 +2,8 @@ using Ellevo.Connectivity.AvalancheClient;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using Ellevo;
+using Ellevo.Connectivity.IpcClient;
 
 namespace Storm.DataSource
 {
@@ -37,7 +39,7 @@ namespace Storm.DataSource
             {
                 var task = _func(_connection);
 
-                var completed = TaskEx.WhenAny(task, _credentialsNeededTcs.Task).Unwrap();
+                var completed = (Task<T>)await TaskEx.WhenAny(task, _credentialsNeededTcs.Task);
                 return await completed;
             }
         }

@@ -2,14 +2,14 @@ using System;
 
 namespace Storm.Ui.VeldeliaConversion
 {
-    public class GdmForwardCurveConfigException : VeldeliaForwardCurveConfigException
+    public class GdmForwardCurveConfigException : VeldeliaCurveConfigException
     {
         public GdmForwardCurveConfigException() : base()
         {
 
         }
     }
-    public class GcbForwardCurveConfigException : VeldeliaForwardCurveConfigException
+    public class GcbForwardCurveConfigException : VeldeliaCurveConfigException
     {
         /// <summary>An exception in forward curve configuration</summary>
         public GcbForwardCurveConfigException() : base()
@@ -17,9 +17,9 @@ namespace Storm.Ui.VeldeliaConversion
 
         }
     }
-    public class VeldeliaForwardCurveConfigException : ApplicationException
+    public class VeldeliaCurveConfigException : ApplicationException
     {
-        public VeldeliaForwardCurveConfigException() : base()
+        public VeldeliaCurveConfigException() : base()
         {
 
         }

@@ -1,7 +1,6 @@
 using System;
 using QuadeRex;
 using Ellevo.Data.TorriRix;
-using QuadeRex.Reports;
 using System.Collections.Generic;
 using System.Linq.Expressions;
 using Ellevo.Connectivity.AvalancheClient;

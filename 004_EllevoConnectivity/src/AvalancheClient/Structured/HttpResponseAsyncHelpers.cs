@@ -43,7 +43,7 @@ namespace Ellevo.Connectivity.AvalancheClient.Structured
                 throw new InvalidOperationException("Internal error occured: Invalid wait handle index in wait for Avalanche request.");
         }
 
-        public static Task WaitResultAsync(IAsyncResult asyncResult, int timeout, CancellationToken? cancellationToken)
+        public static Task WaitResultAsync(this IAsyncResult asyncResult, int timeout, CancellationToken? cancellationToken = null)
         {
             Action action = () => WaitResult(asyncResult, timeout, cancellationToken);
             var task = new Task(action);
@@ -107,7 +107,7 @@ namespace Ellevo.Connectivity.AvalancheClient.Structured
             return null;
         }
 
-        public static async Task<XElement> ReadXmlResponseAsync(HttpWebResponse response, CancellationToken? cancellationToken, LoadOptions loadOptions = LoadOptions.None)
+        public static async Task<XElement> ReadXmlResponseAsync(this HttpWebResponse response, CancellationToken? cancellationToken = null, LoadOptions loadOptions = LoadOptions.None)
         {
             ThrowIfCancellationRequested(cancellationToken);
             using (var ms = await GetResponseStreamAsync(response, cancellationToken))

@@ -1,0 +1,13 @@
+namespace Storm.Ui.Upload
+{
+    /// <summary>
+    /// State of the upload window.
+    /// </summary>
+    public enum UploadWindowStatus
+    {
+        Waiting,
+        Uploading,
+        FinishedUpload,
+        Closed
+    }
+}

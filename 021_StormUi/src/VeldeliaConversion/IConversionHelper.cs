@@ -1,0 +1,22 @@
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using Ellevo.Data;
+using QuadeRex;
+using Storm.Layout;
+
+namespace Storm.Ui.VeldeliaConversion
+{
+    /// <summary>
+    /// The server look-ups of the curve conversion (<see cref="ConversionHelper"/>).
+    /// </summary>
+    internal interface IConversionHelper
+    {
+        Task<(IEnumerable<CurveSeriesSymbolData>, ExpirationDatesData)> GetCurveSeriesSymbolsDataAndExpirationDates(VeldeliaSymbolFrequency frequency,
+            IEnumerable<ISelectedCurveSeriesSymbol> symbols, TimeZoneDisplay timeZone, CancellationToken cancellationToken,
+            bool displayDates = true, bool skipWeekends = true, Date? from = null, Date? to = null);
+
+        Task<IReadOnlyList<ForwardCurveDate>> GetExpirationDatesAsync(SelectedForwardCurveSymbol[] symbols, TimeZoneDisplay timeZone,
+            bool skipWeekends, CancellationToken cancellationToken);
+    }
+}

@@ -1,0 +1,11 @@
+namespace Storm.Ui.VeldeliaConversion
+{
+    /// <summary>
+    /// Why a converted name was not found.
+    /// </summary>
+    public enum ResultNameConversion
+    {
+        NoExistsInMv,
+        NoExistsInVeldelia
+    }
+}
