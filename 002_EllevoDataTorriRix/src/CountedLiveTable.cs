@@ -5,7 +5,6 @@ namespace Ellevo.Data.TorriRix
   using QuadeRex.Collections;
   using QuadeRex.Diagnostics;
   using QuadeRex.Functional;
-  using static QuadeRex.Functional.Functional;
   using QuadeRex.Text;
   using System;
   using System.Collections.Generic;

@@ -12,7 +12,7 @@ using Ellevo.Connectivity.IpcClient;
 namespace Ellevo.Data.TorriRix {
     using IpcKnownFields = Ellevo.Connectivity.IpcClient.KnownFields;
 
-    internal class DailyTimeSeries : RefCountedImpl, CountedTimeSeries, TimeSeries {
+    internal class DailyTimeSeries : RefCountedImpl, CountedTimeSeries, TimeSeries, WithFieldSetId {
         private readonly AsyncServerConnection _connection;
         private readonly SymbolEntity _symbolEntity;
         private readonly SymbolData _symbolData;

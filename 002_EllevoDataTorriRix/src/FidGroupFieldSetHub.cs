@@ -18,7 +18,7 @@ namespace Ellevo.Data.TorriRix
         }
 
         private static AsyncQueryResult<FieldSpec> CreateQuery(AsyncServerConnection connection, string fidGroup)
-            => GetFieldInformationAsync(connection ?? throw new ArgumentNullException(nameof(connection)))
+            => QueryGenerators.GetFieldInformationAsync(connection ?? throw new ArgumentNullException(nameof(connection)))
             .Where(row => row.FieldGroup == fidGroup)
             .Select(DefaultSelectorExpression)
             ;

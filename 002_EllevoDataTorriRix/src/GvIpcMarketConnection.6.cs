@@ -68,7 +68,7 @@ namespace Ellevo.Data.TorriRix
         CalendarsFacet,
         DataHubChainFacet,
         DataHubMetadataFacet,
-        CurveBuilderLink.CurveBuilderFavoritesFacet,
+        Data.CurveBuilderLink.CurveBuilderFavoritesFacet,
         ExchangesAndDataProvidersFacet,
         ConnectionInfoFacet,
         NativeFrequencyFacet

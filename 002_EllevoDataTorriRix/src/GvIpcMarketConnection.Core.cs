@@ -196,6 +196,9 @@ namespace Ellevo.Data.TorriRix
 
         public ServerSet ServerSet => _serverSet;
 
+        // daysBack counts today: 1 answers today's bar, 2 yesterday's and today's.
+        public Task<List<DailyBar>> GetDailyData(string udf, int daysBack) => GetDailyData(udf, DateTime.Today.AddDays(1 - daysBack), DateTime.Today);
+
         public void SwitchToEnvironment(ServerSet serverSet, ServerEnvironment? environment)
         {
             serverSet = serverSet ?? _serverSet;

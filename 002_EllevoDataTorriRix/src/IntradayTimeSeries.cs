@@ -10,7 +10,7 @@ using System.Linq;
 
 namespace Ellevo.Data.TorriRix
 {
-    internal class IntradayTimeSeries : RefCountedImpl, CountedTimeSeries
+    internal class IntradayTimeSeries : RefCountedImpl, CountedTimeSeries, WithFieldSetId
     {
         private readonly AsyncServerConnection _connection;
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Ellevo.Connectivity.AvalancheClient;
+using Ellevo.Connectivity.IpcClient;
 using QuadeRex;
 using QuadeRex.Collections;
 

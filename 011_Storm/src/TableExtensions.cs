@@ -65,7 +65,7 @@ namespace Storm
             if (liveTableFacet == null)
                 ExceptionHelpers.ThrowInvalidOperation("Connection does not support the required facet");
             var seriesKey = new SingleSymbolEntity(symbol);
-            using var liveTable = liveTableFacet.GetTable(seriesKey);
+            using var liveTable = liveTableFacet.GetTable(seriesKey, null, CurveVersionLabel.Final, false);
             await liveTable;
             var keyDeserializer = liveTable.GetKeyDeserializer();
             var keyColumn = liveTable.GetKeyColumn();

@@ -6,7 +6,6 @@ using System.Diagnostics.Contracts;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using static QuadeRex.FormattingUtils;
 using System.Diagnostics.CodeAnalysis;
 using QuadeRex.Authentication;
 using QuadeRex.Diagnostics;

@@ -116,7 +116,7 @@ namespace Ellevo.Connectivity.IpcClient
 
             private void OnDownloadStatusPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
             {
-                if (e.MatchesWith(nameof(IDownloadStatus.DownloadStatus), valueChangedOnly: true))
+                if (e.MatchesWith(nameof(IDownloadStatus.DownloadStatus), true))
                 {
                     if (TryInterpretDownloadStatus())
                         ExecuteContinuation();

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Office.Interop.Excel;
+using QuadeRex.Text;
 using Storm.Layout;
 using Point = Storm.Layout.Point;
 
@@ -9,7 +10,7 @@ namespace Storm.Ui
 {
     /// <summary>
     /// Writes the ranges a <see cref="LayoutManager"/> lays out from a cell into the cell's worksheet: values, formulas
-    /// (a formula cell's text is written after '='), number formats, bold, alignment and wrapping.
+    /// (a value cell's literal is written unquoted; any other cell is a formula, written after '='), number formats, bold, alignment and wrapping.
     /// </summary>
     internal sealed class ExcelInserter
     {
@@ -51,13 +52,13 @@ namespace Storm.Ui
             if (options != null && ranges.Count > 0)
                 actions.Add(() =>
                 {
-                    total.GetExcelRange(sheet).Insert(options.InsertShiftDirection, options.InsertFormatOrigin);
+                    RangeOf(sheet, total).Insert(options.InsertShiftDirection, options.InsertFormatOrigin);
                     return 0;
                 });
             if (clearContents && ranges.Count > 0)
                 actions.Add(() =>
                 {
-                    total.GetExcelRange(sheet).ClearContents();
+                    RangeOf(sheet, total).ClearContents();
                     return 0;
                 });
             actions.AddRange(ranges.Select(range => (Func<int>)(() => Write(sheet, range, keepFormatting))));
@@ -68,6 +69,11 @@ namespace Storm.Ui
                 Range = total,
                 Actions = actions
             };
+        }
+
+        private static Range RangeOf(Worksheet sheet, Rect rect)
+        {
+            return sheet.Range[sheet.Cells[rect.Top, rect.Left], sheet.Cells[rect.Bottom, rect.Right]];
         }
 
         private int Write(Worksheet sheet, IRange range, bool keepFormatting)
@@ -84,12 +90,12 @@ namespace Storm.Ui
                 for (int y = 0; y < range.Width; y++)
                 {
                     var cell = range[x, y];
-                    if (cell == null || cell.IsEmpty)
+                    if (cell == null || cell.IsEmpty || cell.Value == null)
                         continue;
-                    var text = cell.IsFormula ? "=" + cell.Value : cell.Value;
-                    if (_replaceDescriptionsOnly && !(cell.IsFormula && cell.Value.StartsWith(DescriptionFormula, StringComparison.OrdinalIgnoreCase)))
+                    var isFormula = cell.IsFormula || !cell.IsValue;
+                    if (_replaceDescriptionsOnly && !(isFormula && cell.Value.StartsWith(DescriptionFormula, StringComparison.OrdinalIgnoreCase)))
                         continue;
-                    target.Cells[x + 1, y + 1].Formula = text;
+                    target.Cells[x + 1, y + 1].Formula = isFormula ? "=" + cell.Value : cell.Value.Unquote();
                     written++;
                 }
             }

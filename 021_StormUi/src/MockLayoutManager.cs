@@ -1,4 +1,3 @@
-using Storm.Rtd;
 using Storm.Layout;
 using System.Collections.Generic;
 

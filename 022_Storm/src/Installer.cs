@@ -73,16 +73,11 @@ namespace Storm
                     return;
                 }
 
-                var win = new UpdaterWindow(uninstaller, uninstallerArgs);
                 // Path.Combine returns the second part unchanged when it is rooted. For example,
                 // "C:\pkg\new.msi" stays as it is, while "new.msi" becomes "<executable
                 // folder>\new.msi".
                 var fullpath = Path.Combine(Path.GetDirectoryName(typeof(Installer).Assembly.Location), msiFilePath);
-                win.MSIFilePath = fullpath;
-                // ShowDialog blocks until the window closes. The window's constructor has already
-                // started the uninstaller, and the installer runs while the window is open, so
-                // deletion happens only after both finish.
-                win.ShowDialog();
+                ShowUpdaterWindow(uninstaller, uninstallerArgs, fullpath);
                 // The existence check and the delete use the third argument as given, so a
                 // relative value resolves against the current working directory.
                 if (File.Exists(msiFilePath))
@@ -104,6 +99,19 @@ namespace Storm
             {
                 Trace.TraceError($"Failed execution - {e}.");
             }
+        }
+
+        /// <summary>
+        /// The window (a WPF type) is made in a method of its own, so that Main runs where WPF is absent.
+        /// </summary>
+        private static void ShowUpdaterWindow(string uninstaller, string uninstallerArgs, string fullpath)
+        {
+            var win = new UpdaterWindow(uninstaller, uninstallerArgs);
+            win.MSIFilePath = fullpath;
+            // ShowDialog blocks until the window closes. The window's constructor has already
+            // started the uninstaller, and the installer runs while the window is open, so
+            // deletion happens only after both finish.
+            win.ShowDialog();
         }
 
         /// <summary>
