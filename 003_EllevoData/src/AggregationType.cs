@@ -64,13 +64,17 @@ namespace Ellevo.Data
 
 		Bar = 13,
 
-		// Names the layouts give to the values above, and two aggregations of their own.
+		// Names the layouts give to the values above, and the aggregations of their own.
 		Curve = ForwardCurve,
 
 		SeasonalRange = Seasonal,
 
+		SeasonalType = Seasonal,
+
 		Weighted = 14,
 
-		Linear = 15
+		Linear = 15,
+
+		DailyWithGaps = 16
 	}
 }

@@ -13,6 +13,7 @@ namespace Ellevo.Data
         QuotedDays,
         [DisplayNameEx("weeks")]
         Weeks,
+        [DisplayNameEx("weeks")]
         Week = Weeks,
         [DisplayNameEx("quarters")]
         Quarter,

@@ -15,6 +15,7 @@ namespace Ellevo.Data
         Month = Monthly,
         Seasonal,
         CrossSeasonal,
-        OneDay
+        OneDay,
+        DailyWithGaps
     }
 }

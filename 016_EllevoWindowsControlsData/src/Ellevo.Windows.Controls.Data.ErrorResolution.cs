@@ -127,7 +127,7 @@ namespace Ellevo.Windows.Controls.Data
 
 	public delegate void RegisterInterestEventHandler(object sender, RegisterInterestEventArgs e);
 
-//TMP 	public delegate void SendToRequestedEventHandler(object sender, SendToRequestedEventArgs e);
+	public delegate void SendToRequestedEventHandler(object sender, SendToRequestedEventArgs e);
 
 	public delegate void ShowRevisionHistoryRequestedHandler(object sender, ShowRevisionHistoryRequestedEventArgs args);
 

@@ -54,6 +54,15 @@ namespace QuadeRex.Collections
         }
 
         /// <summary>
+        /// Searches the list, which must be in order, with a function that tells how an item compares to the one sought:
+        /// the index of the item, or the complement of the index where it would stand.
+        /// </summary>
+        public static int BinarySearch<T>(this IList<T> list, Func<T, int> compareToSought)
+        {
+            return list.BinarySearch(0, list.Count, 0, compareToSought, Comparer<int>.Default);
+        }
+
+        /// <summary>
         /// Removes the first item that is the very object given (not one equal to it).
         /// </summary>
         public static bool RemoveByRef<T>(this List<T> list, T item) where T : class
