@@ -1,4 +1,4 @@
-// Stand-in for the market-data server's side of the binary protocol: frames, GV5 tables, response codes (tools/readme/012_protocol.md).
+// Stand-in for the market-data server's side of the binary protocol: frames, GV5 tables, response codes (the wire protocol in the README).
 using System.Buffers.Binary;
 using System.Text;
 
