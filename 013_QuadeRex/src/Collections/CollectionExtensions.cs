@@ -30,7 +30,7 @@ namespace QuadeRex.Collections
         /// </summary>
         public static bool IsEmpty<T>(this IEnumerable<T> items)
         {
-            return ! (items != null && items.Any());
+            return !items.IsNonEmpty();
         }
 
         /// <summary>
