@@ -69,7 +69,7 @@ namespace Ellevo.Data.TorriRix
     AsyncServerConnection connection)
     {
       return QueryGenerators.AdviseInvitations(connection)
-        .OrderBy(row => new ChatRoomKey(row.ChatRoomType, row.ChatRoom))
+        .OrderBy(row => new ChatRoomKey((ChatRoomType?)row.ChatRoomType, row.ChatRoom))
         .Select(row => new InvitationInfo
         {
           InviterScreenName = row.ScreenName,
@@ -539,6 +539,20 @@ namespace Ellevo.Data.TorriRix
     }
 
     /// <summary>
+    /// Provides a query result for saving the user chat options: screen name, icon and color.
+    /// </summary>
+    public static IAsyncQueryResult<bool> SaveUserChatInfo(AsyncServerConnection connection,
+      string screenName, string icon, Color? color)
+    {
+      string colorString = MakeColorString(color);
+
+      return QueryGenerators.SaveUserInfo(connection)
+        .Async
+        .Where(row => row.ScreenName == screenName && row.Icon == icon && row.Color == colorString)
+        .Select(row => true);
+    }
+
+    /// <summary>
     /// Provides a query for retrieving the user chat options for a user with a specified login.
     /// </summary>
     /// <param name="connection">
@@ -662,9 +676,9 @@ namespace Ellevo.Data.TorriRix
         case Presence.Present:
           return isOnline ? ChatRoomPresence.Present : ChatRoomPresence.Offline;
         case Presence.Updated:
-          return isOnline ? ChatRoomPresence.Present : ChatRoomPresence.Away;
+          return isOnline ? ChatRoomPresence.Present : ChatRoomPresence.Disconnected;
         default:
-          return isOnline ? ChatRoomPresence.Away : ChatRoomPresence.Offline;
+          return isOnline ? ChatRoomPresence.Disconnected : ChatRoomPresence.Offline;
       }
     }
 
@@ -1043,6 +1057,8 @@ namespace Ellevo.Data.TorriRix
       /// </summary>
       public Presence? Presence => _presence;
 
+      public bool? IsMember => _presence.HasValue ? _presence != ChatQueries.Presence.Disconnected : (bool?)null;
+
       [EditorBrowsable(EditorBrowsableState.Never)]
       [Browsable(false)]
       internal int? LoggedInSetter
@@ -1211,7 +1227,7 @@ namespace Ellevo.Data.TorriRix
       [Browsable(false)]
       internal int? ChatRoomTypeSetter
       {
-        set => _chatRoomType = (ChatRoomType?)value ?? ChatRoomType.Permanent;
+        set => _chatRoomType = (ChatRoomType?)value ?? ChatRoomType.PreDefined;
       }
 
       [EditorBrowsable(EditorBrowsableState.Never)]

@@ -51,6 +51,16 @@ namespace Ellevo.Data.TorriRix
             get { return _info; }
         }
 
+        public string Name
+        {
+            get { return _info.Name; }
+        }
+
+        public ChatRoomType Type
+        {
+            get { return _info.Type; }
+        }
+
         public bool IsDisposed 
         {
             get;
@@ -79,8 +89,7 @@ namespace Ellevo.Data.TorriRix
                             "(name={0}.{1}; thread-id={2})",
                             Name,
                             Type,
-                            Thread.CurrentThread.ManagedThreadId),
-                        null);
+                            Thread.CurrentThread.ManagedThreadId));
 
                     chatRoom.IncrementRefCount();
 
@@ -141,8 +150,7 @@ namespace Ellevo.Data.TorriRix
                                 "(name={0}.{1}; thread-id={2})",
                                 Name,
                                 Type,
-                                Thread.CurrentThread.ManagedThreadId),
-                            null);
+                                Thread.CurrentThread.ManagedThreadId));
 
                         if (_perThreadChatRooms.IsEmpty())
                         {
@@ -158,8 +166,7 @@ namespace Ellevo.Data.TorriRix
                                 "(name={0}.{1}; thread-id={2})",
                                 Name,
                                 Type,
-                                Thread.CurrentThread.ManagedThreadId),
-                            null);
+                                Thread.CurrentThread.ManagedThreadId));
                     }
                 }
             };
@@ -171,8 +178,7 @@ namespace Ellevo.Data.TorriRix
                     "(name={0}.{1}; thread-id={2})",
                     Name,
                     Type,
-                    Thread.CurrentThread.ManagedThreadId),
-                null);
+                    Thread.CurrentThread.ManagedThreadId));
 
             chatRoom = new PerThreadChatRoom(this, disposeAction);
 
@@ -181,7 +187,7 @@ namespace Ellevo.Data.TorriRix
             // NOTE:  The below may result in a re-entrancy callback that
             //        fully disposes of this instance.
 
-            SynchronizationHelpers.SafePost(
+            SyncContextKeyHelpers.SafePost(
                 _syncContext,
                 InitializePerThreadChatRoom,
                 syncContextKey,
@@ -202,7 +208,7 @@ namespace Ellevo.Data.TorriRix
                     LiveCollectionMonitorUpdate<ChatQueries.ChatMessage>     messagesUpdate     = GetMessagesUpdate();
                     LiveCollectionMonitorUpdate<ChatQueries.ParticipantInfo> participantsUpdate = GetFullParticipantsUpdate();
 
-                    SynchronizationHelpers.SafePost(
+                    SyncContextKeyHelpers.SafePost(
                         syncContextKey.RealContext,
                         chatRoom.Initialize,
                         messagesUpdate,
@@ -276,7 +282,7 @@ namespace Ellevo.Data.TorriRix
             KeyValuePair<SyncContextKey, PerThreadChatRoom> listener,
             LiveCollectionMonitorUpdate<ChatQueries.ChatMessage> messagesUpdate)
         {
-            SynchronizationHelpers.SafePost(
+            SyncContextKeyHelpers.SafePost(
                 listener.Key.RealContext,
                 listener.Value.UpdateMessages,
                 messagesUpdate);
@@ -319,7 +325,7 @@ namespace Ellevo.Data.TorriRix
             KeyValuePair<SyncContextKey, PerThreadChatRoom> listener,
             ChatQueries.UserInfo userInfo)
         {
-            SynchronizationHelpers.SafePost(
+            SyncContextKeyHelpers.SafePost(
                 listener.Key.RealContext,
                 listener.Value.UpdateUserInfo,
                 userInfo);
@@ -405,7 +411,7 @@ namespace Ellevo.Data.TorriRix
             KeyValuePair<SyncContextKey, PerThreadChatRoom> listener,
             LiveCollectionMonitorUpdate<ChatQueries.ParticipantInfo>[] participantsUpdates)
         {
-            SynchronizationHelpers.SafePost(
+            SyncContextKeyHelpers.SafePost(
                 listener.Key.RealContext,
                 (LiveCollectionMonitorUpdate<ChatQueries.ParticipantInfo>[] updates) =>
                 {
@@ -761,7 +767,7 @@ namespace Ellevo.Data.TorriRix
         {
             switch (update.UpdateType)
             {
-                case LiveCollectionMonitorUpdateType.Error      : TraceExt.TraceWarning("CHAT", "PARTICIPANT_UPDATE - ERROR: " + (update.ErrorMessage ?? "<n/a>"), null); break;
+                case LiveCollectionMonitorUpdateType.Error      : TraceExt.TraceWarning("CHAT", "PARTICIPANT_UPDATE - ERROR: " + (update.ErrorMessage ?? "<n/a>")); break;
             }
         }
 
@@ -805,12 +811,12 @@ namespace Ellevo.Data.TorriRix
                 int index = 0;
                 foreach (ChatQueries.ParticipantInfo item in query)
                 {
-                    TraceExt.TraceVerbose("CHAT", string.Format("MEMBERS_QUERY - RESULT ({0}) @ {1}", item, index++), null);
+                    TraceExt.TraceVerbose("CHAT", string.Format("MEMBERS_QUERY - RESULT ({0}) @ {1}", item, index++));
                 }
             }
             else if (Helpers.IsError(query))
             {
-                TraceExt.TraceWarning("CHAT", "MEMBERS_QUERY - ERROR: " + (Helpers.ToStringSafe(query.ErrorDescription) ?? "<n/a>"), null);
+                TraceExt.TraceWarning("CHAT", "MEMBERS_QUERY - ERROR: " + (Helpers.ToStringSafe(query.ErrorDescription) ?? "<n/a>"));
             }
         }
 
@@ -849,7 +855,7 @@ namespace Ellevo.Data.TorriRix
 
         private void DisconnectListener(KeyValuePair<SyncContextKey, PerThreadChatRoom> listener)
         {
-            SynchronizationHelpers.SafePost(listener.Key.RealContext, listener.Value.Disconnect);
+            SyncContextKeyHelpers.SafePost(listener.Key.RealContext, listener.Value.Disconnect);
         }
 
         [Conditional("DEBUG")]

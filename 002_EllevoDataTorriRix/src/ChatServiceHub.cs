@@ -246,7 +246,7 @@ namespace Ellevo.Data.TorriRix
 
                 if (_perThreadServices.TryGetValue(syncContextKey, out var service))
                 {
-                    Core.Diagnostics.TraceExt.TraceInfo(TRACE_CATEGORY, $"Incrementing ref-count for per-thread chat service (thread-id={Thread.CurrentThread.ManagedThreadId})");
+                    QuadeRex.Diagnostics.TraceExt.TraceInfo(TRACE_CATEGORY, $"Incrementing ref-count for per-thread chat service (thread-id={Thread.CurrentThread.ManagedThreadId})");
 
                     service.IncrementRefCount();
                     return service;
@@ -274,19 +274,19 @@ namespace Ellevo.Data.TorriRix
 
                         if (_chatRoomHubs.Remove(info))
                         {
-                            Core.Diagnostics.TraceExt.TraceInfo(TRACE_CATEGORY, $"Removed Chat Room hub (name={info.Name}; {info.Type})");
+                            QuadeRex.Diagnostics.TraceExt.TraceInfo(TRACE_CATEGORY, $"Removed Chat Room hub (name={info.Name}; {info.Type})");
 
                             if (_chatRoomHubs.IsEmpty())
                                 _syncContext.Enqueue(OnAllChatRoomsRemoved);
                         }
                         else
                         {
-                            Core.Diagnostics.TraceExt.TraceInfo(TRACE_CATEGORY, $"A 'stray' Chat Room hub was releaed (name={info.Name}; {info.Type})");
+                            QuadeRex.Diagnostics.TraceExt.TraceInfo(TRACE_CATEGORY, $"A 'stray' Chat Room hub was releaed (name={info.Name}; {info.Type})");
                         }
                     }
                 });
 
-                Core.Diagnostics.TraceExt.TraceInfo(TRACE_CATEGORY, $"Creating Chat Room hub (name={roomInfo.Name}; {roomInfo.Type})");
+                QuadeRex.Diagnostics.TraceExt.TraceInfo(TRACE_CATEGORY, $"Creating Chat Room hub (name={roomInfo.Name}; {roomInfo.Type})");
 
                 _chatRoomHubs[roomInfo] = chatRoomHub = new ChatRoomHub(this, _syncContext, roomInfo, disposeAction);
                 return chatRoomHub.GetPerThreadChatRoom();
@@ -416,7 +416,7 @@ namespace Ellevo.Data.TorriRix
 
         private void InitializePerThreadServiceUserInfo(PerThreadChatService service)
         {
-            Core.Diagnostics.TraceExt.TraceInfo(TRACE_CATEGORY, $"Setting user info on per-thread chat service (thread-id={Thread.CurrentThread.ManagedThreadId})");
+            QuadeRex.Diagnostics.TraceExt.TraceInfo(TRACE_CATEGORY, $"Setting user info on per-thread chat service (thread-id={Thread.CurrentThread.ManagedThreadId})");
 
             var status = (_userInfoQuery?.DownloadStatus ?? DownloadStatus.Pending).ToSynchronizationStatus();
             var errorMessage = (_userInfoQuery as IDownloadStatus)?.ErrorDescription.ToStringSafe();
@@ -434,7 +434,7 @@ namespace Ellevo.Data.TorriRix
                 {
                     if (_perThreadServices.Remove(syncContextKey))
                     {
-                        Core.Diagnostics.TraceExt.TraceInfo(TRACE_CATEGORY, $"Removed per-thread chat service (thread-id={service?.ThreadId ?? -1}");
+                        QuadeRex.Diagnostics.TraceExt.TraceInfo(TRACE_CATEGORY, $"Removed per-thread chat service (thread-id={service?.ThreadId ?? -1}");
 
                         if (_perThreadServices.IsEmpty())
                         {
@@ -443,13 +443,13 @@ namespace Ellevo.Data.TorriRix
                     }
                     else
                     {
-                        Core.Diagnostics.TraceExt.TraceWarning(TRACE_CATEGORY, $"A 'stray' per-thread chat service was released (thread-id={service?.ThreadId ?? -1})");
+                        QuadeRex.Diagnostics.TraceExt.TraceWarning(TRACE_CATEGORY, $"A 'stray' per-thread chat service was released (thread-id={service?.ThreadId ?? -1})");
                     }
                 }
             });
 
             service = new PerThreadChatService(this, disposeAction);
-            Core.Diagnostics.TraceExt.TraceInfo(TRACE_CATEGORY, $"Created per-thread chat service (thread-id={service.ThreadId})");
+            QuadeRex.Diagnostics.TraceExt.TraceInfo(TRACE_CATEGORY, $"Created per-thread chat service (thread-id={service.ThreadId})");
 
             InitializePerThreadServiceUserInfo(service);
             _perThreadServices.Add(syncContextKey, service);
@@ -468,7 +468,7 @@ namespace Ellevo.Data.TorriRix
 
                 if (_perThreadServices.TryGetValue(syncContextKey, out var foundService) && (foundService == service))
                 {
-                    Core.Diagnostics.TraceExt.TraceInfo(TRACE_CATEGORY, $"Preparing initialization data for per-thread chat service (thread-id={service.ThreadId})");
+                    QuadeRex.Diagnostics.TraceExt.TraceInfo(TRACE_CATEGORY, $"Preparing initialization data for per-thread chat service (thread-id={service.ThreadId})");
 
                     var userInfoUpdate = GetUserInfoUpdate(false);
                     var chatRoomUpdate = GetChatRoomsUpdate();
@@ -593,7 +593,7 @@ namespace Ellevo.Data.TorriRix
                 {
                     (roomList ?? (roomList = new List<ChatRoomInfo>())).Add
                         (
-                            new ChatRoomInfo(room, ChatRoomType.Public)
+                            new ChatRoomInfo(room, ChatRoomType.PreDefined)
                         );
                 }
             }

@@ -12,7 +12,7 @@ using QuadeRex.Collections;
 using QuadeRex.Diagnostics;
 using QuadeRex.Functional;
 using Ellevo.Data.CurveBuilderLink;
-using static Ellevo.Data.TorriRix.RootsQueryHelper;
+using static Ellevo.Data.TorriRix.RootQueries;
 using static Ellevo.Data.SymbolTreeHelpers;
 
 

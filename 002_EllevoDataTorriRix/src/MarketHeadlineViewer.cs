@@ -159,7 +159,7 @@ namespace Ellevo.Data.TorriRix
 			for (int i = 1; i < sources.Length; i++)
 			{
 				string source = sources[i];
-				predicate = predicate.Or(row => row.Source == source);
+				predicate = PredicateUtils.Or(predicate, row => row.Source == source);
 			}
 
 			return predicate;
@@ -173,7 +173,7 @@ namespace Ellevo.Data.TorriRix
 			for (int i = 1; i < categories.Length; i++)
 			{
 				string category = categories[i];
-				predicate = predicate.Or(row => row.QueryNewsCategory == category);
+				predicate = PredicateUtils.Or(predicate, row => row.QueryNewsCategory == category);
 			}
 
 			return predicate;
@@ -194,7 +194,7 @@ namespace Ellevo.Data.TorriRix
 				}
 				else
 				{
-					predicate = predicate.Or(row => row.QueryNewsKeyword == keyword);
+					predicate = PredicateUtils.Or(predicate, row => row.QueryNewsKeyword == keyword);
 				}
 			}
 
@@ -216,7 +216,7 @@ namespace Ellevo.Data.TorriRix
 				}
 				else
 				{
-					predicate = predicate.Or(row => row.Story.Contains(keyword));
+					predicate = PredicateUtils.Or(predicate, row => row.Story.Contains(keyword));
 				}
 			}
 
@@ -227,15 +227,15 @@ namespace Ellevo.Data.TorriRix
 		{
 			if (string.IsNullOrEmpty(rawHRef))
 			{
-				return ArticleTypeEnum.None;
+				return ArticleTypeEnum.Undefined;
 			}
-			if (Core.Text.StringExtensions.CaseInsensitiveContainsSubstring(rawHRef, ".pdf"))
+			if (QuadeRex.Text.StringExtensions.CaseInsensitiveContainsSubstring(rawHRef, ".pdf"))
 			{
-				return ArticleTypeEnum.Pdf;
+				return ArticleTypeEnum.PDF;
 			}
 			if (IsPlattsPdfArticle(rawHRef))
 			{
-				return ArticleTypeEnum.Pdf;
+				return ArticleTypeEnum.PDF;
 			}
 			return ArticleTypeEnum.Text;
 		}

@@ -31,7 +31,7 @@ namespace Ellevo.Data.TorriRix
 			public string HRef { get { return Parent.NewsObject?.HRef; } }
 			public string RawHRef { get { return Parent.NewsObject?.RawHRef; } }
 			public string HRefWithCredentials { get { return Parent.NewsObject?.HRefWithCredentials; } }
-			public ArticleTypeEnum	ArticleType { get { return Parent.NewsObject?.ArticleType ?? ArticleTypeEnum.None; } }
+			public ArticleTypeEnum	ArticleType { get { return Parent.NewsObject?.ArticleType ?? ArticleTypeEnum.Undefined; } }
 		}
 
 		#endregion

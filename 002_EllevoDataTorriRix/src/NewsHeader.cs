@@ -168,7 +168,7 @@ namespace Ellevo.Data.TorriRix
 		public NewsHeaderImp(NewsUrlFormatter urlFormatter)
 		{
 			_urlFormatter = urlFormatter;
-			_articleType = ArticleTypeEnum.None;
+			_articleType = ArticleTypeEnum.Undefined;
 		}
 
 		public DateTime? NewsTime

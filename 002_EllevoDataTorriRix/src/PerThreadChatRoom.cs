@@ -40,7 +40,7 @@ namespace Ellevo.Data.TorriRix
                 IsLocal = isLocal;
                 Name = message.ScreenName;
                 Color = message.Color;
-                Presence = ChatRoomPresence.Online;
+                Presence = ChatRoomPresence.Present;
                 Avatar = message.Icon;
             }
 
@@ -56,7 +56,7 @@ namespace Ellevo.Data.TorriRix
             public event PropertyChangedEventHandler PropertyChanged;
             private void OnPropertyChanged(PropertyChangedEventArgs args = null)
             {
-                PropertyChanged?.Invoke(this, args ?? Core.NotifyPropertyChangedHelpers.AllPropertiesChangedArgs);
+                PropertyChanged?.Invoke(this, args ?? QuadeRex.NotifyPropertyChangedHelpers.AllPropertiesChangedArgs);
             }
 
             /****************************************************/
@@ -503,7 +503,7 @@ namespace Ellevo.Data.TorriRix
         
         public event PropertyChangedEventHandler PropertyChanged;
         private void OnPropertyChanged(PropertyChangedEventArgs args = null)
-            => PropertyChanged?.Invoke(this, args ?? Core.NotifyPropertyChangedHelpers.AllPropertiesChangedArgs);
+            => PropertyChanged?.Invoke(this, args ?? QuadeRex.NotifyPropertyChangedHelpers.AllPropertiesChangedArgs);
 
         /****************************************************/
 

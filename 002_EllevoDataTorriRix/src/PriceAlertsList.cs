@@ -43,7 +43,7 @@ namespace Ellevo.Data.TorriRix
         public StatePushMode PushState(StatePushCallback pushCallback)
         {
             return _context.TryExecuteSynchronously(() => pushCallback(this))
-                ? StatePushMode.Success
+                ? StatePushMode.Executed
                 : StatePushMode.Retry;
         }
 

@@ -19,6 +19,20 @@ namespace Ellevo.Data
         Daily = 0x04,
         Curve = 0x08,
         All = 0x0F,
-        Unknown = None
+        Unknown = None,
+        // Names callers give to the statuses above and their combinations.
+        Active = All,
+        Prices = Daily | Intraday | Tick,
+        IntradayAndLiveUpdate = Intraday | Tick,
+        QueryTick = Tick,
+        QueryIntraday = Intraday,
+        QueryDaily = Daily,
+        ForwardCurve = Curve,
+        ForwardCurveDaily = Curve | Daily,
+        // Aggregations a field is primary for.
+        Basic = 0x10,
+        MidOnly = 0x20,
+        OffPre = 0x40,
+        Vwap = 0x80
     }
 }

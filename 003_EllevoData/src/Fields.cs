@@ -329,6 +329,70 @@ namespace Ellevo.Data
 
         #endregion
 
+        #region Standard Bar Fields
+
+        /// <summary>
+        /// Weight of a daily bar, used for weighted aggregation of daily historical data.
+        /// </summary>
+        public static readonly Field<double?> Weight =
+            Make<double?>("Weight", "Weight", "Weight value used for weighted aggregation of daily historical data", FieldDataType.Quantity, role: FieldRole.Weight);
+
+        /// <summary>
+        /// Opening price of a bar.
+        /// </summary>
+        public static readonly Field<double?> Open =
+            Make<double?>("Open", "Open", "Opening price in current session", FieldDataType.Valuation, FieldAggregationMethod.First, Weight, FieldRole.First);
+
+        /// <summary>
+        /// Highest price of a bar.
+        /// </summary>
+        public static readonly Field<double?> High =
+            Make<double?>("High", "High", "Highest transaction value in current session", FieldDataType.Valuation, FieldAggregationMethod.Max, Weight, FieldRole.Max);
+
+        /// <summary>
+        /// Lowest price of a bar.
+        /// </summary>
+        public static readonly Field<double?> Low =
+            Make<double?>("Low", "Low", "Lowest transaction value in current session", FieldDataType.Valuation, FieldAggregationMethod.Min, Weight, FieldRole.Min);
+
+        /// <summary>
+        /// Midpoint between the high and the low of a bar.
+        /// </summary>
+        public static readonly Field<double?> MidPoint =
+            Make<double?>("MidPoint", "Mid Point", "Midpoint between high and low", FieldDataType.Valuation, FieldAggregationMethod.Average, Weight, FieldRole.MidPoint);
+
+        /// <summary>
+        /// Closing (settlement) price of a bar.
+        /// </summary>
+        public static readonly Field<double?> Close =
+            Make<double?>("Close", "Close", "Settlement price (the official closing price of a commodity)", FieldDataType.Valuation, FieldAggregationMethod.Last, Weight, FieldRole.Last);
+
+        /// <summary>
+        /// Traded volume of a bar.
+        /// </summary>
+        public static readonly Field<long?> Volume =
+            Make<long?>("Volume", "Volume", "Today's total trading volume for a particular instrument", FieldDataType.Quantity, FieldAggregationMethod.Average, role: FieldRole.Volume);
+
+        /// <summary>
+        /// Open interest of a bar.
+        /// </summary>
+        public static readonly Field<long?> OpenInterest =
+            Make<long?>("OpenInterest", "Open Interest", "Open interest", FieldDataType.Quantity, FieldAggregationMethod.Average, role: FieldRole.OpenInterest);
+
+        /// <summary>
+        /// Display date of a contract.
+        /// </summary>
+        public static readonly Field<DateTime?> DisplayDate =
+            Make<DateTime?>("DisplayDate", "Display Date", "Display date for a contract", FieldDataType.Date);
+
+        /// <summary>
+        /// Expiration date of a future or option.
+        /// </summary>
+        public static readonly Field<DateTime?> ExpirationDate =
+            Make<DateTime?>("ExpirationDate", "Expiration Date", "The date on which the future or option expires", FieldDataType.Date);
+
+        #endregion
+
         /// <summary>
         /// Class for canonical names of fields.
         /// </summary>

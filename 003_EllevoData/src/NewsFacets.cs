@@ -9,6 +9,7 @@ namespace Ellevo.Data
 	{
 		DateRange,
 		LastNDays,
+		LastNCalendarDays = LastNDays,
 	}
 
 	public class NewsDateRange

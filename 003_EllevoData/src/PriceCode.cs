@@ -37,6 +37,13 @@ namespace Ellevo.Data
         base_twohundred_fiftysixths,
         base_fivehundred_twelveths,
         base_threehundred_twentieths,
-        base_last
+        base_last,
+        // Names callers give to the precisions above.
+        CentBase = base_hundredths,
+        Decimal5P2 = base_hundred_thousandths,
+        Precision_17 = base_millionths,
+        Tick = base_millionths,
+        SmartUsingNbbo = base_millionths,
+        Decimals10 = base_billionths
     }
 }

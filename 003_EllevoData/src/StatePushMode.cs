@@ -13,5 +13,9 @@ namespace Ellevo.Data
         /// Push if it was posted; this is effectively a new action
         /// </summary>
         Posted,
+        /// <summary>
+        /// The list pushed its state itself, at once
+        /// </summary>
+        Managed = Executed,
     }
 }

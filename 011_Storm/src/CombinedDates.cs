@@ -48,7 +48,7 @@ namespace Storm
 
         public CombinedDates(IEnumerable<HistoryStorage<T>> storages, Func<DateTime?, bool> noTodayFilter)
         {
-            _id = new RequestID(++__nextMainRequestID, RequestID.KnownChannels.CombinedChartBars);
+            _id = new RequestID(++__nextMainRequestID, RequestID.KnownChannels.CombinedDates);
             _storage = new List<HistoryStorage<T>>(storages);
             _timeline = null;
             _noTodayFilter = noTodayFilter;

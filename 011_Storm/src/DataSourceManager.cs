@@ -73,7 +73,7 @@ namespace Storm.DataSource {
                 if (set == null) {
                     set = await GetServerSetFromBootstrap(username, password);
                 }
-                connection = GvIpcMarketConnection.FromServerSetAndProductIds(set, new QuadeRex.AsyncSemaphore(), new string[] { "MVXLT" });
+                connection = GvIpcMarketConnection.FromServerSetAndProductIds(set, new QuadeRex.AsyncSemaphore(AvalancheConnection.DefaultConnectionLimit), new string[] { "MVXLT" });
                 var credentials = connection.AsFacet<CredentialsFacet>();
                 if (credentials != null) {
                     credentials.SetCredentials("BraveTia", username, password);
@@ -112,8 +112,8 @@ namespace Storm.DataSource {
                     return;
                 }
 
-                var passwordChangeResult = changePasswordFacet.ChangePassword("BraveTia", changePasswordDialog.OldPassword, changePasswordDialog.NewPassword);
-                var passwordChangeProgress = new Thunder.Windows.PasswordChangeProgressDisplay() { StatusSource = passwordChangeResult };
+                var passwordChangeResult = changePasswordFacet.ChangePassword("BraveTia", changePasswordDialog.GetOldPassword(), changePasswordDialog.GetNewPassword());
+                var passwordChangeProgress = new PasswordChangeProgressDisplay() { StatusSource = passwordChangeResult };
                 new System.Windows.Interop.WindowInteropHelper(passwordChangeProgress);
                 passwordChangeProgress.WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner;
                 shouldRetry = passwordChangeProgress.ShowDialog() == false;
@@ -145,11 +145,15 @@ namespace Storm.DataSource {
         }
 
         private async Tasks.Task<ServerSet> GetServerSetFromBootstrap(string username, string password) {
-            var avalancheConnection = new AvalancheConnection(username, password, null);
+            var avalancheConnection = new AvalancheConnection(username, password, environment: null);
             avalancheConnection.AddListener(this, SynchronizationContext.Current);
-            var query = BootstrapQueries.GetBootstrapParameters(avalancheConnection, username, null);
+            var query = BootstrapQueries.GetBootstrapParameters(avalancheConnection, null);
 
-            await query.WaitAsync();
+            var received = new Tasks.TaskCompletionSource<bool>();
+            query.ResponseReceived += _ => received.TrySetResult(true);
+            if (query.DownloadStatus == DownloadStatus.OK || query.DownloadStatus == DownloadStatus.Error)
+                received.TrySetResult(true);
+            await received.Task;
 
             IEnumerable<string> avalancheAddresses = null, gvipcAddresses = null;
             bool? useLocalSymbols = null;

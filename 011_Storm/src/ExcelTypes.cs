@@ -28,7 +28,7 @@ namespace Storm {
     [AttributeUsage(AttributeTargets.Property | AttributeTargets.Field)]
     internal sealed class AliasAttribute : Attribute {
         public ReadOnlyArray<string> Aliases { get; }
-        public AliasAttribute(params string[] aliases) { Aliases = aliases.AsReadOnlyCopy(); }
+        public AliasAttribute(params string[] aliases) { Aliases = aliases.ToReadOnlyArray(); }
     }
 
     [AttributeUsage(AttributeTargets.Property | AttributeTargets.Field)]

@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
+using PriceSelection = Ellevo.Data.PriceSelection;
 
 namespace Storm
 {
@@ -167,6 +168,11 @@ namespace Storm
             paramsCount = 0;
             return false;
         }
+
+        /// <summary>
+        /// Evaluator for a formula read without its worksheet: each argument stands for itself.
+        /// </summary>
+        public static string ResolveSymbol(string parameter) => parameter;
 
         public static string ParseSymbolFromDescription(string formula)
         {

@@ -168,7 +168,7 @@ namespace Storm
 
             shouldNotify = holder.Status != Status;
 
-            if (holder.Status == BarFindResult.Ok)
+            if (holder.Status == BarFindResult.Found)
             {
                 var chunk = holder.Chunk;
                 var bar = chunk[holder.BarIndex.Value];
@@ -190,7 +190,7 @@ namespace Storm
 
         public UpdateValue GetFieldValue(HistoryBarField field)
         {
-            if (Status == BarFindResult.Ok)
+            if (Status == BarFindResult.Found)
             {
                 if (!_barIndex.HasValue || _chunk == null)
                     return UpdateValues.Error;

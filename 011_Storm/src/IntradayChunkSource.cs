@@ -1,6 +1,8 @@
 using System;
 using Ellevo.Connectivity.IpcClient;
 using Ellevo.Data;
+using QuadeRex;
+using QuadeRex.Functional;
 
 namespace Storm
 {
@@ -56,6 +58,29 @@ namespace Storm
 			return Tuple.Create(toDate, retTo);
 		}
 
+
+		public override IHistoryChunk<IntradayHistoryBar> MakeChunk(SymbolData symbol, DateTime? date)
+		{
+			var timeSpan = GetChunkTimeSpan(date);
+			var data = new ChunkData(timeSpan.Item1, timeSpan.Item2, symbol, MakeLastNDatesQuery);
+			var from = new Date(timeSpan.Item1);
+			if (timeSpan.Item2 == null)
+			{
+				var live = _connection.AdviseIntraday()
+					.Where(row => row.PriceSymbol == symbol.Symbol && row.IntradayBarInterval == _compression
+								  && row.ChartStartDate == from && row.QueryVersion == 3)
+					.OrderBy(row => row.TradeDateTimeUtc)
+					.Select(row => new IntradayHistoryBar { TradeDate = row.TradeDateTimeUtc, Open = row.Open, High = row.High, Low = row.Low, Close = row.Close, Volume = row.Volume, OpenInterest = row.OpenInterest });
+				return new IntradayLiveChunk<IntradayHistoryBar>(live, data);
+			}
+
+			var to = new Date(timeSpan.Item2.Value);
+			var query = _connection.GetIntraday().Async
+				.Where(row => row.PriceSymbol == symbol.Symbol && row.IntradayBarInterval == _compression
+							  && row.ChartStartDate == from && row.ChartStopDate == to && row.QueryVersion == 3)
+				.Select(row => new IntradayHistoryBar { TradeDate = row.TradeDateTimeUtc, Open = row.Open, High = row.High, Low = row.Low, Close = row.Close, Volume = row.Volume, OpenInterest = row.OpenInterest });
+			return new IntradayChunk<IntradayHistoryBar>(query, Functions.Identity, data);
+		}
 
 		public override AsyncQueryResult<IntradayHistoryBar> MakeLastNDatesQuery(SymbolData symbol, int days)
 		{

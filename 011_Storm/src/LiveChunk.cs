@@ -92,7 +92,7 @@ namespace Storm
             }
             else if (ev.ListChangedType == ListChangedType.ItemChanged && this._collection != null && this._filledCollection != null)
             {
-                if(ev.NewIndex == this._collection.GetCount() - 1)
+                if(ev.NewIndex == ((IIndexedQuery<Bar>)this._collection).Count - 1)
                 {
                     this._lastDailyBar = this._collection.Last();
                 }

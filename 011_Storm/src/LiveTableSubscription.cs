@@ -35,7 +35,7 @@ namespace Storm
             _connection = connection;
             var ltFacet = _connection.AsFacetSafe<LiveTableFacet>();
             var key = new SingleSymbolEntity(_symbol);
-            _table = ltFacet.GetTable(key, date, curveVersion, tenorsFilter: tenorsFilter);
+            _table = ltFacet.GetTable(key, date, curveVersion, expandMetadataToColumns: false, emptyTenorsFilter: tenorsFilter);
             _table.TableChanged += OnTableChanged;
         }
 

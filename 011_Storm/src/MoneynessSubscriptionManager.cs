@@ -22,7 +22,7 @@ namespace Storm
 
         private LastQuote MakeQuote(string symbol)
         {
-            return AdviseQuote(_connection)
+            return QueryGenerators.AdviseQuote(_connection)
                 .Where(row => row.PriceSymbol == symbol && row.QueryVersion == 3)
                 .Select(row => new LastQuote
                 {
@@ -36,7 +36,7 @@ namespace Storm
         {
             if (!_symbolSubscriptions.ContainsKey(symbol + optionGroup))
             {
-                var query = AdviseOptionAnalytics(_connection)
+                var query = QueryGenerators.AdviseOptionAnalytics(_connection)
                     .Where(row => row.Underlier == symbol && row.StrikeCount == STRIKES && row.OptionsGroup == optionGroup)
                     .OrderBy(row => new MoneynessKey { Strike = row.Strike.Value, CallPut = row.CallPut.Value })
                     .Select(row => new OptionAnalytics

@@ -133,8 +133,8 @@ namespace Storm
 			LiveCollectionQuery<KnownFields> query = QueryGenerators.AdviseNews (_connection);
             // Depth carries the row limit, so each limit is its own server query for the same
             // source.
-            query = query.Where (row => row.Source == source && row.Depth == rows);
-            return query.OrderBy (row => row.StoryDateTimeUtc)
+            return query.Where (row => row.Source == source && row.Depth == rows)
+                .OrderBy (row => row.StoryDateTimeUtc)
                 .Select (row => new NewsRow() { Date = row.StoryDateTimeUtc, Headline = row.Headline, Story = row.Story, Source = row.Source });
         }
 

@@ -1,4 +1,5 @@
 using Ellevo.Connectivity.IpcClient;
+using QuadeRex;
 
 namespace Storm
 {

@@ -6,7 +6,7 @@ using Storm.Layout;
 using QuadeRex.Diagnostics;
 using QuadeRex.Functional;
 using Ellevo.Data.TorriRix;
-using CallPut = Ellevo.Data.CallPut;
+using CallPut = Ellevo.Connectivity.IpcClient.CallPut;
 
 namespace Storm {
     public sealed class OptionAnalytics : Quote {

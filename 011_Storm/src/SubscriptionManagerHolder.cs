@@ -46,7 +46,7 @@ namespace Storm
                 _forwardCurveManager = new NewRtd.ForwardCurveSubscriptionManager(connections, eventsLog);
                 _curveSeriesManager = new NewRtd.CurveSeriesSubscriptionManager(connections, eventsLog);
                 _publisherManager = new PublisherSubscriptionManager(connections.MarketConnection);
-                _moneynessManager = new MoneynessSubscriptionManager(connections, eventsLog);
+                _moneynessManager = new MoneynessSubscriptionManager(connections.IpcConnection, eventsLog);
                 _updatableQuoteSubscriptionManager = new UpdatableQuoteSubscriptionManager();
                 _tableSubscriptionManager = new TableSubscriptionManager();
                 _dataTableManager = new DataTableSubscriptionManager(connections.MarketConnection);

@@ -1776,7 +1776,7 @@ namespace Ellevo.Windows.Controls.Data
 
 		public override string ToString()
 		{
-			switch (_symbol)
+			switch ((object)_symbol)
 			{
 				case GroupEntity _:
 					return "Group header \"" + _symbol.Expression + "\"";
@@ -2210,7 +2210,7 @@ namespace Ellevo.Windows.Controls.Data
 					}
 				}
 
-				if (cvs.Attributes.TimeZoneApplicable != TimeZoneApplicable.None)
+				if (cvs.Attributes.TimeZoneApplicable != TimeZoneApplicable.Not)
 				{
 					if (cvs.Field is Field<DateTime?> dateField)
 					{

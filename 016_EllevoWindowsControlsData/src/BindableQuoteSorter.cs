@@ -365,13 +365,13 @@ namespace Ellevo.Windows.Controls.Data
                     continue;
                 }
 
-                if (currentNoGroupStart == -1 && (int)quote.ChainPosition != (int)TorriRixChainPosition.None)
+                if (currentNoGroupStart == -1 && (int)quote.ChainPosition != (int)QuoteChainPosition.None)
                 {
                     currentNoGroupStart = i;
                     continue;
                 }
 
-                if (currentNoGroupStart != -1 && (int)quote.ChainPosition == (int)TorriRixChainPosition.None)
+                if (currentNoGroupStart != -1 && (int)quote.ChainPosition == (int)QuoteChainPosition.None)
                 {
                     // no-grouping group ended.
                     currentNoGroupStart = -1;

@@ -15,7 +15,7 @@ namespace Ellevo.Windows.Controls.Data
         {
             if (Slide.NameEquals(bulletElement, BulletElementTag))
             {
-                var style = XmlHelper.GetAttributeAsString(bulletElement, StyleAttributeTag);
+                var style = QuadeRex.XmlHelper.GetAttributeAsString(bulletElement, StyleAttributeTag);
                 if (bulletElement.HasElements)
                     try
                     {

@@ -577,7 +577,7 @@ public class ConnectionInfoDialog : WindowEx, INotifyPropertyChanged
 
     public bool HasActions => HasEnvironments || CanChangeMT || ImpersonationAllowed;
 
-    public ServerEnvironment? EnvironmentToSwitchTo
+    public ServerEnvironment EnvironmentToSwitchTo
     {
         get => (ServerEnvironment)GetValue(EnvironmentToSwitchToProperty);
         private set

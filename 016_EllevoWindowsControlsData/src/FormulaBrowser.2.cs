@@ -337,7 +337,7 @@ namespace Ellevo.Windows.Controls.Data
 
         TreeViewItem SetCutMode(TreeViewItem treeItem, bool on = true)
         {
-            CutInformation = new CutInformation(on: on, item: on ? treeItem : null);
+            CutInformation = new CutInformation(on, on ? treeItem : null);
             if (treeItem != null)
             {
                 treeItem.Opacity = on ? 0.5 : 1;

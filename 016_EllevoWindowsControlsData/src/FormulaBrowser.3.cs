@@ -41,7 +41,7 @@ namespace Ellevo.Windows.Controls.Data
 				{
 					if (tvi.DataContext is SymbolTreeBranchAdapter branch)
 					{
-						TrySelectTreeBranch(branch, bringIntoView: true, focusTreeItem: true);
+						TrySelectTreeBranch(branch, scrollIntoView: true, focus: true);
 						ToggleExpanded(branch);
 					}
 					else if (tvi.DataContext is UserDefinedFormulaSymbolTreeLeaf leaf)
@@ -612,7 +612,7 @@ namespace Ellevo.Windows.Controls.Data
 
 		private void OnSymbolTreeDragDropLocation(object sender, ItemsControlDragDropHelper.DropTargetLocationEventArgs e)
 		{
-			if (e.EventType == ItemsControlDragDropHelper.DragEventType.DragOver)
+			if (e.EventType == ItemsControlDragDropHelper.DragEventType.Over)
 			{
 				var tvi = VisualTreeUtils.OriginalSourceOrVisualParent<TreeViewItem>(e, this);
 				if (tvi != null)

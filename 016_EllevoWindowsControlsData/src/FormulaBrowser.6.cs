@@ -74,7 +74,7 @@ namespace Ellevo.Windows.Controls.Data
             return ItemsControl.ItemsControlFromItemContainer(item);
         }
 
-        private async Task<UserDefinedFormulaSymbolTreeLeaf> GetUserDefinedFormulaLeaf(UserDefinedSymbolsFacet facet, SymbolEntity entity)
+        public static async Task<UserDefinedFormulaSymbolTreeLeaf> GetFormulaFromSymbolEntity(UserDefinedSymbolsFacet facet, SymbolEntity entity)
         {
             if (facet == null)
                 throw new ArgumentNullException("facet");

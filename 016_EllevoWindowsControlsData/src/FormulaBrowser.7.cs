@@ -82,7 +82,7 @@ public partial class FormulaBrowser : Control
 			}
 		}
 
-		var strippedMacro = formula.Symbol.StripNamespace();
+		var strippedMacro = FormulaUtilities.StripNamespace(formula.Symbol);
 
 		var result = await connection.MoveFormula(strippedMacro, parentId, formula.Visibility ?? UserDefinedFormulaVisibility.User, formula.Id);
 

@@ -59,8 +59,8 @@ namespace Ellevo.Windows.Controls.Data
                 .Register<string>(ref SearchStringProperty, nameof(SearchString), FrameworkPropertyMetadataOptions.None, OnSearchStringChanged)
                 .Register<UserDefinedFormulaSymbolTreeBranch>(ref CurrentBranchProperty, nameof(CurrentBranch), null, FrameworkPropertyMetadataOptions.None, OnCurrentBranchChanged)
                 .Register<string>(ref SearchFilterTextProperty, nameof(SearchFilterText), string.Empty, FrameworkPropertyMetadataOptions.None, OnSearchFilterTextChanged)
-                .RegisterReadOnly<WithSynchronizationStatus>(ref OpeningPathStatusPropertyKey, ref OpeningPathStatusProperty, nameof(OpeningPathStatus), null)
-                .RegisterReadOnly<object>(ref SelectedItemPropertyKey, ref SelectedItemProperty, nameof(SelectedItem), null)
+                .RegisterReadOnly<WithSynchronizationStatus>(ref OpeningPathStatusPropertyKey, ref OpeningPathStatusProperty, nameof(OpeningPathStatus), (WithSynchronizationStatus)null)
+                .RegisterReadOnly<object>(ref SelectedItemPropertyKey, ref SelectedItemProperty, nameof(SelectedItem), (object)null)
                 .Register<bool>(ref SymbolEditModeProperty, nameof(SymbolEditMode), false)
                 .RegisterAttached<bool>(ref ShowTreeLeavesProperty, nameof(ShowTreeLeaves), true, FrameworkPropertyMetadataOptions.None, OnShowTreeLeavesChanged)
                 .RegisterAttached<bool>(ref SymbolSearchModeProperty, nameof(SymbolSearchMode), false, FrameworkPropertyMetadataOptions.Inherits);
@@ -323,6 +323,21 @@ namespace Ellevo.Windows.Controls.Data
         }
 
         public UserDefinedSymbolsFacet Facet => this.GetUdfFacet();
+
+        /// <summary>Reloads a folder of the tree and waits until it is loaded again; null for no folder.</summary>
+        private async Task<SymbolTreeBranch> TryRefresh(SymbolTreeBranch branch)
+        {
+            if (branch == null)
+                return null;
+
+            if (branch is WithExplicitRefresh explicitRefresh)
+                explicitRefresh.ExplicitRefreshSafe();
+            else
+                (branch as IRefreshable)?.Refresh();
+
+            await branch.EnsureLoaded();
+            return branch;
+        }
 
         public override void OnApplyTemplate()
         {

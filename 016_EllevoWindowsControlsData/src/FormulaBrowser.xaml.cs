@@ -24,7 +24,7 @@ namespace Ellevo.Windows.Controls.Data
             return modifyResult == true ? formula.Symbol : null;
         }
 
-        async Task<UserDefinedFormulaSymbolTreeLeaf> DoApplyFormulaModification(UserDefinedFormulaSymbolTreeLeaf leaf)
+        public async Task<UserDefinedFormulaSymbolTreeLeaf> ModifyFormula(UserDefinedFormulaSymbolTreeLeaf leaf)
         {
             var isSubTreeRootChild = IsSubtreeRootDirectChild(leaf);
             var parentBranch = CurrentRoot?.FindChildNoLoad(isSubTreeRootChild ? null : leaf.OriginalParentId ?? leaf.ParentId);
@@ -33,7 +33,7 @@ namespace Ellevo.Windows.Controls.Data
             {
                 result = await HandleFacetOperation<string, UserDefinedFormulaSymbolTreeLeaf>("modify formula",
                     facet => DoModifyFormula(facet, leaf, null, isSubTreeRootChild),
-                    symbol => LoadModifiedFormula(parentBranch, symbol));
+                    symbol => RefreshCopyFormula(parentBranch, symbol));
             }
             if (result != null)
                 OnFormulaChanged(leaf, result);

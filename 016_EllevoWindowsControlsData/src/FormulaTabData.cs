@@ -172,7 +172,7 @@ namespace Ellevo.Windows.Controls.Data
 
 
         public FormulaTabData()
-            : this(null)
+            : this((string)null)
         {
         }
 

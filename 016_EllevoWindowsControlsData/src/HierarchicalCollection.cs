@@ -18,7 +18,7 @@ namespace Ellevo.Windows.Controls.Data
     {
         public abstract class BranchReferenceImpl : INotifyPropertyChanged
         {
-            private bool? _isOpen = false;
+            private bool _isOpen = false;
 
             protected BranchReferenceImpl(HierarchicalCollection owner, int depth, SymbolTreeBranch branch, string path)
             {
@@ -44,7 +44,7 @@ namespace Ellevo.Windows.Controls.Data
             public Thickness Padding => new Thickness(4 + Math.Max(0, Depth - 1) * 20, 1, 4, 1);
 
             /// <summary>True when the folder's children are listed.</summary>
-            public bool? IsOpen
+            public bool IsOpen
             {
                 get => _isOpen;
                 internal set

@@ -71,7 +71,7 @@ namespace Ellevo.Windows.Controls.Data
                 httpWebRequest.CookieContainer = new CookieContainer();
                 httpWebRequest.Proxy = ProxySettings.GetProxy(
                     imageUri,
-                    AvalancheClient.TraceSwitches.AvalancheTraffic.Level);
+                    Ellevo.Connectivity.AvalancheClient.TraceSwitches.AvalancheTraffic.Level);
                 httpWebRequest.UserAgent = HttpSettings.GetUserAgent();
                 httpWebRequest.ContentType = "image/jpeg";
                 using (var response = (HttpWebResponse)httpWebRequest.GetResponse())

@@ -230,7 +230,7 @@ namespace Ellevo.Windows.Controls.Data
             __typeHelper = __typeHelper.RegisterReadOnly(ref __stagePropertyKey, ref StageProperty, nameof(Stage), LoginStage.EnteringCredentials, FrameworkPropertyMetadataOptions.None
                                                         , new PropertyChangedCallback(OnStagePropertyChanged));
 
-            __typeHelper = __typeHelper.RegisterReadOnly<ReadOnlyObservableCollection<LoginDialogEnvironmentInfo>>(ref __environmentsPropertyKey, ref EnvironmentsProperty, nameof(Environments), null );
+            __typeHelper = __typeHelper.RegisterReadOnly<ReadOnlyObservableCollection<LoginDialogEnvironmentInfo>>(ref __environmentsPropertyKey, ref EnvironmentsProperty, nameof(Environments), (ReadOnlyObservableCollection<LoginDialogEnvironmentInfo>)null );
             // The default of -1 means no selection. SelectedEnvironmentInfo returns null for it,
             // and ResetEnvironmentSelection sets it back to -1 when credentials are invalid.
             __typeHelper = __typeHelper.Register(ref SelectedEnvironmentIndexProperty, nameof(SelectedEnvironmentIndex), -1, FrameworkPropertyMetadataOptions.None
@@ -1595,7 +1595,7 @@ namespace Ellevo.Windows.Controls.Data
             var bootstrapParams = BootstrapParams.Select(bp => new KeyValuePair<string, string>(bp.Key, bp.Value)).ToArray();
             if (selectedEnvironment != null || bootstrapParams.IsNonEmpty())
             {
-                return new ServerSet(ServerSetSource.Bootstrap, bootstrapParams.GetBootstrapParamsWithSelectedEnvironment(selectedEnvironment));
+                return new ServerSet(ServerSetSource.Bootstrap, ServerSetHelpers.GetBootstrapParamsWithSelectedEnvironment(bootstrapParams, selectedEnvironment));
             }
             return ServerSet.Empty;
         }

@@ -478,6 +478,12 @@ namespace Ellevo.Windows.Controls.Data
 
     public class FormulaSendToRequestedEventArgs : RoutedEventArgs
     {
+        public FormulaSendToRequestedEventArgs(object source, string formulaDefinition)
+            : base(null, source)
+        {
+            FormulaDefinition = formulaDefinition;
+        }
+
         public string FormulaDefinition { get; }
     }
 }

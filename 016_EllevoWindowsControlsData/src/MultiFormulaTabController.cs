@@ -75,7 +75,7 @@ namespace Ellevo.Windows.Controls.Data
 
             // Register dependency properties
             new PropertyHelper<MultiFormulaTabController>()
-                .Register<FormulaTabData>(ref PreviewTabProperty, nameof(PreviewTabData), null)
+                .Register<FormulaTabData>(ref PreviewTabProperty, nameof(PreviewTabData), (FormulaTabData)null)
                 .Register<bool>(ref PreviewOpenProperty, nameof(PreviewOpen), false)
                 .Register<FormulaTabData>(ref SelectedTabProperty, nameof(SelectedTab), new PropertyMetadata(OnSelectedTabChanged));
 
@@ -521,7 +521,7 @@ namespace Ellevo.Windows.Controls.Data
                 return false;
             }
 
-            List<int> arrangeOrder = _tabsContainer.TabArranger.ArrangeOrder(preferPinned: true).ToList();
+            List<int> arrangeOrder = _tabsContainer.TabArranger.ArrangeOrder().ToList();
             if (arrangeOrder.Count == 1)
             {
                 return false;

@@ -42,7 +42,7 @@ namespace Ellevo.Windows.Controls.Data
 		public RowChangeTracker(DataGrid dataGrid, DataGridRow row, DataGridCell cell)
 		{
 			_dataGrid = dataGrid;
-			_foregroundProperty = Control.ForegroundProperty.ToActiveProperty(_dataGrid);
+			_foregroundProperty = Control.ForegroundProperty.ToActiveProperty<DataGrid, Brush>(_dataGrid);
 			_foregroundProperty.ValueChanged += OnGridForegroundChanged;
 			_trackedRow = row;
 			_trackedRow.DataContextChanged += (s, e) =>

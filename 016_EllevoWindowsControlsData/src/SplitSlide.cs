@@ -92,13 +92,13 @@ namespace Ellevo.Windows.Controls.Data
             ExceptionHelpers.ThrowIfNull(element, nameof(element));
             if (NameEquals(element, SplitSlideTag))
             {
-                var background = XmlHelper.GetAttributeAsString(
+                var background = QuadeRex.XmlHelper.GetAttributeAsString(
                     element, BackgroundUri);
 
-                var showInterestButton = XmlHelper.GetAttributeAsBool(
+                var showInterestButton = QuadeRex.XmlHelper.GetAttributeAsBool(
                     element, ShowInterestButtonTag);
 
-                var buttonContent = XmlHelper.GetAttributeAsString(
+                var buttonContent = QuadeRex.XmlHelper.GetAttributeAsString(
                     element, ButtonContentTag);
 
                 var headline = TryGetChildValue(element, HeadlineElementTag);

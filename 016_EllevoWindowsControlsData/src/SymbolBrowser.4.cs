@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using QuadeRex;
 using QuadeRex.Collections;
 using QuadeRex.Diagnostics;
 using Ellevo.Data;
@@ -144,7 +145,7 @@ namespace Ellevo.Windows.Controls.Data
                 {
                     this.OpeningPathStatusValue = SynchronizationStatus.Synchronizing;
 
-                    if (!(await facet.RenameFolder(folder.OriginalId, newName)).GetValueOrDefault())
+                    if (!(await facet.RenameFolder(Suid.FromString(folder.OriginalId).Value, newName)).GetValueOrDefault())
                     {
                         return false;
                     }
@@ -191,7 +192,7 @@ namespace Ellevo.Windows.Controls.Data
         {
             try
             {
-                using var messenger = facet.DeleteFolder(folder.OriginalId, deleteAll);
+                using var messenger = facet.DeleteFolder(Suid.FromString(folder.OriginalId).Value, deleteAll);
 
                 {
                     if (!(await messenger).GetValueOrDefault())

@@ -12,6 +12,7 @@ using QuadeRex;
 using QuadeRex.Collections;
 using Ellevo.Data;
 using Ellevo.Presentation;
+using Ellevo.Windows.Controls;
 
 #nullable enable
 
@@ -650,6 +651,300 @@ namespace Ellevo.Windows.Controls.Data
 				{
 					Owner = Window.GetWindow(this)
 				}.ShowDialog();
+			}
+		}
+
+		/// <summary>Editing a symbol's row: a formula can be edited, renamed and deleted when its owner allows it.</summary>
+		private static class IsSymbolBrowserLeafEditable
+		{
+			public static bool GetValue(SymbolTreeLeaf leaf) => leaf.IsEditable;
+		}
+
+		private static class IsSymbolBrowserLeafDeletable
+		{
+			public static bool GetValue(SymbolTreeLeaf leaf) => leaf is UserDefinedFormulaSymbolTreeLeaf && leaf.IsEditable;
+		}
+
+		/// <summary>F2 renames the formula or formula folder of the row.</summary>
+		private bool TryHandleRenameCommand(ListBoxItem? item)
+		{
+			if (item == null)
+			{
+				return false;
+			}
+			switch (TryGetSelectedItem(item.DataContext))
+			{
+				case UserDefinedFormulaSymbolTreeLeaf leaf when IsSymbolBrowserLeafEditable.GetValue(leaf):
+					HandleRenameUdfSymbol(item);
+					return true;
+				case TreeBranch branch when IsUdfNode(branch) && branch.IsUserPermissioned && ((WithUdfProperties)branch).CanCreateFolder:
+					HandleRenameUdfFolder(item);
+					return true;
+				default:
+					return false;
+			}
+		}
+
+		/// <summary>Opens the formula in the formula studio.</summary>
+		private void TryHandleEdit(SymbolTreeLeaf leaf)
+		{
+			if (leaf is UserDefinedFormulaSymbolTreeLeaf formula)
+			{
+				MarketScriptStudio.OpenFormula(formula);
+			}
+		}
+
+		private async void HandleRenameUdfSymbol(ListBoxItem item)
+		{
+			if (LeafFromContext(item.DataContext) is UserDefinedFormulaSymbolTreeLeaf formula)
+			{
+				var dialog = new NamePromptDialog("Rename MarketScript Formula", "New name of the formula:", formula.Symbol, NamePromptMode.SymbolNameChooser)
+				{
+					Owner = Window.GetWindow(this)
+				};
+				if (dialog.ShowDialog() == true && !string.IsNullOrEmpty(dialog.Result))
+				{
+					await RenameFormulaAsync(formula, dialog.Result!);
+				}
+			}
+		}
+
+		private async void HandleRenameUdfFolder(ListBoxItem item)
+		{
+			if (TryGetSelectedItem(item.DataContext) is TreeBranch folder)
+			{
+				var dialog = new NamePromptDialog("Rename MarketScript Folder", "New name of the folder:", folder.Name, NamePromptMode.SimpleNameChooser)
+				{
+					Owner = Window.GetWindow(this)
+				};
+				if (dialog.ShowDialog() == true && !string.IsNullOrEmpty(dialog.Result))
+				{
+					await RenameFolderAsync(folder, dialog.Result!);
+				}
+			}
+		}
+
+		/// <summary>Asks for the name and description of a new folder and creates it in <paramref name="branch"/>.</summary>
+		private void TryHandleCreateFolder(TreeBranch branch)
+		{
+			if (branch is not UserDefinedFormulaSymbolTreeBranch parentBranch || DataSource?.AsFacetSafe<UserDefinedSymbolsFacet>() is not { } facet)
+			{
+				return;
+			}
+			var window = Window.GetWindow(this);
+			var dialog = new SymbolTreeFolderEditDialog { Owner = window, Title = "New Folder" };
+			if (dialog.ShowDialog() != true || string.IsNullOrEmpty(dialog.FolderName))
+			{
+				return;
+			}
+			var worker = new MySendTask(async (host, cancellationToken) =>
+				await CreateUdfFolderAsync(facet, parentBranch, dialog.FolderName, dialog.FolderDescription, cancellationToken) != null,
+				"Creating folder \"" + dialog.FolderName + "\"...");
+			if (SendTransactionWindow.HandleSendTransactionRequest(window, worker))
+			{
+				TryRefresh(branch);
+			}
+		}
+
+		/// <summary>Asks for the name of a new formula and creates it, empty, in the current formula folder.</summary>
+		private async void OnNewFormulaButtonClick(object sender, RoutedEventArgs e)
+		{
+			if (CurrentBranch is not UserDefinedFormulaSymbolTreeBranch branch || DataSource?.AsFacetSafe<UserDefinedSymbolsFacet>() is not { } facet)
+			{
+				return;
+			}
+			var dialog = new NamePromptDialog("New Formula", "Name of the new formula:", null, NamePromptMode.SymbolNameChooser)
+			{
+				Owner = Window.GetWindow(this)
+			};
+			if (dialog.ShowDialog() != true || string.IsNullOrEmpty(dialog.Result))
+			{
+				return;
+			}
+			var formula = new Ellevo.Data.TorriRix.UserDefinedFormulaLeaf
+			{
+				Symbol = FormulaUtilities.EnsureUdfPrefix(dialog.Result!),
+				Definition = string.Empty,
+				Description = string.Empty,
+				ParentId = branch.Id,
+				SyntaxVersion = 2,
+				Visibility = branch.Visibility,
+				Namespace = branch.Namespace
+			};
+			using (GetRefreshingStatusToken())
+			{
+				if (await CreateUdfFormulaAsync(facet, formula))
+				{
+					TryRefresh(branch);
+				}
+			}
+		}
+
+		private void HandleExportUdfLeaf(UserDefinedFormulaSymbolTreeLeaf leaf)
+		{
+			var fileName = TryAskExportFileName(FormulaUtilities.StripNamespace(leaf.Symbol).TrimStart('@'));
+			if (fileName != null)
+			{
+				WriteExportFile(fileName, new[] { UserDefinedFormulaSerialization.ToXml(leaf) });
+			}
+		}
+
+		private void HandleExportUdfBranch(TreeBranch branch)
+		{
+			if (branch is not UserDefinedFormulaSymbolTreeBranch folder)
+			{
+				return;
+			}
+			var fileName = TryAskExportFileName(folder.Name);
+			if (fileName == null)
+			{
+				return;
+			}
+			var exportWorker = new UserDefinedFormulaSerialization.BranchXmlExportWorker(folder, "");
+			if (SendTransactionWindow.HandleSendTransactionRequest(Window.GetWindow(this), exportWorker))
+			{
+				WriteExportFile(fileName, exportWorker.Xml.Elements());
+			}
+		}
+
+		private static string? TryAskExportFileName(string name)
+		{
+			var dialog = new Microsoft.Win32.SaveFileDialog
+			{
+				Title = "Export MarketScript",
+				Filter = "MarketScript file|*.msf|All files|*.*",
+				FileName = name
+			};
+			return dialog.ShowDialog() == true ? dialog.FileName : null;
+		}
+
+		/// <summary>Writes the exported formulas and folders as the formula browser does, for its import.</summary>
+		private static void WriteExportFile(string filePath, IEnumerable<System.Xml.Linq.XElement> elements)
+		{
+			new System.Xml.Linq.XElement("Elements", elements).Save(filePath);
+		}
+
+		/// <summary>The folders a search is limited to: those selected in the tree view, else the current folder.</summary>
+		private IEnumerable<TreeBranch> GetCurrentBranchesForSearch()
+		{
+			var selected = TreeDisplayMode == SymbolBrowserTreeDisplayMode.Tree && _treeView != null
+				? _treeView.SelectedItems.OfType<BranchReference>().Select(reference => reference.Branch).ToList()
+				: new List<TreeBranch>();
+			if (selected.Count == 0 && CurrentBranch is { } current)
+			{
+				selected.Add(current);
+			}
+			return selected;
+		}
+
+		private static string? GetIdsFromSelectedBranches(IEnumerable<TreeBranch> branches)
+		{
+			var ids = branches.Select(branch => branch.OriginalId).Where(id => !string.IsNullOrEmpty(id)).ToList();
+			return ids.Count > 0 ? string.Join(",", ids) : null;
+		}
+
+		/// <summary>Refreshes the listed folder that holds <paramref name="child"/>, when it is of the given kind.</summary>
+		private void RefreshSpecialParentBranch<T>(WithParentId child, SpecialNodeType nodeType) where T : class, TreeBranch
+		{
+			if (Hierarchy?.TryGetBranch(child.ParentId) is T parent && IsSpecialNode(parent, nodeType))
+			{
+				TryRefresh(parent);
+			}
+		}
+
+		private static bool IsSpecialNode(TreeBranch branch, SpecialNodeType nodeType) => nodeType switch
+		{
+			SpecialNodeType.Udf => IsUdfNode(branch),
+			SpecialNodeType.DataHub => SymbolTreeNodeAttributes.HasAttribute<SymbolTreeNodeAttributes.DataHubNodeAttribute>(branch),
+			_ => false,
+		};
+
+		/// <summary>Refreshes, in the formula subtrees that the symbol tree also shows, the loaded folder that held the folder <paramref name="originalId"/>.</summary>
+		private void RefreshSpecialUdfParentBranch(string originalId, UserDefinedSymbolsFacet facet)
+		{
+			static TreeBranch? FindLoadedParent(TreeBranch? branch, string id) =>
+				branch == null || !branch.IsLoaded ? null
+				: branch.ChildBranches.Any(child => child.OriginalId == id) ? branch
+				: branch.ChildBranches.Select(child => FindLoadedParent(child, id)).FirstOrDefault(parent => parent != null);
+
+			foreach (var root in new[] { facet.UserDefinedSymbolsSubtreeRoot, facet.UserDefinedCurveSubtreeRoot })
+			{
+				if (FindLoadedParent(root, originalId) is { } parent)
+				{
+					TryRefresh(parent);
+				}
+			}
+		}
+
+		#endregion
+
+		#region Item buttons, typing and dragging
+
+		/// <summary>A button in a row: in a folder's row it opens (or, in the tree view, expands) the folder, in a symbol's row it adds the symbol.</summary>
+		private void OnSymbolItemButtonClick(object sender, RoutedEventArgs e)
+		{
+			if (e.Handled || VisualTreeUtils.SourceOrVisualParent<ButtonBase>(e.OriginalSource) is not { } button)
+			{
+				return;
+			}
+			switch (button.DataContext)
+			{
+				case BranchReference branchReference:
+					ToggleExpanded(branchReference.Branch, branchReference.IsOpen != true);
+					e.Handled = true;
+					break;
+				case TreeBranch branch:
+					GoTo(branch);
+					e.Handled = true;
+					break;
+				case var item when LeafFromContext(item) is { } leaf:
+					OnAddLeafRequested(leaf);
+					e.Handled = true;
+					break;
+			}
+		}
+
+		/// <summary>Typing in the tree view searches for the text typed.</summary>
+		private void OnTreePreviewTextInput(object sender, TextCompositionEventArgs e)
+		{
+			if (!string.IsNullOrWhiteSpace(e.Text) && !char.IsControl(e.Text[0]))
+			{
+				SearchString = (SearchString ?? string.Empty) + e.Text;
+				e.Handled = true;
+			}
+		}
+
+		private static bool TrySetupDragSourceForList(ListBox? control, bool allowDrag, DragSourceHelper.DragInitiatedEventHandler dragInitiatedHandler)
+		{
+			if (control == null || !allowDrag)
+			{
+				return false;
+			}
+			DragSourceHelper.SetUsePreviewMouseEvents(control, true);
+			DragSourceHelper.SetIsDragSource(control, true);
+			DragSourceHelper.AddDragInitiatedHandler(control, dragInitiatedHandler);
+			return true;
+		}
+
+		private void OnSlidingViewDragInitiated(object sender, DragSourceHelper.DragInitiatedEventArgs e) => DoSymbolsDrag(SelectedSliderViewItems, e);
+
+		private void OnTreeViewDragInitiated(object sender, DragSourceHelper.DragInitiatedEventArgs e) => DoSymbolsDrag(SelectedTreeViewItems.Select(reference => reference.Leaf), e);
+
+		private void OnSearchResultsDragInitiated(object sender, DragSourceHelper.DragInitiatedEventArgs e) =>
+			DoSymbolsDrag(_searchResults?.SelectedItems.OfType<SymbolTreeLeaf>() ?? EmptyEnumerable<SymbolTreeLeaf>.Instance, e);
+
+		/// <summary>Drags the selected symbols as symbol entities (and their names as text).</summary>
+		private static void DoSymbolsDrag(IEnumerable<SymbolTreeLeaf> leaves, DragSourceHelper.DragInitiatedEventArgs e)
+		{
+			if (e.Handled || e.ContainerElement == null)
+			{
+				return;
+			}
+			var entities = leaves.Select(leaf => (SymbolEntity)new SingleSymbolEntity(leaf.Symbol)).ToList();
+			if (entities.Count > 0 && SymbolEntityConversions.ToDataObject(entities, true, true) is { } data)
+			{
+				e.DoDragDrop(data, DragDropEffects.Copy | DragDropEffects.Link, null);
+				e.Handled = true;
 			}
 		}
 

@@ -21,6 +21,13 @@ namespace Ellevo.Windows.Controls.Data
 
 
 
+        /// <summary>The visibility that the entity's <see cref="FormulaVisibility"/> parameter gives the formula it names; null without one.</summary>
+        public static UserDefinedFormulaVisibility? GetFormulaVisibility(this SymbolEntity entity)
+        {
+            var parameter = (entity as ParametrizedSymbolEntity)?.OfType<FormulaVisibility>().FirstOrDefault();
+            return parameter != null && Enum.TryParse(parameter.Value, out UserDefinedFormulaVisibility visibility) ? visibility : null;
+        }
+
         public static SymbolEntity FromText(string text)
         {
             if (string.IsNullOrEmpty(text))

@@ -77,17 +77,17 @@ namespace Ellevo.Windows.Controls.Data
 
             default(PropertyHelper<SymbolInfo>)
                 .RegisterReadOnly<VeldeliaSymbolFrequency>(
-                    out __nativeFrequencyPropertyKey,
-                    out NativeFrequencyProperty,
-                    regularPropertyName: nameof(NativeFrequency)
+                    ref __nativeFrequencyPropertyKey,
+                    ref NativeFrequencyProperty,
+                    nameof(NativeFrequency)
                  )
                 .Register<MarketSymbol>(
-                    out SymbolProperty,
+                    ref SymbolProperty,
                     nameof(Symbol),
                     new FrameworkPropertyMetadata(OnSymbolChanged)
                  )
                 .Register<Popup>(
-                    out FrequencyPopupProperty,
+                    ref FrequencyPopupProperty,
                     nameof(FrequencyPopup)
                  );
         }

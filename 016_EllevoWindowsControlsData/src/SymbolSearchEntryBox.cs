@@ -218,7 +218,7 @@ namespace Ellevo.Windows.Controls.Data
                        if (SuggestionsListBox.Items[i] is string ns)
                        {
                             SuggestionsListBox.ScrollIntoView(SuggestionsListBox.Items[i]);
-                            var (_, sym, _) = DataHubUtil.DisectSearchText(_searchTextBox?.Text);
+                            var (_, sym, _) = DataHubUtil.DisectSearchText(_searchTextBox?.Text, default);
                             ChangeNamespace(ns, sym);
                             ShowSuggestions = false;
                             _searchTextBox.Focus();

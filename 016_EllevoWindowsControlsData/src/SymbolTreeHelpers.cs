@@ -81,7 +81,7 @@ namespace Ellevo.Windows.Controls.Data
             return false;
         }
 
-        public static string GetBranchPath(SymbolTreeBranch branch, char separatorChar = '\\')
+        public static string GetBranchPath(this SymbolTreeBranch branch, char separatorChar = '\\')
         {
             if (branch == null)
                 throw new ArgumentNullException(nameof(branch));

@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Data;
 using Ellevo.Data;
 using Ellevo.Presentation;
+using QuadeRex;
 #nullable enable
 namespace Ellevo.Windows.Controls.Data
 {

@@ -11,7 +11,7 @@ namespace Ellevo.Windows.Controls.Data
 {
     public static class TreeViewHelpers
     {
-        public static TreeViewItem GetTreeViewItem(TreeView treeView, object item, bool allowExpand)
+        public static TreeViewItem GetTreeViewItem(this TreeView treeView, object item, bool allowExpand)
         {
             if (treeView is null)
             {
@@ -39,7 +39,7 @@ namespace Ellevo.Windows.Controls.Data
         }
 
         public static TreeViewItem TryGetChildItem(
-            ItemsControl parentContainer,
+            this ItemsControl parentContainer,
             Func<FrameworkElement, bool> matchPredicate,
             bool allowExpand)
         {

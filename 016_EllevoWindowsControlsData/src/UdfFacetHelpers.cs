@@ -3,7 +3,7 @@ using Ellevo.Data;
 
 namespace Ellevo.Windows.Controls.Data
 {
-    public sealed class UdfFacetHelpers
+    public static class UdfFacetHelpers
     {
         public static readonly DependencyProperty UdfFacetProperty = DependencyProperty.RegisterAttached(
             "UdfFacet",
@@ -11,12 +11,12 @@ namespace Ellevo.Windows.Controls.Data
             typeof(UdfFacetHelpers),
             new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.Inherits));
 
-        public static UserDefinedSymbolsFacet GetUdfFacet(DependencyObject obj)
+        public static UserDefinedSymbolsFacet GetUdfFacet(this DependencyObject obj)
         {
             return (UserDefinedSymbolsFacet)obj.GetValue(UdfFacetProperty);
         }
 
-        public static void SetUdfFacet(DependencyObject obj, UserDefinedSymbolsFacet value)
+        public static void SetUdfFacet(this DependencyObject obj, UserDefinedSymbolsFacet value)
         {
             obj.SetValue(UdfFacetProperty, value);
         }

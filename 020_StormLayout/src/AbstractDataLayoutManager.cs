@@ -23,6 +23,7 @@ namespace Storm.Layout
 		private readonly TimeSeries _timeSeries;
 		private readonly FormulaFilling _filling;
 		private readonly IEnumerable<WithValue> _parameters;
+		private readonly OneDimensionalRange _fieldsRange;
 	    private readonly FormatMaker _formatMaker;
 		private static readonly Dictionary<AggregationType, int> _numberOfLiveCells = new Dictionary<AggregationType, int>
 		{
@@ -34,22 +35,38 @@ namespace Storm.Layout
 		};
 
 		protected abstract ReferenceMapper CreateMapper();
-		protected abstract List<Field> GetFields(SymbolData symbol);
+		/// <summary>
+		/// The symbol's selected fields as its time series names them; a field the series lacks is null.
+		/// </summary>
+		protected virtual List<Field> GetFields(SymbolData symbol) => symbol.SelectedFields.Select(_timeSeries.GetFieldByName).ToList();
 		protected abstract void FormatData(Column dataRange, int dataRangeIndex);
 
 		public AbstractDataLayoutManager(IHistoryOptions historyOptions, Column datesRange, IList<DateTime> dates, SymbolData symbol, MarketSymbol metadata, TimeSeries timeSeries, FormulaFilling filling)
+			: this(historyOptions, datesRange, dates, symbol, metadata, timeSeries, null, filling, null)
+		{
+		}
+
+		/// <summary>
+		/// The formulas take each field from its cell in fieldsRange, and end with refreshTimestamp when one is given.
+		/// </summary>
+		public AbstractDataLayoutManager(IHistoryOptions historyOptions, Column datesRange, IList<DateTime> dates, SymbolData symbol, MarketSymbol metadata, TimeSeries timeSeries, OneDimensionalRange fieldsRange, FormulaFilling filling, WithValue refreshTimestamp)
 		{
 			this._preferences = historyOptions.Preferences;
 			this._dateOptions = historyOptions.DateOptions;
+			this._timeSeries = timeSeries;
+			this._fieldsRange = fieldsRange;
 			this._fields = this.GetFields(symbol);
 			this._movingAverageIntervals = historyOptions.MovingAverageIntervals;
 			this._datesRange = datesRange;
 			this._dates = dates;
 			this._symbol = symbol;
-			this._timeSeries = timeSeries;
 			this._filling = filling;
 			var parameters = new Parameters(symbol, _preferences, metadata);
 			this._parameters = parameters.History(_dateOptions).ToList();
+			if (refreshTimestamp != null)
+			{
+				this._parameters = this._parameters.Concat(new[] { refreshTimestamp }).ToList();
+			}
 		    this._formatMaker = new FormatMaker(_preferences);
 			this._mapper = this.CreateMapper();
 		}
@@ -104,6 +121,11 @@ namespace Storm.Layout
 		{
 			return this._fields.Select(field =>
 			{
+				if (field == null)
+				{
+					return new Column(this._dates.Select(date => Cell.Empty()));
+				}
+
 				var reader = this.GetFieldReader(field);
 
 				return new Column(this._dates.Select(date =>
@@ -169,7 +191,9 @@ namespace Storm.Layout
 				var formula = new RtdHistoryFormula(period, cell)
 				{
 					Symbol = StringUtilities.Escape(this._symbol.Symbol),
-					Field = Cell.From(this._fields[columnIndex].Name),
+					Field = this._fieldsRange != null
+						? LazyValue.From(this._fieldsRange, columnIndex, _mapper.Type(ReferenceType.Column))
+						: (WithValue)Cell.From(this._fields[columnIndex].Name),
 					Date = new CellReference(_datesRange[resultCellIndex], _mapper.Type(ReferenceType.Floating)),
 					Parameters = _parameters
 				};

@@ -32,6 +32,7 @@ namespace Storm.Layout
         protected readonly IInsertQuoteOptions _preferences;
         protected readonly ISelectedSymbol[] _selectedSymbols;
         protected readonly string[] _selectedFields;
+        private readonly bool _ignoreErrors;
 
         protected enum QuoteFieldType
         {
@@ -66,7 +67,16 @@ namespace Storm.Layout
         }
 
         public AbstractQuoteLayoutManager(IInsertQuoteOptions preferences, IEnumerable<ISelectedSymbol> symbols, IEnumerable<string> fields, string description)
+            : this(preferences, symbols, fields, description, false)
         {
+        }
+
+        /// <summary>
+        /// With ignoreErrors, each quote formula asks the server to ignore the symbol's errors (its argument after the precision).
+        /// </summary>
+        public AbstractQuoteLayoutManager(IInsertQuoteOptions preferences, IEnumerable<ISelectedSymbol> symbols, IEnumerable<string> fields, string description, bool ignoreErrors)
+        {
+            _ignoreErrors = ignoreErrors;
             _preferences = preferences;
             _allRanges = new List<IRange>();
             var fm = new FormatMaker(null);
@@ -83,6 +93,10 @@ namespace Storm.Layout
         protected IInsertQuoteOptions Preferences => _preferences;
 
         protected string[] SelectedFields => _selectedFields;
+
+        protected Column Symbols => _symbols;
+
+        protected ReferenceMapper Mapper => _mapper;
 
         /// <summary>
         /// Assumes each selected symbol's Leaf is a MarketSymbol, because the cast throws
@@ -171,6 +185,8 @@ namespace Storm.Layout
                     var par = new Parameters(_selectedSymbols[j].AsSymbolData(QueryContexts.Quote));
                     foreach (var p in RemoveIfOldVersion(par.Quotes(), _selectedFields[i]))
                         formula.Add(p);
+                    if (_ignoreErrors)
+                        formula.Add(PrimitiveValue.From(true));
 
                     // Option arguments follow the "<oa>" tag in a fixed order: contract price,
                     // underlying price, model code, interest rate, volatility. A non-positive rate

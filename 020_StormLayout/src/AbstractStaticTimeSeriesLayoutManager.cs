@@ -17,6 +17,7 @@ namespace Storm.Layout {
         private readonly IList<MarketSymbol> _metadata;
         private readonly IList<TimeSeries> _timeSeries;
         private readonly IList<IEnumerable<WithValue>> _parameters;
+        private readonly List<Row> _fieldRows = new List<Row>();
 
         protected readonly FormatMaker _formatMaker;
 
@@ -69,7 +70,8 @@ namespace Storm.Layout {
             List<Column> dataRanges = _symbols.SelectMany((symbol, symbolIndex) => {
                 MarketSymbol metadata = _historyOptions.Metadata[symbolIndex];
                 TimeSeries timeSeries = _timeSeries[symbolIndex];
-                var layoutManager = GetDataLayoutManager(dates, datesRange, symbol, metadata, timeSeries);
+                var layoutManager = GetDataLayoutManager(dates, datesRange, symbol, metadata, timeSeries,
+                    _preferences.ColumnDisplay != ColumnDisplay.Intraday ? _fieldRows[symbolIndex] : null);
                 Point dataRangeCell = cell.Offset(0, offset);
                 var dataRange = layoutManager.RangesForImpl(dataRangeCell).ToList();
                 offset += (symbol.SelectedFields.Count + movingAveragesCount);
@@ -108,6 +110,17 @@ namespace Storm.Layout {
 
             IRange description = GetDescriptions();
             IRange fields = GetFields();
+            // Each symbol's field names follow the first cell of the row, in a row of their own that its data formulas refer to.
+            int column = 1;
+            _fieldRows.Clear();
+            for (int symbolIndex = 0; symbolIndex < _symbols.Count; symbolIndex++) {
+                var fieldRow = new Row(GetColumnHeaders(symbolIndex).Select(field => Cell.From(field))) {
+                    Format = fields.Format,
+                    Position = cell.Offset(1, column)
+                };
+                column += fieldRow.Length;
+                _fieldRows.Add(fieldRow);
+            }
 
             if (_preferences.ColumnDisplay != ColumnDisplay.Intraday || 
                     _preferences.ShowSymbolNameInHeader ||
@@ -120,6 +133,7 @@ namespace Storm.Layout {
             if (_preferences.ColumnDisplay != ColumnDisplay.Intraday) {
                 fields.Position = cell.Offset(1, 0);
                 yield return fields;
+                foreach (var fieldRow in _fieldRows) yield return fieldRow;
             }
         }
 
@@ -192,12 +206,9 @@ namespace Storm.Layout {
         }
 
         private IRange GetFields() {
-            var fieldsList = new List<string>();
-            _symbols.Iteri((s, i) => fieldsList.AddRange(GetColumnHeaders(i)));
             IEnumerable<string> fields = Enumerable.Repeat("", 1);
             if (_preferences.ShowDates)
                 fields = Enumerable.Repeat("Date", 1);
-            fields = fields.Concat(fieldsList);
             var range = new Row(fields.Count()) {
                 Format = _formatMaker.Fields
             };
@@ -209,7 +220,7 @@ namespace Storm.Layout {
 
         protected abstract List<DateTime> GetDates();
 
-        protected abstract AbstractDataLayoutManager GetDataLayoutManager(List<DateTime> dates, Column datesRange, SymbolData symbol, MarketSymbol metadata, TimeSeries timeSeries);
+        protected abstract AbstractDataLayoutManager GetDataLayoutManager(List<DateTime> dates, Column datesRange, SymbolData symbol, MarketSymbol metadata, TimeSeries timeSeries, OneDimensionalRange fieldsRange);
 
         protected abstract void FormatDates(Point cell, Column datesRange);
 
@@ -230,7 +241,10 @@ namespace Storm.Layout {
             });
         }
 
-        protected abstract Field GetFieldByName(string field);
+        /// <summary>
+        /// The field of that name in the first time series that has one.
+        /// </summary>
+        protected virtual Field GetFieldByName(string field) => _timeSeries.Select(timeSeries => timeSeries.GetFieldByName(field)).FirstOrDefault(f => f != null);
 
         private IEnumerable<IRange> GetExcelAggregations(Point cell, IEnumerable<Column> dataRanges) {
             var aggregations = new List<ExcelAggregation>();

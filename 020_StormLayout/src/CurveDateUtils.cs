@@ -10,7 +10,7 @@ namespace Storm.Layout
     {
         private static readonly Regex _periodBackRegex = new Regex(@"^-(?<periods>\d+?)(?<period>d|m|y)");
 
-        public enum CurveDateType { Today, Latest, ExactDate, PeriodsBack }
+        public enum CurveDateType { Today, Latest, ExactDate, PeriodsBack, Next }
 
         public static string FormatCurveDate(DateTime exactDate)
         {

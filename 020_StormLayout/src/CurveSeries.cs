@@ -724,6 +724,15 @@ namespace Storm.Layout
 
     public static class DateOptionsExtensions
     {
+        /// <summary>
+        /// The number of rows the date options give: the intraday dates (or the periods asked for when none are known yet),
+        /// else the dates of the history.
+        /// </summary>
+        public static int GetNumberOfPeriods(this IDateOptions dateOptions) =>
+            dateOptions.SelectedPeriod == AggregationType.Intraday
+                ? dateOptions.IntradayDates?.Count() ?? dateOptions.NumOfPeriods ?? 0
+                : HistoryDateMaker.For(dateOptions).GetDates().Count();
+
         public static Aggregation ToAggregation(this IDateOptions dateOptions, AggregatedPriceSelection? priceSelection = null)
         {
             Aggregation GetSeasonal(IDateOptions i, AggregatedPriceSelection j)

@@ -29,8 +29,21 @@ namespace Storm.Layout
 
 		private readonly List<IRange> _dataRanges;
 
+		private readonly ILayoutManagersConfig _config;
+		private readonly DateTime? _refreshTimestamp;
+
 		protected DateRangeLayoutManager(IHistoryOptions historyOptions)
+			: this(historyOptions, null, null)
 		{
+		}
+
+		/// <summary>
+		/// The marker carries refreshTimestamp, or the time of the layout (a day earlier when the config does not time-stamp refreshes).
+		/// </summary>
+		protected DateRangeLayoutManager(IHistoryOptions historyOptions, ILayoutManagersConfig config, DateTime? refreshTimestamp)
+		{
+			_config = config ?? LayoutManagersConfig.Default;
+			_refreshTimestamp = refreshTimestamp;
 			_preferences = historyOptions.Preferences;
 
 			_dateOptions = historyOptions.DateOptions;
@@ -65,6 +78,8 @@ namespace Storm.Layout
 		protected IPreferences Preferences => _preferences;
 
 		protected IDateOptions DateOptions => _dateOptions;
+
+		protected FormatMaker Formats => _formats;
 
 		protected abstract ReferenceMapper CreateMapper();
 		protected abstract int GetNumberOfDates();
@@ -178,7 +193,7 @@ namespace Storm.Layout
 
 			var genericFormula = new GenericFormula(_historyOptions.MarkerName);
 			genericFormula.Add(new StringValue(_historyOptions.Description.Trim(new[] { '"' })));
-			var date = DateTime.UtcNow;
+			var date = _refreshTimestamp ?? (_config.ShouldTimeStampRefresh ? DateTime.UtcNow : DateTime.UtcNow.AddDays(-1));
 			genericFormula.Add(new LongValue(date.Ticks));
 
             if (_historyOptions.DateOptions.SelectedSpecType == HistoryRequestSpecType.DynamicDataRange)

@@ -103,7 +103,7 @@ namespace Storm.Layout
         {
             var format = Data;
 
-            if (field.DataType == FieldDataType.FiscalYear)
+            if (field?.DataType == FieldDataType.FiscalYear)
             {
                 format.NumberFormat = "0";
             }

@@ -8,7 +8,17 @@ namespace Storm.Layout
         [DisplayNameEx("Older to newer")]
         OlderToNewer,
         [DisplayNameEx("Newer to older")]
-        NewerToOlder
+        NewerToOlder,
+
+        Asc = OlderToNewer,
+        Ascending = OlderToNewer,
+        DateAscending = OlderToNewer,
+        BeginToEnd = OlderToNewer,
+        Descending = NewerToOlder,
+        DateDescending = NewerToOlder,
+        EndToBegin = NewerToOlder,
+        MostRecentFirst = NewerToOlder,
+        TopRecent = NewerToOlder
     };
 
     public enum BlanksStrategy
@@ -98,14 +108,28 @@ namespace Storm.Layout
         ExpirationDates,
 
         [DisplayNameEx("Continuous Symbol Names")]
-        Continuous
+        Continuous,
+
+        ContractName = SymbolNames,
+        FuturesMonth = ExpirationDates,
+        ForwardCurveContract = Continuous
     };
 
     public enum TimeZoneDisplay
     {
         UTC,
         Local,
-        Publisher
+        Publisher,
+
+        Utc = UTC,
+        Gmt = UTC,
+        // The symbol's own time zone, as the data arrive.
+        InstrumentTime = Publisher,
+        Exchange = Publisher,
+        Named = Publisher,
+        TimeSeries = Publisher,
+        AsReceived = Publisher,
+        Ignore = Publisher
     };
 
     public enum QuotesDirection
@@ -139,6 +163,14 @@ namespace Storm.Layout
     public enum StaticDataBehavior
     {
         None,
-        Simple
+        Simple,
+
+        Dynamic = None,
+        Omit = None,
+        // Values read once from the series.
+        FreezeAsSnapshot = Simple,
+        OnlyStatic = Simple,
+        Act = Simple,
+        Refresh = Simple
     };
 }

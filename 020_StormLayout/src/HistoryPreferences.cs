@@ -59,10 +59,10 @@ namespace Storm.Layout {
         public abstract bool KeepExistingFormatting { get; set; }
 
         [Saveable(SaveType.Shallow, HighLowAggregationMethod.Daily)]
-        public abstract HighLowAggregationMethod HighLowAggregationMethod { get; set; }
+        public virtual HighLowAggregationMethod HighLowAggregationMethod { get; set; } = HighLowAggregationMethod.Daily;
 
         [Saveable(SaveType.Shallow, CloseAggregationMethod.Daily)]
-        public abstract CloseAggregationMethod CloseAggregationMethod { get; set; }
+        public virtual CloseAggregationMethod CloseAggregationMethod { get; set; } = CloseAggregationMethod.Daily;
 
         [Saveable(SaveType.Shallow, TimeZoneDisplay.UTC)]
         public abstract TimeZoneDisplay TimeZoneDisplay { get; set; }

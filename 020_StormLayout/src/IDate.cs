@@ -20,7 +20,7 @@ namespace Storm.Layout
     };
 
     [Flags]
-    public enum FormulaFilling { FirstCell = 0x1, LastCell = 0x2, LastBar = 0x4, All = 0x7 }
+    public enum FormulaFilling { FirstCell = 0x1, LastCell = 0x2, LastBar = 0x4, All = 0x7, Formatted = All }
 
     public enum HistoryRequestSpecType
     {
@@ -44,7 +44,8 @@ namespace Storm.Layout
         NumOfPeriods = Periods,
         NumberOfPeriods = Periods,
         DateRange = DataRange,
-        Dynamic = DynamicDataRange
+        Dynamic = DynamicDataRange,
+        EXPLICIT_DATE_RANGE_SPEC = EXPLICIT
     }
 
     public enum DailyLastMode

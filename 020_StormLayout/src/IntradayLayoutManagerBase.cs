@@ -37,7 +37,12 @@ namespace Storm.Layout
         /// historyOptions. GetIntradayNumberOfPeriods is called from here, so an override runs
         /// before the derived constructor body and must not rely on fields that body sets.
         /// </summary>
-        protected IntradayLayoutManagerBase(IHistoryOptions historyOptions) : base(historyOptions)
+        protected IntradayLayoutManagerBase(IHistoryOptions historyOptions) : this(historyOptions, null, null)
+        {
+        }
+
+        protected IntradayLayoutManagerBase(IHistoryOptions historyOptions, ILayoutManagersConfig config, DateTime? refreshTimestamp)
+            : base(historyOptions, config, refreshTimestamp)
         {
             if (_dateOptions.SelectedPeriod != AggregationType.Intraday)
             {
@@ -48,8 +53,12 @@ namespace Storm.Layout
             _datesUTC = new Column(_numberOfDates);
         }
 
-        protected abstract string GetFormatForIntraday(string selectedField, SymbolPrecision selectedSymbolPrecision);
-	    protected abstract Field GetIntradayField(string field);
+        protected abstract string GetFormatForIntraday(string selectedField, string symbol, SymbolPrecision selectedSymbolPrecision);
+
+        /// <summary>
+        /// The field of that name in the first time series that has one.
+        /// </summary>
+	    protected virtual Field GetIntradayField(string field) => _historyOptions.TimeSeries.Select(series => series.GetFieldByName(field)).FirstOrDefault(f => f != null);
         protected abstract int GetIntradayNumberOfPeriods();
 
 	    protected override int GetNumberOfDates()
@@ -169,7 +178,7 @@ namespace Storm.Layout
                 var col = GetSymbolDataColumn(symbol, field, hist, series, fields[t]);
 
                 list.Add(col);
-                col.Format.NumberFormat = GetFormatForIntraday(fields[t], _selectedSymbols[index].Conversions.Precision);
+                col.Format.NumberFormat = GetFormatForIntraday(fields[t], _selectedSymbols[index].Symbol, _selectedSymbols[index].Conversions.Precision);
             }
             // Moving averages are derived from the first field's column and appended after all
             // field columns.

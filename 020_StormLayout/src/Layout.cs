@@ -34,7 +34,12 @@ namespace Storm.Layout {
         /// <summary>
         /// Relative formula position. Change it's position after copying.
         /// </summary>
-        Relative
+        Relative,
+
+        AbsoluteRow = Row,
+        RelativeColumnAbsoluteRow = Row,
+        Mixed = Row,
+        RelativeRelative = Floating
     }
 
     /// <summary>

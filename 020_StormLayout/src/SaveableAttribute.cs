@@ -9,6 +9,11 @@ namespace Storm.Layout
         private readonly object _defaultVal;
         private readonly bool _hasDefaultValue;
 
+        public SaveableAttribute()
+            : this(SaveType.Shallow)
+        {
+        }
+
         public SaveableAttribute(SaveType type)
         {
             _type = type;

@@ -1,6 +1,7 @@
 using Microsoft.Office.Interop.Excel;
 using QuadeRex.Diagnostics;
 using System;
+using Ellevo.Data;
 using Storm.Layout;
 
 namespace Storm.Ui
@@ -42,8 +43,8 @@ namespace Storm.Ui
         {
             int rows = markerData.NumberOfRows + (markerData.FieldsPlace == FieldsHeaderPlace.ColumnWise ? 2 : 1);
             int resultColumnsPerSymbol = 1;
-            if ((markerData.Type == CalendarType.popups && markerData.ShowDescriptions) ||
-                (markerData.Type == CalendarType.countdown && markerData.ShowRelative)) resultColumnsPerSymbol++;
+            if ((markerData.Type == CalendarType.Holiday && markerData.ShowDescriptions) ||
+                (markerData.Type == CalendarType.Rollover && markerData.ShowRelative)) resultColumnsPerSymbol++;
 
             int columns = 1 + resultColumnsPerSymbol * markerData.NumberOfSymbols;
             return new CalendarsTableReader(firstCell.Resize[rows, columns], markerData);

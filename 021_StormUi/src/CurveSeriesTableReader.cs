@@ -16,8 +16,8 @@ namespace Storm.Ui
             _info = info;
             Frequency = info.FrequencyType == null
                 ? null
-                : new VeldeliaSymbolFrequency((VeldeliaFrequencyType)info.FrequencyType, info.Compression,
-                    info.WeekStart ?? VeldeliaWeeklyFrequencyDay.Mo);
+                : new VeldeliaSymbolFrequency((VeldeliaSymbolFrequencyType)info.FrequencyType, info.Compression,
+                    info.WeekStart ?? VeldeliaWeeklyFrequencyDay.Monday);
         }
 
         public override int TableTopRowsCount => _info.Preferences.CurveDatesInSeparateRow ? 3 : 2;

@@ -5,6 +5,7 @@ namespace Storm.Ui {
     using System.Text.RegularExpressions;
 
     using Microsoft.Office.Interop.Excel;
+    using Range = Microsoft.Office.Interop.Excel.Range;
 
     public class EneryScopeConverter : SungardConverterBase {
         public override string DateFormula {

@@ -187,6 +187,14 @@ namespace Storm.Ui
                 .ToList();
         }
 
+        /// <summary>
+        /// What <paramref name="selector"/> makes of each cell of the sheet whose formula contains <paramref name="formulaPart"/> and passes the filter.
+        /// </summary>
+        public static IEnumerable<T> Transform<T>(this Worksheet sheet, string formulaPart, Func<Range, T> selector, Predicate<Range> filter = null)
+        {
+            return sheet.FindAllCells("*" + formulaPart + "*", filter).Select(selector);
+        }
+
         public static double EnsureValidExcelHeight(double height)
         {
             return Math.Max(0, Math.Min(MaxRowHeight, height));

@@ -3,7 +3,6 @@ using System.Diagnostics.CodeAnalysis;
 using Microsoft.Office.Interop.Excel;
 using QuadeRex.Diagnostics;
 using Storm.Layout;
-using Storm.Ui.Statistics;
 
 namespace Storm.Ui
 {

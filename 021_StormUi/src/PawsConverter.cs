@@ -5,8 +5,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows;
 using Microsoft.Office.Interop.Excel;
-using Storm.Layout.Models;
-using MVGlobal;
 using CApplication = Microsoft.Office.Interop.Excel.Application;
 
 namespace Storm.Ui

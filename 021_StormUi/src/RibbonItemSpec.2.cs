@@ -44,6 +44,9 @@ namespace Storm.Ui
         public RibbonMenuSpec(RibbonItemId? id = null) : base("menu", id)
         {
         }
+
+        [RibbonItemAttribute("label")]
+        public string Label { get; set; }
     }
 
     internal class RibbonSpec : RibbonCompositeSpec

@@ -63,7 +63,7 @@ namespace Storm.Ui
 
 			DataSourceManager.Instance.TelemetryLogger?.Trace(new ActionOutcomeEvent
 			{
-				Data = window.Title.AsMaybe(),
+				Data = window.Title,
 				Description = "Ribbon button pressed",
 				MethodData = MethodBase.GetCurrentMethod()
 			});
@@ -502,7 +502,7 @@ namespace Storm.Ui
 					}
 
 					transactionHost.SetOperationText("Obtaining service URL...");
-					using (var dataHubBaseUrlSource = dataHubMetadataFacet.GetDataHubBaseUrl().WithCancellation(cancellationToken))
+					using (var dataHubBaseUrlSource = dataHubMetadataFacet.GetDataHubBaseUrl(null).WithCancellation(cancellationToken))
 					{
 						var dataHubBaseUrl = (await dataHubBaseUrlSource)?.NullIfEmpty();
 						if (dataHubBaseUrl == null)

@@ -21,15 +21,12 @@ using QuadeRex.Collections;
 using QuadeRex.Diagnostics;
 using QuadeRex.Functional;
 using Ellevo.Data;
-using Ellevo.Data.Models;
 using Ellevo.Presentation;
 using Ellevo.Windows.Controls;
 using Ellevo.Windows.Controls.Data;
 
 using Storm.DataSource;
 using Storm.Layout;
-using Storm.Layout.Markers;
-using Storm.Layout.PropertyValues;
 using Storm.Rtd;
 using Storm.Ui.Upload;
 
@@ -144,7 +141,7 @@ namespace Storm.Ui
 				var sheetRefreshReportList = resultsBySheet.Select(r => new SheetRefreshReports(r.Key, r.Value)).ToList();
 				sheetRefreshReportList.TrimExcess();
 
-				sheetRefreshReportList.Sort((m, b) => worksheets.IndexOf(m.SheetName).CompareTo((worksheets.IndexOf(b.SheetName))));
+				sheetRefreshReportList.Sort((m, b) => worksheets.IndexOf(m.Name).CompareTo((worksheets.IndexOf(b.Name))));
 				return sheetRefreshReportList;
 			}
 

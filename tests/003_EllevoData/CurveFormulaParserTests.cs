@@ -24,7 +24,16 @@ namespace Storm.Tests.EllevoData
                 terms.Terms.ElementAt(2).Match((_, _, _) => CurveIsoPeriod.Automatic, (_, _, iso, _, _) => iso, (_, _) => CurveIsoPeriod.Automatic));
         }
 
+        [Fact]
+        public void DerivedCurveFormulaGivesItsBodyWithEachUdfCallByName()
+        {
+            var formula = CurveFormulaParser.Parse("let c(current_date) = (\n    @Spread(current_date) * 2 + @Base(d)\n)".Replace("\n", Environment.NewLine));
+
+            Assert.Equal("    @Spread * 2 + @Base(d)", formula.Match(terms => null, derived => derived));
+        }
+
         [Theory]
+        [InlineData("let c(current_date) = (@Spread(current_date) * 2)")]
         [InlineData("let c(current_date) = curve(CLF27; linear; current_date)")]
         [InlineData("let c(current_date) = curve(CLF27; sideways; current_date; 0.25)")]
         [InlineData("curve(CLF27; linear; current_date; 0.25)")]

@@ -5,7 +5,7 @@ using Storm.Layout;
 
 namespace Storm.Tests.StormLayout
 {
-    /// <summary>Implements an interface from a table of property values; other members return their defaults.</summary>
+    /// <summary>Implements an interface from a table of property values (a delegate answers a call with arguments); other members return their defaults.</summary>
     public class Fake<T> : DispatchProxy
     {
         private Dictionary<string, object> _values;
@@ -21,7 +21,7 @@ namespace Storm.Tests.StormLayout
         {
             var name = method.Name.StartsWith("get_") ? method.Name.Substring(4) : method.Name;
             if (_values.TryGetValue(name, out var value))
-                return value;
+                return value is System.Delegate call && args.Length > 0 ? call.DynamicInvoke(args) : value;
             return method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? System.Activator.CreateInstance(method.ReturnType) : null;
         }
     }

@@ -33,7 +33,8 @@ namespace Ellevo.Data.Curve
 
         private string Parse()
         {
-            _position = _tokens.IndexOf(x => x.Type == TokenType.LParen) + 1;
+            // The body opens with the first "(" after the "let name(parameter) =" header.
+            _position = _tokens.FindIndex(_tokens.IndexOf(x => x.Type == TokenType.Assignment), x => x.Type == TokenType.LParen) + 1;
             if (Next.Type != TokenType.Whitespace || !Next.Value.StartsWith(Environment.NewLine))
                 throw new Exception<CurveFormulaExceptionArgs>(ErrorMessage);
 
@@ -41,8 +42,8 @@ namespace Ellevo.Data.Curve
             _result.AppendIf(initialWhitespaces.Length > 0, initialWhitespaces);
             _position++;
 
-            TrimLast(TokenType.Whitespace);
-            TrimLast(TokenType.Comma);
+            TrimLast(TokenType.EndOfFormula);
+            TrimLast(TokenType.RParen);
 
             if (_tokens.Count == 0 || _tokens.Last().Type != TokenType.Whitespace || !_tokens.Last().Value.EndsWith(Environment.NewLine))
                 throw new Exception<CurveFormulaExceptionArgs>(ErrorMessage);

@@ -22,18 +22,18 @@ namespace Storm.NewRtd
         private int _index;
         private bool _isLastChunk;
 
-        Date IAsyncEnumerator<Date>.Current => Current;
+        Date IAsyncEnumerator<Date>.Current => (Date)Current;
 
         public string Symbol { get; }
         public int ChunkSize { get; }
-        public DateTime Current => _arr[_index];
+        public DateTime Current => (DateTime)_arr[_index];
 
         public ActiveDaysFetcher(string symbol, Date? dateTo, int chunkSize = 10)
         {
-            chunkSize.ThrowIfOutOfRange(nameof(chunkSize), 1, 2000);
+            ExceptionHelpers.ThrowIfOutOfRange(chunkSize, nameof(chunkSize), 1, 2000);
             Symbol = symbol;
             ChunkSize = chunkSize;
-            _dateTo = (dateTo == null) ? (DateTime?)null : dateTo.Value;
+            _dateTo = (dateTo == null) ? (DateTime?)null : (DateTime)dateTo.Value;
             _usingDaily = true;
         }
 
@@ -75,7 +75,7 @@ namespace Storm.NewRtd
                     var firstRecord = _arr[0];
                     try
                     {
-                        var tuple = await GetDailyRecordsAsync(firstRecord.AddDays(-1), ChunkSize);
+                        var tuple = await GetDailyRecordsAsync((DateTime)firstRecord.AddDays(-1), ChunkSize);
                         _arr = tuple.records;
                         _isLastChunk = tuple.isLastChunk;
                     }

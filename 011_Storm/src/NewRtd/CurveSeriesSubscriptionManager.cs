@@ -195,7 +195,7 @@ public partial class CurveSeriesSubscriptionManager : IDisposable
             var (curveDate, curveDateType) = CurveDateUtils.GetCurveDate(SeriesKey.CurveDate, SeriesKey.TimeZone);
             string curveDateFilter = curveDateType switch
             {
-                CurveDateUtils.CurveDateType.None => null,
+                CurveDateUtils.CurveDateType.Today => null,
                 CurveDateUtils.CurveDateType.Latest => ForwardCurveHelpers.IsDataVeldeliaRoot(SeriesKey.Symbol) ? null : "latest",
                 _ => curveDate
             };
@@ -213,13 +213,13 @@ public partial class CurveSeriesSubscriptionManager : IDisposable
             #region hack
             FieldSpec dateSpec = dateField.GetValueOrDefault();
             if (dateField == null || !dateField.Value.IsSupportedFor(FieldQueryTypeSupport.Curve) ||
-                !dateField.Value.IsInRole(FieldRole.Index) || !dateSpec.IsDate())
+                !dateField.Value.IsInRole(FieldRole.HistoricKey) || !dateSpec.IsDate())
             {
                 dateField = DefaultFieldSet.DisplayDateSpec;
             }
 
             IEnumerable<FieldSpec> fields = indexFields.Where(f => f.IsNumeric()).Take(10);
-            CustomField[] customFields = fields.Select(fs => new CustomField(fs.Key.StripGvPrefix(), fs.GetCustomFieldType())).ToArray();
+            CustomField[] customFields = fields.Select(fs => new CustomField(AsyncQueryHelpers.StripGvPrefix(fs.Key), FieldSpecHelper.GetCustomFieldType(fs))).ToArray();
             
             _query = queryBuilder.SelectOrderedByKey(customFields, dateField.Value.Key);
             if (!TryResolveQuery())

@@ -32,7 +32,7 @@ namespace Storm.NewRtd
                     return UniversalKeyName;
                 }
 
-                var field = await StormCustomFields.GetField(symbol.Symbol, fieldName, AggregationType.Security);
+                var field = await StormCustomFields.GetField(symbol.Symbol, fieldName, AggregationType.Intraday);
 
                 return field.Name ?? fieldName;
             }
@@ -50,7 +50,7 @@ namespace Storm.NewRtd
                 return true;
             }
 
-            var historicKey = await StormCustomFields.GetHistoricKey(symbol, AggregationType.Security);
+            var historicKey = await StormCustomFields.GetHistoricKey(symbol, AggregationType.Intraday);
             return fieldName.Equals(historicKey.Name);
         }
     }

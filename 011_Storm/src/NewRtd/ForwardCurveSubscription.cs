@@ -263,8 +263,8 @@ namespace Storm.NewRtd
 
             var (overriddenCurveDate, curveDateType) = CurveDateUtils.GetCurveDate(Info.ForDate, Info.TimeZone);
 
-            var formattedSymbol = Info.Symbol.GetSymbolWithConversionFormula(Info.Conversions);
-            var requiredFields = _fieldSet.Fields.GetFieldsFor(FieldQueryTypeSupport.DynamicCurave, out var keyFieldSpec)
+            var formattedSymbol = SymbolDataExtender.GetSymbolWithConversionFormula(Info.Symbol, Info.Conversions);
+            var requiredFields = _fieldSet.Fields.GetFieldsFor(FieldQueryTypeSupport.ForwardCurve, out var keyFieldSpec)
                 .ToList();
 
             var keySpec = ValidateKeyFieldSpec(in keyFieldSpec);
@@ -283,8 +283,8 @@ namespace Storm.NewRtd
             foreach (var f in sortedFields)
             {
                 var fieldSpec = f;
-                var type = fieldSpec.GetCustomFieldType();
-                var fidKey = fieldSpec.Key.StripGvPrefix();
+                var type = FieldSpecHelper.GetCustomFieldType(fieldSpec);
+                var fidKey = AsyncQueryHelpers.StripGvPrefix(fieldSpec.Key);
                 var fieldType = FidField.GetFieldValueTypeMapping(fieldSpec.ValueType);
 
                 if (FieldNamesEqual(__closeFidKey, fidKey) && fieldSpec.IsNumeric())
@@ -363,7 +363,7 @@ namespace Storm.NewRtd
                     }
                 case CurveDateUtils.CurveDateType.Latest:
                     {
-                        curveDate = formattedSymbol.IsDataVeldeliaRoot() ? null : nameof(CurveDateUtils.CurveDateType.Latest).ToLower();
+                        curveDate = ForwardCurveHelpers.IsDataVeldeliaRoot(formattedSymbol) ? null : nameof(CurveDateUtils.CurveDateType.Latest).ToLower();
                         break;
                     }
                 default:
@@ -380,7 +380,7 @@ namespace Storm.NewRtd
                                row.CurveValueType == Info.Type);
 
             if (Info.IncludeEmptyTenors != EmptyTenorsFilter.None)
-                query = query.Where(row => row.IncludeEmptyTenors == (int)Info.IncludeEmptyTenors);
+                query = query.Where(row => row.IncludeEmptyTenors == Info.IncludeEmptyTenors);
 
             if (curveDate != null)
                 query = query.Where(row => row.CurveDate == curveDate);
@@ -427,9 +427,9 @@ namespace Storm.NewRtd
         // ReSharper restore ParameterHidesMember
         {
             if (foundSpec is FieldSpec spec
-                && spec.IsSupportedFor(FieldQueryTypeSupport.DynamicCurave)
+                && spec.IsSupportedFor(FieldQueryTypeSupport.ForwardCurve)
                 && IsDateType(spec.ValueType)
-                && spec.Role == FieldRole.Key)
+                && spec.Role == FieldRole.HistoricKey)
             {
                 _logger.Log(
                     $"{nameof(AdviseForwardCurveSubscription)}: key field found in {_fieldSet.Id} field set.");
@@ -452,7 +452,7 @@ namespace Storm.NewRtd
                 if (!_requiredFields.Contains(field.Name))
                     continue;
 
-                if (field.ValueType.IsNumeric())
+                if (FieldSpecHelper.IsNumeric(field.ValueType))
                     yield return field;
             }
         }
@@ -491,7 +491,7 @@ namespace Storm.NewRtd
             get
             {
                 if (_query?.DownloadStatus == DownloadStatus.Faulted)
-                    return _query.ErrorDescription ?? "Unable to get data from the server";
+                    return _query.ErrorDescription?.ToString() ?? "Unable to get data from the server";
 
                 if (_fieldSet?.Status == SynchronizationStatus.Faulted)
                     return _fieldSet.ErrorMessage ?? string.Format("Unable to get fields for {0}", Symbol);
@@ -507,8 +507,8 @@ namespace Storm.NewRtd
         protected override void RefreshData()
         {
             var formattedSymbol = CurveDateUtils.GetCurveDate(Info.ForDate, Info.TimeZone).Item2;
-            if (formattedSymbol == CurveDateUtils.CurveDateType.LatestTab 
-                && Info.TimeZone != TimeZoneDisplay.Server)
+            if (formattedSymbol == CurveDateUtils.CurveDateType.Latest 
+                && Info.TimeZone != TimeZoneDisplay.Publisher)
             {
                 // This will work around situations where latest curve is not available due to curve build
                 // while settings is set to show data from Latest tab. The curve is still building is

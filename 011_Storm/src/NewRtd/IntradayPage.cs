@@ -93,7 +93,7 @@ namespace Storm.NewRtd
 
 			if (TraceSwitches.RtdIn.TraceInfo)
 			{
-				TraceExt.TraceInfo(nameof(IntradayPage), string.Format("{0} disposed.", this), null);
+				TraceExt.TraceInfo(nameof(IntradayPage), string.Format("{0} disposed.", this));
 			}
 		}
 

@@ -10,7 +10,7 @@ sealed class PageKey : IEquatable<PageKey>
 {
     public PageKey(SymbolRequest sub, FieldKey field, DateTime from, DateTime to)
     {
-        sub.ThrowIfNull();
+        sub.ThrowIfNull(nameof(sub));
         Sub = sub;
         Field = field;
         From = from;

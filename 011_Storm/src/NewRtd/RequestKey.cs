@@ -9,7 +9,7 @@ sealed class RequestKey : IEquatable<RequestKey>
 {
     public RequestKey(SymbolRequest symbolRequest, DateTime from, DateTime to)
     {
-        symbolRequest.ThrowIfNull();
+        symbolRequest.ThrowIfNull(nameof(symbolRequest));
         RequestSpec = symbolRequest;
         From = from;
         To = to;

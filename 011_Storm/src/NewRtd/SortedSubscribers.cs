@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
+using System.Linq;
 using System.Threading.Tasks;
 using QuadeRex.Collections;
 
@@ -69,7 +70,7 @@ internal class SortedSubscribers<T> : IEnumerable<T> where T : struct {
     }
 
     private void UnionWith(IEnumerable<T> newSubs) {
-        var heap = new BinaryHeap<T>(newSubs.GetCount(), _comparer);
+        var heap = new BinaryHeap<T>(newSubs.Count(), _comparer);
 
         foreach (var sub in newSubs)
             heap.Push(sub);
@@ -80,7 +81,7 @@ internal class SortedSubscribers<T> : IEnumerable<T> where T : struct {
     private void UnionWithSorted<U>(U newSubs) where U : IEnumerable<T> {
         using var  existingSubsEnumerator = _state.MakeEnumerator();
         using var  newSubsEnumerator      = newSubs.GetEnumerator();
-        var        itemsCount             = newSubs.GetCount();
+        var        itemsCount             = newSubs.Count();
         var        merged                 = new T[Count + itemsCount];
         int        res                    = 0;
         bool       nextExisting           = existingSubsEnumerator.MoveNext();

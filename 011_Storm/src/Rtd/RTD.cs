@@ -407,6 +407,8 @@ namespace Storm.Rtd
 					return new UpdateValue(string.Empty);
 				case "publisher":
 					return SubscriptionManagerHolder.PublisherManager.Subscribe(id, args[1], RtdParams.ParseDate(args[2]) ?? DateTime.UtcNow);
+				case "optionchain":
+					return SubscriptionManagerHolder.OptionChainManager.Subscribe(id, FormulaParser.ParseOptionChain(args));
 				case "moneyness":
 					return SubscriptionManagerHolder.MoneynessManager.Subscribe(id, args[1], double.Parse(args[2], CultureInfo.InvariantCulture), args.ElementAtOrDefault(3));
 				case "tableinfo":
@@ -463,6 +465,9 @@ namespace Storm.Rtd
 					break;
 				case "publisher":
 					SubscriptionManagerHolder.PublisherManager?.Unsubscribe(id);
+					break;
+				case "optionchain":
+					SubscriptionManagerHolder.OptionChainManager?.Unsubscribe(id);
 					break;
 				case "moneyness":
 					SubscriptionManagerHolder.MoneynessManager?.Unsubscribe(id);

@@ -290,7 +290,7 @@ namespace Storm.SubscriptionManagers
                     entity,
                     Key.OnDate,
                     subscriptionKey.CurveVersion,
-                    useLiveVersion: true,
+                    expandMetadataToColumns: true,
                     Key.TenorsFilter);
                 _table.TableChanged += OnTableChanged;
 

@@ -85,7 +85,7 @@ namespace Ellevo.Windows.Controls.Data.SymbolItem
 		{
 			if (code != null)
 			{
-				Unit byCode = CodeAndDescHelpers.GetByCode(availableUnits, code, throwOnMissing: false);
+				Unit byCode = CodeAndDescHelpers.GetByCode(availableUnits, code);
 				if (byCode != null)
 				{
 					return byCode.ConversionFactor;

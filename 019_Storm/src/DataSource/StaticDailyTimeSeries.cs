@@ -18,7 +18,7 @@ namespace Storm.DataSource
   /// Time series that represents a collection of bars for one symbol at a daily interval. This time series does
   /// not dynamically support real time updates and is intended for use to download a static history of data to disk
   /// </summary>
-  public sealed class StaticDailyTimeSeries : TimeSeries, WithFields, IDisposable
+  public sealed class StaticDailyTimeSeries : TimeSeries, WithFields, IDisposable, WithFieldSetId
   {
     /// <summary>
     /// Connection used for the time series requests.

@@ -89,7 +89,7 @@ namespace Storm
 
             // We don't have any specific parameters for a marker, it simply signifies that more data is expected
             // so just subscribe to the table with default options
-            AddTable(TableType.Index, default, default);
+            AddTable(TableType.Table, default, default);
 
             return "*";
         }
@@ -105,7 +105,7 @@ namespace Storm
             var thisCell = __application.ThisCell;
 
             // we must always remain subscribed to the Calendar table for incoming notifications
-            AddTable(TableType.Calendar);
+            AddTable(TableType.Calendars);
 
             if (!Storm.Ui.TableFinder.TryGetCalendarInfo(thisCell, out var data2))
             {
@@ -143,7 +143,7 @@ namespace Storm
                 return "*";
             }
             
-            AddTable(TableType.Properties);
+            AddTable(TableType.SymbolProperties);
 
             return "*";
         }

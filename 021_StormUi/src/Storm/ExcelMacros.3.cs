@@ -1,21 +1,18 @@
 using System;
 using System.Linq;
 using Ellevo.Connectivity;
-using Storm.Rx;
 using QuadeRex;
 using QuadeRex.Authentication;
 using Ellevo.Data;
-using MvComData;
 using Storm;
 using Storm.Ui;
 using System.Runtime.InteropServices;
 using Excel = Microsoft.Office.Interop.Excel;
 using Storm.Layout;
-using QuadeRex.Tasks;
-using QuadeRex.Extensions;
 using QuadeRex.Collections;
 using Newtonsoft.Json;
 using Storm.DataSource;
+using Storm.Rtd;
 
 namespace Storm
 {
@@ -101,7 +98,7 @@ namespace Storm
             }
             else
             {
-                id = CustomDocumentProperties.GetCustomProperty(worksheet, "GvHasTableInfo");
+                id = (string)CustomDocumentProperties.GetCustomProperty(worksheet, "GvHasTableInfo");
             }
             return id;
         }
@@ -188,9 +185,9 @@ namespace Storm
 
                     // Quick hack to make tables display end-of-day when we explicitly intended to display
                     // data for the entire date.
-                    if (layoutDt.SelectedPeriod == AggregationType.Day && to != null)
+                    if (layoutDt.SelectedPeriod == AggregationType.Daily && to != null)
                     {
-                        if (to.Value.TimeOfDay == default) { to = to.Value.EndOfDay(); }
+                        if (to.Value.TimeOfDay == default) { to = to.Value.Date.AddDays(1).AddTicks(-1); }
                     }
 
 
@@ -207,7 +204,7 @@ namespace Storm
                     ScheduleRefreshIfNeeded(cell, optional);
                 }
             }
-            AddTable(TableSubscriptionManager.TableType.Standard, from, to);
+            AddTable(TableSubscriptionManager.TableType.History, from, to);
             return "*";
         }
 

@@ -1,9 +1,7 @@
 using Excel = Microsoft.Office.Interop.Excel;
-using Ellevo.CrashReporting.Client;
 using System;
 using System.Linq.Expressions;
 using System.Collections.Concurrent;
-using QuadeRex.Extensions;
 
 namespace Storm
 {

@@ -290,7 +290,7 @@ namespace Storm
                     FormulaParser.ParseCurveSeriesHeaderFormula(
                         cell.Formula,
                         FormulaParser.ResolveSymbol,
-                        SymbolPrecision.Full);
+                        SymbolPrecision.Precise);
 
                 dt = MathEx.Max(dt, h.LastUpdateTime);
 

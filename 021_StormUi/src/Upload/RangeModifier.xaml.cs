@@ -17,11 +17,11 @@ namespace Storm.Ui.Upload
 		static RangeModifier()
 		{
 			new PropertyHelper<RangeModifier>()
-				.Register<Range>(out SelectedRangeProperty, "SelectedRange", new FrameworkPropertyMetadata(OnSelectedRangeChanged))
-				.Register(out MinRowsCountProperty, "MinRowsCount", 1)
-				.Register(out MinColumnsCountProperty, "MinColumnsCount", 1)
-				.Register(out MaxRowsCountProperty, "MaxRowsCount", int.MaxValue)
-				.Register(out MaxColumnsCountProperty, "MaxColumnsCount", int.MaxValue);
+				.Register<Range>(ref SelectedRangeProperty, "SelectedRange", new FrameworkPropertyMetadata(OnSelectedRangeChanged))
+				.Register(ref MinRowsCountProperty, "MinRowsCount", 1)
+				.Register(ref MinColumnsCountProperty, "MinColumnsCount", 1)
+				.Register(ref MaxRowsCountProperty, "MaxRowsCount", int.MaxValue)
+				.Register(ref MaxColumnsCountProperty, "MaxColumnsCount", int.MaxValue);
 		}
 
 		public RangeModifier()

@@ -1,8 +1,5 @@
 using Microsoft.Office.Interop.Excel;
 using QuadeRex.Diagnostics;
-using QuadeRex.Math;
-using Ellevo.Data.TorriRix.Data;
-using Ellevo.Data.TorriRix.Requests;
 using Ellevo.Presentation;
 using Ellevo.Windows.Controls.Data;
 using Storm.DataSource;

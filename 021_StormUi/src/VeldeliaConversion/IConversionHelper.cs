@@ -10,7 +10,7 @@ namespace Storm.Ui.VeldeliaConversion
     /// <summary>
     /// The server look-ups of the curve conversion (<see cref="ConversionHelper"/>).
     /// </summary>
-    internal interface IConversionHelper
+    public interface IConversionHelper
     {
         Task<(IEnumerable<CurveSeriesSymbolData>, ExpirationDatesData)> GetCurveSeriesSymbolsDataAndExpirationDates(VeldeliaSymbolFrequency frequency,
             IEnumerable<ISelectedCurveSeriesSymbol> symbols, TimeZoneDisplay timeZone, CancellationToken cancellationToken,

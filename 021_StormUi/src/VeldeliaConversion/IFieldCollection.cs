@@ -6,7 +6,7 @@ namespace Storm.Ui.VeldeliaConversion
     /// <summary>
     /// The fields of a symbol by name (aliases included), with its default field.
     /// </summary>
-    internal interface IFieldCollection<TField> : IEnumerable<TField>
+    public interface IFieldCollection<TField> : IEnumerable<TField>
         where TField : struct
     {
         int Count { get; }

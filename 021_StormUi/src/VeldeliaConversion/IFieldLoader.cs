@@ -8,7 +8,7 @@ namespace Storm.Ui.VeldeliaConversion
     /// <summary>
     /// Loads the fields of symbols from the server for the conversion (<see cref="FieldLoader"/>).
     /// </summary>
-    internal interface IFieldLoader
+    public interface IFieldLoader
     {
         Task<FieldValueTypes> ResolveFieldValueTypes(IHistoryOptions options, CancellationToken cancellationToken);
 

@@ -4,6 +4,7 @@ using Ellevo.Data.TorriRix;
 using System.Collections.Generic;
 using System.Linq.Expressions;
 using Ellevo.Connectivity.AvalancheClient;
+using Ellevo.Connectivity.IpcClient;
 
 namespace Ellevo.Data
 {
@@ -23,7 +24,7 @@ namespace Ellevo.Data
         {
             _connection = connection;
             _alert = alert;
-            _condition = Convert.ToCondition(_alert);
+            _condition = _alert.ToCondition();
 
             _connection.AsIfFacet<QuoteFacet>(facet =>
             {
@@ -55,7 +56,7 @@ namespace Ellevo.Data
             _satisfied = _condition(_quote);
             if (_alert.Notifications.Enabled && _satisfied)
             {
-                if (_alert.Notifications.Frequency == AlertFrequency.Every || !wasSatisfied)
+                if (_alert.Notifications.Frequency == AlertFrequency.EveryTime || !wasSatisfied)
                 {
                     var handler = Triggered;
                     if (handler != null)
@@ -107,22 +108,41 @@ namespace Ellevo.Data
             return InternalExactSymbolSearch(request);
         }
 
-        internal static NodeType? TryParseSymbolType(string txt)
+        internal static DataHubNodeType? TryParseSymbolType(string txt)
         {            
             switch(txt)
             {
                 case null:
                     return null;
                 case string s when "Chain".Equals(s, StringComparison.OrdinalIgnoreCase):
-                    return NodeType.Chain;
+                    return DataHubNodeType.Chain;
                 default:
-                    return NodeType.Instrument;
+                    return DataHubNodeType.Symbol;
             }
         }
 
         private static PerThreadLiveList<SymbolInfoData> InternalExactSymbolSearch(AvalancheRequest<AvalancheKnownFields> request)
         {
             return new PerThreadLiveList<SymbolInfoData>(() => request.Execute());
+        }
+
+        private static IAsyncQueryResult<SymbolInfoData> Execute(this AvalancheRequest<AvalancheKnownFields> request)
+        {
+            return request.Select(row => new SymbolInfoData
+            {
+                Symbol = row.Symbol,
+                Description = row.Description,
+                SecurityType = row.SecurityType,
+                ExchangeCode = row.ExchangeCode,
+                ExchangeCurrency = row.Currency,
+                LotUnit = row.LotUnits,
+                ConversionFactor = row.ConversionFactor,
+                Underlier = row.Underlier,
+                FidGroup = row.FidGroup,
+                DataProvider = row.DataSource,
+                TableSupported = row.TableSupported == 1,
+                CurveBuilderViable = row.CurveBuilderViable == 1
+            });
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Threading;
+using Ellevo.Connectivity.AvalancheClient;
 using Ellevo.Connectivity.IpcClient;
 using QuadeRex;
 using QuadeRex.Collections;
