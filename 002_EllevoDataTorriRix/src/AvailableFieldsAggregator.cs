@@ -23,7 +23,7 @@ namespace Ellevo.Data.TorriRix
 		}
 
 		public IEnumerable<TimeSeries> Underlying {
-			get { return _underlying ?? Core.Collections.EmptyEnumerable<TimeSeries>.Instance; }
+			get { return _underlying ?? QuadeRex.Collections.EmptyEnumerable<TimeSeries>.Instance; }
 			set {
 				var original = _underlying.ToArray ();
 				_underlying.Clear ();
@@ -57,7 +57,7 @@ namespace Ellevo.Data.TorriRix
 
 		public int Count => _availableFields?.Length ?? 0;
 
-		public IEnumerable<Field> AvailableFields => _availableFields ?? Core.Collections.EmptyEnumerable<Field>.Instance;
+		public IEnumerable<Field> AvailableFields => _availableFields ?? QuadeRex.Collections.EmptyEnumerable<Field>.Instance;
 
 		public Field DefaultField => _defaultField;
 

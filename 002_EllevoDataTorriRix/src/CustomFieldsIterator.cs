@@ -8,7 +8,7 @@ using System.Collections.Generic;
 
 namespace Ellevo.Data.TorriRix
 {
-    public sealed class CustomFieldsIterator : Iterator<FieldReader>
+    public sealed class CustomFieldsIterator : Iterator<FieldReader>, FieldReader
     {
         private readonly CustomFieldsStorage _head;
         private readonly IList<FieldValues> _tail;

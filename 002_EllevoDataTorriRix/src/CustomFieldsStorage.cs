@@ -13,8 +13,8 @@ namespace Ellevo.Data.TorriRix
 	{
 		public CustomFieldsStorage (IEnumerable <Field> fields, int capacity = 0)
 		{
-			Core.Diagnostics.ExceptionHelpers.ThrowIfNull (fields, "fields");
-			Core.Diagnostics.ExceptionHelpers.ThrowIfOutOfRange(capacity, "capacity", 0, int.MaxValue);
+			QuadeRex.Diagnostics.ExceptionHelpers.ThrowIfNull (fields, "fields");
+			QuadeRex.Diagnostics.ExceptionHelpers.ThrowIfOutOfRange(capacity, "capacity", 0, int.MaxValue);
 
 			_fields = fields.ToList ();
 

@@ -25,7 +25,7 @@ namespace Ellevo.Data.TorriRix
             string? roleGroup = null,
             string? weightFieldKey = null)
         {
-            using var access = Core.Strings.SharedStringCache.Instance.BeginAccess();
+            using var access = QuadeRex.Strings.SharedStringCache.Instance.BeginAccess();
             return new FieldSpec(
                 access.Get(key ?? throw new ArgumentNullException(nameof(key))),
                 access.Get(name ?? throw new ArgumentNullException(nameof(name))),

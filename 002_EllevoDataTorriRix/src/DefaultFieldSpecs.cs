@@ -36,7 +36,7 @@ namespace Ellevo.Data.TorriRix
                 throw new InvalidOperationException($"Invalid FID for {nameof(KnownFields)} entry: {knownFieldName}");
             }
 
-            using var access = Core.Strings.SharedStringCache.Instance.BeginAccess();
+            using var access = QuadeRex.Strings.SharedStringCache.Instance.BeginAccess();
             return new FieldSpec(
                 access.Get(fieldName ?? throw new ArgumentNullException("key")),
                 access.Get(name ?? throw new ArgumentNullException(nameof(name))),

@@ -104,9 +104,9 @@ namespace Ellevo.Data.TorriRix
 
                 newFieldSetHub = id switch
                 {
-                    DefaultFieldSetId _ => new DefaultFieldSetHub(connection, syncContext, StoreStaticSet!, onRelease: OnFieldSetHubReleased),
-                    FidGroupFieldSetHub.SetId setId => new FidGroupFieldSetHub(connection, setId, syncContext, StoreStaticSet!, onRelease: OnFieldSetHubReleased),
-                    FormulaFieldSetHub.SetId setId => new FormulaFieldSetHub(connection, setId, syncContext, StoreStaticSet!, onRelease: OnFieldSetHubReleased),
+                    DefaultFieldSetId _ => new DefaultFieldSetHub(connection, syncContext, StoreStaticSet!, onReleaseCallback: OnFieldSetHubReleased),
+                    FidGroupFieldSetHub.SetId setId => new FidGroupFieldSetHub(connection, setId, syncContext, StoreStaticSet!, onReleaseCallback: OnFieldSetHubReleased),
+                    FormulaFieldSetHub.SetId setId => new FormulaFieldSetHub(connection, setId, syncContext, StoreStaticSet!, onReleaseCallback: OnFieldSetHubReleased),
                     _ => throw new NotSupportedException($"Unknown field set id: {id}"),
                 };
 

@@ -2,7 +2,7 @@ using System;
 
 namespace Ellevo.Data.TorriRix
 {
-    internal partial class FieldValuesIterator
+    internal partial class FieldValuesIterator : FieldReader
     {
         protected virtual bool TryGet<T>(Field<T> field, int position, out T value)
         {

@@ -9,7 +9,7 @@ using QuadeRex.Diagnostics;
 
 namespace Ellevo.Data.TorriRix
 {
-    public class HistoricCountedQuote : RefCountedImpl, Quote, INotifyPropertyChanged
+    public partial class HistoricCountedQuote : RefCountedImpl, Quote, INotifyPropertyChanged
     {
         static readonly Func<HistoricData,Field<double?>,double?> _getDouble = GetDouble;
         static readonly Func<HistoricData,Field<long?>,long?> _getLong = GetLong;

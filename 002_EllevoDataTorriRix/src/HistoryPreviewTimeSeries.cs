@@ -287,6 +287,17 @@ namespace Ellevo.Data.TorriRix
       }
 
       public void Reset() => _position = -1;
+
+      public T Get<T>(Field<T> field) => FieldValueReadHandlerGenerator<T>.GeneratedReader(ElementOf(field));
+
+      public object GetSlow(Field field) => ElementOf(field).ToObject();
+
+      private FieldValue ElementOf(Field field)
+      {
+        if (!_field.Equals(field)) throw new ArgumentException("Unknown field: " + field.Name);
+        var hasMore = false;
+        return _data.ElementAt(_position, ref hasMore);
+      }
     }
 
     #endregion

@@ -143,9 +143,9 @@ namespace Ellevo.Data.TorriRix
 			if( ReferenceEquals(this, other) )
 				return 0;
 
-			int result = Core.Text.NaturalStringComparer.Compare(Symbol, other.Symbol);
+			int result = QuadeRex.Text.NaturalStringComparer.Compare(Symbol, other.Symbol);
 			if( result == 0 )
-				result = Core.Text.NaturalStringComparer.Compare(Description, other.Description);
+				result = QuadeRex.Text.NaturalStringComparer.Compare(Description, other.Description);
 
 			return result;
 		}

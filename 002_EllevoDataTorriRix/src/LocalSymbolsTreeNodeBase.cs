@@ -52,7 +52,7 @@ namespace Ellevo.Data.TorriRix
 			if( ReferenceEquals(this, other) )
 				return 0;
 
-			return Core.Text.NaturalStringComparer.Compare(Name, other.Name);
+			return QuadeRex.Text.NaturalStringComparer.Compare(Name, other.Name);
 		}
 	}
 }

@@ -107,7 +107,7 @@ namespace Ellevo.Data.TorriRix
 
         public event PropertyChangedEventHandler PropertyChanged;
 
-        private class Iterator : Iterator<FieldReader>
+        private class Iterator : Iterator<FieldReader>, FieldReader
         {
             private readonly TimeSeries _timeSeries;
             private readonly SeasonalType _seasonalType;

@@ -219,7 +219,7 @@ namespace Ellevo.Data.TorriRix
             return this.GetIterator();
         }
 
-        public Core.SynchronizationStatus Status
+        public SynchronizationStatus Status
         {
             // Holds the enum's default value until the first response sets it.
             get { return _status; }

@@ -36,9 +36,9 @@ namespace Ellevo.Data.TorriRix
         private readonly AsyncServerConnection _connection;
         private readonly SymbolData _symbolData;
         private readonly MissingBarOptions _missingBarOptions;
-        private QueryResultsLifetimeManager.AsyncQueryResultWrapper<BarType> _request;
-        private QueryResultsLifetimeManager.AsyncQueryResultWrapper<BarType> _additionalRequest;
-        private QueryResultsLifetimeManager.AsyncQueryResultWrapper<BarType> _secondAdditionalRequest;
+        private IQueryResultWrapper<BarType> _request;
+        private IQueryResultWrapper<BarType> _additionalRequest;
+        private IQueryResultWrapper<BarType> _secondAdditionalRequest;
         private List<BarType> _dailyBars = new List<BarType>();
         private SynchronizationStatus _status;
         private string _errorMessage;
@@ -304,7 +304,7 @@ namespace Ellevo.Data.TorriRix
         }
 
 
-        private QueryResultsLifetimeManager.AsyncQueryResultWrapper<BarType> MakeQuery(AsyncServerConnection connection,
+        private IQueryResultWrapper<BarType> MakeQuery(AsyncServerConnection connection,
                                                            SymbolData symbolData,
                                                            QueryDatesCondition queryDatesCondition)
         {

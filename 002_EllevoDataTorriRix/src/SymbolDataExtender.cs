@@ -214,6 +214,11 @@ namespace Ellevo.Data.TorriRix
 			return GetSymbolWithConversionFormula( symbolData.Symbol, symbolData.Conversions );
 		}
 
+		public static string GetSubscriptionSymbol( this SymbolEntity symbolEntity )
+		{
+			return GetSymbolWithConversionFormula( symbolEntity.ToSymbolData() );
+		}
+
 		public static string GetSymbolWithConversionFormula( string symbol, Conversions conversions )
 		{
 			var isFormula = FormulaEntity.IsFormula( symbol );

@@ -18,6 +18,14 @@ namespace Ellevo.Data
 		/// <summary>
 		/// The settlement price: the single last price of the period.
 		/// </summary>
-		Settlement = LastPrice
+		Settlement = LastPrice,
+		// Names callers give to the members above, and members of their own.
+		Average = AveragePrice,
+		Close = LastPrice,
+		Trade = LastPrice,
+		Open = 2,
+		Bid = 3,
+		Ask = 4,
+		Last = LastPrice
 	}
 }

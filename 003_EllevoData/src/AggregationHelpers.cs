@@ -273,5 +273,28 @@ namespace Ellevo.Data
       }
       return aggregation;
     }
+
+    /// <summary>
+    /// The period of the contracts of a forward curve, from the smallest step between its dates: days under a day
+    /// apart are instants, then days, weeks, months, quarters and years.
+    /// </summary>
+    public static AggregationType DetectEffectiveAggregationForForwardCurve(System.Collections.Generic.IEnumerable<DateTime> dates)
+    {
+      DateTime? previous = null;
+      var step = TimeSpan.MaxValue;
+      foreach (var date in dates)
+      {
+        if (previous.HasValue && date != previous.Value && (date - previous.Value).Duration() < step)
+          step = (date - previous.Value).Duration();
+        previous = date;
+      }
+
+      if (step < TimeSpan.FromDays(1)) return AggregationType.Instant;
+      if (step < TimeSpan.FromDays(7)) return AggregationType.Daily;
+      if (step < TimeSpan.FromDays(28)) return AggregationType.Weekly;
+      if (step < TimeSpan.FromDays(90)) return AggregationType.Monthly;
+      if (step < TimeSpan.FromDays(365)) return AggregationType.Quarterly;
+      return step == TimeSpan.MaxValue ? AggregationType.Daily : AggregationType.Yearly;
+    }
   }
 }

@@ -75,6 +75,32 @@ namespace Ellevo.Data
 
 		Linear = 15,
 
-		DailyWithGaps = 16
+		DailyWithGaps = 16,
+		// Names callers give to the members above, and members of their own.
+		Any = 17,
+		Close = 18,
+		Eod = 19,
+		Expiration = 20,
+		High = 21,
+		Instant = 22,
+		Low = 23,
+		Mid = 24,
+		MinDaysToExpiration = 25,
+		None = 26,
+		Off = 27,
+		Open = 28,
+		Pre = 29,
+		Range = 30,
+		Vwap = 31,
+		Custom_5_Yearly = 32,
+		CustomByMinute = Intraday,
+		CustomByTransaction = Tick,
+		Custom = 39,
+		YearsToExpiration = 33,
+		Gregorian = 34,
+		Rolling = 35,
+		ActualReporting = 36,
+		SeasonAdjustedReporting = 37,
+		EarningsReporting = 38
 	}
 }

@@ -6,5 +6,8 @@ namespace Ellevo.Data
         Last = 1,
         LastValue = Last,
         Daily = 2,
+        OnDateBar = Last,
+        Trade = Last,
+        VwapCloseAggregationMethod = 3
     }
 }

@@ -29,6 +29,8 @@ namespace Ellevo.Data
         /// Interpolate.
         /// </summary>
         [DisplayNameEx(@"interpolate")]
-        Interpolate = 3
+        Interpolate = 3,
+        // Names callers give to the members above, and members of their own.
+        Normal = FillForward
     }
 }

@@ -20,6 +20,10 @@ namespace Ellevo.Data
         /// Daily - seven days per week.
         /// </summary>
         [DisplayNameEx("daily")]
-        Daily
+        Daily,
+        // Names callers give to the members above, and members of their own.
+        Weekdays = Business,
+        WeekdaysAndSaturday = SixDay,
+        AllDays = Daily
     }
 }

@@ -59,6 +59,31 @@ namespace Ellevo.Data
         OpenInterest = 7,
         MidPoint = 8,
         Weight = 9,
-        Timeframe = 10
+        Timeframe = 10,
+        // Names callers give to the members above, and members of their own.
+        FirstPrice = First,
+        Open = First,
+        LastPrice = Last,
+        Close = Last,
+        DailyMinPrice = Min,
+        Low = Min,
+        DailyMaxPrice = Max,
+        High = Max,
+        NewOpenInterest = OpenInterest,
+        NewVolume = Volume,
+        CurrentMidPrice = MidPoint,
+        Key = HistoricKey,
+        PrimaryKey = HistoricKey,
+        NotSpecified = None,
+        Unspecified = None,
+        AskPrice = 11,
+        BidPrice = 12,
+        DailyRepeatId = 13,
+        DescribingPrimary = 14,
+        Mark = 15,
+        TradeCountWeight = 16,
+        UsedForPricing = 17,
+        Value = 18,
+        SeasonalityArea = 19
     }
 }

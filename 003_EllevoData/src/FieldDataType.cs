@@ -48,6 +48,11 @@ namespace Ellevo.Data
         MonthAndYear,
 
         /// <summary>
+        /// A contract's month and year.
+        /// </summary>
+        ContractDate = MonthAndYear,
+
+        /// <summary>
         /// Annual date, e.g. December 25. Used for holidays, etc.
         /// </summary>
         AnnualDate,
@@ -85,6 +90,20 @@ namespace Ellevo.Data
         /// <summary>
         /// A long integer.
         /// </summary>
-        Long
+        Long,
+        // Names callers give to the members above, and members of their own.
+        Basic,
+        BasisPoints,
+        Binary,
+        FixedDecimal,
+        Int32,
+        Num,
+        Real,
+        Text,
+        TimeOfDay,
+        TwoKBoundedDate,
+        UInt64,
+        UTCTimestamp,
+        Var
     }
 }

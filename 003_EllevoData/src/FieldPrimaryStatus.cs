@@ -33,6 +33,8 @@ namespace Ellevo.Data
         Basic = 0x10,
         MidOnly = 0x20,
         OffPre = 0x40,
-        Vwap = 0x80
+        Vwap = 0x80,
+        SeasonalityAreaTotal = 0x100,
+        TELETEXT = 0x200
     }
 }

@@ -39,6 +39,6 @@ namespace Ellevo.Data
         Basic = 0x1 << 11,
         MidOnly = 0x1 << 12,
         OffPre = 0x1 << 13,
-        Vwap = 0x1 << 14
+        Vwap = 0x1 << 14,
     }
 }

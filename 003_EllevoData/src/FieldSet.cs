@@ -22,6 +22,11 @@ namespace Ellevo.Data
         ReadOnlyArray<FieldSpec> Fields { get; }
 
         /// <summary>
+        /// The fields that carry the set's values.
+        /// </summary>
+        ReadOnlyArray<FieldSpec> ValueFields => Fields;
+
+        /// <summary>
         /// Raised when fields are loaded.
         /// </summary>
         event FieldsLoadedEventHandler FieldsLoaded;

@@ -9,5 +9,8 @@ namespace Ellevo.Data
         MinMax = 0,
         Average,
         Daily,
+        ForFactSeries = MinMax,
+        Min2Max3 = MinMax,
+        ForFutureSeries = Average,
     }
 }

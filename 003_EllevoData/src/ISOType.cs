@@ -61,5 +61,9 @@ namespace Ellevo.Data
         SchedN_7_16 = _7X16,
         [DisplayNameEx("7X8")]
         SchedO_7_8 = _7X8,
+        // The three modes of a converted workbook's ISO argument (0, 1, 2).
+        GraphERNever = 11,
+        GraphERNormal = 12,
+        GraphERForce = 13,
     }
 }

@@ -19,5 +19,11 @@ namespace Ellevo.Data
         Quarter,
         [DisplayNameEx("years")]
         Year,
+        [DisplayNameEx("calendar days")]
+        Day = CalendarDays,
+        [DisplayNameEx("weeks")]
+        Weekly = Weeks,
+        [DisplayNameEx("quarters")]
+        Quarterly = Quarter,
     }
 }

@@ -10,6 +10,13 @@ namespace Ellevo.Data
 			NotSet = 0,
 			Read = 1,
 			Modify = 2,
+			// Names callers give to the members above, and members of their own.
+			None = NotSet,
+			NoAccess = NotSet,
+			ReadAccess = Read,
+			Write = Modify,
+			WriteAccess = Modify,
+			EditingAllowed = Modify
 		}
 
 		public readonly string Entity;

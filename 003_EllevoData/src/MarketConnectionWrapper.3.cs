@@ -463,6 +463,15 @@ namespace Ellevo.Data
             return ret;
         }
 
+        public SynchronizedResult<System.Text.Json.JsonElement> GetSymbolInformation(SymbolEntity symbol, bool forceRefresh)
+        {
+            if (!forceRefresh)
+                return GetSymbolInformation(symbol);
+
+            var key = Tuple.Create(__symbolInformationKey, symbol);
+            return TrackWrapper(new SyncResultWrapper<System.Text.Json.JsonElement>(GetFacet<SymbolPropertiesFacet>().GetSymbolInformation(symbol)), key);
+        }
+
         public Task<IEnumerable<SymbolProperty>> GetSymbolProperties(SymbolEntity symbol, CancellationToken cancellation = default)
         {
             var facet = GetFacet<SymbolPropertiesFacet>();

@@ -7,7 +7,10 @@ namespace Ellevo.Data
         Added,
         Changed,
         Removed,
-        Reset
+        Reset,
+        // Names callers give to the members above, and members of their own.
+        ItemAdded = Added,
+        ItemDeleted = Removed
     }
 
     public interface NotifyListChanged

@@ -7,5 +7,9 @@ namespace Ellevo.Data
         Default,
         Decimal,
         Vulgar,
+        // Names callers give to the members above.
+        Unspecified = Default,
+        ForceDecimal = Decimal,
+        ForceFractions = Vulgar,
     }
 }

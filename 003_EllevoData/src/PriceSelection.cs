@@ -42,5 +42,10 @@ namespace Ellevo.Data
         /// </summary>
         [DisplayNameEx("Most Recent Value", "Most recent price value")]
         MostRecent,
+        /// <summary>
+        /// The price used when none is chosen: the last trade price
+        /// </summary>
+        [DisplayNameEx("Last", "Last trade price")]
+        Default = Last,
     }
 }

@@ -8,5 +8,8 @@ namespace Ellevo.Data
         None = 0,
         DigitGrouping = 0x1,
         Suffix = 0x2,
+        // Names callers give to the members above.
+        SeparateThousands = DigitGrouping,
+        Scaled = Suffix,
     }
 }

@@ -12,6 +12,8 @@ namespace Ellevo.Data
     {
         Reset,
         ItemChanged,
+        // Names callers give to the members above, and members of their own.
+        Updated = ItemChanged
     }
 
     /// <summary>

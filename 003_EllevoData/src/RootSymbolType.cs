@@ -13,6 +13,9 @@ namespace Ellevo.Data
         /// <summary>
         /// Option Only
         /// </summary>
-        OptionOnly
+        OptionOnly,
+        // Names callers give to the members above, and members of their own.
+        Futures,
+        Options
     }
 }

@@ -17,5 +17,7 @@ namespace Ellevo.Data
         /// The list pushed its state itself, at once
         /// </summary>
         Managed = Executed,
+        // Names callers give to the members above, and members of their own.
+        Retry = Posted
     }
 }

@@ -51,5 +51,9 @@ namespace Ellevo.Data
         /// The symbol's own precision, with more digits
         /// </summary>
         Precise,
+        // Precisions the add-in's symbol models and conversion name.
+        Hourly = 9,
+        DailyAndIntraday = 10,
+        UniformSignificantDigits = 11,
     }
 }

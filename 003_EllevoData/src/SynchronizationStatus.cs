@@ -43,6 +43,10 @@ namespace Ellevo.Data
     Normal = Stable, Attained = Stable,
     Failed = Error, FailedWithError = Error, Faulted = Error, Erroneous = Error, DataError = Error, LoadingError = Error,
     Corrupted = Error, InvalidState = Error, InvalidRequest = Error, Rejected = Error, UnExpectedError = Error,
-    OutOfSync = Error, Unavailable = Error
+    OutOfSync = Error, Unavailable = Error,
+    // Names callers give to the members above, and members of their own.
+    Allowed = Stable,
+    Updated = Stable,
+    Heartbeat = Stable
   }
 }

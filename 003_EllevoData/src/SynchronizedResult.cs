@@ -744,6 +744,12 @@ namespace Ellevo.Data
             this.Result = result;
         }
 
+        /// <summary>A stable result holding <paramref name="result"/>.</summary>
+        public StaticSynchronizedResult(TResult result)
+            : this(SynchronizationStatus.Stable, result: result)
+        {
+        }
+
         ~StaticSynchronizedResult()
         {
             Dispose(false);

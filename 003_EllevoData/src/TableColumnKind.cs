@@ -5,6 +5,8 @@ namespace Ellevo.Data
   public enum TableColumnKind
   {
     Data,
-    Metadata
+    Metadata,
+    // Names callers give to the members above, and members of their own.
+    Regular = Data
   }
 }

@@ -8,6 +8,12 @@ namespace Ellevo.Data
     [DisplayNameEx("Globex")]
     Night,
     [DisplayNameEx("Main")]
-    Day
+    Day,
+    // Names callers give to the members above, and members of their own.
+    Curb,
+    Extended,
+    Multiple,
+    Overnight,
+    Regular
   }
 }

@@ -54,6 +54,14 @@ namespace Ellevo.Data
         /// <summary>
         /// Specifies intraday frequency in a number of bars per session.
         /// </summary>
-        IntradayByBarsInSession = 10
+        IntradayByBarsInSession = 10,
+        // Names callers give to the members above, and members of their own.
+        CalendarDays = Daily,
+        TradingDays = Business,
+        Yearly = Annual,
+        Hours = Hourly,
+        Minutes = Minutely,
+        DailyCandle = 11,
+        Seconds = 12
     }
 }

@@ -39,5 +39,7 @@ namespace Ellevo.Data
         /// Weekly frequency defined for Sunday
         /// </summary>
         Sunday = 7,
+        // Names callers give to the members above, and members of their own.
+        None = 0
     }
 }

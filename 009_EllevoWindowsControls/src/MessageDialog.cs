@@ -78,7 +78,7 @@ namespace Ellevo.Windows.Controls
         }
 
         public static MessageBoxResult Show(Window owner, string messageBoxText, string caption,
-            MessageBoxButton button, MessageBoxImage icon, MessageBoxResult defaultResult = MessageBoxResult.None)
+            MessageBoxButton button, MessageBoxImage icon = MessageBoxImage.None, MessageBoxResult defaultResult = MessageBoxResult.None)
             => owner != null
                 ? MessageBox.Show(owner, messageBoxText, caption, button, icon, defaultResult)
                 : MessageBox.Show(messageBoxText, caption, button, icon, defaultResult);

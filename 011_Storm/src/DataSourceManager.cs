@@ -88,7 +88,7 @@ namespace Storm.DataSource {
                 clientDetails += ";Domain=" + Environment.UserDomainName;
                 clientDetails += ";.NET=" + Environment.Version;
                 connection.SetUserAgent(clientId, clientDetails);
-                connection.StatusChanged += OnStatusChanged;
+                connection.StatusChanged += OnConnectionStatusChanged;
                 connection.CredentialsNeeded += OnCredentialsNeeded;
                 connection.PasswordExpired += OnPasswordExpiredInternal;
                 DataSourceManager.serverSet = set;
@@ -134,13 +134,13 @@ namespace Storm.DataSource {
             CredentialsNeeded(errorMessage);
         }
 
-        private static void OnStatusChanged() {
+        private static void OnConnectionStatusChanged(QuadeRex.ReconnectReason reason) {
             if (connection.AllOk) {
                 if (DataSourceCreated != null) {
                     tcs.SetResult(true);
                     DataSourceCreated();
                 }
-                connection.StatusChanged -= OnStatusChanged;
+                connection.StatusChanged -= OnConnectionStatusChanged;
             }
         }
 
@@ -204,7 +204,7 @@ namespace Storm.DataSource {
         internal static void Disconnect() {
             lock (Lock) {
                 if (connection != null) {
-                    connection.StatusChanged -= OnStatusChanged;
+                    connection.StatusChanged -= OnConnectionStatusChanged;
                     connection.CredentialsNeeded -= OnCredentialsNeeded;
                     connection.Dispose();
                     connection = null;

@@ -224,7 +224,7 @@ namespace Storm
             var parameters = info.Parameters.Split(true).ToArray();
             var args = parameters.Select(evaluator).Select(x => x.Unescape()).Select(StripQuotes).ToArray();
             var symbol = args[0];
-            var curveDate = CurveDateParser.ParseCurveDate(parameters[1], args[1], true);
+            var curveDate = CurveDateParser.ParseCurveDate(parameters[1], args[1]);
             var curveVersion = CurveVersionLabel.Final;
             int? entitlementGroupIndex = null;
 
@@ -396,7 +396,7 @@ namespace Storm
             var leadLag = args[1];
             var num = args[2].NullIfEmpty();
             var curveDate = args[3];
-            var date = CurveDateParser.ParseCurveDate(rawDate, curveDate, true);
+            var date = CurveDateParser.ParseCurveDate(rawDate, curveDate);
             var index = 4;
             var curveVersion = CurveVersionLabel.Final;
             if (insideCsvFormula)
@@ -430,7 +430,7 @@ namespace Storm
             var (args, insideCsvFormula, rawDate) = SplitCurveFormulaParams(formula, 1, evaluator);
             var symbol = args[0];
             var curveDate = args[1];
-            var date = CurveDateParser.ParseCurveDate(rawDate, curveDate, true);
+            var date = CurveDateParser.ParseCurveDate(rawDate, curveDate);
             var index = 2;
             var curveVersion = CurveVersionLabel.Final;
             if (insideCsvFormula)
@@ -490,7 +490,7 @@ namespace Storm
             var symbol = args[0];
             var periodType = args[1];
             var curveDate = args[2];
-            var date = CurveDateParser.ParseCurveDate(rawDate, curveDate, true);
+            var date = CurveDateParser.ParseCurveDate(rawDate, curveDate);
             var rangeString = args[3];
             var index = 4;
             var curveVersion = CurveVersionLabel.Final;

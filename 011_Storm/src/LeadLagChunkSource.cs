@@ -149,7 +149,7 @@ namespace Storm
             Func<System.Collections.Generic.IEnumerable<HistoryBar>, System.Collections.Generic.IEnumerable<HistoryBar>> modifyQueryForAggregation =
                 HistoryChunkSource<HistoryBar>.ModifyQueryForAggregation(symbol, ref interval, ref fromDateMv, ref toDateMv);
 
-            IHistoryChunk<HistoryBar> liveChunk = new LeadLagLiveChunk(query,
+            ILiveChunk<HistoryBar> liveChunk = new LeadLagLiveChunk(query,
                  modifyQueryForAggregation,
                  chunkData);
 
@@ -182,7 +182,7 @@ namespace Storm
                 HistoryChunkSource<HistoryBar>.ModifyQueryForAggregation(symbol, ref interval, ref fromDateMv, ref toDateMv);
 
 
-            IHistoryChunk<HistoryBar> liveChunk = new LeadLagLiveChunk(query,
+            ILiveChunk<HistoryBar> liveChunk = new LeadLagLiveChunk(query,
                  modifyQueryForAggregation,
                  chunkData);
 
@@ -213,7 +213,7 @@ namespace Storm
             Func<System.Collections.Generic.IEnumerable<HistoryBar>, System.Collections.Generic.IEnumerable<HistoryBar>> modifyQueryForAggregation =
                 HistoryChunkSource<HistoryBar>.ModifyQueryForAggregation(symbol, ref interval, ref fromDateMv, ref toDateMv);
 
-            IHistoryChunk<HistoryBar> liveChunk = new LeadLagLiveChunk(query,
+            ILiveChunk<HistoryBar> liveChunk = new LeadLagLiveChunk(query,
                  modifyQueryForAggregation,
                  chunkData);
 
@@ -244,7 +244,7 @@ namespace Storm
             Func<System.Collections.Generic.IEnumerable<HistoryBar>, System.Collections.Generic.IEnumerable<HistoryBar>> modifyQueryForAggregation =
                 HistoryChunkSource<HistoryBar>.ModifyQueryForAggregation(symbol, ref interval, ref fromDateMv, ref toDateMv);
 
-            IHistoryChunk<HistoryBar> liveChunk = new LeadLagLiveChunk(query,
+            ILiveChunk<HistoryBar> liveChunk = new LeadLagLiveChunk(query,
                  modifyQueryForAggregation,
                  chunkData);
 

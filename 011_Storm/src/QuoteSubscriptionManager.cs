@@ -344,7 +344,7 @@ namespace Storm
         {
           var quote = _quotes[sub];
           results.Add("quote for: " + symbol + "\r\n");
-          results.Add(quote.ToStructuralString("\r\n"));
+          results.Add(DebuggingHelper.ToStructuralString(quote, "\r\n"));
           results.Add("------------\r\n");
         }
       }
@@ -358,7 +358,7 @@ namespace Storm
       {
         var quote = _quotes[sub];
         results.Add("Quote for: " + sub.Symbol);
-        results.Add(quote.ToStructuralString("\r\n"));
+        results.Add(DebuggingHelper.ToStructuralString(quote, "\r\n"));
         results.Add("-------------\r\n");
       }
       return results;

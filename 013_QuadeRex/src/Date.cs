@@ -70,6 +70,8 @@ public readonly struct Date : IEquatable<Date>, IComparable<Date>
 
    public string ToString( IFormatProvider provider ) => AsDateTime.ToString( "d", provider );
 
+   public string ToString( string format ) => AsDateTime.ToString( format ?? "d" );
+
    public string ToString( string format, IFormatProvider provider ) => AsDateTime.ToString( format ?? "d", provider );
 
    public static bool operator ==( Date left, Date right ) => left.Value == right.Value;

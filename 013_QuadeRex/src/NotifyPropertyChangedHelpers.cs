@@ -267,11 +267,15 @@ namespace QuadeRex
         (
             this PropertyChangedEventArgs args,
             bool allowNullArgs = false,
-            bool allowNullPropertyName = true
+            bool allowNullPropertyName = true,
+            bool allowEmptyPropertyName = true
         )
         {
             if (args == null)
                 return allowNullArgs;
+
+            if (!allowEmptyPropertyName && args.PropertyName?.Length == 0)
+                return false;
 
             return IsAllProperties(args, allowNullPropertyName);
         }

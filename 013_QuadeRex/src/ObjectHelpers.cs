@@ -9,4 +9,14 @@ public static class ObjectHelpers
    //
 
    public static TResult With<T, TResult>( this T value, Func<T, TResult> func ) => func( value );
+
+   //
+   // Applies the function to the value when there is one; null stays null.
+   //
+
+   public static TResult? Apply<T, TResult>( this T? value, Func<T, TResult> func ) where T : struct where TResult : struct =>
+      value.HasValue ? func( value.Value ) : null;
+
+   public static TResult Apply<T, TResult>( this T value, Func<T, TResult> func ) where T : class where TResult : class =>
+      value == null ? null : func( value );
 }

@@ -268,7 +268,7 @@ namespace Ellevo.Windows.Controls.Data
             if (chainItems.Any())
                 ClearQuoteChainInfo(chainItems);
 
-            var group2 = allQuotes.Slice(group.StartIndex + 1, g2 + 1);
+            var group2 = ListHelpers.Slice(allQuotes, group.StartIndex + 1, g2 + 1);
             var orderedQuotes = group2.OrderBy(bq => bq, _quoteComparer);
             foreach (var orderedQuote in orderedQuotes)
             {

@@ -26,7 +26,7 @@ namespace Ellevo.Windows.Controls.Data
 		public static bool Launch (Window ownerWindow, MarketConnection marketConnection, SymbolTreeBranch folder, SymbolTreeLeaf symbol = null)
 		{
 			var worker = new Worker(marketConnection, folder, symbol);
-			if (SendTransactionWindow.Do(ownerWindow, worker.Send, out var opResult, text: null, sendOnStartup: false, acceptCommand: null, showDialogCallback: null, delayInMilliseconds: 2000))
+			if (SendTransactionWindow.Do(ownerWindow, worker.Send, out var opResult, text: null, allowErrorDialog: __allowErrorDialog, state: null, showOverrideCallback: null, cancelButtonTimeout: 2000))
 			{
 				if (opResult == WorkerResult.Failure)
 				{

@@ -527,7 +527,7 @@ namespace Ellevo.Windows.Controls.Data
                     currentBranch = CurrentRoot?.FindChildNoLoad(editedLeaf.ParentId);
                 }
                 var newLeaf = await HandleFacetOperation("rename formula",
-                    facet => HandleRenameFormula(facet, editedLeaf, newFormulaName),
+                    facet => DoApplyFormulaModification(facet, editedLeaf, newFormulaName),
                     res => RefreshCopyFormula(currentBranch, res));
                 if (newLeaf != null)
                 {
@@ -540,7 +540,7 @@ namespace Ellevo.Windows.Controls.Data
         {
             var currentBranch = CurrentBranch;
             await HandleFacetOperation("rename folder",
-                facet => HandleRenameFolder(facet, currentBranch, renameBox.Text),
+                facet => DoApplyFolderModification(facet, currentBranch, renameBox.Text),
                 res => RefreshCopyFolder(currentBranch.Parent, res));
         }
 
@@ -620,7 +620,7 @@ namespace Ellevo.Windows.Controls.Data
                     currentBranch = CurrentRoot.FindChildNoLoad(editedLeaf.ParentId);
                 }
                 var resultLeaf = await HandleFacetOperation("modify formula",
-                    facet => HandleModifyFormula(facet, modifiedLeaf, null, isDirectRootChild),
+                    facet => DoModifyFormula(facet, modifiedLeaf, null, isDirectRootChild),
                     res => RefreshCopyFormula(currentBranch, res));
                 if (resultLeaf != null)
                 {

@@ -106,7 +106,7 @@ namespace Ellevo.Windows.Controls.Data
 					UserDefinedFormulaSymbolTreeBranch item = await HandleFacetOperation<Suid?, UserDefinedFormulaSymbolTreeBranch>("copy folder", (UserDefinedSymbolsFacet facet) => TryCopyFolder(facet, branch, branchToPaste, ((WithUdfProperties)branchToPaste).Visibility), (Suid? res) => RefreshCopyFolder(branchToPaste, res));
 					if (CutInformation?.Cutting == true && item != null)
 					{
-						await HandleFacetOperation<UserDefinedFormulaSymbolTreeBranch, UserDefinedFormulaSymbolTreeBranch>("delete folder", (UserDefinedSymbolsFacet facet) => HandleDeleteFolder(facet, branch), (UserDefinedFormulaSymbolTreeBranch res) => RefreshDeleteFolder(branch));
+						await HandleFacetOperation<UserDefinedFormulaSymbolTreeBranch, UserDefinedFormulaSymbolTreeBranch>("delete folder", (UserDefinedSymbolsFacet facet) => TryDeleteFolder(facet, branch), (UserDefinedFormulaSymbolTreeBranch res) => RefreshDeleteFolder(branch));
 						SetCutMode(CutInformation.Item, false);
 					}
 				}
@@ -125,7 +125,7 @@ namespace Ellevo.Windows.Controls.Data
 						{
 							if (item2 != null)
 							{
-								await HandleFacetOperation<UserDefinedFormulaSymbolTreeLeaf, UserDefinedFormulaSymbolTreeLeaf>("delete formula", (UserDefinedSymbolsFacet facet) => HandleDeleteFormula(facet, formula), (UserDefinedFormulaSymbolTreeLeaf res) => RefreshDeleteFormula(formula));
+								await HandleFacetOperation<UserDefinedFormulaSymbolTreeLeaf, UserDefinedFormulaSymbolTreeLeaf>("delete formula", (UserDefinedSymbolsFacet facet) => TryDeleteFormula(facet, formula), (UserDefinedFormulaSymbolTreeLeaf res) => RefreshDeleteFormula(formula));
 							}
 							SetCutMode(CutInformation.Item, false);
 						}
@@ -414,7 +414,7 @@ namespace Ellevo.Windows.Controls.Data
 				Namespace = ((WithNamespace)parentBranch).Namespace,
 				Description = ""
 			};
-			UserDefinedFormulaSymbolTreeLeaf newLeaf = await HandleFacetOperation<string, UserDefinedFormulaSymbolTreeLeaf>("create new formula", (UserDefinedSymbolsFacet facet) => HandleCreateFormula(facet, formulaInfo, ((WithId)parentBranch).Id), (string res) => RefreshCopyFormula(parentBranch, formulaInfo.Symbol));
+			UserDefinedFormulaSymbolTreeLeaf newLeaf = await HandleFacetOperation<string, UserDefinedFormulaSymbolTreeLeaf>("create new formula", (UserDefinedSymbolsFacet facet) => TryCopyFormula(facet, formulaInfo, ((WithId)parentBranch).Id, formulaInfo.Visibility), (string res) => RefreshCopyFormula(parentBranch, formulaInfo.Symbol));
 			if (newLeaf != null && _currentTreeItem.DataContext == (object)newLeaf)
 			{
 				EnterFormulaNameEditMode(_currentTreeItem);
@@ -469,13 +469,13 @@ namespace Ellevo.Windows.Controls.Data
 					if (num == 1)
 					{
 						bool isDirectRootChild = IsSubtreeRootDirectChild(leaf);
-						return await HandleFacetOperation<string, UserDefinedFormulaSymbolTreeLeaf>("create formula", (UserDefinedSymbolsFacet facet) => HandleModifyFormula(facet, leaf, null, isDirectRootChild), (string res) => RefreshCopyFormula(parentBranch, leaf.Symbol));
+						return await HandleFacetOperation<string, UserDefinedFormulaSymbolTreeLeaf>("create formula", (UserDefinedSymbolsFacet facet) => DoModifyFormula(facet, leaf, null, isDirectRootChild), (string res) => RefreshCopyFormula(parentBranch, leaf.Symbol));
 					}
 					return null;
 				}
 				leaf.Symbol = uniqueName;
 			}
-			return await HandleFacetOperation<string, UserDefinedFormulaSymbolTreeLeaf>("create formula", (UserDefinedSymbolsFacet facet) => HandleCreateFormula(facet, leaf, ((WithId)parentBranch).Id), (string res) => RefreshCopyFormula(parentBranch, leaf.Symbol));
+			return await HandleFacetOperation<string, UserDefinedFormulaSymbolTreeLeaf>("create formula", (UserDefinedSymbolsFacet facet) => TryCopyFormula(facet, leaf, ((WithId)parentBranch).Id, leaf.Visibility), (string res) => RefreshCopyFormula(parentBranch, leaf.Symbol));
 		}
 
 		public async Task<UserDefinedFormulaSymbolTreeBranch> AddFolder(string folderName, UserDefinedFormulaSymbolTreeBranch parentBranch)
@@ -484,7 +484,7 @@ namespace Ellevo.Windows.Controls.Data
 			{
 				return null;
 			}
-			return await HandleFacetOperation<Suid?, UserDefinedFormulaSymbolTreeBranch>("create new folder", (UserDefinedSymbolsFacet facet) => TryCreateFolder(facet, folderName, folderName, parentBranch, ((WithUdfProperties)parentBranch).Visibility), (Suid? res) => RefreshCopyFolder(parentBranch, res));
+			return await HandleFacetOperation<Suid?, UserDefinedFormulaSymbolTreeBranch>("create new folder", (UserDefinedSymbolsFacet facet) => HandleCreateFolder(facet, folderName, parentBranch, folderName, ((WithUdfProperties)parentBranch).Visibility), (Suid? res) => RefreshCopyFolder(parentBranch, res));
 		}
 
 		private bool IsSubtreeRootDirectChild(UserDefinedFormulaSymbolTreeLeaf leaf)

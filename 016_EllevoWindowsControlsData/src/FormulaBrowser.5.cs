@@ -183,6 +183,7 @@ namespace Ellevo.Windows.Controls.Data
             return retValue;
         }
 
+#if FORMULA_BROWSER_5_REPOSITORY // the same jobs over the facet build from FormulaBrowser.xaml.cs, .6.cs and .7.cs
         private async Task<string> HandleRenameFormula(
             UserDefinedSymbolsFacet connection,
             UserDefinedFormulaSymbolTreeLeaf formula,
@@ -290,6 +291,7 @@ namespace Ellevo.Windows.Controls.Data
 
             return newFolderId;
         }
+#endif
 
 #if FORMULA_BROWSER_5_COPIES // HandleCopyFolder and TryCopyFormula build from FormulaBrowser.6.cs
         private async Task<string> TryCopyFormula(
@@ -322,10 +324,11 @@ namespace Ellevo.Windows.Controls.Data
             Suid? parentId,
             UserDefinedFormulaVisibility? visibility)
         {
-            var result = await HandleModifyFormula(connection, formula, parentId, visibility == UserDefinedFormulaVisibility.All);
+            var result = await DoModifyFormula(connection, formula, parentId, visibility == UserDefinedFormulaVisibility.All);
             return result;
         }
 
+#if FORMULA_BROWSER_5_REPOSITORY // the same jobs over the facet build from FormulaBrowser.xaml.cs, .6.cs and .7.cs
         private async Task<UserDefinedFormulaSymbolTreeLeaf> HandleDeleteFormula(
             UserDefinedSymbolsFacet connection,
             UserDefinedFormulaSymbolTreeLeaf formula)
@@ -336,6 +339,7 @@ namespace Ellevo.Windows.Controls.Data
 
             return formula;
         }
+#endif
 
         private async Task<UserDefinedFormulaSymbolTreeLeaf> TryDeleteFormula(UserDefinedFormulaSymbolTreeLeaf formula)
         {
@@ -353,7 +357,7 @@ namespace Ellevo.Windows.Controls.Data
             {
                 var returnValue = await HandleFacetOperation(
                     "delete formula",
-                    facet => HandleDeleteFormula(facet, formula),
+                    facet => TryDeleteFormula(facet, formula),
                     res => RefreshDeleteFormula(res));
 
                 if (returnValue != null)
@@ -367,6 +371,7 @@ namespace Ellevo.Windows.Controls.Data
             return null;
         }
 
+#if FORMULA_BROWSER_5_REPOSITORY // the same jobs over the facet build from FormulaBrowser.xaml.cs, .6.cs and .7.cs
         private async Task<UserDefinedFormulaSymbolTreeBranch> HandleDeleteFolder(
             UserDefinedSymbolsFacet connection,
             UserDefinedFormulaSymbolTreeBranch folder)
@@ -377,6 +382,7 @@ namespace Ellevo.Windows.Controls.Data
 
             return folder;
         }
+#endif
 
         private async Task<UserDefinedFormulaSymbolTreeBranch> TryDeleteFolder(UserDefinedFormulaSymbolTreeBranch folder)
         {
@@ -399,7 +405,7 @@ namespace Ellevo.Windows.Controls.Data
             {
                 var returnValue = await HandleFacetOperation(
                     "delete folder",
-                    facet => HandleDeleteFolder(facet, folder),
+                    facet => TryDeleteFolder(facet, folder),
                     res => RefreshDeleteFolder(res));
 
                 return returnValue;
@@ -507,6 +513,7 @@ namespace Ellevo.Windows.Controls.Data
             return parentBranch;
         }
 
+#if FORMULA_BROWSER_5_REPOSITORY // the same jobs over the facet build from FormulaBrowser.xaml.cs, .6.cs and .7.cs
         private async Task<Suid?> HandleMoveFolder(
             UserDefinedSymbolsFacet connection,
             UserDefinedFormulaSymbolTreeBranch branch,
@@ -545,6 +552,7 @@ namespace Ellevo.Windows.Controls.Data
             await HandleDeleteFolder(connection, branch);
             return ((WithId) branch).Id;
         }
+#endif
 
         private async Task<Suid?> TryMoveFolder(
             UserDefinedSymbolsFacet connection,
@@ -590,19 +598,19 @@ namespace Ellevo.Windows.Controls.Data
                     }
 
                     // delete the original folder that no longer needs to exist in the tree
-                    await HandleDeleteFolder(connection, branch);
+                    await TryDeleteFolder(connection, branch);
                     return matchingBranch.Id;
                 }
                 else if (result == 1)
                 {
-                    return await HandleMoveFolder(connection, branch, uniqueName, parentBranch.Id, visibility);
+                    return await DoApplyFolderModification(connection, branch, uniqueName, parentBranch.Id, visibility);
                 }
 
                 return null;
             }
             else
             {
-                var result = await HandleMoveFolder(connection, branch, branch.Name, parentBranch.Id, visibility);
+                var result = await DoApplyFolderModification(connection, branch, branch.Name, parentBranch.Id, visibility);
                 return result;
             }
         }

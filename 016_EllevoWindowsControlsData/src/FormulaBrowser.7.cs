@@ -71,11 +71,11 @@ public partial class FormulaBrowser : Control
 					Visibility = visibility
 				};
 #pragma warning disable VSTHRD110
-				var alias = await HandleCreateFormula(connection, newFormula, parentId);
+				var alias = await TryCopyFormula(connection, newFormula, parentId, visibility);
 #pragma warning restore VSTHRD110
 				if (alias != null)
 				{
-					await HandleDeleteFormula(connection, formula);
+					await TryDeleteFormula(connection, formula);
 				}
 
 				return alias;

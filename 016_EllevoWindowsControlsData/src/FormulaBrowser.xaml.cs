@@ -54,9 +54,9 @@ namespace Ellevo.Windows.Controls.Data
                     await TryMoveFormula(connection, formula, newId, visibility);
 
                 foreach (var childFolder in branch.ChildBranches.OfType<UserDefinedFormulaSymbolTreeBranch>())
-                    await HandleMoveFolder(connection, childFolder, childFolder.Name, newId, visibility);
+                    await DoApplyFolderModification(connection, childFolder, childFolder.Name, newId, visibility);
 
-                await HandleDeleteFolder(connection, branch);
+                await TryDeleteFolder(connection, branch);
             }
             return newId;
         }
@@ -90,7 +90,7 @@ namespace Ellevo.Windows.Controls.Data
                         await TryMoveFormula(connection, formula, newFolder.Id, newFolder.Visibility);
                     foreach (var childBranch in folder.ChildBranches.OfType<UserDefinedFormulaSymbolTreeBranch>())
                         await TryMoveFolder(connection, childBranch, newFolder, newFolder.Visibility);
-                    await HandleDeleteFolder(connection, folder);
+                    await TryDeleteFolder(connection, folder);
                     return newFolder.Id;
                 }
                 else if (result == 1)

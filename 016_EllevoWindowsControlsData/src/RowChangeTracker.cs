@@ -122,7 +122,7 @@ namespace Ellevo.Windows.Controls.Data
 				return;
 			}
 
-			if (e.IsAllPropertiesArgs(verifyAllProperties: true))
+			if (e.IsAllPropertiesArgs())
 			{
 				UpdateAllCells();
 				return;

@@ -187,7 +187,7 @@ namespace Ellevo.Windows.Controls.Data
             {
                 saveFormulaDialog.WindowStartupLocation = WindowStartupLocation.Manual;
                 var position = customPositionFunc.Invoke();
-                saveFormulaDialog.SetPosition(position);
+                saveFormulaDialog.SetPositionInPhysicalUnits(position);
             }
             else
             {

@@ -366,7 +366,7 @@ namespace Ellevo.Windows.Controls.Data
 		{
 			try
 			{
-				using (var editOperation = facet.EditFormula(formula))
+				using (var editOperation = facet.CreateFormula(formula, formula.ParentId, false))
 				{
 					var updateFormula = await editOperation;
 

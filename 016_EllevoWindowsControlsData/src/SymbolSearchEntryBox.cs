@@ -213,7 +213,7 @@ namespace Ellevo.Windows.Controls.Data
                {
                    int i = SuggestionsListBox.ItemContainerGenerator.IndexFromContainer(origSource);
 
-                   if (SuggestionsListBox.Items.IsValidIndex(i))
+                   if (QuadeRex.Collections.CollectionExtensions.IsValidIndex(SuggestionsListBox.Items, i))
                    {
                        if (SuggestionsListBox.Items[i] is string ns)
                        {

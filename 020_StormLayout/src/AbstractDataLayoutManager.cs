@@ -193,7 +193,7 @@ namespace Storm.Layout
 					Symbol = StringUtilities.Escape(this._symbol.Symbol),
 					Field = this._fieldsRange != null
 						? LazyValue.From(this._fieldsRange, columnIndex, _mapper.Type(ReferenceType.Column))
-						: (WithValue)Cell.From(this._fields[columnIndex].Name),
+						: Cell.From(this._fields[columnIndex]?.Name ?? this._symbol.SelectedFields[columnIndex]),
 					Date = new CellReference(_datesRange[resultCellIndex], _mapper.Type(ReferenceType.Floating)),
 					Parameters = _parameters
 				};

@@ -96,6 +96,8 @@ namespace Storm.Layout
 
         protected Column Symbols => _symbols;
 
+        protected ISelectedSymbol[] SelectedSymbols => _selectedSymbols;
+
         protected ReferenceMapper Mapper => _mapper;
 
         /// <summary>

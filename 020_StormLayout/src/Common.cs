@@ -62,7 +62,10 @@ namespace Storm.Layout
         private String _other;
     }
 
-    public class GenericFormula : WithValue
+    /// <summary>
+    /// A call of a spreadsheet function; its arguments may be given by a collection initializer.
+    /// </summary>
+    public class GenericFormula : WithValue, IEnumerable<WithValue>
     {
         public GenericFormula(String name)
         {
@@ -90,6 +93,10 @@ namespace Storm.Layout
         private readonly String _name;
 
         private readonly List<WithValue> _parameters = new List<WithValue>();
+
+        public IEnumerator<WithValue> GetEnumerator() => _parameters.GetEnumerator();
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class GvDescriptionFormula : WithValue

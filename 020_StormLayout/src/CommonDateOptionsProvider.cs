@@ -27,7 +27,7 @@ namespace Storm.Layout
 			return result;
 		}
 
-		public static String DateFormat(IDateOptions dateOptions)
+		public static String DateFormat(this IDateOptions dateOptions)
 		{
 			if (dateOptions.SelectedPeriod == AggregationType.Seasonal)
 				return "@";

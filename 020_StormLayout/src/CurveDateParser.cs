@@ -18,18 +18,27 @@ namespace Storm.Layout
 
         public static ICurveDate ParseCurveDate(string rawDate, string evaluatedDate)
         {
+            return ParseCurveDate(rawDate, evaluatedDate, false);
+        }
+
+        /// <summary>
+        /// With invariantCulture, a date is read as the server writes it (CellReferenceDate.FormatDate), not in the user's culture.
+        /// </summary>
+        public static ICurveDate ParseCurveDate(string rawDate, string evaluatedDate, bool invariantCulture)
+        {
+            var culture = invariantCulture ? CultureInfo.InvariantCulture : CultureInfo.CurrentCulture;
             if (!String.IsNullOrEmpty(rawDate))
             {
                 if (_cellReferenceRegex.IsMatch(rawDate))
                 {
                     DateTime parsed;
-                    return DateTime.TryParse(evaluatedDate, out parsed) 
+                    return DateTime.TryParse(evaluatedDate, culture, DateTimeStyles.None, out parsed) 
                         ? new CellReferenceDate(rawDate, parsed)
                         : new CellReferenceDate(rawDate, null);
                 }
                 
                 DateTime dateTime;
-                if (evaluatedDate != null && DateTime.TryParse(evaluatedDate, out dateTime))
+                if (evaluatedDate != null && DateTime.TryParse(evaluatedDate, culture, DateTimeStyles.None, out dateTime))
                     return new ExactDate() {Date = dateTime};
                 
                 if (evaluatedDate != null && _periodRegex.IsMatch(evaluatedDate))
@@ -168,6 +177,14 @@ namespace Storm.Layout
 		{
 		    Address = address;
 		    Date = date;
+		}
+
+		/// <summary>
+		/// A cell whose date is not known yet stands for defaultDate.
+		/// </summary>
+		public CellReferenceDate(string address, DateTime? date, DateTime? defaultDate)
+			: this(address, date ?? defaultDate)
+		{
 		}
 
 		public string Address { get; }

@@ -733,6 +733,12 @@ namespace Storm.Layout
                 ? dateOptions.IntradayDates?.Count() ?? dateOptions.NumOfPeriods ?? 0
                 : HistoryDateMaker.For(dateOptions).GetDates().Count();
 
+        /// <summary>
+        /// The last date of the fetched series (the "now" of a static table), or null before any was fetched.
+        /// </summary>
+        public static DateTime? GetLastDate(this IDateOptions dateOptions) =>
+            dateOptions.PrefetchedDates?.Count > 0 ? dateOptions.PrefetchedDates.Max : (DateTime?)null;
+
         public static Aggregation ToAggregation(this IDateOptions dateOptions, AggregatedPriceSelection? priceSelection = null)
         {
             Aggregation GetSeasonal(IDateOptions i, AggregatedPriceSelection j)

@@ -78,7 +78,11 @@ namespace Storm.Layout {
 
     public interface ISelectedSymbol
     {
-        SymbolTreeLeaf Leaf { get; }
+        MarketSymbol Leaf { get; }
+        /// <summary>
+        /// The symbol's resolution while it is searched for on the server; null when there is none.
+        /// </summary>
+        SymbolResolutionResult Search { get; }
         Currency SelectedCurrency { get; set; }
         ExchangeRateSource SelectedCurrencySource { get; set; }
         Unit SelectedUnit { get; set; }

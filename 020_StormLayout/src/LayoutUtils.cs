@@ -10,6 +10,18 @@ namespace Storm.Layout
         public int Top;
         public int Right;
         public int Bottom;
+
+        public Rect()
+        {
+        }
+
+        public Rect(int left, int top, int right, int bottom)
+        {
+            Left = left;
+            Top = top;
+            Right = right;
+            Bottom = bottom;
+        }
     }
 
     public static class LayoutUtils

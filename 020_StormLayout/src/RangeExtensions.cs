@@ -1,3 +1,5 @@
+using System;
+
 namespace Storm.Layout
 {
     public static class RangeExtensions
@@ -7,6 +9,24 @@ namespace Storm.Layout
             var cell = range[p1.X, p1.Y];
             range[p1.X, p1.Y] = range[p2.X, p2.Y];
             range[p2.X, p2.Y] = cell;
+        }
+
+        public static T WithPosition<T>(this T range, Point position) where T : IRange
+        {
+            range.Position = position;
+            return range;
+        }
+
+        public static T WithFormat<T>(this T range, RangeFormat format) where T : IRange
+        {
+            range.Format = format;
+            return range;
+        }
+
+        public static T WithFormat<T>(this T range, Action<RangeFormat> format) where T : IRange
+        {
+            format(range.Format);
+            return range;
         }
     }
 }

@@ -11,7 +11,7 @@ namespace Storm.Ui
         {
             if (options is HistoryOptions historyOptions)
             {
-                if (historyOptions.DateOptions.SelectedPeriod == Ellevo.Data.AggregationType.Default)
+                if (historyOptions.DateOptions.SelectedPeriod == Ellevo.Data.AggregationType.Intraday)
                 {
                     if (historyOptions.Preferences is HistoryPreferences historyPreferences)
                     {

@@ -66,8 +66,8 @@ namespace Storm.Ui
             Worksheet sheet = chartInfo.DataPosition.Parent;
             var block = chartInfo.Block;
             var preferences = (MutualPreferences)historyOptions.Preferences;
-            var quoteOffset = preferences.ColumnDisplay != ColumnDisplay.Never || historyOptions.DateOptions.SelectedPeriod == AggregationType.Year ? 2 : 1;
-            var dateOffset = preferences.ColumnDisplay != ColumnDisplay.Never || historyOptions.DateOptions.SelectedPeriod == AggregationType.Year ? 2 : 1;
+            var quoteOffset = preferences.ColumnDisplay != ColumnDisplay.Never || historyOptions.DateOptions.SelectedPeriod == AggregationType.Yearly ? 2 : 1;
+            var dateOffset = preferences.ColumnDisplay != ColumnDisplay.Never || historyOptions.DateOptions.SelectedPeriod == AggregationType.Yearly ? 2 : 1;
             block = preferences.QuotesDirection == Layout.QuotesDirection.Rows ?
                 new Rect(block.Left, block.Top + dateOffset, block.Right, block.Bottom) :
                 new Rect(block.Left + quoteOffset, block.Top, block.Right, block.Bottom);

@@ -3,7 +3,7 @@ using Microsoft.Office.Interop.Excel;
 namespace Storm.Ui
 {
     /// <summary>
-    /// Excel's chart type for a <see cref="ChartType"/>.
+    /// Excel's chart type for a <see cref="ChartType"/>, and the ranges charts are drawn from.
     /// </summary>
     public static class Charts
     {
@@ -17,6 +17,15 @@ namespace Storm.Ui
                 case ChartType.VOHLC: return XlChartType.xlStockVOHLC;
                 default: return XlChartType.xlLine;
             }
+        }
+
+        /// <summary>
+        /// The cells from column <paramref name="left"/>, row <paramref name="top"/> to column <paramref name="right"/>, row
+        /// <paramref name="bottom"/> (1-based), as a chart's series source.
+        /// </summary>
+        public static Range GetRange(Worksheet sheet, int left, int top, int right, int bottom)
+        {
+            return sheet.Range[sheet.Cells[top, left], sheet.Cells[bottom, right]];
         }
     }
 }

@@ -264,7 +264,7 @@ internal partial class CurveSeriesFetcher
           return static (in FieldValues fv) => fv.Get<int?>(0);
         case FieldValueType.UInt32:
           return static (in FieldValues fv) => fv.Get<uint?>(0);
-        case FieldValueType.Single:
+        case FieldValueType.Float:
         case FieldValueType.Double:
           return static (in FieldValues fv) => fv.Get<double?>(0);
         case FieldValueType.Int64:

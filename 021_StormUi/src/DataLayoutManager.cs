@@ -17,6 +17,9 @@ namespace Storm.Ui
         public DataLayoutManager(IHistoryOptions historyOptions, Column datesRange, IList<DateTime> dates, SymbolData symbol, MarketSymbol metadata, TimeSeries timeSeries, OneDimensionalRange fieldsRange, FormulaFilling filling, WithValue refreshTimestamp)
             : base(historyOptions, datesRange, dates, symbol, metadata, timeSeries, fieldsRange, filling, refreshTimestamp) { }
 
+        public DataLayoutManager(IHistoryOptions historyOptions, Column datesRange, IList<DateTime> dates, SymbolData symbol, MarketSymbol metadata, TimeSeries timeSeries, FormulaFilling filling)
+            : base(historyOptions, datesRange, dates, symbol, metadata, timeSeries, filling) { }
+
         protected override ReferenceMapper CreateMapper() => new StormReferenceMapper();
 
         /// <summary>

@@ -98,12 +98,12 @@ namespace Storm.Ui
 
         public static AggregationType[] SupportedAggregations { get; } = new[]
         {
-            AggregationType.DailyType,
-            AggregationType.WeeklyType,
-            AggregationType.MonthlyType,
-            AggregationType.QuarterlyType,
-            AggregationType.YearlyType,
-            AggregationType.IntradayType,
+            AggregationType.Daily,
+            AggregationType.Weekly,
+            AggregationType.Monthly,
+            AggregationType.Quarterly,
+            AggregationType.Yearly,
+            AggregationType.Intraday,
             AggregationType.SeasonalType,
         };
 
@@ -299,7 +299,7 @@ namespace Storm.Ui
             {
                 foreach (var item in @this._aggregationChooser.Items)
                 {
-                    if (item is FrameworkContentElement element && (AggregationType)element.Tag == AggregationType.IntradayType)
+                    if (item is FrameworkContentElement element && (AggregationType)element.Tag == AggregationType.Intraday)
                     {
                         @this._aggregationChooser.Items.Remove(element);
                         break;
@@ -380,7 +380,7 @@ namespace Storm.Ui
 
                 switch (_dateOptions.SelectedPeriod)
                 {
-                    case AggregationType.DailyType:
+                    case AggregationType.Daily:
                         h.DailyModeChooser = (int)_dateOptions.SelectedSpecType;
 
                         if (_dateOptions.SelectedSpecType == HistoryRequestSpecType.Last)
@@ -417,16 +417,16 @@ namespace Storm.Ui
                         }
                         break;
 
-                    case AggregationType.WeeklyType:
-                    case AggregationType.MonthlyType:
-                    case AggregationType.QuarterlyType:
-                    case AggregationType.YearlyType:
+                    case AggregationType.Weekly:
+                    case AggregationType.Monthly:
+                    case AggregationType.Quarterly:
+                    case AggregationType.Yearly:
                         DependencyProperty modeDependencyProp = _dateOptions.SelectedPeriod switch
                         {
-                            AggregationType.WeeklyType => DateOptionsState.WeeklyModeChooserProperty,
-                            AggregationType.MonthlyType => DateOptionsState.MonthlyModeChooserProperty,
-                            AggregationType.QuarterlyType => DateOptionsState.QuarterlyModeChooserProperty,
-                            AggregationType.YearlyType => DateOptionsState.YearlyModeChooserProperty,
+                            AggregationType.Weekly => DateOptionsState.WeeklyModeChooserProperty,
+                            AggregationType.Monthly => DateOptionsState.MonthlyModeChooserProperty,
+                            AggregationType.Quarterly => DateOptionsState.QuarterlyModeChooserProperty,
+                            AggregationType.Yearly => DateOptionsState.YearlyModeChooserProperty,
                             _ => null
                         };
 
@@ -437,10 +437,10 @@ namespace Storm.Ui
                             case HistoryRequestSpecType.Last:
                                 var (dayProperty, lastBarsFromDependencyProp) = _dateOptions.SelectedPeriod switch
                                 {
-                                    AggregationType.WeeklyType => (DateOptionsState.WeeklyPeriodDateEndProperty, DateOptionsState.WeeklyLastBarsFromProperty),
-                                    AggregationType.MonthlyType => (DateOptionsState.MonthlyPeriodDateEndProperty, DateOptionsState.MonthlyLastBarsFromProperty),
-                                    AggregationType.QuarterlyType => (DateOptionsState.QuarterlyPeriodDateEndProperty, DateOptionsState.QuarterlyLastBarsFromProperty),
-                                    AggregationType.YearlyType => (DateOptionsState.YearlyPeriodDateEndProperty, DateOptionsState.YearlyLastBarsFromProperty),
+                                    AggregationType.Weekly => (DateOptionsState.WeeklyPeriodDateEndProperty, DateOptionsState.WeeklyLastBarsFromProperty),
+                                    AggregationType.Monthly => (DateOptionsState.MonthlyPeriodDateEndProperty, DateOptionsState.MonthlyLastBarsFromProperty),
+                                    AggregationType.Quarterly => (DateOptionsState.QuarterlyPeriodDateEndProperty, DateOptionsState.QuarterlyLastBarsFromProperty),
+                                    AggregationType.Yearly => (DateOptionsState.YearlyPeriodDateEndProperty, DateOptionsState.YearlyLastBarsFromProperty),
                                     _ => ThrowNotSupportedException($"Missing case - {_dateOptions.SelectedPeriod}.")
                                 };
                                 state.SetValue(dayProperty, _dateOptions.EndDate);
@@ -450,10 +450,10 @@ namespace Storm.Ui
                             case HistoryRequestSpecType.DateRange:
                                 var (dateBeginDependencyProp, dateEndDependencyProp) = _dateOptions.SelectedPeriod switch
                                 {
-                                    AggregationType.WeeklyType => (DateOptionsState.WeeklyDateBeginProperty, DateOptionsState.WeeklyDateEndProperty),
-                                    AggregationType.MonthlyType => (DateOptionsState.MonthlyDateBeginProperty, DateOptionsState.MonthlyDateEndProperty),
-                                    AggregationType.QuarterlyType => (DateOptionsState.QuarterlyDateBeginProperty, DateOptionsState.QuarterlyDateEndProperty),
-                                    AggregationType.YearlyType => (DateOptionsState.YearlyDateBeginProperty, DateOptionsState.YearlyDateEndProperty),
+                                    AggregationType.Weekly => (DateOptionsState.WeeklyDateBeginProperty, DateOptionsState.WeeklyDateEndProperty),
+                                    AggregationType.Monthly => (DateOptionsState.MonthlyDateBeginProperty, DateOptionsState.MonthlyDateEndProperty),
+                                    AggregationType.Quarterly => (DateOptionsState.QuarterlyDateBeginProperty, DateOptionsState.QuarterlyDateEndProperty),
+                                    AggregationType.Yearly => (DateOptionsState.YearlyDateBeginProperty, DateOptionsState.YearlyDateEndProperty),
                                     _ => ThrowNotSupportedException($"Missing case - {_dateOptions.SelectedPeriod}.")
                                 };
                                 state.SetValue(dateBeginDependencyProp, _dateOptions.StartDate);
@@ -463,10 +463,10 @@ namespace Storm.Ui
                             case HistoryRequestSpecType.ExtendedRange:
                                 var (startRangeDependencyProp, endRangeDependencyProp) = _dateOptions.SelectedPeriod switch
                                 {
-                                    AggregationType.WeeklyType => (DateOptionsState.WeeklyStartRangeProperty, DateOptionsState.WeeklyEndRangeProperty),
-                                    AggregationType.MonthlyType => (DateOptionsState.MonthlyStartRangeProperty, DateOptionsState.MonthlyEndRangeProperty),
-                                    AggregationType.QuarterlyType => (DateOptionsState.QuarterlyStartRangeProperty, DateOptionsState.QuarterlyEndRangeProperty),
-                                    AggregationType.YearlyType => (DateOptionsState.YearlyStartRangeProperty, DateOptionsState.YearlyEndRangeProperty),
+                                    AggregationType.Weekly => (DateOptionsState.WeeklyStartRangeProperty, DateOptionsState.WeeklyEndRangeProperty),
+                                    AggregationType.Monthly => (DateOptionsState.MonthlyStartRangeProperty, DateOptionsState.MonthlyEndRangeProperty),
+                                    AggregationType.Quarterly => (DateOptionsState.QuarterlyStartRangeProperty, DateOptionsState.QuarterlyEndRangeProperty),
+                                    AggregationType.Yearly => (DateOptionsState.YearlyStartRangeProperty, DateOptionsState.YearlyEndRangeProperty),
                                     _ => ThrowNotSupportedException($"Missing case - {_dateOptions.SelectedPeriod}.")
                                 };
                                 state.SetValue(startRangeDependencyProp, _dateOptions.StartDateRange);
@@ -479,7 +479,7 @@ namespace Storm.Ui
                         }
                         break;
 
-                    case AggregationType.IntradayType:
+                    case AggregationType.Intraday:
                         var s = State;
 
                         s.IntradayModeChooser = (int)_dateOptions.SelectedSpecType;
@@ -566,7 +566,7 @@ namespace Storm.Ui
                 return 0;
             }
 
-            if (_dateOptions.SelectedPeriod == AggregationType.IntradayType)
+            if (_dateOptions.SelectedPeriod == AggregationType.Intraday)
             {
                 _dateOptions.SelectedSpecType = (HistoryRequestSpecType)container.Tag;
                 _dateOptions.IntradayCompression = IntradayCompressionNumber();

@@ -25,12 +25,12 @@ namespace Storm.Ui
         {
             switch (symbolFrequency?.FrequencyType)
             {
-                case VeldeliaSymbolFrequencyType.Minute:
-                    yield return new AggregationChange(AggregationType.Physical);
+                case VeldeliaSymbolFrequencyType.Minutely:
+                    yield return new AggregationChange(AggregationType.Intraday);
                     yield return new IntradayCompressionChange(symbolFrequency.Interval);
                     break;
-                case VeldeliaSymbolFrequencyType.Hour:
-                    yield return new AggregationChange(AggregationType.Physical);
+                case VeldeliaSymbolFrequencyType.Hourly:
+                    yield return new AggregationChange(AggregationType.Intraday);
                     yield return new IntradayCompressionChange(60 * symbolFrequency.Interval);
                     break;
                 case VeldeliaSymbolFrequencyType.Daily:

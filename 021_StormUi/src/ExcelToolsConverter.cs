@@ -420,7 +420,7 @@ namespace Storm.Ui
 
 			if (dateOptions.SelectedSpecType == HistoryRequestSpecType.StartAndEnd || isSeasonal)
 			{
-				var dateMaker = isSeasonal ? (SeasonalDateMaker.For(dateOptions) as Layout.IDateMaker)
+				var dateMaker = isSeasonal ? (SeasonalDateMaker.For(dateOptions) as Layout.IHistoryDateMaker)
 					: HistoryDateMaker.For(dateOptions);
 
 				IEnumerable<DateTime> dates = dateMaker.GetDates();

@@ -58,6 +58,11 @@ namespace Storm.Ui
             return range.Columns.Cast<Range>().ToList();
         }
 
+        public static IEnumerable<Range> EnumerateCells(this Range range)
+        {
+            return range.Cells.Cast<Range>().ToList();
+        }
+
         public static IEnumerable<Range> RowsEx(this Range range)
         {
             return range.EnumerateRows();

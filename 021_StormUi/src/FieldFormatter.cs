@@ -7,7 +7,7 @@ namespace Storm.Ui
 {
     sealed class FieldFormatter
     {
-        public static readonly FieldFormatter Default = new FieldFormatter((ReadOnlyMap<string, FieldSpec>)TorriRix.DefaultFieldSet.SetFields.ToDictionary((field) => field.Name));
+        public static readonly FieldFormatter Default = new FieldFormatter(Ellevo.Data.TorriRix.DefaultFieldSet.SetFields.ToDictionary((field) => field.Name).ToReadOnlyMap());
         static readonly ReadOnlyMap<string, CellFormat> __special;
         readonly ReadOnlyMap<string, FieldSpec> _fields;
 

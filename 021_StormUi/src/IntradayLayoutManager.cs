@@ -35,7 +35,7 @@ namespace Storm.Ui
                 firstDataRange = _cell.Parent.Cells[dataCell.Transpose(position).X + 1, dataCell.Transpose(position).Y + 1];
             }
 
-            if (Preferences.KeepExistingFormatting && !Preferences.FirstTime && DateOptions.SelectedPeriod != Ellevo.Data.AggregationType.Default)
+            if (Preferences.KeepExistingFormatting && !Preferences.FirstTime && DateOptions.SelectedPeriod != Ellevo.Data.AggregationType.Intraday)
             {
                 dates.Format = Formats.Dates;
                 dates.Format.NumberFormat = firstDataRange.NumberFormat;

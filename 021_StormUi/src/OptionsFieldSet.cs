@@ -60,7 +60,7 @@ namespace Storm.Ui
 
 		private static FieldSpec MakeSpec(string key, string name, string description)
 		{
-			return new FieldSpec(key, name, description, FieldValueType.NullableDouble, null, FieldAggregationMethod.None, FieldRole.Normal, null, null, FieldQueryTypeSupport.SupportsBoth, FieldPrimaryStatus.Unset, false);
+			return new FieldSpec(key, name, description, FieldValueType.Double, null, FieldAggregationMethod.None, FieldRole.None, null, null, FieldQueryTypeSupport.Quote | FieldQueryTypeSupport.Daily, FieldPrimaryStatus.None, false);
 		}
 	}
 }

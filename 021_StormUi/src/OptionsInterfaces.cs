@@ -109,7 +109,7 @@ public abstract class InsertTimeSeriesOptionsBase : HistoryPreferences, INotifyP
     public const bool DefaultFirstTime = default;
     public const bool DefaultSettleForClose = default;
     public const CloseAggregationMethod DefaultCloseAggregationMethod = CloseAggregationMethod.VwapCloseAggregationMethod;
-    public const HighLowAggregationMethod DefaultHighLowAggregationMethod = HighLowAggregationMethod.SimpleHighLowAggregationMethod;
+    public const HighLowAggregationMethod DefaultHighLowAggregationMethod = HighLowAggregationMethod.MinMax;
 
     public override bool Equals(object? other) => other is InsertTimeSeriesOptionsBase typedOther
         ? Equals(typedOther)

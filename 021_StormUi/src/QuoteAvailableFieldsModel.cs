@@ -166,7 +166,7 @@ namespace Storm.Ui
 			}
 		}
 
-		internal static FieldSpec CopySpec(in FieldSpec spec, string name, FieldValueType? type = null, FieldRole role = FieldRole.Unknown) =>
+		internal static FieldSpec CopySpec(in FieldSpec spec, string name, FieldValueType? type = null, FieldRole role = FieldRole.None) =>
 			new FieldSpec(spec.Key, name, spec.Description, type ?? spec.ValueType, spec.SubscriptionGroup,
 			              spec.AggregationMethod, role, spec.RoleGroup,
 			              spec.WeightFieldKey, spec.QueryTypes, spec.PrimaryStatus, spec.IsSimulated);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Microsoft.Office.Interop.Excel;
 using Ellevo.Data;
+using QuadeRex.Collections;
 using Storm.Layout;
 using static Storm.Layout.AbstractQuoteLayoutManager;
 
@@ -23,7 +24,7 @@ namespace Storm.Ui
         )
             : base(preferences, symbols, fields, description, ignoreErrors)
         {
-            _formatter = new FieldFormatter(allFields);
+            _formatter = new FieldFormatter(allFields.ToReadOnlyMap());
             _cell = cell;
         }
 

@@ -163,7 +163,7 @@ namespace Storm.Ui
             // The year's decimal text is passed for all three string arguments, and every field is
             // typed as a number.
             var field = year.ToString();
-            return new FieldSpec(field, field, field, FieldValueType.Number);
+            return new FieldSpec(field, field, field, FieldValueType.StandardNumber);
         }
 
         #region implementation of FieldSet:

@@ -14,7 +14,7 @@ namespace Storm.Ui
     {
         private readonly Range _cell;
         public SeasonalLayoutManager(IHistoryOptions historyOptions, Range cell)
-            : base(historyOptions, null, cell[false, false, XlReferenceStyle.xlA1])
+            : base(historyOptions)
         {
             _cell = cell;
         }

@@ -18,7 +18,7 @@ namespace Storm.Ui
 {
     public class SelectedCurveSeriesSymbol : SelectedSymbolBase, ISelectedCurveSeriesSymbol
     {
-        public const SymbolPrecision DefaultPrecision = SymbolPrecision.SIX;
+        public const SymbolPrecision DefaultPrecision = SymbolPrecision.Millionths;
         private readonly ConnectionSet _connection;
         private readonly SynchronizationStatusStub _frequencyStatus = new SynchronizationStatusStub(SynchronizationStatus.Synchronizing);
         private readonly CombinedSynchronizationStatus _status;
@@ -294,7 +294,7 @@ namespace Storm.Ui
             {
                 if (_fieldSet.Status != SynchronizationStatus.Resolved)
                     return;
-                AvailableFields = _fieldSet.GetFieldsFor(FieldQueryTypeSupport.HISTORY).Where(fs => fs.IsPlottableFieldType())
+                AvailableFields = _fieldSet.GetFieldsFor(FieldQueryTypeSupport.Daily).Where(fs => fs.IsPlottableFieldType())
                     .ToArray();
                 FieldSpec? field = null;
                 if (_restoreFieldName != null)

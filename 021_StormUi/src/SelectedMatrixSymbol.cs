@@ -85,7 +85,7 @@ namespace Storm.Ui
             var fields = fieldSet.Fields.WhereByRef<FieldSpec>(static (in FieldSpec spec) =>
                 spec.IsSupportedFor(QueryContexts.Curve)
                     && spec.IsNumeric()
-                    && spec.Role != FieldRole.Date
+                    && spec.Role != FieldRole.HistoricKey
             );
 
             Fields = new(new(fields));

@@ -74,7 +74,7 @@ namespace Storm.Ui
 
             if (symbolData.IsoParams != null)
             {
-                if (symbolData.IsoParams.IsoType == ISOType.User)
+                if (symbolData.IsoParams.IsoType == ISOType.Range)
                 {
                     _isoRange.From = symbolData.IsoParams.From;
                     _isoRange.To = symbolData.IsoParams.To;

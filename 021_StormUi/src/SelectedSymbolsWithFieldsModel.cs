@@ -232,7 +232,7 @@ namespace Storm.Ui
 		{
 			if (newValue.TryGetAggregationSpec(out var agg))
 			{
-				if (agg.Period is AggregationType.Seasonality)
+				if (agg.Period is AggregationType.Seasonal)
 				{
 					RequireCommonFieldSelectionForAllSymbols = true;
 

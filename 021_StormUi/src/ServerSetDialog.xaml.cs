@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
+using Ellevo.Connectivity.IpcClient;
 using Ellevo.Data.TorriRix;
 
 namespace Storm.Ui

@@ -148,7 +148,7 @@ namespace Storm.Ui
 
         #region Iterator
 
-        private class InterpolateIterator : Iterator<FieldReader>
+        private class InterpolateIterator : Iterator<FieldReader>, FieldReader
         {
             private readonly List<DateTime> _times;
             private readonly Iterator<FieldReader> _leftIt;
@@ -288,10 +288,10 @@ namespace Storm.Ui
                 var leftValue = _leftIt.Current.Get(field);
                 var rightValue = _rightIt.Current.Get(field);
 
-                if (_fillType == DataFillingFillType.UseLeft)
+                if (_fillType == DataFillingFillType.FillForward)
                     return leftValue;
 
-                if (_fillType == DataFillingFillType.UseRight)
+                if (_fillType == DataFillingFillType.FillBackward)
                     return rightValue;
 
 
@@ -320,10 +320,10 @@ namespace Storm.Ui
                 var leftValue = _leftIt.Current.GetSlow(field);
                 var rightValue = _rightIt.Current.GetSlow(field);
 
-                if (_fillType == DataFillingFillType.UseLeft)
+                if (_fillType == DataFillingFillType.FillForward)
                     return leftValue;
 
-                if (_fillType == DataFillingFillType.UseRight)
+                if (_fillType == DataFillingFillType.FillBackward)
                     return rightValue;
 
 

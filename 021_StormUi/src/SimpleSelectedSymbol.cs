@@ -3,7 +3,7 @@ using Storm.Layout;
 
 namespace Storm.Ui;
 
-public class SimpleSelectedSymbol : ISelectedSymbol, IWithSymbolInfo
+public class SimpleSelectedSymbol : ISelectedSymbol
 {
     private readonly SymbolData? _symbolData;
 
@@ -33,7 +33,9 @@ public class SimpleSelectedSymbol : ISelectedSymbol, IWithSymbolInfo
 
     public double? SelectedOptionVolatility { get; set; }
 
-    public SymbolPrecision? SelectedPrecision { get; set; }
+    public SymbolPrecision SelectedPrecision { get; set; }
+
+    public SymbolResolutionResult? Search => null;
 
     public SymbolData AsSymbolData(in QueryContext queryContext)
     {

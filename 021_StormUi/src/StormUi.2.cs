@@ -55,21 +55,6 @@ namespace Storm.Ui
 
 		#region IDTExtensibility2
 
-		internal TWindow GetAppOwnedWindow<TWindow>(TWindow window, bool centerOwner = true)
-			where TWindow : Window
-		{
-			TrySetAppWindowOwner(window, centerOwner);
-			window.SetTelemetryLogger(DataSourceManager.Instance.TelemetryLogger);
-
-			DataSourceManager.Instance.TelemetryLogger?.Trace(new ActionOutcomeEvent
-			{
-				Data = window.Title,
-				Description = "Ribbon button pressed",
-				MethodData = MethodBase.GetCurrentMethod()
-			});
-			return window;
-		}
-
 		#endregion
 		#region IRibbonExtensibility
 
@@ -536,6 +521,28 @@ namespace Storm.Ui
 			{
 				return range.Address[Type.Missing, Type.Missing, XlReferenceStyle.xlA1, true].GetHashCode();
 			}
+		}
+	}
+
+	/// <summary>
+	/// The add-in's windows, owned by Excel's window. An extension of <see cref="StormUi"/>, not a member: its constraint
+	/// names WPF's Window, and the add-in's class then loads where WPF does not run.
+	/// </summary>
+	internal static class StormUiWindows
+	{
+		internal static TWindow GetAppOwnedWindow<TWindow>(this StormUi ui, TWindow window, bool centerOwner = true)
+			where TWindow : Window
+		{
+			ui.TrySetAppWindowOwner(window, centerOwner);
+			window.SetTelemetryLogger(DataSourceManager.Instance.TelemetryLogger);
+
+			DataSourceManager.Instance.TelemetryLogger?.Trace(new ActionOutcomeEvent
+			{
+				Data = window.Title,
+				Description = "Ribbon button pressed",
+				MethodData = MethodBase.GetCurrentMethod()
+			});
+			return window;
 		}
 	}
 }

@@ -17,6 +17,7 @@ namespace Storm.Ui {
 	using Ellevo.Data;
 	using Ellevo.Windows.Controls;
 	using Storm.DataSource;
+	using LiveTableExtensions = Storm.LiveTableExtensions;
 
 	public partial class SymbolDataUpdatesDisplay : Window {
 

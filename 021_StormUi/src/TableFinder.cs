@@ -34,8 +34,9 @@ namespace Storm.Ui
         };
 
         /// <summary>
-        /// Which marker formula the cell holds (<see cref="GvTableFormula.Unknown"/> for any other formula) and the text
-        /// of its first argument.
+        /// Which marker formula the cell holds (<see cref="GvTableFormula.Unknown"/> for any other Gv formula) and its first
+        /// argument as written: the state as <see cref="PropertyStore.Save"/> made it (quoted pieces joined by <c>&amp;</c>),
+        /// which is the form <see cref="PropertyStore.Load"/> reads.
         /// </summary>
         public static bool TryGetFormula(Range cell, out GvTableFormula formula, out string info)
         {
@@ -45,7 +46,7 @@ namespace Storm.Ui
                 return false;
 
             formula = Formulas.TryGetValue(name, out var known) ? known : GvTableFormula.Unknown;
-            info = arguments.Count > 0 ? Evaluate(arguments[0], cell.Worksheet) : string.Empty;
+            info = arguments.Count > 0 ? arguments[0].Trim() : string.Empty;
             return true;
         }
 

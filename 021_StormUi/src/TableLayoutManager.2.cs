@@ -19,6 +19,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using static Storm.Layout.ExcelFormulas.Formula;
+using Date = QuadeRex.Date;
 
 namespace Storm.Ui
 {

@@ -55,7 +55,7 @@ namespace Storm.Ui
             new List<string> { "55", "70", "85", "100", "115", "130", "145" };
 
         private static readonly InsertQuoteOptions       __insertQuoteOptions       = new InsertQuoteOptions();
-        private static readonly InsertTimeSeriesOptions  __insertTimeSeriesOptions  = new InsertTimeSeriesOptions();
+        private static readonly PlainInsertTimeSeriesOptions __insertTimeSeriesOptions = new PlainInsertTimeSeriesOptions();
         private static readonly InsertOptionChainOptions __insertOptionChainOptions = new InsertOptionChainOptions();
 
         private static readonly CrashReporter __reporter = Storm.Ui.SharedProperties.CrashReporter;
@@ -211,7 +211,7 @@ namespace Storm.Ui
                             Insert(app, insertResult, title: "Insertion in progress", message: "Inserting history data");
                             ExcelMacros.Subscribe(insertHistoryOptions);
 
-                            if (insertHistoryOptions.DateOptions.SelectedPeriod == AggregationType.HIGH_RES
+                            if (insertHistoryOptions.DateOptions.SelectedPeriod == AggregationType.Intraday
                                 && insertHistoryOptions.DateOptions.SelectedSpecType == HistoryRequestSpecType.Dynamic
                                 && insertHistoryOptions.Preferences.StaticData == StaticDataBehavior.Dynamic)
                             {
@@ -344,7 +344,7 @@ namespace Storm.Ui
                             Insert(app, insertResult, title: "Insertion in progress", message: "Inserting history data");
                             ExcelMacros.Subscribe(insertHistoryOptions);
 
-                            if (insertHistoryOptions.DateOptions.SelectedPeriod == AggregationType.HIGH_RES
+                            if (insertHistoryOptions.DateOptions.SelectedPeriod == AggregationType.Intraday
                                 && insertHistoryOptions.DateOptions.SelectedSpecType == HistoryRequestSpecType.Dynamic
                                 && insertHistoryOptions.Preferences.StaticData == StaticDataBehavior.Dynamic)
                             {

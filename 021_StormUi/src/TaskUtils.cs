@@ -1,6 +1,7 @@
 using System.Windows.Controls;
 using System.ComponentModel;
 using System.Threading.Tasks;
+using Ellevo;
 using Ellevo.Data;
 
 namespace Storm.Ui

@@ -58,7 +58,7 @@ namespace Storm.Ui
                 , symbol
                 , fieldSet =>
             {
-                fieldSet.GetFieldsFor(FieldQueryTypeSupport.DailySeriesQuery
+                fieldSet.GetFieldsFor(FieldQueryTypeSupport.Daily
                   , out var timeField);
                 var timeFidToUse = timeField.ValidateIsDateTimeField() ?? AsyncQueryHelpers.TradeDateTimeUtcFid;
                 var sharedCustomFields = ReadOnlyArray.Empty<CustomField>();

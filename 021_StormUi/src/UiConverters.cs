@@ -61,19 +61,19 @@ namespace Storm.Ui
 
 				switch (vType)
 				{
-					case FieldValueType.QUANTITY:	return "Quantity";
-					case FieldValueType.TEXT:		return "Text";
-					case FieldValueType.BOOL:		return "Bool";
-					case FieldValueType.SHORT:		return "Small integer";
-					case FieldValueType.INTEGER:	return "Integer";
-					case FieldValueType.UINT:		return "Unsigned integer";
-					case FieldValueType.LONG:		return "Big integer";
-					case FieldValueType.BIGDEC:		return "Big decimal";
-					case FieldValueType.DECIMAL:	return "Decimal";
-					case FieldValueType.DATE:		return "Date";
-					case FieldValueType.TIME:		return "Time of day";
-					case FieldValueType.DATETIME:	return "Date and time";
-					case FieldValueType.DATEYEARMONTH: return "Year and month";
+					case FieldValueType.Quantity:	return "Quantity";
+					case FieldValueType.String:		return "Text";
+					case FieldValueType.Boolean:		return "Bool";
+					case FieldValueType.Int16:		return "Small integer";
+					case FieldValueType.Int32:	return "Integer";
+					case FieldValueType.UInt32:		return "Unsigned integer";
+					case FieldValueType.Int64:		return "Big integer";
+					case FieldValueType.Decimal:		return "Big decimal";
+					case FieldValueType.Double:	return "Decimal";
+					case FieldValueType.Date:		return "Date";
+					case FieldValueType.TimeOfDay:		return "Time of day";
+					case FieldValueType.DateTime:	return "Date and time";
+					case FieldValueType.MonthAndYearLabel: return "Year and month";
 					case FieldValueType.None:		return string.Empty;
 					default:
 						return vType.ToString();

@@ -11,6 +11,7 @@ using Ellevo.Data;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Storm.Layout;
+using VersionConverter = Newtonsoft.Json.Converters.VersionConverter;
 
 namespace Storm.Ui {
     internal class UserStorage {
@@ -104,7 +105,12 @@ namespace Storm.Ui {
         private static UserDataStore<T> LoadStore<T> (string path, Lazy<T> fallback, Action<T> initializer = null) {
 
             path.ThrowIfNullOrEmpty (nameof (path));
-            UserDataStore<T> store = null;
+            // the defaults first; the stored settings are then read over them
+            var store = new UserDataStore<T> {
+                Content = fallback.Value
+            };
+            initializer?.Invoke (store.Content);
+
             var name = Path.GetFileNameWithoutExtension (path);
             __trace.TraceInformation ("Attempting to load the " + name + " store...");
 
@@ -114,13 +120,8 @@ namespace Storm.Ui {
 
                 using (var textReader = new StreamReader (path)) {
                     using (var jsonReader = new JsonTextReader (textReader)) {
-                        store = serializer.Deserialize<UserDataStore<T>> (jsonReader);
-                        if (store != null) {
-                            __trace.TraceInformation ("Successfully loaded " + name + " store.");
-                        } else {
-                            // json file found but nothing deserialized
-                            __trace.TraceInformation ("Store " + name + " found but no data has been found in it.");
-                        }
+                        serializer.Populate (jsonReader, store);
+                        __trace.TraceInformation ("Successfully loaded " + name + " store.");
                     }
                 }
             } catch (FileNotFoundException) {
@@ -129,16 +130,6 @@ namespace Storm.Ui {
             } catch (Exception e){
                 // probably corrupt file, again use defaults
                 TraceSources.TraceError (__trace, $"Failed to deserialize store {name} due to: \n{e}");
-            }
-
-            store ??= new UserDataStore<T> {
-                Content = fallback.Value
-            };
-
-            var content = store.Content;
-
-            if (initializer != null) {
-                initializer.Invoke (content);
             }
             return store;
         }
@@ -150,8 +141,20 @@ namespace Storm.Ui {
 
         private static void InitializeSettings (UserSettings content) {
 
+            // if the corresponding user settings were not found (login or settings file)
+            // we have to initialize those with instances of this inner settings class
+            // otherwise the usual WindowPreferences instances will be overridden by this instance
+            // which we don't want
+
+            ((QuoteWindowPreferences)content.QuoteWindowSettings.Preferences).SharedPreferences = content.SharedSettings;
+            ((HistoryWindowPreferences) content.HistorySettings.Preferences).SharedPreferences = content.SharedSettings;
+            ((TableWindowPreferences) content.TableSettings.Preferences).SharedPreferences = content.SharedSettings;
+            ((OptionChainPreferences)content.OptionChainSettings.Preferences).SharedPreferences = content.SharedSettings;
+            ((CurveWindowPreferences)content.CurveWindowSettings.Preferences).SharedPreferences = content.SharedSettings;
+            ((CurveSeriesPreferences)content.CurveSeriesSettings.Preferences).SharedPreferences = content.SharedSettings;
+
             // these are the current defaults for the corresponding settings...
-            var tsOptions = new InsertTimeSeriesOptions ();
+            var tsOptions = new PlainInsertTimeSeriesOptions ();
             var quoteOptions = new InsertQuoteOptions ();
             var curveSeriesPrefs = new Storm.Ui.CurveSeriesPreferences ();
 
@@ -167,18 +170,6 @@ namespace Storm.Ui {
             var curveSeries = content.CurveSeriesSettings;
             curveSeries.Preferences.CurveDatesInSeparateRow = curveSeriesPrefs.CurveDatesInSeparateRow;
             curveSeries.Preferences.HeaderOutputParts = curveSeriesPrefs.HeaderOutputParts;
-
-            // if the corresponding user settings were not found (login or settings file)
-            // we have to initialize those with instances of this inner settings class
-            // otherwise the usual WindowPreferences instances will be overridden by this instance
-            // which we don't want
-
-            ((QuoteWindowPreferences)content.QuoteWindowSettings.Preferences).SharedPreferences = content.SharedSettings;
-            ((HistoryWindowPreferences) content.HistorySettings.Preferences).SharedPreferences = content.SharedSettings;
-            ((TableWindowPreferences) content.TableSettings.Preferences).SharedPreferences = content.SharedSettings;
-            ((OptionChainPreferences)content.OptionChainSettings.Preferences).SharedPreferences = content.SharedSettings;
-            ((CurveWindowPreferences)content.CurveWindowSettings.Preferences).SharedPreferences = content.SharedSettings;
-            ((CurveSeriesPreferences)content.CurveSeriesSettings.Preferences).SharedPreferences = content.SharedSettings;
         }
 
         private static void InitializeQuoteFields (QuoteDefaultFieldsProvider defaultFields) {

@@ -83,7 +83,7 @@ public static class Utilities
 		return PropertyStore.Save( obj) ;
 	}
 
-	public static string GetFieldNumberFormat( CellFormat format, SymbolPrecision precision = SymbolPrecision.P0)
+	public static string GetFieldNumberFormat( CellFormat format, SymbolPrecision precision = SymbolPrecision.Ones)
 	{
 		string result;
 		switch( format)
@@ -104,10 +104,10 @@ public static class Utilities
 			result = CultureSpecificFormatting.GetAnnualDateFormatPattern();
 			break;
 		case CellFormat.Integer:
-			result = CultureSpecificFormatting.GetFormatFromPrecision( SymbolPrecision.P0);
+			result = CultureSpecificFormatting.GetFormatFromPrecision( SymbolPrecision.Ones);
 			break;
 		case CellFormat.Cash:
-			result = CultureSpecificFormatting.GetFormatFromFieldValueType( FieldValueType.Cash);
+			result = CultureSpecificFormatting.GetFormatFromFieldValueType( FieldValueType.Money);
 			break;
 		default:
 			result = "General";
@@ -232,7 +232,7 @@ public static class Utilities
 		result = DateTime.MinValue;
 		try
 		{
-			DateInput dateInput = FormulaParser.ParseHistory(formula.ToString(), SymbolPrecision.P1, evaluator).BarDate.Date;
+			DateInput dateInput = FormulaParser.ParseHistory(formula.ToString(), SymbolPrecision.Tenths, evaluator).BarDate.Date;
 			if (dateInput.Option is DateInputOption.Absolute)
 			{
 				success = true;

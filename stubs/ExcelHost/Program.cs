@@ -7,6 +7,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
@@ -30,6 +31,7 @@ Runs each COMMAND argument in turn, or else the lines of standard input. Command
   ribbon               the ribbon's items: id, kind, label, visible
   press ID             presses a ribbon item (a check box toggles)
   run MACRO [ARG ...]  runs a macro of the add-ins (Application.Run)
+  export FILE          exports the workbook's values (the add-in's Exporter, as a macro would call it)
   login USER [PASSWORD]  logs in as the login dialog does (the dialog is WPF)
   quit";
 
@@ -115,8 +117,6 @@ Runs each COMMAND argument in turn, or else the lines of standard input. Command
             Type type = null;
             Guard("find " + AddInClass, () => type = AppDomain.CurrentDomain.GetAssemblies()
                 .FirstOrDefault(a => a.GetName().Name == "Storm.Ui")?.GetType(AddInClass, throwOnError: true));
-            if (_verbose)
-                Console.WriteLine("loaded: " + string.Join(", ", AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetName().Name + (a.IsDynamic ? "" : "@" + a.Location))));
             if (type == null)
             {
                 Console.WriteLine($"{AddInClass} is not in the build: the host runs without the add-in.");
@@ -129,7 +129,7 @@ Runs each COMMAND argument in turn, or else the lines of standard input. Command
 
             // IDTExtensibility2 is declared by the add-in itself: its methods are called by name, as Excel calls them through IDispatch.
             Guard("OnConnection", () => CallAddIn("OnConnection", _app, 1, null, Array.Empty<object>()));
-            Guard("OnStartupComplete", () => CallAddIn("OnStartupComplete", Array.Empty<object>()));
+            Guard("OnStartupComplete", () => CallAddIn("OnStartupComplete", new object[] { Array.Empty<object>() }));
             Guard("GetCustomUI", () =>
             {
                 var xml = (string)CallAddIn("GetCustomUI", "Microsoft.Excel.Workbook");
@@ -170,6 +170,7 @@ Runs each COMMAND argument in turn, or else the lines of standard input. Command
                 case "press": Guard(line, () => Press(rest)); break;
                 case "run": Guard(line, () => RunMacro(rest)); break;
                 case "login": Guard(line, () => Login(rest)); break;
+                case "export": Guard(line, () => Export(rest)); break;
                 default: Console.WriteLine($"unknown command '{command}' (--help lists them)"); break;
             }
 
@@ -182,7 +183,7 @@ Runs each COMMAND argument in turn, or else the lines of standard input. Command
         {
             if (_addIn != null)
             {
-                Guard("OnBeginShutdown", () => CallAddIn("OnBeginShutdown", Array.Empty<object>()));
+                Guard("OnBeginShutdown", () => CallAddIn("OnBeginShutdown", new object[] { Array.Empty<object>() }));
                 Guard("OnDisconnection", () => CallAddIn("OnDisconnection", 0, Array.Empty<object>()));
             }
 
@@ -210,7 +211,8 @@ Runs each COMMAND argument in turn, or else the lines of standard input. Command
             }
             catch (TargetInvocationException e)
             {
-                throw e.InnerException;
+                ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+                throw;
             }
         }
 
@@ -263,7 +265,7 @@ Runs each COMMAND argument in turn, or else the lines of standard input. Command
             {
                 object value = cell.Value2;
                 string formula = cell.HasFormula == true ? (string)cell.Formula : null;
-                if (value == null && formula == null && !string.IsNullOrEmpty(reference) && range.Count > 1)
+                if (value == null && formula == null && range.Count > 1)
                     continue;
 
                 string text = value is int code && Errors.TryGetValue(code, out var error) ? error : (string)cell.Text;
@@ -350,6 +352,24 @@ Runs each COMMAND argument in turn, or else the lines of standard input. Command
             Console.WriteLine($"{parts[0]} = {Convert.ToString(result, CultureInfo.InvariantCulture)}");
         }
 
+        /// <summary>The add-in's Exporter (a COM class that a macro creates): the workbook's values into a new workbook file.</summary>
+        private void Export(string path)
+        {
+            var type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType("Storm.Ui.Exporter")).FirstOrDefault(t => t != null)
+                ?? throw new TypeLoadException("Storm.Ui.Exporter is not in the build");
+            var exporter = Activator.CreateInstance(type);
+            try
+            {
+                type.GetMethod("Export").Invoke(exporter, new object[] { _app.ActiveWorkbook, Path.GetFullPath(path), false, true, false });
+            }
+            catch (TargetInvocationException e)
+            {
+                ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+            }
+
+            Console.WriteLine("exported " + Path.GetFullPath(path));
+        }
+
         /// <summary>
         /// Logs in as the login dialog (WPF) would: DataSourceManager.Connect with the last used server set and the user's
         /// name and password. Called by name, as the rest of the add-in.
@@ -402,8 +422,10 @@ Runs each COMMAND argument in turn, or else the lines of standard input. Command
             }
         }
 
-        private static void Report(string what, Exception e)
+        private void Report(string what, Exception e)
         {
+            if (_verbose)
+                Console.Error.WriteLine(e);
             var desktop = FindDesktopType(e);
             Console.WriteLine(desktop != null
                 ? $"{what}: reaches a Windows desktop type ({desktop}), which does not run here; going on"

@@ -318,7 +318,7 @@ public sealed class IpcServer
             .Where(n => to == null || (DateTime)n["storydatetimegmt"] < to.Value.AddDays(1))
             .Where(n => !c.All("source").Any() || c.All("source").Contains((string)n["datasourcename"], StringComparer.OrdinalIgnoreCase))
             .OrderByDescending(n => (DateTime)n["storydatetimegmt"]).Take((int)(c.Number("depth") ?? 100))
-            .Select(n => new Row(n) { ["source"] = n["datasourcename"], ["storynumber"] = Convert.ToString(n["storynumber"], CultureInfo.InvariantCulture), ["newshref"] = "%mtserver%/news/" + n["storynumber"] })
+            .Select(n => new Row(n) { ["source"] = n["datasourcename"], ["storynumber"] = Convert.ToString(n["storynumber"], CultureInfo.InvariantCulture), ["newshref"] = "http://%mtserver%/" + n["storynumber"] })
             .ToList();
         return news;
     }

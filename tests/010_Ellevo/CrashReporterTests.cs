@@ -83,7 +83,10 @@ namespace Storm.Tests.Ellevo
                     reporter.QuickReport(new InvalidOperationException("outer", new ArgumentException("inner")));
 
                     var upload = await received.WaitAsync(TimeSpan.FromSeconds(30));
-                    var sent = Directory.GetFiles(reports, app + ".*").Single();
+                    // the report is renamed once the server's answer is read
+                    string sent = null;
+                    for (var i = 0; i < 100 && !(sent = Directory.GetFiles(reports, app + ".*").Single()).EndsWith(".sent"); i++)
+                        await Task.Delay(100);
                     Assert.EndsWith(".quick.report.sent", sent);
                     Assert.Equal("PUT", upload.Method);
                     Assert.Equal("/crashreports/" + Path.GetFileName(sent).Replace(".sent", ""), upload.Path);

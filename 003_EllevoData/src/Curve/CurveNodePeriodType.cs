@@ -24,6 +24,19 @@ namespace Ellevo.Data.Curve
     Summer,
     Winter,
     Cycle,
-    GasYear
+    GasYear,
+    // Names callers give to the members above, and members of their own.
+    CommodityPeriod,
+    DailyDays,
+    GovYears,
+    Months,
+    Quarters,
+    SemisPeriod,
+    SerialDays,
+    WeeklyDays,
+    WeeklyEOW,
+    WeeklyNone,
+    WeeklyWeeks,
+    Years
   }
 }

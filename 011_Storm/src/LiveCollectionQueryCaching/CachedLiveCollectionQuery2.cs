@@ -9,6 +9,7 @@ namespace Storm.LiveCollectionQueryCaching
 	{
 		LiveCollectionQuery<T> _original;
 		LiveCollectionQueryWithCustomCondition<T>? _withCondition;
+		LiveCollectionQueryWithPredicateCondition<T>? _withPredicate;
 
 		public CachedLiveCollectionQuery2(LiveCollectionQuery<T> original)
 		{
@@ -20,10 +21,17 @@ namespace Storm.LiveCollectionQueryCaching
 			_withCondition = withCondition;
 		}
 
+		public CachedLiveCollectionQuery2(LiveCollectionQueryWithPredicateCondition<T> withPredicate)
+		{
+			_withPredicate = withPredicate;
+		}
+
 		public CachedLiveCollectionQuery2<T> OverrideSendFields(string fieldsOverride = "")
 		{
 			if (_withCondition != null)
 				return new CachedLiveCollectionQuery2<T>(_withCondition.Value.OverrideSendFields(fieldsOverride));
+			if (_withPredicate != null)
+				return new CachedLiveCollectionQuery2<T>(_withPredicate.Value.OverrideSendFields(fieldsOverride));
 			return new CachedLiveCollectionQuery2<T>(_original.OverrideSendFields(fieldsOverride));
 		}
 
@@ -31,6 +39,8 @@ namespace Storm.LiveCollectionQueryCaching
 		{
 			if (_withCondition != null)
 				return new CachedLiveCollectionQuery2<T>(_withCondition.Value.Where(predicate));
+			if (_withPredicate != null)
+				return new CachedLiveCollectionQuery2<T>(_withPredicate.Value.Where(predicate));
 			return new CachedLiveCollectionQuery2<T>(_original.Where(predicate));
 		}
 
@@ -38,6 +48,8 @@ namespace Storm.LiveCollectionQueryCaching
 		{
 			if (_withCondition != null)
 				return new CachedLiveCollectionQuery<T, K>(_withCondition.Value.OrderBy(key));
+			if (_withPredicate != null)
+				return new CachedLiveCollectionQuery<T, K>(_withPredicate.Value.OrderBy(key));
 			return new CachedLiveCollectionQuery<T, K>(_original.OrderBy(key));
 		}
 
@@ -45,6 +57,8 @@ namespace Storm.LiveCollectionQueryCaching
 		{
 			if (_withCondition != null)
 				return new CachedLiveCollectionQuery<T, K>(_withCondition.Value.OrderByDescending(key));
+			if (_withPredicate != null)
+				return new CachedLiveCollectionQuery<T, K>(_withPredicate.Value.OrderByDescending(key));
 			return new CachedLiveCollectionQuery<T, K>(_original.OrderByDescending(key));
 		}
 	}
@@ -76,7 +90,7 @@ namespace Storm.LiveCollectionQueryCaching
 			BarInterval interval)
 			where BarType : Ellevo.Data.IFutureDailyBar, new()
 		{
-			var dates = new Ellevo.Data.TorriRix.QueryDatesCondition(periodsBack);
+			var dates = new Ellevo.Data.TorriRix.QueryDatesCondition(default(QuadeRex.Date?), periodsBack);
 			return MakeLiveQuery<BarType>(symbol, connection, dates, interval);
 		}
 

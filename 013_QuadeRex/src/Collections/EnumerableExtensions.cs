@@ -190,6 +190,11 @@ namespace QuadeRex.Collections
         public static SingleEnumerable<T> AsEnumerable<T>(this T item) => new SingleEnumerable<T>(item);
 
         /// <summary>
+        /// The items, followed by the item when the condition holds.
+        /// </summary>
+        public static IEnumerable<T> AppendIf<T>(this IEnumerable<T> items, bool condition, T item) => condition ? items.Append(item) : items;
+
+        /// <summary>
         /// The items in a new list, sorted by the comparison or else by their default order.
         /// </summary>
         public static List<T> ToSortedList<T>(this IEnumerable<T> items, Comparison<T> comparison = null)

@@ -27,6 +27,20 @@ namespace QuadeRex.Collections
         {
         }
 
+        protected ReadOnlyMap(int capacity, IEqualityComparer<TKey> comparer)
+        {
+            _dictionary = new Dictionary<TKey, TValue>(capacity, comparer);
+        }
+
+        /// <summary>
+        /// Adds the entries whose keys the map does not hold yet: the first value given for a key stays.
+        /// </summary>
+        protected void AddNew(IEnumerable<KeyValuePair<TKey, TValue>> entries)
+        {
+            foreach (var entry in entries)
+                _dictionary.TryAdd(entry.Key, entry.Value);
+        }
+
         public int Count => _dictionary.Count;
 
         public TValue this[TKey key] => _dictionary[key];

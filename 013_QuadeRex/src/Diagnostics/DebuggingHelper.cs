@@ -14,7 +14,7 @@ public static class DebuggingHelper
     /// <param name="t">The object to be printed.</param>
     /// <param name="separator">The separator to be printed between the name-value pairs.</param>
     /// <returns>The object as a structural string.</returns>
-    public static string ToStructuralString(object t, string separator = ", ")
+    public static string ToStructuralString(this object t, string separator = ", ")
     {
         if (t == null) return "null";
         if (t is string)

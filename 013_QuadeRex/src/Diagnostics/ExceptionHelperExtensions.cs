@@ -9,4 +9,9 @@ public static class ExceptionHelperExtensions
 	{
 		ExceptionHelpers.ThrowIfNull(value, paramName);
 	}
+
+	public static void ThrowIfNullOrEmpty(this string str, string paramName)
+	{
+		ExceptionHelpers.ThrowIfNullOrEmpty(str, paramName);
+	}
 }

@@ -42,6 +42,11 @@ public static class ExceptionHelpers
 		throw new ArgumentException(message, paramName);
 	}
 
+	public static ArgumentException CreateArgument(string message)
+	{
+		return new ArgumentException(message);
+	}
+
 	public static void ThrowArgumentNull(string paramName)
 	{
 		throw new ArgumentNullException(paramName);

@@ -169,12 +169,12 @@ namespace Storm.Ui.Export
 		{
 			string savePath = settings.SavePath;
 			Microsoft.Office.Interop.Excel.Application application = sheetsToCopy.First<Microsoft.Office.Interop.Excel.Worksheet>().Application;
+			string name = application.ActiveSheet.Name;
 			Microsoft.Office.Interop.Excel.Workbook workbook = application.Application.Workbooks.Add(Type.Missing);
 			string text = Guid.NewGuid().ToString("N").Substring(0, 31);
 			workbook.Sheets[1].Name = text;
 			XlCutCopyMode cutCopyMode = application.Application.CutCopyMode;
 			application.Application.CutCopyMode = XlCutCopyMode.xlCut;
-			string name = application.ActiveSheet.Name;
 			foreach (Microsoft.Office.Interop.Excel.Worksheet worksheet in sheetsToCopy.Reverse<Microsoft.Office.Interop.Excel.Worksheet>())
 			{
 				Microsoft.Office.Interop.Excel.Worksheet worksheet2 = (Microsoft.Office.Interop.Excel.Worksheet)workbook.Sheets.Add(Type.Missing, Type.Missing, Type.Missing, Type.Missing);

@@ -189,7 +189,7 @@ namespace Storm.Ui.VeldeliaConversion
                 options.TimeSeries = dailyTimeSeries;
 
                 SortedSet<DateTime> resolvedDates = dailyTimeSeries.GetDates();
-                if (options.DateOptions.SelectedPeriod == AggregationType.Day && calendarName != null)
+                if (options.DateOptions.SelectedPeriod == AggregationType.Daily && calendarName != null)
                 {
                     CalendarsFacet calendarsFacet = connectionSet.MarketConnection.AsFacet<CalendarsFacet>();
                     if (resolvedDates?.Count > 0)

@@ -8,7 +8,7 @@ using Ellevo.Connectivity.IpcClient;
 using QuadeRex.Collections;
 using Ellevo.Data;
 using Storm.DataSource;
-using Storm.DataSource.TorriRix;
+using Ellevo.Data.TorriRix;
 using Storm.Layout;
 
 namespace Storm.Ui.VeldeliaConversion

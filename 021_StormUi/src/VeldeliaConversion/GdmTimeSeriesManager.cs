@@ -333,20 +333,20 @@ namespace Storm.Ui.VeldeliaConversion
 
             return precision switch
             {
-                "0" => SymbolPrecision.Amount,
-                "1" => SymbolPrecision.Tenth,
-                "2" => SymbolPrecision.Hundredth,
-                "3" => SymbolPrecision.Millesimal,
-                "4" => SymbolPrecision.Diezmillesimal,
-                "5" => SymbolPrecision.Cienmillesimal,
-                _ => SymbolPrecision.Millionth,
+                "0" => SymbolPrecision.Ones,
+                "1" => SymbolPrecision.Tenths,
+                "2" => SymbolPrecision.Hundredths,
+                "3" => SymbolPrecision.Thousandths,
+                "4" => SymbolPrecision.TenThousandths,
+                "5" => SymbolPrecision.HundredThousandths,
+                _ => SymbolPrecision.Millionths,
             };
         }
 
         private ReadOnlyArray<KeyValuePair<string, FieldAggregationMethod>> GetFieldsAggregationMethods(IEnumerable<string> selectedFields, IDateOptions dateOptions, FieldAggregationMethod? defaultFieldAggregationMethod,
             IEnumerable<FieldSpec> fieldSpecs, GdmRangeUri gdmRangeUri, MarketSymbolInfo marketSymbolInfo, ICollection<string> issues)
         {
-            if (dateOptions.SelectedPeriod == AggregationType.Minute || dateOptions.SelectedPeriod == AggregationType.Day)
+            if (dateOptions.SelectedPeriod == AggregationType.Intraday || dateOptions.SelectedPeriod == AggregationType.Daily)
             {
                 if (defaultFieldAggregationMethod != null && gdmRangeUri.FrequencyMethod != SeriesIndexer.GetFrequencyMethod(marketSymbolInfo.NativeFrequency) && !issues.Contains(Resources.VeldeliaConversion_Issues_GdmNoAggregationMethod))
                     issues.Add(Resources.VeldeliaConversion_Issues_GdmNoAggregationMethod);
@@ -411,27 +411,27 @@ namespace Storm.Ui.VeldeliaConversion
             switch (frequency.FrequencyMethod)
             {
                 case FrequencyMethod.Daily:
-                    dateOptions.SelectedPeriod = AggregationType.Day;
+                    dateOptions.SelectedPeriod = AggregationType.Daily;
                     dateOptions.DailyLastMode = DailyLastMode.ShowingOnlyLast;
                     break;
                 case FrequencyMethod.Weekly:
-                    dateOptions.SelectedPeriod = AggregationType.Week;
+                    dateOptions.SelectedPeriod = AggregationType.Weekly;
                     dateOptions.DailyLastMode = DailyLastMode.ShowingOnlyLast;
                     break;
                 case FrequencyMethod.Business:
-                    dateOptions.SelectedPeriod = AggregationType.Day; // Business is daily + remove non business days
+                    dateOptions.SelectedPeriod = AggregationType.Daily; // Business is daily + remove non business days
                     dateOptions.DailyLastMode = DailyLastMode.ShowingAll;
                     break;
                 case FrequencyMethod.Monthly:
-                    dateOptions.SelectedPeriod = AggregationType.Month;
+                    dateOptions.SelectedPeriod = AggregationType.Monthly;
                     dateOptions.DailyLastMode = DailyLastMode.ShowingOnlyLast;
                     break;
                 case FrequencyMethod.Quarterly:
-                    dateOptions.SelectedPeriod = AggregationType.Quarter;
+                    dateOptions.SelectedPeriod = AggregationType.Quarterly;
                     dateOptions.DailyLastMode = DailyLastMode.ShowingOnlyLast;
                     break;
                 case FrequencyMethod.Annually:
-                    dateOptions.SelectedPeriod = AggregationType.Year;
+                    dateOptions.SelectedPeriod = AggregationType.Yearly;
                     dateOptions.DailyLastMode = DailyLastMode.ShowingOnlyLast;
                     break;
                 case FrequencyMethod.Minutely:
@@ -439,16 +439,16 @@ namespace Storm.Ui.VeldeliaConversion
                 case FrequencyMethod.Minutely10:
                 case FrequencyMethod.Minutely15:
                 case FrequencyMethod.Minutely30:
-                    dateOptions.SelectedPeriod = AggregationType.Minute;
+                    dateOptions.SelectedPeriod = AggregationType.Intraday;
                     dateOptions.IntradayCompression = frequency.Interval;
                     break;
                 case FrequencyMethod.Hourly:
-                    dateOptions.SelectedPeriod = AggregationType.Minute; // There is no hourly frequency in MW
+                    dateOptions.SelectedPeriod = AggregationType.Intraday; // There is no hourly frequency in MW
                     dateOptions.IntradayCompression = 60;
                     break;
                 case FrequencyMethod.Secondly:
                     issues.Add(Resources.VeldeliaConversion_Issues_GdmSecondlyFrequency);
-                    dateOptions.SelectedPeriod = AggregationType.Minute;
+                    dateOptions.SelectedPeriod = AggregationType.Intraday;
                     dateOptions.IntradayCompression = 1;
                     break;
                 default:
