@@ -228,6 +228,9 @@ namespace Ellevo.Data.TorriRix
        
         public static string NewsPageProvider { get; }
 
+        // the user's public parameters (such as the sign-on authority) come from the query service's bootstrap address
+        public static string PublicParamsUrl => Avalanche?.BootstrapAddress;
+
         public static bool UseInternalBrowser { get; }
     }
 }

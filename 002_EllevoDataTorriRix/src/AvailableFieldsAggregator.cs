@@ -11,7 +11,7 @@ namespace Ellevo.Data.TorriRix
 	{
 		public AvailableFieldsAggregator ()
 		{
-			_fieldsFilter = Delegates<Field>.Tautology;
+			_fieldsFilter = QuadeRex.Functional.Functions.Delegates<Field>.Tautology.Invoke;
 		}
 
 		public AvailableFieldsAggregator (Predicate<Field> fieldsFilter)

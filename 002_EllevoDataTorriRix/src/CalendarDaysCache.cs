@@ -240,10 +240,15 @@ namespace Ellevo.Data.TorriRix
 
                 void execDownload()
                 {
-                    var header = QueryHingeHeader.Create(typeof(CalendarDaysResult), Client.Instance.CurrentUser!, xform: BytesTransformation.None);
                     var args = new CalendarDaysQueryArgs(CalendarSymbol, startDate, endDate);
+                    var calendar = args.Calendar.Expression;
+                    var request = CalendarSymbol.Type == CalendarType.Rollover
+                        ? AvalancheQueries.GetRolloverDays(connection)
+                        : AvalancheQueries.GetCalendarDays(connection);
 
-                    var query = connection.SubmitCommand(header, args, ReadOnlyArray<DayRecord>.Bridge);
+                    var query = request
+                        .Where(row => row.Calendar == calendar && row.FromDate == args.StartDate && row.ToDate == args.EndDate)
+                        .Select(row => new DayRecord(ParseDate(row.OnDate), null, row.Description, null, null));
 
                     var dayType = CalendarSymbol.Type switch
                     {
@@ -251,7 +256,7 @@ namespace Ellevo.Data.TorriRix
                         CalendarType.Rollover => CalendarDayType.Rollover,
                         _ => throw new InvalidOperationException("Invalid calendar.")
                     };
-                    Reset(new QueryAdapter(dayType, query), terminateWithResult: false);
+                    Query = new QueryAdapter(dayType, query);
                 }
 
                 SyncContextKeyHelpers.InvokeOrPost(homeContext, execDownload);

@@ -281,7 +281,7 @@ namespace Ellevo.Data.TorriRix
                     var offset = new RelativeCurveDate(i, o.Type);
                     var date = CalculateDate(_date, offset, now);
                     var symv = _symbol.Clone();
-                    var curveOpt = new CurveOptions(date, _options.ValueType, _options.CurveSize);
+                    var curveOpt = new CurveOptions(date, _options.ValueType, _options.CurveSize, null);
                     var ts = _connection.GetCurve(symv, curveOpt);
                     ts.Changed += OnTimeSeriesChanged;
                     initialized &= ts.IsInitialized;

@@ -136,7 +136,7 @@ namespace Ellevo.Data.TorriRix
 
             void Create(string resolved)
             {
-                var options = new CurveOptions(_split);
+                var options = new CurveOptions(_split, 0, null, null);
 
                 _curve = curveFacet.GetCurve(GetResolvedSymbol(curve, resolved), options);
                 _status.Add(_curve);
@@ -310,7 +310,7 @@ namespace Ellevo.Data.TorriRix
             }
             else if (args.From <= _realSplit)
             {
-                var to = Core.DateTimeHelpers.Min(args.To, _realSplit);
+                var to = QuadeRex.DateTimeHelpers.Min(args.To, _realSplit);
 
                 if (args.From <= to)
                 {
@@ -331,7 +331,7 @@ namespace Ellevo.Data.TorriRix
             }
             else if (args.To >= _realSplit)
             {
-                var from = Core.DateTimeHelpers.Max(args.From, _realSplit);
+                var from = QuadeRex.DateTimeHelpers.Max(args.From, _realSplit);
 
                 if (from <= args.To)
                 {

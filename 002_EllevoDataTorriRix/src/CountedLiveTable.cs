@@ -411,18 +411,18 @@ namespace Ellevo.Data.TorriRix
     public IndexedTableAccessor GetIndexedAccessor  (string indexColumn)
     {
       if (Status != SynchronizationStatus.Loaded)
-        (Status == SynchronizationStatus.Loading ? "Table still loading" : "Table loading failed.").ThrowInvalidOperation ();
+        QuadeRex.Diagnostics.ExceptionHelpers.ThrowInvalidOperation (Status == SynchronizationStatus.Loading ? "Table still loading" : "Table loading failed.");
 
       var colIndex = IndexOfColumn (_columns, indexColumn);
 
       if (_columns.IsValidIndex (colIndex) == false)
-        ("Unknown column " + indexColumn + ".").ThrowArgument ();
+        QuadeRex.Diagnostics.ExceptionHelpers.ThrowArgument ("Unknown column " + indexColumn + ".");
 
 
       var column = _columns [colIndex];
 
       if (column.IsIndex == false)
-        ("'" + indexColumn + "' column can not be used as index.").ThrowArgument ();
+        QuadeRex.Diagnostics.ExceptionHelpers.ThrowArgument ("'" + indexColumn + "' column can not be used as index.");
 
 
       var storage   = _table.Result;
@@ -438,7 +438,7 @@ namespace Ellevo.Data.TorriRix
         keyIndexesLocal [key] = i;
       }
 
-      return new Accessor (storage, _customColumns, _columns, colIndex, keyParser, keyIndexesLocal);
+      return new Accessor (storage, _customColumns, _columns, colIndex, keyParser, new ReadOnlyMap<object, int> (keyIndexesLocal));
     }
 
     public event PropertyChangedEventHandler PropertyChanged;

@@ -31,7 +31,7 @@ namespace Ellevo.Data.TorriRix
 
         private static readonly (Field, Delegate)[] __fieldsAndReaders =
         {
-            ((Field) FutureBarAggregationHelper.ExpirationDateField, (Func<Quote, Date?>) ((quote) => quote.ExpirationDate)),
+            ((Field) FutureFields.ExpirationDate, (Func<Quote, Date?>) ((quote) => quote.ExpirationDate)),
             (new CustomField<string>(nameof(Quote.ContractName), FieldDataType.String, "Contract name"), (Func<Quote, string?>) ((quote) => quote.ContractName)),
             (SpecialFields.Legacy.Last, (Func<Quote, double?>) ((quote) => quote.Last)),
             (SpecialFields.Legacy.PrevLast, (Func<Quote, double?>) ((quote) => quote.PrevPrice)),

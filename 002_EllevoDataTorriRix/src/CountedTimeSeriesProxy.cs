@@ -50,7 +50,7 @@ namespace Ellevo.Data.TorriRix
         private bool _disposed;
 
         private CountedTimeSeriesProxy(TimeSeries underlyingTimeSeries, Action callOnDispose, ReleasingCallback releasingCallback) :
-            base(callOnDispose, releasingCallback, refCount: 1)
+            base(callOnDispose, releasingCallback, startRefCount: 1)
         {
             _underlying = underlyingTimeSeries;
 

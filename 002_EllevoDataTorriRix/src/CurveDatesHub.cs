@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
@@ -102,7 +103,7 @@ namespace Ellevo.Data.TorriRix
 
                 public PerContextView(SyncContextKey syncContext, string symbol, Action onReleasedAction,
                     ReadOnlyArray<DateTime> dates, SynchronizationStatus status, string? errorMessage)
-                    : base(onReleasedAction, initialRefCount: 1)
+                    : base(onReleasedAction, startRefCount: 1)
                 {
                     Symbol = symbol;
                     SyncContext = syncContext;
@@ -162,7 +163,9 @@ namespace Ellevo.Data.TorriRix
                 _perContextViews = new List<KeyValuePair<SyncContextKey, PerContextView>>();
                 _dates = ReadOnlyArray<DateTime>.Empty;
 
-                _query = connection.GetCurveDates(symbol);
+                _query = connection.GetCurveDates()
+                    .Where(row => row.Symbol == symbol)
+                    .Select(row => string.IsNullOrEmpty(row.OnDate) ? (Date?)null : Date.Parse(row.OnDate, CultureInfo.InvariantCulture));
                 _query.PropertyChanged += OnQueryPropertyChanged;
             }
 

@@ -206,7 +206,7 @@ namespace Ellevo.Data.TorriRix
         protected override SymbolTreeLeaf MakeLeaf(TreeItem result, LiveMap<string, Exchange> enabledExchanges)
         {
             var attributes = SymbolTreeNodeAttributes.GetAttributes(true, true, result.Category, result.DataSource);
-            return MakeLeafFromQueryResult(result, Id, OriginalId, enabledExchanges, attributes);
+            return MakeLeafFromQueryResult(result, Id, Suid.FromString(OriginalId), enabledExchanges, attributes);
         }
 
         [ExcludeFromCodeCoverage]

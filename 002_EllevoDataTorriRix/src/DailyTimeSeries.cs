@@ -87,7 +87,7 @@ namespace Ellevo.Data.TorriRix {
 
             if(string.IsNullOrEmpty(_symbolData.Calendar)) {
                 var lcq = QueryGenerators.AdviseDaily(_connection)
-                                         .Where(row => row.PriceSymbol == _subscriptionSymbol && row.DailyBarInterval == (int?)_barInterval)
+                                         .Where(row => row.PriceSymbol == _subscriptionSymbol && row.DailyBarInterval == _barInterval)
                                          .Where(row => row.ChartStartDate == startDate && row.ChartStopDate == stopDate)
                                          .WhereIsoParams(_symbolData.IsoParams)
                                          .WhereRollover(_symbolData.Rollover)
@@ -211,7 +211,7 @@ namespace Ellevo.Data.TorriRix {
             var dateLabel = _dynamicFieldsHelper.HistoricKeyField ?? AsyncQueryHelpers.TradeDateTimeUtcFid;
             if(string.IsNullOrEmpty(_symbolData.Calendar)) {
                 var query = QueryGenerators.GetDaily(_connection).Async
-                                           .Where(row => row.PriceSymbol == _subscriptionSymbol && row.DailyBarInterval == (int?)_barInterval)
+                                           .Where(row => row.PriceSymbol == _subscriptionSymbol && row.DailyBarInterval == _barInterval)
                                            .Where(row => row.ChartStartDate == startDate && row.ChartStopDate == stopDate);
                 if(_symbolData.IsoParams != null) {
                     query = query.Where(_symbolData.IsoParams.IsoAwareQueryCondition());
@@ -222,7 +222,7 @@ namespace Ellevo.Data.TorriRix {
                 _pendingRequest = query.Select(_dynamicFieldsHelper.QueryFields, dateLabel, Normalize);
             } else {
                 var conds = ScriptRequestHelper.MakeConditionsList(_symbolData, _barInterval, new QueryDatesCondition(startDate, stopDate));
-                var queryFields = _dynamicFieldsHelper.QueryFields.GetQueryFields(dateLabel);
+                var queryFields = dateLabel.Merge(_dynamicFieldsHelper.QueryFields.Select(field => field.Name));
                 var queryString = ScriptRequestHelper.MakeCalendarQueryString(ScriptRequestHelper.GetDailyRequest, queryFields, conds,
                                                                               _symbolData.Calendar);
                 _pendingRequest = QueryGenerators.MarketScriptQuery(_connection).Async.Where(queryString).OverrideSendFields("")

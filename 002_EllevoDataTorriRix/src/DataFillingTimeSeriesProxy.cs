@@ -99,7 +99,7 @@ public class DataFillingTimeSeriesProxy : TimeSeries
 
 	public Iterator<FieldReader> GetIterator()
 	{
-		return new CustomFieldsIterator(_storage);
+		return new CustomFieldsIterator(_storage, -1);
 	}
 
 	public IEnumerator<FieldReader> GetEnumerator()
@@ -198,7 +198,7 @@ public class DataFillingTimeSeriesProxy : TimeSeries
 		_evaluators = GetEvaluators(GetFields(_real), _fillType, _storage).ToList();
 
 
-		_real.GetIterator().ToEnumerable().Iter(Compute);
+		_real.GetIterator().AsEnumerable().Iter(Compute);
 
 		Changed?.Invoke(this, new TimeSeriesChangedEventArgs(this));
 	}
@@ -245,8 +245,8 @@ public class DataFillingTimeSeriesProxy : TimeSeries
 		if (_storage.Count > 0)
 		{
 			var lastIndex = _storage.Count - 1;
-			var next = _storage[lastIndex].GetNextDate(_frequency);
-			var remainingDays = next.GetNumberOfDaysBetween(date, _frequency) + 2;
+			var next = DataFillingHelper.GetNextDate(_storage[lastIndex], _frequency);
+			var remainingDays = DataFillingHelper.GetNumberOfDaysBetween(next, date, _frequency) + 2;
 
 			while (next < date)
 			{
@@ -257,7 +257,7 @@ public class DataFillingTimeSeriesProxy : TimeSeries
 
 				_storage.Add(next);
 
-				next = next.GetNextDate(_frequency);
+				next = DataFillingHelper.GetNextDate(next, _frequency);
 				remainingDays--;
 			}
 

@@ -99,8 +99,8 @@ namespace Ellevo.Data.TorriRix
 		{
 			this.DescriptionDirect = leaf.Description;
 			this.ExchangeCode = leaf.ExchangeCode;
-			this.ExpirationDate = leaf.ExpirationDate;
-			this.DisplayDate = leaf.DisplayDate;
+			this.ExpirationDate = (Date?)leaf.ExpirationDate;
+			this.DisplayDate = (Date?)leaf.DisplayDate;
 			this.OptionRoot = leaf.OptionRoot;
 			this.Underlier = leaf.Underlier;
 			this.SecurityType = leaf.SecurityType;
@@ -109,7 +109,7 @@ namespace Ellevo.Data.TorriRix
 			this.LotUnit = leaf.LotUnit;
 			this.ConversionFactor = leaf.ConversionFactor;
 			this.TimeZone = leaf.TimeZone;
-			this.TradeSession = leaf.TradeSession;
+			this.TradeSession = (TradeSession?)leaf.TradeSession;
 			this.PutCall = leaf.PutCall;
 			this.TableSupported = leaf.TableSupported;
 			this.Namespace = leaf.Namespace;

@@ -38,7 +38,7 @@ namespace Ellevo.Data.TorriRix
 			ExceptionHelpers.ThrowIfNull(connection, nameof(connection));
 			var guidGenerator = new AutoIncrementingGuid(1);
 			return AvalancheQueries.GetUserDataSources(connection)
-				.Select<DataHubFolderImpl>(row => new DataHubFolderImpl(
+				.Select<DataHubFolder>(row => new DataHubFolderImpl(
 					LocalSymbolsAccessPermission.AccessPermission.ReadAccess,
 					NodeAttributeProviders.DataHub.DataSourceRootAttributes)
 				{
@@ -46,6 +46,54 @@ namespace Ellevo.Data.TorriRix
 					Name = row.Description,
 					Description = row.Description,
 					Namespace = SharedStringCacheHelpers.GetCached(row.DataSource)
+				});
+		}
+
+		public static IAsyncQueryResult<DataHubFolder> GetFolders(IAvalancheConnection connection, string mvNamespace, Suid? folderId, bool isDataSourceRoot)
+			=> GetFolders(AvalancheQueries.GetFoldersLocal(connection), mvNamespace, folderId, isDataSourceRoot);
+
+		public static IAsyncQueryResult<DataHubLeaf> GetSymbols(IAvalancheConnection connection, string mvNamespace, Suid? folderId, bool isDataSourceRoot)
+			=> GetSymbols(AvalancheQueries.GetSymbolsLocal(connection), mvNamespace, folderId, isDataSourceRoot);
+
+		// The folders of a data source (its namespace) under a folder; a data source root stands for the top folders,
+		// which hang under it in the tree.
+		internal static IAsyncQueryResult<DataHubFolder> GetFolders(AvalancheRequest<AvalancheKnownFields> request, string mvNamespace, Suid? folderId, bool isDataSourceRoot)
+		{
+			ExceptionHelpers.ThrowIfNull(request, nameof(request));
+			var serverParentId = isDataSourceRoot ? null : folderId;
+			return request.TaggedWithNamespace(mvNamespace)
+				.Where(row => row.ParentSuid == serverParentId)
+				.Select<DataHubFolder>(row => new DataHubFolderImpl(
+					LocalSymbolsAccessPermission.AccessPermission.ReadAccess,
+					NodeAttributeProviders.DataHub.GetFolderAttributes(false))
+				{
+					Id = row.FolderSuid,
+					ParentId = folderId,
+					Name = row.FolderName,
+					Description = row.Description.FallbackIfNullOrEmpty(row.FolderName),
+					Namespace = mvNamespace,
+					BareName = row.FolderName
+				});
+		}
+
+		internal static IAsyncQueryResult<DataHubLeaf> GetSymbols(AvalancheRequest<AvalancheKnownFields> request, string mvNamespace, Suid? folderId, bool isDataSourceRoot)
+		{
+			ExceptionHelpers.ThrowIfNull(request, nameof(request));
+			var serverFolderId = isDataSourceRoot ? null : folderId;
+			return request.TaggedWithNamespace(mvNamespace)
+				.Where(row => row.FolderSuid == serverFolderId)
+				.Select<DataHubLeaf>(row => new DataHubLeafImpl(
+					LocalSymbolsAccessPermission.AccessPermission.ReadAccess,
+					NodeAttributeProviders.DataHub.SymbolAttributes)
+				{
+					SymbolDirect = row.Symbol,
+					DescriptionDirect = row.Description,
+					ExchangeCode = row.ExchangeCode,
+					SecurityType = row.SecurityType,
+					FidGroup = row.FidGroup,
+					ParentId = folderId,
+					Namespace = mvNamespace,
+					BareSymbol = row.Symbol
 				});
 		}
 

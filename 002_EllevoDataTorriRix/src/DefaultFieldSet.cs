@@ -12,7 +12,7 @@ namespace Ellevo.Data.TorriRix
 
         public static FieldSpec DisplayDateSpec => DefaultFieldSpecs.DisplayDate;
 
-        private static FieldSpec? MakeSpec(
+        private static FieldSpec MakeSpec(
             string key,
             string name,
                string description,

@@ -254,7 +254,7 @@ namespace Ellevo.Data.TorriRix
                     return new DailyTimeLine();
 
                 case AggregationType.Intraday:
-                    return new ViewTimeLine(this, Aggregation.Intraday());
+                    return new ViewTimeLine(this, Aggregation.Intraday(Aggregation.MinIntradayCompression));
 
                 default:
                     throw new NotSupportedException($"Unsupported value for detected aggregation type: {detectedAggregationType}");

@@ -29,7 +29,7 @@ internal abstract partial class DynamicForwardCurveTimeSeriesBase : RefCountedIm
         _fieldSetId = _fieldSet.Id;
         TimeLine = CreateTimeLineOverride(_detectedAggregation);
 
-        _generalStatus = new SynchronizationStatusStub();
+        _generalStatus = new SynchronizationStatusStub(SynchronizationStatus.Synchronizing);
         _generalStatus.PropertyChanged += OnStatusPropertyChanged;
     }
 

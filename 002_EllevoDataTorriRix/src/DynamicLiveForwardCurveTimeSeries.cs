@@ -153,7 +153,7 @@ namespace Ellevo.Data.TorriRix
                     return Aggregation.Daily;
 
                 case AggregationType.Intraday:
-                    return Aggregation.Intraday();
+                    return Aggregation.Intraday(Aggregation.MinIntradayCompression);
 
                 default:
                     throw new NotSupportedException($"Unsupported value for detected aggregation type: {detectedAggregationType}");

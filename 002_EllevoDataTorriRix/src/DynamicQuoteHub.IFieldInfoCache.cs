@@ -629,7 +629,7 @@ namespace Ellevo.Data.TorriRix
                                   $"TICKINDICATOR derivation are the same; falling back to single field tracking." );
                             return new QuoteViewDerivations.TickIndicator( field_ );
                         }
-                        return new QuoteViewDerivations.TickIndicator( primaryField: field_, baseField: baseField_ );
+                        return new QuoteViewDerivations.TickIndicator( field: field_, baseField: baseField_ );
                     }
 
                     if( parameters != null && parameters.Count == 1 ) {

@@ -245,8 +245,7 @@ namespace Ellevo.Data.TorriRix
                 // If no FIDGROUP is specified or resolved (for equities), we default to the system's default set.
                 TraceExt.TraceInfo( "Dynamic Quote",
                                     $"FID Group name for {this.Entity} was not specified: " +
-                                    $"attempting to use 'default' set.",
-                                    null );
+                                    $"attempting to use 'default' set." );
                 var fieldSetId = DefaultFieldSetId.Instance;
                 return GetNextStage( fieldSetId );
             }
@@ -389,7 +388,7 @@ namespace Ellevo.Data.TorriRix
             if( perContextInstanceContext != null && !perContextInstanceContext.IsPostRequired ) {
                 perContextInstance.UpdateInCapturedSyncContext( updateRecord );
             } else {
-                SynchronizationHelpers.SafePost( (SynchronizationContext)perContextInstanceContext,
+                SyncContextKeyHelpers.SafePost( (SynchronizationContext)perContextInstanceContext,
                                                  perContextInstance.UpdateInCapturedSyncContext,
                                                  updateRecord );
             }

@@ -24,11 +24,11 @@ namespace Ellevo.Data.TorriRix
                 _ => throw new NotSupportedException($"Unsupported field value type: {spec.ValueType}"),
             };
 
-        public static Field<T> Make<T>(in FieldSpec spec, FieldDataType? dataType = null, Field? weightField = null, string? nameOverride = null, string? displayName = null)
+        public static Field<T> Make<T>(in FieldSpec spec, FieldDataType? dataType = null, Field? weightField = null, string? name = null, string? abbreviatedName = null)
         {
             var dt = GetFieldDataType(spec, dataType);
             var roleOverride = GetRoleOverride(spec);
-            return Make<T>(spec, dt, weightField, nameOverride, roleOverride, displayName);
+            return Make<T>(spec, dt, weightField, name, roleOverride, abbreviatedName);
         }
 
         private static Field<T> Make<T>(in FieldSpec spec, FieldDataType fieldDataType, Field? weightField = null, string? nameOverride = null, (FieldRole Role, string? RoleGroup)? roleOverride = null, string? displayName = null) => spec.AggregationMethod == FieldAggregationMethod.None ?

@@ -49,7 +49,7 @@ namespace Ellevo.Data.TorriRix
     public static FieldSpec? GetDefaultSpecFor(this FieldSet fieldSet, AggregationType aggregation, FieldPrimaryStatus status)
     {
       FieldQueryTypeSupport queryTypeSupport = aggregation.AsFieldQueryTypeSupport();
-      return fieldSet.GetDefaultSpecFor(queryTypeSupport, status);
+      return GetDefaultSpecFor(fieldSet, queryTypeSupport, status);
     }
 
     public static FieldSpec? GetPrimaryKeySpec(this FieldSet fieldSet, FieldQueryTypeSupport queryTypeSupport)

@@ -212,7 +212,7 @@ namespace Ellevo.Data.TorriRix
                     fs.AggregationMethod, fs.Role, fs.RoleGroup, fs.WeightFieldKey,
                     fs.QueryTypes,
                     fs.PrimaryStatus,
-                    isMove: false
+                    isSimulated: false
                     );
             }
 
@@ -465,7 +465,7 @@ namespace Ellevo.Data.TorriRix
                     a.Get(AsyncQueryHelpers.StripGvPrefix(weightFid.NullIfEmpty())),
                     GetQueryTypes(quoteSub, dailySub, intradaySub, tickSub, curveSub),
                     GetPrimaryStatus(dailyPri, intradayPri, tickPri, curvePri),
-                    isMove: false
+                    isSimulated: false
                 );
             }
         }

@@ -68,7 +68,7 @@ namespace Ellevo.Data.TorriRix
       private static bool AllImpl(in FieldSpec fieldSpec, FieldQueryTypeSupport queryTypes) => true;
     }
     
-    public static bool MatchesFieldKey(in FieldSpec fieldSpec, string fieldKey)
+    public static bool MatchesFieldKey(this in FieldSpec fieldSpec, string fieldKey)
     {
       return FidComparerInstance.Equals(fieldSpec.Key, fieldKey);
     }
@@ -139,7 +139,7 @@ namespace Ellevo.Data.TorriRix
       return new CustomField(spec.Key, GetCustomFieldType(spec.ValueType));
     }
     
-    public static CustomFieldType GetCustomFieldType(in FieldSpec fieldSpec)
+    public static CustomFieldType GetCustomFieldType(this in FieldSpec fieldSpec)
     {
       return GetCustomFieldType(fieldSpec.ValueType);
     }

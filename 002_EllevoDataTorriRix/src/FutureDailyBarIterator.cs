@@ -67,7 +67,7 @@ namespace Ellevo.Data.TorriRix
                 return bar.DisplayDate;
             }
 
-            throw new ArgumentException("Unknown field " + field.ShortDescription);
+            throw new ArgumentException("Unknown field " + field.Name);
         }
 
         #region Copy

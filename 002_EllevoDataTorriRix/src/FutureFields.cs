@@ -7,7 +7,7 @@ namespace Ellevo.Data.TorriRix
 {
     public static class FutureFields
     {
-        public static readonly Field<Nullable<Date>> ExpirationDate = new Field<Nullable<Date>>("ExpirationDate", FieldDataType.Date);
-        public static readonly Field<Nullable<Date>> DisplayDate = new Field<Nullable<Date>>("DisplayDate", FieldDataType.Date);
+        public static readonly Field<Nullable<Date>> ExpirationDate = new CustomField<Nullable<Date>>("ExpirationDate", FieldDataType.Date);
+        public static readonly Field<Nullable<Date>> DisplayDate = new CustomField<Nullable<Date>>("DisplayDate", FieldDataType.Date);
     }
 }

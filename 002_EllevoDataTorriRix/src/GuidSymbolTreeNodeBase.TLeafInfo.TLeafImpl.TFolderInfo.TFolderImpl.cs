@@ -1,7 +1,9 @@
 using System.Collections.Generic;
 using QuadeRex;
+using QuadeRex.Functional;
 using Ellevo.Connectivity.IpcClient;
 using System;
+using System.Linq;
 
 namespace Ellevo.Data.TorriRix
 {
@@ -91,7 +93,7 @@ namespace Ellevo.Data.TorriRix
 
 		private void HandleChildNodesResult(IAsyncQueryResult<TLeafInfo> leaves, IAsyncQueryResult<TFolderInfo> folders)
 		{
-			var childLeafCollection = new List<TLeafImpl>(leaves.IfCanBeSafelyCalled(l => l.ActualCount) ?? 0);
+			var childLeafCollection = new List<TLeafImpl>(leaves.IfCanBeSafelyCalled(l => l.Count()) ?? 0);
 			if (leaves.DownloadStatus == DownloadStatus.Ok)
 			{
 				foreach (var leafInfo in leaves)
@@ -103,7 +105,7 @@ namespace Ellevo.Data.TorriRix
 					}
 				}
 			}
-			var childNodeCollection = new List<TFolderImpl>(folders.IfCanBeSafelyCalled(f => f.ActualCount) ?? 0);
+			var childNodeCollection = new List<TFolderImpl>(folders.IfCanBeSafelyCalled(f => f.Count()) ?? 0);
 			if (folders.DownloadStatus == DownloadStatus.Ok)
 			{
 				foreach (var folderInfo in folders)

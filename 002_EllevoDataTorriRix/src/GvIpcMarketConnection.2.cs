@@ -36,7 +36,7 @@ namespace Ellevo.Data.TorriRix
                 if (response.DownloadStatus == DownloadStatus.Completed)
                     try
                     {
-                        source.TrySetResult(await response.ToListAsync().ConfigureAwait(true));
+                        source.TrySetResult(response.ToList());
                     }
                     catch (Exception ex)
                     {
@@ -405,7 +405,7 @@ namespace Ellevo.Data.TorriRix
         /// <returns></returns>
         public DisposableLiveList<string> GetLocalSymbolTreePath(string symbolName)
         {
-            var query = DefaultLiveList.FromQuery(() => QueryGenerators.GetFolderLabel(_connection, symbolName));
+            var query = DefaultLiveList.FromQuery(() => AvalancheQueries.GetSymbolPathLocal(_avalancheConnection).Where(row => row.Symbol == symbolName).Select(row => row.Treepath));
             return new SynchronizedLiveListView<string>(query, query.Dispose);
         }
         #endregion

@@ -372,11 +372,11 @@ namespace Ellevo.Data.TorriRix {
             // A null expression is queried as an empty string rather than passed through as null.
             var sym = symbol.Expression ?? String.Empty;
 
-             // throwIfNotReady is true, and each JSON row is mapped through parse.
+             // Each JSON row is mapped through parse.
              var xsr = AvalancheQueries.GetSymbolInformation(_avalancheConnection)
                 .Where(row => row.Symbol == sym)
                 .Select()
-                .ToSynchronizedResult(throwIfNotReady: true)
+                .ToSynchronizedResult(true)
                 .Select(parse);
 
              return xsr;

@@ -9,6 +9,7 @@ using Ellevo.Connectivity.IpcClient;
 using QuadeRex;
 using QuadeRex.Authentication;
 using QuadeRex.Collections;
+using QuadeRex.Diagnostics;
 
 namespace Ellevo.Data.TorriRix
 {
@@ -115,6 +116,7 @@ namespace Ellevo.Data.TorriRix
         private readonly AuthTokenCache _authTokenCache;
 
         private static readonly TimeSpan MaintenancePeriod = TimeSpan.FromMinutes(1);
+        private const string __defaultFieldSetIdKey = "default"; // the key of DefaultFieldSetId in saved field set ids
 
         #endregion
 
@@ -167,7 +169,7 @@ namespace Ellevo.Data.TorriRix
             _priceAlertsList = new Lazy<PriceAlertsList>(() => new PriceAlertsList(_avalancheConnection));
             _priceAlerts = new PerThreadLiveList<PriceAlert>(() => _priceAlertsList.Value);
             _timeZoneData = new PerThreadLiveList<TimeZoneData>(() => AvalancheQueries.GetAllTimeZones(_avalancheConnection)
-                .Select(row => new TimeZoneData(row.ExchangeCode, row.TimeZoneName, row.DstShift)));
+                .Select(row => new TimeZoneData(row.ExchangeCode, row.TimeZoneName, row.DSTShift)));
 
             InitUserPermissions();
             _maintenanceTimer = new Timer(OnMaintenanceTimerTick, null, MaintenancePeriod, MaintenancePeriod);

@@ -643,7 +643,7 @@ namespace Ellevo.Data.TorriRix
 
 		public DisposableLiveList<string> GetDataHubSymbolTreePath(string searchText)
 		{
-			var liveList = DefaultLiveList.FromQuery(()=>Connection.GetDataHubSymbolTreePath(searchText));
+			var liveList = DefaultLiveList.FromQuery(()=>AvalancheQueries.GetSymbolTreePath(_avalancheConnection).Where(row => row.Search == searchText).Select(row => row.Treepath));
 			return new SynchronizedLiveListView<string>(liveList, liveList.Dispose);
 		}
 
@@ -659,7 +659,7 @@ namespace Ellevo.Data.TorriRix
 		public async Task CreateSymbolAsync(NewCdhSymbolData data)
 		{
 			var request = BuildCreateSymbolRequest(data);
-			var result = await _connection.CreateSymbol(request);
+			var result = await CreateCdhSymbolAsync(request);
 			InvalidateSymboltree();
 			if (!result.Success)
 			{

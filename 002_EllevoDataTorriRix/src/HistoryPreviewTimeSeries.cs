@@ -70,7 +70,7 @@ namespace Ellevo.Data.TorriRix
       if (_fieldSet.Status == SynchronizationStatus.Synchronized)
       {
         var fields = _fieldSet.GetFieldsFor(FieldQueryTypeSupport.PerTickTimeAndSales, out FieldSpec? timeFielldSpec);
-        var fieldSpec = fields.GetDefaultFieldSpecFor(FieldQueryTypeSupport.PerTickTimeAndSales, FieldPrimaryStatus.Active);
+        var fieldSpec = FieldSetHelper.GetDefaultFieldSpecFor(fields, FieldQueryTypeSupport.PerTickTimeAndSales, FieldPrimaryStatus.Active);
 
         if (fieldSpec.HasValue)
         {
@@ -186,7 +186,7 @@ namespace Ellevo.Data.TorriRix
         position = ~position;
       }
 
-      return new PreviewIterator(_field!, _times!, _data!, position);
+      return new PreviewIterator(_field!, _times!, _data.GetValueOrDefault(), position);
     }
 
     public FieldSpec GetFieldSpec(Field field)
@@ -204,7 +204,7 @@ namespace Ellevo.Data.TorriRix
       throw new ArgumentException($"Unknown field - {field}");
     }
 
-    public Iterator<FieldReader> GetIterator() => new PreviewIterator(_field!, _times!, _data!, -1);
+    public Iterator<FieldReader> GetIterator() => new PreviewIterator(_field!, _times!, _data.GetValueOrDefault(), -1);
 
     public IEnumerator<FieldReader> GetEnumerator() => GetIterator();
 

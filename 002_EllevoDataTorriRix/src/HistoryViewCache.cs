@@ -231,7 +231,7 @@ namespace Ellevo.Data.TorriRix
                         .GetHistoryViewColumns()
                         .Where(CreateWhereExpression(viewSpecKey))
                         .Select(CreateSelectExpression());
-                    return new SynchronizedResultFromAsyncQuery<TabularViewColumnRecord>(query, async: true);
+                    return new SynchronizedResultFromAsyncQuery<TabularViewColumnRecord>(query, true);
                 }
 
                 public void Update(FieldSubsetInfo subsetInfo)

@@ -31,7 +31,7 @@ namespace Ellevo.Data.TorriRix
         {
             IsUserPermissioned = isUserPermissioned;
             NodeAttributes = nodeAttribute;
-            ParentId = parentId;
+            ParentId = Suid.FromString(parentId);
             IsEditable = isEditable;
             TableSupported = isTableSupported;
             Copyright = copyright;

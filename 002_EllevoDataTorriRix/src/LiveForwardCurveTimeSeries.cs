@@ -44,11 +44,11 @@ namespace Ellevo.Data.TorriRix
                     PropertyChanged?.Invoke(this, NotifyPropertyChangedHelpers.AllPropertiesChangedArgs);
                     return;
 
-                case nameof(ForwardCurveQueryResult.DownloadStatus):
+                case nameof(_subscription.DownloadStatus):
                     PropertyChanged?.Invoke(this, WithSynchronizationStatusHelpers.StatusPropertyArgs);
                     return;
 
-                case nameof(ForwardCurveQueryResult.ErrorDescription):
+                case nameof(_subscription.ErrorDescription):
                     PropertyChanged?.Invoke(this, WithSynchronizationStatusHelpers.ErrorMessagePropertyArgs);
                     return;
             }

@@ -124,7 +124,7 @@ namespace Ellevo.Data.TorriRix
                               .Async
                               .Where(row => (row.OptionRoot == root)
                                             && row.SecurityType == "F"
-                                            && row.TradeSession == session
+                                            && row.TradeSession == (TradeSession)session
                               )
                               .Select(row => new ChainSymbolInfoData
                               {
@@ -150,7 +150,7 @@ namespace Ellevo.Data.TorriRix
                               .Async
                               .Where(row => (row.Underlier == underlier)
                                             && row.SecurityType == "FO"
-                                            && row.TradeSession == session
+                                            && row.TradeSession == (TradeSession)session
                               )
                               .Select(row => new ChainSymbolInfoData
                               {

@@ -102,7 +102,7 @@ namespace Ellevo.Data.TorriRix
 			this.DataProvider = info.DataProvider;
 
 			if( info.TradeSession.HasValue )
-				this.TradeSession = info.TradeSession.Value;
+				this.TradeSession = (TradeSession)info.TradeSession.Value;
 			else
 				this.TradeSession = null;
 

@@ -12,14 +12,34 @@ namespace Ellevo.Data.TorriRix
         {
             return AvalancheQueries
                 .GetAllCurveFormulas(connection)
-                .Select(__leafSelector);
+                .Select(__infoSelector);
+        }
+
+        /// <summary>
+        /// The saved versions of a formula (query service GetMarketScriptRevisions), one row each.
+        /// </summary>
+        public static IAsyncQueryResult<UserDefinedFormulaRevision> GetFormulaRevisions(IAvalancheConnection connection, string formulaName)
+        {
+            return new AvalancheRequest<RevisionRow>(connection, "GetMarketScriptRevisions", RequestFormat.Csv, RequestMethod.Get, throwOnError: true)
+                .Where(row => row.Symbol == formulaName)
+                .Select(row => new UserDefinedFormulaRevision(row.Symbol, row.Description, row.Definition, row.DateModified, row.ModifiedBy));
+        }
+
+        private sealed class RevisionRow
+        {
+            [FieldUniqueId("symbol")] public string Symbol;
+            [FieldUniqueId("description")] public string Description;
+            [FieldUniqueId("definition")] public string Definition;
+            [FieldUniqueId("dateModified")] public DateTime DateModified;
+            [FieldUniqueId("modifiedBy")] public string ModifiedBy;
         }
 
         /// <summary>
         /// Evaluates the formula over the last day: the server refuses a formula it cannot read. One row, 1, when it can.
         /// </summary>
-        public static IAsyncQueryResult<int?> ValidateFormula(AsyncServerConnection connection, string formula)
+        public static IAsyncQueryResult<int?> ValidateFormula(AsyncServerConnection connection, UserDefinedFormulaInfo info)
         {
+            var formula = info?.Definition;
             return QueryGenerators.MarketScriptQuery(connection).Async
                 .Where(row => row.InlineFormula == formula && row.DaysBack == 1)
                 .Select(row => (int?)1);

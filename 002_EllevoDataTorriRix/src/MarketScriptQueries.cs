@@ -15,23 +15,23 @@ namespace Ellevo.Data.TorriRix
             return AvalancheQueries
                 .GetMarketScript(connection)
                 .Where(row => row.Symbol == formulaName)
-                .Select(__leafSelector);
+                .Select(__infoSelector);
         }
 
         public static IAsyncQueryResult<UserDefinedFormulaInfo> FindFormula(
             IAvalancheConnection connection,
             string searchString,
-            UserDefinedFormulaSearchType searchType,
+            UserDefinedFormulaSearchType formulaSearchType = UserDefinedFormulaSearchType.StartsWith,
             string marketScriptNamespace = null,
             bool includeNamespace = true)
         {
             return AvalancheQueries
                 .FindMarketScript(connection)
                 .Where(row => row.Symbol == searchString)
-                .Where(row => row.SearchType == (int)searchType)
+                .Where(row => row.SearchType == (int)formulaSearchType)
                 .Where(row => row.MarketScriptNamespace == marketScriptNamespace)
                 .Where(row => row.IncludeNamespace == includeNamespace)
-                .Select(__leafSelector);
+                .Select(__infoSelector);
         }
 
         public static IAsyncQueryResult<UserDefinedFormulaInfo> GetFormulas(IAvalancheConnection connection, Suid? parentFolderId)
@@ -40,7 +40,7 @@ namespace Ellevo.Data.TorriRix
                 .GetMarketScripts(connection)
                 .Where(row => row.FolderSuid == parentFolderId)
                 .Where(row => row.IncludeNamespace == true)
-                .Select(__leafSelector);
+                .Select(__infoSelector);
         }
 
         public static IAsyncQueryResult<UserDefinedFormulaSymbolTreeLeaf> GetAllFormulas(IAvalancheConnection connection)
@@ -53,7 +53,8 @@ namespace Ellevo.Data.TorriRix
         private static IEnumerable<object> GetAttributes(UserDefinedFormulaInfo formula)
         {
             return formula?
-                .Attributes
+                .Attributes?
+                .ToList()
                 .NullIfEmpty()?
                 .Where(attribute => !string.IsNullOrEmpty(attribute.Key))
                 .Select(x => new { x.Key, x.Value });
@@ -124,34 +125,28 @@ namespace Ellevo.Data.TorriRix
 
         private static readonly System.Linq.Expressions.Expression<Func<AvalancheKnownFields, UserDefinedFormulaSymbolTreeLeaf>>
             __leafSelector = (row) =>
-                new UserDefinedFormulaSymbolTreeLeaf()
+                new UserDefinedFormulaLeaf(
+                    GetNamespace(null, row.MarketScriptNamespace),
+                    row.Definition,
+                    row.SyntaxVersion,
+                    row.MarketScriptVisibility,
+                    row.TableSupported == 1,
+                    row.Description,
+                    row.FolderName,
+                    row.FolderSuid,
+                    row.FolderSuid,
+                    row.ScriptId,
+                    NodeAttributeProviders.MarketScript.SymbolAttributes)
                 {
-                    Description =
-                        new UserDefinedFormulaInfo()
-                        {
-                            Id = row.MarketScriptSuid,
-                            ParentId = row.FolderSuid,
-                            ParentName = row.FolderName,
-                            Symbol = row.Symbol,
-                            Description = row.Description,
-                            IsActive = row.IsActive,
-                            Visibility = VisibilityFromInt(row.Visibility),
-                            FormulaText = row.Script,
-                            EditableOwnerGroup = row.EditableOwnerGroup,
-                            ViewableOwnerGroup = row.ViewableOwnerGroup,
-                            CreatorId = row.CreatorId,
-                            UpdatorId = row.UpdatorId,
-                            DateCreated = row.DateCreated,
-                            DateModified = row.DateModified,
-                            SymbolNamespace = GetNamespace(row.Owner, row.MarketScriptNamespace)
-                        },
-                    Type = (TreeLeafType)row.LeafType,
-                    Id = row.LeafSuid
+                    Symbol = row.Symbol
                 };
+
+        private static readonly System.Linq.Expressions.Expression<Func<AvalancheKnownFields, UserDefinedFormulaInfo>> __infoSelector =
+            System.Linq.Expressions.Expression.Lambda<Func<AvalancheKnownFields, UserDefinedFormulaInfo>>(__leafSelector.Body, __leafSelector.Parameters);
 
         private static readonly System.Linq.Expressions.Expression<Func<AvalancheKnownFields, UserDefinedFormulaFolderInfo>> __folderSelector =
             row =>
-                new UserDefinedFormulaFolderInfo()
+                new UserDefinedFormulaFolder()
                 {
                     Id = row.FolderSuid,
                     ParentId = row.ParentSuid,

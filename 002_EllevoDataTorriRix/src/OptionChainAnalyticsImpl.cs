@@ -45,12 +45,12 @@ namespace Ellevo.Data.TorriRix
 				.AddConditionIfHasValue(OptionAnalyticsHelpers.Translate(Parameters.ContractPriceSelection), (row, value) => row.ContractPriceSelection == value)
 				.AddConditionIfHasValue(Parameters.YearDayCount, (row, value) => row.YearDayCount == value);
 
-			QueryResult = query.OrderBy(row => new RowKey { AtmIndex = row.AtmIndex.Value, CallPut = row.CallPut.Value })
+			QueryResult = query.OrderBy(row => new RowKey { AtmIndex = row.AtmIndex.Value, CallPut = (CallPut)row.CallPut.Value })
 				.Select(row => new Row
 				{
 					PriceSymbol = row.PriceSymbol,
 					AtmIndex = row.AtmIndex,
-					CallPut = row.CallPut,
+					CallPut = (CallPut?)row.CallPut,
 					Strike = row.Strike,
 					Delta = row.Delta,
 					Gamma = row.Gamma,

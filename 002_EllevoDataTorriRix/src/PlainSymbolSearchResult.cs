@@ -9,6 +9,7 @@ namespace Ellevo.Data.TorriRix
 	{
 		private readonly TimeZones _timeZones;
 		private readonly SymbolInfoDataCacheWriter _cacheWriter;
+		private readonly Func<SymbolInfoData, ReadOnlyArray<SymbolTreeNodeAttribute>> _attributesProvider;
 
 		public PlainSymbolSearchResult(string searchString, TimeZones timeZones, LiveList<SymbolInfoData> dataQuery,
 			LiveMap<string, Exchange> enabledExchanges, SymbolInfoDataCacheWriter cacheWriter)
@@ -16,6 +17,13 @@ namespace Ellevo.Data.TorriRix
 		{
 			_timeZones = timeZones;
 			_cacheWriter = cacheWriter;
+		}
+
+		public PlainSymbolSearchResult(string searchString, TimeZones timeZones, LiveList<SymbolInfoData> dataQuery,
+			LiveMap<string, Exchange> enabledExchanges, Func<SymbolInfoData, ReadOnlyArray<SymbolTreeNodeAttribute>> attributesProvider, bool localSymbolsSupported)
+			: this(searchString, timeZones, dataQuery, enabledExchanges, (SymbolInfoDataCacheWriter)null)
+		{
+			_attributesProvider = attributesProvider;
 		}
 
 		public System.Collections.Generic.IEnumerable<MarketSymbol> Results => ResultsProxy;
@@ -42,7 +50,7 @@ namespace Ellevo.Data.TorriRix
 						putCall = chainSymbol.PutCall.NullIfEmpty();
 						if (chainSymbol.TradeSession.HasValue)
 						{
-							tradeSession = chainSymbol.TradeSession.Value;
+							tradeSession = (Connectivity.IpcClient.TradeSession)chainSymbol.TradeSession.Value;
 						}
 					}
 
@@ -68,7 +76,7 @@ namespace Ellevo.Data.TorriRix
 						PutCall = putCall,
 						TradeSession = tradeSession,
 						CurveBuilderViable = data.CurveBuilderViable,
-						NodeAttributes = data.NodeAttributes,
+						NodeAttributes = _attributesProvider?.Invoke(data) ?? data.NodeAttributes,
 						DataProvider = data.DataProvider,
 					};
 

@@ -73,15 +73,15 @@ namespace Ellevo.Data.TorriRix
 
 		private static readonly System.Linq.Expressions.Expression<Func<AvalancheKnownFields, RootSymbolTreeLeafImpl>> __leafSelector = row => new RootSymbolTreeLeafImpl(new RootSymbolInfoData
 		{
-			Symbol = row.RootSymbol,
-			Description = row.DescriptionShort,
+			Symbol = row.Symbol,
+			Description = row.Description,
 			ExchangeCode = row.ExchangeCode,
-			ExchangeName = row.ExchangeDesc,
-			ExchangeGroup = row.ExchangeGroupDesc,
-			SecurityType = row.SecurityTypeDesc,
-			TradeSessionInternal = row.TradeSessionCode,
-			TradeSessionName = row.TradeSessionDesc,
-			IsProprietaryRaw = row.Proprietary,
+			ExchangeName = row.ExchangeDescription,
+			ExchangeGroup = row.ExchangeGroup,
+			SecurityType = row.SecurityType,
+			TradeSessionInternal = row.TradeSession,
+			TradeSessionName = row.TradeSessionName,
+			IsProprietary = row.Proprietary > 0,
 			IsUserPermissioned = row.UserPermissioned,
 			AltExchanges = row.AltExchanges != null ? row.AltExchanges.Split(',') : null
 		});

@@ -25,7 +25,7 @@ namespace Ellevo.Data.TorriRix
         {
         }
 
-        private Field<double?>[] _fields = Collections.EmptyArray<Field<double?>>.Instance;
+        private Field<double?>[] _fields = QuadeRex.Collections.EmptyArray<Field<double?>>.Instance;
         private SortedList<int, double[]> _prices = new SortedList<int, double[]>();
         private FieldReaderHelper<double?> _fieldReadHelper;
         public SeasonalTimeSeries(TimeSeries underlying, SeasonalType seasonalType, Action callOnDispose, ReleasingCallback releasingCallback) : base(callOnDispose, releasingCallback, 1)

@@ -389,7 +389,7 @@ namespace Ellevo.Data.TorriRix
         }
 
         #region Available fields
-        private static readonly Field[] _availableFields = new[]
+        private static readonly Field[] _availableFields = new Field[]
         {
             Fields.Open, Fields.High, Fields.Low, Fields.Close, Fields.MidPoint,
             Fields.Volume, Fields.OpenInterest, Fields.Weight,

@@ -9,6 +9,7 @@ using QuadeRex;
 using QuadeRex.Collections;
 using QuadeRex.Diagnostics;
 using QuadeRex.Text;
+using static Ellevo.Data.SymbolTreeNodeAttributes;
 
 namespace Ellevo.Data.TorriRix
 {
@@ -148,15 +149,15 @@ namespace Ellevo.Data.TorriRix
                 exchanges: exchanges,
                 securityTypes: securityTypes,
                 dataProviders: dataProviders,
-                copyright: copyright
+                copyrightLink: copyright
             )
         {
             if (enabledExchanges == null)
                 throw new ArgumentNullException(nameof(enabledExchanges));
 
-            _id = id;
+            _id = Suid.FromString(id);
             _service = service;
-            _parentId = parentId;
+            _parentId = Suid.FromString(parentId);
             _isUserPermissioned = isUserPermissioned;
             _enabledExchanges = enabledExchanges;
             _namespace = nameSpace;
@@ -167,99 +168,6 @@ namespace Ellevo.Data.TorriRix
                 : ((int) visibility == (int) UserDefinedFormulaVisibility.Public
                     ? UserDefinedFormulaVisibility.Public
                     : UserDefinedFormulaVisibility.Private);
-        }
-
-        static SuidIdSymbolTreeNodeBase()
-        {
-            var avalanche = AvalancheKnownFields.Default;
-            var leafFields = AvalancheKnownFields.Default;
-            var nodeSecurityTypeSymbolTreeId = avalanche.Get(2418);
-            var dataProviderId = avalanche.Get(Fields.DataProviderId);
-            var isSymbol = avalanche.Get(6115);
-            var folder = avalanche.Get(6264);
-            var exchanges = avalanche.Get(SymbolTreeBranchFields.Exchanges);
-            var description = avalanche.Get(6263);
-            var symbol = avalanche.Get(6110);
-            var expirationDate = leafFields.Get(6120);
-            var maturityDate = leafFields.Get(20);
-            var typeOrAsset = leafFields.Get(6118);
-            var securityType = leafFields.Get(SecurityFields.SecurityType);
-            var proprietary = leafFields.Get(Fields.Proprietary);
-            var strikePrice = leafFields.Get(6127);
-            var optionRoot = leafFields.Get(6126);
-            var underlier = leafFields.Get(6124);
-            var putOrCallFlag = leafFields.Get(Fields.PutOrCall);
-            var session = leafFields.Get(ExchangeFields.TradeSessionCode);
-            var height = avalanche.Get(SymbolTreeBranchFields.Height);
-            var displayDate = leafFields.Get(6143);
-            var chainType = leafFields.Get(SymbolTreeFields.ChainType);
-            var attributes = AvalancheKnownFields.Default;
-            var permissionTypeField = attributes.Get(SymbolTreeFields.PermissionType);
-            var isLocalSymbolNode = attributes.Get(SymbolTreeFields.LocalSymbol);
-            var isDataHubSymbolNode = attributes.Get(SymbolTreeFields.DataHubSymbol);
-            var turid = attributes.Get(6110);
-            var optionEmbeddedSymbolTag = attributes.Get(6116);
-            var laptTag = attributes.Get(Fields.LaptTag);
-            var dataProviderIdField = attributes.Get(Fields.DataProviderId);
-
-            AvalancheKnownField.Field[] leafSelectorFields =
-            {
-                nodeSecurityTypeSymbolTreeId, dataProviderId, isSymbol, exchanges, description, symbol, expirationDate,
-                maturityDate, typeOrAsset, securityType, proprietary, strikePrice, optionRoot, underlier,
-                putOrCallFlag, session, height, displayDate, chainType, permissionTypeField, isLocalSymbolNode,
-                isDataHubSymbolNode, turid, optionEmbeddedSymbolTag, laptTag, dataProviderIdField
-            };
-
-            var leafSelector = DynamicAvalancheRequestHelpers.MakeIncludeOnlyExpression<AvalancheKnownFields,
-                AvalancheSymbolTreeResult>(c =>
-                new AvalancheSymbolTreeResult
-                {
-                    SymbolTreeId = nodeSecurityTypeSymbolTreeId.From(c),
-                    DataProviders = dataProviderId.From(c),
-                    IsSymbol = isSymbol.From(c),
-                    Exchanges = exchanges.From(c),
-                    Description = description.From(c),
-                    Symbol = symbol.From(c),
-                    ExpirationDate = typeOrAsset.From(c) == symbol.From(c)
-                        ? (CleanExpirationDate(maturityDate.From(c) ?? expirationDate.From(c)))
-                        : null,
-                    SecurityTypes = securityType.From(c),
-                    Proprietary = proprietary.From(c),
-                    StrikePrice = strikePrice.From(c),
-                    OptionRoot = optionRoot.From(c),
-                    Underlier = underlier.From(c),
-                    PutCall = putOrCallFlag.From(c),
-                    Session = session.From(c),
-                    DisplayDate = displayDate.From(c),
-                    FidGroup = chainType.From(c)
-                },
-                leafSelectorFields
-            );
-            DefaultLeafSelector = leafSelector;
-            var selectorFields = new[]
-            {
-                nodeSecurityTypeSymbolTreeId, exchanges, height, description, isSymbol, folder, permissionTypeField,
-                isLocalSymbolNode, isDataHubSymbolNode, securityType, dataProviderId, turid, optionEmbeddedSymbolTag,
-                laptTag
-            };
-
-            var selector = DynamicAvalancheRequestHelpers.MakeIncludeOnlyExpression<AvalancheKnownFields,
-                TreeItem>(c =>
-                new TreeItem
-                {
-                    Exchange = exchanges.From(c),
-                    Height = height.From(c),
-                    Description = description.From(c),
-                    IsSymbol = isSymbol.From(c) ?? false,
-                    IsFolder = folder.From(c) ?? false,
-                    SecurityType = securityType.From(c),
-                    DataProvider = dataProviderId.From(c),
-                    Url = turid.From(c),
-                    OptionEmbedded = laptTag.From(c)
-                },
-                selectorFields
-            );
-            DefaultSelector = selector;
         }
 
         protected static SymbolTreeLeaf MakeLeafFromQueryResult
@@ -277,17 +185,17 @@ namespace Ellevo.Data.TorriRix
             {
                 var udf = new UserDefinedFormulaLeaf
                 (
-                    @namespace: result.Namespace,
-                    function: result.Formula,
-                    syntaxVersion: result.SyntaxVersion,
+                    nameSpace: result.Namespace,
+                    definition: result.Formula,
+                    syntax: result.SyntaxVersion,
                     visibility: result.Visibility,
                     tableSupported: result.TableSupported == 1,
                     description: result.Description,
-                    folder: result.Folder,
-                    parentFolderId: result.ParentFolderId,
+                    folderPath: result.Folder,
+                    parentId: Suid.FromString(result.ParentFolderId),
                     originalParentId,
-                    originalId: result.OriginalId,
-                    attributes: attributes
+                    id: Suid.FromString(result.OriginalId),
+                    nodeAttributes: attributes
                 )
                 {
                     Symbol = result.Name,
@@ -396,9 +304,23 @@ namespace Ellevo.Data.TorriRix
                 : expirationDate;
         }
 
-        protected static Expression<Func<AvalancheKnownFields, TreeItem>> DefaultSelector { get; }
-
         protected static Expression<Func<AvalancheKnownFields, AvalancheSymbolTreeResult>> DefaultLeafSelector { get; }
+            = c => new AvalancheSymbolTreeResult
+            {
+                Description = c.Description,
+                Symbol = c.Symbol,
+                Currency = c.Currency,
+                LotUnits = c.LotUnits,
+                ConversionFactor = c.ConversionFactor,
+                ExpirationDate = CleanExpirationDate(c.ExpirationDate),
+                SecurityType = c.SecurityType,
+                StrikePrice = c.StrikePrice,
+                OptionRoot = c.OptionRoot,
+                Underlier = c.Underlier,
+                PutCall = c.PutCall,
+                Session = (int?)c.TradeSession,
+                FidGroup = c.FidGroup
+            };
 
         public override void ChildrenAreNeeded()
         {

@@ -181,7 +181,7 @@ namespace Ellevo.Data.TorriRix
 				var scriptRequest = scriptChartQuery
 					.Where( row =>
 						row.PriceSymbol == subscriptionSymbol &&
-						row.DailyBarInterval == (int)interval &&
+						row.DailyBarInterval == interval &&
 						row.ChartStartDate == startDate &&
 						row.ChartStopDate == stopDate )
 					.WhereLeadLag( symbol.LeadLag )

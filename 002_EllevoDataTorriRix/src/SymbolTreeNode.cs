@@ -155,7 +155,7 @@ namespace Ellevo.Data.TorriRix
 		private void OnEnabledComponentsPropertyChanged(object sender, PropertyChangedEventArgs e)
 		{
 			if (ReferenceEquals(sender, _enabledComponents) &&
-			    WithSynchronizationStatusHelpers.StatusPropertyArgs.MatchesWith(e, andEqual: true))
+			    WithSynchronizationStatusHelpers.StatusPropertyArgs.MatchesWith(e, true))
 			{
 				if (_enabledComponents.Status == SynchronizationStatus.Stable)
 				{
@@ -172,7 +172,7 @@ namespace Ellevo.Data.TorriRix
 		private void OnDataHubEnabledPropertyChanged(object sender, PropertyChangedEventArgs e)
 		{
 			if (ReferenceEquals(sender, _dataHubEnabled) &&
-			    WithSynchronizationStatusHelpers.StatusPropertyArgs.MatchesWith(e, andEqual: true))
+			    WithSynchronizationStatusHelpers.StatusPropertyArgs.MatchesWith(e, true))
 			{
 				if (_dataHubEnabled.Status == SynchronizationStatus.Stable)
 				{
@@ -343,7 +343,7 @@ namespace Ellevo.Data.TorriRix
 				var securityTypesSet = result.SecurityType != null ? new HashSet<string>(result.SecurityType) : null;
 				var dataProvidersSet = result.DataProvider != null ? new HashSet<string>(result.DataProvider) : null;
 				var ns = !string.IsNullOrEmpty(result.Namespace) ? result.Namespace : (!string.IsNullOrEmpty(result.DataSource) ? result.DataSource : null);
-				var node = new SymbolTreeNode(Connection, DataSource, this, result.Id, !string.IsNullOrEmpty(result.ParentFolderId) ? result.ParentFolderId : Suid.FromString("1"), result.OriginalId,
+				var node = new SymbolTreeNode(Connection, DataSource, this, result.Id, !string.IsNullOrEmpty(result.ParentFolderId) ? result.ParentFolderId : "1", result.OriginalId,
 					result.Name?.Trim(), // some root children come with a trailing space, because that's how they are named in the DB (for example 'Economy_And_Reference'), so remove them here.
 					result.Description, permissionTypes, this.EnabledExchanges, SyncContext, attributes, eHashSet, securityTypesSet, dataProvidersSet, ns,
 					result.Visibility, result.TableSupported, result.Url, _service);
@@ -356,7 +356,7 @@ namespace Ellevo.Data.TorriRix
 		protected override SymbolTreeLeaf MakeLeaf(TreeItem result, LiveMap<string, Exchange> enabledExchanges)
 		{
 			var attributes = SymbolTreeNodeAttributes.GetAttributes(true, false, result.Category, result.DataSource, null, null, 0);
-			return MakeLeafFromQueryResult(result, Id, OriginalId, enabledExchanges, attributes);
+			return MakeLeafFromQueryResult(result, Id, Suid.FromString(OriginalId), enabledExchanges, attributes);
 		}
 
 		private static IAsyncQueryResult<AvalancheSymbolTreeResult> GetSymbolTreeSymbols(IAvalancheConnection connection, int folderId, DateTime? expirationDateCutoff)
@@ -395,7 +395,7 @@ namespace Ellevo.Data.TorriRix
 
 		protected override async Task<TreeItemsResponse> GetChildren()
 		{
-			var result = await GetTreeItems(_service, Id);
+			var result = await GetTreeItems(_service, Id.HasValue ? (string)Id.Value : null);
 			return result;
 		}
 		#endregion overrides

@@ -191,6 +191,17 @@ namespace Ellevo.Data.TorriRix
 			ChangeState(_childBranches, _childLeaves, status, errorMessage, _isLoaded);
 		}
 
+		protected void ChangeState(SynchronizationStatus status)
+		{
+			ChangeState(_childBranches, _childLeaves, status, null, _isLoaded);
+		}
+
+		// Listeners are always told through their own context, so the change is deferred either way.
+		protected void ChangeState(ISymbolTreeNode[] newChildNodes, SymbolTreeLeaf[] newChildLeaves, SynchronizationStatus status, bool isDeferToStack)
+		{
+			ChangeState(newChildNodes, newChildLeaves, status, null, true);
+		}
+
 		protected void ChangeState(ISymbolTreeNode[] childBranches, SymbolTreeLeaf[] childLeaves, SynchronizationStatus status, string errorMessage, bool isLoaded)
 		{
 			if (_childBranches == childBranches &&

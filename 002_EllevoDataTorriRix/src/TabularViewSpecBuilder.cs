@@ -324,11 +324,11 @@ namespace Ellevo.Data.TorriRix
         {
             using (var reader = new StringReader(str))
             {
-                return reader.SplitCsvLine(buffer, sb, delimiter, false, true) && buffer.Count > 0;
+                return CsvParser.SplitCsvLine(reader, buffer, sb, delimiter, false, true) && buffer.Count > 0;
             }
         }
 
-        protected static void Warn(string msg) => TraceExt.TraceWarning("ViewSpecBuilder", msg, null);
-        protected static void WarnAndAssert(string msg) => TraceExt.TraceWarning("ViewSpecBuilder", msg, null);
+        protected static void Warn(string msg) => TraceExt.TraceWarning("ViewSpecBuilder", msg);
+        protected static void WarnAndAssert(string msg) => TraceExt.TraceWarning("ViewSpecBuilder", msg);
     }
 }

@@ -3,6 +3,7 @@ using QuadeRex.Collections;
 using System;
 using QuadeRex.Functional;
 using System.Collections.Generic;
+using Ellevo.Connectivity.AvalancheClient;
 
 namespace Ellevo.Data.TorriRix
 {
@@ -99,6 +100,17 @@ namespace Ellevo.Data.TorriRix
 				private readonly GvIpcMarketConnection _connection;
 				private readonly Action _onReleased;
 				private readonly Action<ReadOnlyArray<UserDataSource>> _onLoaded;
+
+				public DataSourcesHub(GvIpcMarketConnection connection, SyncContextKey homeContext, Action onReleased, Action<ReadOnlyArray<UserDataSource>> onLoaded)
+					: base(homeContext)
+				{
+					_connection = connection ?? throw new ArgumentNullException(nameof(connection));
+					_onReleased = onReleased;
+					_onLoaded = onLoaded ?? throw new ArgumentNullException(nameof(onLoaded));
+					Query = AvalancheQueries.GetUserDataSources(connection.AvalancheConnection)
+						.Select(row => new UserDataSource(row.DataSource, row.Description))
+						.ToSynchronizedResult();
+				}
 
 				protected override SynchronizedResult<ReadOnlyArray<UserDataSource>> CreatePerContextView(
 					SyncContextKey syncContext,

@@ -311,7 +311,7 @@ namespace Ellevo.Data.TorriRix
         private static SortedDictionary<string, string> GetAttributesDictionaryFrom(IEnumerable<KeyValuePair<string, string>> attributes)
         {
             return attributes?
-                .NullIfEmpty()?.ToSortedDictionary();
+                .ToSortedDictionary().NullIfEmpty();
         }
     }
 }

@@ -3,7 +3,7 @@ namespace Ellevo.Data
     /// <summary>
     /// Provides permissions-based Data Hub folder description.
     /// </summary>
-    public interface DataHubFolder : SymbolTreeBranchInfo, WithNamespace
+    public interface DataHubFolder : SymbolTreeBranchInfo, WithNamespace, UserPermissioning
     {
         /// <summary>
         /// Folder name without parent path and postfix.

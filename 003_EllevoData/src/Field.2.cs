@@ -76,6 +76,8 @@ namespace Ellevo.Data
         PrimaryKey = HistoricKey,
         NotSpecified = None,
         Unspecified = None,
+        WeightField = Weight,
+        Mid = MidPoint,
         AskPrice = 11,
         BidPrice = 12,
         DailyRepeatId = 13,
@@ -84,6 +86,8 @@ namespace Ellevo.Data
         TradeCountWeight = 16,
         UsedForPricing = 17,
         Value = 18,
-        SeasonalityArea = 19
+        SeasonalityArea = 19,
+        Ask = AskPrice,
+        Bid = BidPrice
     }
 }

@@ -114,13 +114,13 @@ namespace Ellevo.Data
             string name,
             string description,
             FieldValueType valueType,
-            string subscriptionGroup,
-            FieldAggregationMethod aggregationMethod,
-            FieldRole fieldRole,
-            string roleGroup,
-            string weightFieldKey,
-            FieldQueryTypeSupport queryTypes,
-            FieldPrimaryStatus primaryStatus,
+            string subscriptionGroup = null,
+            FieldAggregationMethod aggregationMethod = FieldAggregationMethod.None,
+            FieldRole fieldRole = FieldRole.None,
+            string roleGroup = null,
+            string weightFieldKey = null,
+            FieldQueryTypeSupport queryTypes = FieldQueryTypeSupport.None,
+            FieldPrimaryStatus primaryStatus = FieldPrimaryStatus.None,
             bool isSimulated = false)
         {
             _key = key ?? throw new ArgumentNullException(nameof(key));

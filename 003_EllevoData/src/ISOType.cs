@@ -65,5 +65,17 @@ namespace Ellevo.Data
         GraphERNever = 11,
         GraphERNormal = 12,
         GraphERForce = 13,
+        // The aggregates of normalized data that the history query asks for (gv.aggregatetype), and on-demand hours (a range).
+        Triple = 14,
+        Quad,
+        Quintuple,
+        Crude,
+        Mogas87,
+        Mogas92,
+        Mogas95,
+        Diesel50,
+        Jet54,
+        LPG,
+        Ondemand = Range,
     }
 }

@@ -652,6 +652,8 @@ namespace Ellevo.Data
             return new SynchronizedResultAwaiter<TResult>(syncResult);
         }
 
+        public static async Task<TResult> ToTask<TResult>(this SynchronizedResult<TResult> syncResult) => await syncResult;
+
         public static SynchronizedResult<TResult> WithCancellation<TResult>(this SynchronizedResult<TResult> syncResult, CancellationToken cancellationToken)
         {
             return new CancellableSynchronizedResult<TResult>(syncResult, cancellationToken);

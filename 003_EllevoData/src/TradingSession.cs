@@ -13,7 +13,7 @@ namespace Ellevo.Data
     Curb,
     Extended,
     Multiple,
-    Overnight,
-    Regular
+    Regular,
+    Overnight = Night
   }
 }

@@ -14,5 +14,12 @@ namespace Ellevo.Data
         /// Visibility of the folder (both a branch and a folder have one).
         /// </summary>
         new UserDefinedFormulaVisibility? Visibility { get; }
+
+        /// <summary>
+        /// Exchanges, security types and data providers of the folder (both a branch and a folder have them).
+        /// </summary>
+        new System.Collections.Generic.HashSet<string> Exchanges { get; }
+        new System.Collections.Generic.HashSet<string> SecurityTypes { get; }
+        new System.Collections.Generic.HashSet<string> DataProviders { get; }
     }
 }

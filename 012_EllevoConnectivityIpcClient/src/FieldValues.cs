@@ -24,7 +24,19 @@ namespace Ellevo.Connectivity.IpcClient
             Time = time;
         }
 
+        private FieldValues(FieldValue[] values, string[] strings, DateTime? time)
+        {
+            _values = values;
+            _strings = strings;
+            Time = time;
+        }
+
         public DateTime? Time { get; }
+
+        /// <summary>
+        /// The same row under another time key (the field values are shared, not copied).
+        /// </summary>
+        public FieldValues ReplaceTime(DateTime? time) => new FieldValues(_values, _strings, time);
 
         public int ValueCount => _values?.Length ?? 0;
 

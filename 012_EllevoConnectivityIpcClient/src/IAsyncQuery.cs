@@ -7,7 +7,7 @@ namespace Ellevo.Connectivity.IpcClient
     /// <summary>
     /// A one-shot query whose rows are projected by <c>Select</c>.
     /// </summary>
-    public interface IAsyncQuery<T>
+    public interface IAsyncQuery<T> : IWithConditionString
     {
         IAsyncQueryResult<R> Select<R>(Expression<Func<T, R>> selector);
 

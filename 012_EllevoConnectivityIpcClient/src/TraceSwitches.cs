@@ -5,7 +5,7 @@ namespace Ellevo.Connectivity.IpcClient
     /// <summary>
     /// Trace switches of the server connection; set them in the application's configuration.
     /// </summary>
-    internal static class TraceSwitches
+    public static class TraceSwitches
     {
         /// <summary>Controls whether decoded responses are traced.</summary>
         public static readonly TraceSwitch DecodedResponses = new TraceSwitch("IpcClient.DecodedResponses", "Decoded server responses", "Off");

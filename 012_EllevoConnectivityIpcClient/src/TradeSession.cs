@@ -5,11 +5,12 @@ namespace Ellevo.Connectivity.IpcClient
     /// </summary>
     public enum TradeSession
     {
-        Day = 0,
+        // the numbers of 003's TradingSession, which the connection casts to: 1 = night/Globex, 2 = day
         Overnight = 1,
-        Multiple = 2,
-        Regular = 3,
+        Day = 2,
+        Curb = 3,
         Extended = 4,
-        Curb = 5
+        Multiple = 5,
+        Regular = 6
     }
 }

@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Diagnostics;
 using System.Threading;
 using System.Windows.Threading;
@@ -32,9 +34,9 @@ namespace QuadeRex
             {
                 return key;
             }
-            else if (context is DispatcherSynchronizationContext dispatcherContext)
+            else if (MakeDispatcherKey(context) is SyncContextKey dispatcherKey)
             {
-                return new DispatcherSyncContextKey(dispatcherContext);
+                return dispatcherKey;
             }
             else if (context == null)
             {
@@ -45,6 +47,28 @@ namespace QuadeRex
                 return new PlainSyncContextKey(context);
             }
         }
+
+        private static bool __wpfMissing;
+
+        // A missing WPF (WindowsBase) means that no context is a dispatcher context.
+        private static SyncContextKey MakeDispatcherKey(SynchronizationContext context)
+        {
+            if (context == null || __wpfMissing)
+                return null;
+            try
+            {
+                return MakeDispatcherKeyWpf(context);
+            }
+            catch (FileNotFoundException)
+            {
+                __wpfMissing = true;
+                return null;
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static SyncContextKey MakeDispatcherKeyWpf(SynchronizationContext context)
+            => context is DispatcherSynchronizationContext dispatcherContext ? new DispatcherSyncContextKey(dispatcherContext) : null;
 
         /// <summary>
         /// Posting thread context.
@@ -227,6 +251,7 @@ namespace QuadeRex
             }
 
             public override SynchronizationContext RealContext => this;
+            public override int GetHashCode() => RuntimeHelpers.GetHashCode(this);
             public override bool IsPostRequired => !ReferenceEquals(this, SynchronizationContext.Current);
 
             public override bool IsCurrentContext() => ReferenceEquals(this, SynchronizationContext.Current);

@@ -6,7 +6,7 @@ namespace QuadeRex;
 // A time of day: the number of ticks since midnight.
 //
 
-public readonly struct TimeOfDay : IEquatable<TimeOfDay>
+public readonly struct TimeOfDay : IEquatable<TimeOfDay>, IComparable<TimeOfDay>
 {
    public long Ticks { get; }
 
@@ -50,6 +50,8 @@ public readonly struct TimeOfDay : IEquatable<TimeOfDay>
    }
 
    public bool Equals( TimeOfDay other ) => Ticks == other.Ticks;
+
+   public int CompareTo( TimeOfDay other ) => Ticks.CompareTo( other.Ticks );
 
    public override bool Equals( object obj ) => obj is TimeOfDay other && Equals( other );
 

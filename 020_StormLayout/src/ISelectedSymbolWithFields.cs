@@ -20,6 +20,11 @@ namespace Storm.Layout
 
         string SelectionErrorInfo { get; }
 
+        /// <summary>
+        /// The field a seasonal table shows for the symbol.
+        /// </summary>
+        string SelectedSeasonalField { get; set; }
+
         bool this[string fieldName] { get; set; }
     }
 }

@@ -62,7 +62,7 @@ namespace Storm.Ui
         {
             var info = _calendarData.MarkerData;
             info.NumberOfRows = count;
-            var marker = new Row(size: 10)
+            var marker = new Row(capacity: 10)
             {
                 Position = point,
                 Format = _formatMaker.Marker,

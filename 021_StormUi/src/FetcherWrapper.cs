@@ -74,7 +74,7 @@ internal class FetcherWrapper : ICombinedFetcher<IList<TimeSeries>>
         {
             var grouping = pairs.SelectMany(x => x.Item1.Select(y => y.Time).Distinct()).GroupBy(x => x);
 
-            sortedTimes = grouping.Where(g => g.GetCount() == symbols.Count)
+            sortedTimes = grouping.Where(g => g.Count() == symbols.Count)
                                   .Select(g => g.Key)
                                   .ToList();
         }

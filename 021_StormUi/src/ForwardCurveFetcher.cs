@@ -52,14 +52,14 @@ namespace Storm.Ui
 
             if (symbol.IncludeEmptyTenors.HasValue)
                 query = query.Where(row =>
-                    row.IncludeEmptyTenors == (int)symbol.IncludeEmptyTenors.Value);
+                    row.IncludeEmptyTenors == symbol.IncludeEmptyTenors.Value);
 
             if (!string.IsNullOrEmpty(curveDate.DateString))
             {
                 var (date, curveDateType) = CurveDateUtils.GetCurveDate(curveDate.DateString, _timeZone);
                 date = curveDateType switch
                 {
-                    CurveDateUtils.CurveDateType.Latest => symbol.Leaf.Symbol.IsDataVeldeliaRoot() ? null : "latest",
+                    CurveDateUtils.CurveDateType.Latest => ForwardCurveHelpers.IsDataVeldeliaRoot(symbol.Leaf.Symbol) ? null : "latest",
                     CurveDateUtils.CurveDateType.Next => null,
                     _ => date
                 };

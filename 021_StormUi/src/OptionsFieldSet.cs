@@ -8,7 +8,7 @@ namespace Storm.Ui
 {
 	internal sealed class OptionsFieldSet : FieldSet, WithFieldSetId, WithSynchronizationStatus, System.ComponentModel.INotifyPropertyChanged, IDisposable
 	{
-		private static readonly ReadOnlyArray<FieldSpec> __fields = ReadOnlyArrayHelpers.ToReadOnlyArray((IEnumerable<FieldSpec>)new List<FieldSpec>
+		private static readonly ReadOnlyArray<FieldSpec> __fields = EnumerableExtensions.ToReadOnlyArray((IEnumerable<FieldSpec>)new List<FieldSpec>
 		{
 			MakeSpec("delta", "Delta", "Option analytics delta"),
 			MakeSpec("ghamma", "Gamma", "Option analytics gamma"),

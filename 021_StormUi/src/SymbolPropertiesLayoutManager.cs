@@ -25,7 +25,7 @@ namespace Storm.Ui
             // The array is sized from the symbols count before the loop enumerates symbols again,
             // so the sequence must yield the same items both times. Otherwise builderIndex
             // overruns the array or leaves null slots.
-            var symbolsDataBuilder = new SymbolPropertiesData[symbols.GetCount()];
+            var symbolsDataBuilder = new SymbolPropertiesData[symbols.Count()];
             var builderIndex = 0;
 
             var totalSymbolPropertiesCount = 0;

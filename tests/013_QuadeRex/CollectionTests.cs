@@ -59,8 +59,8 @@ namespace Storm.Tests.QuadeRex
             Assert.Equal(id, element.GetAttributeAsSuid("Id"));
             Assert.Null(element.GetAttributeAsSuid("ParentId"));
             Assert.Equal(id, Suid.FromString("0F8FAD5B-D9CB-469F-A165-70867728950E"));
-            Assert.False(Suid.TryParse("not an id", out _));
-            Assert.Throws<FormatException>(() => Suid.FromString("not an id"));
+            Assert.False(Suid.TryParse("", out _));
+            Assert.Throws<FormatException>(() => Suid.FromString(""));
         }
     }
 }

@@ -212,6 +212,22 @@ namespace Ellevo.Connectivity.AvalancheClient
         [FieldUniqueId("conversionFactor")]
         public double? ConversionFactor;
 
+        [FieldUniqueId("strikePrice")]
+        [Description("Option strike price")]
+        public double? StrikePrice;
+
+        [FieldUniqueId("putCall")]
+        [Description("Option put or call flag")]
+        public string PutCall;
+
+        [FieldUniqueId("optionRoot")]
+        [Description("Option root symbol")]
+        public string OptionRoot;
+
+        [FieldUniqueId("user_permissioned")]
+        [Description("Whether the user is permissioned for the item")]
+        public bool UserPermissioned;
+
         [FieldUniqueId("type")]
         public int RootSymbolType;
 

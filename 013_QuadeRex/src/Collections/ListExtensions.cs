@@ -31,10 +31,11 @@ namespace QuadeRex.Collections
         }
 
         /// <summary>
-        /// Searches a range of the list, sorted by the key, for the key.
+        /// Searches a range of the list, sorted by the key, for the key (in the key's default order without a comparer).
         /// </summary>
-        public static int BinarySearch<T, TKey>(this IList<T> list, int index, int count, TKey key, Func<T, TKey> keySelector, IComparer<TKey> comparer)
+        public static int BinarySearch<T, TKey>(this IList<T> list, int index, int count, TKey key, Func<T, TKey> keySelector, IComparer<TKey> comparer = null)
         {
+            comparer ??= Comparer<TKey>.Default;
             int low = index;
             int high = index + count - 1;
             while (low <= high)

@@ -11,6 +11,8 @@ namespace Ellevo.Data
     {
         ServerSet ServerSet { get; }
         string ImpersonatedAs { get; }
+        string EnvironmentName { get; }
+        QuadeRex.Authentication.AuthData GetAuthData();
         bool AllOk { get; }
         event Action<ReconnectReason> StatusChanged;
         void OnConnectionAttemptFailed(ConnectionDetails connectionDetails);

@@ -1,4 +1,3 @@
-// Pending until ReleaseNotesService.cs builds in 016 (it passes against a private build of 016): then rename to .cs.
 using System;
 using System.IO;
 using System.Linq;
@@ -48,7 +47,7 @@ namespace Storm.Tests.EllevoWindowsControlsData
 
             var dismissedPath = Path.Combine(Path.GetTempPath(), "StormDismissedNotes" + Guid.NewGuid().ToString("N"));
             var version = new Version(5, 1, 0, 0);
-            var fileService = new FileStoreService(new AvalancheStructuredClientConnector(new[] { $"http://127.0.0.1:{port}/" }, null, new QuadeRex.AsyncSemaphore(1)), "user", "password");
+            var fileService = new FileStoreService(new AvalancheStructuredClientConnector(new[] { $"http://127.0.0.1:{port}/" }, null, new global::QuadeRex.AsyncSemaphore(1)), "user", "password");
             var service = new ReleaseNotesService(fileService, new ReleaseNotesServiceSettings
             {
                 ReleaseNotesManifestLocation = new Uri($"http://127.0.0.1:{port}/notes/"),
