@@ -7,7 +7,6 @@ using QuadeRex.Functional;
 using QuadeRex;
 using Ellevo.Connectivity.IpcClient;
 using Ellevo.Data;
-using Storm.Rtd;
 
 namespace Storm
 {

@@ -10,7 +10,6 @@ using Ellevo.Presentation;
 using Ellevo.Windows.Controls;
 using Ellevo.Windows.Controls.Data;
 using Ellevo.Data;
-using Strategy;
 
 namespace Storm.Ui
 {
