@@ -179,6 +179,62 @@ namespace Ellevo.Data.TorriRix
 			}
 		}
 
+		// Aggregation of a list of daily bars (the history engine's weekly and longer bars):
+
+		/// <summary>
+		/// Aggregates daily future bars, in the order of their trade dates, as the series does: a bar a period, dated with
+		/// the period's start, whose contract dates are those of the period's last bar. With
+		/// <paramref name="includeLastPeriod"/> false the last period, whose bar may still be incomplete, is left out.
+		/// </summary>
+		public static
+		IEnumerable<TBar>
+		AggregateFutureBars<TBar>(
+			IEnumerable<TBar>		bars,
+			AggregationMethod		aggregationMethod,
+			bool					includeLastPeriod
+		) where TBar : IFutureDailyBar, new()
+		{
+			var daily = bars.Where(bar => bar.TradeDate.HasValue).ToList();
+			var overrides = new Dictionary<string, FieldAggregationMethod> {
+				[FutureFields.DisplayDate.Name] = FieldAggregationMethod.Last,
+				[FutureFields.ExpirationDate.Name] = FieldAggregationMethod.Last
+			};
+			if (aggregationMethod.PerFieldOverrides is not null) {
+				foreach (var pair in aggregationMethod.PerFieldOverrides)
+					overrides[pair.Key] = pair.Value;
+			}
+
+			var method = new AggregationMethod(aggregationMethod.Type, aggregationMethod.HighLowMethod, aggregationMethod.SkipWeekends,
+				aggregationMethod.WeekStartDay, aggregationMethod.ClosePriceSelection, overrides);
+			var normalizer = new DateTimeNormalizer(method.Type, method.WeekStartDay);
+			var fields = new Field[] {
+				Fields.Open, Fields.High, Fields.Low, Fields.Close, Fields.Volume, Fields.OpenInterest,
+				FutureFields.DisplayDate, FutureFields.ExpirationDate
+			};
+			var storage = new CustomFieldsStorage(fields);
+			var states = GetStates(fields, method, storage);
+
+			for (int i = 0; i < daily.Count; i++) {
+				if (i == 0 || normalizer.Normalize(daily[i].TradeDate.Value) != normalizer.Normalize(daily[i - 1].TradeDate.Value))
+					Aggregate(method, normalizer, new FutureDailyBarIterator<TBar>(daily, i), storage, false, states);
+			}
+
+			var count = includeLastPeriod ? storage.Count : storage.Count - 1;
+			for (int i = 0; i < count; i++) {
+				yield return new TBar {
+					TradeDate = storage[i],
+					Open = storage.Get<double?>(0, i),
+					High = storage.Get<double?>(1, i),
+					Low = storage.Get<double?>(2, i),
+					Close = storage.Get<double?>(3, i),
+					Volume = storage.Get<long?>(4, i),
+					OpenInterest = storage.Get<long?>(5, i),
+					DisplayDate = storage.Get<Date?>(6, i),
+					ExpirationDate = storage.Get<Date?>(7, i)
+				};
+			}
+		}
+
 		// Implementation:
 
 		internal static

@@ -13,10 +13,11 @@ namespace Ellevo.Data.TorriRix
                 private sealed partial class Hub
                 {
                     /// <summary>
-                    /// A column of the quote view as the query service lists it: its field, name and description.
+                    /// A column of the quote view as the query service lists it: its field, name and description (it lists
+                    /// no derivation).
                     /// </summary>
                     private static Expression< Func< AvalancheKnownFields, TabularViewColumnRecord > > GetSelectExpression() =>
-                            row => new TabularViewColumnRecord( row.Fid, row.Name, row.Description, null, null, null, null, null, null );
+                            row => new TabularViewColumnRecord( row.Fid, row.Name, row.Description, null, null, null, string.Empty, null, null );
                 }
             }
         }

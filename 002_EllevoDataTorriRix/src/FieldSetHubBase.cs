@@ -390,7 +390,11 @@ namespace Ellevo.Data.TorriRix
         protected static Expression<Func<KnownFields, FieldSpec>> DefaultSelectorExpression
         {
             get;
-        }
+        } = row => MakeFieldSpec(
+            row.FieldId, row.FieldShortDescription, row.FieldDescription, row.FieldType, row.FieldGrouping,
+            (FieldAggregationMethod?)row.FieldAggregation, (FieldRole?)row.FieldRole, row.FieldWeightId,
+            row.FieldQuoteSupported, row.FieldDailySupported, row.FieldIntradaySupported, row.FieldTickSupported, row.FieldCurveSupported,
+            row.FieldDailyPrimary, row.FieldIntradayPrimary, row.FieldTickPrimary, row.FieldCurvePrimary);
 
         private static FieldSpec MakeFieldSpec(
                  string key,

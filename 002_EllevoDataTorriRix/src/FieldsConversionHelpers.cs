@@ -211,6 +211,10 @@ public static class FieldsConversionHelpers
     AggregationType.Mid => FieldQueryTypeSupport.MidOnly,
     AggregationType.Off or AggregationType.Pre => FieldQueryTypeSupport.OffPre,
     AggregationType.Vwap => FieldQueryTypeSupport.Vwap,
+    AggregationType.Daily or AggregationType.None => FieldQueryTypeSupport.Daily,
+    AggregationType.Intraday => FieldQueryTypeSupport.Intraday,
+    AggregationType.Tick => FieldQueryTypeSupport.Tick,
+    AggregationType.ForwardCurve => FieldQueryTypeSupport.Curve,
     _ => FieldQueryTypeSupport.None,
   };
 
@@ -224,6 +228,10 @@ public static class FieldsConversionHelpers
     AggregationType.Mid => FieldPrimaryStatus.MidOnly,
     AggregationType.Off or AggregationType.Pre => FieldPrimaryStatus.OffPre,
     AggregationType.Vwap => FieldPrimaryStatus.Vwap,
+    AggregationType.Daily or AggregationType.None => FieldPrimaryStatus.Daily,
+    AggregationType.Intraday => FieldPrimaryStatus.Intraday,
+    AggregationType.Tick => FieldPrimaryStatus.Tick,
+    AggregationType.ForwardCurve => FieldPrimaryStatus.Curve,
     _ => FieldPrimaryStatus.None
   };
 

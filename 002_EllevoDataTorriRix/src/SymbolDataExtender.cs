@@ -157,6 +157,11 @@ namespace Ellevo.Data.TorriRix
 			return query.Where( f => f.QueryVersion == queryVersion );
 		}
 
+		public static IAsyncQuery<KnownFields> WhereDatesCondition( this IAsyncQuery<KnownFields> query, QueryDatesCondition datesCondition )
+		{
+			return query.Where( datesCondition.GetExpression() );
+		}
+
 		private static readonly PriceCode _precision = PriceCode.Precision_17;
 
 		public static string GetFieldName( this SymbolData symbol, string field, BarInterval interval )

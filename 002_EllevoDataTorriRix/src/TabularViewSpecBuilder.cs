@@ -75,6 +75,20 @@ namespace Ellevo.Data.TorriRix
 
 
 
+        /// <summary>
+        /// Builds the view spec: a column spec for each column record that makes one, in the records' order.
+        /// </summary>
+        public TViewSpec Build()
+        {
+            foreach (var record in _columnRecords)
+            {
+                if (record.Name != null && !_columnSpecs.ContainsKey(record.Name) && TryCreateColumnSpec(record, out var columnSpec))
+                    _columnSpecs.Add(record.Name, columnSpec);
+            }
+
+            return CreateViewSpec(_columnRecords.Select(GetColumnSpec).Where(spec => spec != null).ToReadOnlyArray());
+        }
+
         private bool TryCreateColumnSpec(in TabularViewColumnRecord columnRecord, out TViewColumnSpec columnSpec)
         {
             columnSpec = default;

@@ -57,7 +57,10 @@ namespace Ellevo.Data.TorriRix
                         var index = storage.Count;
                         storage.Add(new DateTime(long.Parse(values[0], CultureInfo.InvariantCulture)));
                         for (var i = 0; i < serializers.Length; i++)
+                        {
+                            storage.Add<object>(i, null);
                             serializers[i].DeserializeTo(storage, index, Uri.UnescapeDataString(values[i + 1]));
+                        }
                     }
                     return new CachedData(storage);
                 }

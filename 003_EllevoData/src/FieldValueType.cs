@@ -70,6 +70,7 @@ namespace Ellevo.Data
         Volume = 58,
         Yield = 59,
         FixedPointNumber = FixedPoint,
+        PackedDate = DateOnly,
         // A date or time field in its display form.
         ForDisplay = DateTimeLabel,
         // Field types the add-in names.

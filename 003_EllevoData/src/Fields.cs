@@ -194,7 +194,10 @@ namespace Ellevo.Data
         Open = OpenValue,
         Close = CloseValue,
         Settle = CloseValue,
-        VolumeWeightedAveragePrice = Weighted
+        VolumeWeightedAveragePrice = Weighted,
+        // The close of a bar aggregated on its bid or ask price (AggregatedTimeSeries): the last value.
+        Bid = Last,
+        Ask = Last
     }
 
     /// <summary>

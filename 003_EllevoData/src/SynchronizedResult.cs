@@ -72,7 +72,7 @@ namespace Ellevo.Data
             return collection.AllWithStatus(SynchronizationStatus.Error);
         }
 
-        public static SynchronizationStatus GetAggregatedStatus(SynchronizationStatus s1, SynchronizationStatus s2)
+        public static SynchronizationStatus GetAggregatedStatus(this SynchronizationStatus s1, SynchronizationStatus s2)
         {
             if (s1 == SynchronizationStatus.Error || s2 == SynchronizationStatus.Error) return SynchronizationStatus.Error;
             if (s1 == SynchronizationStatus.Synchronizing || s2 == SynchronizationStatus.Synchronizing) return SynchronizationStatus.Synchronizing;

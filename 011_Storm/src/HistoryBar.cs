@@ -98,7 +98,7 @@ namespace Storm
             foreach (var kv in res.Item2)
             {
                 HistoryBarField val;
-                if (fields.TryGetValue(kv.Value.ToLowerInvariant(), out val)) Aliases.Add(kv.Key, val);
+                if (fields.TryGetValue(kv.Value.ToLowerInvariant(), out val)) Aliases[kv.Key.ToLowerInvariant()] = val;
             }
 
             Info = new Dictionary<HistoryBarField, PropertyInfo>();

@@ -128,7 +128,7 @@ namespace Storm
         ExceptionHelpers.ThrowInvalidOperation("Failed to prepare symbol entity for Quote subscription.");
       }
 
-      var quote = new DynamicQuote(entity, _connections.MarketConnection);
+      var quote = new DynamicQuote(entity, _connections.AsFacet<DynamicQuoteFacet>());
       return quote;
     }
 

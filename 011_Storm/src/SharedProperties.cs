@@ -1,5 +1,6 @@
 using System;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Threading;
 using Ellevo.CrashReporting;
@@ -22,16 +23,25 @@ namespace Storm
                 {
                     if (_current == null)
                     {
-                        var dispatcher = Dispatcher.CurrentDispatcher;
-
-                        dispatcher.UnhandledException += OnDispatcherUnhandledException;
-
-                        _current = new DispatcherSynchronizationContext(dispatcher);
-                        SynchronizationContext.SetSynchronizationContext(_current);
+                        // The host's context (Excel's thread) when it has one; else a WPF dispatcher of this thread.
+                        _current = SynchronizationContext.Current ?? CreateDispatcherContext();
                     }
                     return _current;
                 }
             }
+        }
+
+        /// <summary>Kept apart so that no WPF type loads where the host gives a context.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static SynchronizationContext CreateDispatcherContext()
+        {
+            var dispatcher = Dispatcher.CurrentDispatcher;
+
+            dispatcher.UnhandledException += OnDispatcherUnhandledException;
+
+            var context = new DispatcherSynchronizationContext(dispatcher);
+            SynchronizationContext.SetSynchronizationContext(context);
+            return context;
         }
 
         private static void OnDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs args)

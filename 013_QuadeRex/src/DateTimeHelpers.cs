@@ -12,6 +12,17 @@ public static class DateTimeHelpers
    public static bool IsWeekday( this DateTime dt ) => dt.DayOfWeek is not (DayOfWeek.Saturday or DayOfWeek.Sunday);
 
    //
+   // The date itself when it is a weekday, else the Friday before it.
+   //
+
+   public static DateTime PreviousWeekday( this DateTime dt )
+   {
+      while( !dt.IsWeekday( ) )
+         dt = dt.AddDays( -1 );
+      return dt;
+   }
+
+   //
    // Rounds down (Floor) or up (Ceil) to a multiple of the span.
    //
 

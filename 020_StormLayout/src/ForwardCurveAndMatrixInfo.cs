@@ -18,6 +18,9 @@ namespace Storm.Layout
 		public bool DisplayDates { get; set; }
 
 		[Saveable(SaveType.Shallow)]
+		public bool CurveDatesInSeparateRow { get; set; }
+
+		[Saveable(SaveType.Shallow)]
 		public string ChartName { get; set; }
 
 		[Saveable(SaveType.Deep)]

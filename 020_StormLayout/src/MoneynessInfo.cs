@@ -11,6 +11,9 @@ namespace Storm.Layout
         [Saveable(SaveType.Shallow)]
         public int ShowNumberOfContracts { get; set; }
 
+        [Saveable(SaveType.Shallow)]
+        public int NumberOfDates { get; set; }
+
         [Saveable(SaveType.Deep)]
         public IInsertQuoteOptions Options { get; set; }
     }

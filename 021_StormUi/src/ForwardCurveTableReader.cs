@@ -23,7 +23,7 @@ namespace Storm.Ui
 
             if (!TableFinder.TryGetForwardCurveInfo(ExcelUtilities.FirstCell(tableRange),
                 out Layout.ForwardCurveAndMatrixInfo curveInfo)) throw ExceptionHelpers
-                .Create(
+                .CreateArgument(
                     $"Given range {tableRange.Address[Type.Missing, Type.Missing, XlReferenceStyle.xlA1, true]} is not a Forward curve table.");
             return ReaderFrom(tableRange, curveInfo);
         }

@@ -61,7 +61,7 @@ namespace Storm.Ui
 			while (!string.IsNullOrEmpty(formula) && FormulaParser.IsFormula(formula))
 			{
 				var localFormula = formula; // Don't lift the lamda out.
-				var parseResult = FormulaParser.ParseMoneynessFormula(localFormula, p => ExcelUtilities.Evaluate(p, cell.Worksheet));
+				var parseResult = FormulaParser.ParseMoneynessFormula(localFormula, p => Convert.ToString(ExcelUtilities.Evaluate(p, cell.Worksheet)));
 				if (double.TryParse(parseResult.Percentage, out double percentage) == false)
 					break;
 				yield return (percentage * 100).ToString();

@@ -12,7 +12,7 @@ namespace Storm.Ui
 
         public static object ReadRaw(string name)
         {
-            using (var key = Registry.CurrentUser.OpenSubKey(KeyPath))
+            using (var key = Registry.CurrentUser?.OpenSubKey(KeyPath))
                 return key?.GetValue(name);
         }
 
@@ -28,8 +28,8 @@ namespace Storm.Ui
 
         public static void WriteBool(string name, bool value)
         {
-            using (var key = Registry.CurrentUser.CreateSubKey(KeyPath))
-                key.SetValue(name, value ? 1 : 0, RegistryValueKind.DWord);
+            using (var key = Registry.CurrentUser?.CreateSubKey(KeyPath))
+                key?.SetValue(name, value ? 1 : 0, RegistryValueKind.DWord);
         }
     }
 }

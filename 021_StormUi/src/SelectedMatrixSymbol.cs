@@ -10,7 +10,7 @@ using System.Globalization;
 
 namespace Storm.Ui
 {
-    public class SelectedMatrixSymbol : SelectedSymbolBase, ISelectedMatrixSymbol
+    public class SelectedMatrixSymbol : SelectedSymbolBase, ISelectedMatrixSymbol, WithSynchronizationStatus
     {
         public SelectedMatrixSymbol(SymbolResolutionResult leaf, MarketConnection connection)
             : base(leaf, connection, precision: SymbolPrecision.DailyAndIntraday)

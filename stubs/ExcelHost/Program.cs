@@ -378,7 +378,7 @@ Runs each COMMAND argument in turn, or else the lines of standard input. Command
         {
             var (user, password) = Split(rest);
             var type = Type.GetType("Storm.DataSource.DataSourceManager, Storm", throwOnError: true);
-            var manager = type.GetProperty("Instance").GetValue(null);
+            var manager = (type.GetProperty("Instance") ?? throw new MissingMemberException(type.FullName, "Instance")).GetValue(null);
             var serverSet = type.GetProperty("ServerSet").GetValue(manager);
             var connect = type.GetMethod("Connect");
             var task = (Task)connect.Invoke(manager, new[] { serverSet, user, password, (object)false });

@@ -12,7 +12,7 @@ namespace MarketServer;
 using Row = Dictionary<string, object>;
 using Params = Dictionary<string, string>;
 
-public sealed class HttpServer
+public sealed partial class HttpServer
 {
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     /// <summary>Commands answered without credentials (asked before sign-in).</summary>
@@ -23,28 +23,41 @@ public sealed class HttpServer
     private readonly HttpListener _listener = new();
     private readonly Func<Params, List<Row>> _bootstrap;
     private readonly Dictionary<string, Func<Params, List<Row>>> _commands;
+    /// <summary>Commands whose answer is JSON of their own shape (the raw requests), from the parameters and the body.</summary>
+    private readonly Dictionary<string, Func<Params, string, string>> _raw;
     private readonly List<Row> _files = new();
+    private readonly SymbolTree _tree;
+    /// <summary>Curve builder favourites (CB.*) by user, the data notifications the user asked about, uploaded symbol properties.</summary>
+    private readonly Dictionary<string, string> _favorites = new(StringComparer.OrdinalIgnoreCase);
+    private readonly List<Row> _notifications = new();
+    private readonly Dictionary<string, Row> _properties = new(StringComparer.OrdinalIgnoreCase);
 
     public HttpServer(MarketData data, int port, Func<Params, List<Row>> bootstrap)
     {
         _data = data;
         _bootstrap = bootstrap;
         _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        _tree = new SymbolTree(data);
         _commands = new(StringComparer.OrdinalIgnoreCase)
         {
             ["SymbolSearch"] = p => Search(p, exact: false), ["ExactSymbolSearch"] = p => Search(p, exact: true),
-            ["GetSymbolInformation"] = p => Search(p, exact: true), ["GetSymbolProperties"] = p => Search(p, exact: true),
+            ["GetSymbolProperties"] = p => Search(p, exact: true).Select(r => _properties.TryGetValue((string)r["symbol"], out var set) ? set.Aggregate(r, (row, kv) => { row[kv.Key] = kv.Value; return row; }) : r).ToList(),
             ["GetTimeZone"] = p => Filter(_data.TimeZones, p), ["GetAllTimeZones"] = p => _data.TimeZones,
             ["GetEnabledExchanges"] = p => Exchanges(), ["getSymbolTreeDataProviders"] = p => new() { new() { ["datasource"] = "STAND-IN", ["name"] = "Stand-in data set" } },
             ["GetSymbolTreeBranch"] = p => Branch(p, "exchangecode"), ["GetSymbolTreeSymbols"] = p => TreeSymbols(p, "exchangecode"),
             ["GetSymbolTreeCurveBranch"] = p => Branch(p, "curveroot"), ["GetSymbolTreeCurveSymbols"] = p => TreeSymbols(p, "curveroot"),
             ["GetTreePath"] = p => Search(p, exact: true).Select(r => new Row { ["symbol"] = r["symbol"], ["treepath"] = r["exchange_code"] + "/" + r["symbol"] }).ToList(),
             ["GetRoots"] = p => Roots(p), ["GetAllRoots"] = p => Roots(p), ["GetAllPublicRoots"] = p => Roots(p),
+            ["Prop.GetSymbolPath"] = p => _tree.PathOf(Need(p, "symbol")) is string path ? new() { new() { ["symbol"] = p["symbol"], ["treepath"] = path } } : new(),
+            ["Prop.GetUserDataSources"] = p => UserDataSources(),
             ["GetMyRoots"] = p => new(), ["GetMyPropRoots"] = p => new(),
             ["GetOptionGroups"] = p => Filter(Roots(p).Where(r => (int)r["type"] == 2).ToList(), p),
             ["GetHolidays"] = Holidays, ["Prop.GetHolidays"] = Holidays,
             ["Prop.GetCalendars"] = p => _data.Holidays.Select(h => (string)h["calendar"]).Distinct().Select(c => new Row { ["calendar"] = c, ["name"] = c }).ToList(),
-            ["Prop.GetCalendarDays"] = CalendarDays, ["Prop.GetQuotedDays"] = CalendarDays,
+            ["Prop.GetCalendarDays"] = p => Holidays(p.TryGetValue("calendar", out var c) ? p : throw new InvalidOperationException("Missing parameter 'calendar'.")), ["Prop.GetQuotedDays"] = CalendarDays,
+            ["Prop.GetRolloverCalendars"] = p => _data.Symbols.Where(s => s["curveroot"] != null).GroupBy(s => (string)s["curveroot"])
+                .Select(g => new Row { ["calendar"] = g.Key, ["name"] = g.Key, ["description"] = "Expirations of the " + g.Key + " contracts" }).ToList(),
+            ["Prop.GetRolloverDays"] = RolloverDays,
             ["GetCurveDates"] = p => _data.CurveDates(Root(Need(p, "symbol"))).Select(d => new Row { ["symbol"] = p["symbol"], ["ondate"] = d }).ToList(),
             ["GetCurveVersions"] = p => new[] { "Settle", "Close" }.Select(v => new Row { ["symbol"] = Need(p, "symbol"), ["name"] = v, ["description"] = v + " curve" }).ToList(),
             ["GetQuoteViewColumns"] = ViewColumns, ["GetHistoryViewColumns"] = ViewColumns,
@@ -54,6 +67,7 @@ public sealed class HttpServer
             ["FindMarketScript"] = p => Formulas(p, s => Contains(s["symbol"], p.GetValueOrDefault("symbol") ?? p.GetValueOrDefault("pattern")) || Contains(s["description"], p.GetValueOrDefault("symbol") ?? p.GetValueOrDefault("pattern"))),
             ["GetMarketScripts"] = p => Formulas(p, s => Eq(s["folderId"], p.GetValueOrDefault("folderId"))),
             ["GetAllMarketScripts"] = p => Formulas(p, s => true),
+            ["GetMarketScriptRevisions"] = p => _data.Revisions.Where(r => Eq(r["symbol"], Need(p, "symbol"))).Select(r => new Row(r)).ToList(),
             ["GetAllCurveFormulas"] = p => Formulas(p, s => _data.Symbols.Any(x => x["curveroot"] != null && ((string)s["definition"]).Contains((string)x["pricesymbol"]))),
             ["GetMarketScriptFolder"] = p => FolderRows(f => Eq(f["folderId"], p.GetValueOrDefault("folderId"))),
             ["GetMarketScriptFolders"] = p => FolderRows(f => Eq(f["parentId"], p.GetValueOrDefault("parentId"))),
@@ -67,7 +81,30 @@ public sealed class HttpServer
             ["Avalanche.GenerateToken"] = p => new() { new() { ["token"] = Guid.NewGuid().ToString("N"), ["expires"] = DateTime.UtcNow.AddHours(8) } },
             ["Avalanche.GetPublicKey"] = p => new() { new() { ["key"] = "stand-in" } },
             ["ReportSessionHeartbeat"] = p => new(),
+            ["GetDataHubUrl"] = p => new() { new() { ["KEY"] = p.GetValueOrDefault("KEY") ?? "default", ["VALUE"] = p["@base"] + "datahub/" } },
+            ["LogDataNotification"] = p =>
+            {
+                var row = new Row { ["notificationkey"] = Need(p, "notificationkey"), ["USER"] = p["@user"], ["DateCreated"] = DateTime.UtcNow };
+                _notifications.Add(row);
+                return new() { row };
+            },
             ["ListFiles"] = p => _files.Where(f => Eq(f["category"], p.GetValueOrDefault("category"))).GroupBy(f => (string)f["fileName"]).Select(g => g.Last()).ToList(),
+        };
+        AddLocalSymbolCommands();
+        _raw = new(StringComparer.OrdinalIgnoreCase)
+        {
+            ["GetSymbolInformation"] = (p, body) => JsonSerializer.Serialize(new { results = new[] { new { result = JsonRows(Search(p, exact: true)) } } }),
+            ["Cdh.GetCategories"] = (p, body) => JsonSerializer.Serialize(Categories()),
+            ["Cdh.CreateSymbol"] = (p, body) => JsonSerializer.Serialize(CreateSymbol(body ?? p.GetValueOrDefault("body") ?? "{}")),
+            ["SymbolTree/GetTreeItems"] = (p, body) => _tree.Items(p.GetValueOrDefault("id"), p.GetValueOrDefault("category"),
+                int.TryParse(p.GetValueOrDefault("depth"), out var depth) ? depth : 1, Flag(p, "includeSymbols")),
+            ["SymbolTree/GetTreeStatus"] = (p, body) => _tree.Status(p.GetValueOrDefault("id")),
+            ["CB.GetMySymbols"] = (p, body) => _favorites.GetValueOrDefault(p["@user"], "[]"),
+            ["CB.PostMySymbols"] = (p, body) =>
+            {
+                using (JsonDocument.Parse(body ?? string.Empty)) _favorites[p["@user"]] = body;
+                return body;
+            },
         };
     }
 
@@ -93,6 +130,8 @@ public sealed class HttpServer
             var command = Uri.UnescapeDataString(segments[0]);
             var format = segments.Length > 1 ? segments[1].ToLowerInvariant() : null;
             var p = ReadParams(context.Request, out var body);
+            p["@user"] = UserName(context.Request.Headers["Authorization"]);
+            p["@base"] = $"http://127.0.0.1:{context.Request.Url.Port}/";
             if (!Anonymous.Contains(command) && !Authorized(context.Request.Headers["Authorization"]))
             {
                 response.AddHeader("WWW-Authenticate", "Basic realm=\"stand-in\"");
@@ -109,6 +148,17 @@ public sealed class HttpServer
                         new XElement("p", Text(story["storydatetimegmt"]) + " GMT, " + story["datasourcename"]), new XElement("p", story["story"]))).ToString());
                     return;
                 }
+                if (_raw.TryGetValue(command == "SymbolTree" ? command + "/" + format : command, out var raw))
+                {
+                    Write(response, 200, "application/json", raw(p, body));
+                    if (command.StartsWith("Cdh.Create")) _data.Touch();
+                    return;
+                }
+                if (command == "UploadSymbolProperties")
+                {
+                    Write(response, 200, "text/csv", Format(UploadProperties(p, body), "csv"));
+                    return;
+                }
                 if (format is not ("csv" or "xml" or "json"))
                 {
                     Write(response, 200, "text/xml", FileStore(command, p, body).ToString(SaveOptions.DisableFormatting));
@@ -120,6 +170,7 @@ public sealed class HttpServer
                     return;
                 }
                 var rows = handler(p);
+                if (Regex.IsMatch(command, "^(Create|Edit|Delete|Move|Rename)MarketScript")) _data.Touch();
                 Write(response, 200, format == "json" ? "application/json" : format == "xml" ? "text/xml" : "text/csv", Format(rows, format));
             }
         }
@@ -142,6 +193,14 @@ public sealed class HttpServer
         if (!header.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase)) return false;
         try { return Encoding.UTF8.GetString(Convert.FromBase64String(header.Substring(6).Trim())).Split(':')[0].Length > 0; }
         catch (FormatException) { return false; }
+    }
+
+    /// <summary>The Basic user name, or "user" for a token.</summary>
+    private static string UserName(string header)
+    {
+        if (header == null || !header.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase)) return "user";
+        try { return Encoding.UTF8.GetString(Convert.FromBase64String(header.Substring(6).Trim())).Split(':')[0]; }
+        catch (FormatException) { return "user"; }
     }
 
     private static void Write(HttpListenerResponse response, int status, string type, string text)
@@ -228,7 +287,7 @@ public sealed class HttpServer
         null => string.Empty,
         DateOnly d => d.ToString("yyyy-MM-dd", Inv),
         DateTime t => t.ToString("yyyy-MM-dd HH:mm:ss", Inv),
-        bool b => b ? "1" : "0",
+        bool b => b ? "True" : "False",
         IFormattable f => f.ToString(null, Inv),
         _ => value.ToString(),
     };
@@ -239,6 +298,8 @@ public sealed class HttpServer
 
     private static bool Eq(object a, string b) => string.Equals(a as string ?? Text(a), b ?? string.Empty, StringComparison.OrdinalIgnoreCase);
     private static bool Contains(object a, string b) => !string.IsNullOrEmpty(b) && (a as string ?? string.Empty).Contains(b, StringComparison.OrdinalIgnoreCase);
+    /// <summary>A yes/no parameter: "True" (as the client formats a bool), "true" or "1".</summary>
+    private static bool Flag(Params p, string name) => p.GetValueOrDefault(name) is string v && (v == "1" || string.Equals(v, "true", StringComparison.OrdinalIgnoreCase));
     private static string Need(Params p, string name) => p.TryGetValue(name, out var v) && !string.IsNullOrEmpty(v) ? v : throw new InvalidOperationException($"Missing parameter '{name}'.");
 
     /// <summary>Rows whose columns match the parameters of the same name.</summary>
@@ -289,14 +350,132 @@ public sealed class HttpServer
     }
 
     /// <summary>Roots: curve roots (type 1) and option roots (type 2) of the data set.</summary>
+    /// <summary>
+    /// Roots: curve roots (type 1) and option roots (type 2) of the data set; "type" 1 or 2 keeps one kind, "proprietary" 1 only the
+    /// proprietary ones (none here) and -1 the others, "search" the text in symbol or description, "treepath" the roots of the
+    /// listed tree folders. user_permissioned: the root's exchange is one the user may see (those of GET_PERMISSIONED_ITEMS).
+    /// </summary>
     private List<Row> Roots(Params p)
-        => _data.Symbols.SelectMany(s => new[] { (s["curveroot"] as string, 1), (s["optionroot"] as string, 2) }.Where(x => x.Item1 != null)
+    {
+        var type = int.TryParse(p.GetValueOrDefault("type"), out var t) ? t : 0;
+        var proprietary = int.TryParse(p.GetValueOrDefault("proprietary"), out var pr) ? pr : 0;
+        var search = p.GetValueOrDefault("search");
+        var folders = p.GetValueOrDefault("treepath")?.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        return _data.Symbols.SelectMany(s => new[] { (s["curveroot"] as string, 1), (s["optionroot"] as string, 2) }.Where(x => x.Item1 != null)
                 .Select(x => (Root: x.Item1, Type: x.Item2, Symbol: s)))
             .GroupBy(x => x.Root).Select(g => new Row
             {
                 ["symbol"] = g.Key, ["description"] = g.First().Symbol["description"], ["type"] = g.First().Type, ["exchange_code"] = g.First().Symbol["exchangecode"],
                 ["underlier"] = g.First().Type == 2 ? g.First().Symbol["underlier"] ?? g.First().Symbol["pricesymbol"] : null, ["proprietary"] = 0,
-            }).Where(r => !p.TryGetValue("symbol", out var s) || Eq(r["symbol"], s)).ToList();
+                ["user_permissioned"] = _data.Symbols.Any(s => s.GetValueOrDefault("datasource") == null && Eq(s["exchangecode"], g.First().Symbol["exchangecode"] as string)),
+            }).Where(r => !p.TryGetValue("symbol", out var s) || Eq(r["symbol"], s))
+            .Where(r => (type == 0 || (int)r["type"] == type) && proprietary <= 0)
+            .Where(r => string.IsNullOrEmpty(search) || Contains(r["symbol"], search) || Contains(r["description"], search))
+            .Where(r => folders == null || folders.Contains("exchange." + r["exchange_code"], StringComparer.OrdinalIgnoreCase)).ToList();
+    }
+
+    private List<Row> RolloverDays(Params p)
+    {
+        var root = Need(p, "calendar");
+        var from = DateOnly.Parse(Need(p, "from"), Inv);
+        var to = DateOnly.Parse(Need(p, "to"), Inv);
+        return _data.Symbols.Where(s => Eq(s["curveroot"], root) && s["expirationdate"] is DateOnly d && d >= from && d <= to)
+            .OrderBy(s => (DateOnly)s["expirationdate"])
+            .Select(s => new Row { ["calendar"] = root, ["ondate"] = s["expirationdate"], ["description"] = s["pricesymbol"] + " expires" }).ToList();
+    }
+
+    /// <summary>The namespaces the user keeps data under: those of the formulas, and that of the symbols made with Cdh.CreateSymbol.</summary>
+    private List<Row> UserDataSources()
+        => _data.Scripts.Select(s => ((string)s["namespace"], "User-defined formulas"))
+            .Concat(_data.Symbols.Where(s => s.GetValueOrDefault("datasource") != null).Select(s => ((string)s.GetValueOrDefault("datasource"), "Symbols made by the user")))
+            .DistinctBy(x => x.Item1, StringComparer.OrdinalIgnoreCase).Select(x => new Row { ["datasource"] = x.Item1, ["description"] = x.Item2 }).ToList();
+
+    /// <summary>
+    /// UploadSymbolProperties?symbol=: the body's CSV rows "NAME","VALUE" (after a header row) become properties of the symbol, which
+    /// GetSymbolProperties returns from then on; the answer has a row a property. A symbol that is not in the data set is refused.
+    /// </summary>
+    private List<Row> UploadProperties(Params p, string body)
+    {
+        var symbol = _data.Symbol(Need(p, "symbol"))?["pricesymbol"] as string ?? throw new InvalidOperationException($"Unknown symbol {p["symbol"]}.");
+        var lines = (body ?? string.Empty).Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.Length > 0).ToList();
+        if (lines.Count == 0 || !lines[0].Replace("\"", string.Empty).Equals("NAME,VALUE", StringComparison.OrdinalIgnoreCase))
+            throw new InvalidOperationException("The body is no NAME,VALUE table.");
+        if (!_properties.TryGetValue(symbol, out var set)) _properties[symbol] = set = new Row(StringComparer.OrdinalIgnoreCase);
+        var rows = new List<Row>();
+        foreach (var line in lines.Skip(1))
+        {
+            var cells = CsvCells(line);
+            if (cells.Count < 2 || cells[0].Length == 0) throw new InvalidOperationException("Bad property row: " + line);
+            set[cells[0]] = cells[1];
+            rows.Add(new Row { ["symbol"] = symbol, ["NAME"] = cells[0], ["VALUE"] = cells[1] });
+        }
+        return rows;
+    }
+
+    private static List<string> CsvCells(string line)
+    {
+        var cells = new List<string>();
+        var cell = new StringBuilder();
+        var quoted = false;
+        for (var i = 0; i < line.Length; i++)
+        {
+            if (quoted && line[i] == '"' && i + 1 < line.Length && line[i + 1] == '"') { cell.Append('"'); i++; }
+            else if (line[i] == '"') quoted = !quoted;
+            else if (line[i] == ',' && !quoted) { cells.Add(cell.ToString()); cell.Clear(); }
+            else cell.Append(line[i]);
+        }
+        cells.Add(cell.ToString());
+        return cells;
+    }
+
+    private static IEnumerable<Dictionary<string, object>> JsonRows(List<Row> rows)
+        => rows.Select(r => r.ToDictionary(kv => kv.Key, kv => kv.Value is DateOnly d ? Text(d) : kv.Value));
+
+    // ---- the curve data hub (Cdh.*): symbol categories, one a kind of symbol of the data set, and new symbols ----
+
+    private static readonly (string SecurityType, string SymbolType)[] CdhTypes = { ("F", "F"), ("FO", "FO"), ("X", "FX") };
+
+    private List<Row> Categories()
+        => _data.Symbols.Where(s => s.GetValueOrDefault("datasource") == null).GroupBy(s => (string)s["symboltype"]).Select(g =>
+        {
+            var fields = _data.Fields.Where(f => Eq(f["fidgroup"], (string)g.First()["fidgroup"]) && f["field.type"] is long type && type is 3 or 9 or 15)
+                .Select(f => (string)f["field.fid"]).ToList();
+            return new Row
+            {
+                ["category"] = g.Key, ["symbolType"] = CdhTypes.FirstOrDefault(c => Eq(g.First()["securitytype"], c.SecurityType)).SymbolType ?? "OTHER",
+                ["fields"] = fields, ["defaultField"] = fields.Contains("close") ? "close" : fields.Contains("last") ? "last" : fields.FirstOrDefault(), ["frequency"] = g.First()["frequency"],
+            };
+        }).ToList();
+
+    /// <summary>Cdh.CreateSymbol: a new symbol of a category, in a folder of the symbol tree (or under LOCAL), unless its code is taken.</summary>
+    private Row CreateSymbol(string body)
+    {
+        using var json = JsonDocument.Parse(body);
+        string Get(string name) => json.RootElement.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+        Row Refuse(string reason, string message, string instructions)
+            => new() { ["success"] = false, ["message"] = message, ["failureReason"] = reason, ["dialogInstructions"] = instructions };
+        var code = Get("code")?.Trim();
+        var category = Categories().FirstOrDefault(c => Eq(c["category"], Get("category")));
+        var folder = Get("folderId");
+        if (string.IsNullOrEmpty(code)) return Refuse("InvalidCode", "The symbol has no code.", "Enter a code.");
+        if (category == null) return Refuse("InvalidCategory", $"There is no category '{Get("category")}'.", "Choose one of the categories.");
+        if (_data.Symbol(code) != null || _data.Script(code) != null) return Refuse("SymbolExists", $"A symbol {code} exists.", "Choose another code.");
+        if (!string.IsNullOrEmpty(folder) && !_tree.Exists(folder)) return Refuse("FolderNotFound", $"There is no folder {folder}.", "Choose a folder of the tree.");
+        var symbolType = Get("symbolType") ?? (string)category["symbolType"];
+        var row = _data.Symbols[0].Keys.ToDictionary(k => k, k => (object)null, StringComparer.OrdinalIgnoreCase);
+        row["pricesymbol"] = code;
+        row["description"] = row["symboldescription"] = Get("description") ?? Get("name") ?? code;
+        row["securitytype"] = CdhTypes.FirstOrDefault(c => c.SymbolType == symbolType).SecurityType ?? symbolType;
+        row["symboltype"] = category["category"];
+        row["exchangecode"] = "LOCAL";
+        row["fidgroup"] = "default";
+        row["session"] = 0L;
+        row["frequency"] = Get("frequency") ?? category["frequency"];
+        row["datasource"] = "LOCAL";
+        if (!string.IsNullOrEmpty(folder)) row["folderid"] = folder;
+        _data.Symbols.Add(row);
+        return new Row { ["success"] = true, ["message"] = $"Symbol {code} created." };
+    }
 
     private List<Row> Holidays(Params p)
     {
@@ -321,7 +500,7 @@ public sealed class HttpServer
         => _data.Scripts.Where(where).Select(s =>
         {
             var folder = _data.Folders.FirstOrDefault(f => Eq(f["folderId"], s["folderId"] as string));
-            var symbol = p.GetValueOrDefault("includeNameSpace") is "true" or "1" ? s["namespace"] + ":" + s["symbol"] : s["symbol"];
+            var symbol = Flag(p, "includeNameSpace") ? s["namespace"] + ":" + s["symbol"] : s["symbol"];
             return new Row(s) { ["symbol"] = symbol, ["foldername"] = folder?["foldername"], ["script"] = s["definition"], ["FORMULA"] = s["definition"] };
         }).ToList();
 
@@ -341,6 +520,7 @@ public sealed class HttpServer
             ["currency"] = p.GetValueOrDefault("currency"), ["isactive"] = 1L,
         };
         _data.Scripts.Add(row);
+        _data.Revise(row, p["@user"]);
         return new() { new Row(row) };
     }
 
@@ -350,6 +530,7 @@ public sealed class HttpServer
         if (p.TryGetValue("definition", out var definition)) _data.Evaluate(definition);
         foreach (var key in new[] { "definition", "description", "currency", "folderId" }) if (p.TryGetValue(key, out var value)) row[key] = value;
         foreach (var key in new[] { "visibility", "precision" }) if (long.TryParse(p.GetValueOrDefault(key), out var n)) row[key] = n;
+        _data.Revise(row, p["@user"]);
         return new() { new Row(row) };
     }
 
@@ -368,7 +549,7 @@ public sealed class HttpServer
     {
         var id = Need(p, "folderId");
         var hasContent = _data.Scripts.Any(s => Eq(s["folderId"], id)) || _data.Folders.Any(f => Eq(f["parentId"], id));
-        if (hasContent && p.GetValueOrDefault("deleteAll") is not ("true" or "1")) throw new InvalidOperationException("The folder is not empty.");
+        if (hasContent && !Flag(p, "deleteAll")) throw new InvalidOperationException("The folder is not empty.");
         _data.Scripts.RemoveAll(s => Eq(s["folderId"], id));
         _data.Folders.RemoveAll(f => Eq(f["parentId"], id));
         return Remove(_data.Folders, "folderId", p);
@@ -416,7 +597,7 @@ public sealed class HttpServer
                 var file = new Row(StringComparer.OrdinalIgnoreCase)
                 {
                     ["category"] = category, ["fileName"] = name, ["rev"] = (last == null ? 0 : (int)last["rev"]) + 1, ["parentRev"] = last?["rev"],
-                    ["modified"] = DateTime.UtcNow, ["user"] = "user", ["contentType"] = p.GetValueOrDefault("contentType") ?? (content.TrimStart().StartsWith('<') ? "xml" : "text"),
+                    ["modified"] = DateTime.UtcNow, ["user"] = p["@user"], ["contentType"] = p.GetValueOrDefault("contentType") ?? (content.TrimStart().StartsWith('<') ? "xml" : "text"),
                     ["compressed"] = "0", ["content"] = content,
                 };
                 _files.Add(file);

@@ -37,6 +37,7 @@ public sealed class IpcServer
         public readonly object WriteLock = new();
         public readonly Dictionary<int, Subscription> Subscriptions = new();
         public bool LoggedIn;
+        public string Password;
         public void Send(byte[] frame) { lock (WriteLock) { Stream.Write(frame); Stream.Flush(); } }
     }
 
@@ -81,7 +82,7 @@ public sealed class IpcServer
             ["GET_OPTION_ANALYTICS_MODELS"] = (c, r) => new Answer(new List<Row> { new() { ["optionmodel"] = "Black76", ["description"] = "Black-Scholes on the underlier's price" } }),
             ["MarketScript"] = (c, r) => new Answer(Formula(c)),
             ["PUT_PRICE"] = PutPrice,
-            ["CHANGE_PASSWORD"] = (c, r) => new Answer(new List<Row>()), ["SEND_ACCESS_TOKEN"] = (c, r) => new Answer(new List<Row>()),
+            ["SEND_ACCESS_TOKEN"] = (c, r) => new Answer(new List<Row>()),
         };
     }
 
@@ -137,12 +138,18 @@ public sealed class IpcServer
         if (request.Name == "LOGIN")
         {
             session.LoggedIn = Login(conditions);
+            session.Password = Decode(conditions.Get("password"));
             session.Send(session.LoggedIn
                 ? Wire.Response(request.StreamId, Wire.StreamEnd, null, Wire.Table(new[] { new object[] { "Welcome to the market-data stand-in.", false } }, 2))
                 : Wire.Error(request.StreamId, 401, "Invalid login or password."));
             return;
         }
         if (!session.LoggedIn) { session.Send(Wire.Error(request.StreamId, 401, "Not logged in.")); return; }
+        if (request.Name == "CHANGE_PASSWORD")
+        {
+            session.Send(ChangePassword(session, conditions, request.StreamId));
+            return;
+        }
         if (request.Name == "HEARTBEAT") { session.Send(Wire.Response(request.StreamId, Wire.StreamEnd, null, null)); return; }
         if (request.Name.StartsWith("UNADVISE", StringComparison.OrdinalIgnoreCase) || request.Name == "LEAVE_CHAT_ROOM")
         {
@@ -180,13 +187,34 @@ public sealed class IpcServer
         return name is "ADVISE_QUOTE" or "ADVISE_OPTION_ANALYTICS_SINGLE" ? Live.Sparse : Live.Rows;
     }
 
-    /// <summary>Any non-empty login (hex of its UTF-8 bytes, as the client writes it) or token is accepted.</summary>
+    /// <summary>
+    /// Any non-empty token is accepted, or a non-empty login with a non-empty password (each hex of its UTF-8 bytes, as the client
+    /// writes them).
+    /// </summary>
     private static bool Login(Conditions c)
     {
         var token = c.Get("token");
         if (!string.IsNullOrWhiteSpace(token)) return true;
-        try { return Encoding.UTF8.GetString(Convert.FromHexString(c.Get("login") ?? string.Empty)).Trim().Length > 0; }
-        catch (FormatException) { return false; }
+        return !string.IsNullOrWhiteSpace(Decode(c.Get("login"))) && !string.IsNullOrWhiteSpace(Decode(c.Get("password")));
+    }
+
+    private static string Decode(string hex)
+    {
+        try { return hex == null ? null : Encoding.UTF8.GetString(Convert.FromHexString(hex)); }
+        catch (FormatException) { return null; }
+    }
+
+    /// <summary>
+    /// CHANGE_PASSWORD (gv.password, gv.newpassword, obfuscated as at sign-in): refused when the new password is empty, or when the
+    /// old one is not the one the session signed in with; otherwise the session's password becomes the new one (empty answer).
+    /// </summary>
+    private static byte[] ChangePassword(Session session, Conditions c, int stream)
+    {
+        var newPassword = Decode(c.Get("newpassword"));
+        if (string.IsNullOrWhiteSpace(newPassword)) return Wire.Error(stream, 400, "The new password is empty.");
+        if (session.Password != null && Decode(c.Get("password")) != session.Password) return Wire.Error(stream, 403, "The old password is wrong.");
+        session.Password = newPassword;
+        return Wire.Response(stream, Wire.StreamEnd, null, null);
     }
 
     /// <summary>Runs every live subscription again and sends what changed.</summary>

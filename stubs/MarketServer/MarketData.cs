@@ -9,7 +9,9 @@ public sealed class MarketData
 {
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     private static readonly HashSet<string> IntegerColumns = new(StringComparer.OrdinalIgnoreCase)
-        { "volume", "openinterest", "field.type", "DSTShift", "precision", "visibility", "isactive", "session" };
+        { "volume", "openinterest", "field.type", "DSTShift", "precision", "visibility", "isactive", "session",
+          "fidaggregation", "fidrole", "fidquotesub", "fiddailysub", "fidintradaysub", "fidticksub", "fidcurvesub",
+          "fiddailypri", "fidintradaypri", "fidtickpri", "fidcurvepri" };
     private const double Rate = 0.04;
 
     public readonly object Lock = new();
@@ -18,6 +20,10 @@ public sealed class MarketData
     private readonly Dictionary<string, double> _shift = new(StringComparer.OrdinalIgnoreCase);
     private readonly Random _random = new(1);
     public DateTime LastTick { get; private set; } = DateTime.UtcNow;
+    /// <summary>When a formula, formula folder or symbol was last added, changed or removed (the symbol tree's status).</summary>
+    public DateTime TreeUpdated { get; private set; } = DateTime.UtcNow;
+    /// <summary>The saved versions of the formulas: symbol, description, definition, dateModified, modifiedBy.</summary>
+    public readonly List<Row> Revisions = new();
 
     public MarketData(string folder)
     {
@@ -35,7 +41,18 @@ public sealed class MarketData
             s["convfactor"] = s["conversionfactor"];
             s["displaycontractexpdate"] = s["expirationdate"];
         }
+        foreach (var script in Scripts) Revise(script, "data set");
     }
+
+    public void Touch() => TreeUpdated = DateTime.UtcNow;
+
+    /// <summary>Keeps the formula as it now stands as its newest version.</summary>
+    public void Revise(Row script, string user)
+        => Revisions.Add(new Row(StringComparer.OrdinalIgnoreCase)
+        {
+            ["symbol"] = script["symbol"], ["description"] = script["description"], ["definition"] = script["definition"],
+            ["dateModified"] = DateTime.UtcNow, ["modifiedBy"] = user,
+        });
 
     public static List<Row> ReadCsv(string path)
     {

@@ -16,6 +16,8 @@ using Ellevo.Data.TorriRix;
 
 namespace Storm.Rtd
 {
+	using Quote = Ellevo.Data.Quote;
+
 	/// <summary>
 	/// Uses the provided quote object to provide dynamic updates regardless of its fields.
 	/// </summary>

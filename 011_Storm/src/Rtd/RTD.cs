@@ -10,6 +10,7 @@ using Ellevo.Data;
 using Microsoft.Office.Interop.Excel;
 using QuadeRex;
 using Storm.DataSource;
+using Storm.Layout;
 using Storm.NewRtd;
 
 namespace Storm.Rtd
@@ -411,6 +412,35 @@ namespace Storm.Rtd
 					return SubscriptionManagerHolder.OptionChainManager.Subscribe(id, FormulaParser.ParseOptionChain(args));
 				case "moneyness":
 					return SubscriptionManagerHolder.MoneynessManager.Subscribe(id, args[1], double.Parse(args[2], CultureInfo.InvariantCulture), args.ElementAtOrDefault(3));
+				case "forwardcurve":
+				{
+					// symbol, field, value type, curve date, curve version, contract month, currency, unit, precision, "", time zone, always show settle
+					ParseCurveOptions(args, 7, out Conversions conversions, out TimeZoneDisplay timeZone, out bool alwaysShowSettle, skip: 1);
+					DateTime? month = RtdParams.ParseDate(args.ElementAtOrDefault(6));
+					return SubscriptionManagerHolder.ForwardCurveManager.Subscribe(id, args[1], args[2], ParseIntOrZero(args[3]), args[4],
+						RtdParams.ParseCurveVersion(args.ElementAtOrDefault(5)), month.HasValue ? new Date(month.Value) : default, conversions, timeZone, alwaysShowSettle, null);
+				}
+				case "curvedate":
+				{
+					// symbol, curve date, currency, unit, precision, time zone, always show settle, field, ..., value type (last)
+					ParseCurveOptions(args, 3, out Conversions conversions, out TimeZoneDisplay timeZone, out bool alwaysShowSettle);
+					return SubscriptionManagerHolder.ForwardCurveManager.SubscribeToDate(id, args[1], ParseIntOrZero(args[args.Length - 1]), args[2],
+						RtdParams.DefaultCurveVersion, conversions, timeZone, alwaysShowSettle, args.ElementAtOrDefault(8), null);
+				}
+				case "curveeffectivedate":
+				{
+					// symbol, curve date, curve version, currency, unit, precision, time zone, always show settle, field, ..., value type (last)
+					ParseCurveOptions(args, 4, out Conversions conversions, out TimeZoneDisplay timeZone, out bool alwaysShowSettle);
+					return SubscriptionManagerHolder.ForwardCurveManager.SubscribeToEffectiveDate(id, args[1], ParseIntOrZero(args[args.Length - 1]), args[2],
+						RtdParams.ParseCurveVersion(args.ElementAtOrDefault(3)), conversions, timeZone, alwaysShowSettle, args.ElementAtOrDefault(9), null);
+				}
+				case "curveserieslastupdatetime":
+				{
+					// symbol, curve date, start date, value type, time zone, ...
+					Enum.TryParse(args.ElementAtOrDefault(5), true, out TimeZoneDisplay timeZone);
+					return SubscriptionManagerHolder.CurveSeriesManager.SubscribeToUpdateTime(id, args[1], args[2], RtdParams.DefaultCurveVersion,
+						ParseIntOrZero(args.ElementAtOrDefault(4)), timeZone);
+				}
 				case "tableinfo":
 					SubscriptionManagerHolder.TableManager.AddTable(id, args[1], args[2],
 						Enum.TryParse(args[3], out TableSubscriptionManager.TableType tableType) ? tableType : TableSubscriptionManager.TableType.History);
@@ -472,6 +502,18 @@ namespace Storm.Rtd
 				case "moneyness":
 					SubscriptionManagerHolder.MoneynessManager?.Unsubscribe(id);
 					break;
+				case "forwardcurve":
+					SubscriptionManagerHolder.ForwardCurveManager?.Unsubscribe(id);
+					break;
+				case "curvedate":
+					SubscriptionManagerHolder.ForwardCurveManager?.UnsubscribeDate(id);
+					break;
+				case "curveeffectivedate":
+					SubscriptionManagerHolder.ForwardCurveManager?.UnsubscribeEffectiveDate(id);
+					break;
+				case "curveserieslastupdatetime":
+					SubscriptionManagerHolder.CurveSeriesManager?.UnsubscribeUpdateTime(id);
+					break;
 				case "tableinfo":
 					SubscriptionManagerHolder.TableManager?.Unsubscribe(id);
 					break;
@@ -484,6 +526,22 @@ namespace Storm.Rtd
 		}
 
 		private static int ParseInt(string s) => (int)double.Parse(s, NumberStyles.Any, CultureInfo.InvariantCulture);
+
+		private static int ParseIntOrZero(string s) =>
+			double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out double d) ? (int)d : 0;
+
+		/// <summary>
+		/// Reads the options a curve topic carries from <paramref name="index"/> on: currency and source, unit and conversion,
+		/// precision, <paramref name="skip"/> unused arguments, time zone, always show the last settle.
+		/// </summary>
+		private static void ParseCurveOptions(string[] args, int index, out Conversions conversions, out TimeZoneDisplay timeZone,
+			out bool alwaysShowSettle, int skip = 0)
+		{
+			conversions = FormulaParser.GetConversions(args.ElementAtOrDefault(index), args.ElementAtOrDefault(index + 1), args.ElementAtOrDefault(index + 2));
+			index += 3 + skip;
+			Enum.TryParse(args.ElementAtOrDefault(index), true, out timeZone);
+			alwaysShowSettle = bool.TryParse(args.ElementAtOrDefault(index + 1), out bool settle) && settle;
+		}
 
 		#endregion
 	}

@@ -195,10 +195,12 @@ namespace QuadeRex.Collections
         public static IEnumerable<T> AppendIf<T>(this IEnumerable<T> items, bool condition, T item) => condition ? items.Append(item) : items;
 
         /// <summary>
-        /// The items in a new list, sorted by the comparison or else by their default order.
+        /// The items in a new list, sorted by the comparison or else by their default order; none when there are no items.
         /// </summary>
         public static List<T> ToSortedList<T>(this IEnumerable<T> items, Comparison<T> comparison = null)
         {
+            if (items == null)
+                return null;
             var list = new List<T>(items);
             if (comparison == null)
                 list.Sort();
@@ -224,6 +226,28 @@ namespace QuadeRex.Collections
             foreach (var sequence in sequences)
                 result = result == null ? sequence.Distinct() : result.Intersect(sequence);
             return result?.ToList() ?? (IEnumerable<T>)EmptyEnumerable<T>.Instance;
+        }
+
+        /// <summary>
+        /// Joins two sequences that are in the order of their keys (the key's default order): a result for each key of
+        /// either, in that order, with the default value for the side that lacks the key.
+        /// </summary>
+        public static IEnumerable<TResult> FullOuterJoinSorted<TLeft, TRight, TKey, TResult>(this IEnumerable<TLeft> left, IEnumerable<TRight> right,
+            Func<TLeft, TKey> leftKeySelector, Func<TRight, TKey> rightKeySelector, Func<TLeft, TRight, TResult> resultSelector)
+        {
+            var comparer = Comparer<TKey>.Default;
+            using var leftItems = left.GetEnumerator();
+            using var rightItems = right.GetEnumerator();
+            bool hasLeft = leftItems.MoveNext(), hasRight = rightItems.MoveNext();
+            while (hasLeft || hasRight)
+            {
+                int order = !hasLeft ? 1 : !hasRight ? -1 : comparer.Compare(leftKeySelector(leftItems.Current), rightKeySelector(rightItems.Current));
+                yield return resultSelector(order <= 0 ? leftItems.Current : default, order >= 0 ? rightItems.Current : default);
+                if (order <= 0)
+                    hasLeft = leftItems.MoveNext();
+                if (order >= 0)
+                    hasRight = rightItems.MoveNext();
+            }
         }
 
         /// <summary>

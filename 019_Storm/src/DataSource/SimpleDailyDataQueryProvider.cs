@@ -23,7 +23,7 @@ namespace Storm.DataSource {
             } else {
                 var querySymbol = symbolData.GetSymbolWithConversionFormula();
                 query = QueryGenerators.GetDaily(connection).Async
-                    .Where(row => row.PriceSymbol == querySymbol && row.DailyBarInterval == (int)BarInterval.Day)
+                    .Where(row => row.PriceSymbol == querySymbol && row.DailyBarInterval == BarInterval.Day)
                     .WhereDatesCondition(datesCondition)
                     .WhereLeadLag(symbolData.LeadLag)
                     .WhereIsoParams(symbolData.IsoParams)

@@ -309,7 +309,7 @@ namespace Storm.DataSource
             QueryGenerators
                 .GetDaily(connection)
                 .Async
-                .Where(row => row.PriceSymbol == querySymbol && row.DailyBarInterval == (int?)BarInterval.Day)
+                .Where(row => row.PriceSymbol == querySymbol && row.DailyBarInterval == BarInterval.Day)
                 .WhereDatesCondition(queryDatesCondition)
                 .WhereLeadLag(symbolData.LeadLag)
                 .WhereIsoParams(symbolData.IsoParams)

@@ -288,7 +288,7 @@ namespace Storm
             {
                 var h =
                     FormulaParser.ParseCurveSeriesHeaderFormula(
-                        cell.Formula,
+                        (string)cell.Formula,
                         FormulaParser.ResolveSymbol,
                         SymbolPrecision.Precise);
 

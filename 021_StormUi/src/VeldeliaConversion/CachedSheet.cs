@@ -150,7 +150,7 @@ namespace Storm.Ui.VeldeliaConversion
 
             // Remove free cells at the end of document
             var emptyBatchCount = listBatchValues
-                .ListReverse()
+                .AsEnumerable<object[,]>().Reverse()
                 .TakeWhile(batchValues => IsEmptyBatch(batchValues))
                 .Count();
 

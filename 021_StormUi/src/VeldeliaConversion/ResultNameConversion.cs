@@ -1,10 +1,11 @@
 namespace Storm.Ui.VeldeliaConversion
 {
     /// <summary>
-    /// Why a converted name was not found.
+    /// Whether a converted name was found, or why not.
     /// </summary>
     public enum ResultNameConversion
     {
+        Converted,
         NoExistsInMv,
         NoExistsInVeldelia
     }

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Ellevo.Connectivity.AvalancheClient;
 using Newtonsoft.Json;
@@ -64,7 +65,8 @@ public class SymbolMappingService : ISymbolMappingService
             RequestMethod.Post,
             new List<QueryParameter>(),
             Transform,
-            body:JsonConvert.SerializeObject(symbolsBatch),
-            mediaTypes: "application/json");
+            CancellationToken.None,
+            requestBody: JsonConvert.SerializeObject(symbolsBatch),
+            contentType: "application/json");
     }
 }

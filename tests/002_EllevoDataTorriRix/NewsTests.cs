@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading;
+using Ellevo.Connectivity.AvalancheClient;
 using Ellevo.Connectivity.IpcClient;
 using Ellevo.Data;
 using Ellevo.Data.TorriRix;
@@ -30,7 +31,7 @@ namespace Storm.Tests.EllevoDataTorriRix
             SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
             var set = ServerSet.From(ServerSetSource.File, ("NAME", "Stand-in"), ("MT", $"bin://127.0.0.1:{_server.BinaryAddress.Port}"),
                 ("AVALANCHE", _server.HttpAddress), ("NEWS_PAGE_PROVIDER", _server.HttpAddress + "news/"));
-            var connection = GvIpcMarketConnection.FromServerSetAndProductIds(set, new AsyncSemaphore(), new[] { "MVXLT" });
+            var connection = GvIpcMarketConnection.FromServerSetAndProductIds(set, new AsyncSemaphore(AvalancheConnection.DefaultConnectionLimit), new[] { "MVXLT" });
             connection.AsFacet<CredentialsFacet>().SetCredentials("BraveTia", "alice", "pw");
 
             using var news = connection.GetNews(new[] { "ENERGYWIRE", "FXNEWS" });
