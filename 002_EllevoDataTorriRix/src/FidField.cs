@@ -21,6 +21,10 @@ namespace Ellevo.Data.TorriRix
                 FieldValueType.String => Make<string?>(spec, dataType, weightField, nameOverride, displayName),
                 FieldValueType.TimeOfDay => Make<TimeOfDay?>(spec, dataType, weightField, nameOverride, displayName),
                 FieldValueType.UInt32 => Make<uint?>(spec, dataType, weightField, nameOverride, displayName),
+                // The registry's types, read as the query's field values hold them (FieldSetHelpers.GetCustomFieldType).
+                FieldValueType.Decimal or FieldValueType.PrecisionPrice or FieldValueType.HighPrecisionQuantity => Make<double?>(spec, dataType, weightField, nameOverride, displayName),
+                FieldValueType.HighPrecisionTimeStamp => Make<DateTime?>(spec, dataType, weightField, nameOverride, displayName),
+                FieldValueType.HighPrecisionTimeSpan => Make<TimeOfDay?>(spec, dataType, weightField, nameOverride, displayName),
                 _ => throw new NotSupportedException($"Unsupported field value type: {spec.ValueType}"),
             };
 

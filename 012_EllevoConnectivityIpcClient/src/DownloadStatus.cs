@@ -42,8 +42,8 @@ namespace Ellevo.Connectivity.IpcClient
         AbortedWithError = Error,
         UnrecoverableError = Error,
 
-        ConnectionLost = 4,
-        ConnectionError,
+        ConnectionLost = Waiting,
+        ConnectionError = 4,
         Connected,
         Disconnected,
         NotConnected,

@@ -322,6 +322,9 @@ internal partial class CurveSeriesFetcher
       public FieldSpec KeyField { get; }
 
       public override bool Equals(object? obj) => obj is Key key && Equals(key);
+      public bool Equals(Key? other) => other is not null && Symbol == other.Symbol && CurveDate == other.CurveDate
+                                        && Equals(CurveVersion, other.CurveVersion) && From == other.From && To == other.To
+                                        && ValueType == other.ValueType && Field.Equals(other.Field) && KeyField.Equals(other.KeyField);
       public override int GetHashCode() => HashCodeUtils.Combine(Symbol.GetHashCode(), CurveDate.GetHashCodeSafe(),
                                                                  CurveVersion.GetHashCode(),
                                                                  From.GetHashCodeSafe(), To.GetHashCodeSafe(),

@@ -21,6 +21,11 @@ namespace Storm.Ui
             _queries = new Dictionary<QueryKey, IAsyncQueryResult<DateTime>>();
         }
 
+        public GetIntradayQueryCache(ConnectionSet connections)
+            : this(connections.IpcConnection)
+        {
+        }
+
         public IAsyncQueryResult<DateTime> Get(string symbol,
                                                ISOParams isoParams,
                                                int? minutes,

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Ellevo.Connectivity.IpcClient;
 using QuadeRex;
 using Ellevo.Data;
-using Ellevo.Data.AsyncQueries.EntityQueries;
 using Storm.DataSource;
 using Storm.Layout;
 

@@ -166,7 +166,7 @@ namespace Storm.Ui
 
         protected string TryEvaluate(string input, Worksheet worksheet)
         {
-            var evaluated = ExcelUtilities.Evaluate(input, worksheet);
+            var evaluated = Convert.ToString(ExcelUtilities.Evaluate(input, worksheet), System.Globalization.CultureInfo.InvariantCulture);
             switch (evaluated)
             {
                 case "-2146826281":

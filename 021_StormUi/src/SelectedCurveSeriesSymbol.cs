@@ -224,7 +224,7 @@ namespace Storm.Ui
                 foreach (var cd in this.GetCurveDates(false))
                 {
                     var date = CurveDateUtils.ToServerParam(Symbol.Symbol, cd, TimeZoneDisplay.AsReceived);
-                    var frequencyProvider = _connection.MarketConnection.GetFrequency(symbol, date);
+                    var frequencyProvider = _connection.MarketConnection.AsFacet<NativeFrequencyFacet>().GetFrequency(symbol, date);
                     _dateFrequencyProviders.Add(cd, frequencyProvider);
                     if (frequencyProvider.Status == SynchronizationStatus.Synchronizing)
                         frequencyProvider.PropertyChanged += OnDateFrequencyProviderChanged;

@@ -4,6 +4,7 @@ using Ellevo.Data;
 using Ellevo.Data.TorriRix;
 using Storm.DataSource;
 using Storm.LiveCollectionQueryCaching;
+using Storm.Rtd;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

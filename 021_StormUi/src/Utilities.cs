@@ -14,13 +14,12 @@ using Ellevo.Data;
 using Ellevo.Data.TorriRix;
 
 using Storm.DataSource;
-using CE = Ellevo.Data.CommonExtensions;
 using Rect = Storm.Layout.Rect;
 using XlRange = Microsoft.Office.Interop.Excel.Range;
 using XlWorkbook = Microsoft.Office.Interop.Excel.Workbook;
 
 using Storm.Layout;
-using FormulaParser = Ellevo.Data.FormulaParser;
+using FormulaParser = Storm.FormulaParser;
 
 namespace Storm.Ui
 {

@@ -150,6 +150,7 @@ namespace Microsoft.Office.Interop.Excel
         Comment AddComment(object Text = null);
         dynamic AutoFit();
         dynamic ClearContents();
+        dynamic ClearNotes();
         dynamic ClearFormats();
         dynamic Copy(object Destination = null);
         dynamic Delete(object Shift = null);

@@ -279,6 +279,12 @@ namespace Microsoft.Office.Interop.Excel
             return true;
         }
 
+        public dynamic ClearNotes()
+        {
+            Set(null, (c, v) => c.Comment = null, false);
+            return true;
+        }
+
         public dynamic ClearFormats()
         {
             Set(null, (c, v) => { c.NumberFormat = "General"; c.Bold = false; c.HorizontalAlignment = null; }, false);

@@ -247,7 +247,8 @@ public sealed class IpcServer
         var rows = Project(answer.Rows, sub.Request.Fields);
         var columns = sub.Request.Fields.Length;
         List<object[]> update;
-        if (sub.Kind == Live.Overwrite)
+        // collections go whole: 012's default update strategy (UpdateExisting) takes an update as the whole result
+        if (sub.Kind is Live.Overwrite or Live.Rows)
             update = rows.Count == sub.Sent.Count && rows.Zip(sub.Sent).All(p => p.First.SequenceEqual(p.Second)) ? new() : rows;
         else if (sub.Kind == Live.Sparse && rows.Count == sub.Sent.Count)
             update = rows.Zip(sub.Sent).Where(p => !p.First.SequenceEqual(p.Second))

@@ -190,6 +190,13 @@ namespace QuadeRex.Collections
         public static SingleEnumerable<T> AsEnumerable<T>(this T item) => new SingleEnumerable<T>(item);
 
         /// <summary>
+        /// What the selector makes of each item, leaving out nulls.
+        /// </summary>
+        public static IEnumerable<TResult> SelectNonNull<T, TResult>(this IEnumerable<T> items, Func<T, TResult> selector)
+            where TResult : class
+            => items.Select(selector).Where(result => result != null);
+
+        /// <summary>
         /// The items, followed by the item when the condition holds.
         /// </summary>
         public static IEnumerable<T> AppendIf<T>(this IEnumerable<T> items, bool condition, T item) => condition ? items.Append(item) : items;

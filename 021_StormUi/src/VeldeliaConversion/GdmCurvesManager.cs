@@ -139,7 +139,7 @@ namespace Storm.Ui.VeldeliaConversion
 
                 MvCurveConfig mvCurveConfig = new MvCurveConfig(GdmManager.GetFirstCell(curvesRange, cachedSheet.Worksheet, direction),
                     selectedForwardCurveSymbols, forwardCurveDates,
-                    insertQuoteOptions, forwardCurveInsertSettings, testMode: false);
+                    insertQuoteOptions, forwardCurveInsertSettings, isGcb: false);
 
                 ConversionInfo conversionInfo = CreateConversionInfo(
                     ConversionTypes.GdmCurvesDeliveryDates, cachedSheet.Worksheet, curvesRange, gdmModels, issues);
@@ -210,7 +210,7 @@ namespace Storm.Ui.VeldeliaConversion
                 rangeModels.ClearNotes();
                 rangeModels.ClearContents();
                 
-                MvCurveConfig mvCurveConfig = new MvCurveConfig(GdmManager.GetFirstCell(curvesRange, cachedSheet.Worksheet, direction), tableData, keyFieldFixed: false);
+                MvCurveConfig mvCurveConfig = new MvCurveConfig(GdmManager.GetFirstCell(curvesRange, cachedSheet.Worksheet, direction), tableData, isGcb: false);
                 
                 ConversionInfo conversionInfo = CreateConversionInfo(ConversionTypes.GdmCurvesTenors, cachedSheet.Worksheet, curvesRange, gdmModels, issues);
 
@@ -301,7 +301,7 @@ namespace Storm.Ui.VeldeliaConversion
                 MvCurveConfig mvCurveConfig = new MvCurveConfig(
                         GdmManager.GetFirstCell(curvesRange, cachedSheet.Worksheet, direction), frequency,
                         firstTime, curveSeriesPreferences, expirationDates, curveSeriesConfig, curveSeriesInsertSettings,
-                        testMode: false);
+                        isGcb: false);
                 
                 ConversionInfo conversionInfo = CreateConversionInfo(ConversionTypes.GdmCurveSeries, cachedSheet.Worksheet, curvesRange, gdmModels, issues);
 

@@ -8,7 +8,6 @@ using QuadeRex.Collections;
 using Ellevo.Data;
 using Ellevo.Data.TorriRix;
 using Storm.Layout;
-using Storm.Ui.Model;
 using Storm.Ui.Properties;
 using IDateOptions = Storm.Layout.IDateOptions;
 
