@@ -363,7 +363,7 @@ namespace Storm.DataSource
 				aggregationType, __passThrough);
 
 			// Obtain the actual field set from the cache, if available, assuming the ID is still current
-			var fieldSet = connectionSet.MarketConnection.GetFieldSet(stormFields.Id);
+			var fieldSet = connectionSet.MarketConnection.AsFacet<FieldSetFacet>().GetFieldSet(stormFields.Id);
 			if (fieldSet.Status == default(SynchronizationStatus))
 				await fieldSet;
 
@@ -397,7 +397,7 @@ namespace Storm.DataSource
 				aggregationType, __passThrough);
 
 			// Obtain the actual field set from the cache, if available, assuming the ID is still current
-			var fieldSet = connectionSet.MarketConnection.GetFieldSet(stormFields.Id);
+			var fieldSet = connectionSet.MarketConnection.AsFacet<FieldSetFacet>().GetFieldSet(stormFields.Id);
 			if (fieldSet.Status == default(SynchronizationStatus))
 				await fieldSet;
 

@@ -48,5 +48,22 @@ namespace Storm.DataSource
 		}
 
 		public FieldSpec GetHistoricKeyOrDefault() => TryGetHistoricKeyField() ?? default;
+
+		public FieldSpec GetWeightKeyOrDefault(string fieldKey)
+		{
+			foreach (FieldSpec field in Fields)
+			{
+				if (field.Key == fieldKey && !string.IsNullOrEmpty(field.WeightFieldKey))
+				{
+					foreach (FieldSpec weight in Fields)
+					{
+						if (weight.Key == field.WeightFieldKey)
+							return weight;
+					}
+				}
+			}
+
+			return WeightField ?? default;
+		}
 	}
 }
