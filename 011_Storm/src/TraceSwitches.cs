@@ -30,7 +30,7 @@ namespace Storm
         {
             RtdIn = new TraceSwitch("Storm.RtdIn", "Controls whether calls into RTD are traced.") { Level = TraceLevel.Off };
             RtdUpdates = new TraceSwitch("Storm.RtdUpdates", "Controls whether values that RTD sends into Excel are traced.") { Level = TraceLevel.Off };
-            using (var switchesKey = Registry.CurrentUser.OpenSubKey(@"Software\" + MvEnvironment.RegistryRootKey + @"\Diagnostics\TraceSwitches", false))
+            using (var switchesKey = Registry.CurrentUser?.OpenSubKey(@"Software\" + MvEnvironment.RegistryRootKey + @"\Diagnostics\TraceSwitches", false))
             {
                 Configure(switchesKey, RtdIn);
                 Configure(switchesKey, RtdUpdates);

@@ -1,0 +1,95 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using Ellevo.Connectivity.IpcClient;
+using Ellevo.Data;
+using Microsoft.Office.Interop.Excel;
+using QuadeRex;
+using Storm.DataSource;
+using Storm.Rtd;
+using Storm.Tests.MarketServer;
+using Xunit;
+
+namespace Storm.Tests.Storm
+{
+    /// <summary>Drives the RTD server as the spreadsheet does, once the add-in's login has connected the data source to the stand-in.</summary>
+    public class RtdTests : IClassFixture<MarketServerFixture>, IDisposable
+    {
+        private static Task<ConnectionSet> _login;
+        private readonly MarketServerFixture _server;
+        // The spreadsheet's one thread.
+        private readonly ThreadPoolSynchronizationContext _context = new ThreadPoolSynchronizationContext();
+        private readonly Dictionary<int, object> _cells = new Dictionary<int, object>();
+        private readonly Callback _callback = new Callback();
+        private readonly RTD _rtd = new RTD();
+
+        public RtdTests(MarketServerFixture server)
+        {
+            _server = server;
+            SynchronizationContext.SetSynchronizationContext(_context);
+            On(() => _rtd.ServerStart(_callback));
+            lock (typeof(RtdTests))
+                _login ??= DataSourceManager.Instance.Connect(ServerSet.From(ServerSetSource.File, ("NAME", "Stand-in"),
+                    ("MT", $"bin://127.0.0.1:{_server.BinaryAddress.Port}"), ("AVALANCHE", _server.HttpAddress)), "alice", "pw");
+        }
+
+        public void Dispose() => On(() => _rtd.ServerTerminate());
+
+        private sealed class Callback : IRTDUpdateEvent
+        {
+            public readonly SemaphoreSlim Notified = new SemaphoreSlim(0);
+            public void UpdateNotify() => Notified.Release();
+            public int HeartbeatInterval { get; set; }
+            public void Disconnect() { }
+        }
+
+        private void On(Action action) => _context.Send(_ => action(), null);
+
+        private object Connect(int topicId, params string[] strings)
+        {
+            object value = null;
+            Array topic = strings;
+            bool getNewValues = false;
+            On(() => value = _rtd.ConnectData(topicId, ref topic, ref getNewValues));
+            return _cells[topicId] = value;
+        }
+
+        /// <summary>Calls RefreshData on each notification until the topic's cell is no longer empty.</summary>
+        private async Task<object> Cell(int topicId)
+        {
+            await _login.WaitAsync(TimeSpan.FromSeconds(20));
+            for (var until = DateTime.UtcNow.AddSeconds(20); DateTime.UtcNow < until; await _callback.Notified.WaitAsync(200))
+            {
+                On(() =>
+                {
+                    int count = 0;
+                    var updates = (object[,])_rtd.RefreshData(ref count);
+                    for (int i = 0; i < count; i++)
+                        _cells[(int)updates[0, i]] = updates[1, i];
+                });
+                if (_cells.TryGetValue(topicId, out var value) && !Equals(value, string.Empty))
+                    return value;
+            }
+            throw new TimeoutException($"topic {topicId} got no value");
+        }
+
+        [Fact]
+        public async Task DailyAndIntradayTopicsHaveTheirValuesAfterRefreshData()
+        {
+            Connect(1, "daily", "CL.Z26", "close", "2026-09-03", "0");
+            Connect(2, "intraday", "CL.F27", "close", "5", "2026-12-15 14:35:00", "0");
+
+            Assert.Equal(70.39, Convert.ToDouble(await Cell(1)), 6);
+            Assert.Equal(69.97, Convert.ToDouble(await Cell(2)), 6);
+        }
+
+        [Fact]
+        public async Task ATopicWithABadSymbolShowsTheError()
+        {
+            Connect(4, "daily", "", "close", "2026-09-03", "0");
+
+            Assert.Equal("ERROR: invalid symbol name", await Cell(4));
+        }
+    }
+}
