@@ -30,7 +30,7 @@ namespace Ellevo.Connectivity.IpcClient
         /// <summary>The condition string of a predicate, such as <c>gv.pricesymbol='X',gv.barinterval=1</c>.</summary>
         public static string ExpressionToConditionString<T>(Expression<Func<T, bool>> predicate, int? queryVersion = null)
         {
-            var condition = new ExpressionToBraveTiaCondition<T>().ConvertExpression(predicate ?? throw new ArgumentNullException(nameof(predicate)));
+            var condition = predicate == null ? null : new ExpressionToBraveTiaCondition<T>().ConvertExpression(predicate);
             return AppendQueryVersionCondition(condition?.Value, queryVersion);
         }
 

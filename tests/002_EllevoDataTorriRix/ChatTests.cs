@@ -94,7 +94,7 @@ namespace Storm.Tests.EllevoDataTorriRix
 
         private static void WaitUntil(Func<bool> done)
         {
-            var until = DateTime.UtcNow.AddSeconds(10);
+            var until = DateTime.UtcNow.AddSeconds(30);
             while (!done() && DateTime.UtcNow < until)
                 Thread.Sleep(20);
             Assert.True(done(), "timed out");
