@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Linq.Expressions;
 using Ellevo.Connectivity.IpcClient;
 using Ellevo.Data;
 using Storm.DataSource;
@@ -9,6 +10,22 @@ namespace Storm
 {
     public sealed class OptionAnalyticsSubscriptionManager : IDisposable, ICanBeProbed
     {
+        // The analytics of an option as the server's row carries them (the option chain's rows too).
+        internal static readonly Expression<Func<KnownFields, OptionAnalytics>> AnalyticsOfRow = row => new OptionAnalytics
+        {
+            CallPut = row.CallPut,
+            AtmIndex = row.AtmIndex,
+            Symbol = row.PriceSymbol,
+            Strike = row.Strike,
+            ImpVol = row.ImpVol,
+            Delta = row.Delta,
+            Gamma = row.Gamma,
+            Rho = row.Rho,
+            Theta = row.Theta,
+            Vega = row.Vega,
+            TheoVal = row.TheoVal
+        };
+
         private readonly ConnectionSet _connections;
         private readonly ILogger _log;
 
@@ -134,20 +151,7 @@ namespace Storm
                 liveQuery = liveQuery.Where(row => row.InterestRate == interestRate);
             }
 
-            return liveQuery.Select(row => new OptionAnalytics
-            {
-                CallPut = row.CallPut,
-                AtmIndex = row.AtmIndex,
-                Symbol = row.PriceSymbol,
-                Strike = row.Strike,
-                ImpVol = row.ImpVol,
-                Delta = row.Delta,
-                Gamma = row.Gamma,
-                Rho = row.Rho,
-                Theta = row.Theta,
-                Vega = row.Vega,
-                TheoVal = row.TheoVal
-            });
+            return liveQuery.Select(AnalyticsOfRow);
         }
 
         public event RequestUpdateHandler? NewUpdate;

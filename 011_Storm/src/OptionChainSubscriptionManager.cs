@@ -106,20 +106,7 @@ namespace Storm
 
             return query
                 .OrderBy(row => new MoneynessKey { Strike = row.Strike.Value, CallPut = row.CallPut.Value })
-                .Select(row => new OptionAnalytics
-                {
-                    CallPut = row.CallPut,
-                    AtmIndex = row.AtmIndex,
-                    Symbol = row.PriceSymbol,
-                    Strike = row.Strike,
-                    ImpVol = row.ImpVol,
-                    Delta = row.Delta,
-                    Gamma = row.Gamma,
-                    Rho = row.Rho,
-                    Theta = row.Theta,
-                    Vega = row.Vega,
-                    TheoVal = row.TheoVal
-                });
+                .Select(OptionAnalyticsSubscriptionManager.AnalyticsOfRow);
         }
 
         private void OnNewUpdate(RequestID id, in UpdateValue val)
