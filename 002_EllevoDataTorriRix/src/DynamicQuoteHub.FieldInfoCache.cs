@@ -57,8 +57,19 @@ namespace Ellevo.Data.TorriRix
 
             public static FieldHandle FromSpec( FieldSetId fieldSetId, FieldSpec spec, Int32 index )
             {
-                return __fieldConverters[ (Int32)spec.ValueType ].Invoke( fieldSetId, spec, index );
+                return __fieldConverters[ (Int32)ToConvertedType( spec.ValueType ) ].Invoke( fieldSetId, spec, index );
             }
+
+            // The registry's types (FieldSetHelpers.MapFieldValueType), read as the query's field values hold them (as FidField reads them).
+            private static FieldValueType ToConvertedType( FieldValueType valueType ) => valueType switch
+            {
+                FieldValueType.Decimal or FieldValueType.PrecisionPrice or FieldValueType.LowPrecisionPrice or FieldValueType.HighPrecisionQuantity => FieldValueType.Double,
+                FieldValueType.HighPrecisionTimeStamp => FieldValueType.DateTime,
+                FieldValueType.HighPrecisionTimeSpan => FieldValueType.TimeOfDay,
+                FieldValueType.HighPrecisionDate => FieldValueType.Date,
+                FieldValueType.UnsignedInt32 => FieldValueType.UInt32,
+                _ => valueType
+            };
         }
 
         [ DebuggerDisplay( "{ToDebugString()}" ) ]

@@ -41,6 +41,13 @@ namespace Ellevo.Data.TorriRix
             private static readonly StaticFieldWithValueType< TimeZoneInfo > PublisherTimeZoneWithValueType;
             private static readonly FieldValueReadHandler< String >          __stringFieldReader;
 
+            static PerContextQuote()
+            {
+                SymbolWithValueType = new StaticFieldWithValueType< String >( Fields.Symbol, FieldValueType.String );
+                DescriptionWithValueType = new StaticFieldWithValueType< String >( Fields.Description, FieldValueType.String );
+                SecurityTypeWithValueType = new StaticFieldWithValueType< String >( Fields.SecurityType, FieldValueType.String );
+                PublisherTimeZoneWithValueType = new StaticFieldWithValueType< TimeZoneInfo >( Fields.PublisherTimeZone, FieldValueType.None );
+            }
 
             public PerContextQuote( SyncContextKey context,  FieldInfoCache fieldInfoCache, Action onReleasedAction )
                     : base( onReleasedAction, null, 1 ) // Start with 1 prevents parent from releasing this instance because of temporarily 0 ref count.

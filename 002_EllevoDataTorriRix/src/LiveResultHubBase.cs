@@ -52,7 +52,7 @@ namespace Ellevo.Data.TorriRix
                     if (!(value is null))
                     {
                         _query = value;
-                        _status = _query.Status;
+                        _status = _query.Status; DBG(DebugInstanceName + " query set " + _status);
                         _errorMessage = _query.ErrorMessage;
                         _errorCode = (_query as WithErrorCode)?.ErrorCode;
                         if (_status == SynchronizationStatus.Fresh)
@@ -82,6 +82,7 @@ namespace Ellevo.Data.TorriRix
             }
         }
 
+static void DBG(string s) { lock(typeof(LiveResultHubBase<TResult,TView,TQuery>)) System.IO.File.AppendAllText("/tmp/h011/trace.log", DateTime.Now.ToString("HH:mm:ss.fff ") + "[" + Environment.CurrentManagedThreadId + "] " + s + "\n"); }
         protected TResult? Result => _result;
 
         protected bool HasResult => _hasResult;
@@ -169,7 +170,7 @@ namespace Ellevo.Data.TorriRix
                 var is_out = false;
                 lock(SyncRoot)
                 {
-                    var status = _query.Status;
+                    var status = _query.Status; DBG(DebugInstanceName + " query changed " + status);
                     if (status == SynchronizationStatus.Fresh)
                     {
                         _status = SynchronizationStatus.Fresh;
@@ -204,6 +205,7 @@ namespace Ellevo.Data.TorriRix
             var status = _status;
             var errorMessage = _errorMessage;
             var errorCode = _errorCode;
+            DBG(DebugInstanceName + " update views " + c + " " + status + " " + _hasResult);
             for (var i = 0; i < c; i++) UpdatePerContextView(_perContextViews[i].Value, result, status, errorMessage, errorCode);
         }
 
@@ -223,6 +225,7 @@ namespace Ellevo.Data.TorriRix
                 var is_out = false;
                 lock (SyncRoot)
                 {
+                    DBG(DebugInstanceName + " evaluate " + _hasResult + " " + _query.Status);
                     if (_hasResult) return;
                     if (_query.Status == SynchronizationStatus.Fresh && TryHandleQueryResult(_query, out did_out))
                     {

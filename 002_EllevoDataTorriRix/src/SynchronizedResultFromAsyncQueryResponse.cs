@@ -205,6 +205,7 @@ namespace Ellevo.Data.TorriRix
 
         private void UpdateErrorState()
         {
+            _status ??= Helpers.ToSynchronizationStatusSafe(_query);
             _errorMessage = Helpers.ErrorMessageToStringSafe(_query);
             _errorCode = Helpers.ErrorDescriptionToErrorCode(_query);
         }

@@ -65,6 +65,20 @@ namespace Ellevo.Windows.Controls
                 return FindValue(keyPath, name)?.Value;
         }
 
+        private void Delete(string keyPath, string name)
+        {
+            lock (_lock)
+            {
+                var element = FindValue(keyPath, name);
+                if (element != null)
+                {
+                    element.Remove();
+                    Directory.CreateDirectory(Path.GetDirectoryName(_path));
+                    Root.Save(_path);
+                }
+            }
+        }
+
         private void Write(string keyPath, string name, string value)
         {
             lock (_lock)
@@ -114,6 +128,26 @@ namespace Ellevo.Windows.Controls
 
             public void SetValue<T>(string name, T value)
                 => _store.Write(_path, name, TypeDescriptor.GetConverter(typeof(T)).ConvertToInvariantString(value));
+
+            /// <returns>Whether a value is stored under <paramref name="name"/> and converts.</returns>
+            public bool TryGetValue<T>(string name, out T value)
+            {
+                value = default;
+                string text = _store.Read(_path, name);
+                if (text == null)
+                    return false;
+                try
+                {
+                    value = (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(text);
+                    return true;
+                }
+                catch (Exception)
+                {
+                    return false;
+                }
+            }
+
+            public void Remove(string name) => _store.Delete(_path, name);
         }
     }
 }

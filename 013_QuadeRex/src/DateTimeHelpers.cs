@@ -23,6 +23,14 @@ public static class DateTimeHelpers
    }
 
    //
+   // The first and the last second of the day.
+   //
+
+   public static DateTime StartOfDay( this DateTime dt ) => dt.Date;
+
+   public static DateTime EndOfDay( this DateTime dt ) => dt.Date.AddDays( 1 ).AddSeconds( -1 );
+
+   //
    // Rounds down (Floor) or up (Ceil) to a multiple of the span.
    //
 

@@ -11,6 +11,12 @@ public static class ObjectHelpers
    public static TResult With<T, TResult>( this T value, Func<T, TResult> func ) => func( value );
 
    //
+   // Runs the action on the value (as a statement: `x?.Let( v => ... )`).
+   //
+
+   public static void Let<T>( this T value, Action<T> action ) => action( value );
+
+   //
    // Applies the function to the value when there is one; null stays null.
    //
 

@@ -17,7 +17,9 @@ namespace Storm.Layout
                 _fields[field.Name] = field;
         }
 
-        public IReadOnlyDictionary<string, FieldSpec> Fields => _fields;
+        public IEnumerable<FieldSpec> Fields => _fields.Values;
+
+        public bool Contains(string name) => _fields.ContainsKey(name);
 
         public bool TryGet(string name, out FieldSpec spec)
         {

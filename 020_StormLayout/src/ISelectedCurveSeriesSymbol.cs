@@ -17,6 +17,8 @@ namespace Storm.Layout
 
         ForwardCurveValueType? SelectedValueType { get; set; }
 
+        CurveVersionLabel SelectedVersion { get; }
+
         VeldeliaSymbolFrequency NativeFrequency { get; }
 
         IReadOnlyDictionary<ICurveDate, VeldeliaSymbolFrequency> CurveDateFrequencies { get; }

@@ -26,5 +26,9 @@ namespace Storm.Layout
         string SelectedSeasonalField { get; set; }
 
         bool this[string fieldName] { get; set; }
+
+        bool MoveFields(string[] fieldNames, string targetKey, RelativePosition position);
+
+        void SetFieldOrder(string[] fieldNames);
     }
 }

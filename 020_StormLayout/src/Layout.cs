@@ -73,7 +73,7 @@ namespace Storm.Layout {
         Settings = Deep,
         Preferences = Deep,
         PreferredReplace = Deep,
-        Ignore = Skip
+        Ignore = Shallow
     }
 
     public interface ISelectedSymbol

@@ -14,7 +14,6 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using Ellevo.Windows.Controls.Data;
-using ComboBox = Ellevo.Windows.Controls.Data.ComboBox;
 
 namespace Storm.Ui
 {

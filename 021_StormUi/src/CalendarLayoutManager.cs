@@ -67,7 +67,7 @@ namespace Storm.Ui
                 Position = point,
                 Format = _formatMaker.Marker,
             };
-            var markerFormula = new GenericFormula(nameof(GvCalendarInfo));
+            var markerFormula = new GenericFormula(nameof(ExcelMacros.GvCalendarInfo));
             var json = PropertyStore.Save(info)
                 .Trim('"');
             markerFormula.Add(StringValue.From(json));

@@ -10,7 +10,6 @@ using System;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Data;
-using ComboBox = Ellevo.Windows.Controls.Data.ComboBox;
 
 namespace Storm.Ui
 {

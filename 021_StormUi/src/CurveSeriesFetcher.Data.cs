@@ -74,7 +74,7 @@ internal partial class CurveSeriesFetcher
       }
 
       var symbolExpression = symbol.Leaf.Symbol;
-      symbolExpression = symbolExpression.GetSymbolWithConversionFormula(conversions);
+      symbolExpression = GetSymbolWithConversionFormula(symbolExpression, conversions);
 
       if (frequency is not null)
       {
@@ -123,7 +123,7 @@ internal partial class CurveSeriesFetcher
     public CurveSeriesSymbolFetcher(ISelectedCurveSeriesSymbol symbol)
     {
       Symbol = symbol;
-      Conversions = symbol.AsSymbolData(ref QueryContexts.Curve).Conversions;
+      Conversions = symbol.AsSymbolData(in QueryContexts.Curve).Conversions;
     }
 
     public ISelectedCurveSeriesSymbol Symbol { get; }
@@ -274,7 +274,7 @@ internal partial class CurveSeriesFetcher
         default:
           {
             var index = 0;
-            var type = field.ValueType.GetFieldValueTypeMapping();
+            var type = FidField.GetFieldValueTypeMapping(field.ValueType);
             return (in FieldValues fv) => fv.GetSlow(index, type);
           }
       }

@@ -8,7 +8,6 @@ using Ellevo.Data;
 using Ellevo.Windows.Controls.Data;
 using Storm.DataSource;
 using Storm.Layout;
-using Closeable = Ellevo.Data.Closeable;
 
 
 namespace Storm.Ui
@@ -55,7 +54,7 @@ namespace Storm.Ui
         public void FetchMatrixDates(SelectedMatrixSymbol[] symbols)
         {
 
-            _matrixFetcher = new MatrixFetcher(_connections, symbols);
+            _matrixFetcher = new MatrixFetcher(_connections.IpcConnection, symbols);
             _statusDisplay.StatusSource = _matrixFetcher;
             _matrixFetcher.PropertyChanged += OnMatrixPropertyChanged;
             _matrixFetcher.Start();

@@ -10,7 +10,7 @@ namespace Storm.Ui
     /// raises <see cref="PropertyChanged"/> for <see cref="Status"/> (and <see cref="ErrorMessage"/>) when it ends.
     /// Steps chain (<see cref="ChainedBarrier{S,X,Y,R}"/>) or combine (<see cref="CombinedBarrier{S,X,R}"/>).
     /// </summary>
-    public abstract class GenericBarrier<S, R> : INotifyPropertyChanged, IDisposable
+    public abstract class GenericBarrier<S, R> : WithSynchronizationStatus, IDisposable
     {
         protected SynchronizationStatus _status;
         protected string _errorMessage;

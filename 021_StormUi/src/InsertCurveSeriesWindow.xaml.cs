@@ -18,7 +18,6 @@ using Ellevo.Windows.Controls;
 using Ellevo.Windows.Controls.Data;
 using Storm.DataSource;
 using Storm.Layout;
-using Storm.Ui.ExcelCellSelectionWindow;
 
 namespace Storm.Ui
 {
@@ -155,7 +154,7 @@ namespace Storm.Ui
             }
             if (Frequency == null)
             {
-                var symbolFrequencies = SymbolsModel.Symbols.Where(s => s.Status == SynchronizationStatus.Warning)
+                var symbolFrequencies = SymbolsModel.Symbols.Where(s => s.Status == SynchronizationStatus.Stable)
                     .Select(s => s.NativeFrequency);
                 SelectionWarning = FrequenciesMismatch(symbolFrequencies)
                     ? "Multiple symbols with mismatching frequencies detected. Dates from the first symbol will be used."
@@ -347,7 +346,7 @@ namespace Storm.Ui
         public void AddSymbols(IEnumerable<(SymbolData Symbol, ICurveDate CurveDateFrom, ICurveDate CurveDateTo)> symbols)
         {
             var connections = _connection.MarketConnection;
-            var selectedSymbols = symbols.Select(s => new SelectedCurveSeriesSymbol(connections,
+            var selectedSymbols = symbols.Select(s => new SelectedCurveSeriesSymbol(_connection,
                 connections.ResolveFuturesRoot(s.Symbol.Symbol), s.Symbol, s.CurveDateFrom, s.CurveDateTo));
             SymbolsModel.AddAll(selectedSymbols);
         }
@@ -495,7 +494,7 @@ namespace Storm.Ui
                 {
                     var fetcher = new CurveSeriesFetcher(_connection, Frequency, symbols,
                         Preferences.TimeZoneDisplay, true, Preferences.SkipWeekends,
-                        DateFromProvider?.Value?.Date, DateToProvider?.Value?.Date);
+                        (Date?)DateFromProvider?.Value?.Date, (Date?)DateToProvider?.Value?.Date);
                     SymbolsData = await fetcher.Start(progress, ct);
                     ExpirationDates = fetcher.ExpirationDates;
                 });

@@ -7,7 +7,6 @@ using System.Linq;
 using JetBrains.Annotations;
 using QuadeRex;
 using Ellevo.Data;
-using Mv.RtdService;
 using Ellevo.Windows.Controls.Data;
 using Storm.Layout;
 

@@ -19,16 +19,24 @@ namespace Storm.Ui
                     return;
                 }
 
-                var dialog = new OfficeInteropProgressDialog
-                {
-                    Title = title,
-                    Text = message,
-                    Enumerator = Progress(result).GetEnumerator()
-                };
-                var owner = new WindowInteropHelper(dialog);
-                owner.Owner = new System.IntPtr(application.Hwnd);
-                dialog.ShowDialog();
+                ShowProgress(application, result, title, message);
             }
+        }
+
+        /// <summary>
+        /// The progress dialog, in a method of its own: the writes without it don't load WPF.
+        /// </summary>
+        private static void ShowProgress(Application application, InsertResult result, string title, string message)
+        {
+            var dialog = new OfficeInteropProgressDialog
+            {
+                Title = title,
+                Text = message,
+                Enumerator = Progress(result).GetEnumerator()
+            };
+            var owner = new WindowInteropHelper(dialog);
+            owner.Owner = new System.IntPtr(application.Hwnd);
+            dialog.ShowDialog();
         }
 
         /// <summary>

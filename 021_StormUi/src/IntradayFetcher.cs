@@ -9,6 +9,7 @@ namespace Storm.Ui
     {
         public IntradayFetcher(
             AsyncServerConnection connection,
+            MarketConnection marketConnection,
             IEnumerable<SelectedSymbol> symbols,
             DateTime startDateTime,
             DateTime stopDateTime,
@@ -21,6 +22,7 @@ namespace Storm.Ui
                     x => ((MarketSymbol)x.Leaf).Symbol),
                 new IntradayCombinedFetcher(
                     connection,
+                    marketConnection,
                     symbols,
                     startDateTime,
                     stopDateTime,
@@ -32,6 +34,7 @@ namespace Storm.Ui
 
         public IntradayFetcher(
             AsyncServerConnection connection,
+            MarketConnection marketConnection,
             IEnumerable<SymbolData> symbols,
             DateTime startDateTime,
             DateTime stopDateTime,
@@ -41,6 +44,7 @@ namespace Storm.Ui
                 new MockReadyBarrier<SelectedSymbol, SymbolData, string>(symbols, x => x.Symbol),
                 new IntradayCombinedFetcher(
                     connection,
+                    marketConnection,
                     symbols,
                     startDateTime,
                     stopDateTime,

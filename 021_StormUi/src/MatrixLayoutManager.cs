@@ -66,7 +66,7 @@ namespace Storm.Ui
                               : selectedDate.ToString("yyyy/MM/dd", System.Globalization.CultureInfo.InvariantCulture);
 
             var parameters = new Parameters(_symbol.AsSymbolData(QueryContexts.Curve));
-            var dataSourceParameters = parameters.Quotes(false);
+            var dataSourceParameters = parameters.Quotes();
 
             var dates = new Column(_dimension);
 

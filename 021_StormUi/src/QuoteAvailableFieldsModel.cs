@@ -66,9 +66,9 @@ namespace Storm.Ui
 		{
 			SetId            = setId;
 			DisplayName      = setId.ToDisplayName();
-			AllFields        = PrepareFields(allFields.NullIfEmpty() ?? (DefaultFieldSet.SetFields).GetFieldsFor(FieldQueryTypeSupport.Quote)).ToList();
+			AllFields        = PrepareFields(allFields?.ToList().NullIfEmpty() ?? (DefaultFieldSet.SetFields).GetFieldsFor(FieldQueryTypeSupport.Quote)).ToList();
 			AvailableFields  = new ObservableCollection<FieldSpec>();
-			_selectedFields  = new ObservableCollection<FieldSpec>(selectedFields);
+			_selectedFields  = selectedFields;
 			_selectedFields.CollectionChanged += OnSelectedFieldsChanged;
 			ResetAvailableFields();
 		}

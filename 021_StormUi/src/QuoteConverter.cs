@@ -167,7 +167,7 @@ namespace Storm.Ui
 
 				StopAdvise(cell, quoteDatas.Count, isColumn);
 
-				var selectedSymbols = quoteDatas.Select(x => new SimpleSelectedSymbol(new Leaf { Symbol = x.Symbol }));
+				var selectedSymbols = quoteDatas.Select(x => new SimpleSelectedSymbol(new Leaf(true) { Symbol = x.Symbol }));
 
 				var fields = quoteDatas.First().Fields;
 

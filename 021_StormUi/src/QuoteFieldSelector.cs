@@ -21,7 +21,7 @@ using Ellevo.Data;
 using QuadeRex;
 using QuadeRex.Diagnostics;
 using Ellevo.Presentation;
-using Ellevo.Windows.Controls.Docker;
+using Ellevo.Windows.Controls;
 using static System.StringComparer;
 
 namespace Storm.Ui

@@ -58,7 +58,7 @@ namespace Storm.Ui
                 numberFormat = Utilities.GetFieldNumberFormat(fieldFormat, Preferences.OptionsAnalyticsPrecision);
             }
 
-            if ((fieldFormat == CellFormat.Datetime) && (targetCell.NumberFormat != "General") && Preferences.KeepExistingFormatting)
+            if ((fieldFormat == CellFormat.DateTime) && (targetCell.NumberFormat != "General") && Preferences.KeepExistingFormatting)
             {
                 row.Format.NumberFormat = (string)targetCell.NumberFormat;
             }

@@ -14,9 +14,9 @@ namespace Storm.Ui
     /// field set offers and the ones selected. A custom field set (the seasonal one) may stand in for the symbol's own,
     /// which stays reachable as <see cref="UnderlyingFieldSet"/>.
     /// </summary>
-    public class SelectedSymbol : SelectedSymbolCommon, ISelectedSymbolWithFields
+    public partial class SelectedSymbol : SelectedSymbolCommon, ISelectedSymbolWithFields
     {
-        private readonly ObservableCollection<FieldState> _fieldStates = new ObservableCollection<FieldState>();
+        private ObservableCollection<FieldState> _fieldStates = new ObservableCollection<FieldState>();
         private string _selectedSeasonalField;
         private string _selectionErrorInfo;
         private int _applyCount;
@@ -44,7 +44,10 @@ namespace Storm.Ui
 
         public FieldsMap AvailableFields { get; private set; }
 
-        public ReadOnlyObservableCollection<FieldState> Fields { get; }
+        /// <summary>
+        /// The fields of the field set shown; a new list each time a field set is applied.
+        /// </summary>
+        public ReadOnlyObservableCollection<FieldState> Fields { get; private set; }
 
         public ISymbolFieldStates UnderlyingFieldSet { get; private set; }
 
@@ -58,6 +61,8 @@ namespace Storm.Ui
         public SynchronizationStatus CurrencyStatus => ResolutionResult.Status;
 
         public bool IsConversionSupported => ResolutionResult.IsValidSymbol == true;
+
+        public bool? IsValidSymbol => ResolutionResult.IsValidSymbol;
 
         public string SelectedSeasonalField
         {
@@ -143,15 +148,15 @@ namespace Storm.Ui
             AvailableFields = new FieldsMap(fieldSet.Fields);
             UnderlyingFieldSet = customFieldSet != null ? new UnderlyingFieldStates(ownFieldSet, queryContext) : null;
 
-            _fieldStates.Clear();
-            foreach (var state in MakeStates(fieldSet, queryContext, selectedFields))
-                _fieldStates.Add(state);
+            _fieldStates = new ObservableCollection<FieldState>(MakeStates(fieldSet, queryContext, selectedFields));
+            Fields = new ReadOnlyObservableCollection<FieldState>(_fieldStates);
 
             _selectionErrorInfo = null;
             ErrorMessage = null;
             Status = SynchronizationStatus.Stable;
             OnPropertyChanged(nameof(FieldSetId));
             OnPropertyChanged(nameof(AvailableFields));
+            OnPropertyChanged(nameof(Fields));
             OnPropertyChanged(nameof(UnderlyingFieldSet));
             OnPropertyChanged(nameof(SelectionState));
             OnPropertyChanged(nameof(SelectionErrorInfo));

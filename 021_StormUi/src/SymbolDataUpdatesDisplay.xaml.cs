@@ -209,14 +209,14 @@ namespace Storm.Ui {
                     } else {
                         TraceExt.TraceInfo(nameof(SymbolDataUpdate),
                                            "Upload didn't even start, nothing to cancel",
-                                           null);
+                                           (string)null);
                     }
                     break;
 
                 default:
                     TraceExt.TraceWarning(nameof(SymbolDataUpdate),
                                           "Start/Cancel button should be hidden unless State is Initial or InProgress",
-                                          null);
+                                          (string)null);
                     break;
             }
         }

@@ -11,7 +11,7 @@ using Storm.Layout;
 
 namespace Storm.Ui
 {
-    internal class SymbolSettingsHelper<T, C> where T : C, IDisposable where C : ISelectedSymbol
+    internal class SymbolSettingsHelper<T, C> where T : C where C : ISelectedSymbol
     {
         public SymbolSettingsHelper(ConnectionSet connectionSet, SelectedSymbolsModel<T, C> model, IConversionSettings conversionSettings)
         {

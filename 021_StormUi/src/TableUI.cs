@@ -305,7 +305,7 @@ namespace Storm.Ui
 
                 dlg.Options.FirstTime = !existingTable;
                 InsertChartInfo chartInfo = null;
-                var locateArea = existingTable ? ChartInserter.SheetAreaPosition.Chart : ChartInserter.SheetAreaPosition.NewChart;
+                var locateArea = existingTable ? ChartInserter.SheetAreaPosition.Chart : ChartInserter.SheetAreaPosition.Data;
                 var result2 = ShowDialogWithOverlaps(dlg, location, cloneOfTableRange, loc =>
                         HistoricTableReader.From(loc, LoadTableInfoFrom(Utilities.SaveState(dlg))),
                     loc => ChartInserter.TryGetChartInfo(loc, dlg.ChartName, locateArea, out chartInfo) ? chartInfo.DataPosition : loc
@@ -468,7 +468,7 @@ namespace Storm.Ui
                         // Include the SetFields of all field sets included in the result.
                         foreach (var leaf in dlg.ResultLeafs)
                             if (ids.Add(leaf.FieldSetId))
-                                foreach (var f in leaf.AvailableFields?.Fields ?? Ellevo.Data.TorriRix.DefaultFieldSet.SetFields)
+                                foreach (var f in leaf.AvailableFields?.Fields.Values ?? Ellevo.Data.TorriRix.DefaultFieldSet.SetFields)
                                     allFields[f.Name] = f;
 
                         var insertResult = new Lazy<InsertResult>(() =>
@@ -646,7 +646,7 @@ namespace Storm.Ui
                         location.Select();
 
                         var insertResult = new Lazy<InsertResult>(() =>
-                            InsertHelpers.InsertMoneynessData(location, symbol, configuration: null, dates: dates, fields: fields, options: quoteOptions, description: dlg.Description));
+                            InsertHelpers.InsertMoneynessData(location, symbol, symbols: null, dates: dates, fields: fields, options: quoteOptions, description: dlg.Description));
 
                         Insert(app, insertResult, title: "Data insertion in progress", message: "Fetching Moneyness Data");
                     }
@@ -859,7 +859,7 @@ namespace Storm.Ui
                 dlg.Options.FirstTime = !tableInfoExists;
                 InsertChartInfo chartInfo = null;
                 ChartInserter.SheetAreaPosition areaPosition = dlg.Options.FirstTime
-                    ? ChartInserter.SheetAreaPosition.NewChart
+                    ? ChartInserter.SheetAreaPosition.Data
                     : ChartInserter.SheetAreaPosition.Chart;
                 var result2 = ShowDialogWithOverlaps(dlg, location, tableRange, loc =>
                     {
@@ -942,7 +942,7 @@ namespace Storm.Ui
 
                 bool existingTable = false;
 
-                var dlg = InitializeWindow(new InsertCurveSeriesWindow((ConnectionSet)connections.MarketConnection) {FirstTime = true}, app);
+                var dlg = InitializeWindow(new InsertCurveSeriesWindow(connections) {FirstTime = true}, app);
                 dlg.Preferences = Settings.CurveSeriesSettings.Preferences;
                 dlg.Sheet = sheet;
 
@@ -997,7 +997,7 @@ namespace Storm.Ui
                 InsertChartInfo chartInfo = null;
                 ChartInserter.SheetAreaPosition areaPosition = existingTable
                     ? ChartInserter.SheetAreaPosition.Chart
-                    : ChartInserter.SheetAreaPosition.NewChart;
+                    : ChartInserter.SheetAreaPosition.Data;
                 var result2 = ShowDialogWithOverlaps(dlg, location, tableRange, loc =>
                     {
                         var tableInfo = new CurveSeriesInfo {Preferences = new CurveSeriesPreferences()};
@@ -1046,8 +1046,8 @@ namespace Storm.Ui
                         };
 
                         var insertResult = new Lazy<InsertResult>(() =>
-                            InsertHelpers.InsertCurveSeriesData(location, dlg.Frequency, useContinuousColors: true, preferences: dlg.Preferences,
-                                expirationDates: dlg.ExpirationDates, symbolsData: dlg.SymbolsData, settings: settings, refreshStamp: DateTime.UtcNow, chartInfo: chartInfo));
+                            InsertHelpers.InsertCurveSeriesData(location, dlg.Frequency, firstTime: dlg.FirstTime, preferences: dlg.Preferences,
+                                expirationDates: dlg.ExpirationDates, symbolsData: dlg.SymbolsData, settings: settings, lastUpdateTime: DateTime.UtcNow, chartInfo: chartInfo));
 
                         Insert(app, insertResult, title: "Data insertion in progress", message: "Inserting Curve");
                     }
@@ -1338,8 +1338,8 @@ namespace Storm.Ui
                         SymbolPropertiesTableData data = dlg.TableData;
                         var insertResult = new Lazy<InsertResult>(() =>
                         {
-                            var layoutManager = new SymbolPropertiesLayoutManager(data, insertFormulas: !dlg.KeepExistingFormatting,
-                                quotesDirection: dlg.QuotesDirection);
+                            var layoutManager = new SymbolPropertiesLayoutManager(data, setFormatting: !dlg.KeepExistingFormatting,
+                                direction: dlg.QuotesDirection);
                             var inserter = new ExcelInserter(location, layoutManager, interactive: false);
                             return inserter.Insert(false, false, options: null);
                         });
@@ -1543,7 +1543,7 @@ namespace Storm.Ui
                 formulaToParse = match.Success ? "=" + match.Groups["optionFormula"].Value : null;
             }
 
-            return FormulaParser.ParseOptionChain(formulaToParse, p => ExcelUtilities.Evaluate(p, sheet));
+            return FormulaParser.ParseOptionChain(formulaToParse, p => Convert.ToString(ExcelUtilities.Evaluate(p, sheet)));
         }
 
         private static IEnumerable<SymbolData> CollectSymbols(Microsoft.Office.Interop.Excel.Range location,

@@ -62,7 +62,7 @@ namespace Storm.Ui
                 fieldSet.GetFieldsFor(FieldQueryTypeSupport.Daily
                   , out var timeField);
                 var timeFidToUse = timeField.ValidateIsDateTimeField() ?? AsyncQueryHelpers.TradeDateTimeUtcFid;
-                var sharedCustomFields = ReadOnlyArray.Empty<CustomField>();
+                var sharedCustomFields = EmptyReadOnlyArray<CustomField>.Instance;
                 return (CachedLiveCollectionQueryHelper.GetCached(connectionSet.IpcConnection.AdviseDaily()
                           .Where(row => row.PriceSymbol == symbol
                                         && row.DailyBarInterval == BarInterval.NotApplicable

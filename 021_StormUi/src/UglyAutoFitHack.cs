@@ -76,10 +76,10 @@ namespace Storm.Ui
 				for (var j = 0; j < rowTable.Width; ++j)
 					items[i, j] = rowTable[i, j].Value.Unquote();
 
-			var start = LayoutUtils.AddressOf(rowTable.Position.Value);
+			var start = LayoutUtils.AddressOf(rowTable.Position);
 			// Offsetting by size minus one gives the inclusive bottom-right corner, so a 1×5 table
 			// at D4 ends at H4.
-			var end = LayoutUtils.AddressOf(rowTable.Position.Value.Offset(rowTable.Height - 1, rowTable.Width - 1));
+			var end = LayoutUtils.AddressOf(rowTable.Position.Offset(rowTable.Height - 1, rowTable.Width - 1));
 			Range range = ((Worksheet)cell.Parent).Range[start, end];
 			range.WrapText = true;
 			range.Value[Type.Missing] = items;
@@ -135,8 +135,8 @@ namespace Storm.Ui
 				for (var j = 0; j < rowTable.Width; ++j)
 					items[i, j] = rowTable[i, j].Value.Unquote();
 
-			var start = LayoutUtils.AddressOf(rowTable.Position.Value);
-			var end = LayoutUtils.AddressOf(rowTable.Position.Value.Offset(rowTable.Height - 1, rowTable.Width - 1));
+			var start = LayoutUtils.AddressOf(rowTable.Position);
+			var end = LayoutUtils.AddressOf(rowTable.Position.Offset(rowTable.Height - 1, rowTable.Width - 1));
 			Range range = ((Worksheet)cell.Parent).Range[start, end];
 			range.WrapText = true;
 			range.Value[Type.Missing] = items;

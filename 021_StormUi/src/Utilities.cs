@@ -232,7 +232,7 @@ public static class Utilities
 		try
 		{
 			DateInput dateInput = FormulaParser.ParseHistory(formula.ToString(), SymbolPrecision.Tenths, evaluator).BarDate.Date;
-			if (dateInput.Option is DateInputOption.Absolute)
+			if (dateInput.Option is DateInputOption.Date)
 			{
 				success = true;
 				result = dateInput.Date!.Value;
@@ -250,7 +250,7 @@ public static class Utilities
 	{
 		string formula = cell.Formula;
 		Worksheet sheet = cell.Parent;
-		bool success = TryGetDateFromFormula( formula, param => ExcelUtilities.Evaluate( param, sheet), out DateTime result);
+		bool success = TryGetDateFromFormula( formula, param => Convert.ToString( ExcelUtilities.Evaluate( param, sheet)), out DateTime result);
 		if( !success)
 		{
 			ExceptionHelpers.ThrowArgument( "Cell formula does not contain date");
@@ -375,9 +375,9 @@ public static class Utilities
 		}
 
 		var check1 = Equals( preStoredTableInfo.DateOptions, tableInfo.DateOptions);
-		var check2 = actualSymbols.ListsEqual( historyOptions.Symbols);
-		var check3 = preStoredTableInfo.ResultFields.ListsEqual( tableInfo.ResultFields);
-		var check4 = preStoredTableInfo.MovingAverageIntervals.ListsEqual( tableInfo.MovingAverageIntervals);
+		var check2 = CollectionUtils.ListsEqual( actualSymbols, historyOptions.Symbols);
+		var check3 = CollectionUtils.ListsEqual( preStoredTableInfo.ResultFields, tableInfo.ResultFields);
+		var check4 = CollectionUtils.ListsEqual( preStoredTableInfo.MovingAverageIntervals, tableInfo.MovingAverageIntervals);
 
 		return check0 && check1 && check2 && check3 && check4;
 	}
@@ -546,7 +546,7 @@ public static class Utilities
 	#endregion ui to excel
 
 
-	internal static XlWorkbook TryGetOwningWorkbook(Microsoft.Office.Interop.Excel.Range range)
+	internal static XlWorkbook TryGetOwningWorkbook(this Microsoft.Office.Interop.Excel.Range range)
 	{
 		var worksheet = range.Worksheet;
 		try

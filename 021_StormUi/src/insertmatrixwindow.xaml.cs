@@ -202,8 +202,8 @@ namespace Storm.Ui
         {
             get
             {
-                if( StoreKeys.Matrix.TryGetValue( __fieldSerializationName, out string field ) )
-                    return field;
+                if( StoreKeys.Matrix.TryGetValue( __fieldSerializationName, out string @field ) )
+                    return @field;
                 return null;
             }
             set

@@ -23,5 +23,30 @@ namespace Storm.Tests.EllevoDataTorriRix
             Assert.Contains("CL.F27", search.Results.Select(symbol => symbol.Symbol));
             Assert.DoesNotContain("ACME", search.Results.Select(symbol => symbol.Symbol));
         }
+
+        [Fact]
+        public void DailySeriesHoldsTheSymbolsBarsInDateOrder()
+        {
+            var connection = Create(_server);
+
+            using var series = connection.GetTimeSeries(new SingleSymbolEntity("CL.Z26"), Aggregation.Daily);
+            WaitUntil(() => series.Status == SynchronizationStatus.Stable && series.Any());
+            var close = series.AvailableFields.Single(field => field.Name == "Close");
+            var first = series.First();
+            Assert.Equal((new DateTime(2026, 9, 1), (object)69.79), (first.Time, first.GetSlow(close)));
+            Assert.Equal(series.Select(bar => bar.Time).OrderBy(time => time), series.Select(bar => bar.Time));
+        }
+
+        [Fact]
+        public void RefusedLoginIsReportedAsCredentialsNeededWithTheServersMessage()
+        {
+            var connection = Create(_server, "alice", " ");
+            string message = null;
+            connection.CredentialsNeeded += (service, error) => message = error;
+
+            using var quote = connection.GetQuote("CL.F27");
+            WaitUntil(() => message != null);
+            Assert.Equal("Invalid login or password.", message);
+        }
     }
 }

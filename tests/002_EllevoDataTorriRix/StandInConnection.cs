@@ -17,7 +17,8 @@ namespace Storm.Tests.EllevoDataTorriRix
     {
         public static GvIpcMarketConnection Create(MarketServerFixture server, string username = "alice", string password = "pw")
         {
-            SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
+            // One work item at a time and in order, as on the add-in's thread (a plain context runs the server's frames out of order).
+            SynchronizationContext.SetSynchronizationContext(new ThreadPoolSynchronizationContext());
             var set = ServerSet.From(ServerSetSource.File, ("NAME", "Stand-in"), ("MT", $"bin://127.0.0.1:{server.BinaryAddress.Port}"),
                 ("AVALANCHE", server.HttpAddress), ("NEWS_PAGE_PROVIDER", server.HttpAddress + "news/"));
             var connection = GvIpcMarketConnection.FromServerSetAndProductIds(set, new AsyncSemaphore(AvalancheConnection.DefaultConnectionLimit), new[] { "MVXLT" });
@@ -25,12 +26,28 @@ namespace Storm.Tests.EllevoDataTorriRix
             return connection;
         }
 
+        /// <summary>Runs on the connection's context, between its own work items (the live updates keep coming).</summary>
+        public static T On<T>(Func<T> read)
+        {
+            var context = (ThreadPoolSynchronizationContext)SynchronizationContext.Current;
+            using var ran = new ManualResetEventSlim();
+            (T Value, Exception Error) result = default;
+            context.Enqueue(() =>
+            {
+                try { result.Value = read(); }
+                catch (Exception e) { result.Error = e; }
+                finally { ran.Set(); }
+            });
+            ran.Wait();
+            return result.Error == null ? result.Value : throw new AggregateException(result.Error);
+        }
+
         public static void WaitUntil(Func<bool> done)
         {
             var until = DateTime.UtcNow.AddSeconds(30);
-            while (!done() && DateTime.UtcNow < until)
+            while (!On(done) && DateTime.UtcNow < until)
                 Thread.Sleep(20);
-            Assert.True(done(), "timed out");
+            Assert.True(On(done), "timed out");
         }
     }
 }

@@ -197,6 +197,16 @@ namespace QuadeRex.Collections
             => items.Select(selector).Where(result => result != null);
 
         /// <summary>
+        /// The items for which the predicate does not hold.
+        /// </summary>
+        public static IEnumerable<T> WhereNot<T>(this IEnumerable<T> items, Func<T, bool> predicate) => items.Where(item => !predicate(item));
+
+        /// <summary>
+        /// Whether the sequence holds at least count items (enumerates no further).
+        /// </summary>
+        public static bool HasAtLeast<T>(this IEnumerable<T> items, int count) => count <= 0 || items.Skip(count - 1).Any();
+
+        /// <summary>
         /// The items, followed by the item when the condition holds.
         /// </summary>
         public static IEnumerable<T> AppendIf<T>(this IEnumerable<T> items, bool condition, T item) => condition ? items.Append(item) : items;

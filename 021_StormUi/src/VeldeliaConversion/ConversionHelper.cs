@@ -51,7 +51,7 @@ namespace Storm.Ui.VeldeliaConversion
             ExceptionHelpers.ThrowIfNull(connectionSet, nameof(connectionSet));
 
             _connectionSet = connectionSet;
-            _dailyDataQueryProvider = new DailyQueryCache(connectionSet);
+            _dailyDataQueryProvider = new DailyQueryCache(connectionSet.IpcConnection);
             _getIntradayCache = new GetIntradayQueryCache(connectionSet);
             SymbolMappingService = new SymbolMappingService(connectionSet, workbookName);
         }
@@ -77,7 +77,7 @@ namespace Storm.Ui.VeldeliaConversion
         {
             cancellationToken.ThrowIfCancellationRequested();
 
-            var result = await _connectionSet.MarketConnection.ExactSymbolSearch(symbol);
+            var result = await _connectionSet.MarketConnection.AsFacet<SymbolSearchFacet>().ExactSymbolSearch(symbol);
 
             cancellationToken.ThrowIfCancellationRequested();
 
@@ -194,7 +194,7 @@ namespace Storm.Ui.VeldeliaConversion
                     CalendarsFacet calendarsFacet = connectionSet.MarketConnection.AsFacet<CalendarsFacet>();
                     if (resolvedDates?.Count > 0)
                     {
-                        ReadOnlyArray<CalendarDayInfo> src = await calendarsFacet.GetCalendarDays(new(calendarName, CalendarType.Exchange), (Date)resolvedDates.Min.AddYears(-1), (Date)resolvedDates.Max.AddYears(1));
+                        ReadOnlyArray<CalendarDayInfo> src = await calendarsFacet.GetCalendarDays(new(calendarName, CalendarType.Holiday), (Date)resolvedDates.Min.AddYears(-1), (Date)resolvedDates.Max.AddYears(1));
                         options.DateOptions.Holidays = new((from x in src select x.Date.AsDateTime));
                     }
                 }
@@ -245,7 +245,7 @@ namespace Storm.Ui.VeldeliaConversion
                 var SelectedSymbol = new SymbolData(new SymbolDataBuilder()
                 {
                     Symbol = rootSymbol.Symbol,
-                    ValueType = ForwardCurveValueType.Settlement,
+                    ValueType = ForwardCurveValueType.Price,
                 });
 
                 return new SelectedForwardCurveSymbol(rootSymbol, _connectionSet.MarketConnection, SelectedSymbol, i.Item2, i.Item3) { SelectedPrecision = i.Item4 };
@@ -269,7 +269,7 @@ namespace Storm.Ui.VeldeliaConversion
                 var SelectedSymbol = new SymbolData(new SymbolDataBuilder()
                 {
                     Symbol = rootSymbol.Symbol,
-                    ValueType = ForwardCurveValueType.Settlement,
+                    ValueType = ForwardCurveValueType.Price,
                     RescaleAggregation = rescaleAggregationType
                 });
 

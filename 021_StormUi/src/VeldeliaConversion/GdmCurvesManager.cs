@@ -269,9 +269,9 @@ namespace Storm.Ui.VeldeliaConversion
                     selectedCurveSeriesSymbols,
                     timeZoneDisplay,
                     cancellationToken,
-                    true, transposed: false,
-                    fromDate: rangeUri.FromDate != null ? (Date)rangeUri.FromDate.Value : (Date?) null,
-                    toDate: rangeUri.ToDate != null ? (Date)rangeUri.ToDate.Value : (Date?) null);
+                    true, skipWeekends: false,
+                    from: rangeUri.FromDate != null ? (Date)rangeUri.FromDate.Value : (Date?) null,
+                    to: rangeUri.ToDate != null ? (Date)rangeUri.ToDate.Value : (Date?) null);
 
                 var curveSeriesConfig = data.Item1;
                 var expirationDates = data.Item2;

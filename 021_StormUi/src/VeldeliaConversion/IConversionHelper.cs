@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
+using Ellevo.Connectivity.IpcClient;
 using Ellevo.Data;
 using QuadeRex;
 using Storm.Layout;
@@ -18,5 +19,11 @@ namespace Storm.Ui.VeldeliaConversion
 
         Task<IReadOnlyList<ForwardCurveDate>> GetExpirationDatesAsync(SelectedForwardCurveSymbol[] symbols, TimeZoneDisplay timeZone,
             bool skipWeekends, CancellationToken cancellationToken);
+
+        Task<SelectedForwardCurveSymbol[]> ResolveForwardCurveSymbolsAsync(IEnumerable<(string, ICurveDate, ICurveDate, SymbolPrecision)> symbolInfos,
+            CancellationToken cancellationToken);
+
+        Task<SelectedCurveSeriesSymbol[]> ResolveCurveSeriesSymbolsAsync(IEnumerable<(string, ICurveDate, ICurveDate, SymbolPrecision)> symbolInfos,
+            RescaleAggregationType? rescaleAggregationType, CancellationToken cancellationToken);
     }
 }

@@ -26,9 +26,9 @@ namespace Storm.Tests.EllevoDataTorriRix
 
             Field Named(TimeSeries series, string name) => series.AvailableFields.First(f => string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase));
             var (dailyHigh, dailyClose, weeklyHigh, weeklyClose) = (Named(daily, "High"), Named(daily, "Close"), Named(weekly, "High"), Named(weekly, "Close"));
-            var week = weekly.Where(bar => bar.Time == sunday).Select(bar => (High: bar.GetSlow(weeklyHigh), Close: bar.GetSlow(weeklyClose))).Single();
-            var days = daily.Where(day => day.Time >= sunday && day.Time < sunday.AddDays(7))
-                .Select(day => (High: (double?)day.GetSlow(dailyHigh), Close: day.GetSlow(dailyClose))).ToList();
+            var week = On(() => weekly.Where(bar => bar.Time == sunday).Select(bar => (High: bar.GetSlow(weeklyHigh), Close: bar.GetSlow(weeklyClose))).Single());
+            var days = On(() => daily.Where(day => day.Time >= sunday && day.Time < sunday.AddDays(7))
+                .Select(day => (High: (double?)day.GetSlow(dailyHigh), Close: day.GetSlow(dailyClose))).ToList());
             Assert.Equal(4, days.Count);
             Assert.Equal(days.Max(day => day.High), week.High);
             Assert.Equal(days.Last().Close, week.Close);
