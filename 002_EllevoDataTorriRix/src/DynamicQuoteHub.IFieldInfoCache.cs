@@ -101,7 +101,6 @@ namespace Ellevo.Data.TorriRix
                 CustomValueReaderDef publisherTimeZoneFieldDef = null;
 
                 int extraFieldCount = 4;
-                for( int i = 0 ; i < fields.Length ; i++ ) DynamicQuoteHub.DBG("spec " + fields[i].Key + " " + fields[i].ValueType + " " + (int)fields[i].ValueType);
 
                 for( int i = 0 ; i < fields.Length ; i++ ) {
                     var spec = fields[ i ];

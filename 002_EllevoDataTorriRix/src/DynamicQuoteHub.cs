@@ -105,9 +105,7 @@ namespace Ellevo.Data.TorriRix
                         Stage.GenericError( "Non-subscribable symbol entity: " + this.Entity );
             }
             this._currentStage = currentStage;
-            DBG("ctor stage " + currentStage?.Status + " " + currentStage?.StatusSource?.GetType().Name + " " + currentStage?.ErrorMessage);
         }
-        internal static void DBG(string s) { lock(_lock) System.IO.File.AppendAllText("/tmp/h011/trace.log", DateTime.Now.ToString("HH:mm:ss.fff ") + "[" + Environment.CurrentManagedThreadId + "] " + s + "\n"); }
 
         #endregion
 
@@ -176,7 +174,6 @@ namespace Ellevo.Data.TorriRix
         private void OnSymbolResolutionResultPropertyChanged( object                       sender,
                                                               PropertyChangedEventArgs e )
         {
-            DBG("prop " + sender.GetType().Name + " " + e.PropertyName + " " + ((WithSynchronizationStatus)sender).Status + " ctx " + CapturedContext.IsCurrentContext() + " same " + (sender == this._currentStage?.StatusSource));
             if( !this.CheckIsValidState() )
                 return;
             if( sender == this._currentStage?.StatusSource
@@ -192,7 +189,6 @@ namespace Ellevo.Data.TorriRix
                     this.UpdateCurrentStageStatus( symbolResolutionResult );
                 }
                 this.UpdatePerThreadViews();
-                DBG("stage " + _currentStage?.Status + " " + _currentStage?.StatusSource?.GetType().Name + " " + _currentStage?.ErrorMessage);
             }
         }
 
@@ -269,7 +265,6 @@ namespace Ellevo.Data.TorriRix
         private void OnFieldSetPropertyChanged( object                       sender,
                                                 PropertyChangedEventArgs e )
         {
-            DBG("prop " + sender.GetType().Name + " " + e.PropertyName + " " + ((WithSynchronizationStatus)sender).Status + " ctx " + CapturedContext.IsCurrentContext() + " same " + (sender == this._currentStage?.StatusSource));
             if( !this.CheckIsValidState() )
                 return;
             if( sender == this._currentStage?.StatusSource
@@ -279,12 +274,11 @@ namespace Ellevo.Data.TorriRix
                 var fieldSet = (FieldSet)sender;
                 if( fieldSet.Status == SynchronizationStatus.Ready ) {
                     fieldSet.PropertyChanged -= this.OnFieldSetPropertyChanged;
-                    try { this._currentStage = this.HandleFieldSetResult( fieldSet ); } catch (Exception ex) { DBG(ex.ToString()); throw; }
+                    this._currentStage = this.HandleFieldSetResult( fieldSet );
                 } else {
                     this.UpdateCurrentStageStatus( fieldSet );
                 }
                 this.UpdatePerThreadViews();
-                DBG("stage " + _currentStage?.Status + " " + _currentStage?.StatusSource?.GetType().Name + " " + _currentStage?.ErrorMessage);
             }
         }
 
@@ -346,7 +340,6 @@ namespace Ellevo.Data.TorriRix
         {
             this.CapturedContext.InvokeOrPost( () => {
                 if( this.CheckIsValidState() ) {
-                    DBG("update per thread views " + (this._quote != null) + " " + _currentStage?.Status);
                     if( this._quote != null ) {
                         this._quote.PushUpdate( singlePerContextInstance );
                     } else {

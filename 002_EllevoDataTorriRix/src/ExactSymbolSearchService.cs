@@ -150,7 +150,6 @@ namespace Ellevo.Data.TorriRix
 					_timeZones = timeZones;
 					Query = _parent.GenerateQuery();
 
-					System.IO.File.AppendAllText("/tmp/h011/trace.log", "hub made, tz " + _timeZones.Status + " hasResult " + HasResult + "\n");
 					if (!HasResult)
 					{
 						_timeZones.PropertyChanged += OnMetadataCombinedSyncStatusChanged;
@@ -173,13 +172,13 @@ namespace Ellevo.Data.TorriRix
 
 				private void OnMetadataCombinedSyncStatusChanged(object sender, PropertyChangedEventArgs e)
 				{
-					System.IO.File.AppendAllText("/tmp/h011/trace.log", "tz changed " + e.PropertyName + " " + _timeZones.Status + "\n");
 					if (NotifyPropertyChangedHelpers.MatchesWith(WithSynchronizationStatusHelpers.StatusPropertyArgs, e))
 					{
 						switch (_timeZones.Status)
 						{
 							case SynchronizationStatus.Success:
 								EvaluateResult();
+								UpdatePerContextViews(); // a query that found no single symbol leaves no result to evaluate
 								break;
 
 							case SynchronizationStatus.Error:

@@ -35,7 +35,7 @@ namespace Ellevo.Data.TorriRix
             protected override FieldSetKey ToFieldSetKey() => FidGroupFieldSetKey.From(FidGroup);
 
             public override bool Equals(FieldSetId other)
-                => other is SetId that && (this == other || string.Equals(this.FidGroup, that.FidGroup));
+                => other is SetId that && (ReferenceEquals(this, other) || string.Equals(this.FidGroup, that.FidGroup));
 
             public override bool Equals(object obj)
                 => (obj is SetId that && (this == that || string.Equals(this.FidGroup, that.FidGroup)));

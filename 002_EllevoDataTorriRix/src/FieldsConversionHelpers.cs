@@ -214,7 +214,7 @@ public static class FieldsConversionHelpers
     AggregationType.Daily or AggregationType.None => FieldQueryTypeSupport.Daily,
     AggregationType.Intraday => FieldQueryTypeSupport.Intraday,
     AggregationType.Tick => FieldQueryTypeSupport.Tick,
-    AggregationType.ForwardCurve => FieldQueryTypeSupport.Curve,
+    AggregationType.ForwardCurve or AggregationType.Eod => FieldQueryTypeSupport.Curve,
     _ => FieldQueryTypeSupport.None,
   };
 
@@ -231,7 +231,7 @@ public static class FieldsConversionHelpers
     AggregationType.Daily or AggregationType.None => FieldPrimaryStatus.Daily,
     AggregationType.Intraday => FieldPrimaryStatus.Intraday,
     AggregationType.Tick => FieldPrimaryStatus.Tick,
-    AggregationType.ForwardCurve => FieldPrimaryStatus.Curve,
+    AggregationType.ForwardCurve or AggregationType.Eod => FieldPrimaryStatus.Curve,
     _ => FieldPrimaryStatus.None
   };
 

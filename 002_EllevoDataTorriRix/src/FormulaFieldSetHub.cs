@@ -42,7 +42,7 @@ namespace Ellevo.Data.TorriRix
             }
 
             public override bool Equals(FieldSetId other)
-                => other is SetId that && (this == other || string.Equals(this.FormulaSymbol, that.FormulaSymbol));
+                => other is SetId that && (ReferenceEquals(this, other) || string.Equals(this.FormulaSymbol, that.FormulaSymbol));
 
             public override bool Equals(object obj)
                 => (obj is SetId that && (this == that || string.Equals(this.FormulaSymbol, that.FormulaSymbol)));

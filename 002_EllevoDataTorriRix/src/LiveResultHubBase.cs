@@ -52,7 +52,7 @@ namespace Ellevo.Data.TorriRix
                     if (!(value is null))
                     {
                         _query = value;
-                        _status = _query.Status; DBG(DebugInstanceName + " query set " + _status);
+                        _status = _query.Status;
                         _errorMessage = _query.ErrorMessage;
                         _errorCode = (_query as WithErrorCode)?.ErrorCode;
                         if (_status == SynchronizationStatus.Fresh)
@@ -82,7 +82,6 @@ namespace Ellevo.Data.TorriRix
             }
         }
 
-static void DBG(string s) { lock(typeof(LiveResultHubBase<TResult,TView,TQuery>)) System.IO.File.AppendAllText("/tmp/h011/trace.log", DateTime.Now.ToString("HH:mm:ss.fff ") + "[" + Environment.CurrentManagedThreadId + "] " + s + "\n"); }
         protected TResult? Result => _result;
 
         protected bool HasResult => _hasResult;
@@ -170,7 +169,7 @@ static void DBG(string s) { lock(typeof(LiveResultHubBase<TResult,TView,TQuery>)
                 var is_out = false;
                 lock(SyncRoot)
                 {
-                    var status = _query.Status; DBG(DebugInstanceName + " query changed " + status);
+                    var status = _query.Status;
                     if (status == SynchronizationStatus.Fresh)
                     {
                         _status = SynchronizationStatus.Fresh;
@@ -205,7 +204,6 @@ static void DBG(string s) { lock(typeof(LiveResultHubBase<TResult,TView,TQuery>)
             var status = _status;
             var errorMessage = _errorMessage;
             var errorCode = _errorCode;
-            DBG(DebugInstanceName + " update views " + c + " " + status + " " + _hasResult);
             for (var i = 0; i < c; i++) UpdatePerContextView(_perContextViews[i].Value, result, status, errorMessage, errorCode);
         }
 
@@ -225,7 +223,6 @@ static void DBG(string s) { lock(typeof(LiveResultHubBase<TResult,TView,TQuery>)
                 var is_out = false;
                 lock (SyncRoot)
                 {
-                    DBG(DebugInstanceName + " evaluate " + _hasResult + " " + _query.Status);
                     if (_hasResult) return;
                     if (_query.Status == SynchronizationStatus.Fresh && TryHandleQueryResult(_query, out did_out))
                     {

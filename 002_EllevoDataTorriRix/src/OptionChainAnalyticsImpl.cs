@@ -275,7 +275,9 @@ namespace Ellevo.Data.TorriRix
 		{
 			switch (downloadStatus)
 			{
+				case DownloadStatus.Queued: return SynchronizationStatus.Synchronizing;
 				case DownloadStatus.Downloading: return SynchronizationStatus.Synchronizing;
+				case DownloadStatus.Complete: return SynchronizationStatus.Stable;
 				case DownloadStatus.Live: return SynchronizationStatus.Synchronizing;
 				case DownloadStatus.Unsubscribed: return SynchronizationStatus.Unsubscribed;
 				case DownloadStatus.Error: return SynchronizationStatus.Error;

@@ -273,6 +273,11 @@ namespace QuadeRex
 
             protected override bool GetIsWaitNotificationRequired() => false;
 
+            // The key is its own real context: the base would call itself.
+            public override void OperationStarted() { }
+
+            public override void OperationCompleted() { }
+
             public override int Wait(IntPtr[] waitHandles, bool waitAll, int millisecondsTimeout)
             {
                 if (waitHandles == null) throw new ArgumentNullException(nameof(waitHandles));

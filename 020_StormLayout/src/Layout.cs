@@ -62,10 +62,11 @@ namespace Storm.Layout {
         Shallow,
         Deep,
         Skip,
+        /// <summary>Shallow for a value, a string or an array; deep for an object.</summary>
+        Property,
 
         Normal = Shallow,
         Simple = Shallow,
-        Property = Shallow,
         SP = Shallow,
         Datagrid = Shallow,
         PreferredMerge = Shallow,

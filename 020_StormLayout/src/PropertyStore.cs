@@ -26,8 +26,9 @@ namespace Storm.Layout
                     object fieldValue = null;
                     Type fieldType = null;
                     GetMemberValueAndType(obj, field, out fieldValue, out fieldType);
+                    var saveType = Resolve(attr.Type, fieldType);
 
-                    if (attr.Type == SaveType.Shallow)
+                    if (saveType == SaveType.Shallow)
                     {
                         var shallowProperty = SaveObjectShallow(fieldValue, fieldType, field.Name, attr);
                         if (shallowProperty != null)
@@ -35,7 +36,7 @@ namespace Storm.Layout
                             list.Add(shallowProperty);
                         }
                     }
-                    else if (attr.Type == SaveType.Deep)
+                    else if (saveType == SaveType.Deep)
                     {
                         list.AddRange(SaveObjectDeep(fieldValue));
                     }
@@ -137,6 +138,13 @@ namespace Storm.Layout
             }
         }
 
+        private static SaveType Resolve(SaveType saveType, Type type)
+        {
+            if (saveType != SaveType.Property)
+                return saveType;
+            return (type.IsClass || type.IsInterface) && type != typeof(string) && !type.IsArray ? SaveType.Deep : SaveType.Shallow;
+        }
+
         private static string SaveObjectShallow(object obj, Type type, string name, SaveableAttribute saveable)
         {
             if (saveable != null && saveable.HasDefaultValue && Equals(saveable.DefaultValue, obj))
@@ -224,15 +232,16 @@ namespace Storm.Layout
                     GetMemberValueAndType(obj, field, out fieldValue, out fieldType);
 
                     string serialized;
-                    if (attr.Type == SaveType.Shallow && values.TryGetValue(field.Name, out serialized))
+                    var saveType = Resolve(attr.Type, fieldType);
+                    if (saveType == SaveType.Shallow && values.TryGetValue(field.Name, out serialized))
                     {
                         LoadObjectShallow(fieldType, field.Name, serialized, out fieldValue);
                     }
-                    else if (attr.Type == SaveType.Shallow && attr.HasDefaultValue)
+                    else if (saveType == SaveType.Shallow && attr.HasDefaultValue)
                     {
                         fieldValue = attr.DefaultValue;
                     }
-                    else if (attr.Type == SaveType.Deep)
+                    else if (saveType == SaveType.Deep)
                     {
                         LoadObjectDeep(fieldValue, values);
                     }

@@ -54,7 +54,7 @@ namespace Storm.Ui
 
         protected override int GetIntradayNumberOfPeriods()
         {
-            return DateOptionsExtensions.GetNumberOfPeriods(DateOptions);
+            return Storm.Layout.DateOptionsExtensions.GetNumberOfPeriods(DateOptions);
         }
 
         protected override string GetFormatForIntraday(string fieldName, string symbol, Ellevo.Data.SymbolPrecision selectedSymbolPrecision)

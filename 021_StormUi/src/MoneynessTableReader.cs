@@ -53,7 +53,7 @@ namespace Storm.Ui
 			return new MoneynessTableReader(tableRange, info, rowWise);
 		}
 
-		private static IEnumerable<string?> DetectMoneynessFields(Range cell, bool rowWise)
+		internal static IEnumerable<string?> DetectMoneynessFields(Range cell, bool rowWise)
 		{
 			CellOffset op = rowWise ? new CellOffset(0, 1) : new CellOffset(1, 0);
 			Range current = rowWise ? cell.Offset[2, 2] : cell.Offset[3, 2];

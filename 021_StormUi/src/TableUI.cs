@@ -468,7 +468,7 @@ namespace Storm.Ui
                         // Include the SetFields of all field sets included in the result.
                         foreach (var leaf in dlg.ResultLeafs)
                             if (ids.Add(leaf.FieldSetId))
-                                foreach (var f in leaf.AvailableFields?.Fields.Values ?? Ellevo.Data.TorriRix.DefaultFieldSet.SetFields)
+                                foreach (var f in leaf.AvailableFields?.Fields ?? Ellevo.Data.TorriRix.DefaultFieldSet.SetFields)
                                     allFields[f.Name] = f;
 
                         var insertResult = new Lazy<InsertResult>(() =>

@@ -380,6 +380,14 @@ Runs each COMMAND argument in turn, or else the lines of standard input. Command
             var type = Type.GetType("Storm.DataSource.DataSourceManager, Storm", throwOnError: true);
             var manager = (type.GetProperty("Instance") ?? throw new MissingMemberException(type.FullName, "Instance")).GetValue(null);
             var serverSet = type.GetProperty("ServerSet").GetValue(manager);
+            if (serverSet == null)
+            {
+                // Before any login the manager has no server set: the dialog offers the last one used (Servers.xml).
+                var sets = Type.GetType("Ellevo.Data.TorriRix.ServerSetManager, Ellevo.Data.TorriRix", throwOnError: true);
+                var args = new object[] { null };
+                if ((bool)sets.GetMethod("TryLoadLastUsedServerSet").Invoke(null, args))
+                    serverSet = args[0];
+            }
             var connect = type.GetMethod("Connect");
             var task = (Task)connect.Invoke(manager, new[] { serverSet, user, password, (object)false });
             var until = DateTime.UtcNow.AddSeconds(30);

@@ -51,7 +51,7 @@ public sealed partial class HttpServer
             ["Prop.GetSymbolPath"] = p => _tree.PathOf(Need(p, "symbol")) is string path ? new() { new() { ["symbol"] = p["symbol"], ["treepath"] = path } } : new(),
             ["Prop.GetUserDataSources"] = p => UserDataSources(),
             ["GetMyRoots"] = p => new(), ["GetMyPropRoots"] = p => new(),
-            ["GetOptionGroups"] = p => Filter(Roots(p).Where(r => (int)r["type"] == 2).ToList(), p),
+            ["GetOptionGroups"] = p => Filter(OptionGroups(), p),
             ["GetHolidays"] = Holidays, ["Prop.GetHolidays"] = Holidays,
             ["Prop.GetCalendars"] = p => _data.Holidays.Select(h => (string)h["calendar"]).Distinct().Select(c => new Row { ["calendar"] = c, ["name"] = c }).ToList(),
             ["Prop.GetCalendarDays"] = p => Holidays(p.TryGetValue("calendar", out var c) ? p : throw new InvalidOperationException("Missing parameter 'calendar'.")), ["Prop.GetQuotedDays"] = CalendarDays,
@@ -326,6 +326,10 @@ public sealed partial class HttpServer
         var text = p.GetValueOrDefault("search") ?? p.GetValueOrDefault("pattern") ?? p.GetValueOrDefault("symbol");
         var rows = _data.Symbols.Select(SearchRow).Concat(_data.Scripts.Select(s => new Row(StringComparer.OrdinalIgnoreCase)
             { ["symbol"] = s["symbol"], ["description"] = s["description"], ["security_type"] = "UDF", ["currency"] = s["currency"] }));
+        // A curve root is a symbol too (its forward curve): found by its exact name only.
+        if (exact) rows = rows.Concat(Roots(new Params()).Where(r => (int)r["type"] == 1).Select(r => new Row(StringComparer.OrdinalIgnoreCase)
+            { ["symbol"] = r["symbol"], ["description"] = r["description"], ["security_type"] = "C", ["exchange_code"] = r["exchange_code"],
+              ["curveRoot"] = r["symbol"], ["table_supported"] = 1L, ["fidGroup"] = "default", ["datasource"] = "STAND-IN" }));
         if (list.Length > 0) rows = rows.Where(r => list.Contains((string)r["symbol"], StringComparer.OrdinalIgnoreCase));
         else if (exact) rows = rows.Where(r => Eq(r["symbol"], text));
         else if (!string.IsNullOrEmpty(text)) rows = rows.Where(r => Contains(r["symbol"], text) || Contains(r["description"], text));
@@ -373,6 +377,15 @@ public sealed partial class HttpServer
             .Where(r => string.IsNullOrEmpty(search) || Contains(r["symbol"], search) || Contains(r["description"], search))
             .Where(r => folders == null || folders.Contains("exchange." + r["exchange_code"], StringComparer.OrdinalIgnoreCase)).ToList();
     }
+
+    /// <summary>The option groups: the options of one underlier that expire on one day.</summary>
+    private List<Row> OptionGroups() => _data.Symbols.Where(s => s["underlier"] != null && s["expirationdate"] is DateOnly)
+        .GroupBy(s => ((string)s["underlier"], (DateOnly)s["expirationdate"], (string)s["optionroot"]))
+        .Select(g => new Row
+        {
+            ["underlier"] = g.Key.Item1, ["symbol"] = g.Key.Item3, ["name"] = g.Key.Item3 + " " + g.Key.Item2.ToString("MMM yyyy", Inv),
+            ["expirationDate"] = g.Key.Item2, ["displayDate"] = g.Key.Item2, ["type"] = 2,
+        }).ToList();
 
     private List<Row> RolloverDays(Params p)
     {

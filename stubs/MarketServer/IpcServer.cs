@@ -298,7 +298,28 @@ public sealed class IpcServer
             var last = new Row(bars[^1]) { ["pricesymbol"] = name, ["description"] = _data.Script(name)["description"] };
             return new Answer(new List<Row> { last });
         }
-        return new Answer(symbols.Select(_data.Quote).ToList());
+        var quotes = symbols.Select(_data.Quote).ToList();
+        return new Answer(r.Name.EndsWith("OPTION_ANALYTICS_MULTIPLE", StringComparison.OrdinalIgnoreCase) ? Chain(quotes, c) : quotes);
+    }
+
+    /// <summary>An option chain: the options of the group (gv.optionsgroup: their expiration, yyyyMMdd), each with its call or put
+    /// (gv.callput 0 or 1) and its index from the money (gv.atmindex 0: the strike nearest the underlier's last, negative below,
+    /// positive above), within gv.strikecount strikes of it.</summary>
+    private List<Row> Chain(List<Row> options, Conditions c)
+    {
+        var group = c.Get("optionsgroup");
+        options = options.Where(o => o["strike"] is double && (group == null || o["expirationdate"] is DateOnly d && d.ToString("yyyyMMdd", CultureInfo.InvariantCulture) == group)).ToList();
+        if (options.Count == 0) return options;
+        var strikes = options.Select(o => (double)o["strike"]).Distinct().OrderBy(k => k).ToList();
+        var last = _data.Quote(_data.Symbol((string)options[0]["underlier"])).GetValueOrDefault("last") as double? ?? strikes[0];
+        var atm = strikes.IndexOf(strikes.OrderBy(k => Math.Abs(k - last)).First());
+        var count = c.Number("strikecount");
+        foreach (var o in options)
+        {
+            o["atmindex"] = strikes.IndexOf((double)o["strike"]) - atm;
+            o["callput"] = (string)o["putcall"] == "C" ? 0 : 1;
+        }
+        return options.Where(o => count == null || Math.Abs((int)o["atmindex"]) <= count).ToList();
     }
 
     private string Root(string symbol) => _data.Symbol(symbol)?["curveroot"] as string ?? symbol;

@@ -314,7 +314,15 @@ public sealed class MarketData
 
     // ---- user-defined formulas: + - * / ( ), numbers, symbols and formula names, evaluated date by date over daily closes ----
 
-    public Row Script(string name) => Scripts.FirstOrDefault(s => string.Equals((string)s["symbol"], name, StringComparison.OrdinalIgnoreCase));
+    /// <summary>A formula by its name, bare or as clients write a formula symbol: "@NAME" or "@[NAMESPACE]NAME".</summary>
+    public Row Script(string name)
+    {
+        var m = System.Text.RegularExpressions.Regex.Match(name ?? "", @"^@(?:\[(?<ns>[^\]]*)\])?(?<name>.+)$");
+        return Scripts.FirstOrDefault(s => m.Success
+            ? Eq((string)s["symbol"], m.Groups["name"].Value) && (!m.Groups["ns"].Success || Eq((string)s["namespace"], m.Groups["ns"].Value))
+            : Eq((string)s["symbol"], name));
+        static bool Eq(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+    }
 
     private List<Row> FormulaBars(string name)
     {

@@ -18,7 +18,7 @@ namespace Storm.Tests.EllevoDataTorriRix
         {
             var connection = Create(_server);
 
-            using var search = connection.SmartSymbolSearch("Crude Oil Jan");
+            using var search = On(() => connection.SmartSymbolSearch("Crude Oil Jan"));
             WaitUntil(() => search.Status == SynchronizationStatus.Stable && search.Results.Any());
             Assert.Contains("CL.F27", search.Results.Select(symbol => symbol.Symbol));
             Assert.DoesNotContain("ACME", search.Results.Select(symbol => symbol.Symbol));
@@ -29,12 +29,12 @@ namespace Storm.Tests.EllevoDataTorriRix
         {
             var connection = Create(_server);
 
-            using var series = connection.GetTimeSeries(new SingleSymbolEntity("CL.Z26"), Aggregation.Daily);
+            using var series = On(() => connection.GetTimeSeries(new SingleSymbolEntity("CL.Z26"), Aggregation.Daily));
             WaitUntil(() => series.Status == SynchronizationStatus.Stable && series.Any());
             var close = series.AvailableFields.Single(field => field.Name == "Close");
-            var first = series.First();
-            Assert.Equal((new DateTime(2026, 9, 1), (object)69.79), (first.Time, first.GetSlow(close)));
-            Assert.Equal(series.Select(bar => bar.Time).OrderBy(time => time), series.Select(bar => bar.Time));
+            var (first, times) = On(() => ((series.First().Time, series.First().GetSlow(close)), series.Select(bar => bar.Time).ToList()));
+            Assert.Equal((new DateTime(2026, 9, 1), (object)69.79), first);
+            Assert.Equal(times.OrderBy(time => time), times);
         }
 
         [Fact]
@@ -44,9 +44,76 @@ namespace Storm.Tests.EllevoDataTorriRix
             string message = null;
             connection.CredentialsNeeded += (service, error) => message = error;
 
-            using var quote = connection.GetQuote("CL.F27");
+            using var quote = On(() => connection.GetQuote("CL.F27"));
             WaitUntil(() => message != null);
             Assert.Equal("Invalid login or password.", message);
+        }
+    
+
+        [Fact]
+        public void IntradaySeriesHoldsTheBarsOfTheIntervalAsked()
+        {
+            var connection = Create(_server);
+
+            using var series = On(() => connection.GetTimeSeries(new SingleSymbolEntity("ACME"), Aggregation.Intraday(15)));
+            WaitUntil(() => series.Status == SynchronizationStatus.Stable && series.Any());
+            var close = series.AvailableFields.Single(field => field.Name == "Close");
+            var bars = On(() => series.Take(2).Select(bar => (bar.Time, bar.GetSlow(close))).ToList());
+            Assert.Equal(new[] { (new DateTime(2026, 12, 15, 14, 30, 0), (object)184.16), (new DateTime(2026, 12, 15, 14, 45, 0), (object)183.86) }, bars);
+        }
+
+        [Fact]
+        public void ForwardCurveHoldsTheRootsLiveContractsInDeliveryOrder()
+        {
+            var connection = Create(_server);
+
+            using var curve = On(() => connection.GetCurve(new SingleSymbolEntity("CL"), CurveOptions.Default));
+            WaitUntil(() => curve.Status == SynchronizationStatus.Stable && curve.Any());
+            var months = On(() => curve.Select(bar => bar.Time).ToList());
+            Assert.Equal(months.OrderBy(month => month), months);
+            Assert.Contains(new DateTime(2027, 3, 1), months);
+            Assert.DoesNotContain(new DateTime(2026, 12, 1), months); // CL.Z26 has expired
+        }
+
+        [Fact]
+        public void OptionChainPairsTheCallAndPutOfEachStrikeOfTheGroup()
+        {
+            var connection = Create(_server);
+
+            var groups = On(() => connection.GetOptionGroups("CL.G27"));
+            WaitUntil(() => groups.Status == SynchronizationStatus.Stable && groups.Items.Any());
+            using var chain = On(() => connection.GetOptionChainAnalytics(groups.Items.Single(), null, new OptionChainAnalyticsParameters()));
+            WaitUntil(() => chain.Status == SynchronizationStatus.Stable && chain.Count == 3);
+            var rows = On(() => chain.Select(row => (row.Strike, row.CallSide.PriceSymbol, row.PutSide.PriceSymbol, row.CallSide.Delta > 0 && row.PutSide.Delta < 0)).ToList());
+            Assert.Equal(new[] { (65.0, "LO.F27.C65", "LO.F27.P65", true), (70.0, "LO.F27.C70", "LO.F27.P70", true), (75.0, "LO.F27.C75", "LO.F27.P75", true) }, rows);
+        }
+
+        [Fact]
+        public void SymbolTreeBranchOfAnExchangeHoldsItsSymbols()
+        {
+            var connection = Create(_server);
+
+            var root = On(() => connection.SymbolTreeRoot);
+            WaitUntil(() => root.ChildBranches.Any(branch => branch.Name == "NYMEX"));
+            var nymex = On(() => root.ChildBranches.Single(branch => branch.Name == "NYMEX"));
+            WaitUntil(() => nymex.ChildLeaves.Any()); // reading the children asks for them
+            var leaves = On(() => nymex.ChildLeaves.Select(leaf => leaf.Symbol).ToList());
+            Assert.Contains("CL.F27", leaves);
+            Assert.Contains("LO.F27.P75", leaves);
+            Assert.DoesNotContain("ACME", leaves);
+        }
+
+        [Fact]
+        public void FormulaSeriesIsTheFormulaOverTheDaysItsSymbolsShare()
+        {
+            var connection = Create(_server);
+
+            using var series = On(() => connection.GetTimeSeries(new SingleSymbolEntity("@CL_SPREAD"), Aggregation.Daily));
+            WaitUntil(() => series.Status == SynchronizationStatus.Stable && series.Any());
+            var close = series.AvailableFields.Single(field => field.Name == "Close");
+            var first = On(() => (series.First().Time, Close: (double)series.First().GetSlow(close)));
+            Assert.Equal(new DateTime(2026, 9, 1), first.Time);
+            Assert.Equal(70.16 - 70.85, first.Close, 6); // CL.F27 - CL.G27
         }
     }
 }

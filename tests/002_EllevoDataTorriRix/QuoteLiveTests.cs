@@ -1,11 +1,8 @@
 using System;
 using System.Linq;
-using System.Threading;
 using Ellevo.Data;
-using QuadeRex;
 using Storm.Tests.MarketServer;
 using Xunit;
-using Xunit.Abstractions;
 using static Storm.Tests.EllevoDataTorriRix.StandInConnection;
 
 namespace Storm.Tests.EllevoDataTorriRix
@@ -13,22 +10,21 @@ namespace Storm.Tests.EllevoDataTorriRix
     public class QuoteLiveTests : IClassFixture<MarketServerFixture>
     {
         private readonly MarketServerFixture _server;
-        private readonly ITestOutputHelper _out;
 
-        public QuoteLiveTests(MarketServerFixture server, ITestOutputHelper o) { _server = server; _out = o; }
+        public QuoteLiveTests(MarketServerFixture server) => _server = server;
 
         [Fact]
-        public void AQuoteGetsItsValueAndThenLiveUpdates()
+        public void AQuoteGetsItsValueAndThenTheLiveUpdates()
         {
             var connection = Create(_server);
-            var context = new ThreadPoolSynchronizationContext();
-            global::Ellevo.Data.Quote quote = null;
-            TimeZones tz = null; context.Send(_ => tz = ((global::Ellevo.Data.TorriRix.GvIpcMarketConnection)connection).TimeZones, null);
-            SynchronizedResult<MarketSymbol> search = null; SymbolResolutionResult res = null;
-            context.Send(_ => search = connection.AsFacet<SymbolSearchFacet>().ExactSymbolSearch("CL.F27"), null);
-            context.Send(_ => res = connection.Resolve(new SingleSymbolEntity("CL.F27")), null);
-            context.Send(_ => quote = connection.AsFacet<DynamicQuoteFacet>().GetQuote(new SingleSymbolEntity("CL.F27")), null);
-            for (int i = 0; i < 30; i++) { Thread.Sleep(200); _out.WriteLine(tz.Status + " / " + search.Status + " " + search.GetType().Name + " | " + res.Status + " " + res.IsValidSymbol + " | " + quote.Status + " " + quote.ErrorMessage + " " + quote.Fields.Count()); }
+            var quote = On(() => connection.AsFacet<DynamicQuoteFacet>().GetQuote(new SingleSymbolEntity("CL.F27")));
+            object Last() => quote.Status == SynchronizationStatus.Stable
+                ? quote.Fields.Where(field => field.Name == "Last").Select(quote.GetSlow).FirstOrDefault() : null;
+
+            WaitUntil(() => Last() != null);
+            var first = On(Last);
+            Assert.InRange(Convert.ToDouble(first), 1, 1000);
+            WaitUntil(() => !Equals(Last(), first));
         }
     }
 }

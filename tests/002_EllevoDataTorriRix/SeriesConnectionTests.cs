@@ -19,8 +19,8 @@ namespace Storm.Tests.EllevoDataTorriRix
             var connection = Create(_server);
             var symbol = new SingleSymbolEntity("CL.F27");
 
-            using var daily = connection.GetTimeSeries(symbol, Aggregation.Daily);
-            using var weekly = connection.GetTimeSeries(symbol, Aggregation.Weekly(AggregatedPriceSelection.Trade));
+            using var daily = On(() => connection.GetTimeSeries(symbol, Aggregation.Daily));
+            using var weekly = On(() => connection.GetTimeSeries(symbol, Aggregation.Weekly(AggregatedPriceSelection.Trade)));
             var sunday = new DateTime(2026, 9, 6);
             WaitUntil(() => daily.From(sunday) != null && daily.Any(bar => bar.Time < sunday) && weekly.Any(bar => bar.Time == sunday));
 

@@ -55,8 +55,8 @@ namespace Storm.Tests.Storm
             return _cells[topicId] = value;
         }
 
-        /// <summary>Calls RefreshData on each notification until the topic's cell is no longer empty.</summary>
-        private async Task<object> Cell(int topicId)
+        /// <summary>Calls RefreshData on each notification until the topic's cell is no longer empty (and meets the condition).</summary>
+        private async Task<object> Cell(int topicId, Func<object, bool> done = null)
         {
             await _login.WaitAsync(TimeSpan.FromSeconds(20));
             for (var until = DateTime.UtcNow.AddSeconds(20); DateTime.UtcNow < until; await _callback.Notified.WaitAsync(200))
@@ -68,7 +68,7 @@ namespace Storm.Tests.Storm
                     for (int i = 0; i < count; i++)
                         _cells[(int)updates[0, i]] = updates[1, i];
                 });
-                if (_cells.TryGetValue(topicId, out var value) && !Equals(value, string.Empty))
+                if (_cells.TryGetValue(topicId, out var value) && !Equals(value, string.Empty) && (done == null || done(value)))
                     return value;
             }
             throw new TimeoutException($"topic {topicId} got no value");
@@ -82,6 +82,24 @@ namespace Storm.Tests.Storm
 
             Assert.Equal(70.39, Convert.ToDouble(await Cell(1)), 6);
             Assert.Equal(69.97, Convert.ToDouble(await Cell(2)), 6);
+        }
+
+        [Fact]
+        public async Task AQuoteTopicHasItsValueAfterRefreshDataAndUpdates()
+        {
+            Connect(5, "quote", "CL.F27", "last");
+
+            var first = await Cell(5);
+            Assert.InRange(Convert.ToDouble(first), 1, 1000);
+            Assert.NotEqual(first, await Cell(5, value => !Equals(value, first)));
+        }
+
+        [Fact]
+        public async Task AQuoteTopicOfAnUnknownSymbolShowsTheError()
+        {
+            Connect(6, "quote", "NO.SUCH", "last");
+
+            Assert.Equal("ERROR", await Cell(6));
         }
 
         [Fact]

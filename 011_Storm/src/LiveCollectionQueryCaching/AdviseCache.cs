@@ -42,6 +42,24 @@ namespace Storm.LiveCollectionQueryCaching
 			return new CachedLiveCollectionQueryResult<T, K, R>((Ellevo.Connectivity.IpcClient.LiveCollectionQueryResult<T, K, R>)reference.Result, cacheKey);
 		}
 
+		public CachedLiveCollectionQueryResult<T, K, R> Get<T, K, R>(
+			CacheKey cacheKey,
+			Func<Ellevo.Connectivity.IpcClient.LiveCollectionQueryResult<T, K, R>> makeResult)
+		{
+			if (!cache.TryGetValue(cacheKey, out var reference))
+			{
+				reference = new ResultReference
+				{
+					Count = 0,
+					Result = makeResult()
+				};
+
+				cache[cacheKey] = reference;
+			}
+			++reference.Count;
+			return new CachedLiveCollectionQueryResult<T, K, R>((Ellevo.Connectivity.IpcClient.LiveCollectionQueryResult<T, K, R>)reference.Result, cacheKey);
+		}
+
 		public void Release(CacheKey key)
 		{
 			lock (_lock)

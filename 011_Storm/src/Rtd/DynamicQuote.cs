@@ -235,6 +235,10 @@ namespace Storm.Rtd
 
 				foreach (var requests in _perFieldSubscriptions.AllSubscriptions)
 					UpdateAllRequestIds(requests.Keys, in errValue);
+
+				// A quote that fails before it has fields (such as an unknown symbol) still holds its requests as pending.
+				if (_pendingRequests != null)
+					UpdateAllRequestIds(_pendingRequests.Keys, in errValue);
 			}
 			else if (_quote.Status == SynchronizationStatus.Pending || !_fieldsReady)
 			{

@@ -90,7 +90,7 @@ namespace Storm.Ui.VeldeliaConversion
             HistoryOptions options = (HistoryOptions) historyOptions;
             var connectionSet = _connectionSet;
 
-            (IDateOptions dateOptions, bool result) = options.DateOptions.ResolveDynamicRanges(application);
+            (IDateOptions dateOptions, bool result) = options.DateOptions.ResolveDynamicRanges();
 
             if (!result)
                 ExceptionHelpers.ThrowArgument("Invalid date options.");

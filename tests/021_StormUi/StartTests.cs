@@ -11,6 +11,7 @@ using Xunit;
 
 namespace Storm.Tests.StormUi
 {
+    [Collection("StormUi.Instance")] // the tests that connect an add-in (StormUi.Instance) run one at a time
     public class StartTests
     {
         private static readonly string[] CallbackAttributes = { "onLoad", "loadImage", "onAction", "getVisible", "getImage", "getPressed", "getLabel" };

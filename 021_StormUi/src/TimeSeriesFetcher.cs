@@ -9,7 +9,7 @@ namespace Storm.Ui
 {
     /// <summary>
     /// One symbol's history for a static table (<see cref="FetcherWrapper"/>): the series of the table's period, from the
-    /// server's time series facet, given once it has loaded or failed, with the step that lays it over the dates all the
+    /// server's time series facet, given once its bars have come or it failed, with the step that lays it over the dates all the
     /// table's symbols share, its gaps filled as the table's blanks strategy asks.
     /// </summary>
     internal class TimeSeriesFetcher : Fetcher<(TimeSeries, Func<TimeSeries, List<DateTime>, TimeSeries>)>
@@ -27,7 +27,16 @@ namespace Storm.Ui
                 ? (series, times) => series
                 : (series, times) => SharedTimesFillingProxy.Make(series, times, fillType.Value);
 
-            timeSeries.WaitAsyncNoThrow().ContinueWith(_ => _source.TrySetResult((timeSeries, align)));
+            void Loaded()
+            {
+                // Its status turns stable before its bars come: the series is loaded once initialized (or failed)
+                if (timeSeries.IsInitialized || timeSeries.Status == SynchronizationStatus.Error)
+                    _source.TrySetResult((timeSeries, align));
+            }
+
+            timeSeries.Initialized += (sender, args) => Loaded();
+            timeSeries.PropertyChanged += (sender, args) => Loaded();
+            Loaded();
         }
 
         public Task<(TimeSeries, Func<TimeSeries, List<DateTime>, TimeSeries>)> Result => _source.Task;

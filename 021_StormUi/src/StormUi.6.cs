@@ -29,19 +29,20 @@ namespace Storm.Ui
 
 		private void RunCommand(RibbonItemId id)
 		{
+			// The insert commands are lambdas: TableUi (its windows are WPF) loads when one runs, not when this method compiles.
 			switch (id)
 			{
-				case RibbonItemId.Button_InsertHistory: Insert(TableUi.InsertHistory); break;
-				case RibbonItemId.Button_InsertChart: Insert(TableUi.InsertChart); break;
-				case RibbonItemId.Button_InsertQuote: Insert(TableUi.InsertQuote); break;
+				case RibbonItemId.Button_InsertHistory: Insert((c, l) => TableUi.InsertHistory(c, l)); break;
+				case RibbonItemId.Button_InsertChart: Insert((c, l) => TableUi.InsertChart(c, l)); break;
+				case RibbonItemId.Button_InsertQuote: Insert((c, l) => TableUi.InsertQuote(c, l)); break;
 				case RibbonItemId.Button_InsertMatrix: Insert((c, l) => TableUi.InsertMatrix(c, l)); break;
-				case RibbonItemId.Button_InsertMoneyness: Insert(TableUi.InsertMoneyness); break;
-				case RibbonItemId.Button_InsertOptionChain: Insert(TableUi.InsertOptions); break;
-				case RibbonItemId.Button_InsertForwardCurve: Insert(TableUi.InsertForwardCurve); break;
-				case RibbonItemId.Button_InsertCurveSeries: Insert(TableUi.InsertCurveSeries); break;
-				case RibbonItemId.Button_InsertTable: Insert(TableUi.InsertTable); break;
-				case RibbonItemId.Button_InsertCalendars: Insert(TableUi.InsertCalendars); break;
-				case RibbonItemId.Button_InsertSymbolProperties: Insert(TableUi.InsertSymbolProperties); break;
+				case RibbonItemId.Button_InsertMoneyness: Insert((c, l) => TableUi.InsertMoneyness(c, l)); break;
+				case RibbonItemId.Button_InsertOptionChain: Insert((c, l) => TableUi.InsertOptions(c, l)); break;
+				case RibbonItemId.Button_InsertForwardCurve: Insert((c, l) => TableUi.InsertForwardCurve(c, l)); break;
+				case RibbonItemId.Button_InsertCurveSeries: Insert((c, l) => TableUi.InsertCurveSeries(c, l)); break;
+				case RibbonItemId.Button_InsertTable: Insert((c, l) => TableUi.InsertTable(c, l)); break;
+				case RibbonItemId.Button_InsertCalendars: Insert((c, l) => TableUi.InsertCalendars(c, l)); break;
+				case RibbonItemId.Button_InsertSymbolProperties: Insert((c, l) => TableUi.InsertSymbolProperties(c, l)); break;
 
 				case RibbonItemId.Button_RefreshWorkbook: WithConnection(ScheduleWorkbookRefresh); break;
 				case RibbonItemId.Button_RefreshSheet: WithConnection(ScheduleActiveWorksheetRefresh); break;

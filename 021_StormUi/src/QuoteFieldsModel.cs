@@ -148,7 +148,7 @@ namespace Storm.Ui
 			{
 				if (symbol.Status == SynchronizationStatus.Stable && symbol.AvailableFields != null && setIds.Add(symbol.FieldSetId))
 				{
-					var fields = symbol.AvailableFields.Fields.Values.GetFieldsFor(FieldQueryTypeSupport.Quote);
+					var fields = symbol.AvailableFields.Fields.GetFieldsFor(FieldQueryTypeSupport.Quote);
 					_fieldSets.Add(new QuoteAvailableFieldsModel(symbol.FieldSetId, fields, SelectedFields));
 				}
 			}

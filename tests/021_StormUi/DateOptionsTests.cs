@@ -8,6 +8,7 @@ using Xunit;
 
 namespace Storm.Tests.StormUi
 {
+    [Collection("StormUi.Instance")] // connects an add-in (StormUi.Instance), as StartTests does
     public class DateOptionsTests
     {
         [Fact]
@@ -23,7 +24,7 @@ namespace Storm.Tests.StormUi
             addIn.OnConnection(app, ext_ConnectMode.ext_cm_Startup, null, ref custom);
             try
             {
-                var options = new DateOptions { SelectedSpecType = HistoryRequestSpecType.ExtendedRange, StartDateRange = "$A$1", EndDateRange = "$A$2" };
+                var options = new DateOptions { SelectedSpecType = HistoryRequestSpecType.ExtendedRange, StartDateRange = "'" + sheet.Name + "'!$A$1", EndDateRange = "$A$2" };
 
                 var (resolved, success) = options.ResolveDynamicRanges(date => date.EndOfDay());
 

@@ -1,0 +1,96 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Ellevo.Connectivity.IpcClient;
+using Ellevo.Data;
+using Ellevo.Data.TorriRix;
+using QuadeRex;
+using QuadeRex.Collections;
+using Microsoft.Office.Interop.Excel;
+using Storm.DataSource;
+using Storm.Layout;
+using Storm.Tests.MarketServer;
+using Storm.Ui;
+using Xunit;
+using Range = Microsoft.Office.Interop.Excel.Range;
+
+namespace Storm.Tests.StormUi
+{
+    /// <summary>The refresh of a history table: read back from its marker and cells, fetched again from the stand-in, rewritten.</summary>
+    public class TableRefresherTests : IClassFixture<MarketServerFixture>
+    {
+        private readonly ConnectionSet _connections;
+
+        /// <summary>A connection set of its own (the data source manager's is the RTD tests'), signed in to the stand-in.</summary>
+        public TableRefresherTests(MarketServerFixture server)
+        {
+            var set = ServerSet.From(ServerSetSource.File, ("NAME", "Stand-in"), ("MT", $"bin://127.0.0.1:{server.BinaryAddress.Port}"),
+                ("AVALANCHE", server.HttpAddress));
+            var market = GvIpcMarketConnection.FromServerSetAndProductIds(set, new AsyncSemaphore(10), new[] { "MVXLT" });
+            market.AsFacet<CredentialsFacet>().SetCredentials("BraveTia", "alice", "pw");
+            _connections = new ConnectionSet(market, market.Connection, null);
+        }
+
+        [Fact]
+        public async Task RefreshRereadsAHistoryTableAndRewritesItWithTheServersBars()
+        {
+            var marker = await Insert(_connections, new[] { ("CL.F27", new[] { "Close" }) });
+            var sheet = (Worksheet)marker.Worksheet;
+
+            // The close of 16 Dec, the third data row, then goes stale.
+            Range close = sheet.Range["B5"];
+            Assert.Contains("70.61", close.Formula);
+            close.Formula = "0";
+
+            var reports = new List<TableRefreshReport>();
+            var group = new RefreshGroup(g => reports.AddRange(g.RefreshReports));
+            group.AddTableToRefresh(marker);
+            TableRefresher.Refresh(marker, new RefreshOptions(RefreshType.ForceFullRefresh) { Group = group }, _connections);
+
+            Assert.True(reports.Single().Success, reports.Single().Description);
+            Assert.Contains("70.61", close.Formula);
+            Assert.Contains("GvDaily(\"CL.F27\"", close.Formula);
+        }
+
+        [Fact]
+        public async Task TheSymbolsReadBackKeepEachSymbolsFieldsAndSkipTheMovingAverageColumns()
+        {
+            var marker = await Insert(_connections, new[] { ("CL.F27", new[] { "Close", "High" }), ("CL.G27", new[] { "Close" }) }, 2);
+            TableFinder.TryGetTableInfo(marker, out string state);
+            var info = new TableInfo();
+            PropertyStore.Load(info, state);
+
+            var symbols = new SymbolCollector(marker).Collect(HistoryOptions.FromTableInfo(info), info.NumberOfResultLeafs, info.NumberOfFields,
+                null, LegacyPreferences.FromOptions(state, info.Version)).ToList();
+
+            Assert.Equal(new[] { "CL.F27: Close, High", "CL.G27: Close" }, symbols.Select(s => $"{s.Symbol}: {string.Join(", ", s.SelectedFields)}"));
+        }
+
+        /// <summary>A daily table of the symbols' fields over four days, inserted as the history dialog inserts it.</summary>
+        private static async Task<Range> Insert(ConnectionSet connections, (string Symbol, string[] Fields)[] symbols, params int[] movingAverages)
+        {
+            var app = new ApplicationClass();
+            Range marker = ((Worksheet)app.Workbooks.Add().Worksheets[1]).Range["A1"];
+            var info = new TableInfo
+            {
+                NumberOfResultLeafs = symbols.Length, NumberOfFields = symbols.Sum(s => s.Fields.Length), NumberOfPeriods = 4,
+                MovingAverageIntervals = movingAverages, Version = new Version(4, 20, 0, 0)
+            };
+            info.DateOptions.SelectedPeriod = AggregationType.Daily;
+            info.DateOptions.SelectedSpecType = HistoryRequestSpecType.DataRange;
+            info.DateOptions.StartDate = new DateTime(2026, 12, 14);
+            info.DateOptions.EndDate = new DateTime(2026, 12, 17);
+            var options = HistoryOptions.FromTableInfo(info);
+            options.Description = PropertyStore.Save(info);
+            foreach (var (symbol, fields) in symbols)
+                options.Symbols.Add(new SymbolData(new SymbolDataBuilder { Symbol = symbol, SelectedFields = fields.ToList() }));
+            // Off the test's context, whose threads would take the server's answers out of order.
+            options.Metadata = await Task.Run(() => new MetaDataMultiFetcher(connections.MarketConnection, symbols.Select(s => s.Symbol)).Start());
+            options.TimeSeries = await Task.Run(() => new FetcherWrapper(connections, options).Start());
+            Inserter.Insert(app, InsertHelpers.InsertHistoryData(marker, options), false, "", "");
+            options.TimeSeries.DisposeAll();
+            return marker;
+        }
+    }
+}
