@@ -81,6 +81,8 @@ namespace Storm.Tests.Ellevo
                     Trace.TraceInformation("loading the chain");
 
                     reporter.QuickReport(new InvalidOperationException("outer", new ArgumentException("inner")));
+                    // a second report within 30 seconds is dropped
+                    reporter.QuickReport(new InvalidOperationException("again"));
 
                     var upload = await received.WaitAsync(TimeSpan.FromSeconds(30));
                     // the report is renamed once the server's answer is read
@@ -100,8 +102,6 @@ namespace Storm.Tests.Ellevo
                     Assert.Equal(new[] { "ArgumentException", "InvalidOperationException" },
                         report.Element("ExceptionDetails").Elements("Exception").Select(e => (string)e.Attribute("Type")));
                     Assert.Contains("loading the chain", (string)report.Element("Trace"));
-
-                    reporter.QuickReport(new InvalidOperationException("again"));
                     Assert.Single(Directory.GetFiles(reports, app + ".*"));
                 }
                 finally
