@@ -48,7 +48,7 @@ namespace Ellevo.Data.TorriRix
                 return other != null 
                        && EqualFieldDefs( this.SymbolFieldDef, other.SymbolFieldDef )
                        && this.FieldSetId.Equals( other.FieldSetId )
-                       && ReferenceEquals( this.FieldDefinitions, other.FieldDefinitions );
+                       && this.FieldDefinitions.Equals( other.FieldDefinitions );
             }
             public override bool Equals( object obj ) => Equals( obj as FieldsPackage );
 

@@ -94,6 +94,8 @@ namespace Ellevo.Data.TorriRix
             FieldValueType.Int64 => typeof(long?),
             FieldValueType.Double => typeof(double?),
             FieldValueType.DoublePrice => typeof(double?),
+            // The registry's numeric types, read as the query's field values hold them (as Make reads them).
+            FieldValueType.Decimal or FieldValueType.PrecisionPrice or FieldValueType.LowPrecisionPrice or FieldValueType.HighPrecisionQuantity => typeof(double?),
             FieldValueType.DateTime => typeof(long?),
             FieldValueType.String => typeof(string),
             FieldValueType.Date => typeof(Date?),

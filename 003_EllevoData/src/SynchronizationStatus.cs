@@ -24,14 +24,13 @@ namespace Ellevo.Data
     // States of their own that callers tell apart from the three above.
     Idle,
     NotStarted,
-    None,
     Unknown,
     UnStable,
     StableWithError,
     Incomplete,
     RecentlyUpdated,
     // Other names callers use for the three states above.
-    Loading = Synchronizing, Working = Synchronizing, Busy = Synchronizing, InProgress = Synchronizing,
+    None = Synchronizing, Loading = Synchronizing, Working = Synchronizing, Busy = Synchronizing, InProgress = Synchronizing,
     InProcess = Synchronizing, Processing = Synchronizing, Updating = Synchronizing, Pending = Synchronizing,
     Started = Synchronizing, Registered = Synchronizing, Activity = Synchronizing, Wait = Synchronizing,
     Final = UnStable, NotSynced = Synchronizing, NotSynchronized = Synchronizing,

@@ -263,6 +263,8 @@ public sealed class MarketData
                 row["last"] = bar["close"];
             }
             row["curvedate"] = on ?? DateOnly.FromDateTime(DateTime.UtcNow);
+            // the date of the prices the curve holds: the bar's, or the last close's for today's curve
+            row["curveeffectivedate"] = row.GetValueOrDefault("tradedate") ?? row.GetValueOrDefault("closedate");
             var exp = (DateOnly)c["expirationdate"];
             row["displaydate"] = new DateOnly(exp.Year, exp.Month, 1).AddMonths(1);
             row["contractmonth"] = row["displaydate"] is DateOnly dd ? dd.ToString("MMM yyyy", Inv) : null;

@@ -14,7 +14,7 @@ namespace Storm.Tests.EllevoDataTorriRix
         public QuoteLiveTests(MarketServerFixture server) => _server = server;
 
         [Fact]
-        public void AQuoteGetsItsValueAndThenTheLiveUpdates()
+        public void AQuoteGetsItsValueAndThenTheLiveUpdatesKeepingTheOtherFields()
         {
             var connection = Create(_server);
             var quote = On(() => connection.AsFacet<DynamicQuoteFacet>().GetQuote(new SingleSymbolEntity("CL.F27")));
@@ -25,6 +25,8 @@ namespace Storm.Tests.EllevoDataTorriRix
             var first = On(Last);
             Assert.InRange(Convert.ToDouble(first), 1, 1000);
             WaitUntil(() => !Equals(Last(), first));
+            // a live update carries the changed fields only; the others keep the first answer's values
+            Assert.Equal(33052.0, On(() => quote.Fields.Where(field => field.Name == "Volume").Select(quote.GetSlow).Single()));
         }
     }
 }

@@ -95,6 +95,15 @@ namespace Storm.Tests.Storm
         }
 
         [Fact]
+        public async Task AForwardCurveTopicHasTheContractsCloseOfTheCurveDate()
+        {
+            // symbol, field, value type, curve date, curve version, contract month
+            Connect(7, "forwardcurve", "CL", "Close", "0", "12/16/2026", "", "2/1/2027");
+
+            Assert.Equal(70.01, Convert.ToDouble(await Cell(7)), 6);
+        }
+
+        [Fact]
         public async Task AQuoteTopicOfAnUnknownSymbolShowsTheError()
         {
             Connect(6, "quote", "NO.SUCH", "last");
