@@ -291,7 +291,9 @@ namespace Microsoft.Office.Interop.Excel
                 _rtd[progId] = connection;
                 connection.Server.ServerStart(connection);
             }
-            var strings = topics.TakeWhile(t => !Indexed<string>.IsMissing(t)).Select(t => (object)Convert.ToString(t is RangeClass r ? r.Value : t, CultureInfo.InvariantCulture)).ToArray();
+            // the topic strings end at the last argument given; one left empty before it is an empty string
+            var strings = topics.Take(Array.FindLastIndex(topics, t => !Indexed<string>.IsMissing(t)) + 1)
+                .Select(t => (object)(Indexed<string>.IsMissing(t) ? string.Empty : Convert.ToString(t is RangeClass r ? r.Value : t, CultureInfo.InvariantCulture))).ToArray();
             var key = string.Join("\u0001", strings);
             if (!connection.Topics.TryGetValue(key, out var id))
             {
