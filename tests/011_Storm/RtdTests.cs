@@ -104,6 +104,24 @@ namespace Storm.Tests.Storm
         }
 
         [Fact]
+        public async Task AnOptionChainTopicHasTheFieldOfTheOptionAtItsIndexFromTheMoney()
+        {
+            // underlying, ATM count, ATM index, call or put, field: the put one strike above 70 (nearest CL.G27's last)
+            Connect(8, "optionchain", "CL.G27", "2", "1", "P", "Strike");
+
+            Assert.Equal(75.0, Convert.ToDouble(await Cell(8)), 6);
+        }
+
+        [Fact]
+        public async Task AMoneynessTopicHasTheImpliedVolatilityOfItsOptionGroup()
+        {
+            // contract, moneyness (1 = 100%), option group (its expiration, yyyyMMdd, as the moneyness table writes it)
+            Connect(9, "moneyness", "CL.G27", "1", "20270114");
+
+            Assert.InRange(Convert.ToDouble(await Cell(9)), 5, 100);
+        }
+
+        [Fact]
         public async Task AQuoteTopicOfAnUnknownSymbolShowsTheError()
         {
             Connect(6, "quote", "NO.SUCH", "last");

@@ -12,11 +12,17 @@ namespace Storm.Tests.MarketServer
     {
         private readonly Process _process;
 
+        // Built once a run: test classes start their fixtures side by side, and two builds of one project collide.
+        private static readonly Lazy<string> Built = new Lazy<string>(() =>
+        {
+            var output = Path.Combine(Path.GetTempPath(), "MarketServer-" + Guid.NewGuid().ToString("N"));
+            Run("dotnet", $"build \"{FindProject()}\" -v:q -nologo -o \"{output}\"", TimeSpan.FromMinutes(3));
+            return output;
+        });
+
         public MarketServerFixture()
         {
-            var project = FindProject();
-            var output = Path.Combine(Path.GetTempPath(), "MarketServer-" + Guid.NewGuid().ToString("N"));
-            Run("dotnet", $"build \"{project}\" -v:q -nologo -o \"{output}\"", TimeSpan.FromMinutes(3));
+            var output = Built.Value;
 
             _process = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(output, "MarketServer.dll")}\" --ipc-port 0 --http-port 0 --tick-ms 200")
             {
@@ -49,7 +55,6 @@ namespace Storm.Tests.MarketServer
                 _process.Kill();
             _process.WaitForExit();
             _process.Dispose();
-            try { Directory.Delete(OutputFolder, true); } catch (IOException) { }
         }
 
         private static string FindProject()
