@@ -92,7 +92,7 @@ public sealed class Conditions
     public DateTime? Date(string field) => ParseDate(Get(field));
 
     public static DateTime? ParseDate(string text)
-        => DateTime.TryParseExact(text, new[] { "yyyy/MM/dd HH:mm:ss", "yyyy/MM/dd", "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd", "MM/dd/yyyy" },
+        => DateTime.TryParseExact(text, new[] { "yyyy/MM/dd HH:mm:ss", "yyyy/MM/dd", "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd", "MM/dd/yyyy", "MM/dd/yyyy HH:mm:ss" },
             CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d : null;
 
     /// <summary>True when the row passes every term on a field the row holds (the others are parameters).</summary>

@@ -345,18 +345,21 @@ public sealed class IpcServer
     }
 
     private List<Row> Curve(Conditions c)
-        => _data.ForwardCurve(c.Get("curveroot") ?? Root(Symbol(c)), c.Date("curvedate"));
+        => _data.ForwardCurve(c.Get("curveroot") ?? Root(Symbol(c)), c.Date("curvedate") ?? c.Date("version"));
 
     private static string JsonTable(List<Row> rows)
     {
-        var names = new[] { "pricesymbol", "contractmonth", "expirationdate", "close", "openinterest", "volume" };
-        var types = new[] { "string", "string", "date", "float", "integer", "integer" };
+        // the key column (key 0, the only one with a key) is the tenor, the contract month a table layout writes as its key;
+        // dates are ISO date-times and floats keep a decimal point (73.0), as the client's JSON reader takes them
+        var names = new[] { "Tenor", "pricesymbol", "contractmonth", "expirationdate", "close", "openinterest", "volume" };
+        var types = new[] { "string", "string", "string", "date", "float", "integer", "integer" };
         return JsonSerializer.Serialize(new
         {
-            columns = names.Select((n, i) => new { name = n, type = types[i], decimals = n == "close" ? 4 : 0, key = i == 0 ? 1 : 0, isIndex = i == 0 }),
-            data = rows.Select(r => names.Select(n => r.TryGetValue(n, out var v) ? v is DateOnly d ? d.ToString("yyyy-MM-dd") : v : null)),
+            columns = names.Select((n, i) => new { name = n, type = types[i], decimals = n == "close" ? 4 : 0, key = i == 0 ? 0 : (int?)null, isIndex = i <= 1 }),
+            data = rows.Select(r => names.Select((n, i) => r.TryGetValue(n == "Tenor" ? "contractmonth" : n, out var v)
+                ? v is DateOnly d ? d.ToString("yyyy-MM-dd") + "T00:00:00" : v is double x && types[i] == "float" ? (decimal)x + 0.0m : v : null)),
             metadata = new { curveroot = rows.FirstOrDefault()?["curveroot"], curvesize = rows.Count },
-        });
+        }, new JsonSerializerOptions { DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull });
     }
 
     private List<Row> News(Conditions c)

@@ -122,6 +122,17 @@ namespace Storm.Tests.Storm
         }
 
         [Fact]
+        public async Task ATableIndexTopicHasTheCloseOfTheTenorsContractOnTheCurveDate()
+        {
+            // symbol, key field, key (a contract month), field, curve date (serial date of 2026-12-16, of 2026-10-23)
+            Connect(10, "tableindex", "CL", "Tenor", "Feb 2027", "Close", "46372");
+            Connect(11, "tableindex", "CL", "Tenor", "Dec 2026", "Close", "46318");
+
+            Assert.Equal(70.01, Convert.ToDouble(await Cell(10)), 6);
+            Assert.Equal(73.0, Convert.ToDouble(await Cell(11)), 6);
+        }
+
+        [Fact]
         public async Task AQuoteTopicOfAnUnknownSymbolShowsTheError()
         {
             Connect(6, "quote", "NO.SUCH", "last");
