@@ -34,7 +34,7 @@ namespace Ellevo.Data
     InProcess = Synchronizing, Processing = Synchronizing, Updating = Synchronizing, Pending = Synchronizing,
     Started = Synchronizing, Registered = Synchronizing, Activity = Synchronizing, Wait = Synchronizing,
     Final = UnStable, NotSynced = Synchronizing, NotSynchronized = Synchronizing,
-    Uninitialized = NotStarted, NotInitialized = NotStarted, Initial = NotStarted, Unsubscribed = Idle,
+    Uninitialized = Synchronizing, NotInitialized = NotStarted, Initial = NotStarted, Unsubscribed = Idle,
     Synchronized = Stable, Syncrhonized = Stable, Synced = Stable, InSync = Stable, UpToDate = Stable, Cached = Stable,
     Success = Stable, Succeeded = Stable, Successful = Stable, OK = Stable, Ok = Stable, Ready = Stable, Done = Stable,
     Loaded = Stable, Complete = Stable, Completed = Stable, FullyCompleted = Stable, Finished = Stable, Resolved = Stable,

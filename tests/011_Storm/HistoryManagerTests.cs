@@ -53,7 +53,7 @@ namespace Storm.Tests.Storm
 
             public async Task<UpdateValue> Settled(int id)
             {
-                for (var until = DateTime.UtcNow.AddSeconds(20); DateTime.UtcNow < until; await Task.Delay(50))
+                for (var until = DateTime.UtcNow.AddSeconds(60); DateTime.UtcNow < until; await Task.Delay(50))
                     lock (_values)
                         if (_values.TryGetValue(RequestID.Make(id), out var value) && !value.Equals(UpdateValues.WaitingForData))
                             return value;

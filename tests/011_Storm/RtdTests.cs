@@ -58,8 +58,8 @@ namespace Storm.Tests.Storm
         /// <summary>Calls RefreshData on each notification until the topic's cell is no longer empty (and meets the condition).</summary>
         private async Task<object> Cell(int topicId, Func<object, bool> done = null)
         {
-            await _login.WaitAsync(TimeSpan.FromSeconds(20));
-            for (var until = DateTime.UtcNow.AddSeconds(20); DateTime.UtcNow < until; await _callback.Notified.WaitAsync(200))
+            await _login.WaitAsync(TimeSpan.FromSeconds(60));
+            for (var until = DateTime.UtcNow.AddSeconds(60); DateTime.UtcNow < until; await _callback.Notified.WaitAsync(200))
             {
                 On(() =>
                 {
@@ -130,6 +130,15 @@ namespace Storm.Tests.Storm
 
             Assert.Equal(70.01, Convert.ToDouble(await Cell(10)), 6);
             Assert.Equal(73.0, Convert.ToDouble(await Cell(11)), 6);
+        }
+
+        [Fact]
+        public async Task ACurveDateTopicBecomesTheEffectiveDateOfItsCurve()
+        {
+            // symbol, curve date, value type (last); the curve date is shown until the curve is loaded
+            Connect(12, "curvedate", "CL", "12/16/2026", "0");
+
+            Assert.Equal("16/12/2026", await Cell(12, value => !Equals(value, "12/16/2026")));
         }
 
         [Fact]

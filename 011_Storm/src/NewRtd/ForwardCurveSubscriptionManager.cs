@@ -88,6 +88,7 @@ internal class ForwardCurveSubscriptionManager : IDisposable, ICanBeProbed
             new ForwardCurveSubscriptionInfo(symbol, type, forDate, curveVersion, conversions, timeZone, alwaysShowSettle, includeEmptyTenors);
         var subscription = GetOrCreate(subscriptionInfo);
         subscription.AddDateSubscription(topicId, field);
+        subscription.EnableFields(field);
 
         _subscriptionIds[topicId] = (ForwardCurveSubscription)subscription;
 
@@ -112,6 +113,7 @@ internal class ForwardCurveSubscriptionManager : IDisposable, ICanBeProbed
             new ForwardCurveSubscriptionInfo(symbol, type, forDate, curveVersion, conversions, timeZone, alwaysShowSettle, includeEmptyTenors);
         var subscription = GetOrCreate(subscriptionInfo);
         subscription.AddEffectiveDateSubscription(topicId, field);
+        subscription.EnableFields(field);
 
         _subscriptionIds[topicId] = (ForwardCurveSubscription)subscription;
 
