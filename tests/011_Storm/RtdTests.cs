@@ -99,8 +99,11 @@ namespace Storm.Tests.Storm
         {
             // symbol, field, value type, curve date, curve version, contract month
             Connect(7, "forwardcurve", "CL", "Close", "0", "12/16/2026", "", "2/1/2027");
+            // a date cell's curve date comes as its serial number
+            Connect(13, "forwardcurve", "CL", "Close", "0", "46372", "", "2/1/2027");
 
             Assert.Equal(70.01, Convert.ToDouble(await Cell(7)), 6);
+            Assert.Equal(70.01, Convert.ToDouble(await Cell(13)), 6);
         }
 
         [Fact]

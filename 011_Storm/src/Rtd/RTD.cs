@@ -417,28 +417,28 @@ namespace Storm.Rtd
 					// symbol, field, value type, curve date, curve version, contract month, currency, unit, precision, "", time zone, always show settle
 					ParseCurveOptions(args, 7, out Conversions conversions, out TimeZoneDisplay timeZone, out bool alwaysShowSettle, skip: 1);
 					DateTime? month = RtdParams.ParseDate(args.ElementAtOrDefault(6));
-					return SubscriptionManagerHolder.ForwardCurveManager.Subscribe(id, args[1], args[2], ParseIntOrZero(args[3]), args[4],
+					return SubscriptionManagerHolder.ForwardCurveManager.Subscribe(id, args[1], args[2], ParseIntOrZero(args[3]), CurveDate(args[4]),
 						RtdParams.ParseCurveVersion(args.ElementAtOrDefault(5)), month.HasValue ? new Date(month.Value) : default, conversions, timeZone, alwaysShowSettle, null);
 				}
 				case "curvedate":
 				{
 					// symbol, curve date, currency, unit, precision, time zone, always show settle, field, ..., value type (last)
 					ParseCurveOptions(args[..^1], 3, out Conversions conversions, out TimeZoneDisplay timeZone, out bool alwaysShowSettle);
-					return SubscriptionManagerHolder.ForwardCurveManager.SubscribeToDate(id, args[1], ParseIntOrZero(args[args.Length - 1]), args[2],
+					return SubscriptionManagerHolder.ForwardCurveManager.SubscribeToDate(id, args[1], ParseIntOrZero(args[args.Length - 1]), CurveDate(args[2]),
 						RtdParams.DefaultCurveVersion, conversions, timeZone, alwaysShowSettle, args[..^1].ElementAtOrDefault(8), null);
 				}
 				case "curveeffectivedate":
 				{
 					// symbol, curve date, curve version, currency, unit, precision, time zone, always show settle, field, ..., value type (last)
 					ParseCurveOptions(args[..^1], 4, out Conversions conversions, out TimeZoneDisplay timeZone, out bool alwaysShowSettle);
-					return SubscriptionManagerHolder.ForwardCurveManager.SubscribeToEffectiveDate(id, args[1], ParseIntOrZero(args[args.Length - 1]), args[2],
+					return SubscriptionManagerHolder.ForwardCurveManager.SubscribeToEffectiveDate(id, args[1], ParseIntOrZero(args[args.Length - 1]), CurveDate(args[2]),
 						RtdParams.ParseCurveVersion(args.ElementAtOrDefault(3)), conversions, timeZone, alwaysShowSettle, args[..^1].ElementAtOrDefault(9), null);
 				}
 				case "curveserieslastupdatetime":
 				{
 					// symbol, curve date, start date, value type, time zone, ...
 					Enum.TryParse(args.ElementAtOrDefault(5), true, out TimeZoneDisplay timeZone);
-					return SubscriptionManagerHolder.CurveSeriesManager.SubscribeToUpdateTime(id, args[1], args[2], RtdParams.DefaultCurveVersion,
+					return SubscriptionManagerHolder.CurveSeriesManager.SubscribeToUpdateTime(id, args[1], CurveDate(args[2]), RtdParams.DefaultCurveVersion,
 						ParseIntOrZero(args.ElementAtOrDefault(4)), timeZone);
 				}
 				case "tableinfo":
@@ -529,6 +529,14 @@ namespace Storm.Rtd
 
 		private static int ParseIntOrZero(string s) =>
 			double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out double d) ? (int)d : 0;
+
+		/// <summary>
+		/// A curve date from a date cell comes as its serial number (ExcelMacros sends the cell's date so); the curve managers read
+		/// dates as text, so it is handed on as one. Curve date specs ("0d", "latest", ...) and text dates stay as they are.
+		/// </summary>
+		private static string CurveDate(string s) =>
+			double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out double d) && d > 0 && RtdParams.ParseDate(s) is DateTime date
+				? date.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture) : s;
 
 		/// <summary>
 		/// Reads the options a curve topic carries from <paramref name="index"/> on: currency and source, unit and conversion,
