@@ -51,10 +51,10 @@ namespace Storm.Ui
 				.Register<VeldeliaWeeklyFrequencyDay?>(ref WeekStartProperty, nameof(WeekStart), (VeldeliaWeeklyFrequencyDay?) VeldeliaWeeklyFrequencyDay.Sunday)
 				.Register<IDateTimeProvider>(ref DateFromProperty, nameof(DateFrom))
 				.Register<IDateTimeProvider>(ref DateToProperty, nameof(DateTo))
-				.Register<string>(ref DateFromCellRefProperty, nameof(DateFromCellRef))
-				.Register<string>(ref DateToCellRefProperty, nameof(DateToCellRef))
-				.Register<DateTime?>(ref CalendarDateFromProperty, nameof(CalendarDateFrom))
-				.Register<DateTime?>(ref CalendarDateToProperty, nameof(CalendarDateTo));
+				.Register<string>(ref DateFromCellRefProperty, nameof(DateFromCellRef), new PropertyMetadata(new PropertyChangedCallback(OnDateInputChanged)))
+				.Register<string>(ref DateToCellRefProperty, nameof(DateToCellRef), new PropertyMetadata(new PropertyChangedCallback(OnDateInputChanged)))
+				.Register<DateTime?>(ref CalendarDateFromProperty, nameof(CalendarDateFrom), new PropertyMetadata(new PropertyChangedCallback(OnDateInputChanged)))
+				.Register<DateTime?>(ref CalendarDateToProperty, nameof(CalendarDateTo), new PropertyMetadata(new PropertyChangedCallback(OnDateInputChanged)));
 
 		public static readonly DependencyProperty FrequencyTypeProperty;
 		public static readonly DependencyProperty CompressionProperty;
@@ -129,6 +129,18 @@ namespace Storm.Ui
 			get => (DateTime) GetValue(CalendarDateToProperty);
 			set => SetValue(CalendarDateToProperty, value);
 		}
+
+		// The window reads DateFrom/DateTo: the cell named for a date when there is one, else the calendar's date.
+		private static void OnDateInputChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+		{
+			var options = (CurveSeriesDateOptions) d;
+			options.DateFrom = DateProvider((string) options.GetValue(DateFromCellRefProperty), (DateTime?) options.GetValue(CalendarDateFromProperty));
+			options.DateTo = DateProvider((string) options.GetValue(DateToCellRefProperty), (DateTime?) options.GetValue(CalendarDateToProperty));
+		}
+
+		private static IDateTimeProvider DateProvider(string cellRef, DateTime? date) =>
+			!string.IsNullOrWhiteSpace(cellRef) ? new ExcelCellReference(cellRef, cellRef.GetDateFromRange().Date)
+			: date is DateTime value ? new StaticDateTime(value) : null;
 
 		private static void OnFrequencyTypeChanged(DependencyObject d, DependencyPropertyChangedEventArgs e) =>
 			((CurveSeriesDateOptions) d).OnFrequencyTypeChanged();
