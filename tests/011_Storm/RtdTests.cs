@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Ellevo.Connectivity.IpcClient;
@@ -142,6 +143,20 @@ namespace Storm.Tests.Storm
             Connect(12, "curvedate", "CL", "12/16/2026", "0");
 
             Assert.Equal("16/12/2026", await Cell(12, value => !Equals(value, "12/16/2026")));
+        }
+
+        [Fact]
+        public async Task ACombinedDatesTopicsInnerBarsReachNoOtherTopic()
+        {
+            // topics that get no value (CL.F27 has no options), numbered as the combined dates' inner subscriptions are
+            for (var id = 1; id <= 40; id++)
+                Connect(id, "optionchain", "CL.F27", "2", "0", "C", "Delta");
+            Connect(50, "combinedates", "d", "CL.F27", "12/17/2026", "0");
+
+            await Cell(50);
+            await Task.Delay(500);
+            await Cell(50);
+            Assert.All(Enumerable.Range(1, 40), id => Assert.IsNotType<double>(_cells[id]));
         }
 
         [Fact]

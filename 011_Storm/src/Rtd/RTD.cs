@@ -273,6 +273,10 @@ namespace Storm.Rtd
 
 		private void OnNewUpdate(RequestID id, in UpdateValue value)
 		{
+			// A topic's own values come on the Out channel; the others are the managers' inner subscriptions (a combined dates'
+			// bars), whose numbers are no topic's.
+			if (id.Channel != (byte)RequestID.KnownChannels.Out)
+				return;
 			lock (_lock)
 			{
 				if (!_topics.ContainsKey(id.ID))
