@@ -427,16 +427,18 @@ namespace Storm.Rtd
 				case "curvedate":
 				{
 					// symbol, curve date, currency, unit, precision, time zone, always show settle, field, ..., value type (last)
-					ParseCurveOptions(args[..^1], 3, out Conversions conversions, out TimeZoneDisplay timeZone, out bool alwaysShowSettle);
+					string[] settings = args[..^1];
+					ParseCurveOptions(settings, 3, out Conversions conversions, out TimeZoneDisplay timeZone, out bool alwaysShowSettle);
 					return SubscriptionManagerHolder.ForwardCurveManager.SubscribeToDate(id, args[1], ParseIntOrZero(args[args.Length - 1]), CurveDate(args[2]),
-						RtdParams.DefaultCurveVersion, conversions, timeZone, alwaysShowSettle, args[..^1].ElementAtOrDefault(8), null);
+						RtdParams.DefaultCurveVersion, conversions, timeZone, alwaysShowSettle, settings.ElementAtOrDefault(8), null);
 				}
 				case "curveeffectivedate":
 				{
 					// symbol, curve date, curve version, currency, unit, precision, time zone, always show settle, field, ..., value type (last)
-					ParseCurveOptions(args[..^1], 4, out Conversions conversions, out TimeZoneDisplay timeZone, out bool alwaysShowSettle);
+					string[] settings = args[..^1];
+					ParseCurveOptions(settings, 4, out Conversions conversions, out TimeZoneDisplay timeZone, out bool alwaysShowSettle);
 					return SubscriptionManagerHolder.ForwardCurveManager.SubscribeToEffectiveDate(id, args[1], ParseIntOrZero(args[args.Length - 1]), CurveDate(args[2]),
-						RtdParams.ParseCurveVersion(args.ElementAtOrDefault(3)), conversions, timeZone, alwaysShowSettle, args[..^1].ElementAtOrDefault(9), null);
+						RtdParams.ParseCurveVersion(args.ElementAtOrDefault(3)), conversions, timeZone, alwaysShowSettle, settings.ElementAtOrDefault(9), null);
 				}
 				case "curveserieslastupdatetime":
 				{
