@@ -23,34 +23,43 @@ namespace Storm.Tests.Ellevo
             public string Body;
         }
 
-        // A report server on loopback: asks for basic credentials, then takes one report.
-        private static async Task<Upload> ReceiveOneReport(HttpListener listener)
+        // A report server on loopback: asks for basic credentials, then takes every report (the folder may hold other programs'
+        // reports, which go up in the same upload) and hands on the first of the application's.
+        private static Task<Upload> ReceiveReport(HttpListener listener, string app)
         {
-            while (true)
+            var received = new TaskCompletionSource<Upload>();
+            Task.Run(async () =>
             {
-                var context = await listener.GetContextAsync();
-                var authorization = context.Request.Headers["Authorization"];
-                if (authorization == null)
+                while (true)
                 {
-                    context.Response.StatusCode = 401;
-                    context.Response.AddHeader("WWW-Authenticate", "Basic realm=\"crashreports\"");
-                    context.Response.Close();
-                    continue;
-                }
-                using (var reader = new StreamReader(context.Request.InputStream))
-                {
-                    var upload = new Upload
+                    HttpListenerContext context;
+                    try { context = await listener.GetContextAsync(); }
+                    catch (Exception) { return; } // the listener is closed
+                    var authorization = context.Request.Headers["Authorization"];
+                    if (authorization == null)
                     {
-                        Method = context.Request.HttpMethod,
-                        Path = context.Request.Url.AbsolutePath,
-                        Authorization = Encoding.UTF8.GetString(Convert.FromBase64String(authorization.Substring("Basic ".Length))),
-                        Body = await reader.ReadToEndAsync(),
-                    };
-                    context.Response.StatusCode = 200;
-                    context.Response.Close();
-                    return upload;
+                        context.Response.StatusCode = 401;
+                        context.Response.AddHeader("WWW-Authenticate", "Basic realm=\"crashreports\"");
+                        context.Response.Close();
+                        continue;
+                    }
+                    using (var reader = new StreamReader(context.Request.InputStream))
+                    {
+                        var upload = new Upload
+                        {
+                            Method = context.Request.HttpMethod,
+                            Path = context.Request.Url.AbsolutePath,
+                            Authorization = Encoding.UTF8.GetString(Convert.FromBase64String(authorization.Substring("Basic ".Length))),
+                            Body = await reader.ReadToEndAsync(),
+                        };
+                        context.Response.StatusCode = 200;
+                        context.Response.Close();
+                        if (System.IO.Path.GetFileName(upload.Path).StartsWith(app + "."))
+                            received.TrySetResult(upload);
+                    }
                 }
-            }
+            });
+            return received.Task;
         }
 
         private static int FreePort()
@@ -76,7 +85,7 @@ namespace Storm.Tests.Ellevo
                 new XElement("Settings", new XElement("ServerAddress", $"http://127.0.0.1:{port}/crashreports/")).Save(settings);
                 try
                 {
-                    var received = ReceiveOneReport(listener);
+                    var received = ReceiveReport(listener, app);
                     var reporter = new CrashReporter(app, false, false) { GVUsernameGetter = () => "alice" };
                     Trace.TraceInformation("loading the chain");
 

@@ -29,7 +29,9 @@ namespace Storm.Tests.Storm
 
             cleanup.Unregister(1);
             cleanup.Unregister(2);
-            await Task.Delay(200);
+            // the cleanup runs every 50 ms on its own context; a loaded machine may take longer
+            for (var until = DateTime.UtcNow.AddSeconds(10); (series.Subs.Count > 0 || storage.Removed.Count == 0) && DateTime.UtcNow < until;)
+                await Task.Delay(50);
             Assert.Empty(series.Subs);
             Assert.Equal(new[] { "CL/5" }, storage.Removed);
         }
