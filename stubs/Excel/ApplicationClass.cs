@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -200,10 +201,17 @@ namespace Microsoft.Office.Interop.Excel
             {
                 try { return a.GetTypes(); }
                 catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); }
-            }).FirstOrDefault(t => t.IsClass && !t.IsAbstract && (string.Equals(t.GetCustomAttribute<ProgIdAttribute>()?.Value, progId, StringComparison.OrdinalIgnoreCase) || t.FullName == progId));
+            }).FirstOrDefault(t => t.IsClass && !t.IsAbstract && (t.FullName == progId || HasProgId(t, progId)));
             if (type == null)
                 throw new COMException($"Cannot create '{progId}': no such class is registered.");
             return Activator.CreateInstance(type);
+        }
+
+        // A class whose attributes come from an assembly this machine lacks (a WPF one) is not a registered one.
+        private static bool HasProgId(Type type, string progId)
+        {
+            try { return string.Equals(type.GetCustomAttribute<ProgIdAttribute>()?.Value, progId, StringComparison.OrdinalIgnoreCase); }
+            catch (Exception e) when (e is FileNotFoundException || e is TypeLoadException) { return false; }
         }
 
         internal (object Target, MethodInfo Method) FindFunction(string name)

@@ -25,11 +25,15 @@ namespace Storm.Tests.Storm
 
         private GvIpcMarketConnection Connect()
         {
-            SynchronizationContext.SetSynchronizationContext(_context);
-            var set = ServerSet.From(ServerSetSource.File, ("NAME", "Stand-in"), ("MT", $"bin://127.0.0.1:{_server.BinaryAddress.Port}"),
-                ("AVALANCHE", _server.HttpAddress));
-            var connection = GvIpcMarketConnection.FromServerSetAndProductIds(set, new AsyncSemaphore(10), new[] { "MVXLT" });
-            connection.AsFacet<CredentialsFacet>().SetCredentials("BraveTia", "alice", "pw");
+            // Made on the context, so that its events come back there; the test's own thread stays off it.
+            GvIpcMarketConnection connection = null;
+            On(() =>
+            {
+                var set = ServerSet.From(ServerSetSource.File, ("NAME", "Stand-in"), ("MT", $"bin://127.0.0.1:{_server.BinaryAddress.Port}"),
+                    ("AVALANCHE", _server.HttpAddress));
+                connection = GvIpcMarketConnection.FromServerSetAndProductIds(set, new AsyncSemaphore(10), new[] { "MVXLT" });
+                connection.AsFacet<CredentialsFacet>().SetCredentials("BraveTia", "alice", "pw");
+            });
             return connection;
         }
 

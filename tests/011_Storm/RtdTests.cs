@@ -28,11 +28,11 @@ namespace Storm.Tests.Storm
         public RtdTests(MarketServerFixture server)
         {
             _server = server;
-            SynchronizationContext.SetSynchronizationContext(_context);
+            // The test's own thread stays off the context: work on it runs one item at a time.
             On(() => _rtd.ServerStart(_callback));
             lock (typeof(RtdTests))
-                _login ??= DataSourceManager.Instance.Connect(ServerSet.From(ServerSetSource.File, ("NAME", "Stand-in"),
-                    ("MT", $"bin://127.0.0.1:{_server.BinaryAddress.Port}"), ("AVALANCHE", _server.HttpAddress)), "alice", "pw");
+                On(() => _login ??= DataSourceManager.Instance.Connect(ServerSet.From(ServerSetSource.File, ("NAME", "Stand-in"),
+                    ("MT", $"bin://127.0.0.1:{_server.BinaryAddress.Port}"), ("AVALANCHE", _server.HttpAddress)), "alice", "pw"));
         }
 
         public void Dispose() => On(() => _rtd.ServerTerminate());
