@@ -19,8 +19,8 @@ namespace Storm.Tests.Storm
     {
         private static Task<ConnectionSet> _login;
         private readonly MarketServerFixture _server;
-        // The spreadsheet's one thread.
-        private readonly ThreadPoolSynchronizationContext _context = new ThreadPoolSynchronizationContext();
+        // The spreadsheet's one thread, shared as the login is: the connection's updates come back on it.
+        private static readonly ThreadPoolSynchronizationContext _context = SpreadsheetThread.Context;
         private readonly Dictionary<int, object> _cells = new Dictionary<int, object>();
         private readonly Callback _callback = new Callback();
         private readonly RTD _rtd = new RTD();
@@ -165,6 +165,8 @@ namespace Storm.Tests.Storm
             Connect(6, "quote", "NO.SUCH", "last");
 
             Assert.Equal("ERROR", await Cell(6));
+            // A cell that asks the same quote after it failed gets the error at once.
+            Assert.Equal("ERROR", Connect(7, "quote", "NO.SUCH", "bid"));
         }
 
         [Fact]

@@ -85,8 +85,9 @@ namespace Storm.Rtd
 			if (_isDisposed)
 				return UpdateValues.Empty;
 
+			// A quote that failed before it had fields (such as an unknown symbol) has its error.
 			if (_byName == null)
-				return UpdateValues.WaitingForData;
+				return _quote.Status == SynchronizationStatus.Error ? UpdateValues.Error : UpdateValues.WaitingForData;
 
 			switch (_quote.Status)
 			{
@@ -134,7 +135,7 @@ namespace Storm.Rtd
 				_pendingRequests[id]         =   normalizedFieldName;
 
 				// Queue an update.
-				Changed?.Invoke(id, UpdateValues.WaitingForData);
+				Changed?.Invoke(id, _quote.Status == SynchronizationStatus.Error ? UpdateValues.Error : UpdateValues.WaitingForData);
 				return;
 			}
 
