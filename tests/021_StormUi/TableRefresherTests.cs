@@ -25,10 +25,16 @@ namespace Storm.Tests.StormUi
         /// <summary>A connection set of its own (the data source manager's is the RTD tests'), signed in to the stand-in.</summary>
         public TableRefresherTests(MarketServerFixture server)
         {
-            var set = ServerSet.From(ServerSetSource.File, ("NAME", "Stand-in"), ("MT", $"bin://127.0.0.1:{server.BinaryAddress.Port}"),
-                ("AVALANCHE", server.HttpAddress));
-            var market = GvIpcMarketConnection.FromServerSetAndProductIds(set, new AsyncSemaphore(10), new[] { "MVXLT" });
-            market.AsFacet<CredentialsFacet>().SetCredentials("BraveTia", "alice", "pw");
+            // Made on a context that runs one work item at a time, as the add-in's thread does: the server's answers come back
+            // there in order (on the test's own context they went to the thread pool, and a fetch now and then never ended).
+            GvIpcMarketConnection market = null;
+            new ThreadPoolSynchronizationContext().Send(_ =>
+            {
+                var set = ServerSet.From(ServerSetSource.File, ("NAME", "Stand-in"), ("MT", $"bin://127.0.0.1:{server.BinaryAddress.Port}"),
+                    ("AVALANCHE", server.HttpAddress));
+                market = GvIpcMarketConnection.FromServerSetAndProductIds(set, new AsyncSemaphore(10), new[] { "MVXLT" });
+                market.AsFacet<CredentialsFacet>().SetCredentials("BraveTia", "alice", "pw");
+            }, null);
             _connections = new ConnectionSet(market, market.Connection, null);
         }
 
