@@ -21,6 +21,7 @@ namespace Storm.Tests.StormUi
     public class TableRefresherTests : IClassFixture<MarketServerFixture>
     {
         private readonly ConnectionSet _connections;
+        private readonly ThreadPoolSynchronizationContext _context = new ThreadPoolSynchronizationContext();
 
         /// <summary>A connection set of its own (the data source manager's is the RTD tests'), signed in to the stand-in.</summary>
         public TableRefresherTests(MarketServerFixture server)
@@ -28,7 +29,7 @@ namespace Storm.Tests.StormUi
             // Made on a context that runs one work item at a time, as the add-in's thread does: the server's answers come back
             // there in order (on the test's own context they went to the thread pool, and a fetch now and then never ended).
             GvIpcMarketConnection market = null;
-            new ThreadPoolSynchronizationContext().Send(_ =>
+            _context.Send(_ =>
             {
                 var set = ServerSet.From(ServerSetSource.File, ("NAME", "Stand-in"), ("MT", $"bin://127.0.0.1:{server.BinaryAddress.Port}"),
                     ("AVALANCHE", server.HttpAddress));
@@ -41,7 +42,7 @@ namespace Storm.Tests.StormUi
         [Fact]
         public async Task RefreshRereadsAHistoryTableAndRewritesItWithTheServersBars()
         {
-            var marker = await Insert(_connections, new[] { ("CL.F27", new[] { "Close" }) });
+            var marker = await Insert(_context, _connections, new[] { ("CL.F27", new[] { "Close" }) });
             var sheet = (Worksheet)marker.Worksheet;
 
             // The close of 16 Dec, the third data row, then goes stale.
@@ -62,7 +63,7 @@ namespace Storm.Tests.StormUi
         [Fact]
         public async Task TheSymbolsReadBackKeepEachSymbolsFieldsAndSkipTheMovingAverageColumns()
         {
-            var marker = await Insert(_connections, new[] { ("CL.F27", new[] { "Close", "High" }), ("CL.G27", new[] { "Close" }) }, 2);
+            var marker = await Insert(_context, _connections, new[] { ("CL.F27", new[] { "Close", "High" }), ("CL.G27", new[] { "Close" }) }, 2);
             TableFinder.TryGetTableInfo(marker, out string state);
             var info = new TableInfo();
             PropertyStore.Load(info, state);
@@ -74,7 +75,7 @@ namespace Storm.Tests.StormUi
         }
 
         /// <summary>A daily table of the symbols' fields over four days, inserted as the history dialog inserts it.</summary>
-        private static async Task<Range> Insert(ConnectionSet connections, (string Symbol, string[] Fields)[] symbols, params int[] movingAverages)
+        private static async Task<Range> Insert(ThreadPoolSynchronizationContext context, ConnectionSet connections, (string Symbol, string[] Fields)[] symbols, params int[] movingAverages)
         {
             var app = new ApplicationClass();
             Range marker = ((Worksheet)app.Workbooks.Add().Worksheets[1]).Range["A1"];
@@ -91,12 +92,20 @@ namespace Storm.Tests.StormUi
             options.Description = PropertyStore.Save(info);
             foreach (var (symbol, fields) in symbols)
                 options.Symbols.Add(new SymbolData(new SymbolDataBuilder { Symbol = symbol, SelectedFields = fields.ToList() }));
-            // Off the test's context, whose threads would take the server's answers out of order.
-            options.Metadata = await Task.Run(() => new MetaDataMultiFetcher(connections.MarketConnection, symbols.Select(s => s.Symbol)).Start());
-            options.TimeSeries = await Task.Run(() => new FetcherWrapper(connections, options).Start());
+            // Started on the connection's context, as the insert windows start them on the add-in's thread (on the test's context
+            // the server's answers came out of order; on none, they shared the process's one posting thread with other tests).
+            options.Metadata = await On(context, () => new MetaDataMultiFetcher(connections.MarketConnection, symbols.Select(s => s.Symbol)).Start());
+            options.TimeSeries = await On(context, () => new FetcherWrapper(connections, options).Start());
             Inserter.Insert(app, InsertHelpers.InsertHistoryData(marker, options), false, "", "");
             options.TimeSeries.DisposeAll();
             return marker;
+        }
+
+        private static Task<T> On<T>(ThreadPoolSynchronizationContext context, Func<Task<T>> start)
+        {
+            Task<T> task = null;
+            context.Send(_ => task = start(), null);
+            return task;
         }
     }
 }
