@@ -28,14 +28,14 @@ namespace Storm.Tests.StormUi
         {
             // Made on a context that runs one work item at a time, as the add-in's thread does: the server's answers come back
             // there in order (on the test's own context they went to the thread pool, and a fetch now and then never ended).
-            GvIpcMarketConnection market = null;
-            _context.Send(_ =>
+            var market = On(_context, () =>
             {
                 var set = ServerSet.From(ServerSetSource.File, ("NAME", "Stand-in"), ("MT", $"bin://127.0.0.1:{server.BinaryAddress.Port}"),
                     ("AVALANCHE", server.HttpAddress));
-                market = GvIpcMarketConnection.FromServerSetAndProductIds(set, new AsyncSemaphore(10), new[] { "MVXLT" });
-                market.AsFacet<CredentialsFacet>().SetCredentials("BraveTia", "alice", "pw");
-            }, null);
+                var connection = GvIpcMarketConnection.FromServerSetAndProductIds(set, new AsyncSemaphore(10), new[] { "MVXLT" });
+                connection.AsFacet<CredentialsFacet>().SetCredentials("BraveTia", "alice", "pw");
+                return connection;
+            });
             _connections = new ConnectionSet(market, market.Connection, null);
         }
 
@@ -101,11 +101,11 @@ namespace Storm.Tests.StormUi
             return marker;
         }
 
-        private static Task<T> On<T>(ThreadPoolSynchronizationContext context, Func<Task<T>> start)
+        private static T On<T>(ThreadPoolSynchronizationContext context, Func<T> run)
         {
-            Task<T> task = null;
-            context.Send(_ => task = start(), null);
-            return task;
+            T result = default;
+            context.Send(_ => result = run(), null);
+            return result;
         }
     }
 }
