@@ -33,5 +33,24 @@ namespace Storm.Tests.QuadeRex
             Assert.Equal(1, result.Error.ErrorPos.Line);
             Assert.Equal(13, result.Error.ErrorPos.Col);
         }
+
+        [Theory]
+        [InlineData("CL.F27 - CL.G27)")]
+        [InlineData("2 * CL.F27 ]")]
+        [InlineData("CL.F27 - CL.G27 x")]
+        public void ReportsAStrayLastCharacterAsASyntaxError(string formula)
+        {
+            var result = MarketScriptParser.Parse(formula);
+
+            Assert.False(result.Success);
+            Assert.Equal("Syntax Error", result.Error.Message);
+        }
+
+        [Fact]
+        public void ParsesAStatementInCSVUpToACommaButNotAStrayCharacter()
+        {
+            Assert.True(MarketScriptParser.ParseStatementInCSV("CL.F27 - CL.G27, CL.H27").Success);
+            Assert.False(MarketScriptParser.ParseStatementInCSV("CL.F27 - CL.G27)").Success);
+        }
     }
 }

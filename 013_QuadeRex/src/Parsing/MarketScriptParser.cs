@@ -289,7 +289,7 @@ namespace QuadeRex.Parsing
             var result = Statement.Parse(input, _ignoreLinesPositionCalc);
             if (result.Success)
             {
-                if (result.Value.EndPos.Col < input.Length)
+                if (result.Value.EndPos.Col <= input.Length)
                 {
                     return Fail<IExpr>("Syntax Error").Parse(input);
                 }
@@ -302,7 +302,7 @@ namespace QuadeRex.Parsing
             var result = Statement.Parse(input, _ignoreLinesPositionCalc);
             if (result.Success)
             {
-                if (result.Value.EndPos.Col < input.Length)
+                if (result.Value.EndPos.Col <= input.Length)
                 {
                     for (int i = result.Value.EndPos.Col - 1; i < input.Length; i++)
                     {
