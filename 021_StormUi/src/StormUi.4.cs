@@ -194,15 +194,26 @@ namespace Storm.Ui
 				var parameters = ServerParameterSet.From(await Task.Run(() =>
 					BootstrapQueries.GetBootstrapParametersBlocking(connectionSet.AvalancheConnection, null).ToArray()));
 
-				_featureFlags = FeatureFlags.Parse(parameters.GetRaw(ServerParameterSet.KnownKeys.FeatureFlags));
-				Proprietary = ProprietaryInfo.Parse(parameters.GetRaw(ServerParameterSet.KnownKeys.Proprietary));
+				// A parameter the server does not send is null: its parser gives the feature's default.
+				string Raw(string key) => parameters.TryGetRaw(key, out var raw) ? raw : null;
+
+				_featureFlags = FeatureFlags.Parse(Raw(ServerParameterSet.KnownKeys.FeatureFlags));
+				Proprietary = ProprietaryInfo.Parse(Raw(ServerParameterSet.KnownKeys.Proprietary));
 				_examplesUrl = parameters.TryGetUrl(StormBootstrapKeys.ExampleSheetsUrl);
 
-				var trackedEvents = parameters.GetRaw(ServerParameterSet.KnownKeys.TrackedEvents);
+				var trackedEvents = Raw(ServerParameterSet.KnownKeys.TrackedEvents);
 				if (trackedEvents != null && DataSourceManager.Instance.TelemetryLogger == null)
 				{
-					DataSourceManager.Instance.TelemetryLogger = new Logger(
-						"Storm/" + StormVersion, trackedEvents, parameters.GetRaw(ServerParameterSet.KnownKeys.FeatureTrackConfig), null, null);
+					try
+					{
+						DataSourceManager.Instance.TelemetryLogger = new Logger(
+							"Storm/" + StormVersion, trackedEvents, Raw(ServerParameterSet.KnownKeys.FeatureTrackConfig), null, null);
+					}
+					catch (Exception ex)
+					{
+						// The logger tracks WPF events: where WPF does not load, it can't start, and the other parameters are still read.
+						TraceExt.TraceWarning("StormUi", $"The telemetry logger did not start: {ex.Message}");
+					}
 				}
 
 				var versionsUrl = parameters.TryGetUrl(ServerParameterSet.KnownKeys.ProductVersionsServiceUri);
@@ -213,12 +224,12 @@ namespace Storm.Ui
 					_productVersionsService = service;
 				}
 
-				var pageConfigs = TryParseSphereMenu(parameters.GetRaw(ServerParameterSet.KnownKeys.SphereActions));
+				var pageConfigs = TryParseSphereMenu(Raw(ServerParameterSet.KnownKeys.SphereActions));
 				var sphereBaseUrl = parameters.GetSphereBaseUrl(DataSourceManager.Instance.ServerSet?.Environment?.Id);
 				if (pageConfigs != null && sphereBaseUrl != null)
 				{
-					_sphereMenu = await SphereMenu.CreateFromAsync(
-						pageConfigs, new Uri(sphereBaseUrl), __sphereImageSize, new Bitmap(__sphereImageSize, __sphereImageSize));
+					// A feature whose image can't be loaded has none: the ribbon then shows its blank placeholder (OnLoadImage).
+					_sphereMenu = await SphereMenu.CreateFromAsync(pageConfigs, new Uri(sphereBaseUrl), __sphereImageSize, null);
 				}
 			}
 			catch (Exception ex)

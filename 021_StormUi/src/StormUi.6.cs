@@ -211,9 +211,23 @@ namespace Storm.Ui
 			if (examples.Count == 0)
 				return;
 
+			try
+			{
+				var selected = ShowExamplesWindow(examples);
+				if (selected != null)
+					await OpenExampleAsync(selected);
+			}
+			catch (Exception ex)
+			{
+				_reporter?.QuickReport(ex, true);
+			}
+		}
+
+		/// <summary>The list window (WPF): a method of its own, so that the list is read where WPF does not load.</summary>
+		private Example ShowExamplesWindow(List<Example> examples)
+		{
 			var window = this.GetAppOwnedWindow(new ExamplesWindow(examples));
-			if (window.ShowDialog() == true && window.SelectedExample != null)
-				await OpenExampleAsync(window.SelectedExample);
+			return window.ShowDialog() == true ? window.SelectedExample : null;
 		}
 
 		/// <summary>Downloads an example workbook and opens it.</summary>

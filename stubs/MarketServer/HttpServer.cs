@@ -17,7 +17,8 @@ public sealed partial class HttpServer
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     /// <summary>Commands answered without credentials (asked before sign-in).</summary>
     private static readonly HashSet<string> Anonymous = new(StringComparer.OrdinalIgnoreCase)
-        { "GetBootstrapParams", "GetUserAgentBootstrapParams", "Avalanche.GetPublicKey", "LatestProductVersionInfo", "news" };
+        { "GetBootstrapParams", "GetUserAgentBootstrapParams", "Avalanche.GetPublicKey", "LatestProductVersionInfo", "news",
+          "examples", "releases", "sphere", "support", "UsageTracking.UploadData" };
 
     private readonly MarketData _data;
     private readonly HttpListener _listener = new();
@@ -148,6 +149,7 @@ public sealed partial class HttpServer
                         new XElement("p", Text(story["storydatetimegmt"]) + " GMT, " + story["datasourcename"]), new XElement("p", story["story"]))).ToString());
                     return;
                 }
+                if (ServeFeatures(response, command, segments, p, body)) return;
                 if (_raw.TryGetValue(command == "SymbolTree" ? command + "/" + format : command, out var raw))
                 {
                     Write(response, 200, "application/json", raw(p, body));
@@ -204,10 +206,12 @@ public sealed partial class HttpServer
     }
 
     private static void Write(HttpListenerResponse response, int status, string type, string text)
+        => Write(response, status, type + "; charset=utf-8", Encoding.UTF8.GetBytes(text));
+
+    private static void Write(HttpListenerResponse response, int status, string type, byte[] bytes)
     {
-        var bytes = Encoding.UTF8.GetBytes(text);
         response.StatusCode = status;
-        response.ContentType = type + "; charset=utf-8";
+        response.ContentType = type;
         response.ContentLength64 = bytes.Length;
         response.OutputStream.Write(bytes);
         response.Close();

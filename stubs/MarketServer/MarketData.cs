@@ -15,7 +15,9 @@ public sealed class MarketData
     private const double Rate = 0.04;
 
     public readonly object Lock = new();
-    public readonly List<Row> Symbols, Fields, News, Holidays, TimeZones, Scripts, Folders;
+    public readonly List<Row> Symbols, Fields, News, Holidays, TimeZones, Scripts, Folders, WebFeatures;
+    /// <summary>The data set's folder (its examples/ and webfeatures/ hold the files the HTTP service hands out).</summary>
+    public readonly string Folder;
     private readonly Dictionary<string, List<Row>> _daily, _intraday;
     private readonly Dictionary<string, double> _shift = new(StringComparer.OrdinalIgnoreCase);
     private readonly Random _random = new(1);
@@ -29,7 +31,8 @@ public sealed class MarketData
     {
         List<Row> Load(string name) => ReadCsv(Path.Combine(folder, name + ".csv"));
         Symbols = Load("symbols"); Fields = Load("fields"); News = Load("news"); Holidays = Load("holidays");
-        TimeZones = Load("timezones"); Scripts = Load("scripts"); Folders = Load("folders");
+        TimeZones = Load("timezones"); Scripts = Load("scripts"); Folders = Load("folders"); WebFeatures = Load("webfeatures");
+        Folder = folder;
         _daily = Load("daily").GroupBy(r => (string)r["pricesymbol"], StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Key, g => g.OrderBy(r => (DateOnly)r["tradedate"]).ToList(), StringComparer.OrdinalIgnoreCase);
         _intraday = Load("intraday").GroupBy(r => (string)r["pricesymbol"], StringComparer.OrdinalIgnoreCase)

@@ -1,6 +1,7 @@
 // Stand-in for the market-data servers: starts the binary server and the HTTP query service on 127.0.0.1, or writes the settings that point the program at them.
 using System.Net;
 using System.Net.Sockets;
+using System.Text.Json;
 using System.Xml.Linq;
 
 namespace MarketServer;
@@ -49,7 +50,7 @@ public static class Program
         var data = new MarketData(dataFolder);
         var ipc = new IpcServer(data, ipcPort);
         ipc.Start();
-        var http = new HttpServer(data, httpPort, p => Bootstrap(ipc.Port, httpPort));
+        var http = new HttpServer(data, httpPort, p => Bootstrap(ipc.Port, httpPort, data));
         http.Start();
         Console.WriteLine($"listening bin://127.0.0.1:{ipc.Port} http://127.0.0.1:{httpPort}/");
         using var timer = new Timer(_ => ipc.Push(), null, tick, tick);
@@ -70,11 +71,31 @@ public static class Program
     private static string DefaultUserDataFolder()
         => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BraveTia");
 
-    private static List<Row> Bootstrap(int ipcPort, int httpPort) => new[]
+    /// <summary>
+    /// The bootstrap parameters: the servers' addresses, and what the add-in reads for its features, served by this stand-in
+    /// (HttpServer.Features.cs): feature flags, the support page, the example workbooks' list, usage tracking (the WPF buttons'
+    /// clicks), the releases, the web features of data/webfeatures.csv and their base address for the environment.
+    /// </summary>
+    private static List<Row> Bootstrap(int ipcPort, int httpPort, MarketData data)
     {
-        ("MT", $"bin://127.0.0.1:{ipcPort}"), ("AVALANCHE", $"http://127.0.0.1:{httpPort}/"), ("BOOTSTRAP_AVALANCHE", $"http://127.0.0.1:{httpPort}/"),
-        ("ENV", "Local=local"), ("LOCAL_SYMBOLS", "true"), ("LOCAL_CURVES", "true"),
-    }.Select(kv => new Row { ["KEY"] = kv.Item1, ["VALUE"] = kv.Item2, ["USERAGENT"] = string.Empty }).ToList();
+        var http = $"http://127.0.0.1:{httpPort}/";
+        var webFeatures = data.WebFeatures.Select(f => new
+            { id = f["id"], name = f["name"], description = f["description"], path = f["path"], imagepatternuri = http + "sphere/images/" + f["image"] });
+        var trackedEvents = new[] { new { Element = "System.Windows.Controls.Button", RoutedEvents = new[] { new { Name = "ClickEvent", Active = 1 } } } };
+        return new[]
+        {
+            ("MT", $"bin://127.0.0.1:{ipcPort}"), ("AVALANCHE", http), ("BOOTSTRAP_AVALANCHE", http),
+            ("ENV", "Local=local"), ("LOCAL_SYMBOLS", "true"), ("LOCAL_CURVES", "true"),
+            ("FEATURE_FLAGS", JsonSerializer.Serialize(new { ShowNewUpload = true })),
+            ("Proprietary", JsonSerializer.Serialize(new { ContactSupportUrl = http + "support" })),
+            ("ExampleSheetsUrl", http + "examples/"),
+            ("TRACK_UI_EVENTS", JsonSerializer.Serialize(trackedEvents)),
+            ("FEATURE_TRACK_CONFIG", JsonSerializer.Serialize(new { Server = http + "UsageTracking.UploadData", SendFrequencyMin = 30, MaxFileSizeMB = 5 })),
+            ("PRODUCT_VERSIONS_SERVICE", http + "releases"),
+            ("SphereActions", JsonSerializer.Serialize(webFeatures)),
+            ("SphereUrl", $"local={http}sphere/"),
+        }.Select(kv => new Row { ["KEY"] = kv.Item1, ["VALUE"] = kv.Item2, ["USERAGENT"] = string.Empty }).ToList();
+    }
 
     /// <summary>Servers.xml (one server set), its name as the last used set, and AppConfig.xml, all on 127.0.0.1.</summary>
     public static void WriteSettings(string folder, int ipcPort, int httpPort)

@@ -2,19 +2,33 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
 using System.Xml.Linq;
+using Ellevo.Connectivity.IpcClient;
+using Ellevo.Data;
+using Ellevo.Data.TorriRix;
 using Extensibility;
 using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Excel;
+using QuadeRex;
+using Storm.DataSource;
+using Storm.Tests.MarketServer;
 using Storm.Ui;
 using Xunit;
 
 namespace Storm.Tests.StormUi
 {
     [Collection("StormUi.Instance")] // the tests that connect an add-in (StormUi.Instance) run one at a time
-    public class StartTests
+    public class StartTests : IClassFixture<MarketServerFixture>
     {
         private static readonly string[] CallbackAttributes = { "onLoad", "loadImage", "onAction", "getVisible", "getImage", "getPressed", "getLabel" };
+        private readonly MarketServerFixture _server;
+
+        public StartTests(MarketServerFixture server)
+        {
+            _server = server;
+        }
 
         [Fact]
         public void AddInStartsOnExcelAndConnectsItsWorksheetFunctions()
@@ -72,6 +86,26 @@ namespace Storm.Tests.StormUi
             var callbacks = ribbon.Descendants().SelectMany(e => e.Attributes()).Where(a => CallbackAttributes.Contains(a.Name.LocalName)).ToList();
             Assert.All(callbacks, a => Assert.Contains(a.Value, methods));
             Assert.All(ribbon.Descendants().Where(e => e.Name.LocalName is "button" or "checkBox"), e => Assert.NotNull(e.Attribute("onAction")));
+        }
+
+        [Fact]
+        public async Task TheServersParametersShowTheFeaturesTheyDrive()
+        {
+            var context = new ThreadPoolSynchronizationContext();
+            GvIpcMarketConnection market = null;
+            context.Send(_ => market = GvIpcMarketConnection.FromServerSetAndProductIds(ServerSet.From(ServerSetSource.File, ("NAME", "Stand-in"),
+                ("MT", $"bin://127.0.0.1:{_server.BinaryAddress.Port}"), ("AVALANCHE", _server.HttpAddress)), new AsyncSemaphore(10), new[] { "MVXLT" }), null);
+            context.Send(_ => market.AsFacet<CredentialsFacet>().SetCredentials("BraveTia", "alice", "pw"), null);
+            var addIn = new global::Storm.Ui.StormUi();
+
+            // What OnConnectionCreated starts, without waiting for it, once the login's connection is up.
+            await (Task)typeof(global::Storm.Ui.StormUi).GetMethod("LoadServerParametersAsync", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(addIn, new object[] { new ConnectionSet(market, market.Connection, market.AvalancheConnection) });
+
+            Assert.All(new[] { "Button_Examples", "Button_ProductVersions", "Button_UpdateAvailable", "Button_ContactSupport" },
+                id => Assert.True(addIn.OnGetRibbonItemVisible(new Control(id)), id));
+            Assert.Equal(new[] { "SphereButton_Calendars", "SphereButton_CurveBuilder", "SphereButton_CustomerDatahub" }, Enum.GetNames(typeof(RibbonItemId))
+                .Where(id => id.StartsWith("SphereButton_") && addIn.OnGetSphereRibbonItemVisible(new Control(id))).OrderBy(id => id));
         }
 
         [Fact]
