@@ -179,7 +179,7 @@ namespace Ellevo.Data.TorriRix
 
         private static string MakeEnvironmentName(ServerSet serverSet, string environmentId, string environmentName)
         {
-            var name = serverSet?.Name.ToString();
+            var name = serverSet?.Name;
             return string.IsNullOrEmpty(environmentId) ? name : $"{name} ({environmentName})";
         }
 

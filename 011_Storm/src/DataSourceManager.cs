@@ -12,6 +12,7 @@ using Ellevo.Connectivity.IpcClient;
 using Ellevo.Connectivity.IpcClient;
 using Ellevo.Connectivity.IpcClient;
 using Ellevo.Connectivity.IpcClient;
+using QuadeRex.Authentication;
 
 // Until we build against .NET 4.0 we will use Task-based Asynchronous Pattern using nuget from Microsoft.
 using Tasks =  System.Threading.Tasks;
@@ -62,8 +63,23 @@ namespace Storm.DataSource {
             }
         }
 
-        public async void SupplyServerSet(ServerSet set, string username, string password) {
-            if (username == null && password == null) {
+        public void SupplyServerSet(ServerSet set, string username, string password) {
+            SupplyServerSet(set, SecureCredentials.TryMake(username, password));
+        }
+
+        /// <summary>
+        /// Logs in with a user name and password (<see cref="SecureCredentials"/>) or a single sign-on token (<see cref="BearerToken"/>);
+        /// <paramref name="serverSet"/> null asks the bootstrap service for the servers of the user.
+        /// </summary>
+        public Tasks.Task<ConnectionSet> Connect(ServerSet serverSet, AuthData authData) {
+            UseSSO = authData is BearerToken;
+            Tasks.Task<ConnectionSet> result = _connection.Task;
+            SupplyServerSet(serverSet, authData);
+            return result;
+        }
+
+        public async void SupplyServerSet(ServerSet set, AuthData authData) {
+            if (authData == null) {
                 SetCanceled();
                 return;
             }
@@ -71,12 +87,12 @@ namespace Storm.DataSource {
                 tcs = new Tasks.TaskCompletionSource<bool>();
                 connectionStarted = true;
                 if (set == null) {
-                    set = await GetServerSetFromBootstrap(username, password);
+                    set = await GetServerSetFromBootstrap(authData);
                 }
                 connection = GvIpcMarketConnection.FromServerSetAndProductIds(set, new QuadeRex.AsyncSemaphore(AvalancheConnection.DefaultConnectionLimit), new string[] { "MVXLT" });
                 var credentials = connection.AsFacet<CredentialsFacet>();
                 if (credentials != null) {
-                    credentials.SetCredentials("BraveTia", username, password);
+                    credentials.SetAuthData("BraveTia", authData);
                 }
                 string clientId = String.Format("ExcelTools/{0}", typeof(DataSourceManager).Assembly.GetName().Version);
                 string clientDetails = String.Format("Excel={0}", String.Format("Excel.{0}", Process.GetCurrentProcess().MainModule.FileVersionInfo.ProductMajorPart));
@@ -144,8 +160,8 @@ namespace Storm.DataSource {
             }
         }
 
-        private async Tasks.Task<ServerSet> GetServerSetFromBootstrap(string username, string password) {
-            var avalancheConnection = new AvalancheConnection(username, password, environment: null);
+        private async Tasks.Task<ServerSet> GetServerSetFromBootstrap(AuthData authData) {
+            var avalancheConnection = new AvalancheConnection(AppConfig.Avalanche.BootstrapAddress, authData, null);
             avalancheConnection.AddListener(this, SynchronizationContext.Current);
             var query = BootstrapQueries.GetBootstrapParameters(avalancheConnection, null);
 

@@ -473,15 +473,15 @@ namespace Ellevo.Windows.Controls.Data
         public bool IsDefaultEnvironmentSelected => this.SelectedEnvironmentIndex == LoginDialog.DefaultEnvironmentIndex;
 
         /// <summary>
-        /// The default entry maps to null, and GetBootstrapServerSet passes that null on as the
-        /// selected environment.
+        /// The default entry maps to null, and so does no selection (the server sets' mode has no
+        /// environments); GetBootstrapServerSet passes that null on as the selected environment.
         /// </summary>
         public ServerEnvironment? SelectedEnvironment
         {
             get
             {
                 var selectedEnvInfo = this.SelectedEnvironmentInfo;
-                if (selectedEnvInfo.IsDefault)
+                if (selectedEnvInfo?.IsDefault != false)
                 {
                     return null;
                 }

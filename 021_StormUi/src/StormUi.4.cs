@@ -88,6 +88,7 @@ namespace Storm.Ui
 				AutomaticallyReregisterExcelMacros(_application);
 
 			DataSourceManager.Instance.ConnectionStatusChanged += OnConnectionStatusChanged;
+			DataSourceManager.CredentialsNeeded += ShowLogin;
 			if (DataSourceManager.Instance.TryGetConnection(out var connectionSet))
 				OnConnectionCreated(connectionSet);
 			else
@@ -101,6 +102,9 @@ namespace Storm.Ui
 			// The workbooks Excel opened with the add-in were opened before the event sink listened.
 			foreach (var workbook in ExcelUtilities.GetWorkbooks(_application).ToList())
 				OnWorkbookOpen(workbook);
+
+			// The login, when no connection has been made yet.
+			DataSourceManager.FireCredentialsNeeded();
 		}
 
 		public void OnAddInsUpdate(ref Array custom)
@@ -114,6 +118,7 @@ namespace Storm.Ui
 		public void OnDisconnection(ext_DisconnectMode removeMode, ref Array custom)
 		{
 			OnDisconnection();
+			DataSourceManager.CredentialsNeeded -= ShowLogin;
 			_application = null;
 			if (Instance == this)
 				Instance = null;

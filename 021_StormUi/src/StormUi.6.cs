@@ -58,6 +58,7 @@ namespace Storm.Ui
 				case RibbonItemId.Button_ConvertVeldeliaWorkbook: WithConnection(ConvertVeldeliaWorkbook); break;
 				case RibbonItemId.Button_DebugProbe: ShowDebugProbe(); break;
 
+				case RibbonItemId.Button_NotConnected: ShowLogin(null); break;
 				case RibbonItemId.Button_Logout: _ = LogoutAsync(restart: false, clearCredentials: true); break;
 				case RibbonItemId.Button_UpdateAvailable: ShowProductVersions(highlightLatest: true); break;
 				case RibbonItemId.Button_ProductVersions: ShowProductVersions(highlightLatest: false); break;

@@ -11,8 +11,11 @@ using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
+using Ellevo.Data.TorriRix;
+using Ellevo.Windows.Controls.Data;
 using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Excel;
+using QuadeRex.Authentication;
 using Range = Microsoft.Office.Interop.Excel.Range;
 
 namespace ExcelHost
@@ -32,7 +35,7 @@ Runs each COMMAND argument in turn, or else the lines of standard input. Command
   press ID             presses a ribbon item (a check box toggles)
   run MACRO [ARG ...]  runs a macro of the add-ins (Application.Run)
   export FILE          exports the workbook's values (the add-in's Exporter, as a macro would call it)
-  login USER [PASSWORD]  logs in as the login dialog does (the dialog is WPF)
+  login USER [PASSWORD]  logs in with what the login dialog (WPF) returns: the last used server set, the user and password
   quit";
 
         public static int Main(string[] args)
@@ -371,25 +374,16 @@ Runs each COMMAND argument in turn, or else the lines of standard input. Command
         }
 
         /// <summary>
-        /// Logs in as the login dialog (WPF) would: DataSourceManager.Connect with the last used server set and the user's
-        /// name and password. Called by name, as the rest of the add-in.
+        /// Stands in for the login dialog (WPF) alone: what it returns on OK (the last used server set of Servers.xml, the user's
+        /// name and password, "don't save password") goes to the add-in's own login, <c>StormUi.LoginAsync</c>, called by name.
         /// </summary>
         private void Login(string rest)
         {
             var (user, password) = Split(rest);
-            var type = Type.GetType("Storm.DataSource.DataSourceManager, Storm", throwOnError: true);
-            var manager = (type.GetProperty("Instance") ?? throw new MissingMemberException(type.FullName, "Instance")).GetValue(null);
-            var serverSet = type.GetProperty("ServerSet").GetValue(manager);
-            if (serverSet == null)
-            {
-                // Before any login the manager has no server set: the dialog offers the last one used (Servers.xml).
-                var sets = Type.GetType("Ellevo.Data.TorriRix.ServerSetManager, Ellevo.Data.TorriRix", throwOnError: true);
-                var args = new object[] { null };
-                if ((bool)sets.GetMethod("TryLoadLastUsedServerSet").Invoke(null, args))
-                    serverSet = args[0];
-            }
-            var connect = type.GetMethod("Connect");
-            var task = (Task)connect.Invoke(manager, new[] { serverSet, user, password, (object)false });
+            ServerSetManager.TryLoadLastUsedServerSet(out var serverSet);
+            var result = new LoginDialogResult(false, new SessionData(new CredentialsData(SecureCredentials.TryMake(user, password)), null),
+                serverSet, null, null, null);
+            var task = (Task)CallAddIn("LoginAsync", result, PasswordSaveMethod.Forgot);
             var until = DateTime.UtcNow.AddSeconds(30);
             while (!task.IsCompleted && DateTime.UtcNow < until)
                 Pump(TimeSpan.FromMilliseconds(200));

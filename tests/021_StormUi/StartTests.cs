@@ -56,7 +56,7 @@ namespace Storm.Tests.StormUi
                 Trace.Listeners.Remove(listener);
             }
 
-            Assert.Equal(new[] { "Button_NotConnected", "Button_RefreshInProgress" }, listener.Messages
+            Assert.Equal(new[] { "Button_RefreshInProgress" }, listener.Messages
                 .Where(m => m.EndsWith(" has no command.")).Select(m => m.Split(' ')[1]).OrderBy(id => id));
         }
 
