@@ -67,17 +67,6 @@ namespace Storm.DataSource {
             SupplyServerSet(set, SecureCredentials.TryMake(username, password));
         }
 
-        /// <summary>
-        /// Logs in with a user name and password (<see cref="SecureCredentials"/>) or a single sign-on token (<see cref="BearerToken"/>);
-        /// <paramref name="serverSet"/> null asks the bootstrap service for the servers of the user.
-        /// </summary>
-        public Tasks.Task<ConnectionSet> Connect(ServerSet serverSet, AuthData authData) {
-            UseSSO = authData is BearerToken;
-            Tasks.Task<ConnectionSet> result = _connection.Task;
-            SupplyServerSet(serverSet, authData);
-            return result;
-        }
-
         public async void SupplyServerSet(ServerSet set, AuthData authData) {
             if (authData == null) {
                 SetCanceled();

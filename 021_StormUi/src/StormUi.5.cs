@@ -97,7 +97,7 @@ namespace Storm.Ui
 
 			tab.Add(new RibbonGroupSpec(RibbonItemId.Group_Session, "Session", "S")
 			{
-				RibbonButton(RibbonItemId.Button_NotConnected, "Not Connected", "NotConnected", "Not connected to the server: log in."),
+				RibbonButton(RibbonItemId.Button_NotConnected, "Not Connected", "NotConnected", "The server can't be reached."),
 				RibbonButton(RibbonItemId.Button_Logout, "Log Out", "Logout", "Log out of the server."),
 				RibbonButton(RibbonItemId.Button_UpdateAvailable, "Update Available", "UpdateAvailable", "A newer release can be installed."),
 				RibbonButton(RibbonItemId.Button_ProductVersions, "Releases", "ProductVersions", "Install another release.", RibbonButtonSize.Normal),

@@ -7,6 +7,7 @@ using Ellevo.Connectivity.IpcClient;
 using Ellevo.Data;
 using Microsoft.Office.Interop.Excel;
 using QuadeRex;
+using QuadeRex.Authentication;
 using Storm.DataSource;
 using Storm.Rtd;
 using Storm.Tests.MarketServer;
@@ -32,7 +33,7 @@ namespace Storm.Tests.Storm
             On(() => _rtd.ServerStart(_callback));
             lock (typeof(RtdTests))
                 On(() => _login ??= DataSourceManager.Instance.Connect(ServerSet.From(ServerSetSource.File, ("NAME", "Stand-in"),
-                    ("MT", $"bin://127.0.0.1:{_server.BinaryAddress.Port}"), ("AVALANCHE", _server.HttpAddress)), "alice", "pw"));
+                    ("MT", $"bin://127.0.0.1:{_server.BinaryAddress.Port}"), ("AVALANCHE", _server.HttpAddress)), SecureCredentials.TryMake("alice", "pw")));
         }
 
         public void Dispose() => On(() => _rtd.ServerTerminate());

@@ -43,13 +43,14 @@ namespace Storm.DataSource
 		public bool UseSSO { get; private set; }
 
 		/// <summary>
-		/// Logs in: <paramref name="serverSet"/> null asks the bootstrap service for the servers of the user.
+		/// Logs in with a user name and password (<see cref="SecureCredentials"/>) or a single sign-on token (<see cref="BearerToken"/>):
+		/// <paramref name="serverSet"/> null asks the bootstrap service for the servers of the user.
 		/// </summary>
-		public Task<ConnectionSet> Connect(ServerSet serverSet, string username, string password, bool useSso = false)
+		public Task<ConnectionSet> Connect(ServerSet serverSet, AuthData authData)
 		{
-			UseSSO = useSso;
+			UseSSO = authData is BearerToken;
 			Task<ConnectionSet> result = _connection.Task;
-			SupplyServerSet(serverSet, username, password);
+			SupplyServerSet(serverSet, authData);
 			return result;
 		}
 
