@@ -183,6 +183,7 @@ namespace Storm.Ui
 
 				DataSourceManager.Instance.ConnectionCreated -= OnConnectionCreated;
 				DataSourceManager.Instance.ConnectionStatusChanged -= OnConnectionStatusChanged;
+				DataSourceManager.CredentialsNeeded -= ShowLogin;
 
 				if (DataSourceManager.Instance.TryGetConnection(out var connectionSet))
 				{

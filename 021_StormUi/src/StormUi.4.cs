@@ -118,7 +118,6 @@ namespace Storm.Ui
 		public void OnDisconnection(ext_DisconnectMode removeMode, ref Array custom)
 		{
 			OnDisconnection();
-			DataSourceManager.CredentialsNeeded -= ShowLogin;
 			_application = null;
 			if (Instance == this)
 				Instance = null;
