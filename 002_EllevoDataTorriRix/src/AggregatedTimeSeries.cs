@@ -689,12 +689,13 @@ namespace Ellevo.Data.TorriRix
 
 										&&
 
-										weightFieldReaders.IndexOf(
-											_reader =>
-												weightFieldReader.Field
-												==
-												_reader.Field
-										) < 0
+										(weightIndex =
+											weightFieldReaders.IndexOf(
+												_reader =>
+													weightFieldReader.Field
+													==
+													_reader.Field
+											)) < 0
 									) {
 										weightIndex = weightFieldReaders.Count;
 
