@@ -107,7 +107,7 @@ namespace Ellevo.Data.TorriRix
                 var addr_trim = addr.Trim();
 
                 if (!string.IsNullOrEmpty(addr_trim))
-                    return addr;
+                    return addr_trim;
             }
 
             return fallback;
@@ -182,8 +182,9 @@ namespace Ellevo.Data.TorriRix
                         }
                     }
 
-                    TraceExt.TraceInfo(nameof(AppConfig), sb.ToString());
                 }
+
+                TraceExt.TraceInfo(nameof(AppConfig), sb.ToString());
             }
         }
 
