@@ -151,7 +151,7 @@ namespace Ellevo.Data.TorriRix
 			var ids = _underlying.Select (ts => ts.TryGetWithFieldSetId ());
 			var first = ids.FirstOrDefault ();
 
-			IdHolder = first?.Id != null && ids.All (x => first.Id.Equals (x.Id)) ? new StaticWithFieldSetId (first.Id) : null;
+			IdHolder = first?.Id != null && ids.All (x => first.Id.Equals (x?.Id)) ? new StaticWithFieldSetId (first.Id) : null;
 
 			// Yields the fields accepted by the filter, starting from the current position of the enumerator.
 			IEnumerable<Field> FilterFields (IEnumerator<Field> en)
@@ -171,8 +171,10 @@ namespace Ellevo.Data.TorriRix
 			Field defaultField = null;
 			foreach (var series in _underlying) {
 				using (var en = series.AvailableFields?.GetEnumerator ()) {
-					if (en == null || !en.MoveNext ())
+					if (en == null || !en.MoveNext ()) {
+						fields = null;
 						break; // Series is uninitialized or no available fields, hence no intersection is possible.
+					}
 
 					if (fields == null)
 						fields = new HashSet<Field> (FilterFields (en));
