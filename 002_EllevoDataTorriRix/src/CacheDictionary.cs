@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 
 namespace Ellevo.Data.TorriRix
 {
@@ -36,7 +37,7 @@ namespace Ellevo.Data.TorriRix
                 }
                 else
                 {
-                    _cacheDictionary.TryRemove(key, out item);
+                    ((ICollection<KeyValuePair<TKey, CacheItem<TItem>>>)_cacheDictionary).Remove(new KeyValuePair<TKey, CacheItem<TItem>>(key, item));
                 }
             }
             return found;
