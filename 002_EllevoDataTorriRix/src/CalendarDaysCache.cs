@@ -288,7 +288,7 @@ namespace Ellevo.Data.TorriRix
                 SynchronizationStatus status, string errorMessage, int? errorCode)
             {
                 return new StaticCalendarDaysResult(
-                    CalendarSymbol, StartDate, EndDate, default, status, errorMessage, errorCode);
+                    CalendarSymbol, StartDate, EndDate, result, status, errorMessage, errorCode);
             }
 
             protected override CalendarDaysResult CreatePerContextView(SyncContextKey syncContext,
