@@ -925,7 +925,7 @@ namespace Ellevo.Data.TorriRix
 
       ///<inheritdoc/>
       public override int GetHashCode()
-        => _login.GetHashCodeSafe(0);
+        => _login != null ? StringComparer.OrdinalIgnoreCase.GetHashCode(_login) : 0;
 
       ///<inheritdoc/>
       public override string ToString()
@@ -1122,7 +1122,7 @@ namespace Ellevo.Data.TorriRix
 
       ///<inheritdoc/>
       public override int GetHashCode()
-        => Login.GetHashCodeSafe(0);
+        => Login != null ? StringComparer.OrdinalIgnoreCase.GetHashCode(Login) : 0;
 
       ///<inheritdoc/>
       public override string ToString()
