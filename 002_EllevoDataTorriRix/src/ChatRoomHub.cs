@@ -662,7 +662,7 @@ namespace Ellevo.Data.TorriRix
                     {
                         current.InRoomSetter = 0;
 
-                        Add(ref changed, member);
+                        Add(ref changed, current);
                     }
                     else
                     {
