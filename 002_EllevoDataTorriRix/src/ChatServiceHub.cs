@@ -815,6 +815,19 @@ namespace Ellevo.Data.TorriRix
                 }
             }
 
+            if (_userInfoQuery != null)
+            {
+                try
+                {
+                    _userInfoQuery.ResponseReceived -= OnUserInfoQueryResponseReceived;
+                    ((IDisposable)_userInfoQuery).Dispose();
+                }
+                finally
+                {
+                    _userInfoQuery = null;
+                }
+            }
+
             try
             {
                 if (_invitationsMonitor != null)
