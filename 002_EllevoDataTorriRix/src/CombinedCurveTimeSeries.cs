@@ -611,7 +611,7 @@ namespace Ellevo.Data.TorriRix
                 public Iterator(Bar[] bars, List<TimeSeriesInfo> timeSeriesInfos, int position)
                 {
                     _bars = bars;
-                    _timeSeriesInfos = timeSeriesInfos;
+                    _timeSeriesInfos = new List<TimeSeriesInfo>(timeSeriesInfos);
                     _position = position;
                     _lastIndex = bars.Length - 1;
                 }
@@ -638,6 +638,8 @@ namespace Ellevo.Data.TorriRix
                 public object GetSlow(Field field) => field switch
                 {
                     Field<double?> doubleField => Get(doubleField),
+                    Field<float?> floatField => (double?)Get(floatField),
+                    Field<FixedPoint?> fixedField => (object)Get(fixedField),
                     Field<long?> longField => (double?)Get(longField), // NB! for some reason the compiler picks another overload when not explicitly casted
                     Field<int?> intField => (double?)Get(intField),
                     Field<uint?> uintField => (double?)Get(uintField),
