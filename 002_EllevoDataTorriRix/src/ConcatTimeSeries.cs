@@ -235,9 +235,9 @@ namespace Ellevo.Data.TorriRix
         {
             DateTime? lastTime = null;
 
-            using (var iterator = _symbol.FromEx(DateTime.MaxValue))
+            using (var iterator = _symbol?.FromEx(DateTime.MaxValue))
             {
-                if (!iterator.IsOnHead)
+                if (iterator != null && !iterator.IsOnHead)
                 {
                     lastTime = iterator.Current.Time;
                 }
@@ -261,7 +261,7 @@ namespace Ellevo.Data.TorriRix
                     }
                 }
             }
-            else
+            else if (_curve != null)
             {
                 using (var iterator = _curve.FromEx(DateTime.MaxValue))
                 {
