@@ -212,9 +212,8 @@ namespace Ellevo.Data.TorriRix
 
       if (columnIndex < _customColumns.Length)
       {
-        var (colInfo, value) = _customColumns [columnIndex];
-        if (typeof (T) == colInfo.Type)
-          return (T)value;
+        var (_, value) = _customColumns [columnIndex];
+        return (T)value;
       }
 
       columnIndex -= _customColumns.Length;
@@ -493,7 +492,7 @@ namespace Ellevo.Data.TorriRix
 
     private IEnumerable<KeyValuePair<object, int>> GetKeyIndexes (TableStorage table)
     {
-      if (table != null)
+      if (table != null && _rowKeyGetter != null)
         for (var i = 0; i < table.Count; i++)
           yield return new KeyValuePair<object, int> (_rowKeyGetter (i), i);
     }
