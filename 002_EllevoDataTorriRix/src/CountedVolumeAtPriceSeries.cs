@@ -218,7 +218,7 @@ namespace Ellevo.Data.TorriRix {
                         hasNewData = true;
                         // Prepending keeps the oldest-first order, and a new collection is built
                         // rather than the current one being changed.
-                        _head = new ReadOnlyCollection<VolumeAtPrice>(newBars.Concat(_head).ToList());
+                        _head = new ReadOnlyCollection<VolumeAtPrice>(newBars.OrderBy(bar => bar.TradeDate).ThenBy(bar => bar.Close).Concat(_head).ToList());
                     }
                 }
                 _pendingRequest.Dispose();
