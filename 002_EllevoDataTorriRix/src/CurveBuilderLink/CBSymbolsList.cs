@@ -19,8 +19,8 @@ namespace Ellevo.Data.TorriRix.CurveBuilderLink
         }
         public CBSymbol(string pricesymbol, string symboldescription, bool sent, bool viableForCB)
         {
-            _sent = sent;
-            _viableForCB = viableForCB;
+            Sent = sent;
+            ViableForCB = viableForCB;
             _symboldescription = symboldescription;
             Pricesymbol = pricesymbol;
         }
@@ -132,9 +132,7 @@ namespace Ellevo.Data.TorriRix.CurveBuilderLink
 
         public override int GetHashCode()
         {
-            return (Pricesymbol != null ? Pricesymbol.GetHashCode() : 0)
-                   ^ (Symboldescription != null ? Symboldescription.GetHashCode() : 0)
-                   ^ (StatusDescription.GetHashCode());
+            return (Pricesymbol != null ? Pricesymbol.GetHashCode() : 0);
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
