@@ -187,6 +187,7 @@ namespace Ellevo.Data.TorriRix
 
                     newPerContextView = new PerContextView(syncContext, _symbol, onReleasedAction: () =>               
                     {
+                        bool noMoreViews = false;
                         lock (_perContextViews)
                         {
                             int count = _perContextViews.Count;
@@ -197,11 +198,13 @@ namespace Ellevo.Data.TorriRix
                                 {
                                     _perContextViews.RemoveAt(i--);
                                     if (_perContextViews.Count <= 0)
-                                        OnNoMorePerContextViews();
+                                        noMoreViews = true;
                                     break;
                                 }
                             }
                         }
+                        if (noMoreViews)
+                            OnNoMorePerContextViews();
                     }, dates: _dates, status: _status, errorMessage: _errorMessage);
                     _perContextViews.Add(new KeyValuePair<SyncContextKey, PerContextView>(syncContext, newPerContextView));
                     return newPerContextView;
@@ -254,11 +257,16 @@ namespace Ellevo.Data.TorriRix
 
             private void OnNoMorePerContextViews()
             {
+                _onReleased();
+                lock (_perContextViews)
+                {
+                    if (_perContextViews.Count > 0)
+                        return;
+                }
                 if (Interlocked.CompareExchange(ref _releaseState, value: 1, comparand: 0) == 0)
                 {
                     _query.PropertyChanged -= OnQueryPropertyChanged;
                     _query.Dispose();
-                    _onReleased();
                 }
             }
 
