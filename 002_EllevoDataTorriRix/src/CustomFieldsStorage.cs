@@ -138,8 +138,8 @@ namespace Ellevo.Data.TorriRix
 				case TypeCode.DateTime:
 					return new TypedStorageFieldSerializer <DateTime> (
 						field,
-						dt => dt.ToString ("d", cultureInfo),
-						s => DateTime.Parse (s, cultureInfo));
+						dt => dt.ToString ("o", cultureInfo),
+						s => DateTime.Parse (s, cultureInfo, DateTimeStyles.RoundtripKind));
 
 				case TypeCode.String:
 					return new StringFieldSerializer (field);
@@ -179,7 +179,7 @@ namespace Ellevo.Data.TorriRix
 			if (type == typeof (TimeOfDay)) {
 				return new TypedStorageFieldSerializer <TimeOfDay> (
 					field,
-					d => d.AsTimeSpan.ToString ("hh:mm:ss.fffffff", cultureInfo),
+					d => d.AsTimeSpan.ToString ("hh\\:mm\\:ss\\.fffffff", cultureInfo),
 					s => TimeOfDay.From (TimeSpan.ParseExact(s, "hh\\:mm\\:ss\\.fffffff", cultureInfo)));
 			}
 			if (type == typeof (AnnualDate)) { return new TypedStorageFieldSerializer <AnnualDate> (
