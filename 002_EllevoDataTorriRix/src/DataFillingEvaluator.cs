@@ -272,7 +272,7 @@ namespace Ellevo.Data.TorriRix
                     return null;
                 }
 
-                return (previous.Value + next.Value) / 2;
+                return (int)(((long)previous.Value + next.Value) / 2);
             }
         }
 
@@ -280,9 +280,9 @@ namespace Ellevo.Data.TorriRix
         {
             public uint? Fill(uint? previous, uint? next, int count)
             {
-                var sum = previous + next;
+                var sum = (ulong?)previous + next;
                 var d = (uint)2;
-                return sum / d;
+                return (uint?)(sum / d);
             }
         }
 
