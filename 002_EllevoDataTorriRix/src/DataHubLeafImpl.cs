@@ -114,6 +114,7 @@ namespace Ellevo.Data.TorriRix
 			this.TableSupported = leaf.TableSupported;
 			this.Namespace = leaf.Namespace;
 			this.BareSymbol = leaf.BareSymbol;
+			this.Copyright = leaf.Copyright;
 			this.NodeAttributes = leaf.NodeAttributes;
 			this.DataProvider = leaf.DataProvider;
 			this.OnAllPropertiesChanged();
