@@ -91,7 +91,7 @@ namespace Ellevo.Data.TorriRix
 
         public static FieldSpec Close { get; } = MakeKnownFieldSpec("Close", KnownFieldNames.Close, "Settlement price (the official closing price of a commodity)", FieldValueType.Decimal, FieldAggregationMethod.Last, Supported.Quote_Daily_Intraday_Curve, DefaultFieldSet.PrimaryFor.Daily_Intraday_Curve, FieldRole.Close, null, null, "weight");
 
-        public static FieldSpec Volume { get; } = MakeKnownFieldSpec("Volume", KnownFieldNames.Volume, "Today's total trading volume for a particular instrument", FieldValueType.Int64, FieldAggregationMethod.Avg, Supported.Quote_Daily_Intraday_Curve, FieldPrimaryStatus.None, FieldRole.Volume);
+        public static FieldSpec Volume { get; } = MakeKnownFieldSpec("Volume", KnownFieldNames.Volume, "Today's total trading volume for a particular instrument", FieldValueType.Int64, FieldAggregationMethod.Sum, Supported.Quote_Daily_Intraday_Curve, FieldPrimaryStatus.None, FieldRole.Volume);
 
         public static FieldSpec OpenInterest { get; } = MakeKnownFieldSpec("OpenInterest", KnownFieldNames.OpenInterest, "Open interest", FieldValueType.Integer, FieldAggregationMethod.Avg, Supported.Quote_Daily_Curve, FieldPrimaryStatus.None, FieldRole.OpenInterest);
 
