@@ -53,6 +53,7 @@ namespace Ellevo.Data.TorriRix
             _fieldSupportCheckerFactory = fieldSupportCheckerFactory;
             AggregationType = aggregationType;
 
+            _queryFields = QuadeRex.Collections.EmptyArray<CustomField>.Instance;
             this._fieldSetId = fieldSetId;
             this.UpdateFromFieldInfo(_fieldSetId, fields);
         }
@@ -307,7 +308,7 @@ namespace Ellevo.Data.TorriRix
 
         public AggregationType AggregationType { get; }
 
-        public FieldQueryTypeSupport QueryTypeSupport { get; }
+        public FieldQueryTypeSupport QueryTypeSupport => AggregationType.AsFieldQueryTypeSupport();
 
         public event PropertyChangedEventHandler? PropertyChanged;
 
@@ -327,7 +328,8 @@ namespace Ellevo.Data.TorriRix
 
                 if (_fieldSetResolver != null)
                 {
-                    _fieldSetResolver.StatusProvider.Dispose();
+                    if (_disposeFieldSet)
+                        _fieldSetResolver.StatusProvider.Dispose();
                     _fieldSetResolver.Dispose();
                     _fieldSetResolver = null;
                 }
