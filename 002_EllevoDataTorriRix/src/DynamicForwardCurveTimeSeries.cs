@@ -127,6 +127,7 @@ namespace Ellevo.Data.TorriRix
         {
             _bars = EmptyArray<FieldValues>.Instance;
             UpdateTimeLineTermination();
+            ScheduleRefresh(SynchronizationContext.Current);
             UpdateStatus(SynchronizationStatus.Error, query.ErrorDescription?.ToString() ?? @"Unknown error.");
         }
 
