@@ -256,7 +256,7 @@ internal abstract partial class DynamicForwardCurveTimeSeriesBase : RefCountedIm
             return EmptyIterator<FieldReader>.Instance;
         }
 
-        var index = _detectedAggregation == AggregationType.Instant
+        var index = _detectedAggregation is AggregationType.Instant or AggregationType.Intraday
 	        ? bars.BinarySearch(bar => bar.Time!.Value.CompareTo(dt))
 	        : bars.BinarySearch(bar => bar.Time!.Value.Date.CompareTo(dt.Date));
 
@@ -302,7 +302,7 @@ internal abstract partial class DynamicForwardCurveTimeSeriesBase : RefCountedIm
     {
 	    return detectedAggregation switch
 	    {
-		    AggregationType.Instant => null,
+		    AggregationType.Instant or AggregationType.Intraday => null,
 		    _ => __justDateDelegate
 	    };
     }
