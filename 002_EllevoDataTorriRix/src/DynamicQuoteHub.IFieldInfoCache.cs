@@ -248,10 +248,12 @@ namespace Ellevo.Data.TorriRix
                 public SynchronizedResult< QuoteViewSpec > GetPerContextView(
                         SyncContextKey syncContext )
                 {
+                    // Read the package before taking _syncRoot, so this lock is never held while waiting on _packageCache.
+                    this._fieldsCache.TryGetFieldsPackage( this._id, out FieldsPackage fieldsPackage );
                     lock( this._syncRoot ) {
                         if( this._hub == null ) {
                             if( this._fieldsPackage == null ) {
-                                if( this._fieldsCache.TryGetFieldsPackage( this._id, out FieldsPackage fieldsPackage ) ) {
+                                if( fieldsPackage != null ) {
                                     this._fieldsPackage = fieldsPackage;
                                 }
                             }
