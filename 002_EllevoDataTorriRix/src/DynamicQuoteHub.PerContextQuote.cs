@@ -313,7 +313,7 @@ namespace Ellevo.Data.TorriRix
                 }
 
                 if( fieldSetChanged && this._viewSpecAdapter != null ) {
-                    FieldSetId fieldSetId = this._fieldsPackage.FieldSetId;
+                    FieldSetId fieldSetId = this._fieldsPackage?.FieldSetId;
                     if( fieldSetId != null ) {
                         this._viewSpecAdapter.SetUnderlyingResult(
                                 this._fieldInfoCache.GetViewSpec( fieldSetId, this.Context ) );
