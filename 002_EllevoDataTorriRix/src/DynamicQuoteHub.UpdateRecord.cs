@@ -69,7 +69,7 @@ namespace Ellevo.Data.TorriRix
                        && String.Equals( this.Description, other.Description )
                        && String.Equals( this.SecurityType, other.SecurityType )
                        && Equals( this.PublisherTimeZone, other.PublisherTimeZone )
-                       && this.FieldsPackage.Equals( other.FieldsPackage )
+                       && Equals( this.FieldsPackage, other.FieldsPackage )
                        && this.Status == other.Status
                        && String.Equals( this.ErrorMessage, other.ErrorMessage )
                        && ReferenceEquals( this.Update, other.Update );
