@@ -34,7 +34,7 @@ namespace Ellevo.Data.TorriRix
 			if(e.PropertyName == null || e.PropertyName == nameof(LiveList<string>.Items))
 			{
 				RebuildMap();
-				if(e.PropertyName == null) _propertyChanged?.Invoke(this, e);
+				_propertyChanged?.Invoke(this, e.PropertyName == null ? e : new PropertyChangedEventArgs(null));
 			}
 			else if (e.PropertyName == nameof(Status) || e.PropertyName == nameof(ErrorMessage))
 			{
