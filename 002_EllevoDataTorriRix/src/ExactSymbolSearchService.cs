@@ -218,6 +218,7 @@ namespace Ellevo.Data.TorriRix
 
 				protected override void OnReleased()
 				{
+					_timeZones.PropertyChanged -= OnMetadataCombinedSyncStatusChanged;
 					base.OnReleased();
 					_onReleased?.Invoke();
 				}
