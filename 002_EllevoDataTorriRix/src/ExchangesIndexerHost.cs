@@ -198,8 +198,13 @@ namespace Ellevo.Data.TorriRix
 
         public void Dispose()
         {
+            lock (_lock)
+            {
+                _isDisposed = true;
+                _status?.RemovePropertyChangedHandler(OnExchangesPropertyChanged);
+            }
             (_exchanges as IDisposable)?.Dispose();
-            _isDisposed = true;
+            (_permissionedExchanges as IDisposable)?.Dispose();
         }
     }
 }
