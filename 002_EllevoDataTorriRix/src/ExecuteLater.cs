@@ -20,14 +20,16 @@ namespace Ellevo.Data.TorriRix
 			{
 				try
 				{
-					context.Post(OnTimerTick, action);
+					SafePost(context, OnTimerTick, action);
 				}
 				catch
 				{
 				}
 			});
 
-			_timer = new Timer(stateCallback, null, _interval, -1);
+			SafeDispose(ref _timer);
+			_timer = new Timer(stateCallback, null, Timeout.Infinite, -1);
+			_timer.Change(_interval, -1);
 		}
 
 		private void OnTimerTick(object state)
@@ -149,7 +151,8 @@ namespace Ellevo.Data.TorriRix
 				};
 			}
 
-			timer = new Timer(stateCallback, null, interval, -1);
+			timer = new Timer(stateCallback, null, Timeout.Infinite, -1);
+			timer.Change(interval, -1);
 			return timer;
 		}
 
@@ -212,7 +215,8 @@ namespace Ellevo.Data.TorriRix
 				};
 			}
 
-			timer = new Timer(stateCallback, null, interval, -1);
+			timer = new Timer(stateCallback, null, Timeout.Infinite, -1);
+			timer.Change(interval, -1);
 			return timer;
 		}
 	}
