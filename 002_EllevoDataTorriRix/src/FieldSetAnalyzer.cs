@@ -91,6 +91,8 @@ public sealed class FieldSetAnalyzer
 
     var traceCategory = $"{nameof(FieldSetAnalyzer)}({fieldSet.Id?.ToString() ?? "unknown_field_set_id"}_{aggregationType})";
 
+    AvailableFieldSpecs = EmptyReadOnlyArray<FieldSpec>.Instance;
+
     if (fieldSet.Status != SynchronizationStatus.Normal)
     {
       InvalidFieldSetDefinition(fieldSet.Status == SynchronizationStatus.Error ? fieldSet.ErrorMessage : string.Empty,
@@ -102,8 +104,6 @@ public sealed class FieldSetAnalyzer
     var availableSpecs = new List<FieldSpec>();
     var queryTypeSupport = aggregationType.AsFieldQueryTypeSupport();
     var primaryStatus = aggregationType.AsFieldPrimaryStatus();
-
-    AvailableFieldSpecs = EmptyReadOnlyArray<FieldSpec>.Instance;
 
     foreach (var fieldSpec in fieldSet.Fields)
     {
