@@ -203,7 +203,7 @@ namespace Ellevo.Data.TorriRix
 
                 if (WithSynchronizationStatusHelpers.ErrorMessagePropertyArgs.MatchesWith(e))
                 {
-                    _errorMessage = GetError(_result.ErrorMessage);
+                    _errorMessage = _result.Status == SynchronizationStatus.Erroneous ? GetError(_result.ErrorMessage) : _result.ErrorMessage;
                     PropertyChanged?.Invoke(this, WithSynchronizationStatusHelpers.ErrorMessagePropertyArgs);
                 }
             }
@@ -217,12 +217,15 @@ namespace Ellevo.Data.TorriRix
 
             private void UpdateStatus(SynchronizationStatus status, string? errorMessage)
             {
+                if (status == SynchronizationStatus.Erroneous)
+                    errorMessage = GetError(errorMessage);
+
                 if (_status != status)
                 {
                     _status = status;
                     if (!string.Equals(_errorMessage, errorMessage))
                     {
-                        _errorMessage = GetError(errorMessage);
+                        _errorMessage = errorMessage;
                         PropertyChanged?.Invoke(this, WithSynchronizationStatusHelpers.ErrorMessagePropertyArgs);
                     }
 
@@ -230,7 +233,7 @@ namespace Ellevo.Data.TorriRix
                 }
                 else if (!string.Equals(_errorMessage, errorMessage))
                 {
-                    _errorMessage = GetError(errorMessage);
+                    _errorMessage = errorMessage;
                     PropertyChanged?.Invoke(this, WithSynchronizationStatusHelpers.ErrorMessagePropertyArgs);
                 }
             }
