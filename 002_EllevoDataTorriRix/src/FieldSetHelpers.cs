@@ -112,7 +112,7 @@ namespace Ellevo.Data.TorriRix
       case MvFieldType.INT64:
         return isQuantity ? FieldValueType.HighPrecisionQuantity : FieldValueType.Int64;
       case MvFieldType.QUANTITY:
-        return FieldValueType.PrecisionPrice;
+        return FieldValueType.HighPrecisionQuantity;
       case MvFieldType.TENF:
         return FieldValueType.HighPrecisionDate;
       case MvFieldType.TSENF:
