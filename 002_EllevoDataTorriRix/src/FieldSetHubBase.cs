@@ -339,7 +339,7 @@ namespace Ellevo.Data.TorriRix
         /// </summary>
         public void PostRefreshIfError() // From any thread or sync context.
         {
-            if (Interlocked.Exchange(ref this._refreshRequested, 2) == 0)
+            if (Interlocked.CompareExchange(ref this._refreshRequested, 2, 0) == 0)
             {
                 _homeSyncContext.InvokeOrPost(RefreshWorker);
             }
