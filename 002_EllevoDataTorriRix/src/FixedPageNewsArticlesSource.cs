@@ -150,7 +150,10 @@ namespace Ellevo.Data.TorriRix
 		#region Event handlers
 		private void OnQueryResultResponseReceived(IAsyncQueryResult<FixedPageNewsArticleData> obj)
 		{
-			_data.AddRange(_queryResult);
+			lock(_data)
+			{
+				_data.AddRange(_queryResult);
+			}
 			FirePropertyChanged("Count");
 			CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
 			Status = SynchronizationStatus.Completed;
@@ -195,7 +198,10 @@ namespace Ellevo.Data.TorriRix
 		#region IList FixedPageNewsArticle members
 	    public IEnumerator<FixedPageNewsArticle> GetEnumerator()
 	    {
-	        return _data.GetEnumerator();
+	        lock(_data)
+	        {
+	            return _data.ToList().GetEnumerator();
+	        }
 	    }
 
         IEnumerator IEnumerable.GetEnumerator()
