@@ -222,7 +222,7 @@ namespace Ellevo.Data.TorriRix
 				Dictionary<string, TLeafImpl> oldLeavesDictionary = null;
 				foreach (var leafInfo in leaves)
 				{
-					if (Nullable.Equals(this.Id, leafInfo.ParentId))
+					if (Nullable.Equals(this.Id, leafInfo.ParentId) && IsLeafFilteredIn(leafInfo))
 					{
 						if (oldLeavesDictionary is null)
 						{
@@ -267,10 +267,12 @@ namespace Ellevo.Data.TorriRix
 					}
 				}
 			}
-			childNodeCollection.Sort();
-			childLeafCollection.Sort();
+			var childNodes = childNodeCollection.ToArray();
+			var childLeaves = childLeafCollection.ToArray();
+			this.SortFolders(childNodes);
+			this.SortLeaves(childLeaves);
 
-			this.OnResultsDownloaded(childNodeCollection.ToArray(), childLeafCollection.ToArray());
+			this.OnResultsDownloaded(childNodes, childLeaves);
 		}
 
 		protected internal override void RefreshIfNeeded()
