@@ -42,6 +42,8 @@ namespace Ellevo.Data.TorriRix
                     {
                         source.TrySetException(ex);
                     }
+                else
+                    source.TrySetException(new InvalidOperationException($"Daily data query ended with status {response.DownloadStatus}."));
             };
 
             return source.Task;
