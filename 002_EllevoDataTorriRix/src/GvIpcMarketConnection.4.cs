@@ -393,11 +393,10 @@ namespace Ellevo.Data.TorriRix {
                     // A successful parse is reported as Stable.
                     return (data0[0], WithSynchronizationStatusHelpers.Stable);
                 }
-                catch (JsonException)
+                catch (Exception e) when (e is JsonException || e is KeyNotFoundException || e is IndexOutOfRangeException || e is InvalidOperationException)
                 {
-                    // Malformed JSON becomes the default element with an Error status. GetProperty
-                    // and the array indexer throw other exception types for a missing property or
-                    // an empty array, and those are not caught here.
+                    // Malformed JSON, a missing property or an empty or mistyped array becomes the
+                    // default element with an Error status.
                     return (default, WithSynchronizationStatusHelpers.Error);
                 }
             }
