@@ -87,7 +87,7 @@ namespace Ellevo.Data.TorriRix
                 public static DateDiff Subtract(DateTime a, DateTime b)
                 {
                     return new DateDiff(
-                        a.Year - b.Year,
+                        (a.Year * 12 + a.Month - (b.Year * 12 + b.Month)) / 12,
                         a.Year * 12 + a.Month - (b.Year * 12 + b.Month),
                         a - b);
                 }
