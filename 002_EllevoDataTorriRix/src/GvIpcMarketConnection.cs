@@ -151,6 +151,7 @@ namespace Ellevo.Data.TorriRix
 		{
 			ImpersonatedAs = impersonatedLogin;
 			var Environment = serverSet.Environment;
+			_serverSet = serverSet;
 			EnvironmentName = MakeEnvironmentName(_serverSet, Environment?.Id, Environment?.Id);
 			AvalancheConnection.SetEnvironment(Environment?.Id);
 			Connection.SetNewServersWithImpersonatedLogin(impersonatedLogin,
