@@ -80,7 +80,7 @@ namespace Ellevo.Data.TorriRix
           var queryFields = FieldSetHelper.GetQueryFields(fieldSpec.Value.AsEnumerable());
           string timeField = timeFielldSpec?.Key ?? AsyncQueryHelpers.TradeDateTimeUtcFid;
 
-          _query = QueryGenerators.GetDaily(_connection).Async.Where(row => row.PriceSymbol == _symbol && row.DaysBack == 5).Select(queryFields, timeField);
+          _query = QueryGenerators.GetDaily(_connection).Async.Where(row => row.PriceSymbol == _symbol && row.DaysBack == _daysBack).Select(queryFields, timeField);
 
           if (_query.DownloadStatus == DownloadStatus.Failed)
           {
