@@ -119,12 +119,13 @@ namespace Ellevo.Data.TorriRix
 
             public SynchronizedResult<HistoryViewSpec> GetPerContextView(SyncContextKey syncContext)
             {
+                var foundInfo = _cache.TryGetFieldSetInfo(_key, out var fieldSetInfo);
                 lock (_syncRoot)
                 {
                     if ((_hub == null))
                     {
                         if (_fieldSetInfo == null &&
-                            _cache.TryGetFieldSetInfo(_key, out var fieldSetInfo))
+                            foundInfo)
                         {
                             _fieldSetInfo = fieldSetInfo;
                         }
@@ -172,7 +173,7 @@ namespace Ellevo.Data.TorriRix
                     {
                         throw new ArgumentNullException(nameof(marketConnection));
                     }
-                    _fieldSubsetInfo = fieldSetInfo ?? throw new ArgumentNullException(nameof(fieldSetInfo));
+                    _fieldSubsetInfo = fieldSetInfo;
                     _onReleased = onReleased;
                     _onLoaded = onLoaded;
                     Query = MakeColumnQuery(marketConnection.AvalancheConnection, viewSpecKey);
@@ -210,7 +211,7 @@ namespace Ellevo.Data.TorriRix
 
                 protected override bool TryHandleQueryResult(SynchronizedResult<IEnumerable<TabularViewColumnRecord>> query, out HistoryViewSpec? result)
                 {
-                    if (query.Status == SynchronizationStatus.Fresh)
+                    if (query.Status == SynchronizationStatus.Fresh && _fieldSubsetInfo != null)
                     {
                         var columns = query.Result?.ToReadOnlyArray() ?? default;
                         if (!columns.IsDefault)
