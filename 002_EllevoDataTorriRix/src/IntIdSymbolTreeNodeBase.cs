@@ -340,7 +340,7 @@ namespace Ellevo.Data.TorriRix
 				}
 				else if (!String.IsNullOrEmpty(trimmedRowDescription))
 				{
-					if (row.SymbolTreeId != null && row.Exchanges != null)
+					if (row.SymbolTreeId != null)
 					{
 						// Can only be a Branch from this point.
 
