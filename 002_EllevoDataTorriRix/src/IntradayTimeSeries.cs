@@ -215,7 +215,7 @@ namespace Ellevo.Data.TorriRix
             _previousChunkStart = chunkStart;
 
             var symbolQuery = _connection.GetIntraday().Async
-                .Where(row => row.PriceSymbol == _symbolData.Symbol && row.IntradayBarInterval == _compression);
+                .Where(row => row.PriceSymbol == _subscriptionSymbol && row.IntradayBarInterval == _compression);
 
             var limitsQuery = symbolQuery.Where(row => row.ChartStartDate == startDate && row.ChartStopDate == stopDate);
 
