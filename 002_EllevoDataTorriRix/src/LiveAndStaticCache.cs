@@ -57,6 +57,8 @@ namespace Ellevo.Data.TorriRix
         {
             lock (SyncRoot)
             {
+                foreach (var timestampedValue in _staticCache.Values)
+                    timestampedValue.TryDispose();
                 _staticCache.Clear();
                 _liveCache.Clear();
             }
@@ -142,7 +144,11 @@ namespace Ellevo.Data.TorriRix
             lock (SyncRoot)
             {
                 foreach (var (key, value) in instances)
+                {
+                    if (_staticCache.TryGetValue(key, out var previous) && !ReferenceEquals(previous.Value, value))
+                        previous.TryDispose();
                     _staticCache[key] = new TimestampedValue(value);
+                }
             }
         }
 
@@ -154,6 +160,8 @@ namespace Ellevo.Data.TorriRix
             {
                 if (forceRefresh)
                 {
+                    if (_staticCache.TryGetValue(key, out var staleValue))
+                        staleValue.TryDispose();
                     _staticCache.Remove(key);
                 }
                 else
