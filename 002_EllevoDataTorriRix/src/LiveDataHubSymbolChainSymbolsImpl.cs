@@ -15,6 +15,7 @@ namespace Ellevo.Data.TorriRix
 		private readonly List<ChainSymbolInfo> _symbols;
 		private readonly SymbolsView _symbolsView;
 		private readonly ReadOnlyCollectionEx<ChainSymbolInfo> _symbolsInfoReadOnly;
+		private IAsyncQueryResult<ChainSymbolInfoData> _query;
 
 		public LiveDataHubSymbolChainSymbolsImpl(IAvalancheConnection connection, ChainUnderlierEntity symbol, Action onReleasedAction, DateTime expirationDate, string securityType = "F", string exchangeCode = null, ReleasingCallback onReleasing = null, int startRefCount = 1)
 			: base(onReleasedAction, onReleasing, startRefCount)
@@ -41,7 +42,17 @@ namespace Ellevo.Data.TorriRix
 			}
 			else
 			{
+				_query = query;
 				query.ResponseReceived += OnQueryResponseReceived;
+			}
+		}
+
+		protected override void OnReleased()
+		{
+			if (_query != null)
+			{
+				_query.ResponseReceived -= OnQueryResponseReceived;
+				_query = null;
 			}
 		}
 
