@@ -204,7 +204,8 @@ namespace Ellevo.Data.TorriRix
 
         private void OnGetForwardCurveResponse(in ResponseMessage msg)
         {
-            if (_connection == null) return;
+            var connection = _connection;
+            if (connection == null) return;
 
             if (RequestSucceeded(msg, "curve", _curveRequestField))
             {
@@ -227,7 +228,7 @@ namespace Ellevo.Data.TorriRix
             }
 
             // The forward curve is the last lookup step, so the listener is no longer needed.
-            _connection.RemoveListener(this);
+            connection.RemoveListener(this);
         }
 
         private static PriceBaseCode? ToPriceCode(in FieldValue fieldValue)
