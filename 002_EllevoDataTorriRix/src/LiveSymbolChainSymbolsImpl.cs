@@ -277,6 +277,7 @@ namespace Ellevo.Data.TorriRix
                         case int.MaxValue:
                             return 1;
                         case 0:
+                        case null:
                             return string.CompareOrdinal(sMinX, sMinY);
                     }
                 }
