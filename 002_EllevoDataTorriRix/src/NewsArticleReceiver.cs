@@ -310,6 +310,7 @@ namespace Ellevo.Data.TorriRix
 		}
 		protected void OnViewDisposed()
 		{
+			Action onEmpty = null;
 			lock (_lockObj)
 			{
 				if (_disposed)
@@ -317,10 +318,11 @@ namespace Ellevo.Data.TorriRix
 
 				if (--_numOfSubscribers <= 0)
 				{
-					_onEmpty?.Invoke();
+					onEmpty = _onEmpty;
 					Dispose();
 				}
 			}
+			onEmpty?.Invoke();
 		}
 
 		#endregion
