@@ -80,7 +80,7 @@ namespace Ellevo.Data.TorriRix
 				var articleKey = ValueTuple.Create(storyNumber, source);
 
 				NewsTextArticle existing;
-				if (TryGetView_NonLocked<NewsArticle, NewsTextArticle>(_articles, articleKey, forceRefresh, out existing))
+				if (!forceRefresh && TryGetView_NonLocked<NewsArticle, NewsTextArticle>(_articles, articleKey, false, out existing))
 					return existing;
 
 				NewsTextArticleBody existingBody;
