@@ -54,7 +54,9 @@ namespace Ellevo.Data.TorriRix
 					? (_contentAddressUri.AbsolutePath + resultUrl.PathAndQuery)
 					: resultUrl.PathAndQuery;
 				string fullPath = _contentAddressUri.GetLeftPart(UriPartial.Authority) + absPath;
-				fullPath = fullPath.Replace(__replaceScheme, resultUrl.Scheme);
+				fullPath = fullPath.StartsWith(__replaceScheme + "://", StringComparison.OrdinalIgnoreCase)
+					? resultUrl.Scheme + fullPath.Substring(__replaceScheme.Length)
+					: fullPath;
 				return fullPath;
 			}
 
@@ -126,6 +128,7 @@ namespace Ellevo.Data.TorriRix
 			{
 				_rawHRef = value;
 				_href = null;
+				_hrefWithCredentials = null;
 				_articleType = NewsHelper.GetNewsArticleType(_rawHRef);
 			}
 		}
