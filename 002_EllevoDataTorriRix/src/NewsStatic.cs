@@ -143,7 +143,7 @@ namespace Ellevo.Data.TorriRix
 
 		private void OnQueryResultResponseReceived(IAsyncQueryResult<NewsHeaderImp> obj)
 		{
-			_historyData.AddRange(_queryResult.Reverse());
+			lock (_historyData) { _historyData.AddRange(_queryResult.Reverse()); }
 			DisposeQueryObject();
 			Status = SynchronizationStatus.Loaded;
 		}
@@ -217,6 +217,8 @@ namespace Ellevo.Data.TorriRix
 		{
 			_parent = parent;
 			_parent.PropertyChanged += OnParentPropertyChanged;
+			_status = _parent.Status;
+			_haveAllData = _status == SynchronizationStatus.Loaded || _status == SynchronizationStatus.Error;
 		}
 
 		public void SetOnDisposedAction(Action newDisposedAction)
