@@ -88,12 +88,20 @@ namespace Ellevo.Data.TorriRix
 		{
 			switch (e.ListChangedType)
 			{
-				case ListChangedType.ItemAdded: OnCollectionItemAddedOrChanged(e.NewIndex); break;
+				case ListChangedType.ItemAdded: ShiftSourceIndexes(e.NewIndex, 1); OnCollectionItemAddedOrChanged(e.NewIndex); break;
 				case ListChangedType.ItemChanged: OnCollectionItemAddedOrChanged(e.NewIndex); break;
-				case ListChangedType.ItemDeleted: OnCollectionItemDeleted(e.NewIndex); break;
+				case ListChangedType.ItemDeleted: OnCollectionItemDeleted(e.NewIndex); ShiftSourceIndexes(e.NewIndex + 1, -1); break;
 				case ListChangedType.ItemMoved: throw new NotImplementedException();
 				case ListChangedType.Reset: OnCollectionReset(); break;
 			}
+		}
+
+		private void ShiftSourceIndexes(int fromIndex, int delta)
+		{
+			var shifted = new Dictionary<int, Tuple<int, bool>>();
+			foreach (var pair in _sourceIndexMap)
+				shifted[pair.Key >= fromIndex ? pair.Key + delta : pair.Key] = pair.Value;
+			_sourceIndexMap = shifted;
 		}
 
 		private void OnCollectionItemDeleted(int sourceIndex)
@@ -278,7 +286,7 @@ namespace Ellevo.Data.TorriRix
 				case DownloadStatus.Queued: return SynchronizationStatus.Synchronizing;
 				case DownloadStatus.Downloading: return SynchronizationStatus.Synchronizing;
 				case DownloadStatus.Complete: return SynchronizationStatus.Stable;
-				case DownloadStatus.Live: return SynchronizationStatus.Synchronizing;
+				case DownloadStatus.Live: return SynchronizationStatus.Synchronized;
 				case DownloadStatus.Unsubscribed: return SynchronizationStatus.Unsubscribed;
 				case DownloadStatus.Error: return SynchronizationStatus.Error;
 			}
