@@ -116,6 +116,7 @@ namespace Ellevo.Data.TorriRix
                 }
             }
                 
+            IsLoaded = true;
             if (PropertyChanged != null)
                 PropertyChanged(this, new PropertyChangedEventArgs("IsLoaded"));
         }
