@@ -309,7 +309,7 @@ namespace Ellevo.Data.TorriRix
                 lock (__perContextQueryCache)
                 {
                     var query = _query;
-					return SelectInternal<FieldValues>(() => new CustomConditionKey(query.GetConditionString(), dateTimeKey, fields, keyValueNormalizer), () => query.Select(fields, dateTimeKey, keyValueNormalizer));
+					return SelectInternal<FieldValues>(() => new CustomConditionKey(typeof(T).AssemblyQualifiedName + "\n" + query.GetConditionString(), dateTimeKey, fields, keyValueNormalizer), () => query.Select(fields, dateTimeKey, keyValueNormalizer));
                 }
             }
             private AsyncQueryResultWrapper<R> SelectInternal<R>(Func<CacheKey> keyGen, Func<IAsyncQueryResult<R>> queryGen)
