@@ -227,6 +227,8 @@ namespace Ellevo.Data.TorriRix
 
             public void Reset()
             {
+                _first.Dispose();
+                _second.Dispose();
                 _first = _timeSeries.From(_startDate.AddDays(-1));
                 _second = _timeSeries.GetIterator();
                 _active = _first;
