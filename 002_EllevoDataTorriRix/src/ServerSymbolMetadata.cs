@@ -333,7 +333,7 @@ namespace Ellevo.Data.TorriRix
     {
       if (TraceSwitches.DecodedResponses.TraceInfo)
       {
-        string str = payload.Length > 0 ? payload[0].ToStringValue() : "<null>";
+        string str = payload.Length > 0 ? (payload[0].ToStringValue() ?? "<null>") : "<null>";
 
         if (payload.Length > 1)
           str = str + ", " + (payload[1].ToStringValue() ?? "<null>");
@@ -462,9 +462,8 @@ namespace Ellevo.Data.TorriRix
                 if (firstQuote == null)
                   firstQuote = fieldSpec.Key;
 
-                // Overwritten by every later match, so this ends up as the last field with a role,
-                // not the first.
-                if (fieldSpec.Role != FieldRole.None)
+                // Set by the first match only, so this holds the first field with a role.
+                if (firstPrimaryQuote == null && fieldSpec.Role != FieldRole.None)
                   firstPrimaryQuote = fieldSpec.Key;
 
                 if (_quoteRequestField == null && (fieldSpec.Role == FieldRole.Last || fieldSpec.IsPrimaryFor(FieldPrimaryStatus.IntradayAndLiveUpdate)))
@@ -476,7 +475,7 @@ namespace Ellevo.Data.TorriRix
                 if (firstDaily == null)
                   firstDaily = fieldSpec.Key;
 
-                if (fieldSpec.Role != FieldRole.None)
+                if (firstPrimaryDaily == null && fieldSpec.Role != FieldRole.None)
                   firstPrimaryDaily = fieldSpec.Key;
 
                 if (_dailyRequestField == null && fieldSpec.IsPrimaryFor(FieldPrimaryStatus.IntradayAndLiveUpdate))
@@ -488,7 +487,7 @@ namespace Ellevo.Data.TorriRix
                 if (firstCurve == null)
                   firstCurve = fieldSpec.Key;
 
-                if (fieldSpec.Role != FieldRole.None)
+                if (firstPrimaryCurve == null && fieldSpec.Role != FieldRole.None)
                   firstPrimaryCurve = fieldSpec.Key;
 
                 if (_curveRequestField == null && fieldSpec.IsPrimaryFor(FieldPrimaryStatus.ForwardCurve))
