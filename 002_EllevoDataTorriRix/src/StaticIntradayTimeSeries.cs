@@ -243,7 +243,7 @@ namespace Ellevo.Data.TorriRix
             if (request != null)
             {
                 ((IDisposable)request).Dispose();
-                request = null;
+                _request = null;
             }
         }
     }
