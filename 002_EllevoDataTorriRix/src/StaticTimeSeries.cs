@@ -149,10 +149,14 @@ namespace Ellevo.Data.TorriRix
                 Trace.TraceError(_errorMessage);
             }
 
-		    // Listeners are notified after the request is released, whether the download succeeded
-		    // or failed.
+		    // The request is released first. A failed download notifies listeners at once; an
+		    // Active one goes on to fetch additional bars, which notifies them in turn.
 		    InternalDispose(_request);
-            NotifyListeners();
+		    _request = null;
+		    if (_status == SynchronizationStatus.Active)
+		        FetchAdditionalData();
+		    else
+		        NotifyListeners();
         }
 
         private bool ShouldFetchAdditionalData()
@@ -255,20 +259,19 @@ namespace Ellevo.Data.TorriRix
                 _missingBarOptions != MissingBarOptions.Month1sale)
             {
                 InternalDispose(_additionalRequest);
+                _additionalRequest = null;
                 NotifyListeners();
                 
                 return;
             }
 
             // Reached only on the before path, where both extra requests exist. Listeners are
-            // notified here only when neither request is Complete nor Active.
-            if (_additionalRequest.DownloadStatus != DownloadStatus.Complete &&
-                _secondAdditionalRequest.DownloadStatus != DownloadStatus.Complete &&
-                _additionalRequest.DownloadStatus != DownloadStatus.Active &&
-                _secondAdditionalRequest.DownloadStatus != DownloadStatus.Active)
+            // notified here only when both requests have finished.
+            if (_additionalRequest.IsTerminalState() && _secondAdditionalRequest.IsTerminalState())
 			{
 				InternalDispose(_additionalRequest);
 				InternalDispose(_secondAdditionalRequest);
+				_additionalRequest = _secondAdditionalRequest = null;
                 NotifyListeners();
 			}
         }
