@@ -453,7 +453,7 @@ namespace Ellevo.Data.TorriRix
                 ChangeState(
                     status: SynchronizationStatus.Error,
                     errorMessage: "Error loading Symbol Tree branch ID=" + (id.HasValue ? (string) id.Value : null) +
-                                  "; with message: " + (response.Exception.InnerException?.Message ?? "<n/a>")
+                                  "; with message: " + (response.Exception?.InnerException?.Message ?? response.Result.ErrorMessage ?? "<n/a>")
                 );
 
                 ErrorHandlingTimer.Execute(() =>
@@ -542,12 +542,18 @@ namespace Ellevo.Data.TorriRix
                 else
                 {
                     ChangeState(SynchronizationStatus.Done);
+                    RefreshTimer.Execute(() =>
+                    {
+                        RefreshTree(_timeStampForRefresh);
+                    });
                 }
 
                 return true;
             }
 
-            if (newTimeStampResponse.Status == TaskStatus.Faulted)
+            if (newTimeStampResponse.Status == TaskStatus.Faulted ||
+                (newTimeStampResponse.Status == TaskStatus.RanToCompletion &&
+                 newTimeStampResponse.Result.Status == SynchronizationStatus.Error))
             {
                 ChangeState(SynchronizationStatus.Error, "Error getting branch refresh status");
                 RefreshTimer.Execute(() =>
@@ -555,6 +561,7 @@ namespace Ellevo.Data.TorriRix
                     RefreshTree(_timeStampForRefresh);
                 });
                 newTimeStampResponse.Dispose();
+                return false;
             }
 
             ChangeState(SynchronizationStatus.Done);
