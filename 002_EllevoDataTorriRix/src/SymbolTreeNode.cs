@@ -97,6 +97,8 @@ namespace Ellevo.Data.TorriRix
 			if (Parent == null)
 			{
 				Id = Suid.FromString("1");
+				FetchEnabledComponents();
+				FetchDataHubEnabledFlag();
 			}
 
 			base.FetchChildrenOverride();
@@ -355,7 +357,7 @@ namespace Ellevo.Data.TorriRix
 
 		protected override SymbolTreeLeaf MakeLeaf(TreeItem result, LiveMap<string, Exchange> enabledExchanges)
 		{
-			var attributes = SymbolTreeNodeAttributes.GetAttributes(true, false, result.Category, result.DataSource, null, null, 0);
+			var attributes = SymbolTreeNodeAttributes.GetAttributes(true, false, result.Category, result.SubCategory, result.DataSource, null, 0);
 			return MakeLeafFromQueryResult(result, Id, Suid.FromString(OriginalId), enabledExchanges, attributes);
 		}
 
