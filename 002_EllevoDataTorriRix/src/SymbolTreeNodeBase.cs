@@ -31,6 +31,7 @@ namespace Ellevo.Data.TorriRix
 		private readonly ISymbolTreeNode _parent;
 		private readonly string _originalId;
 		private readonly HashSet<(SynchronizationContext context, SymbolTreeNodeListener listener)> _listeners = new();
+		private static readonly SynchronizationContext DefaultListenerContext = new SynchronizationContext();
 
 		#region constructors
 		protected SymbolTreeNodeBase(IAvalancheConnection avalancheConnection, MarketConnection connection, ThreadPoolSynchronizationContext syncContext)
@@ -162,7 +163,7 @@ namespace Ellevo.Data.TorriRix
 		{
 			add
 			{
-				SynchronizationContext listenerContext = SynchronizationContext.Current;
+				SynchronizationContext listenerContext = SynchronizationContext.Current ?? DefaultListenerContext;
 				SyncContext.Enqueue(() =>
 				{
 					_listeners.Add((listenerContext, value));
@@ -176,7 +177,7 @@ namespace Ellevo.Data.TorriRix
 			}
 			remove
 			{
-				SynchronizationContext listenerContext = SynchronizationContext.Current;
+				SynchronizationContext listenerContext = SynchronizationContext.Current ?? DefaultListenerContext;
 				SyncContext.Enqueue(() => { _listeners.Remove((listenerContext, value)); });
 			}
 		}
