@@ -33,7 +33,7 @@ namespace Ellevo.Data.TorriRix
         private Dictionary<K, V> EnsureMap()
         {
             var map = _map;
-            if (map == null && Status == SynchronizationStatus.Heartbeat)
+            if (map == null && Status == SynchronizationStatus.Synchronized)
             {
                 lock (this)
                 {
