@@ -68,7 +68,10 @@ namespace Ellevo.Data.TorriRix
         {
             _underlyingResult?.RemovePropertyChangedHandler(OnInnerResultPropertyChanged);
             _underlyingResult = underlyingResult;
-            _underlyingResult?.AddPropertyChangedHandler(OnInnerResultPropertyChanged);
+            if (_propertyChanged != null)
+            {
+                _underlyingResult?.AddPropertyChangedHandler(OnInnerResultPropertyChanged);
+            }
             _propertyChanged?.Invoke(this, NotifyPropertyChangedHelpers.AllPropertiesChangedArgs);
         }
         
