@@ -110,7 +110,7 @@ namespace Ellevo.Data.TorriRix
             else
             {
                 if (TryGetFieldInfo(columnRecord.FieldKey, out var fieldSpec, out var field))
-                    return TryCreateColumnSpec(columnRecord, MakeDerivation(columnRecord.Derivation, field), fieldSpec, field, out columnSpec);
+                    return TryCreateColumnSpec(columnRecord, string.IsNullOrEmpty(columnRecord.Derivation) ? null : MakeDerivation(columnRecord.Derivation, field), fieldSpec, field, out columnSpec);
             }
 
             return false;
@@ -203,7 +203,7 @@ namespace Ellevo.Data.TorriRix
             if (string.IsNullOrEmpty(rawAttr))
                 return false;
 
-            var delim = rawAttr.LastIndexOf(':');
+            var delim = rawAttr.IndexOf(':');
             if (delim > 0)
             {
                 var str = rawAttr.Substring(delim + 1);
@@ -260,7 +260,9 @@ namespace Ellevo.Data.TorriRix
         [CanBeNull]
         protected virtual TabularViewDerivation TryMakeDerivation(string name, string parameters, [CanBeNull] Field field)
         {
-            if (!string.IsNullOrEmpty(name) && GetDelimited(parameters, DERIVATION_DELIMITER, _stringsBuffer, _stringBuilder))
+            if (parameters == null)
+                _stringsBuffer.Clear();
+            if (!string.IsNullOrEmpty(name) && (parameters == null || GetDelimited(parameters, DERIVATION_DELIMITER, _stringsBuffer, _stringBuilder)))
             {
                 var maker = TryGetDerivationMaker(name, out var makerMaker) ? makerMaker : GetDerivationMaker(name);
                 if (maker != null)
@@ -300,7 +302,7 @@ namespace Ellevo.Data.TorriRix
             if (TryGetAttributeMaker(attributeName, out var maker) || _attributeMakers.TryGetValue(attributeName, out maker))
             {
                 attribute = maker(attributeValue, field);
-                return true;
+                return attribute != null;
             }
 
             attribute = null;
