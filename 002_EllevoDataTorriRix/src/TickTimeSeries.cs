@@ -203,6 +203,9 @@ namespace Ellevo.Data.TorriRix
                 else if (result.DownloadStatus == DownloadStatus.UnrecoverableError)
                 {
                     _earliestFetchedDate = restoreOnErrorEarliestFetchedDate;
+                    _pendingRequestStatus.Status = SynchronizationStatus.OutOfSync;
+                    _dailyRequest!.Dispose();
+                    _dailyRequest = null;
                 }
             };
         }
@@ -224,7 +227,10 @@ namespace Ellevo.Data.TorriRix
             else if (_earliestDateQueuedForFetch.HasValue &&
                 _earliestDateQueuedForFetch < _earliestFetchedDateWithTicks)
             {
-                From(_earliestDateQueuedForFetch.Value);
+                var queuedDate = _earliestDateQueuedForFetch.Value;
+                _earliestDateQueuedForFetch = null;
+                _pendingRequestStatus.Status = SynchronizationStatus.Ok;
+                From(queuedDate);
             }
             else
             {
@@ -258,6 +264,7 @@ namespace Ellevo.Data.TorriRix
                         {
                             _pendingRequestStatus.Status = SynchronizationStatus.OutOfSync;
                             _earliestFetchedDateWithTicks = restoreEarlierFetchedDate;
+                            return;
                         }
 
                         if (_ticksRequest!.DownloadStatus == DownloadStatus.Ok)
