@@ -108,6 +108,7 @@ namespace Ellevo.Data.TorriRix
 
         private bool _disposeA, _disposeB;
         private int _disposeState = 0;
+        private readonly object _sync = new object();
         private Action<Ta, Tb> _onResult;
         private Func<Ta, Tb, bool> _onError;
         private Action _onDone;
@@ -288,7 +289,12 @@ namespace Ellevo.Data.TorriRix
                 return;
             if (!WithSynchronizationStatusHelpers.StatusPropertyArgs.MatchesWith(args, true))
                 return;
-            HandleResponseReceived(A.Status, B.Status);
+            lock (_sync)
+            {
+                if (Interlocked.CompareExchange(ref _disposeState, 0, 0) != 0)
+                    return;
+                HandleResponseReceived(A.Status, B.Status);
+            }
         }
 
         private void OnBPropertyChanged(object sender, PropertyChangedEventArgs args)
@@ -297,7 +303,12 @@ namespace Ellevo.Data.TorriRix
                 return;
             if (!WithSynchronizationStatusHelpers.StatusPropertyArgs.MatchesWith(args, true))
                 return;
-            HandleResponseReceived(B.Status, A.Status);
+            lock (_sync)
+            {
+                if (Interlocked.CompareExchange(ref _disposeState, 0, 0) != 0)
+                    return;
+                HandleResponseReceived(B.Status, A.Status);
+            }
         }
 
         private void SignalDoneAndDispose()
@@ -355,6 +366,7 @@ namespace Ellevo.Data.TorriRix
         private MonitoringErrorHandler _onError;
         private Action _onDone;
         private int _disposeState = 0;
+        private readonly object _sync = new object();
 
         #endregion
 
@@ -447,7 +459,12 @@ namespace Ellevo.Data.TorriRix
                     return Error;
                 }
             }
-            return new DualAsyncQueryWaiter<Ta, Tb>(a, b, onResult, onError, onDone);
+            var waiter = new DualAsyncQueryWaiter<Ta, Tb>(a, b, onResult, onError, onDone);
+            if (a.DownloadStatus != statusA)
+                waiter.OnAResponseReceived(null);
+            else if (b.DownloadStatus != statusB)
+                waiter.OnBResponseReceived(null);
+            return waiter._disposeState != 0 ? Success : waiter;
         }
 
         private void HandleResponseReceived(IpcClient.DownloadStatus status, IpcClient.DownloadStatus otherStatus)
@@ -480,7 +497,12 @@ namespace Ellevo.Data.TorriRix
             if (Interlocked.CompareExchange(ref _disposeState, 0, 0) != 0)
                 return;
 
-            HandleResponseReceived(A.DownloadStatus, B.DownloadStatus);
+            lock (_sync)
+            {
+                if (Interlocked.CompareExchange(ref _disposeState, 0, 0) != 0)
+                    return;
+                HandleResponseReceived(A.DownloadStatus, B.DownloadStatus);
+            }
         }
 
         private void OnBResponseReceived(IpcClient.IAsyncQueryResponse<IEnumerable<Tb>> b)
@@ -488,7 +510,12 @@ namespace Ellevo.Data.TorriRix
             if (Interlocked.CompareExchange(ref _disposeState, 0, 0) != 0)
                 return;
 
-            HandleResponseReceived(B.DownloadStatus, A.DownloadStatus);
+            lock (_sync)
+            {
+                if (Interlocked.CompareExchange(ref _disposeState, 0, 0) != 0)
+                    return;
+                HandleResponseReceived(B.DownloadStatus, A.DownloadStatus);
+            }
         }
 
         private void SignalDoneAndDispose()
