@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using QuadeRex;
 using QuadeRex.Authentication;
 using QuadeRex.Diagnostics;
@@ -149,8 +150,47 @@ internal record TreeItem : IEquatable<TreeItem>
         }
         else
         {
-            return base.Equals(other);
+            return this.Id == other.Id
+                && this.Description == other.Description
+                && this.Name == other.Name
+                && this.Type == other.Type
+                && this.ParentFolderId == other.ParentFolderId
+                && this.Category == other.Category
+                && this.SubCategory == other.SubCategory
+                && this.Currency == other.Currency
+                && this.LotUnits == other.LotUnits
+                && this.Proprietary == other.Proprietary
+                && this.ExpirationDate == other.ExpirationDate
+                && this.DisplayDate == other.DisplayDate
+                && ArrayEquals(this.SecurityType, other.SecurityType)
+                && this.ConversionFactor == other.ConversionFactor
+                && this.PutCall == other.PutCall
+                && this.StrikePrice == other.StrikePrice
+                && this.OptionRoot == other.OptionRoot
+                && this.Underlier == other.Underlier
+                && this.Session == other.Session
+                && this.FidGroup == other.FidGroup
+                && ArrayEquals(this.DataProvider, other.DataProvider)
+                && ArrayEquals(this.Exchange, other.Exchange)
+                && this.RightId == other.RightId
+                && this.DateUpdated == other.DateUpdated
+                && this.DataSource == other.DataSource
+                && this.Namespace == other.Namespace
+                && this.Visibility == other.Visibility
+                && this.TableSupported == other.TableSupported
+                && this.SyntaxVersion == other.SyntaxVersion
+                && this.Formula == other.Formula
+                && this.Folder == other.Folder
+                && object.Equals(this.PermissionType, other.PermissionType)
+                && this.OriginalId == other.OriginalId
+                && this.Url == other.Url
+                && object.Equals(this.FolderType, other.FolderType);
         }
+    }
+
+    private static bool ArrayEquals(string?[]? a, string?[]? b)
+    {
+        return ReferenceEquals(a, b) || (a is not null && b is not null && a.SequenceEqual(b));
     }
 
     public override int GetHashCode()
