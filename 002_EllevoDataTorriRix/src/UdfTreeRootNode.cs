@@ -28,7 +28,8 @@ internal class UdfTreeRootNode : UdfTreeNode
             throw new ArgumentNullException(nameof(enabledComponents));
         }
         this._enabledComponents = enabledComponents;
-        this._isPermissioned = CheckIsPermissioned(this._enabledComponents.Value);
+        var components = this._enabledComponents.Value;
+        this._isPermissioned = components.IsStable() ? CheckIsPermissioned(components) : (bool?)null;
     }
 
     public UdfTreeRootNode(
