@@ -53,7 +53,7 @@ namespace Ellevo.Data.TorriRix
 
 			if (e.PropertyName == nameof(_result.ErrorDescription))
 			{
-				PropertyChanged(this, new PropertyChangedEventArgs(nameof(_result.ErrorDescription)));
+				PropertyChanged(this, new PropertyChangedEventArgs(nameof(ErrorMessage)));
 				return;
 			}
 
