@@ -192,7 +192,7 @@ namespace Ellevo.Data.TorriRix
         {
             if (other == null)
             {
-                return -1;
+                return 1;
             }
             if (this == other)
             {
