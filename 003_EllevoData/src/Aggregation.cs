@@ -362,7 +362,12 @@ namespace Ellevo.Data
 
       if (Type == AggregationType.Seasonal)
       {
-        return string.Format("{0} {1} {2} {3} {4}", SeasonalName, From, To, _seasonalTypeNames[SeasonalType], _priceSelectionNames[PriceSelection]);
+        string priceSelectionName;
+        if (!_priceSelectionNames.TryGetValue(PriceSelection, out priceSelectionName))
+        {
+          priceSelectionName = PriceSelection.ToString();
+        }
+        return string.Format("{0} {1} {2} {3} {4}", SeasonalName, From, To, _seasonalTypeNames[SeasonalType], priceSelectionName);
       }
 
       return _aggregationNames[this];
