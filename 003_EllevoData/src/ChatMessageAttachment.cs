@@ -51,7 +51,7 @@ namespace Ellevo.Data
             }
             
             if (y is string)
-                return 1;
+                return -1;
             
             return (x?.GetHashCode() ?? 0) - (y?.GetHashCode() ?? 0);
         }
