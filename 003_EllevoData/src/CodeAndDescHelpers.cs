@@ -40,7 +40,7 @@ namespace Ellevo.Data
             if (collection == null)
                 return null;
 
-            var iter = collection.GetEnumerator();
+            using var iter = collection.GetEnumerator();
             if (iter.MoveNext())
             {
                 var first = iter.Current;
