@@ -31,7 +31,7 @@ namespace Ellevo.Data
 
         public override int GetHashCode()
         {
-            return Name.GetHashCode();
+            return StringComparer.OrdinalIgnoreCase.GetHashCode(Name);
         }
 
         public override string ToString()
@@ -66,7 +66,7 @@ namespace Ellevo.Data
 
         public override int GetHashCode()
         {
-            return Name.GetHashCode() ^ (Value?.GetHashCode() ?? 0);
+            return StringComparer.OrdinalIgnoreCase.GetHashCode(Name) ^ (Value?.GetHashCode() ?? 0);
         }
 
         public override string ToString()
