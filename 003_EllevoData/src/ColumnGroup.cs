@@ -29,7 +29,7 @@ namespace Ellevo.Data
 
         public override int GetHashCode()
         {
-            int code = Name.GetHashCode();
+            int code = StringComparer.OrdinalIgnoreCase.GetHashCode(Name);
             if (Ordinal != null)
                 code ^= Ordinal.GetValueOrDefault();
             return code;
