@@ -98,7 +98,7 @@ namespace Ellevo.Data
 
             if (IsDisposing)
             {
-                return $"DISPOSING($CorrelationTimeSeries({_constituentSeriesStrings}))";
+                return $"DISPOSING(CorrelationTimeSeries({_constituentSeriesStrings}))";
             }
 
             return $"DISPOSED(CorrelationTimeSeries({_constituentSeriesStrings}))";
@@ -345,8 +345,11 @@ namespace Ellevo.Data
                     }
                 }
 
-                medianX /= n;
-                medianY /= n;
+                if (n > 0)
+                {
+                    medianX /= n;
+                    medianY /= n;
+                }
 
                 return new DataPoint(n, medianX, medianY, sumOfSquaresX, sumOfSquaresY, sumOfProducts);
             }
@@ -667,7 +670,7 @@ namespace Ellevo.Data
             {
                 if (average.HasValue)
                 {
-                    return (average.Value * oldCount + (newValue - oldValue)) / newCount;
+                    return newCount == 0 ? 0.0 : (average.Value * oldCount + (newValue - oldValue)) / newCount;
                 }
 
                 return newValue;
