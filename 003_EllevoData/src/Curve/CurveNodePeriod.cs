@@ -95,7 +95,7 @@ namespace Ellevo.Data.Curve
                 yield return new CurveNodePeriod(CurveNodePeriodType.Summer, i);
             for (var i = 0; i <= 5; i++)
                 yield return new CurveNodePeriod(CurveNodePeriodType.Winter, i);
-            for (var i = 0; i <= 5; i++)
+            for (var i = 1; i <= 5; i++)
                 yield return new CurveNodePeriod(CurveNodePeriodType.Cycle, i);
             for (var i = 0; i <= 5; i++)
                 yield return new CurveNodePeriod(CurveNodePeriodType.GasYear, i);
