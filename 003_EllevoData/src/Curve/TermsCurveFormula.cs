@@ -50,7 +50,7 @@ namespace Ellevo.Data.Curve
 
         public static Term ReplaceName(Term term, string name)
         {
-            return term.Match<Term>((_, isActive, priceOverride) => MakeSymbol(0, name, isActive, priceOverride), (_, period, isoPeriod, isActive, priceOverride) => MakeTuple(0, name, period, isoPeriod, isActive, priceOverride), (_, month) => MakeChain(0, name, month));
+            return term.Match<Term>((_, isActive, priceOverride) => MakeSymbol(term.Position, name, isActive, priceOverride), (_, period, isoPeriod, isActive, priceOverride) => MakeTuple(term.Position, name, period, isoPeriod, isActive, priceOverride), (_, month) => MakeChain(term.Position, name, month));
         }
 
         public delegate T SymbolMatcher<T>(string name, bool isActive, double? priceOverride);
