@@ -73,7 +73,7 @@ namespace Ellevo.Data
 
         public CurveOptions GetCurveOptionsWithUpdatedDate(CurveDate newDate)
         {
-            return new CurveOptions(newDate, ValueType, CurveSize, Offsets);
+            return new CurveOptions(newDate, ValueType, CurveSize, Offsets, DateRange);
         }
 
         #region Serialization
