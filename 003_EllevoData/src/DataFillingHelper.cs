@@ -38,7 +38,7 @@ public static class DataFillingHelper
 
     public static int GetNumberOfDaysBetween(DateTime first, DateTime last, DataFillingFrequency frequency)
     {
-        if (first > last) return 0;
+        if (first >= last) return 0;
 
         return frequency switch {
             DataFillingFrequency.Business => GetNumberOfDaysBetween(first, last, DateTimeHelpers.IsWeekday),
