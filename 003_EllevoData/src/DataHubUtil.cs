@@ -2,7 +2,7 @@ namespace Ellevo.Data;
 
 public static class DataHubUtil
 {
-    public static (string? SymbolName, string? Namespance, bool matchSymbolName) DisectSearchText(string? text, int caretIndex)
+    public static (string? Namespace, string? SymbolName, bool matchSymbolName) DisectSearchText(string? text, int caretIndex)
     {
         if (text is null) return (null, null, false);
 
@@ -21,11 +21,11 @@ public static class DataHubUtil
 
     public static string Format(string symbolName, string symbolNamespace) => "![" + symbolNamespace + "]" + symbolName;
 
-    public static (string? SymbolName, string? Namespance) DisectSearchText(string? text)
+    public static (string? Namespace, string? SymbolName) DisectSearchText(string? text)
     {
-        var (name, ns, _) = DisectSearchText(text, default);
+        var (ns, name, _) = DisectSearchText(text, default);
 
-        return (name, ns);
+        return (ns, name);
     }
 
     public static bool IsDataHubSymbol(string? text) => text?.TrimStart().StartsWith("!") == true;
