@@ -7,8 +7,6 @@ namespace Ellevo.Data
 {
     public static class DataSourceExtensions
     {
-        private static readonly SortedSet<DateTime> _empty = new SortedSet<DateTime>();
-
         public static IEnumerable<DateTime> GetDates(
             this TimeSeries timeSeries,
             DateTime from)
@@ -21,12 +19,15 @@ namespace Ellevo.Data
             DateTime from,
             DateTime to)
         {
-            return timeSeries
-                 .From(from)
-                 .AsEnumerable()
-                 .Select(reader => reader.Time)
-                 .Where(time => time >= from)
-                 .TakeWhile(time => time <= to);
+            using (var iterator = timeSeries.From(from))
+            {
+                foreach (var date in iterator
+                     .AsEnumerableNoCopy()
+                     .Select(reader => reader.Time)
+                     .Where(time => time >= from)
+                     .TakeWhile(time => time <= to))
+                    yield return date;
+            }
         }
 
         /// <summary>
@@ -61,7 +62,7 @@ namespace Ellevo.Data
         /// </remarks>
         public static SortedSet<DateTime> GetDates(this IEnumerable<TimeSeries> timeSeries)
         {
-            if (timeSeries == null) return _empty;
+            if (timeSeries == null) return new SortedSet<DateTime>();
             using (var enumerator = timeSeries.GetEnumerator())
             {
                 if (enumerator.MoveNext())
@@ -77,7 +78,7 @@ namespace Ellevo.Data
                 }
             }
 
-            return _empty;
+            return new SortedSet<DateTime>();
         }
 
         /// <summary>
