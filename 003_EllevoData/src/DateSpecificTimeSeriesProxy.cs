@@ -152,12 +152,15 @@ namespace Ellevo.Data
                 if (_pos >= 0)
                 {
                     _pos--;
-                    if (_pos < 0)
-                        return false;
-
-                    var targetDate = _times[_pos];
-                    while (_real.Current.Time != targetDate && _real.MovePrev()) { }
-                    return !_real.IsOnHead;
+                    while (_pos >= 0)
+                    {
+                        var targetDate = _times[_pos];
+                        while (_real.Current.Time > targetDate && _real.MovePrev()) { }
+                        if (_real.IsOnHead) return false;
+                        if (_real.Current.Time == targetDate) return true;
+                        _pos--;
+                    }
+                    return false;
                 }
 
                 return false;
@@ -200,14 +203,15 @@ namespace Ellevo.Data
             {
                 if (_real.IsOnHead && !_real.MoveNext()) return false;
 
-                if (_pos < _times.Count - 1)
+                while (_pos < _times.Count - 1)
                 {
                     _pos++;
 
                     var targetDate = _times[_pos];
-                    while (_real.Current.Time != targetDate && _real.MoveNext()) { }
+                    while (_real.Current.Time < targetDate && _real.MoveNext()) { }
 
-                    return _real.Current.Time == targetDate;
+                    if (_real.Current.Time == targetDate) return true;
+                    if (_real.Current.Time < targetDate) return false;
                 }
 
                 return false;
