@@ -445,7 +445,10 @@ namespace Ellevo.Data
             if (isFirst)
             {
                 var first = impulseMark.Parts.First();
-                _bars.Add(new ElliottWaveBar(first.P1.Date, first.P1.Price, first.IsDownDirection));
+                if (_bars.Count == 0 || _bars[_bars.Count - 1].Date != first.P1.Date)
+                {
+                    _bars.Add(new ElliottWaveBar(first.P1.Date, first.P1.Price, first.IsDownDirection));
+                }
             }
             foreach (var part in impulseMark.Parts)
             {
@@ -586,7 +589,7 @@ namespace Ellevo.Data
                 {
                     impulses[i].Touching++;
                 }
-                for (int j = -1; j < 5 && (0 <= i + j && i + j < corrections.Count); j++)
+                for (int j = Math.Max(-1, -i); j < 5 && i + j < corrections.Count; j++)
                 {
                     var part = corrections[i + j];
                     if (part != null)
@@ -674,7 +677,11 @@ namespace Ellevo.Data
             {
                 var first = prices[0];
                 var second = prices[1];
-                var result = new List<ElliottWaveBar>(1) { new ElliottWaveBar(first.Time, first.Price, first.Price < second.Price) };
+                var result = new List<ElliottWaveBar>(2)
+                {
+                    new ElliottWaveBar(first.Time, first.Price, first.Price > second.Price),
+                    new ElliottWaveBar(second.Time, second.Price, second.Price >= first.Price)
+                };
                 return result;
             }
 
@@ -797,7 +804,7 @@ namespace Ellevo.Data
         {
             if (_dataDirty)
             {
-                if (_resetWatch.Elapsed.TotalMinutes > 5)
+                if (!_resetWatch.IsRunning || _resetWatch.Elapsed.TotalMinutes > 5)
                 {
                     ResetBars();
                 }
