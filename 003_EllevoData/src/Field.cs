@@ -20,9 +20,9 @@ namespace Ellevo.Data
 
 		#region Equals & Hash-code
 
-		public override bool Equals(object? obj) => ReferenceEquals(this, obj) || obj is Field other && EqualsCore(other);
+		public override bool Equals(object? obj) => ReferenceEquals(this, obj) || obj is Field other && EqualsCore(other) && other.EqualsCore(this);
 		
-		public bool Equals(Field? other) => ReferenceEquals(this, other) || EqualsCore(other);
+		public bool Equals(Field? other) => ReferenceEquals(this, other) || other is not null && EqualsCore(other) && other.EqualsCore(this);
 		
 		protected virtual bool EqualsCore(Field? other) => !ReferenceEquals(other, null) && ((Name, DataType, Type) == (other.Name, other.DataType, other.Type) && (Role, RoleGroup) == (other.Role, other.RoleGroup));
 
@@ -98,7 +98,7 @@ namespace Ellevo.Data
 		public override FieldRole Role => FieldRole.None;
 		public override string? RoleGroup => null;
 
-		protected override bool EqualsCore(Field? other) => other is MarkerField marker && string.Equals(Name, marker.Name);
+		protected override bool EqualsCore(Field? other) => other is MarkerField marker && string.Equals(Name, marker.Name) && Type == marker.Type;
 
 		public override string ToString() => '#' + Name + " (" + Type.Name + ')';
 	}
