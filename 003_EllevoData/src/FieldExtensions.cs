@@ -422,10 +422,10 @@ namespace Ellevo.Data
                     // try find any field with Valuation or Quantity data type
                     if (e.MoveNext())
                     {
-                        if (e.Current.IsNumeric()) field = e.Current;
                         do
                         {
                             var ff = e.Current;
+                            if (field == null && ff.IsNumeric()) field = ff;
                             if ((ff.DataType == FieldDataType.Valuation || ff.DataType == FieldDataType.Quantity))
                             {
                                 if (ff.IsNumeric()) return ff;
