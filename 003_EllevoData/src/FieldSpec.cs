@@ -230,7 +230,7 @@ namespace Ellevo.Data
             string.Equals(WeightFieldKey, other.WeightFieldKey);
 
         /// <inheritdoc />
-        public override int GetHashCode() => Key.GetHashCode();
+        public override int GetHashCode() => Key?.GetHashCode() ?? 0;
 
         /// <inheritdoc />
         public override string ToString() => $"{Key} ({Name}|{ValueType})";
