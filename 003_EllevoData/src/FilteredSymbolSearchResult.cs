@@ -33,7 +33,7 @@ namespace Ellevo.Data
     
     /// <summary>Gets filtered instruments.</summary>
     public IEnumerable<MarketSymbol> Results => 
-      ((Status == SynchronizationStatus.Stable) ? _result.Results?.Where(_filterFunc) : null) ?? EmptyEnumerable<MarketSymbol>.Instance;
+      ((Status == SynchronizationStatus.Stable) ? (_filterFunc == null ? _result.Results : _result.Results?.Where(_filterFunc)) : null) ?? EmptyEnumerable<MarketSymbol>.Instance;
    
     /// <summary>Gets the <see cref="SynchronizationStatus"/> of the underlying <see cref="SymbolSearchResult"/> instance.</summary>
     public SynchronizationStatus Status => _result.Status;
