@@ -86,7 +86,7 @@ namespace Ellevo.Data
                 }
             } while (_index >= 0 && _index < _spans.Count);
 
-            _index = (_index + _spans.Count) % _spans.Count;
+            _index = Math.Min(Math.Max(_index, 0), _spans.Count - 1);
 
             return false;
         }
