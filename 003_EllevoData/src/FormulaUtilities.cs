@@ -346,6 +346,6 @@ namespace Ellevo.Data
         public static bool IsCompany(this UserDefinedFormulaInfo formula) =>
             formula.Visibility == UserDefinedFormulaVisibility.Company && (formula.Namespace != null && formula.Namespace.CaseInsensitiveEquals(CompanyNamespace));
 
-        public static bool IsCorporateOrShared(this UserDefinedFormulaInfo formula) => IsPublic(formula);
+        public static bool IsCorporateOrShared(this UserDefinedFormulaInfo formula) => IsPublic(formula) || IsCompany(formula);
     }
 }
