@@ -32,6 +32,7 @@ namespace Ellevo.Data
 
         public bool MovePrev()
         {
+            if (_fieldIterator.IsOnHead) return false;
             bool result = _fieldIterator.MovePrev();
             _timeIterator.MovePrev();
 
