@@ -31,7 +31,9 @@ namespace Ellevo.Data
 		{
 			if (string.IsNullOrEmpty(entity))
 			{
-				throw new ArgumentNullException("entity must be a valid group identifier");
+				throw entity == null
+					? new ArgumentNullException("entity", "entity must be a valid group identifier")
+					: new ArgumentException("entity must be a valid group identifier", "entity");
 			}
 			Entity = entity;
 			Permissions = permission;
