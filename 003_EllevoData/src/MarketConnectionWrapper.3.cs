@@ -90,10 +90,10 @@ namespace Ellevo.Data
 
         public RootSymbolSearchResult RootSymbolSearch(string searchString, RootSymbolType? rootSymbolType, bool? proprietary, int criteria = 0, string selectedFolderIds = null)
         {
-            var searchKey = Tuple.Create(typeof(RootSymbolSearchResult), searchString, rootSymbolType, proprietary, selectedFolderIds);
+            var searchKey = Tuple.Create(typeof(RootSymbolSearchResult), searchString, rootSymbolType, proprietary, criteria, selectedFolderIds);
             var result = TryGetExistingWrapper<RootSymbolSearchResultWrapper>(searchKey);
             if (result == null)
-                result = TrackWrapper(new RootSymbolSearchResultWrapper(GetFacet<RootSymbolsFacet>().RootSymbolSearch(searchString, rootSymbolType, proprietary,0, selectedFolderIds)), searchKey);
+                result = TrackWrapper(new RootSymbolSearchResultWrapper(GetFacet<RootSymbolsFacet>().RootSymbolSearch(searchString, rootSymbolType, proprietary, criteria, selectedFolderIds)), searchKey);
 
             return result;
         }
@@ -443,7 +443,7 @@ namespace Ellevo.Data
 
         public LiveList<System.DateTime> GetHolidays(string symbol)
         {
-            var key = typeof(LiveList<System.DateTime>);
+            var key = Tuple.Create(typeof(LiveList<System.DateTime>), symbol);
             var result = TryGetExistingWrapper<LiveListWrapper<System.DateTime>>(key);
             if (result == null)
                 result = TrackWrapper(LiveListWrapper.Make(GetFacet<HolidaysFacet>().GetHolidays(symbol)), key);
