@@ -98,7 +98,6 @@ namespace Ellevo.Data
 			private void OnWrappedCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
 			{
 				Reset();
-				_collectionChanged?.Invoke(this, e);
 			}
 
 		#region Enumeration
