@@ -324,13 +324,13 @@ namespace Ellevo.Data
         public Boolean UploadPriceSupported => GetFacet<UploadPriceFacet>().UploadPriceSupported;
 
         public UploadPriceResult UploadPrice(String symbol, DateTime date, Double open, Double high, Double low, Double close, Int64 volume, Int64 openInterest) =>
-            GetFacet<UploadPriceFacet>().UploadPrice(symbol, date, open, high, low, close, openInterest, volume);
+            GetFacet<UploadPriceFacet>().UploadPrice(symbol, date, open, high, low, close, volume, openInterest);
 
         public UploadPriceResult UploadPrice(String symbol, DateTime date, Double close) => GetFacet<UploadPriceFacet>().UploadPrice(symbol, date, close);
 
         public SymbolSearchResult SmartSymbolSearch(String searchString, Int32 criteria = 0, String searchRootFolder = null)
         {
-            var key = Tuple.Create(typeof(SymbolSearchResult), searchString, searchRootFolder, SymbolSearchType.Smart);
+            var key = Tuple.Create(typeof(SymbolSearchResult), searchString, criteria, searchRootFolder, SymbolSearchType.Smart);
             var result = TryGetExistingWrapper<SymbolSearchResultWrapper>(key);
             if (result == null)
             {
