@@ -1,6 +1,7 @@
 namespace Ellevo.Data
 {
     using System;
+    using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.Linq;
     using System.Reflection;
@@ -124,13 +125,13 @@ namespace Ellevo.Data
 
     public static class SymbolEntityRendering
     {
-        private static readonly Dictionary<Type, Func<SymbolEntity, string>> _typeMap;
+        private static readonly ConcurrentDictionary<Type, Func<SymbolEntity, string>> _typeMap;
         private static readonly Type RenderDelegateType = typeof(Func<SymbolEntity, string>);
         private static readonly Type SymbolEntityType = typeof(SymbolEntity);
 
         static SymbolEntityRendering()
         {
-            _typeMap = new Dictionary<Type, Func<SymbolEntity, string>>();
+            _typeMap = new ConcurrentDictionary<Type, Func<SymbolEntity, string>>();
             foreach (var pair in typeof(SymbolEntity).Assembly
                                         .GetTypes()
                                         .Where(type => type.IsSubclassOf(SymbolEntityType) && !type.IsAbstract)
