@@ -40,17 +40,17 @@ namespace Ellevo.Data
             if (priceAggregators.Count > 0)
             {
                 var minPrice = priceAggregators.Min(p => p.Min);
-                result.MinPrice = MinPrice <= minPrice ? MinPrice : minPrice;
+                result.MinPrice = minPrice == null || MinPrice <= minPrice ? MinPrice : minPrice;
                 var maxPrice = priceAggregators.Max(p => p.Max);
-                result.MaxPrice = MaxPrice >= maxPrice ? MaxPrice : maxPrice;
+                result.MaxPrice = maxPrice == null || MaxPrice >= maxPrice ? MaxPrice : maxPrice;
             }
 
             if (quantityAggregators.Count > 0)
             {
                 var minQuantity = quantityAggregators.Min(q => q.Min);
-                result.MinQuantity = MinQuantity <= minQuantity ? MinQuantity : minQuantity;
+                result.MinQuantity = minQuantity == null || MinQuantity <= minQuantity ? MinQuantity : minQuantity;
                 var maxQuantity = quantityAggregators.Max(q => q.Max);
-                result.MaxQuantity = MaxQuantity >= maxQuantity ? MaxQuantity : maxQuantity;
+                result.MaxQuantity = maxQuantity == null || MaxQuantity >= maxQuantity ? MaxQuantity : maxQuantity;
             }
 
             return result;
