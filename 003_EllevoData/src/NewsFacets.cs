@@ -92,12 +92,12 @@ namespace Ellevo.Data
 		{
 			string result;
 			result = sourcesList != null && sourcesList.Count > 0
-				? sourcesList.Aggregate((a, b) => string.Concat(a, b))
+				? sourcesList.Aggregate((a, b) => string.Concat(a, "\u001F", b))
 				: "*";
-			result += GetKeywordsUniqueString(headerKeywords);
-			result += GetKeywordsUniqueString(bodyKeywords);
+			result += "\u001EH" + GetKeywordsUniqueString(headerKeywords);
+			result += "\u001EB" + GetKeywordsUniqueString(bodyKeywords);
 			if (categoriesList != null && categoriesList.Count > 0)
-				result += categoriesList.Aggregate((a, b) => a + b);
+				result += "\u001EC" + categoriesList.Aggregate((a, b) => a + "\u001F" + b);
 			if (dateRange != null)
 			{
 				if (dateRange.LastNDays != null)
