@@ -38,7 +38,7 @@ namespace Ellevo.Data
 			if (string.IsNullOrEmpty(model)) return null;
 			foreach (var value in Values)
 			{
-				if (string.Equals(value.Value, model)) return value;
+				if (string.Equals(value.Value, model, StringComparison.OrdinalIgnoreCase)) return value;
 			}
 			return null;
 		}
