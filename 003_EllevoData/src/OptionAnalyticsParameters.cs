@@ -83,6 +83,7 @@ namespace Ellevo.Data
 		{
 			return other != null
 				&& OptionSymbol == other.OptionSymbol
+				&& Underlier == other.Underlier
 				&& InterestRate == other.InterestRate
 				&& OptionModel == other.OptionModel
 				&& UnderlierPriceSelection == other.UnderlierPriceSelection
@@ -94,6 +95,7 @@ namespace Ellevo.Data
 		public override int GetHashCode()
 		{
 			return (OptionSymbol?.GetHashCode() ?? 0)
+				^ (Underlier?.GetHashCode() ?? 0)
 				^ (ContractPriceSelection.HasValue ? ContractPriceSelection.GetHashCode() : 0)
 				^ (OptionModel?.GetHashCode() ?? 0)
 				^ (UnderlierPriceSelection.HasValue ? UnderlierPriceSelection.GetHashCode() : 0)
