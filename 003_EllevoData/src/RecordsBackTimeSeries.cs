@@ -429,6 +429,11 @@ namespace Ellevo.Data
 
         private void Update(DateTime from, DateTime to)
         {
+            if (_buffer.Count == 0)
+            {
+                return;
+            }
+
             var lowerTime = _buffer.First.Time;
             if (lowerTime > to)
             {
@@ -536,7 +541,7 @@ namespace Ellevo.Data
                 var record = buf.FirstOrDefault();
                 if (record != null)
                 {
-                    _real.From(record.Time.AddMilliseconds(-1));
+                    _real.From(record.Time.AddMilliseconds(-1)).Dispose();
                 }
             }
 
@@ -595,7 +600,7 @@ namespace Ellevo.Data
             }
             if (_buffer.Count < _buffer.Capacity)
             {
-                Real.From(dt);
+                Real.From(dt).Dispose();
             }
 
             return GetIterator(position);
