@@ -40,7 +40,7 @@ public sealed class RolloverOptions : IComparable<RolloverOptions>
         var daysComparison = Nullable.Compare(Days, other.Days);
         return daysComparison != 0
             ? daysComparison
-            : StringComparer.OrdinalIgnoreCase.Compare(RolloverSymbol, other.RolloverSymbol);
+            : StringComparer.Ordinal.Compare(RolloverSymbol, other.RolloverSymbol);
     }
 
     public bool IsValid() => Days.HasValue || !string.IsNullOrEmpty(RolloverSymbol);
