@@ -70,7 +70,7 @@ namespace Ellevo.Data
             get { return _days; }
             set
             {
-                if (value != _days)
+                if (value != _days || _daysProxy == null)
                 {
                     _days = value;
                     _daysProxy = DaysList.Select(x => new DaysOfWeekProxy(this, x));
@@ -116,7 +116,13 @@ namespace Ellevo.Data
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            unchecked
+            {
+                var hash = EndTime.GetHashCode();
+                hash = (hash * 397) ^ Duration.GetHashCode();
+                hash = (hash * 397) ^ Days.GetHashCode();
+                return hash;
+            }
         }
 
         public override bool Equals(object obj)
