@@ -360,11 +360,11 @@ namespace Ellevo.Data
 			{
 				if (_aggregationMethods.HighLowMethod == HighLowAggregationMethod.Average)
 				{
-					sb.AppendFormat("{0}HLC{1}{2}", separator, equality, _aggregationMethods.ToString());
+					sb.AppendFormat("{0}HLC{1}{2}", separator, equality, _aggregationMethods.HighLowMethod.ToString());
 				}
 				if (_aggregationMethods.CloseMethod == CloseAggregationMethod.Last)
 				{
-					sb.AppendFormat("{0}CAM{1}{2}", separator, equality, _aggregationMethods.ToString());
+					sb.AppendFormat("{0}CAM{1}{2}", separator, equality, _aggregationMethods.CloseMethod.ToString());
 				}
 			}
 			if (_daysIntoAccount.HasValue)
@@ -415,7 +415,7 @@ namespace Ellevo.Data
 			AggregationMethods aggregationMethods = null;
 			foreach (var paramPair in symbolDataParts.Skip(1))
 			{
-				var keyValue = paramPair.Split(':');
+				var keyValue = paramPair.Split(new[] { ':' }, 2);
 				if (keyValue.Length != 2)
 				{
 					return null;
@@ -566,6 +566,10 @@ namespace Ellevo.Data
 							return null;
 						}
 						builder.ValueType = forwardCurveValueType;
+						break;
+
+					case "CAL":
+						builder.Calendar = value;
 						break;
 				}
 			}
