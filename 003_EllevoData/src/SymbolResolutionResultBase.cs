@@ -45,15 +45,13 @@ namespace Ellevo.Data
       SearchResult = searchResult ?? throw new ArgumentNullException(nameof(searchResult));
 
       var status = SearchResult.Status;
-      if (status != SynchronizationStatus.Stable)
-      {
-        Status = status;
-        ErrorMessage = SearchResult.ErrorMessage;
+      Status = status;
+      ErrorMessage = SearchResult.ErrorMessage;
 
-        SearchResult.PropertyChanged += OnResultPropertyChanged; 
-      }
-      else
+      SearchResult.PropertyChanged += OnResultPropertyChanged; 
+      if (SearchResult.IsStableOrError())
       {
+        SearchResult.PropertyChanged -= OnResultPropertyChanged;
         InitializeFromResult();
       }
     }
