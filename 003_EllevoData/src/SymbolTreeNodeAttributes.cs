@@ -298,7 +298,7 @@ public static class SymbolTreeNodeAttributes
       get
       {
         uint folderType = _attributes & __folderTypeMask;  // Get the folderType part of the attributes
-        uint result = folderType >> 7;
+        uint result = folderType >> 8;
         return (CdhFolderType)result;
       }
     }
@@ -315,7 +315,7 @@ public static class SymbolTreeNodeAttributes
     const uint __chainMask = 1 << 4;
     const uint __inlineFormulaMask = 1 << 5;
     const uint __dataSourceRootMask = 1 << 6;
-    const uint __folderTypeMask = 0x7 << 7;    // bits 7-9
+    const uint __folderTypeMask = 0x7 << 8;    // bits 8-10
     const uint __sourceMask = __marketScriptMask | __dataHubMask | __localMask;
 
     private Combination(uint attributes)
@@ -328,7 +328,7 @@ public static class SymbolTreeNodeAttributes
     public static Combination MakeLocalFolderCombination(CdhFolderType folderType)
     {
       uint ft = (uint)folderType;
-      uint ft_bits = ft << 7;
+      uint ft_bits = ft << 8;
       return new Combination(Combination.Local_Folder._attributes | ft_bits);
     }
   }
