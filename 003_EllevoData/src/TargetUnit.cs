@@ -67,7 +67,7 @@ namespace Ellevo.Data
 
 		public override int GetHashCode()
 		{
-			return HashCodeUtils.Combine(_unit, ConversionFactor);
+			return _unit?.GetHashCode() ?? 0;
 		}
 
 		public static bool TryParse(string s, out TargetUnit unit, IFormatProvider formatProvider = null)
