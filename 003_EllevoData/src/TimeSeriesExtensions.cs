@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Threading.Tasks;
 
 namespace Ellevo.Data
@@ -9,31 +10,29 @@ namespace Ellevo.Data
         {
             if (timeSeries == null) throw new ArgumentNullException("timeSeries");
 
-            if (timeSeries.IsInitialized)
-            {
-                return;
-            }
-
-            if (timeSeries.Status == SynchronizationStatus.Error)
-            {
-                if (throwIfError)
-                {
-                    throw new SynchronizationStatusErrorException((timeSeries as WithErrorCode)?.ErrorCode, timeSeries.ErrorMessage);
-                }
-
-                return;
-            }
-
             TaskCompletionSource<bool> tcs = new TaskCompletionSource<bool>();
 
-            EventHandler<TimeSeriesChangedEventArgs> initializedHandler = null;
-            initializedHandler = (sender, args) =>
+            EventHandler<TimeSeriesChangedEventArgs> initializedHandler = (sender, args) => tcs.TrySetResult(true);
+            PropertyChangedEventHandler statusHandler = (sender, args) => { if (timeSeries.Status == SynchronizationStatus.Error) tcs.TrySetResult(false); };
+            timeSeries.Initialized += initializedHandler;
+            timeSeries.PropertyChanged += statusHandler;
+            try
+            {
+                if (!timeSeries.IsInitialized && timeSeries.Status != SynchronizationStatus.Error)
+                {
+                    await tcs.Task;
+                }
+            }
+            finally
             {
                 timeSeries.Initialized -= initializedHandler;
-                tcs.SetResult(true);
-            };
-            timeSeries.Initialized += initializedHandler;
-            await tcs.Task;
+                timeSeries.PropertyChanged -= statusHandler;
+            }
+
+            if (!timeSeries.IsInitialized && timeSeries.Status == SynchronizationStatus.Error && throwIfError)
+            {
+                throw new SynchronizationStatusErrorException((timeSeries as WithErrorCode)?.ErrorCode, timeSeries.ErrorMessage);
+            }
         }
 
         /// <summary>
