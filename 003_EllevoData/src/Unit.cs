@@ -85,11 +85,8 @@ namespace Ellevo.Data
 
         public override int GetHashCode()
         {
-            return
-                HashCodeUtils.Combine(
-                    _code,
-                    _conversionFactor
-                    );
+            // The conversion factor is compared with a tolerance in Equals, so only the code is hashed.
+            return _code == null ? 0 : StringComparer.Ordinal.GetHashCode(_code);
         }
         #endregion object overrides
     }
