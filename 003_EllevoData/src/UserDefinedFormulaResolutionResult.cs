@@ -112,7 +112,7 @@ namespace Ellevo.Data
 					.OnResolved(OnSuccessHandler, OnErrorHandler);
 
 				void OnSuccessHandler(SynchronizedResult<IEnumerable<UserDefinedFormulaInfo>> results)
-					=> SyncContextKeyHelpers.InvokeOrPost(targetContext, () => OnResolvedHandler(formulaName.Value, ownerName, results.Result, symbolNamespace));
+					=> SyncContextKeyHelpers.InvokeOrPost(targetContext, () => OnResolvedHandler(formulaName.Value, ownerName, results.Result, searchNamespace));
 
 				void OnErrorHandler(SynchronizedResult<IEnumerable<UserDefinedFormulaInfo>> results)
 					=> SyncContextKeyHelpers.InvokeOrPost(targetContext, () => this.OnErrorHandler(results));
