@@ -8,7 +8,7 @@ namespace Ellevo.Data
         public UserDefinedFormulaRevision(string symbol, string description, string definition, DateTime updateDate, string modifiedBy)
         {
             ExceptionHelpers.ThrowIfNull(symbol, nameof(symbol));
-            ExceptionHelpers.ThrowIfNull(symbol, nameof(definition));
+            ExceptionHelpers.ThrowIfNull(definition, nameof(definition));
 
             Symbol = symbol;
             Description = description;
