@@ -147,7 +147,7 @@ namespace Ellevo.Data
 
                 if (shortNameGroup.Success && intervalGroup.Success)
                 {
-                    if (int.TryParse(intervalGroup.Value, out var intervalInt) && TryGetAggregationFromShortName(shortNameGroup.Value, out var frequency))
+                    if (int.TryParse(intervalGroup.Value, out var intervalInt) && TryGetAggregationFromShortName(shortNameGroup.Value.ToUpperInvariant(), out var frequency))
                     {
                         result = new VeldeliaSymbolFrequency(frequency, intervalInt);
                         return true;
@@ -157,9 +157,9 @@ namespace Ellevo.Data
                 }
 
                 var weekStartGroupString = groups["week_start"];
-                if (weekStartGroupString.Success && int.TryParse(weekStartGroupString.Value, out var weekStartInt))
+                if (weekStartGroupString.Success && int.TryParse(weekStartGroupString.Value.Substring(1), out var weekStartInt))
                 {
-                    result = new VeldeliaSymbolFrequency(VeldeliaSymbolFrequencyType.Weekly, weekStartInt);
+                    result = new VeldeliaSymbolFrequency(VeldeliaSymbolFrequencyType.Weekly, DefaultInterval, (VeldeliaWeeklyFrequencyDay)weekStartInt);
                     return true;
                 }
             }
