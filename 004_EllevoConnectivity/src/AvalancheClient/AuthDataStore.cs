@@ -55,7 +55,7 @@ namespace Ellevo.Connectivity.AvalancheClient
                 _authData = authData?.Copy();
                 _waitingForNew = false;
 
-                if (_authData.IsValidAuthData())
+                if (!_validAuthDataNeeded || _authData.IsValidAuthData())
                 {
                     _valid.Set();
                 }
