@@ -37,10 +37,12 @@ namespace Ellevo.Connectivity.AvalancheClient
             , IEnumerable<AvalancheRequestTag> tags
             , string requestBody
             , string contentType)
-            : this(connection, command, parameters, deserializer, format, RequestMethod.Post, tags)
+            : base(connection, command, parameters, format, RequestMethod.Post, tags)
         {
+            _deserialzer = deserializer;
             this._requestBody = requestBody;
             this._contentType = contentType;
+            this.SendRequest();
         }
 
         public override R GetResult()
