@@ -41,10 +41,13 @@ namespace Ellevo.Connectivity.AvalancheClient
             , string requestBody
             , string contentType
             , bool requireAuthentication)
-            : this(connection, command, parameters, deserializer, format, RequestMethod.Post, tags, requireAuthentication)
+            : base(connection, command, parameters, format, RequestMethod.Post, tags)
         {
+            _deserialzer = deserializer;
+            _requireAuthentication = requireAuthentication;
             this._requestBody = requestBody;
             this._contentType = contentType;
+            this.SendRequest();
         }
 
         public override IEnumerable<R> GetResult() => this;
