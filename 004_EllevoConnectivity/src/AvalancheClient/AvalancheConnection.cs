@@ -395,7 +395,7 @@ namespace Ellevo.Connectivity.AvalancheClient
             int? reqId = null)
         {
             var requestId = reqId ?? GetRequestId();
-            var requestInfo = PrepareRequest(requestId, command, format, method, tags, parameters, requestBody, contentType);
+            var requestInfo = PrepareRequest(requestId, command, format, method, tags, parameters, requestBody, contentType ?? MediaTypeNames.Text.Plain);
             var sendHelper = new SendHelper(requestId, Unauthorized<X>, _serverUnresponsiveTimes);
             foreach (var requestUrl in sendHelper.GetServers(requestInfo.Urls))
             {
@@ -911,7 +911,7 @@ namespace Ellevo.Connectivity.AvalancheClient
                     {
                         await writer.WriteLineAsync(prefixed);
                         await writer.WriteLineAsync($"Content-Disposition: form-data; name={MimeHelper.EncodeFieldName(parameter.Name)}");
-                        await writer.WriteLineAsync($"Content-Type: {request.ContentType ?? DefaultContentType}");
+                        await writer.WriteLineAsync($"Content-Type: {DefaultContentType}");
                         await writer.WriteLineAsync();
                         await writer.WriteLineAsync(parameter.Value ?? NullString);
                     }
