@@ -581,9 +581,12 @@ namespace Ellevo.Connectivity.AvalancheClient
 
 									if (jsonReader.Read())
 									{
-										var propertyValue = jsonReader.Value.ToString();
+										var propertyValue = jsonReader.Value == null ? null : Convert.ToString(jsonReader.Value, CultureInfo.InvariantCulture);
 
 										jsonProperties?.Add(new TraceHelpers.JsonProperty(propertyName, propertyValue, jsonReader.TokenType));
+
+										// step over a nested object or array so its members are not taken as row fields
+										jsonReader.Skip();
 
 										if (fields.TryGetValue(propertyName, out var fieldPosition))
 										{
@@ -595,8 +598,7 @@ namespace Ellevo.Connectivity.AvalancheClient
 										throw new AvalancheException(new QueryErrorMessage($"Unexpected end of JSON response data (ID={requestId})."), null);
 									}
 								}
-
-								if (jsonReader.TokenType == JsonToken.EndObject)
+								else if (jsonReader.TokenType == JsonToken.EndObject)
 								{
 									if (!TraceHelpers.AppendJsonProperties(jsonProperties, decodedResponse))
 									{
