@@ -196,10 +196,24 @@ namespace Ellevo.Connectivity.AvalancheClient
             _contentType = contentType;
             AvalancheRequestLog.LogRequest(command);
         }
+
+        private AvalancheRawRequestWithBody(
+            IAvalancheConnection connection,
+            string command,
+            Expression<Func<T, bool>> predicate,
+            RequestFormat format,
+            RequestMethod method,
+            IEnumerable<AvalancheRequestTag> tags,
+            string body,
+            string contentType)
+            : this(connection, command, predicate, format, tags, body, contentType)
+        {
+            _requestMethod = method;
+        }
         public AvalancheRawRequestWithBody<T> Where(Expression<Func<T, bool>> predicate)
         {
             var newPredicate = _predicate.And(predicate);
-            return new AvalancheRawRequestWithBody<T>(_connection, _command, newPredicate, _format, _tags, _requestBody, _contentType);
+            return new AvalancheRawRequestWithBody<T>(_connection, _command, newPredicate, _format, _requestMethod, _tags, _requestBody, _contentType);
         }
         public AvalancheRawRequestWithBody<T> WhereIf(bool condition, Expression<Func<T, bool>> predicate)
         {
@@ -211,12 +225,12 @@ namespace Ellevo.Connectivity.AvalancheClient
         {
             if (tags == null || !tags.Any())
                 return this;
-            return new AvalancheRawRequestWithBody<T>(_connection, _command, _predicate, _format, _tags?.Concat(tags) ?? tags, _requestBody, _contentType);
+            return new AvalancheRawRequestWithBody<T>(_connection, _command, _predicate, _format, _requestMethod, _tags?.Concat(tags) ?? tags, _requestBody, _contentType);
         }
 
         public AvalancheRawRequestWithBody<T> AsFormat(RequestFormat requestFormat)
         {
-            return new AvalancheRawRequestWithBody<T>(_connection, _command, _predicate, requestFormat, _tags, _requestBody, _contentType);
+            return new AvalancheRawRequestWithBody<T>(_connection, _command, _predicate, requestFormat, _requestMethod, _tags, _requestBody, _contentType);
         }
         public IAsyncQueryResponse<string> Select()
         {
