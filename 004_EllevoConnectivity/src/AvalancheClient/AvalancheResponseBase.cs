@@ -168,6 +168,11 @@ namespace Ellevo.Connectivity.AvalancheClient
             }
             catch (OperationCanceledException)
             {
+                if (cancellationToken.IsCancellationRequested)
+                {
+                    return;
+                }
+
                 SetStatus(DownloadStatus.ConnectionLost);
                 return;
             }
