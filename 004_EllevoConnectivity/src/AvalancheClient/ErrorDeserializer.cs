@@ -82,7 +82,7 @@ namespace Ellevo.Connectivity.AvalancheClient
             {
                 using var streamReader = new StringReader(streamContent);
 
-                return DeserializeXml(streamReader) ?? GetGenericErrorMessage(statusCode);
+                return DeserializeXml(streamReader);
             }
             catch (System.Exception ex)
             {
@@ -104,7 +104,7 @@ namespace Ellevo.Connectivity.AvalancheClient
             {
                 using var streamReader = new StringReader(streamContent);
 
-                return DeserializeCsv(streamReader) ?? GetGenericErrorMessage(statusCode);
+                return DeserializeCsv(streamReader);
             }
             catch (System.Exception ex)
             {
@@ -123,7 +123,7 @@ namespace Ellevo.Connectivity.AvalancheClient
         {
             try
             {
-                return DeserializeJson(streamContent) ?? GetGenericErrorMessage(statusCode);
+                return DeserializeJson(streamContent);
             }
             catch (System.Exception ex)
             {
