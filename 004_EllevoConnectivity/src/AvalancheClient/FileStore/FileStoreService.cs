@@ -233,7 +233,10 @@ namespace Ellevo.Connectivity.AvalancheClient.FileStore
 		public void UpdatePassword( string password )
 		{
 			var sc = Credentials as SecureCredentials;
-			Credentials = sc?.ReplacePassword( password ?? throw new ArgumentNullException( nameof( password ) ) );
+			if ( sc != null )
+			{
+				Credentials = sc.ReplacePassword( password ?? throw new ArgumentNullException( nameof( password ) ) );
+			}
 		}
 
 		/// <summary>
@@ -246,7 +249,10 @@ namespace Ellevo.Connectivity.AvalancheClient.FileStore
 		public void UpdatePassword( SecureString securePassword )
 		{
 			var sc = Credentials as SecureCredentials;
-			Credentials = sc?.ReplacePassword( securePassword ?? throw new ArgumentNullException( nameof( securePassword ) ) );
+			if ( sc != null )
+			{
+				Credentials = sc.ReplacePassword( securePassword ?? throw new ArgumentNullException( nameof( securePassword ) ) );
+			}
 		}
 
 		/// <summary>
