@@ -45,6 +45,13 @@ namespace Ellevo.Connectivity.AvalancheClient.FileStore
 		protected FileStoreServiceErrorMessageException( SerializationInfo serializationInfo, StreamingContext streamingContext )
 			: base( serializationInfo, streamingContext )
 		{
+			ErrorCode = serializationInfo.GetInt32( nameof( ErrorCode ) );
+		}
+
+		public override void GetObjectData( SerializationInfo info, StreamingContext context )
+		{
+			base.GetObjectData( info, context );
+			info.AddValue( nameof( ErrorCode ), ErrorCode );
 		}
 	}
 }
