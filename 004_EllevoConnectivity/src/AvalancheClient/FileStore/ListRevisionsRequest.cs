@@ -57,7 +57,7 @@ namespace Ellevo.Connectivity.AvalancheClient.FileStore
 				}
 				else
 				{
-					return EmptyArray<StoredFileInfo>.Instance;
+					return EmptyArray<StoredFileRevisionInfo>.Instance;
 				}
 			}
 			else if ( throwOnError )
