@@ -115,6 +115,7 @@ namespace Ellevo.Connectivity.AvalancheClient.Structured
             foreach (int serverIndex in _serverPriorityIterator)
             {
                 cancellationToken?.ThrowIfCancellationRequested();
+                AuthData? refreshedCredentials = null;
                 using (AsyncSemaphoreConnectionToken connectionLock = await ConnectionSemaphore.AcquireConnectionTokenAsync())
                 {
                     if (!connectionLock.IsAcquired)
@@ -182,7 +183,7 @@ namespace Ellevo.Connectivity.AvalancheClient.Structured
                         }
                         else
                         {
-                            HttpWebResponse response = webException.Response as HttpWebResponse;
+                            using HttpWebResponse response = webException.Response as HttpWebResponse;
                             if (response != null)
                             {
                                 switch (response.StatusCode)
@@ -190,13 +191,10 @@ namespace Ellevo.Connectivity.AvalancheClient.Structured
                                     case HttpStatusCode.Unauthorized:
                                         if (authdata is BearerToken && refreshCredentials != null)
                                         {
-                                            using (AuthData? newtoken = await refreshCredentials())
+                                            refreshedCredentials = await refreshCredentials();
+                                            if (refreshedCredentials != null)
                                             {
-                                                if (newtoken != null)
-                                                {
-                                                    var resp = await SendRequestAsync(makeRequestCallback, newtoken, impersonatedAs, cancellationToken, refreshCredentials, requestId);
-                                                    return resp;
-                                                }
+                                                break;
                                             }
                                         }
 
@@ -212,7 +210,7 @@ namespace Ellevo.Connectivity.AvalancheClient.Structured
                                         isServerUnresponsive = true;
                                         continue;
                                 }
-                                if (400 <= ((int)response.StatusCode) && ((int)response.StatusCode) <= 500)
+                                if (refreshedCredentials == null && 400 <= ((int)response.StatusCode) && ((int)response.StatusCode) <= 500)
                                 {
                                     try
                                     {
@@ -266,10 +264,21 @@ namespace Ellevo.Connectivity.AvalancheClient.Structured
                         {
                             TraceHelpers.TraceRequestError(TraceSource, request, requestId, ex.ToString());
                         }
+
+                        throw;
                     }
                     finally
                     {
                         UpdateResponseTime(serverIndex, isServerUnresponsive);
+                    }
+                }
+
+                if (refreshedCredentials != null)
+                {
+                    using (refreshedCredentials)
+                    {
+                        var resp = await SendRequestAsync(makeRequestCallback, refreshedCredentials, impersonatedAs, cancellationToken, refreshCredentials, requestId);
+                        return resp;
                     }
                 }
             }
@@ -320,7 +329,7 @@ namespace Ellevo.Connectivity.AvalancheClient.Structured
                     {
                         oldestServerIndex = i;
                     }
-                    else if (_serverUnresponsiveTimes[oldestServerIndex] < lastUnresponsiveTime)
+                    else if (_serverUnresponsiveTimes[oldestServerIndex] > lastUnresponsiveTime)
                     {
                         oldestServerIndex = i;
                     }
