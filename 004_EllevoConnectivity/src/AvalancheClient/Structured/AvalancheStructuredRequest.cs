@@ -179,12 +179,16 @@ namespace Ellevo.Connectivity.AvalancheClient.Structured
                 request.Method = "PUT";
                 request.ContentType = "text/xml; charset=utf-8";
 
+                if (UseTransportCompression)
+                {
+                    request.Headers.Add(HttpRequestHeader.ContentEncoding, "gzip");
+                }
+
                 using (System.IO.Stream stream = request.GetRequestStream())
                 {
                     bool hasContent;
                     if (UseTransportCompression)
                     {
-                        request.Headers.Add(HttpRequestHeader.ContentEncoding, "gzip");
                         using (System.IO.Compression.GZipStream gzipStream = new System.IO.Compression.GZipStream(stream, System.IO.Compression.CompressionMode.Compress))
                         {
                             hasContent = ProvideContentOverride(gzipStream);
