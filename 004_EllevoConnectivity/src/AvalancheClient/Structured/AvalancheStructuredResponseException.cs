@@ -57,6 +57,15 @@ namespace Ellevo.Connectivity.AvalancheClient.Structured
         protected AvalancheStructuredResponseException(SerializationInfo serializationInfo, StreamingContext streamingContext)
             : base(serializationInfo, streamingContext)
         {
+            Status = (AvalancheStructuredResponseStatus)serializationInfo.GetValue(nameof(Status), typeof(AvalancheStructuredResponseStatus));
+            ErrorCode = serializationInfo.GetInt32(nameof(ErrorCode));
+        }
+
+        public override void GetObjectData(SerializationInfo info, StreamingContext context)
+        {
+            base.GetObjectData(info, context);
+            info.AddValue(nameof(Status), Status, typeof(AvalancheStructuredResponseStatus));
+            info.AddValue(nameof(ErrorCode), ErrorCode);
         }
 
         public static AvalancheStructuredResponseException FromAvalancheResponse(AvalancheStructuredResponse response)
