@@ -52,7 +52,7 @@ namespace Ellevo.Connectivity.AvalancheClient.Structured
 			return false;
 		}
 
-		public override int GetHashCode() => HashCodeUtils.Combine( Name, Value );
+		public override int GetHashCode() => HashCodeUtils.Combine( Name?.ToUpperInvariant(), Value );
 
 		public override string ToString() => Name + ":" + ( Value ?? string.Empty );
 
