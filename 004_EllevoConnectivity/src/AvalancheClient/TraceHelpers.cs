@@ -412,15 +412,15 @@ namespace Ellevo.Connectivity.AvalancheClient
             }
             try
             {
-                if (properties.Count > 1)
+                if (properties.Count > 0)
                 {
                     buffer.Append("{ ");
                     for (int c = 0; c < properties.Count; ++c)
                     {
                         JsonProperty p = properties[c];
-                        buffer.Append("\"" + p.Name + "\":");
+                        buffer.Append("\"" + EscapeJson(p.Name) + "\":");
                         if (p.TokenType == JsonToken.String) buffer.Append("\"");
-                        buffer.Append(p.Value ?? "");
+                        buffer.Append(p.TokenType == JsonToken.String ? EscapeJson(p.Value) : (p.Value ?? ""));
                         if (p.TokenType == JsonToken.String) buffer.Append("\"");
 
                         if (c != properties.Count-1)
@@ -439,6 +439,12 @@ namespace Ellevo.Connectivity.AvalancheClient
             }
 
             return true;
+        }
+
+        private static string EscapeJson(string s)
+        {
+            string quoted = JsonConvert.ToString(s ?? "");
+            return quoted.Substring(1, quoted.Length - 2);
         }
 
         /// <summary>
