@@ -18,6 +18,7 @@ namespace Ellevo.Connectivity.AvalancheClient
 
         private readonly TextReader _reader;
         private readonly char _replacementChar;
+        private bool _afterHighSurrogate;
 
         static XmlSafeTextReader()
         {
@@ -110,7 +111,10 @@ namespace Ellevo.Connectivity.AvalancheClient
         /// <returns>An integer representing the next character to be read, or -1 if no more characters are available.</returns>
         public override int Peek()
         {
-            return FilterXmlSafeChar(_reader.Peek());
+            int ch = _reader.Peek();
+            if (ch != -1 && (char.IsHighSurrogate((char) ch) || (_afterHighSurrogate && char.IsLowSurrogate((char) ch))))
+                return ch;
+            return FilterXmlSafeChar(ch);
         }
 
         /// <summary>
@@ -119,7 +123,24 @@ namespace Ellevo.Connectivity.AvalancheClient
         /// <returns>The next character from the input string, or -1 if no more characters are available.</returns>
         public override int Read()
         {
-            return FilterXmlSafeChar(_reader.Read());
+            int ch = _reader.Read();
+            bool afterHigh = _afterHighSurrogate;
+            _afterHighSurrogate = false;
+            if (ch == -1)
+                return -1;
+            // a surrogate pair is kept whole when both halves are present
+            if (afterHigh && char.IsLowSurrogate((char) ch))
+                return ch;
+            if (char.IsHighSurrogate((char) ch))
+            {
+                int next = _reader.Peek();
+                if (next != -1 && char.IsLowSurrogate((char) next))
+                {
+                    _afterHighSurrogate = true;
+                    return ch;
+                }
+            }
+            return FilterXmlSafeChar(ch);
         }
 
         /// <summary>
