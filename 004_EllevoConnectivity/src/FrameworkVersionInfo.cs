@@ -25,6 +25,7 @@ namespace Ellevo.Connectivity
                                 .Select(c => new KeyValuePair<string, RegistryKey>(c.versionName, ndpKey.OpenSubKey(c.keyName)));
                     KeyValuePair<Version, string>? highestVersion = null;
                     foreach (var versionKey in possibleVersionKeys)
+                    using (versionKey.Value)
                     {
                         // checks for the deprecated value in the version key
                         if ("deprecated".Equals(versionKey.Value.GetValue(null) as string, StringComparison.OrdinalIgnoreCase))
@@ -70,7 +71,8 @@ namespace Ellevo.Connectivity
                 foreach (var subKeyName in versionKey.GetSubKeyNames())
                 {
                     var innerVersionKey = new KeyValuePair<string, RegistryKey>($"{versionKeyPair.Key}.{subKeyName}", versionKey.OpenSubKey(subKeyName));
-                    GetHighestVersion(innerVersionKey, ref highestVersion);
+                    using (innerVersionKey.Value)
+                        GetHighestVersion(innerVersionKey, ref highestVersion);
                 }
             }
         }
