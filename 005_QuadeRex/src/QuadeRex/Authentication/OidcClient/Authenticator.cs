@@ -77,6 +77,7 @@ namespace QuadeRex.Authentication.OidcClient
             }
             catch
             {
+                throw;
             }
 
             var options = new OidcClientOptions()
