@@ -36,12 +36,20 @@ namespace QuadeRex.Authentication.OidcClient
             //Thread.Yield should be called before the task to ensure that the UI thread doesn't stall on GetContextAsync
             await System.Threading.Tasks.Task.Yield();
             // blocks
-            var context = await listener.GetContextAsync().ConfigureAwait(false);
+            HttpListenerContext context;
+            try
+            {
+                context = await listener.GetContextAsync().ConfigureAwait(false);
+            }
+            catch (Exception)
+            {
+                return;
+            }
 
             if (context.Request.HttpMethod == "GET")
             {
                 var col = context.Request.QueryString;
-                string value = String.Join("&", col.Cast<string>().Select(x => x + "=" + col[x]));
+                string value = String.Join("&", col.Cast<string>().Select(x => Uri.EscapeDataString(x ?? string.Empty) + "=" + Uri.EscapeDataString(col[x] ?? string.Empty)));
                 _source.TrySetResult(value);
 
                 using (var response = context.Response)
