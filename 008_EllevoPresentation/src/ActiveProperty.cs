@@ -38,7 +38,10 @@ namespace Ellevo.Presentation
             add
             {
                 if (_valueChanged == null)
+                {
+                    _prevValue = Value;
                     Descriptor.AddValueChanged(Instance, OnValueChanged);
+                }
                 _valueChanged += value;
             }
             remove
