@@ -13,7 +13,7 @@ namespace Ellevo.Presentation
 
 		public override DataTemplate SelectTemplate(object item, DependencyObject container)
 		{
-			return (container as FrameworkElement)?.TryFindResource(item) as DataTemplate;
+			return item == null ? null : (container as FrameworkElement)?.TryFindResource(item) as DataTemplate;
 		}
 	}
 }
