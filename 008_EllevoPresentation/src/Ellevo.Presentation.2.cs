@@ -80,7 +80,7 @@ namespace Ellevo.Presentation
         public override bool Equals(object obj)
         {
             var other = obj as NotifyProperty<TInstance, TValue>;
-            return other != null && ReferenceEquals(Instance, other.Instance) && ReferenceEquals(PropertyName, other.PropertyName);
+            return other != null && ReferenceEquals(Instance, other.Instance) && string.Equals(PropertyName, other.PropertyName, StringComparison.Ordinal);
         }
 
         public void Dispose()
