@@ -12,8 +12,8 @@ namespace Ellevo.Presentation
             double width = text.Width - text.OverhangTrailing - text.OverhangLeading,
                    height = text.Extent,
 
-                   left = -text.OverhangLeading,
-                   top = text.Extent - text.Height - text.OverhangAfter;
+                   left = text.OverhangLeading,
+                   top = text.Height + text.OverhangAfter - text.Extent;
 
             return new Rect(new Point(left, top), new Size(width, height));
         }
