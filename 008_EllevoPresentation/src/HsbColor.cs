@@ -435,7 +435,7 @@ namespace Ellevo.Presentation {
             byte alpha = 255;
             var a = TryParseAlpha(str, formatProvider, out alpha);
             if (a >= 0) {
-                double h = 0, s = 100, b = 100;
+                double h = 0, s = asPercent ? 100 : 1, b = asPercent ? 100 : 1;
                 //Hue
                 a = TryParseDouble(str, a, formatProvider, 0, out h);
                 if (a < 0)
