@@ -11,8 +11,9 @@ namespace Ellevo.Presentation
         {
             if (gesture is KeyGesture keyGesture)
             {
-                return keyGesture.DisplayString
-                    ?? __keyGestureConverter.ConvertToString(keyGesture);
+                return !string.IsNullOrEmpty(keyGesture.DisplayString)
+                    ? keyGesture.DisplayString
+                    : __keyGestureConverter.ConvertToString(keyGesture);
             }
             else if (gesture is MouseGesture mouseGesture)
             {
