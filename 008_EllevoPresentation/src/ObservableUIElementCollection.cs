@@ -17,7 +17,13 @@ namespace Ellevo.Presentation
         public override UIElement this[int index]
         {
             get => index < 0 || index >= Count ? null : base[index];
-            set => base[index] = value;
+            set
+            {
+                var oldElement = base[index];
+                base[index] = value;
+                var args = new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Replace, value, oldElement, index);
+                CollectionChanged?.Invoke(this, args);
+            }
         }
 
         public override int Add(UIElement element)
