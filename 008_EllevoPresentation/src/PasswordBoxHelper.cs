@@ -190,8 +190,14 @@ namespace Ellevo.Presentation
 			{
 				// Do not update helper password while UpdatePasswordBoxValueDirect() is on a call stack,
 				// i.e. to prevent eventhough impossible (due single threaded apartment PasswordBox with no locking) recursion.
-				if (_settingDirectCounter == 0 && TryUpdateStoredPassword(_passwordBox.SecurePassword))
-					PasswordChanged?.Invoke(this);
+				if (_settingDirectCounter == 0)
+				{
+					using (var securePassword = _passwordBox.SecurePassword)
+					{
+						if (TryUpdateStoredPassword(securePassword))
+							PasswordChanged?.Invoke(this);
+					}
+				}
 			}
 			else
 			{
