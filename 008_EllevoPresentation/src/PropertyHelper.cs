@@ -67,7 +67,7 @@ namespace Ellevo.Presentation
 
         public PropertyHelper<T> RegisterAttached<PT>(ref DependencyProperty prop, string name, FrameworkPropertyMetadataOptions options)
         {
-            prop = DependencyProperty.RegisterAttached(name, typeof(PT), _ownerType, new FrameworkPropertyMetadata(null, options));
+            prop = DependencyProperty.RegisterAttached(name, typeof(PT), _ownerType, new FrameworkPropertyMetadata(default(PT), options));
             return this;
         }
    
