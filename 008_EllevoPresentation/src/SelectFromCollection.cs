@@ -65,7 +65,7 @@ namespace Ellevo.Presentation
 
 		private void UpdateCollection(IEnumerable<DependencyObject> itemsSource)
 		{
-			foreach (var item in itemsSource)
+			foreach (var item in itemsSource ?? Enumerable.Empty<DependencyObject>())
 			{
 				AddItemsSource(item, false);
 			}
@@ -101,7 +101,7 @@ namespace Ellevo.Presentation
 			_collectionMap.Add(itemsSource, collection);
 			_stackOrder.Add(itemsSource);
 
-			if (fireCollectionChanged && CollectionChanged != null)
+			if (fireCollectionChanged && CollectionChanged != null && Filter(collection))
 			{
 				var e = new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, collection, before);
 				CollectionChanged(this, e);
@@ -130,6 +130,7 @@ namespace Ellevo.Presentation
 
 			var before = ItemsBeforeItemsSource(collection);
 
+			_propertyMap.Remove(itemsSource);
 			_collectionMap.Remove(itemsSource);
 			_stackOrder.Remove(itemsSource);
 
@@ -213,6 +214,8 @@ namespace Ellevo.Presentation
 			{
 				newNotify.PropertyChanged += OnItemPropertyChanged;
 			}
+
+			CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
 		}
 
 		/// <summary>
@@ -271,6 +274,7 @@ namespace Ellevo.Presentation
 			foreach (var propertyWatcher in _propertyMap.Values)
 			{
 				propertyWatcher.ValueChanged -= OnSelectManyPropertyChanged;
+				propertyWatcher.Dispose();
 			}
 			foreach (var propertyWatcher in _collectionMap.Values.OfType<INotifyPropertyChanged>())
 			{
