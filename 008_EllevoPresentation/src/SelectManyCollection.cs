@@ -63,7 +63,7 @@ namespace Ellevo.Presentation
 
 		private void UpdateCollection(IEnumerable<DependencyObject> itemsSource)
 		{
-			foreach (var item in itemsSource)
+			foreach (var item in itemsSource ?? Enumerable.Empty<DependencyObject>())
 			{
 				AddItemsSource(item, false);
 			}
@@ -84,7 +84,7 @@ namespace Ellevo.Presentation
 			propertyWatcher.ValueChanged += OnSelectManyPropertyChanged;
 			_propertyMap.Add(itemsSource, propertyWatcher);
 
-			var collection = itemsSource.GetValue(_collectionProperty) as IEnumerable<T>;
+			var collection = itemsSource.GetValue(_collectionProperty) as IEnumerable<T> ?? Enumerable.Empty<T>();
 			if (collection is INotifyCollectionChanged)
 			{
 				(collection as INotifyCollectionChanged).AddCollectionChangedHandler(OnSelectManyCollectionChanged);
@@ -117,8 +117,9 @@ namespace Ellevo.Presentation
 				(collection as INotifyCollectionChanged).RemoveCollectionChangedHandler(OnSelectManyCollectionChanged);
 			}
 
-			var before = ItemsBeforeItemsSource(collection);
+			var before = ItemsBeforeItemsSource(_stackOrder.IndexOf(itemsSource));
 
+			_propertyMap.Remove(itemsSource);
 			_collectionMap.Remove(itemsSource);
 			_stackOrder.Remove(itemsSource);
 
@@ -194,11 +195,16 @@ namespace Ellevo.Presentation
 				(oldValue as INotifyCollectionChanged).RemoveCollectionChangedHandler(OnSelectManyCollectionChanged);
 			}
 
-			_collectionMap[sender as DependencyObject] = newValue;
+			_collectionMap[sender as DependencyObject] = newValue ?? Enumerable.Empty<T>();
 
 			if (newValue is INotifyCollectionChanged)
 			{
 				(newValue as INotifyCollectionChanged).AddCollectionChangedHandler(OnSelectManyCollectionChanged);
+			}
+
+			if (CollectionChanged != null)
+			{
+				CollectionChanged(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
 			}
 		}
 
@@ -273,6 +279,7 @@ namespace Ellevo.Presentation
 			foreach (var propertyWatcher in _propertyMap.Values)
 			{
 				propertyWatcher.ValueChanged -= OnSelectManyPropertyChanged;
+				propertyWatcher.Dispose();
 			}
 			foreach (var propertyWatcher in _collectionMap.Values.OfType<INotifyCollectionChanged>())
 			{
