@@ -25,7 +25,7 @@ namespace Ellevo.Data.TorriRix
         {
             if (other == null)
             {
-                return -1;
+                return 1;
             }
 
             if (ReferenceEquals(this, other))

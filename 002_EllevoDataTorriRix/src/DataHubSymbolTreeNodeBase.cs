@@ -54,7 +54,7 @@ namespace Ellevo.Data.TorriRix
 		{
 			if (other is null)
 			{
-				return -1;
+				return 1;
 			}
 			if (ReferenceEquals(this, other))
 			{

@@ -46,7 +46,7 @@ namespace Ellevo.Data.TorriRix
 
         public int CompareTo(LocalCurvesTreeNodeBase other)
         {
-            if (other == null) return -1; // treated as smaller
+            if (other == null) return 1;
             return ReferenceEquals(this, other)
                 ? 0
                 : NaturalStringComparer.Compare(Name, other.Name);

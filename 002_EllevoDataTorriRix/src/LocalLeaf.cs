@@ -138,7 +138,7 @@ namespace Ellevo.Data.TorriRix
 		public int CompareTo( MarketSymbol other )
 		{
 			if( other == null )
-				return -1;
+				return 1;
 
 			if( ReferenceEquals(this, other) )
 				return 0;

@@ -93,7 +93,7 @@ internal class UdfTreeNode
     {
         if (other == null)
         {
-            return -1;
+            return 1;
         }
 
         if (ReferenceEquals(this, other))
