@@ -205,7 +205,7 @@ namespace Ellevo.Data.TorriRix
         [ExcludeFromCodeCoverage]
         protected override SymbolTreeLeaf MakeLeaf(TreeItem result, LiveMap<string, Exchange> enabledExchanges)
         {
-            var attributes = SymbolTreeNodeAttributes.GetAttributes(true, true, result.Category, result.DataSource);
+            var attributes = SymbolTreeNodeAttributes.GetAttributes(true, true, result.Category, result.SubCategory, result.DataSource);
             return MakeLeafFromQueryResult(result, Id, Suid.FromString(OriginalId), enabledExchanges, attributes);
         }
 
