@@ -389,7 +389,7 @@ namespace Ellevo.Data.TorriRix
                         if (field.IsSupportedFor(FieldQueryTypeSupport.Quotes))
                         {
                             firstKeyOfAnyDouble ??= field.Key;
-                            if (field.Role != FieldRole.None) firstKeyOfResult = field.Key;
+                            if (field.Role != FieldRole.None) firstKeyOfResult ??= field.Key;
 
                             _quoteRequestField ??= (field.Role == FieldRole.Mark || field.IsPrimaryFor(FieldPrimaryStatus.Prices))
                                     ? field.Key
@@ -399,7 +399,7 @@ namespace Ellevo.Data.TorriRix
                         if (field.IsSupportedFor(FieldQueryTypeSupport.Daily))
                         {
                             firstKeyOfAnyNumeric ??= field.Key;
-                            if (field.Role != FieldRole.None) firstKeyOfNumericValue = field.Key;
+                            if (field.Role != FieldRole.None) firstKeyOfNumericValue ??= field.Key;
 
                             if (_dailyRequestField == null && field.IsPrimaryFor(FieldPrimaryStatus.Prices)) _dailyRequestField = field.Key;
                         }
@@ -407,7 +407,7 @@ namespace Ellevo.Data.TorriRix
                         if (field.IsSupportedFor(FieldQueryTypeSupport.ForwardCurve))
                         {
                             firstKeyOfAnyForwardCurveInput ??= field.Key;
-                            if (field.Role != FieldRole.None) firstKeyOfForwardCurveInputValue = field.Key;
+                            if (field.Role != FieldRole.None) firstKeyOfForwardCurveInputValue ??= field.Key;
 
                             if (_curveRequestField == null && field.IsPrimaryFor(FieldPrimaryStatus.ForwardCurve)) _curveRequestField = field.Key;
                         }
