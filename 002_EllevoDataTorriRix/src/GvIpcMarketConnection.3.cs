@@ -594,7 +594,7 @@ namespace Ellevo.Data.TorriRix
 
         public UploadPriceResult UploadPrice(string symbol, DateTime date, double open, double high, double low, double close, long volume, long openInterest)
         {
-            return new UploadPriceResultImpl(_connection, symbol, date, open, high, low, close, openInterest, volume);
+            return new UploadPriceResultImpl(_connection, symbol, date, open, high, low, close, volume, openInterest);
         }
 
         public UploadPriceResult UploadPrice(string symbol, DateTime date, double close)
