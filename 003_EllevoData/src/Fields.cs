@@ -374,7 +374,7 @@ namespace Ellevo.Data
         /// Traded volume of a bar.
         /// </summary>
         public static readonly Field<long?> Volume =
-            Make<long?>("Volume", "Volume", "Today's total trading volume for a particular instrument", FieldDataType.Quantity, FieldAggregationMethod.Average, role: FieldRole.Volume);
+            Make<long?>("Volume", "Volume", "Today's total trading volume for a particular instrument", FieldDataType.Quantity, FieldAggregationMethod.Sum, role: FieldRole.Volume);
 
         /// <summary>
         /// Open interest of a bar.
