@@ -456,13 +456,6 @@ namespace Ellevo.Connectivity.AvalancheClient
                                 // propagate whatever we don't want to handle
                                 throw;
                             }
-                            else if (e is WebException ex && ex.Response is HttpWebResponse rsp &&
-                                     rsp.StatusCode == HttpStatusCode.Unauthorized &&
-                                     (authData is BearerToken))
-                            {
-                                return await Send(command, format, method, parameters, parser,
-                                    cancellationToken, requestBody, contentType, tags, requireAuthentication, requestId);
-                            }
                             else
                             {
                                 if (TraceSwitches.AvalancheTraffic.TraceVerbose)
@@ -683,6 +676,7 @@ namespace Ellevo.Connectivity.AvalancheClient
 
             private async Task HandleUnsuccessfulRequest(HttpWebRequest request, AuthData authData, RequestFormat format, WebException ex)
             {
+                using var response = ex.Response;
                 if (ex.Response is HttpWebResponse webResponse)
                 {
                     switch (webResponse.StatusCode)
