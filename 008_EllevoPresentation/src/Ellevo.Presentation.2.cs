@@ -37,6 +37,7 @@ namespace Ellevo.Presentation
             {
                 if (_valueChanged == null)
                 {
+                    _prevValue = Value;
                     Instance.PropertyChanged += OnValueChanged;
                 }
                 _valueChanged += value;
