@@ -128,7 +128,7 @@ namespace Ellevo.Presentation
 				(collection as INotifyPropertyChanged).PropertyChanged -= OnItemPropertyChanged;
 			}
 
-			var before = ItemsBeforeItemsSource(collection);
+			var before = ItemsBeforeItemsSource(itemsSource);
 
 			_propertyMap.Remove(itemsSource);
 			_collectionMap.Remove(itemsSource);
@@ -227,7 +227,7 @@ namespace Ellevo.Presentation
 			foreach (var source in _stackOrder)
 			{
 				var collection = _collectionMap[source];
-				if (collection == itemsSource) break;
+				if (source == itemsSource) break;
 				if (Filter(collection))
 				{
 					count++;
