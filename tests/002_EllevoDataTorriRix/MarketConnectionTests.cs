@@ -115,5 +115,24 @@ namespace Storm.Tests.EllevoDataTorriRix
             Assert.Equal(new DateTime(2026, 9, 1), first.Time);
             Assert.Equal(70.16 - 70.85, first.Close, 6); // CL.F27 - CL.G27
         }
+
+        [Fact]
+        public void InformationOnASymbolTheServerDoesNotKnowEndsInAnError()
+        {
+            var connection = Create(_server);
+
+            using var information = On(() => connection.GetSymbolInformation(new SingleSymbolEntity("NO.SUCH")));
+            WaitUntil(() => information.Status == SynchronizationStatus.Error);
+        }
+
+        [Fact]
+        public void ExactSearchForASymbolTheServerDoesNotKnowFindsNoneWithoutAnError()
+        {
+            var connection = Create(_server);
+
+            using var search = On(() => connection.ExactSymbolSearch("NO.SUCH"));
+            WaitUntil(() => search.Status != SynchronizationStatus.Synchronizing);
+            Assert.Equal((SynchronizationStatus.Stable, (MarketSymbol)null), On(() => (search.Status, search.Result)));
+        }
     }
 }

@@ -32,5 +32,18 @@ namespace Storm.Tests.EllevoDataTorriRix
             WaitUntil(() => article.Status == SynchronizationStatus.Stable);
             Assert.Equal(("OPEC+ keeps output policy unchanged", "Producers agreed to keep current quotas through the first quarter."), (article.Headline, article.Story));
         }
+
+        [Fact]
+        public void HeadlinesOfADateRangeOpenedAgainAfterTheyLoadedAreLoadedToo()
+        {
+            var connection = Create(_server);
+            var range = new NewsDateRange(new DateTime(2026, 12, 14), new DateTime(2026, 12, 16));
+
+            using var first = On(() => connection.GetNews(new[] { "ENERGYWIRE" }, dateRange: range));
+            WaitUntil(() => first.Status == SynchronizationStatus.Stable);
+            using var second = On(() => connection.GetNews(new[] { "ENERGYWIRE" }, dateRange: range));
+            WaitUntil(() => second.Status == SynchronizationStatus.Stable);
+            Assert.Equal(2, On(() => second.Count));
+        }
     }
 }

@@ -30,5 +30,14 @@ namespace Storm.Tests.EllevoDataTorriRix
             Assert.Equal(new Date(2026, 5, 19), first.ExpirationDate);
             Assert.Single(AggregatedTimeSeries.AggregateFutureBars(bars, method, false));
         }
+
+        [Fact]
+        public void TheVolumeOfAWeeklyBarIsTheSumOfItsDays()
+        {
+            var bars = new[] { new SeriesBar(new DateTime(2026, 3, 2), 10, 12, 9, 11, 100), new SeriesBar(new DateTime(2026, 3, 4), 11, 15, 10, 14, 300) };
+            var method = new AggregationMethod(AggregationType.Weekly, HighLowAggregationMethod.MinMax, false, DayOfWeek.Sunday, AggregatedPriceSelection.Trade);
+
+            Assert.Equal(400L, AggregatedTimeSeries.AggregateFutureBars(bars, method, true).Single().Volume);
+        }
     }
 }
