@@ -56,6 +56,26 @@ namespace Storm.Tests.EllevoData
         }
 
         [Fact]
+        public void CorrelationRecoversAfterAWindowWithoutValues()
+        {
+            var x = new ListSeries(Close);
+            var y = new ListSeries(Close);
+            for (var day = 5; day <= 12; day++)
+            {
+                x.Add(Day(day), day < 9 ? (double?)null : day * day);
+                y.Add(Day(day), 2 * day * day + 1);
+            }
+
+            var correlation = new CorrelationTimeSeries(x, y, "Close", "Close", 3);
+            var field = (Field<double?>)correlation.DefaultField;
+
+            var iterator = correlation.From(Day(7));
+            while (iterator.Current.Time < Day(11) && iterator.MoveNext()) { }
+            Assert.Equal(Day(11), iterator.Current.Time);
+            Assert.Equal(1.0, iterator.Current.Get(field).GetValueOrDefault(), 6);
+        }
+
+        [Fact]
         public void RecordsBackKeepsTheLastRecordsAsTheSourceGrows()
         {
             var source = new ListSeries(Close);
@@ -87,6 +107,27 @@ namespace Storm.Tests.EllevoData
             Assert.Equal(new double?[] { 1, 2 }, days.Select(r => r.Get(Close)));
             Assert.Equal(new[] { Day(2), Day(5) }, weeks.Select(r => r.Time));
             Assert.Equal(new[] { Day(12), Day(13) }, quoted.Select(r => r.Time));
+        }
+
+        [Fact]
+        public void LeadLagOnQuotedDaysKeepsItsTimesWhenSteppingBothWays()
+        {
+            var source = new ListSeries(Close);
+            source.Add(Day(5), 1);   // Mondays
+            source.Add(Day(12), 2);
+            source.Add(Day(19), 3);
+            var iterator = LeadLagTimeSeriesProxy.Make(source, new LeadLagOptions(LeadLagType.QuotedDays, 1)).GetIterator();
+
+            Assert.False(iterator.MovePrev());
+            var times = new List<DateTime>();
+            while (iterator.MoveNext())
+                times.Add(iterator.Current.Time);
+            while (iterator.MovePrev())
+                times.Add(iterator.Current.Time);
+            iterator.MoveNext();
+            times.Add(iterator.Current.Time);
+
+            Assert.Equal(new[] { Day(12), Day(19), Day(20), Day(19), Day(12), Day(12) }, times);
         }
 
         /// <summary>A time series over a list of records, as a data source hands one in.</summary>
