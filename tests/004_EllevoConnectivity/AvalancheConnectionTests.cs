@@ -9,7 +9,10 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Ellevo.Connectivity.AvalancheClient;
+using Ellevo.Connectivity.AvalancheClient.FileStore;
+using Ellevo.Connectivity.AvalancheClient.Structured;
 using Ellevo.Connectivity.IpcClient;
+using QuadeRex;
 using QuadeRex.Authentication;
 using Xunit;
 
@@ -176,6 +179,69 @@ namespace Storm.Tests.EllevoConnectivity
                 .ToList();
 
             Assert.Equal(new[] { "CLZ6" }, rows);
+        }
+
+        [Fact]
+        public void BlockingRequestWithABodySendsTheBodyOnce()
+        {
+            using var peer = new Peer((request, body) => (200, "symbol\r\nCL.F27\r\n"));
+
+            var rows = AvalancheQueries.UploadSymbolProperties(Connect(peer.Address))
+                .Where(x => x.Symbol == "CL.F27")
+                .WithBody("NAME,VALUE\r\nColor,Red\r\n")
+                .Blocking
+                .Select(x => x.Symbol)
+                .ToList();
+
+            var sent = Assert.Single(peer.Requests);
+            Assert.Equal(("POST", "text/csv; charset=utf-8", "NAME,VALUE\r\nColor,Red\r\n"), (sent.Method, sent.ContentType, sent.Body));
+            Assert.Equal(new[] { "CL.F27" }, rows);
+        }
+
+        [Fact]
+        public void JsonRowsReadANullValueAndStepOverANestedObject()
+        {
+            using var peer = new Peer((request, body) => (200, "{\"result\":[{\"symbol\":\"NGF7\",\"name\":null,\"exchange\":{\"name\":\"NYMEX\"}}]}"));
+
+            var rows = new AvalancheBlockingRequest<AvalancheKnownFields>(Connect(peer.Address), "GetSymbolInformation", RequestFormat.Json, RequestMethod.Get)
+                .Select(x => new { x.Symbol, x.Name })
+                .ToList();
+
+            Assert.Equal(new[] { ("NGF7", (string)null) }, rows.Select(r => (r.Symbol, r.Name)));
+        }
+
+        [Fact]
+        public void ExpiredTokenIsRefreshedWhenTheOnlyConnectionSlotIsTaken()
+        {
+            using var peer = new Peer((request, body) => request.Headers["Authorization"] == "Bearer fresh"
+                ? (200, "symbol\r\nCLZ6\r\n")
+                : (401, ""));
+            var connection = new AvalancheConnection(new[] { peer.Address }, new BearerToken("stale"),
+                () => Task.FromResult<AuthData>(new BearerToken("fresh")), 2, null, new AsyncSemaphore(1));
+
+            var rows = AvalancheQueries.ExactSymbolSearch(connection)
+                .Where(x => x.Symbol == "CLZ6")
+                .Select(x => x.Symbol);
+
+            Assert.True(Received(rows));
+            Assert.Equal(new[] { "CLZ6" }, rows.GetResult());
+        }
+
+        [Fact]
+        public async Task FileStoreRefreshesAnExpiredTokenWhenTheOnlyConnectionSlotIsTaken()
+        {
+            using var peer = new Peer((request, body) => request.Headers["Authorization"] == "Bearer fresh"
+                ? (200, "<Results><Result><Row><Field Name=\"errorCode\">0</Field></Row></Result></Results>")
+                : (401, ""));
+            using var service = new FileStoreService(new AvalancheStructuredClientConnector(peer.Address, null, new AsyncSemaphore(1)), new BearerToken("stale"))
+            {
+                RefreshCredentials = () => Task.FromResult<AuthData>(new BearerToken("fresh"))
+            };
+
+            var revisions = service.ListRevisionsAsync("Workbooks", "Book1.xlsx");
+
+            Assert.Same(revisions, await Task.WhenAny(revisions, Task.Delay(TimeSpan.FromSeconds(20))));
+            Assert.Empty(await revisions);
         }
     }
 }
