@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -23,6 +26,31 @@ namespace Storm.Tests.OidcClient
                 StartUrl = options.StartUrl;
                 return Task.FromResult(new BrowserResult { ResultType = BrowserResultType.UserCancel });
             }
+        }
+
+        // Stands in for the system browser: listens on the loopback as it does and makes the provider's redirect with the given query.
+        private sealed class RedirectingBrowser : IBrowser
+        {
+            private readonly string _query;
+
+            public RedirectingBrowser(string query) => _query = query;
+
+            public async Task<BrowserResult> InvokeAsync(BrowserOptions options, CancellationToken cancellationToken = default)
+            {
+                using var listener = new LoopbackHttpListener(FreePort(), null);
+                using (var http = new HttpClient())
+                    await http.GetAsync(listener.Url + "?" + _query);
+                return new BrowserResult { ResultType = BrowserResultType.Success, Response = await listener.WaitForCallbackAsync() };
+            }
+        }
+
+        private static int FreePort()
+        {
+            var socket = new TcpListener(IPAddress.Loopback, 0);
+            socket.Start();
+            var port = ((IPEndPoint)socket.LocalEndpoint).Port;
+            socket.Stop();
+            return port;
         }
 
         private static OidcConfiguration Configuration(params (string Key, string Value)[] pairs) =>
@@ -97,6 +125,32 @@ namespace Storm.Tests.OidcClient
             Assert.Equal("corp", query["kc_idp_hint"]);
             Assert.False(query.ContainsKey("connection"));
             Assert.False(query.ContainsKey("login_hint"));
+        }
+
+        [Fact]
+        public async Task TheProvidersRefusalReachesTheLoginWithItsWholeDescription()
+        {
+            var authenticator = new Authenticator(Configuration(
+                (KnownKeys.SSOAuthority, "https://id.vendor.example/realms/storm"),
+                (KnownKeys.SSOClientId, "storm"),
+                (KnownKeys.SSOProvider, "keycloak")),
+                new RedirectingBrowser("error=access_denied&error_description=Access%20denied%3A%20role%3Dtrader%20%26%20desk%3Denergy"));
+            OptionsOf(authenticator);
+
+            var result = await authenticator.Login(CancellationToken.None);
+
+            Assert.Equal("access_denied", result.Error);
+            Assert.Equal("Access denied: role=trader & desk=energy", result.ErrorDescription);
+        }
+
+        [Fact]
+        public async Task ALoopbackListenerStoppedBeforeAnyCallbackEndsQuietly()
+        {
+            SynchronizationContext.SetSynchronizationContext(null); // as off the test runner: what the listener leaves unhandled ends the process
+            var listener = new LoopbackHttpListener(FreePort(), null);
+
+            listener.Dispose();
+            await Task.Delay(1000);
         }
     }
 }
