@@ -49,7 +49,7 @@ namespace Ellevo.Data.TorriRix
 		{
 			if (other is null)
 			{
-				return -1;
+				return 1;
 			}
 			if (ReferenceEquals(this, other))
 			{
@@ -114,6 +114,7 @@ namespace Ellevo.Data.TorriRix
 			this.TableSupported = leaf.TableSupported;
 			this.Namespace = leaf.Namespace;
 			this.BareSymbol = leaf.BareSymbol;
+			this.Copyright = leaf.Copyright;
 			this.NodeAttributes = leaf.NodeAttributes;
 			this.DataProvider = leaf.DataProvider;
 			this.OnAllPropertiesChanged();

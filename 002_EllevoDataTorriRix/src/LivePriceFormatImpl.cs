@@ -204,7 +204,8 @@ namespace Ellevo.Data.TorriRix
 
         private void OnGetForwardCurveResponse(in ResponseMessage msg)
         {
-            if (_connection == null) return;
+            var connection = _connection;
+            if (connection == null) return;
 
             if (RequestSucceeded(msg, "curve", _curveRequestField))
             {
@@ -227,7 +228,7 @@ namespace Ellevo.Data.TorriRix
             }
 
             // The forward curve is the last lookup step, so the listener is no longer needed.
-            _connection.RemoveListener(this);
+            connection.RemoveListener(this);
         }
 
         private static PriceBaseCode? ToPriceCode(in FieldValue fieldValue)
@@ -388,7 +389,7 @@ namespace Ellevo.Data.TorriRix
                         if (field.IsSupportedFor(FieldQueryTypeSupport.Quotes))
                         {
                             firstKeyOfAnyDouble ??= field.Key;
-                            if (field.Role != FieldRole.None) firstKeyOfResult = field.Key;
+                            if (field.Role != FieldRole.None) firstKeyOfResult ??= field.Key;
 
                             _quoteRequestField ??= (field.Role == FieldRole.Mark || field.IsPrimaryFor(FieldPrimaryStatus.Prices))
                                     ? field.Key
@@ -398,7 +399,7 @@ namespace Ellevo.Data.TorriRix
                         if (field.IsSupportedFor(FieldQueryTypeSupport.Daily))
                         {
                             firstKeyOfAnyNumeric ??= field.Key;
-                            if (field.Role != FieldRole.None) firstKeyOfNumericValue = field.Key;
+                            if (field.Role != FieldRole.None) firstKeyOfNumericValue ??= field.Key;
 
                             if (_dailyRequestField == null && field.IsPrimaryFor(FieldPrimaryStatus.Prices)) _dailyRequestField = field.Key;
                         }
@@ -406,7 +407,7 @@ namespace Ellevo.Data.TorriRix
                         if (field.IsSupportedFor(FieldQueryTypeSupport.ForwardCurve))
                         {
                             firstKeyOfAnyForwardCurveInput ??= field.Key;
-                            if (field.Role != FieldRole.None) firstKeyOfForwardCurveInputValue = field.Key;
+                            if (field.Role != FieldRole.None) firstKeyOfForwardCurveInputValue ??= field.Key;
 
                             if (_curveRequestField == null && field.IsPrimaryFor(FieldPrimaryStatus.ForwardCurve)) _curveRequestField = field.Key;
                         }

@@ -37,6 +37,7 @@ namespace Ellevo.Presentation
             {
                 if (_valueChanged == null)
                 {
+                    _prevValue = Value;
                     Instance.PropertyChanged += OnValueChanged;
                 }
                 _valueChanged += value;
@@ -80,7 +81,7 @@ namespace Ellevo.Presentation
         public override bool Equals(object obj)
         {
             var other = obj as NotifyProperty<TInstance, TValue>;
-            return other != null && ReferenceEquals(Instance, other.Instance) && ReferenceEquals(PropertyName, other.PropertyName);
+            return other != null && ReferenceEquals(Instance, other.Instance) && string.Equals(PropertyName, other.PropertyName, StringComparison.Ordinal);
         }
 
         public void Dispose()

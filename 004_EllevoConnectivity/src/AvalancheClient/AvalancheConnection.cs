@@ -395,7 +395,7 @@ namespace Ellevo.Connectivity.AvalancheClient
             int? reqId = null)
         {
             var requestId = reqId ?? GetRequestId();
-            var requestInfo = PrepareRequest(requestId, command, format, method, tags, parameters, requestBody, contentType);
+            var requestInfo = PrepareRequest(requestId, command, format, method, tags, parameters, requestBody, contentType ?? MediaTypeNames.Text.Plain);
             var sendHelper = new SendHelper(requestId, Unauthorized<X>, _serverUnresponsiveTimes);
             foreach (var requestUrl in sendHelper.GetServers(requestInfo.Urls))
             {
@@ -455,13 +455,6 @@ namespace Ellevo.Connectivity.AvalancheClient
                             {
                                 // propagate whatever we don't want to handle
                                 throw;
-                            }
-                            else if (e is WebException ex && ex.Response is HttpWebResponse rsp &&
-                                     rsp.StatusCode == HttpStatusCode.Unauthorized &&
-                                     (authData is BearerToken))
-                            {
-                                return await Send(command, format, method, parameters, parser,
-                                    cancellationToken, requestBody, contentType, tags, requireAuthentication, requestId);
                             }
                             else
                             {
@@ -683,6 +676,7 @@ namespace Ellevo.Connectivity.AvalancheClient
 
             private async Task HandleUnsuccessfulRequest(HttpWebRequest request, AuthData authData, RequestFormat format, WebException ex)
             {
+                using var response = ex.Response;
                 if (ex.Response is HttpWebResponse webResponse)
                 {
                     switch (webResponse.StatusCode)
@@ -911,7 +905,7 @@ namespace Ellevo.Connectivity.AvalancheClient
                     {
                         await writer.WriteLineAsync(prefixed);
                         await writer.WriteLineAsync($"Content-Disposition: form-data; name={MimeHelper.EncodeFieldName(parameter.Name)}");
-                        await writer.WriteLineAsync($"Content-Type: {request.ContentType ?? DefaultContentType}");
+                        await writer.WriteLineAsync($"Content-Type: {DefaultContentType}");
                         await writer.WriteLineAsync();
                         await writer.WriteLineAsync(parameter.Value ?? NullString);
                     }
