@@ -88,7 +88,7 @@ namespace Ellevo.Connectivity.AvalancheClient
             return new AvalancheBlockingRawResponse<T, R>(this._connection, this._command, parameters, deserializer, this._format, this._tags, this._requestBody, this._contentType);
         }
 
-        public AvalancheRawRequestWithBody<T> Async => new AvalancheRawRequestWithBody<T>(this._connection, this._command, this._predicate, this._format, this._tags, this._requestBody, this._contentType);
+        public AvalancheRawRequestWithBody<T> Async => new AvalancheRawRequestWithBody<T>(this._connection, this._command, this._predicate, this._format, RequestMethod.Get, this._tags, this._requestBody, this._contentType);
 
         public static AvalancheBlockingRawRequestWithBody<T> operator &(AvalancheBlockingRawRequestWithBody<T> query, Expression<Func<T, bool>> predicate)
         {

@@ -180,6 +180,7 @@ namespace Ellevo.Connectivity.AvalancheClient
             string command,
             Expression<Func<T, bool>> predicate,
             RequestFormat format,
+            RequestMethod method,
             IEnumerable<AvalancheRequestTag> tags,
             string body,
             string contentType)
@@ -194,21 +195,8 @@ namespace Ellevo.Connectivity.AvalancheClient
             _tags = (tags != null) ? tags.ToArray() : null;
             _requestBody = body;
             _contentType = contentType;
-            AvalancheRequestLog.LogRequest(command);
-        }
-
-        private AvalancheRawRequestWithBody(
-            IAvalancheConnection connection,
-            string command,
-            Expression<Func<T, bool>> predicate,
-            RequestFormat format,
-            RequestMethod method,
-            IEnumerable<AvalancheRequestTag> tags,
-            string body,
-            string contentType)
-            : this(connection, command, predicate, format, tags, body, contentType)
-        {
             _requestMethod = method;
+            AvalancheRequestLog.LogRequest(command);
         }
         public AvalancheRawRequestWithBody<T> Where(Expression<Func<T, bool>> predicate)
         {
