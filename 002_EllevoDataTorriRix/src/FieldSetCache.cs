@@ -203,7 +203,7 @@ namespace Ellevo.Data.TorriRix
 
                 if (WithSynchronizationStatusHelpers.ErrorMessagePropertyArgs.MatchesWith(e))
                 {
-                    _errorMessage = _result.Status == SynchronizationStatus.Erroneous ? GetError(_result.ErrorMessage) : _result.ErrorMessage;
+                    _errorMessage = GetError(_result.Status, _result.ErrorMessage);
                     PropertyChanged?.Invoke(this, WithSynchronizationStatusHelpers.ErrorMessagePropertyArgs);
                 }
             }
@@ -217,8 +217,7 @@ namespace Ellevo.Data.TorriRix
 
             private void UpdateStatus(SynchronizationStatus status, string? errorMessage)
             {
-                if (status == SynchronizationStatus.Erroneous)
-                    errorMessage = GetError(errorMessage);
+                errorMessage = GetError(status, errorMessage);
 
                 if (_status != status)
                 {
@@ -238,8 +237,8 @@ namespace Ellevo.Data.TorriRix
                 }
             }
 
-            private static string GetError(string? message)
-                => string.IsNullOrWhiteSpace(message) ? "Unable to load fields." : message;
+            private static string? GetError(SynchronizationStatus status, string? message)
+                => status == SynchronizationStatus.Erroneous && string.IsNullOrWhiteSpace(message) ? "Unable to load fields." : message;
 
             private void HandleResolvedResult(T result)
             {
