@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -37,20 +35,11 @@ namespace Storm.Tests.OidcClient
 
             public async Task<BrowserResult> InvokeAsync(BrowserOptions options, CancellationToken cancellationToken = default)
             {
-                using var listener = new LoopbackHttpListener(FreePort(), null);
+                using var listener = new LoopbackHttpListener(new SystemBrowser().Port, null);
                 using (var http = new HttpClient())
                     await http.GetAsync(listener.Url + "?" + _query);
                 return new BrowserResult { ResultType = BrowserResultType.Success, Response = await listener.WaitForCallbackAsync() };
             }
-        }
-
-        private static int FreePort()
-        {
-            var socket = new TcpListener(IPAddress.Loopback, 0);
-            socket.Start();
-            var port = ((IPEndPoint)socket.LocalEndpoint).Port;
-            socket.Stop();
-            return port;
         }
 
         private static OidcConfiguration Configuration(params (string Key, string Value)[] pairs) =>
@@ -147,7 +136,7 @@ namespace Storm.Tests.OidcClient
         public async Task ALoopbackListenerStoppedBeforeAnyCallbackEndsQuietly()
         {
             SynchronizationContext.SetSynchronizationContext(null); // as off the test runner: what the listener leaves unhandled ends the process
-            var listener = new LoopbackHttpListener(FreePort(), null);
+            var listener = new LoopbackHttpListener(new SystemBrowser().Port, null);
 
             listener.Dispose();
             await Task.Delay(1000);
