@@ -359,7 +359,7 @@ namespace Ellevo.Presentation
             else
             {
                 var existingToolTip = ToolTipHelpers.GetErrorToolTip(element);
-                if (existingToolTip != null && object.Equals(existingToolTip.Content, content))
+                if (existingToolTip != null && !object.Equals(existingToolTip.Content, content))
                 {
                     existingToolTip.ClearValue(ContentControl.ContentProperty);
                 }
