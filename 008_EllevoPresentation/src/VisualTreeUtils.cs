@@ -21,7 +21,7 @@ namespace Ellevo.Presentation
         {
             if (obj is null) return null;
             if (obj is FrameworkElement fe) return fe.DataContext ?? GetDataContext(fe.Parent);
-            if (obj is FrameworkContentElement cfe) return GetDataContext(cfe.Parent);
+            if (obj is FrameworkContentElement cfe) return cfe.DataContext ?? GetDataContext(cfe.Parent);
             return null;
         }
 
@@ -161,8 +161,8 @@ namespace Ellevo.Presentation
 
                 if (childVisualObject is FrameworkElement childElement)
                 {
-                    if (childElement.Tag != null && childElement.Tag.ToString() == tag)
-                        return childElement as T;
+                    if (childElement.Tag != null && childElement.Tag.ToString() == tag && childElement is T typedChild)
+                        return typedChild;
 
                     var searchResult = FindChildByTagRecursive<T>(childElement, tag);
                     if (searchResult != null) return searchResult;
