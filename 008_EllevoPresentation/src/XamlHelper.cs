@@ -30,6 +30,7 @@ namespace Ellevo.Presentation
             if (xaml.IndexOf(string.Format("xmlns=\"{0}\"", XamlNamespace), StringComparison.OrdinalIgnoreCase) < 0)
             {
                 var insertPos = xaml.IndexOf('>');
+                if (insertPos > 0 && xaml[insertPos - 1] == '/') insertPos--;
                 if (insertPos > 0)
                 {
                     // Very simple way to insert the default namespace if not set yet:
@@ -80,8 +81,8 @@ namespace Ellevo.Presentation
         {
             var parserContext = new ParserContext { XamlTypeMapper = new XamlTypeMapper(QuadeRex.Collections.EmptyArray<string>.Instance) };
             if (dataType != null) parserContext.XamlTypeMapper.AddMappingProcessingInstruction(DataTypeNamespace, dataType.Namespace, dataType.Assembly.FullName);
-            parserContext.XmlnsDictionary.Add("", XamlNamespace);
-            parserContext.XmlnsDictionary.Add("x", WpfNamespace);
+            parserContext.XmlnsDictionary.Add("", XamlNamespace.NamespaceName);
+            parserContext.XmlnsDictionary.Add("x", WpfNamespace.NamespaceName);
             if (dataType != null) parserContext.XmlnsDictionary.Add(DataTypeNamespace, DataTypeNamespace);
             return parserContext;
         }
