@@ -403,7 +403,7 @@ namespace Ellevo.Windows.Controls
 				return;
 			}
 
-			SetRunnerPositions(-Math.Ceiling(newValue));
+			SetRunnerPositions(-Math.Ceiling(EffectiveRunnerSize));
 		}
 
 		protected virtual void OnAnimationStyleChanged(ProgressAnimationStyle oldValue, ProgressAnimationStyle newValue)
