@@ -66,7 +66,11 @@ namespace Ellevo.Windows.Controls
 
         private void Close(bool dialogResult)
         {
-            DialogResult = dialogResult;
+            if (IsVisible)
+            {
+                DialogResult = dialogResult;
+            }
+
             Close();
         }
 
@@ -77,7 +81,7 @@ namespace Ellevo.Windows.Controls
 
         private void OnFirstTimeout(bool timedOut)
         {
-            if (timedOut)
+            if (timedOut && (null != _abortAction))
             {
                 Dispatcher.BeginInvoke(new Action(() => _cancelButton.Visibility = Visibility.Visible));
             }
@@ -95,7 +99,7 @@ namespace Ellevo.Windows.Controls
 
         private void OnWaitEnd(bool timedOut)
         {
-            _regWaitHandle.Unregister(AsyncResult.AsyncWaitHandle);
+            _regWaitHandle?.Unregister(AsyncResult.AsyncWaitHandle);
             _regWaitHandle = null;
             InvokeClose(!timedOut);
         }
