@@ -136,7 +136,7 @@ namespace Ellevo.Windows.Controls
 
         public override void OnApplyTemplate()
         {
-            this.ApplyTemplate();
+            base.OnApplyTemplate();
             Palette = (ColorPalette)GetTemplateChild("PART_Palette");
         }
 
