@@ -10,7 +10,7 @@ namespace Ellevo.Windows.Controls
         public override object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
             var gridLinesVisibility = (DataGridGridLinesVisibility)value;
-            return gridLinesVisibility== DataGridGridLinesVisibility.None || gridLinesVisibility == DataGridGridLinesVisibility.Vertical;
+            return gridLinesVisibility== DataGridGridLinesVisibility.All || gridLinesVisibility == DataGridGridLinesVisibility.Vertical;
         }
 
         public override object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
