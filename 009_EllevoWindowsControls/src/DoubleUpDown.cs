@@ -103,10 +103,12 @@ namespace Ellevo.Windows.Controls
     /// <summary> Applies a new string format to the text box binding. </summary>
     private void OnStringFormatChanged(string newStringFormat)
     {
-      Binding bindingExpression = _upDownTextBox?.GetBindingExpression(UpDownTextBox.TextProperty)?.ParentBinding;
-      if (bindingExpression != null)
+      var box = _upDownTextBox;
+      if (box != null)
       {
-        bindingExpression.StringFormat = newStringFormat;
+        // a binding in use cannot be changed, so the binding is built again with the current format
+        UpDownTextBox = null;
+        UpDownTextBox = box;
       }
     }
 
