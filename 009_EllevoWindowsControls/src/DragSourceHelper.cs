@@ -210,7 +210,8 @@ public sealed class DragSourceHelper : DependencyObject, IDisposable, INotifyPro
 		_source = source;
 
 		//Defaults...
-		AllowRightClickDrag = false;
+		if (DependencyPropertyHelper.GetValueSource(_source, AllowRightClickDragProperty).BaseValueSource == BaseValueSource.Default)
+			AllowRightClickDrag = false;
 
 		_usingPreviewMouseEvents = GetUsePreviewMouseEvents(_source);
 	}
@@ -639,7 +640,7 @@ public sealed class DragSourceHelper : DependencyObject, IDisposable, INotifyPro
 
 					return _source.RaiseRoutedEvent(new DragInitiatedEventArgs(e.OriginalSource,
 																				_mouseDownButton.Value,
-																				_mouseDownContainer,
+																				_source as FrameworkElement,
 																				mouseDownPoint));
 				}
 			}
