@@ -119,7 +119,7 @@ namespace Ellevo.Windows.Controls {
 
 		protected override IEnumerator LogicalChildren {
 			get {
-				if(_child != null) {
+				if(_child != null && _childIsLogicalChild) {
 					yield return _child;
 				}
 			}
