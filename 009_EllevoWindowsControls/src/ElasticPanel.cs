@@ -422,11 +422,18 @@ namespace Ellevo.Windows.Controls {
 				}
 			}
 			/// <summary>
+			/// Minimum child height configured on the owning panel.
+			/// </summary>
+			public double PanelMinChildHeight {
+				get;
+				set;
+			}
+			/// <summary>
 			/// Minimum height of the element above the trap.
 			/// </summary>
 			public double AboveElementMinHeight {
 				get {
-					return System.Math.Max(Above.Element.MinHeight, MinChildSize);
+					return System.Math.Max(Above.Element.MinHeight, PanelMinChildHeight);
 				}
 			}
 			/// <summary>
@@ -434,7 +441,7 @@ namespace Ellevo.Windows.Controls {
 			/// </summary>
 			public double BelowElementMinHeight {
 				get {
-					return System.Math.Max(Below.Element.MinHeight, MinChildSize);
+					return System.Math.Max(Below.Element.MinHeight, PanelMinChildHeight);
 				}
 			}
 			#endregion
@@ -673,7 +680,7 @@ namespace Ellevo.Windows.Controls {
 				childInfo.Element.Arrange(rect);
 				top += childHeight;
 				if(i < childrenInfo.Count - 1) {
-					_mouseTraps.Add(new MouseTrapInfo((int)top, childInfo, rect.Top, childrenInfo[i + 1]));
+					_mouseTraps.Add(new MouseTrapInfo((int)top, childInfo, rect.Top, childrenInfo[i + 1]) { PanelMinChildHeight = MinChildHeight });
 				}
 				top += ChildGap;
 			}
@@ -703,6 +710,16 @@ namespace Ellevo.Windows.Controls {
 					_currentMouseOver = null;
 					e.MouseDevice.OverrideCursor = null;
 				}
+			}
+		}
+		/// <summary>
+		/// System API. Do not use.
+		/// </summary>
+		protected override void OnMouseLeave(MouseEventArgs e) {
+			base.OnMouseLeave(e);
+			if(!_isDragging && _currentMouseOver != null) {
+				_currentMouseOver = null;
+				e.MouseDevice.OverrideCursor = null;
 			}
 		}
 		/// <summary>
@@ -793,10 +810,11 @@ namespace Ellevo.Windows.Controls {
 		/// System API. Do not use.
 		/// </summary>
 		private List<ChildInfo> GetChildrenInfo() {
-			if(_childrenInfo.Count != MyCollection.FrameworkElementCount) {
+			var visibleElements = InternalChildren.OfType<FrameworkElement>().Where(ShouldArrangeElement).ToList();
+			if(!_childrenInfo.Select(c => c.Element).SequenceEqual(visibleElements)) {
 				_childrenInfo.Clear();
 				if(_recalcEnabled) {
-					_childrenInfo.AddRange(InternalChildren.OfType<FrameworkElement>().Where(ShouldArrangeElement).Select(el => new ChildInfo(el)));
+					_childrenInfo.AddRange(visibleElements.Select(el => new ChildInfo(el)));
 					double unitedSumUnit = (double)RecalcWeightSum / _childrenInfo.Count;
 					// If not all elements are new, math must be syncronized.
 					int syncCount = 0;
