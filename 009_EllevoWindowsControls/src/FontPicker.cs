@@ -439,14 +439,18 @@ namespace Ellevo.Windows.Controls
 
         protected virtual void OnSelectedFontFamilyChanged(FontFamily oldValue, FontFamily newValue)
         {
+            var wasSuppressed = _suppressTypefaceChange;
             _suppressTypefaceChange = true;
             try
             {
-                UpdateFamilyTypefaces(newValue);
+                if (!wasSuppressed)
+                {
+                    UpdateFamilyTypefaces(newValue);
+                }
             }
             finally
             {
-                _suppressTypefaceChange = false;
+                _suppressTypefaceChange = wasSuppressed;
             }
         }
 
