@@ -402,6 +402,8 @@ namespace Ellevo.Windows.Controls
 
         protected virtual void OnHelpButtonClick(object sender, RoutedEventArgs e)
         {
+            RaiseEvent(new RoutedEventArgs(HelpButtonClickedEvent, this));
+
             var link = HelpButtonLink?.Trim();
 
             if (!string.IsNullOrEmpty(link)) Process.Start(new ProcessStartInfo(link) { UseShellExecute = true });
@@ -448,6 +450,9 @@ namespace Ellevo.Windows.Controls
         protected virtual void OnIsReadOnlyChanged(bool value)
         {
             UpdateClearButtonVisibility(EnableClearButton);
+            UpdateHelpButtonVisibility(EnableHelpButton);
+            UpdateLookingGlassIconVisibility(EnableLookingGlassIcon);
+            UpdateFilterIconVisibility(EnableFilterIcon);
         }
 
         private static void OnHintTextPropertyChanged(DependencyObject obj, DependencyPropertyChangedEventArgs args)
