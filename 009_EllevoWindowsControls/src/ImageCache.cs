@@ -180,6 +180,13 @@ namespace Ellevo.Windows.Controls
                         {
                             // InvalidOperation Exception seen...
                             Monitor.Enter(_stateLock);
+                            if (_imageToClient.TryGetValue(imageKey, out ICollection<CallbackKey> failedKeys))
+                            {
+                                _imageToClient.Remove(imageKey);
+                                foreach (var failedKey in failedKeys)
+                                    if (_clientToImage.TryGetValue(failedKey, out ImageKey failedImageKey) && imageKey.Equals(failedImageKey))
+                                        _clientToImage.Remove(failedKey);
+                            }
                             return;
                         }
                         Monitor.Enter(_stateLock);
