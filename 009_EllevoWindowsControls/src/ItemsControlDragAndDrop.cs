@@ -119,7 +119,7 @@ namespace Ellevo.Windows.Controls
 
                 if (index != packet.CurrentIndex && index >= 0)
                 {
-                    IList items = (itemsControl.ItemsSource as IList) ?? itemsControl.Items;
+                    IList items = itemsControl.ItemsSource != null ? itemsControl.ItemsSource as IList : itemsControl.Items;
 
                     if (items != null)
                     {
@@ -174,7 +174,7 @@ namespace Ellevo.Windows.Controls
                 {
                     if (index != packet.CurrentIndex)
                     {
-                        IList items = (itemsControl.ItemsSource as IList) ?? itemsControl.Items;
+                        IList items = itemsControl.ItemsSource != null ? itemsControl.ItemsSource as IList : itemsControl.Items;
                         if (items != null)
                         {
                             items.RemoveAt(packet.CurrentIndex);
@@ -200,6 +200,7 @@ namespace Ellevo.Windows.Controls
                 else
                 {
                     OnDragLeave(sender, e);
+                    FixItemSize(itemsControl, packet.CurrentIndex, new Size(0, 0));
                 }
             }
         }
@@ -222,7 +223,7 @@ namespace Ellevo.Windows.Controls
             //if mouse is still inside the scrolling window: do not cancel drag'n'drop
             Point point = e.GetPosition(itemsControl);
             Rect rect = new Rect(new Point(0, 0), itemsControl.RenderSize);
-            if (rect.Contains(point))
+            if (rect.Contains(point) && e.RoutedEvent != DragDrop.PreviewDropEvent)
             {
                 return;
             }
@@ -287,6 +288,12 @@ namespace Ellevo.Windows.Controls
             ItemsControl itemsControl = sender as ItemsControl;
             if (itemsControl == null)
             {
+                return;
+            }
+
+            if (e.LeftButton != MouseButtonState.Pressed)
+            {
+                ClearMouseDownLocation(itemsControl);
                 return;
             }
 
