@@ -40,7 +40,11 @@ namespace Ellevo.Windows.Controls
 
                 if (null != Link)
                 {
-                    link = new UriBuilder(Link).ToString();
+                    try
+                    {
+                        link = new UriBuilder(Link).ToString();
+                    }
+                    catch (UriFormatException) {}
                 }
                 else if (null != Mail)
                 {
