@@ -398,28 +398,27 @@ namespace Ellevo.Windows.Controls
 
         private DataGridColumnHeadersPresenter TryGetHeadersPresenterIfEmptyArea(RoutedEventArgs e)
         {
-            if (_headerPresenter == null)
+            var hColumn = e.OriginalSourceOrVisualParent<DataGridColumnHeader>(this);
+            if (hColumn != null)
             {
-                var hColumn = e.OriginalSourceOrVisualParent<DataGridColumnHeader>(this);
-                if (hColumn != null)
+                if (hColumn.Name == "PART_FillerColumnHeader")
                 {
-                    if (hColumn.Name == "PART_FillerColumnHeader")
-                    {
-                        _headerPresenter = hColumn.FindVisualParent<DataGridColumnHeadersPresenter>(int.MaxValue, this);
-                        return _headerPresenter;
-                    }
-                    else
-                    {
-                        return null;
-                    }
+                    _headerPresenter = hColumn.FindVisualParent<DataGridColumnHeadersPresenter>(int.MaxValue, this);
+                    return _headerPresenter;
                 }
                 else
                 {
-                    _headerPresenter = e.OriginalSourceOrVisualParent<DataGridColumnHeadersPresenter>(this);
+                    return null;
                 }
             }
-            
-            return _headerPresenter;
+
+            var presenter = e.OriginalSourceOrVisualParent<DataGridColumnHeadersPresenter>(this);
+            if (presenter != null)
+            {
+                _headerPresenter = presenter;
+            }
+
+            return presenter;
         }
 
         private bool RaiseEmptyHeaderMouseEvent(RoutedEvent routedEvent, MouseButtonEventArgs e, DataGridColumnHeadersPresenter presenter)
@@ -494,7 +493,7 @@ namespace Ellevo.Windows.Controls
                     }
                 }
 
-                var presenter = GetColumnHeadersPresenter() ?? TryGetHeadersPresenterIfEmptyArea(e);
+                var presenter = TryGetHeadersPresenterIfEmptyArea(e);
                 e.Handled = presenter != null && RaiseEmptyHeaderMouseEvent(EmptyHeaderMouseDownEvent, e, presenter);
             }
         }
@@ -530,7 +529,7 @@ namespace Ellevo.Windows.Controls
                         }
                     }
 
-                    var presenter = GetColumnHeadersPresenter() ?? TryGetHeadersPresenterIfEmptyArea(e);
+                    var presenter = TryGetHeadersPresenterIfEmptyArea(e);
                     e.Handled = presenter != null && RaiseEmptyHeaderMouseEvent(EmptyHeaderMouseUpEvent, e, presenter);
                 }
             }
@@ -769,6 +768,7 @@ namespace Ellevo.Windows.Controls
                         }
                         HandleSelectionForCellInput(cell, Mouse.Captured == null, true, true);
                         e.Handled = true;
+                        return true;
                     }
                     else
                     {
