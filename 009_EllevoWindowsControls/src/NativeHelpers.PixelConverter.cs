@@ -18,7 +18,7 @@ namespace Ellevo.Windows.Controls
                 _factorY = factorY;
             }
             public double ConvertX(double x) => x * _factorX;
-            public double ConvertY(double y) => y * _factorX;
+            public double ConvertY(double y) => y * _factorY;
             public Point Convert(Point point) => new Point(point.X * _factorX, point.Y * _factorY);
             public Point ConvertPoint(double x, double y) => new Point(x * _factorX, y * _factorY);
             public Size Convert(Size size) => new Size(size.Width * _factorX, size.Height * _factorY);
