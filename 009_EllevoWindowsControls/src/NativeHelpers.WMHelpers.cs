@@ -12,7 +12,7 @@ namespace Ellevo.Windows.Controls
         /// </summary>
         public static Point PointFromLParam(this IntPtr lParam, bool convertToLogical = false)
         {
-            uint unsigned = (uint) lParam.ToInt32();
+            uint unsigned = (uint) (lParam.ToInt64() & 0xFFFFFFFF);
             if (unsigned >= 0)
             {
                 // These conversions from unsigned value to short are deliberate
