@@ -121,7 +121,7 @@ namespace Ellevo.Windows.Controls
             if (ownerWindow != null)
             {
                 // Prevents the newly opened window from popping behind its owner window.
-                BringWindowToTop(ownerWindow, true);
+                BringWindowToTop(ownerWindow, activate);
                 if (activate) ownerWindow.Activate();
             }
             
