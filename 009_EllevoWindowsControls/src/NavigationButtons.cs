@@ -100,6 +100,7 @@ namespace Ellevo.Windows.Controls
             if (null != _home)
             {
                 _home.Click += (source, e) => ProxyEventHandler(_home, e, HomeClickedEvent);
+                _home.IsEnabled = HomeEnabled;
             }
         }
 
