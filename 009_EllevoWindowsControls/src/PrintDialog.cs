@@ -27,9 +27,10 @@ namespace Ellevo.Windows.Controls
             PrintQueue result = null;
             try
             {
-                var server = new LocalPrintServer();
-
-                result = server.DefaultPrintQueue;
+                using (var server = new LocalPrintServer())
+                {
+                    result = server.DefaultPrintQueue;
+                }
             }
             catch (PrintSystemException)
             {
