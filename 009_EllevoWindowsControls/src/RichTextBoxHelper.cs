@@ -70,6 +70,13 @@ namespace Ellevo.Windows.Controls
                         rtb.Document.Blocks.Add(paragraph);
                     }
                 }
+                else if(rtb.GetValue(PlainTextProperty) is string text && !string.IsNullOrWhiteSpace(text))
+                {
+                    rtb.Document.Blocks.Clear();
+                    Paragraph paragraph = new Paragraph();
+                    paragraph.Inlines.Add(new Run(text));
+                    rtb.Document.Blocks.Add(paragraph);
+                }
             }
         }
     }
