@@ -123,7 +123,7 @@ namespace Ellevo.Windows.Controls {
                 child.Measure(constraint);
                 return MeasureArrow(new Size(child.DesiredSize.Width + insets.Width, child.DesiredSize.Height + insets.Height));
             } else {
-                double w = constraint.Width - constraint.Height / 2 - insets.Width;
+                double w = Double.IsInfinity(constraint.Height) ? constraint.Width - insets.Width : constraint.Width - constraint.Height / 2 - insets.Width;
                 double h = constraint.Height - insets.Height;
                 var availableSize = new Size(Math.Max(0, w), Math.Max(0, h));
                 child.Measure(availableSize);
@@ -167,7 +167,7 @@ namespace Ellevo.Windows.Controls {
             double outerX = width - height / 2 - backgroundMargin;
 
             var geometry = new PathGeometry();
-            var figure = new PathFigure();
+            var figure = new PathFigure { StartPoint = new Point(backgroundMargin, backgroundMargin) };
             figure.Segments.Add(new LineSegment(new Point(backgroundMargin, backgroundMargin), true /* is stroked */));
             figure.Segments.Add(new LineSegment(new Point(outerX, backgroundMargin), true /* is stroked */));
             figure.Segments.Add(new LineSegment(new Point(width - backgroundMargin, height / 2), true /* is stroked */));
