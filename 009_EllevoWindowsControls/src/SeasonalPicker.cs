@@ -192,7 +192,7 @@ new FrameworkPropertyMetadata()
         {
             var selectedDay = _days.SelectedIndex;
             var selectedMonth = _months.SelectedIndex;
-            if (selectedMonth > 12)
+            if (selectedMonth < 0 || selectedMonth > 11)
                 return;
             _days.ItemsSource = Enumerable.Range(1, DateTime.DaysInMonth(2001, selectedMonth + 1));
             // Keeps the day index within the new month, for example day 31 (index 30) becomes day
