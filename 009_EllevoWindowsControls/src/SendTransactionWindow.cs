@@ -523,7 +523,7 @@ namespace Ellevo.Windows.Controls
                                ShowDialogOverrideCallback showOverrideCallback = null,
                                int? cancelButtonTimeout = null)
       {
-         return Do(null, taskProducer, out result, text, allowErrorDialog, state, showOverrideCallback, cancelButtonTimeout);
+         return Do(IntPtr.Zero, taskProducer, out result, text, allowErrorDialog, state, showOverrideCallback, cancelButtonTimeout);
       }
 
       public static bool Do<T>(Window ownerWindow,
