@@ -65,6 +65,18 @@ namespace Ellevo.Windows.Controls
             else
             {
                 stackDesiredSize = base.MeasureOverride(constraint);
+                int gapCount = InternalChildren.Count - 1;
+                if (gapCount > 0)
+                {
+                    if (Orientation == Orientation.Horizontal)
+                    {
+                        stackDesiredSize.Width += gapCount * GapSize;
+                    }
+                    else
+                    {
+                        stackDesiredSize.Height += gapCount * GapSize;
+                    }
+                }
             }
             return stackDesiredSize;
         }
