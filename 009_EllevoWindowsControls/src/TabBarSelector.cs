@@ -55,6 +55,7 @@ namespace Ellevo.Windows.Controls
             HasOverflowItemsProperty = HasOverflowItemsPropertyKey.DependencyProperty;
 
             DefaultStyleKeyProperty.OverrideMetadata(typeof(TabBarSelector), new FrameworkPropertyMetadata(typeof(TabBarSelector)));
+            ToolTipService.IsEnabledProperty.OverrideMetadata(typeof(TabBarSelector), new FrameworkPropertyMetadata(null, new CoerceValueCallback(CoerceToolTipIsEnabled)));
 
             CommandBinding outlineCommandBinding = new CommandBinding(TabCommands.PinTabCommand);
             outlineCommandBinding.Executed += OnPinTabCommandExecuted;
@@ -437,7 +438,7 @@ namespace Ellevo.Windows.Controls
             }
             public void UpdateSelectedTab(int tabIndex)
             {
-                if (_selectedIndex > 0)
+                if (_selectedIndex >= 0)
                 {
                     TabBarItemData tabData = _tabsData[_selectedIndex];
                     if (!tabData.IsPinned)
@@ -457,6 +458,10 @@ namespace Ellevo.Windows.Controls
                 var tabData = new TabBarItemData { ArrangeIndex = _tabsData.Count, OverflowIndex = _tabsData.Count };
                 int arrangeIndex = _tabsData.Count(x => !x.IsOverflowed);
                 _tabsData.Insert(tabIndex, tabData);
+                if (tabIndex <= _selectedIndex)
+                {
+                    _selectedIndex++;
+                }
                 SetArrangeIndex(tabIndex, arrangeIndex);
             }
             public void RemoveTab(int tabIndex)
@@ -473,6 +478,10 @@ namespace Ellevo.Windows.Controls
                 if (tabIndex < _selectedIndex)
                 {
                     _selectedIndex--;
+                }
+                else if (tabIndex == _selectedIndex)
+                {
+                    _selectedIndex = -1;
                 }
                 _tabsData.RemoveAt(tabIndex);
             }
