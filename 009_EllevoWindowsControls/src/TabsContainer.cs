@@ -295,7 +295,7 @@ namespace Ellevo.Windows.Controls
 			if (element is ListBoxItem item)
 			{
 				var button = VisualTreeUtils.FindVisualChild<System.Windows.Controls.Button>(element, Int32.MaxValue);
-				if (button.Visibility == Visibility.Visible)
+				if (button != null && button.Visibility == Visibility.Visible)
 				{
 					return button.ActualWidth + button.Margin.Left;
 				}
