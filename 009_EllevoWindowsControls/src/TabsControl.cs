@@ -129,6 +129,11 @@ namespace Ellevo.Windows.Controls
 					LineRightButtonVisibility = (Visibility.Collapsed);
 				}
 			}
+			else
+			{
+				LineLeftButtonVisibility = (Visibility.Collapsed);
+				LineRightButtonVisibility = (Visibility.Collapsed);
+			}
 			return base.ArrangeOverride(arrangeBounds);
 		}
 
