@@ -86,11 +86,11 @@ namespace Ellevo.Windows.Controls
             bool wholeWords = element.GetAttributeAsBool(WholeWordsTag, false);
             bool caseSensitive = element.GetAttributeAsBool(CaseSensitiveTag, false);
 
-            var backBackground = element.GetAttributeAsColor(BackBackgroundColorTag) ?? Colors.Transparent;
-            var backForeground = element.GetAttributeAsColor(BackForegroundColorTag) ?? Colors.Transparent;
+            var backBackground = element.GetAttributeAsColor(BackBackgroundColorTag);
+            var backForeground = element.GetAttributeAsColor(BackForegroundColorTag);
             
-            var frontBackground = element.GetAttributeAsColor(FrontBackgroundColorTag) ?? Colors.Transparent;
-            var frontForeground = element.GetAttributeAsColor(FrontForegroundColorTag) ?? Colors.Transparent;
+            var frontBackground = element.GetAttributeAsColor(FrontBackgroundColorTag);
+            var frontForeground = element.GetAttributeAsColor(FrontForegroundColorTag);
 
             return new TextHighlightSettings(
                 backKeywords,
@@ -189,8 +189,27 @@ namespace Ellevo.Windows.Controls
                 FrontBackgroundColor,
                 FrontForegroundColor,
 
-                BackKeywords,
-                FrontKeywords);
+                SequenceHash(BackKeywords),
+                SequenceHash(FrontKeywords));
+        }
+
+        private static int SequenceHash(IEnumerable<string> items)
+        {
+            if (items == null)
+            {
+                return 0;
+            }
+
+            unchecked
+            {
+                int hash = 17;
+                foreach (var item in items)
+                {
+                    hash = (hash * 31) + (item?.GetHashCode() ?? 0);
+                }
+
+                return hash;
+            }
         }
         #endregion
     }
