@@ -63,7 +63,7 @@ namespace Ellevo.Windows.Controls
             startThreshold = segment.Item1 + segment.Item2;
          }
 
-         if (startThreshold < text.Length)
+         if (text != null && startThreshold < text.Length)
          {
             result.Add(new Run(text.Substring(startThreshold)));
          }
@@ -159,7 +159,7 @@ namespace Ellevo.Windows.Controls
             if (idx < 0)
                continue;
 
-            if (minIdx < 0 || minIdx > idx)
+            if (minIdx < 0 || minIdx > idx || (minIdx == idx && k.Length > keyword.Length))
             {
                minIdx = idx;
                keyword = k;
