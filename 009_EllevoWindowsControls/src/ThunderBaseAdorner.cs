@@ -25,8 +25,8 @@ namespace Ellevo.Windows.Controls {
         }
 
         public static bool IsSameAdornerList(IEnumerable<ThunderBaseAdorner> adorners, IEnumerable<UIElement> elements, AdornerLayer adornerLayer) {
-            if (adorners == null) {
-                return elements == null;
+            if (adorners == null || elements == null) {
+                return adorners == null && elements == null;
             }
             var enumerator = adorners.GetEnumerator();
             var elementsEnumerator = elements.GetEnumerator();
@@ -38,7 +38,7 @@ namespace Ellevo.Windows.Controls {
                     return false;
                 }
             }
-            return true;
+            return !elementsEnumerator.MoveNext();
         }
     }
 }
