@@ -205,10 +205,10 @@ namespace Ellevo.Windows.Controls {
                     DragSourceHelper.SetIsDragSource(_sourceItemsList, false);
                     DragSourceHelper.RemoveDragInitiatedHandler(_sourceItemsList, OnSourceDragInitiated);
                     _sourceItemsList.AllowDrop = false;
-                    _sourceItemsList.DragEnter -= OnSourceItemsListDragEnterOrOver;
-                    _sourceItemsList.DragOver -= OnSourceItemsListDragEnterOrOver;
-                    _sourceItemsList.DragLeave -= OnSourceItemsListDragLeave;
-                    _sourceItemsList.Drop -= OnSourceItemsListDrop;
+                    _sourceItemsList.PreviewDragEnter -= OnSourceItemsListDragEnterOrOver;
+                    _sourceItemsList.PreviewDragOver -= OnSourceItemsListDragEnterOrOver;
+                    _sourceItemsList.PreviewDragLeave -= OnSourceItemsListDragLeave;
+                    _sourceItemsList.PreviewDrop -= OnSourceItemsListDrop;
 
                 }
 
@@ -524,6 +524,9 @@ namespace Ellevo.Windows.Controls {
         private static void OnSourceItemsChanged(DependencyObject d, DependencyPropertyChangedEventArgs e) {
             TwoPaneItemSelector tween = (TwoPaneItemSelector) d;
             tween._sourceCollectionView = e.NewValue as ICollectionView;
+            if (tween._sourceCollectionView != null && tween.AvailableFieldsFilter != null) {
+                tween._sourceCollectionView.Filter = tween.AvailableFieldsFilter;
+            }
         }
 
         private static void OnSelectedItemsChanged(DependencyObject d, DependencyPropertyChangedEventArgs e) {
