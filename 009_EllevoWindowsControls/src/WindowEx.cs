@@ -323,7 +323,7 @@ namespace Ellevo.Windows.Controls
             }
         }
 
-        public static void RemoveThemeChangedHandler(DependencyObject obj, HitTestEventHandler handler)
+        public static void RemoveThemeChangedHandler(DependencyObject obj, ThemeChangedEventHandler handler)
         {
             UIElement el = obj as UIElement;
             if (el != null)
@@ -871,7 +871,7 @@ namespace Ellevo.Windows.Controls
             {
                 if (e.ClickCount >= 2)
                 {
-                    if (e.ChangedButton != MouseButton.Left)
+                    if (e.ChangedButton == MouseButton.Left)
                     {
                         e.Handled = true;
                         this.Close();
