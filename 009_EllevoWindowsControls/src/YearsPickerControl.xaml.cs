@@ -138,7 +138,7 @@ namespace Ellevo.Windows.Controls
             if (isChecked)
                 _selectedYears.Add(Int32.Parse(yearAsString));
             else
-                _selectedYears.Remove(Int32.Parse(yearAsString));
+                _selectedYears.RemoveAll(y => y == Int32.Parse(yearAsString));
 
             // Writing Text normalizes it and, through the text box binding, triggers the
             // typed-text handler, which rebuilds the selection.
