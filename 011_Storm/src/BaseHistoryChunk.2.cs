@@ -221,8 +221,8 @@ namespace Storm
             double openDif = ((nextBar.Open ?? 0) - (prevBar.Open ?? 0)) / (daysCount + 1);
             double highDif = ((nextBar.High ?? 0) - (prevBar.High ?? 0)) / (daysCount + 1);
             double lowDif = ((nextBar.Low ?? 0) - (prevBar.Low ?? 0)) / (daysCount + 1);
-            double openInterestDif = ((nextBar.OpenInterest ?? 0) - (prevBar.OpenInterest ?? 0)) / (daysCount + 1);
-            double volumeDif = ((nextBar.Volume ?? 0) - (prevBar.Volume ?? 0)) / (daysCount + 1);
+            double openInterestDif = ((nextBar.OpenInterest ?? 0) - (prevBar.OpenInterest ?? 0)) / (double)(daysCount + 1);
+            double volumeDif = ((nextBar.Volume ?? 0) - (prevBar.Volume ?? 0)) / (double)(daysCount + 1);
 
             // Dates run over consecutive calendar days starting the day after previousBar, so
             // previousBar must have a TradeDate.
@@ -273,8 +273,8 @@ namespace Storm
             double openDif = ((nextBar.Open ?? 0) - (prevBar.Open ?? 0)) / (weekdayCount + 1);
             double highDif = ((nextBar.High ?? 0) - (prevBar.High ?? 0)) / (weekdayCount + 1);
             double lowDif = ((nextBar.Low ?? 0) - (prevBar.Low ?? 0)) / (weekdayCount + 1);
-            double openInterestDif = ((nextBar.OpenInterest ?? 0) - (prevBar.OpenInterest ?? 0)) / (weekdayCount + 1);
-            double volumeDif = ((nextBar.Volume ?? 0) - (prevBar.Volume ?? 0)) / (weekdayCount + 1);
+            double openInterestDif = ((nextBar.OpenInterest ?? 0) - (prevBar.OpenInterest ?? 0)) / (double)(weekdayCount + 1);
+            double volumeDif = ((nextBar.Volume ?? 0) - (prevBar.Volume ?? 0)) / (double)(weekdayCount + 1);
 
             // Rewinds the date so the second pass walks the same calendar days again.
             tradeDate = previousBar.TradeDate.Value.AddDays(1);
