@@ -148,8 +148,8 @@ namespace Storm
                 nT.Open = prev.Open + openDelta;
                 nT.High = prev.High + highDelta;
                 nT.Low = prev.Low + lowDelta;
-                nT.OpenInterest = (long)(prev.OpenInterest + oiDelta);
-                nT.Volume = (long)(prev.Volume + volumeDelta);
+                nT.OpenInterest = (long?)(prev.OpenInterest + oiDelta);
+                nT.Volume = (long?)(prev.Volume + volumeDelta);
                 nT.TradeDate = tradeDate;
                 nT.Weight = prev.Weight;
                 
@@ -207,12 +207,12 @@ namespace Storm
 
         private static double? TryInc(double? value, double step)
         {
-            return value.HasValue ? value.Value + step : 0;
+            return value.HasValue ? value.Value + step : (double?)null;
         }
 
         private static long? TryInc(long? value, double step)
         {
-            return value.HasValue ? (long)(value.Value + step) : 0;
+            return value.HasValue ? (long)(value.Value + step) : (long?)null;
         }
 
         internal static double? Average(double? x, double? y)
