@@ -195,6 +195,9 @@ namespace Storm
 					openInterest = bar.OpenInterest.GetValueOrDefault();
 					averagingBarCount = 1;
 					weightDenominator = bar.Weight;
+					expirationDate = bar.ExpirationDate;
+					_prevExpirationDate = expirationDate;
+					_prevDisplayDate = bar.DisplayDate;
 				}
 				//every time we need previous bar
 				lastClose = weightedClose.GetValueOrDefault();
@@ -208,7 +211,7 @@ namespace Storm
 					High = new double?(_aggregationMethods.HighLowMethod != HighLowAggregationMethod.ForFactSeries ? sumHigh / (weightDenominator ?? averagingBarCount) : sumHigh),
 					Low = new double?(_aggregationMethods.HighLowMethod != HighLowAggregationMethod.ForFactSeries ? sumLow / (weightDenominator ?? averagingBarCount) : sumLow),
 					// final close
-					Close = _aggregationMethods.CloseMethod == CloseAggregationMethod.OnDateBar ? fullList[fullList.Count - 1].Close : new double?(sumClose / (weightDenominator ?? averagingBarCount)),
+					Close = _aggregationMethods.CloseMethod == CloseAggregationMethod.OnDateBar ? new double?(lastClose) : new double?(sumClose / (weightDenominator ?? averagingBarCount)),
 					Volume = new long?(sumVolume / averagingBarCount),
 					OpenInterest = new long?(openInterest),
 					ExpirationDate = expirationDate,
@@ -285,9 +288,9 @@ namespace Storm
 						{
 							TradeDate = newDate,
 							Open = lastBar.Open ?? lastBar.Close,
-							High = lastHigh,
-							Low = lastLow,
-							Close = lastClose,
+							High = _aggregationMethods.HighLowMethod != HighLowAggregationMethod.ForFactSeries ? lastHigh / (lastBar.Weight ?? 1) : lastHigh,
+							Low = _aggregationMethods.HighLowMethod != HighLowAggregationMethod.ForFactSeries ? lastLow / (lastBar.Weight ?? 1) : lastLow,
+							Close = _aggregationMethods.CloseMethod == CloseAggregationMethod.OnDateBar ? lastClose : lastClose / (lastBar.Weight ?? 1),
 							Volume = lastBar.Volume,
 							OpenInterest = lastBar.OpenInterest,
 							ExpirationDate = lastBar.ExpirationDate,
