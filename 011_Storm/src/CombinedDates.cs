@@ -31,7 +31,7 @@ namespace Storm
         private RequestID _id;
         private List<HistoryStorage<T>> _storage;
         /// <summary>
-        /// Null until first built; ascending, without duplicates, holding dates already passed
+        /// Null until built; ascending, without duplicates, holding dates already passed
         /// through ConvertToStorageTime.
         /// </summary>
         private List<DateTime> _timeline;
@@ -78,14 +78,14 @@ namespace Storm
             var storagesReady = true;
             foreach (var s in _storage)
             {
-                // If any storage is still waiting, the timeline is emptied and WaitingForData
-                // returned, but the subscription stays registered so a later storage change
-                // recomputes it.
+                // If any storage is still waiting, the timeline is dropped for a later rebuild and
+                // WaitingForData returned, but the subscription stays registered so a later
+                // storage change recomputes it.
                 if (s.Get(date, index).Status == BarFindResult.WaitingForData)
                 {
                     if (_timeline != null)
                     {
-                        _timeline.Clear();
+                        _timeline = null;
                     }
                     storagesReady = false;
                 }
@@ -163,6 +163,13 @@ namespace Storm
                 if (ResetTimeLine())
                 {
                     RecalculateAllSubscriptions(true, hardReset: true);
+                }
+            }
+            else if (_timeline == null)
+            {
+                if (ResetTimeLine())
+                {
+                    RecalculateAllSubscriptions(args.ChangeType == StorageChangeType.SizeChangedInitialUpdate, hardReset: true);
                 }
             }
             else
@@ -341,6 +348,11 @@ namespace Storm
                 {
                     storage.FetchMoreData();
                 }
+                return WaitingForDataResult;
+            }
+
+            if (wantedLocation >= _timeline.Count)
+            {
                 return WaitingForDataResult;
             }
 
