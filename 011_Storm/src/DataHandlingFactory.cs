@@ -82,7 +82,7 @@ namespace Storm
 		{
 			if (date.HasValue)
 			{
-				return date.Value.Date.Month == DateTime.Today.Month;
+				return date.Value.Date.Month == DateTime.Today.Month && date.Value.Date.Year == DateTime.Today.Year;
 			}
 			return false;
 		}
@@ -91,7 +91,7 @@ namespace Storm
 		{
 			if (date.HasValue)
 			{
-				return ((date.Value.Month - 1) / 3) == ((DateTime.Today.Month - 1) / 3);
+				return ((date.Value.Month - 1) / 3) == ((DateTime.Today.Month - 1) / 3) && date.Value.Year == DateTime.Today.Year;
 			}
 			return false;
 		}
