@@ -50,6 +50,7 @@ namespace Storm.DataSource.Series
 		private bool _stillRemoving;
 		private int _count;
 		private bool _disposed;
+		private readonly object _lock = new object();
 
 		public int Count => _count;
 
@@ -60,26 +61,29 @@ namespace Storm.DataSource.Series
 
 		private void OnTimerTick(object state)
 		{
-			if (_disposed)
+			lock (_lock)
 			{
-				return;
-			}
+				if (_disposed)
+				{
+					return;
+				}
 
-			if (_stillRemoving)
-			{
-				// Something changed while we were removing. Do not stop the timer just yet.
-				_stillRemoving = false;
-				return;
-			}
+				if (_stillRemoving)
+				{
+					// Something changed while we were removing. Do not stop the timer just yet.
+					_stillRemoving = false;
+					return;
+				}
 
-			// Nothing was removed in the last time span - stop the timer.
-			_timer.Change(Timeout.Infinite, Timeout.Infinite);
-			_timerRunning = false;
+				// Nothing was removed in the last time span - stop the timer.
+				_timer.Change(Timeout.Infinite, Timeout.Infinite);
+				_timerRunning = false;
 
-			if (_count < _subscribers.Length)
-			{
-				// create a copy of the array with only the needed items.
-				Compact();
+				if (_count < _subscribers.Length)
+				{
+					// create a copy of the array with only the needed items.
+					Compact();
+				}
 			}
 		}
 
@@ -154,7 +158,7 @@ namespace Storm.DataSource.Series
 			}
 			else
 			{
-				lastIndex = ~lastIndex;
+				lastIndex = ~lastIndex - 1;
 			}
 			if (firstIndex < 0)
 			{
@@ -180,71 +184,75 @@ namespace Storm.DataSource.Series
 				return;
 			}
 
-			if (_count == 0)
+			lock (_lock)
 			{
-				var tempArray = newSubscribers.ToArray();
-				Array.Sort(tempArray);
-				_subscribers = tempArray;
-				_deleted = new BitArray(_subscribers.Length);
-				_count = _subscribers.Length;
-
-				return;
-			}
-
-			// Make a heap of the new ones, so that we first pick the smallest date, then by requestId
-			// (so it is sorted twice, by date, and by requestId)
-			var heapedNewSubscribers = new BinaryHeap<DailySubscriber>(newSubscribers.Count);
-			foreach (var newSubscriber in newSubscribers)
-			{
-				heapedNewSubscribers.Push(newSubscriber);
-			}
-
-			// get the old ones (skipping deleted ones)
-			using var oldSubscribers = GetNonDeleted(_subscribers, _deleted).GetEnumerator();
-
-			// Merge!
-			_subscribers = new DailySubscriber[_count + heapedNewSubscribers.Count];
-			_deleted = new BitArray(_subscribers.Length);
-			int outIndex = 0;
-			oldSubscribers.MoveNext();
-
-			while (true)
-			{
-				var oldItem = oldSubscribers.Current;
-				var newItem = heapedNewSubscribers.Peek();
-
-				if (oldItem.Date < newItem.Date)
+				if (_count == 0)
 				{
-					_subscribers[outIndex++] = oldItem;
-					if (!oldSubscribers.MoveNext())
+					var tempArray = newSubscribers.ToArray();
+					Array.Sort(tempArray);
+					_subscribers = tempArray;
+					_deleted = new BitArray(_subscribers.Length);
+					_count = _subscribers.Length;
+
+					return;
+				}
+
+				// Make a heap of the new ones, so that we first pick the smallest date, then by requestId
+				// (so it is sorted twice, by date, and by requestId)
+				var heapedNewSubscribers = new BinaryHeap<DailySubscriber>(newSubscribers.Count);
+				foreach (var newSubscriber in newSubscribers)
+				{
+					heapedNewSubscribers.Push(newSubscriber);
+				}
+
+				// get the old ones (skipping deleted ones)
+				using var oldSubscribers = GetNonDeleted(_subscribers, _deleted).GetEnumerator();
+
+				// Merge!
+				var merged = new DailySubscriber[_count + heapedNewSubscribers.Count];
+				int outIndex = 0;
+				oldSubscribers.MoveNext();
+
+				while (true)
+				{
+					var oldItem = oldSubscribers.Current;
+					var newItem = heapedNewSubscribers.Peek();
+
+					if (oldItem.CompareTo(newItem) < 0)
 					{
-						// no more old entries
-						while (heapedNewSubscribers.Count > 0)
+						merged[outIndex++] = oldItem;
+						if (!oldSubscribers.MoveNext())
 						{
-							_subscribers[outIndex++] = heapedNewSubscribers.Pop();
+							// no more old entries
+							while (heapedNewSubscribers.Count > 0)
+							{
+								merged[outIndex++] = heapedNewSubscribers.Pop();
+							}
+							break;
 						}
-						break;
+					}
+					else
+					{
+						merged[outIndex++] = heapedNewSubscribers.Pop();
+						if (heapedNewSubscribers.Count == 0)
+						{
+							// no more new entries
+							do
+							{
+								merged[outIndex++] = oldSubscribers.Current;
+							}
+							while (oldSubscribers.MoveNext());
+							break;
+						}
 					}
 				}
-				else
-				{
-					_subscribers[outIndex++] = heapedNewSubscribers.Pop();
-					if (heapedNewSubscribers.Count == 0)
-					{
-						// no more new entries
-						do
-						{
-							_subscribers[outIndex++] = oldSubscribers.Current;
-						}
-						while (oldSubscribers.MoveNext());
-						break;
-					}
-				}
-			}
 
-			// cleanups
-			_count = _subscribers.Length;
-			_stillRemoving = false;
+				// cleanups
+				_deleted = new BitArray(merged.Length);
+				_subscribers = merged;
+				_count = merged.Length;
+				_stillRemoving = false;
+			}
 		}
 
 		private static IEnumerable<DailySubscriber> GetNonDeleted(DailySubscriber[] elements, BitArray deleted)
@@ -263,22 +271,25 @@ namespace Storm.DataSource.Series
 		/// </summary>
 		public int RemoveSubscriber(in DailySubscriber subscriber)
 		{
-			int index = Array.BinarySearch(_subscribers, subscriber);
-			if (index >= 0 && _deleted.TrySet(index))
+			lock (_lock)
 			{
-				_count--;
-				if (!_timerRunning)
+				int index = Array.BinarySearch(_subscribers, subscriber);
+				if (index >= 0 && _deleted.TrySet(index))
 				{
-					// wait for 500 milliseconds after last id removed to create another subscribers array.
-					_timer.Change(500, 500);
-					_timerRunning = true;
+					_count--;
+					if (!_timerRunning)
+					{
+						// wait for 500 milliseconds after last id removed to create another subscribers array.
+						_timer.Change(500, 500);
+						_timerRunning = true;
+					}
+					else
+					{
+						_stillRemoving = true;
+					}
 				}
-				else
-				{
-					_stillRemoving = true;
-				}
+				return _count;
 			}
-			return _count;
 		}
 
 		public void Dispose()
