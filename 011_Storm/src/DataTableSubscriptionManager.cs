@@ -39,7 +39,7 @@ namespace Storm
 
         public UpdateValue Subscribe(in RequestID id, string symbol, DateTime? date, CurveVersionLabel curveVersion, string key, string field, EmptyTenorsFilter? filter)
         {
-            var subKey = new SubscriptionKey(symbol, date, false, filter);
+            var subKey = new SubscriptionKey(symbol, date, false, filter, curveVersion);
             if (!_tableSubscriptions.TryGetValue(subKey, out var subscription))
             {
                 subscription = new LiveTableSubscription(_connection, symbol, date, curveVersion, filter);
@@ -52,7 +52,7 @@ namespace Storm
 
         public UpdateValue SubscribeMetadata(in RequestID id, string symbol, DateTime? date, CurveVersionLabel curveVersion, string field, bool formatAsString, EmptyTenorsFilter? filter)
         {
-            var subKey = new SubscriptionKey(symbol, date, formatAsString, filter);
+            var subKey = new SubscriptionKey(symbol, date, formatAsString, filter, curveVersion);
             if (!_tableSubscriptions.TryGetValue(subKey, out var subscription))
             {
                 subscription = new LiveTableSubscription(_connection, symbol, date, curveVersion, filter);
@@ -93,25 +93,28 @@ namespace Storm
 
         private sealed class SubscriptionKey : IEquatable<SubscriptionKey>
         {
-            public SubscriptionKey(string fieldName, DateTime? curveDate, bool formatAsString, EmptyTenorsFilter? includeEmptyTenors)
+            public SubscriptionKey(string fieldName, DateTime? curveDate, bool formatAsString, EmptyTenorsFilter? includeEmptyTenors, CurveVersionLabel curveVersion)
             {
                 FieldName = fieldName;
                 CurveDate = curveDate;
                 FormatAsString = formatAsString;
                 IncludeEmptyTenors = includeEmptyTenors.GetValueOrDefault();
+                CurveVersion = curveVersion;
             }
 
             public string FieldName { get; }
             public DateTime? CurveDate { get; }
             public bool FormatAsString { get; }
             public EmptyTenorsFilter IncludeEmptyTenors { get; }
+            public CurveVersionLabel CurveVersion { get; }
 
             public bool Equals(SubscriptionKey other)
             {
                 return FieldName.Equals(other.FieldName) &&
                        CurveDate.Equals(other.CurveDate) &&
                        FormatAsString == other.FormatAsString &&
-                       IncludeEmptyTenors == other.IncludeEmptyTenors;
+                       IncludeEmptyTenors == other.IncludeEmptyTenors &&
+                       EqualityComparer<CurveVersionLabel>.Default.Equals(CurveVersion, other.CurveVersion);
             }
 
             public override bool Equals(object obj)
@@ -123,8 +126,9 @@ namespace Storm
             {
                 var fn = FieldName?.GetHashCode() ?? 0;
                 var date = CurveDate?.GetHashCode() ?? 0;
+                var version = EqualityComparer<CurveVersionLabel>.Default.GetHashCode(CurveVersion);
                 return HashCodeUtils.Combine(fn, date,
-                    FormatAsString.GetHashCode(), IncludeEmptyTenors.GetHashCode());
+                    FormatAsString.GetHashCode(), IncludeEmptyTenors.GetHashCode()) ^ version;
 			}
         }
     }
