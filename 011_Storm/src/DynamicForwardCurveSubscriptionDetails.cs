@@ -7,6 +7,7 @@ namespace Storm {
 	internal class DynamicForwardCurveSubscriptionDetails : ForwardCurveSubscriptionDetails {
 		public AsyncQueryResult<ForwardCurveRow> Query { get; set; }
         private Timer _timer;
+        private readonly object _queryLock = new object();
 
 		public DynamicForwardCurveSubscriptionDetails(string key, AsyncQueryResult<ForwardCurveRow> query) : base(key)
 		{
@@ -18,15 +19,20 @@ namespace Storm {
 		}
 
         private void OnTimerTick(object sender, ElapsedEventArgs e) {
-            Query.Refresh();
+            lock (_queryLock) {
+                if (Query != null)
+                    Query.Refresh();
+            }
         }
 
 		public override void Dispose()
 		{
 			base.Dispose();
-			Query.Dispose();
-			Query = null;
             _timer.Dispose();
+			lock (_queryLock) {
+				Query.Dispose();
+				Query = null;
+			}
 		}
 
 		protected override void RefreshData()
