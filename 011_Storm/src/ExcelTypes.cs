@@ -473,6 +473,7 @@ namespace Storm {
 
         public bool Unsubscribe(in RequestID reqId) {
             if (_dispose.TryGetValue(reqId, out (int major, int minor, string name) subscription) &&
+                _dispose.Remove(reqId) &&
                 _majorEntries.TryGetValue(subscription.major, out var minorEntries) &&
                 minorEntries.TryGetValue(subscription.minor, out var namesList) &&
                 namesList.Remove(subscription.name)) {
