@@ -38,14 +38,14 @@ namespace Storm
         }
 
         /// <summary>
-        /// Dated rows order by DisplayDate; a missing date on either side, or an argument that
-        /// isn't a row, gives -1, so two undated rows each compare as smaller than the other.
+        /// Dated rows order by DisplayDate; undated rows sort before dated ones and equal to each
+        /// other, and an argument that isn't a row gives -1.
         /// </summary>
         public int CompareTo(object obj)
         {
-            if (!(obj is ForwardCurveRow)
-                || !DisplayDate.HasValue
-                || !(obj as ForwardCurveRow).DisplayDate.HasValue) return -1;
+            if (!(obj is ForwardCurveRow)) return -1;
+            if (!DisplayDate.HasValue) return (obj as ForwardCurveRow).DisplayDate.HasValue ? -1 : 0;
+            if (!(obj as ForwardCurveRow).DisplayDate.HasValue) return 1;
             if (DisplayDate < (obj as ForwardCurveRow).DisplayDate) return -1;
             if (DisplayDate > (obj as ForwardCurveRow).DisplayDate) return 1;
             return 0;
