@@ -59,6 +59,7 @@ namespace Storm
         {
             var subscription = SubscribeIfNeeded(symbol, type, forDate, conversions, timeZone, alwaysShowSettle);
             subscription.AddDateSub(topicId, field);
+            _subscriptionIds[topicId] = subscription;
             return subscription.Status == DownloadStatus.Success && subscription.EffectiveDate != null ? new UpdateValue(subscription.EffectiveDate) : new UpdateValue("");
         }
 
@@ -91,7 +92,9 @@ namespace Storm
 
             if (details.Status == DownloadStatus.Success)
             {
-                return GetValue(details.Result.Where(x => x.DisplayDate.HasValue && x.DisplayDate.Equals(date)).FirstOrDefault(), fieldName);
+                var advise = details as AdviseForwardCurveSubscriptionDetails;
+                return GetValue(details.Result.Where(x => x.DisplayDate.HasValue && x.DisplayDate.Equals(date)).FirstOrDefault(), fieldName,
+                                advise != null && advise.AlwaysShowSettle);
             }
             else if (details.Status == DownloadStatus.Error)
             {
