@@ -69,7 +69,7 @@ namespace Storm
 					// The server query uses this changed interval, so the daily bars are fetched
 					// and aggregated locally instead of being requested at the aggregated
 					// interval.
-					interval = BarInterval.Unknown;
+					interval = BarInterval.Day;
 					return bars => AggregatedTimeSeries.Aggregate(bars, aggregationMethod);
 				default:
 					return Functions.Identity;
