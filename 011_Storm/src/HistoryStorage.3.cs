@@ -315,7 +315,7 @@ namespace Storm
 		{
 			// FillNext walks from the latest chunk to the earliest, so each chunk can borrow from
 			// the chunk after it.
-			var chunks = Chunks.Reverse();
+			var chunks = Enumerable.Reverse(Chunks);
 			IHistoryChunk previousChunk = null;
 
 			IEnumerable<HistoryBar> prev = EmptyEnumerable<HistoryBar>.Value;
@@ -518,6 +518,10 @@ namespace Storm
 				// only continue below when every chunk is already ready.
 				if (!Chunks.All(x => x.IsReady)) {
 					return new BarHolder(BarFindResult.WaitingForData);
+				}
+				chunkIndex = FindChunkIndexForDate(dt);
+				if (chunkIndex < 0) {
+					return new BarHolder(BarFindResult.OutOfBounds);
 				}
 			}
 
