@@ -161,6 +161,7 @@ namespace Storm
                 foreach (var combine in _combinedDates.Values)
                 {
                     combine.NewUpdate -= OnNewUpdate;
+                    combine.Dispose();
                 }
                 _combinedDates.Clear();
             }
@@ -254,6 +255,19 @@ namespace Storm
                 if (!data.CombinedDates.HasSubscribers)
                 {
                     data.CombinedDates.NewUpdate -= OnNewUpdate;
+                    foreach (var key in _historySubscriptionsMap.Keys.ToList())
+                    {
+                        var sub = _historySubscriptionsMap[key];
+                        if (sub.HasSubscriptionForRequestID(data.CombinedDates.ID))
+                        {
+                            sub.Unsubscribe(data.CombinedDates.ID);
+                            if (!sub.HasSubscribers)
+                            {
+                                sub.Dispose();
+                                _historySubscriptionsMap.Remove(key);
+                            }
+                        }
+                    }
                     data.CombinedDates.Dispose();
                     _combinedDates.Remove(data.SymbolDataList);
                 }
