@@ -242,8 +242,18 @@ namespace Storm
 				foreach (var sub in _combinedDates.Values)
 				{
 					sub.NewUpdate -= OnNewUpdate;
+					sub.Dispose();
 				}
 				_combinedDates.Clear();
+			}
+
+			if (_storageMap != null)
+			{
+				foreach (var reference in _storageMap.Values)
+				{
+					reference.HistoryStorage.Dispose();
+				}
+				_storageMap.Clear();
 			}
 		}
 
@@ -337,11 +347,39 @@ namespace Storm
 						req.CombinedDates.NewUpdate -= OnNewUpdate;
 						req.CombinedDates.Dispose();
 						_combinedDates.Remove(req.SymbolDataList);
+						ReleaseCombinedSubscription(req.CombinedDates.ID);
 					}
 				}
 			}
 
 			return res;
+		}
+
+		private void ReleaseCombinedSubscription(RequestID combinedID)
+		{
+			foreach (var pair in _historySubscriptionsMap.ToList())
+			{
+				var hist = pair.Value;
+				if (!hist.HasSubscriptionForRequestID(combinedID) || !hist.Unsubscribe(combinedID) || hist.HasSubscribers)
+					continue;
+				var storage = hist.Storage;
+				hist.Dispose();
+				_historySubscriptionsMap.Remove(pair.Key);
+				HistoryStorageReference reference;
+				if (_storageMap.TryGetValue(pair.Key, out reference) && reference.HistoryStorage == storage)
+				{
+					reference.ReferenceCount -= 1;
+					if (reference.ReferenceCount <= 0)
+					{
+						reference.HistoryStorage.Dispose();
+						_storageMap.Remove(pair.Key);
+					}
+				}
+				else
+				{
+					storage.Dispose();
+				}
+			}
 		}
 
 	public virtual void Register()
