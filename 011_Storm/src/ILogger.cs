@@ -25,6 +25,7 @@ namespace Storm
 
         Dictionary<RequestID, int> _subscriptions = new Dictionary<RequestID, int>();
         static int logBufferID = 0;
+        private int _id;
 
         public LogBuffer(int capacity, string name = "anon")
         {
@@ -130,7 +131,7 @@ namespace Storm
 
         public void Register()
         {
-            logBufferID++;
+            _id = ++logBufferID;
             DebugProbe.Instance.Register(ProbeName, this);
         }
 
@@ -146,7 +147,7 @@ namespace Storm
         {
             get
             {
-                return "logbuffer-" + _name + "-" + logBufferID.ToString();
+                return "logbuffer-" + _name + "-" + _id.ToString();
             }
         }
     }
