@@ -73,7 +73,7 @@ namespace Storm
 
         static IntradayHistoryBar()
         {
-            var res = PropertyHelper.GetAccesorsAliasesAndInfo<HistoryBar>();
+            var res = PropertyHelper.GetAccesorsAliasesAndInfo<IntradayHistoryBar>();
 
             var fields = new Dictionary<string, HistoryBarField>();
             var properties = new HashSet<string>(res.Item3.Keys.Select(n => n.ToLower()));
