@@ -102,9 +102,9 @@ namespace Storm
 					{
 						var bar = _collection.Last();
 						_lastDailyBar = bar;
-						_mappingCollection.Add(new List<int>() { Collection.Count - 1 });
 						if (_filledCollection != null)
 							_filledCollection.Add(bar);
+						_mappingCollection.Add(new List<int>() { _filledCollection != null ? _filledCollection.Count - 1 : Collection.Count - 1 });
 						// Bars dated before the chunk was created that arrive within 30 seconds of
 						// creation are treated as the initial backfill, not as live growth.
 						if (bar.TradeDate.HasValue && bar.TradeDate.Value < _initTime && (DateTime.UtcNow - _initTime) < TimeSpan.FromSeconds(30))
@@ -174,14 +174,14 @@ namespace Storm
 
 		/// <summary>
 		/// Linear fill between the first and last mapped slots, which stay as they are. Example:
-		/// mapped slots {4,5,6,7} give numOfElem 2; with Close 10 at 4 and 16 at 7 the step is 3,
-		/// so 5 gets 13 and 6 gets 16. Missing values count as 0 for the delta.
+		/// mapped slots {4,5,6,7} give numOfElem 3; with Close 10 at 4 and 16 at 7 the step is 2,
+		/// so 5 gets 12 and 6 gets 14. Missing values count as 0 for the delta.
 		/// </summary>
 		private void DoInterpolate(List<HistoryBar> filledCollection, List<int> mappedIndices)
 		{
 			var st = filledCollection[mappedIndices.First()];
 			var fin = filledCollection[mappedIndices.Last()];
-			var numOfElem = mappedIndices.Count - 2;
+			var numOfElem = mappedIndices.Count - 1;
 			double deltaOpen = ((fin.Open ?? 0) - (st.Open ?? 0)) / numOfElem;
 			double deltaClose = ((fin.Close ?? 0) - (st.Close ?? 0)) / numOfElem;
 			double deltaHigh = ((fin.High ?? 0) - (st.High ?? 0)) / numOfElem;
@@ -234,11 +234,12 @@ namespace Storm
 		public override bool Current { get { return true; } }
 
 		/// <summary>
-		/// Both paths subtract _offset, so the count covers only bars at or after Begin.
+		/// The source path subtracts _offset and a filled copy already starts at Begin, so the
+		/// count covers only bars at or after Begin.
 		/// </summary>
-		public override int Count { get { return _filledCollection != null ? _filledCollection.Count - _offset : Collection.Count - _offset; } }
+		public override int Count { get { return _filledCollection != null ? _filledCollection.Count : Collection.Count - _offset; } }
 
-		public override HistoryBar this[int index] { get { return _filledCollection != null ? _filledCollection[index + _offset] : Collection[index + _offset]; } }
+		public override HistoryBar this[int index] { get { return _filledCollection != null ? _filledCollection[index] : Collection[index + _offset]; } }
 
 		#endregion
 
@@ -267,7 +268,7 @@ namespace Storm
 			{
 				// Source timestamps are cut to the date so intraday times still match the calendar
 				// day.
-				if (nCollection < Collection.Count)
+				if (nCollection < Collection.Count && Collection[nCollection].TradeDate.HasValue)
 					pastTime = new DateTime(Collection[nCollection].TradeDate.Value.Year, Collection[nCollection].TradeDate.Value.Month
 						, Collection[nCollection].TradeDate.Value.Day );
 				if (pastTime.Equals(date))
@@ -333,7 +334,7 @@ namespace Storm
 					// The run for this bar began Count-1 days earlier; filler bars are dated
 					// forward from there, ending on the bar's own date.
 					DateTime absolute = absDate.AddDays(-_mappingCollection[backupI].Count + 1);
-					if (backupI < Count)
+					if (backupI < Collection.Count)
 					{
 						HistoryBar bar = Collection[backupI];
 						foreach (var item in _mappingCollection[backupI])
@@ -396,7 +397,7 @@ namespace Storm
 						absLast = filledCollection.Count > 0 ? (HistoryBar?)filledCollection[filledCollection.Count - 1] : absLast;
 						// With nothing before it, the first source bar starts the series itself,
 						// so interpolation has a left end.
-						if (filledCollection.Count == 0 && backupI == 0 && Collection.Count != 0)
+						if (filledCollection.Count == 0 && backupI == 0 && Collection.Count != 0 && !absLast.HasValue)
 							filledCollection.Add(Collection[backupI]);
 					}
 					if (absLast.HasValue)
