@@ -74,7 +74,7 @@ namespace Storm
             {
                 var newBar = this._collection.Last();
                 this._lastDailyBar = newBar;
-                this._mappingCollection.Add(new List<int> { this.Collection.Count - 1 });
+                this._mappingCollection.Add(new List<int> { this._filledCollection != null ? this._filledCollection.Count : this.Collection.Count - 1 });
 
                 if (this._filledCollection != null)
                 {
@@ -120,6 +120,7 @@ namespace Storm
                     }
                     else
                     {
+                        this._filledCollection[mappedIndices.Last()] = this.Collection[ev.NewIndex];
                         this.DoInterpolate(this._filledCollection, mappedIndices);
                     }
                 }
@@ -134,13 +135,13 @@ namespace Storm
         {
             var startBar = filledCollection[mappedIndices.First()];
             var lastBar = filledCollection[mappedIndices.Last()];
-            var denominator = mappedIndices.Count - 2;
+            var denominator = mappedIndices.Count - 1;
             var deltaOpen = ((lastBar.Open ?? 0) - (startBar.Open ?? 0)) / denominator;
             var deltaClose = ((lastBar.Close ?? 0) - (startBar.Close ?? 0)) / denominator;
             var deltaHigh = ((lastBar.High ?? 0) - (startBar.High ?? 0)) / denominator;
             var deltaLow = ((lastBar.Low ?? 0) - (startBar.Low ?? 0)) / denominator;
-            double deltaOi = ((lastBar.OpenInterest ?? 0) - (startBar.OpenInterest ?? 0)) / denominator;
-            double deltaVolume = ((lastBar.Volume ?? 0) - (startBar.Volume ?? 0)) / denominator;
+            double deltaOi = (double)((lastBar.OpenInterest ?? 0) - (startBar.OpenInterest ?? 0)) / denominator;
+            double deltaVolume = (double)((lastBar.Volume ?? 0) - (startBar.Volume ?? 0)) / denominator;
             var prevBar = startBar;
             var tradeDate = startBar.TradeDate.Value.AddDays(1);
             for (var i = 1; i < mappedIndices.Count - 1; i++)
@@ -220,7 +221,8 @@ namespace Storm
             {
                 if (j < this.Collection.Count)
                 {
-                    end = new DateTime(Collection[j].TradeDate.Value.Year, Collection[j].TradeDate.Value.Month, Collection[j].TradeDate.Value.Day);
+                    if (Collection[j].TradeDate.HasValue)
+                        end = new DateTime(Collection[j].TradeDate.Value.Year, Collection[j].TradeDate.Value.Month, Collection[j].TradeDate.Value.Day);
                 }
 
                 if (end.Equals(date))
