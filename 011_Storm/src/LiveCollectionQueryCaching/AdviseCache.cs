@@ -26,19 +26,22 @@ namespace Storm.LiveCollectionQueryCaching
 			var cacheKey = new CacheKey<T>(query.Original.OrderKey, query.Original.GetConditionString(), selector);
 
 			ResultReference reference = null;
-			if (!cache.TryGetValue(cacheKey, out reference))
+			lock (_lock)
 			{
-				var result = query.Original.Select(selector);
-
-				reference = new ResultReference
+				if (!cache.TryGetValue(cacheKey, out reference))
 				{
-					Count = 0,
-					Result = result
-				};
+					var result = query.Original.Select(selector);
 
-				cache[cacheKey] = reference;
+					reference = new ResultReference
+					{
+						Count = 0,
+						Result = result
+					};
+
+					cache[cacheKey] = reference;
+				}
+				++reference.Count;
 			}
-			++reference.Count;
 			return new CachedLiveCollectionQueryResult<T, K, R>((Ellevo.Connectivity.IpcClient.LiveCollectionQueryResult<T, K, R>)reference.Result, cacheKey);
 		}
 
@@ -46,17 +49,21 @@ namespace Storm.LiveCollectionQueryCaching
 			CacheKey cacheKey,
 			Func<Ellevo.Connectivity.IpcClient.LiveCollectionQueryResult<T, K, R>> makeResult)
 		{
-			if (!cache.TryGetValue(cacheKey, out var reference))
+			ResultReference reference;
+			lock (_lock)
 			{
-				reference = new ResultReference
+				if (!cache.TryGetValue(cacheKey, out reference))
 				{
-					Count = 0,
-					Result = makeResult()
-				};
+					reference = new ResultReference
+					{
+						Count = 0,
+						Result = makeResult()
+					};
 
-				cache[cacheKey] = reference;
+					cache[cacheKey] = reference;
+				}
+				++reference.Count;
 			}
-			++reference.Count;
 			return new CachedLiveCollectionQueryResult<T, K, R>((Ellevo.Connectivity.IpcClient.LiveCollectionQueryResult<T, K, R>)reference.Result, cacheKey);
 		}
 
