@@ -139,7 +139,7 @@ namespace Storm
             {
                 if (_table.Metadata.TryGetValue(metadataFieldName, out var value))
                 {
-                    return new UpdateValue(value, ReturnCode.Ok);
+                    return RTD.FormatValue(new UpdateValue(value, ReturnCode.Ok), formatAsString);
                 }
             }
             else if (_table.IsError())
