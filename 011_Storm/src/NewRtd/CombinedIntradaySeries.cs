@@ -127,19 +127,32 @@ namespace Storm.NewRtd
 					ExceptionHelpers.ThrowArgumentOutOfRange(nameof(offset));
 				}
 
+				if (this._subscribedOffsets.TryGetValue(refDate, out var subscribed) && subscribed > offset)
+				{
+					this._subscribedOffsets[refDate] = offset;
+				}
+
 				this.RequiredOffset = offset;
 				this.Series.ReduceRequiredOffset(owner, refDate, offset);
 			}
 
+			private readonly Dictionary<RefDateTime, int> _subscribedOffsets = new();
+
 			/// <summary>
-			/// Only ever raises the offset. It is stored before the await, so a concurrent call
-			/// with an equal or smaller offset returns at once instead of subscribing again.
+			/// Only ever raises the offset of each reference date. It is stored before the await,
+			/// so a concurrent call with an equal or smaller offset returns at once instead of
+			/// subscribing again.
 			/// </summary>
 			public async Task Require(CombinedIntradaySeries owner, RefDateTime refDate, int offset)
 			{
-				if (this.RequiredOffset < offset)
+				this._subscribedOffsets.TryGetValue(refDate, out var subscribed);
+				if (subscribed < offset)
 				{
-					this.RequiredOffset = offset;
+					this._subscribedOffsets[refDate] = offset;
+					if (this.RequiredOffset < offset)
+					{
+						this.RequiredOffset = offset;
+					}
 					await this.Series.SubscribeOffsetAsync(owner, refDate, offset);
 				}
 			}
@@ -556,7 +569,7 @@ namespace Storm.NewRtd
 			async ValueTask reevaluatePerformance(int currentOffset)
 			{
 				int recordsLeft = offsetTo - currentOffset + 1;
-				int sum = requestedOffsets.Sum();
+				int sum = activeSeries.Sum(info => Math.Max(requestedOffsets[info.Id], 1));
 
 				foreach (var seriesInfo in activeSeries)
 				{
@@ -647,19 +660,19 @@ namespace Storm.NewRtd
 				requestedOffsets[seriesId] = serieInfo.RequiredOffset;
 				if (serieInfo.RequiredOffset >= 0 && serieInfo.Series.TryGetKey(this, refDate, serieInfo.RequiredOffset, out var val) && val.HasValue)
 				{
-					var key = new KeyInfo(serieInfo.Id, val.Value);
+					var key = LatestFirst(serieInfo.Id, val.Value);
 
 					bh.Push(key);
 				}
 			}
 
-			// Each step pops the top entry and any entries equal to it in both series and date,
+			// Each step pops the top entry and any entries with the same date,
 			// moves those series one offset back, and pushes their previous key while it can still
 			// be read.
 			for (int i = 0; bh.Count > 0 && i < excess; i++)
 			{
 				var current = bh.Peek();
-				while (bh.Count > 0 && bh.Peek().Equals(in current))
+				while (bh.Count > 0 && bh.Peek().Date == current.Date)
 				{
 					var removedKey = bh.Pop();
 
@@ -667,7 +680,7 @@ namespace Storm.NewRtd
 					int offset = --requestedOffsets[removedKey.SeriesId];
 					if (this._serieInfos[removedKey.SeriesId].TryGetValueAt(this, refDate, offset, out var val))
 					{
-						bh.Push(new KeyInfo(removedKey.SeriesId, val));
+						bh.Push(LatestFirst(removedKey.SeriesId, val));
 					}
 				}
 
@@ -688,11 +701,23 @@ namespace Storm.NewRtd
 		}
 
 		/// <summary>
-		/// Clears only the subscriber map; the handlers attached to the underlying series stay
-		/// attached.
+		/// Mirrors the date so that the latest key is on top of the heap.
+		/// </summary>
+		private static KeyInfo LatestFirst(int seriesId, DateTime date)
+		{
+			return new KeyInfo(seriesId, new DateTime(DateTime.MaxValue.Ticks - date.Ticks));
+		}
+
+		/// <summary>
+		/// Clears the subscriber map and detaches the handlers from the underlying series.
 		/// </summary>
 		public void Dispose()
 		{
+			foreach (var serieInfo in this._serieInfos)
+			{
+				serieInfo.Series.Changed -= this.OnSeriesChange;
+			}
+
 			this._subscribers.Clear();
 		}
 
