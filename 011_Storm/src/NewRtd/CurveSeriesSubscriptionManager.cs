@@ -68,6 +68,7 @@ public partial class CurveSeriesSubscriptionManager : IDisposable
         {
             if (subscription.Subscribers.Remove(requestId))
             {
+                _subscriptionHandlers.Remove(requestId);
                 if (subscription.Subscribers.Count == 0)
                 {
                     subscription.Dispose();
@@ -131,6 +132,8 @@ public partial class CurveSeriesSubscriptionManager : IDisposable
             if (_fieldSet.Status != SynchronizationStatus.Uninitialized)
             {
                 OnFieldSetResolved(_fieldSet);
+                _fieldSet.Dispose();
+                _fieldSet = null;
             }
             else
             {
@@ -169,6 +172,12 @@ public partial class CurveSeriesSubscriptionManager : IDisposable
         public void Dispose()
         {
             PropertyChanged = null;
+            if (_fieldSet != null)
+            {
+                _fieldSet.PropertyChanged -= OnFieldSetPropertyChanged;
+                _fieldSet.Dispose();
+                _fieldSet = null;
+            }
             if (_query != null)
             {
                 _query.Dispose();
