@@ -116,9 +116,9 @@ namespace Storm.NewRtd
         if (liveData.Count > 0)
         {
           var newest = liveData[^1];
-          if (newest.Time!.Value < date)
+          if (newest.Time!.Value > date)
           {
-            break;
+            continue;
           }
 
           var index = liveData.BinarySearch(date, rec => rec.Time!.Value, false);
@@ -376,6 +376,16 @@ namespace Storm.NewRtd
       }
 
       segment = _liveCollections[listIndex].LiveData;
+      while (segment.Count <= 0)
+      {
+        if (++listIndex >= _liveCollections.Count)
+        {
+          yield break;
+        }
+
+        segment = _liveCollections[listIndex].LiveData;
+      }
+
       end = SystemMath.Min(Count, offsetTo + 1);
 
       while (offset < end)
@@ -563,6 +573,10 @@ namespace Storm.NewRtd
           }
 
           currentCount = Count;
+          if (TryGetOldestDate(out var loadedOldest))
+          {
+            earliestDate = loadedOldest;
+          }
         }
 
         _highestRequestedOffset = -1;
@@ -620,6 +634,7 @@ namespace Storm.NewRtd
           if (_liveCollections[i].LiveData.Count > 0)
           {
             lastNonEmptyListIndex = i;
+            break;
           }
         }
 
@@ -629,7 +644,7 @@ namespace Storm.NewRtd
         }
 
         var lastNonEmptyList = _liveCollections[lastNonEmptyListIndex].LiveData;
-        var firstFilledListIndex = listIndex + 1;
+        var firstFilledListIndex = listIndex;
         if (collection.Count > 0)
         {
           min = collection[0].Time!.Value;
@@ -642,7 +657,7 @@ namespace Storm.NewRtd
           for (; firstFilledListIndex < _liveCollections.Count && _liveCollections[firstFilledListIndex].LiveData.Count <= 0; ++firstFilledListIndex)
           {
           }
-          if (firstFilledListIndex > listIndex)
+          if (firstFilledListIndex < _liveCollections.Count)
           {
             min = _liveCollections[firstFilledListIndex].LiveData[0].Time!.Value;
           }
@@ -700,8 +715,7 @@ namespace Storm.NewRtd
 
       if (_listeners.Count == 1)
       {
-        highestOffset = offset;
-        earliestDate = date;
+        (highestOffset, earliestDate) = _listeners.First().OffsetRequirementFor(this, date);
       }
       else
       {
@@ -798,7 +812,15 @@ namespace Storm.NewRtd
       .WhereQueryVersion(3)
       .SelectOrderedByKey(QueryFields, KeyFid, RecordTimeComparer);
 
-      await query;
+      try
+      {
+        await query;
+      }
+      catch
+      {
+        query.Dispose();
+        throw;
+      }
 
       return query;
     }
