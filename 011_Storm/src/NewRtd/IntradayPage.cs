@@ -115,7 +115,14 @@ namespace Storm.NewRtd
 
 				_completionSource.SetResult(true);
 
-				_liveCollection.CollectionChanged += OnCollectionChanged;
+				if (IsDisposed)
+				{
+					((IDisposable)_liveCollection).Dispose();
+				}
+				else
+				{
+					_liveCollection.CollectionChanged += OnCollectionChanged;
+				}
 			}
 			catch (Exception ex)
 			{
@@ -172,8 +179,8 @@ namespace Storm.NewRtd
 						var lastRecord = (FieldValues)e.NewItems[e.NewItems.Count - 1];
 						tpStart = lastRecord.Time ?? tpStart;
 						tpEnd = firstRecord.Time ?? tpEnd;
-						startIndex = e.OldStartingIndex;
-						endIndex = startIndex + e.NewItems.Count;
+						startIndex = e.NewStartingIndex;
+						endIndex = startIndex + e.NewItems.Count - 1;
 					}
 				}
 				break;
