@@ -23,7 +23,7 @@ sealed class PageKey : IEquatable<PageKey>
     public DateTime To { get; }
 
     public override bool Equals(object? obj) {
-        return base.Equals(obj);
+        return obj is PageKey other && Equals(other);
     }
 
     bool IEquatable<PageKey>.Equals(PageKey other) => Equals(other);
