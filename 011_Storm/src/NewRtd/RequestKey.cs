@@ -20,7 +20,7 @@ sealed class RequestKey : IEquatable<RequestKey>
     public DateTime To { get; }
 
     public override bool Equals(object? obj) {
-        return base.Equals(obj);
+        return obj is RequestKey other && Equals(other);
     }
 
     bool IEquatable<RequestKey>.Equals(RequestKey other) => Equals(other);
