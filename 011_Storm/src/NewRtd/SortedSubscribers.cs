@@ -75,7 +75,7 @@ internal class SortedSubscribers<T> : IEnumerable<T> where T : struct {
         foreach (var sub in newSubs)
             heap.Push(sub);
 
-        UnionWithSorted(GetAndRemoveElements(heap));
+        UnionWithSorted(new List<T>(GetAndRemoveElements(heap)));
     }
 
     private void UnionWithSorted<U>(U newSubs) where U : IEnumerable<T> {
@@ -89,12 +89,17 @@ internal class SortedSubscribers<T> : IEnumerable<T> where T : struct {
         var       nextItem                = nextExisting && nextNew;
 
         while (nextItem) {
-            if (_comparer.Compare(existingSubsEnumerator.Current, newSubsEnumerator.Current) < 0) {
+            int cmp = _comparer.Compare(existingSubsEnumerator.Current, newSubsEnumerator.Current);
+            if (cmp < 0) {
                 merged[res++] = existingSubsEnumerator.Current;
                 nextExisting  = existingSubsEnumerator.MoveNext();
                 nextItem      = nextItem && nextExisting;
             } else {
                 merged[res++] = newSubsEnumerator.Current;
+                if (cmp == 0) {
+                    nextExisting = existingSubsEnumerator.MoveNext();
+                    nextItem     = nextItem && nextExisting;
+                }
                 nextNew       = newSubsEnumerator.MoveNext();
                 nextItem      = nextItem && nextNew;
             }
@@ -110,6 +115,8 @@ internal class SortedSubscribers<T> : IEnumerable<T> where T : struct {
             } while (newSubsEnumerator.MoveNext());
         }
 
+        if (res < merged.Length)
+            Array.Resize(ref merged, res);
         Count  = merged.Length;
         _state = new CollectionState(merged);
     }
