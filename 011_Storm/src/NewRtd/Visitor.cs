@@ -46,10 +46,10 @@ namespace Storm.NewRtd
         {
             if (node.NodeType == ExpressionType.Convert && node.Type == typeof(Number))
             {
-                return Expression.Convert(node.Operand, typeof(ResultType));
+                return Expression.Convert(Visit(node.Operand), typeof(ResultType));
             }
 
-            return node;
+            return Expression.MakeUnary(node.NodeType, Visit(node.Operand), node.Type);
         }
 
         protected override Expression VisitConditional(ConditionalExpression node)
