@@ -22,7 +22,7 @@ namespace Storm
         , INotifyPropertyChanged
     {
         LiveCollectionQueryResult<KnownFields, DateTime?, NewsRow> _result;
-        public Dictionary<RequestID, Tuple<string, int>> Subscribed;
+        public Dictionary<RequestID, Tuple<string, int>> Subscribed = new Dictionary<RequestID, Tuple<string, int>>();
         public string Key { get; set; }
 
         public NewsSubscriptionDetails(
