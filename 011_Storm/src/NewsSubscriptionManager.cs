@@ -60,7 +60,7 @@ namespace Storm
             // Remove subscriptions that have no one subscribed to them
             if (!sd.HasSubscriptions)
             {
-                _subscriptions.Remove(sd.Key);
+                _subscriptions.Remove(_subscriptions.First(kv => kv.Value == sd).Key);
                 sd.Dispose();
             }
 
