@@ -105,6 +105,12 @@ namespace Storm
 
             if (!analytics.AddSubscription(topicID, fieldName))
             {
+                if (!analytics.HasSubscribers)
+                {
+                    analytics.Changed -= OnNewUpdate;
+                    analytics.Dispose();
+                    _analytics.Remove(parameters);
+                }
                 return new UpdateValue("Unknown field '" + fieldName + ".'", ReturnCode.Error);
             }
 
