@@ -36,6 +36,8 @@ namespace Storm {
             var curveDate = CurveDateUtils.GetCurveDate(_date, _timeZone);
 
             string curveReqDate = curveDate.Item1;
+            if (_result != null)
+                _result.ResponseReceived -= _handler;
             
             _result = ForwardCurveSubscriptionManager.GetResultForDate(_connection, curveReqDate, _symbol, _conversions, _type);
             _result.ResponseReceived += _handler;
