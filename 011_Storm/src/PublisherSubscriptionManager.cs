@@ -47,6 +47,7 @@ namespace Storm
 
         public void Dispose()
         {
+            this.Result.PropertyChanged -= OnPropertyChanged;
             this.Subscribed?.Clear();
             _subscribed = null;
         }
