@@ -558,6 +558,7 @@ namespace Storm
 
         public void RemoveSubscription(RequestID uniqueID, String field)
         {
+            field = Aliases.TryGetValue(field, out var alias) ? alias : field;
             List<RequestID> subscribers;
             if (_subscriptions.TryGetValue(field, out subscribers))
             {
