@@ -99,9 +99,9 @@ namespace Storm
                   Unsubscribe(symbolData);
                   Subscribe(symbolData);
                 });
-
-              _userSymbolSubscriptions.Add(symbolData.Symbol, new HashSet<RequestID>());
             }
+
+            _userSymbolSubscriptions.Add(symbolData.Symbol, new HashSet<RequestID>());
           }
         }
       }
@@ -136,6 +136,11 @@ namespace Storm
     public bool Unsubscribe(RequestID topicId)
     {
       SubscriptionDetails sub;
+      if (!_syncContextKey.IsCurrentContext())
+      {
+        ((SynchronizationContext)_syncContextKey).Post(_ => Unsubscribe(topicId), null);
+        return true;
+      }
       if(!_subscriptions.TryGetValue(topicId, out sub))
         return false;
 
