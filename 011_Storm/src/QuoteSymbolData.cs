@@ -38,7 +38,8 @@ namespace Storm
 
     private bool EqualsInternal(QuoteSymbolData other)
     {
-      return Symbol == other.Symbol && Equals(Conversions, other.Conversions) && IgnoreErrors == other.IgnoreErrors;
+      return Symbol == other.Symbol && Equals(Conversions, other.Conversions) && IgnoreErrors == other.IgnoreErrors
+        && Equals(OptionAnalyticsParameters, other.OptionAnalyticsParameters);
     }
 
     public override int GetHashCode()
@@ -53,20 +54,23 @@ namespace Storm
 
     public SymbolData ToSymbolData()
     {
-      if (Conversions == null)
+      if (Conversions == null && OptionAnalyticsParameters == null)
       {
         return new SymbolData(Symbol);
       }
 
       var builder = new SymbolDataBuilder();
       builder.Symbol = Symbol;
-      var cb = new ConversionsBuilder();
-      cb.Currency = Conversions.Currency;
-      cb.CurrencySource = Conversions.CurrencySource;
-      cb.Unit = Conversions.Unit;
-      cb.UnitConversionFactor = Conversions.UnitConversionFactor;
-      cb.Precision = Conversions.Precision;
-      builder.Conversions = new Conversions(cb);
+      if (Conversions != null)
+      {
+        var cb = new ConversionsBuilder();
+        cb.Currency = Conversions.Currency;
+        cb.CurrencySource = Conversions.CurrencySource;
+        cb.Unit = Conversions.Unit;
+        cb.UnitConversionFactor = Conversions.UnitConversionFactor;
+        cb.Precision = Conversions.Precision;
+        builder.Conversions = new Conversions(cb);
+      }
       if (OptionAnalyticsParameters != null)
       {
         builder.OptionVolatility = OptionAnalyticsParameters.Volatility;
