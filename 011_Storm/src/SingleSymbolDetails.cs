@@ -45,9 +45,16 @@ namespace Storm
 
                 if (_indexToPercentage.ContainsKey(newIndex))
                 {
-                    var percentage = _indexToPercentage[newIndex];
                     var option = _query[newIndex];
-                    LaunchUpdates(percentage, option.ImpVol);
+                    foreach (var percentage in _percentageSubscriptions)
+                    {
+                        var start = (percentage < 100) ? _putStartIndex : _callStartIndex;
+                        var range = _percentages.GetRange(start, (percentage < 100) ? _putLength : _callLength);
+                        if (range.Any() && start + NormalizeIndex(range, percentage) == newIndex)
+                        {
+                            LaunchUpdates(percentage, option.ImpVol);
+                        }
+                    }
                 }
             }
             //Notable even here if the last hasn't updated, so we must wait
@@ -69,6 +76,7 @@ namespace Storm
             _callStartIndex = _putStartIndex = 0;
             _callLength = _putLength = 0;
             _percentages.Clear();
+            _indexToPercentage.Clear();
             var putCallCompare = _query.First().CallPut;
             _previousStrikes.Clear();
 
@@ -236,7 +244,7 @@ namespace Storm
                     return UpdateValues.Empty;
                 }
 
-                return new UpdateValue(solve.ImpVol);
+                return new UpdateValue(Format(solve.ImpVol));
             }
 
             return UpdateValues.WaitingForData;
@@ -257,6 +265,7 @@ namespace Storm
             }
 
             var moneyness = _subscriptionIds[reqId];
+            _subscriptionIds.Remove(reqId);
 
             if (!_subscribed.ContainsKey(moneyness))
             {
