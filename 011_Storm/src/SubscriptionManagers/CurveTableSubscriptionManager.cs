@@ -798,6 +798,8 @@ namespace Storm.SubscriptionManagers
 
                 __syncContext.Enqueue(() =>
                 {
+                    if (_disposed) return;
+
                     if (_recentlyEdited || _subscription.Status == SynchronizationStatus.NotStarted)
                     {
                         _recentlyEdited = false;
