@@ -43,7 +43,7 @@ namespace Storm
                 return;
             var value = key.GetValue(x.DisplayName, 0, RegistryValueOptions.DoNotExpandEnvironmentNames) as int?;
             if (value.HasValue)
-                x.Level = (TraceLevel)value.Value;
+                x.Level = value.Value > (int)TraceLevel.Verbose ? TraceLevel.Verbose : (TraceLevel)value.Value;
         }
     }
 }
