@@ -162,6 +162,12 @@ namespace Ellevo.Connectivity.IpcClient
             if (_responseReceived || _disposed)
                 return;
 
+            if (msg.StreamId != _streamId)
+            {
+                Trace.TraceError($"Stray response message in {nameof(AsyncQueryResult<R>)}: expected {_streamId} but got {msg.StreamId}");
+                return;
+			}
+
             _responseReceived = true;
             _response = msg;
             _connection.RemoveListener(this);
@@ -169,16 +175,12 @@ namespace Ellevo.Connectivity.IpcClient
             if (TraceSwitches.DecodedResponses.TraceInfo)
                 TraceHelpers.TraceDecodedResponse(in _response, _deserializer, $"Received response for stream {msg.StreamId}: {_serviceName}/{_requestName}/{_fields}/{_conditions}");
 
-            if (msg.StreamId != _streamId)
-            {
-                Trace.TraceError($"Stray response message in {nameof(AsyncQueryResult<R>)}: expected {_streamId} but got {msg.StreamId}");
-                return;
-			}
-
             if (msg.ResponseCode.IsInternalParsingError)
             {
                 Trace.TraceWarning($"Detected response-parsing error on stream {msg.StreamId} ({_serviceName}/{_requestName}/{_fields}/{_conditions})");
                 UpdateStatus(DownloadStatus.Error, ErrorMessageHelper.FromResponse(in msg));
+                RaiseResponseReceived();
+                CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
                 return;
             }
 
