@@ -80,7 +80,7 @@ namespace Ellevo.Connectivity.IpcClient
 
         public AsyncQueryWithCustomCondition<T> Where(string condition)
         {
-            var mainCondition = GetConditionString();
+            var mainCondition = QueryUtilities.ExpressionToConditionString(_predicate, null);
             if (string.IsNullOrEmpty(mainCondition)) // Usually this should not happen.
             {
                 return new AsyncQueryWithCustomCondition<T>(_connection, _serviceName, _requestName, condition, _fieldsOverride, _dataBlock, _queryVersion);
