@@ -258,9 +258,11 @@ namespace Ellevo.Connectivity.IpcClient
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
                 // Перехватываем все ошибки, чтобы процесс не упал.
+                Trace.TraceError($"{DateTime.Now:HH:mm:ss.ff} Send thread stopped: {ex}");
+                Dispose();
             }
         }
 
