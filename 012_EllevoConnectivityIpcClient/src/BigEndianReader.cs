@@ -142,7 +142,7 @@ namespace Ellevo.Connectivity.IpcClient
                 var read = _stream.Read(_buffer, 0, bytesToRead);
                 _bytesRemaining -= read;
 
-                if (read < bytesToRead)
+                if (read < 1)
                     throw new BigEndianReaderException(__unexpectedEndOfStreamMessage);
             }
         }
