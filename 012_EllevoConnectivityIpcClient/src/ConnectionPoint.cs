@@ -250,7 +250,7 @@ namespace Ellevo.Connectivity.IpcClient
                 var portString = serverString.Substring(last + 1);
                 if (!ushort.TryParse(portString, out var port)) return new ConnectionPointSpec(scheme, server, null);
 
-                if (port == BinaryConnectionPoint.DefaultPort) return new ConnectionPointSpec(scheme, server, null);
+                if (port == BinaryConnectionPoint.DefaultPort && (scheme == null || string.Equals(scheme, UriSchemeBinary, StringComparison.OrdinalIgnoreCase))) return new ConnectionPointSpec(scheme, server, null);
 
                 return new ConnectionPointSpec(scheme, server, port);
             }
