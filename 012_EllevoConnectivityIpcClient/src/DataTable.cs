@@ -162,7 +162,7 @@ namespace Ellevo.Connectivity.IpcClient
 			public static DeckList<T> MakeList<T>(T initValue, int emptyValuesCount)
 			{
 				var result = new DeckList<T>();
-				result.AddRange(ReadOnlyCollectionExtensions.MakeRepeater(Math.Max(emptyValuesCount, 1), initValue));
+				result.AddRange(ReadOnlyCollectionExtensions.MakeRepeater(emptyValuesCount, initValue));
 				return result;
 			}
 		}
