@@ -34,6 +34,7 @@ namespace Ellevo.Connectivity.IpcClient
             private DownloadStatus? _result;
             private Exception _exception;
             private IDisposable _tokenRegistration;
+            private readonly object _sync = new object();
 
             public DownloadStatusAwaiter(IDownloadStatus downloadStatus)
             {
@@ -47,11 +48,16 @@ namespace Ellevo.Connectivity.IpcClient
 
                 if (!cancellationToken.IsCancellationRequested)
                     _tokenRegistration = cancellationToken.Register(OnCancelled, useSynchronizationContext: true);
+                else
+                    OnCancelled();
             }
 
             #region Public interface
 
-            public bool IsCompleted => _result.HasValue || TryInterpretDownloadStatus();
+            public bool IsCompleted
+            {
+                get { lock (_sync) return _result.HasValue || TryInterpretDownloadStatus(); }
+            }
             public DownloadStatus GetResult()
             {
                 if (_result == DownloadStatus.Error)
@@ -81,15 +87,19 @@ namespace Ellevo.Connectivity.IpcClient
 
             private void OnCancelled()
             {
-                if (_result.HasValue)
-                    return; // The awaiter has already completed and call the continuation...
-
-                try
+                lock (_sync)
                 {
+                    if (_result.HasValue)
+                        return; // The awaiter has already completed and call the continuation...
+
                     _result = DownloadStatus.Error;
                     _exception = _cancellationToken.HasValue ?
                         (Exception)new OperationCanceledException(_cancellationToken.Value) :
                         (Exception)new OperationCanceledException(); // In case no token passed from "WithCancellation", use a simple exception.
+                }
+
+                try
+                {
                     (_downloadStatus as IDisposable)?.Dispose(); // Ensure the download process is disposed at the very end (after sync).
                 }
                 finally
@@ -112,14 +122,21 @@ namespace Ellevo.Connectivity.IpcClient
 
                 _continuation = continuation;
                 _downloadStatus.PropertyChanged += OnDownloadStatusPropertyChanged;
+
+                if (IsCompleted)
+                    ExecuteContinuation();
             }
 
             private void OnDownloadStatusPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
             {
                 if (e.MatchesWith(nameof(IDownloadStatus.DownloadStatus), true))
                 {
-                    if (TryInterpretDownloadStatus())
-                        ExecuteContinuation();
+                    lock (_sync)
+                    {
+                        if (_result.HasValue || !TryInterpretDownloadStatus())
+                            return;
+                    }
+                    ExecuteContinuation();
                 }
             }
 
@@ -134,7 +151,7 @@ namespace Ellevo.Connectivity.IpcClient
                 }
                 finally
                 {
-                    _continuation?.Invoke();
+                    Interlocked.Exchange(ref _continuation, null)?.Invoke();
                 }
             }
 
