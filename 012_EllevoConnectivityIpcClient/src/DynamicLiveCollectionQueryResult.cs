@@ -336,6 +336,7 @@ namespace Ellevo.Connectivity.IpcClient
           {
             try
             {
+              dataTable.Wait();
               this.ErrorDescription = (ErrorMessage) null;
               this.DownloadStatus = DownloadStatus.OK;
             }
@@ -568,7 +569,7 @@ namespace Ellevo.Connectivity.IpcClient
 
     public bool SupportsSorting => false;
 
-    public bool IsSorted => true;
+    public bool IsSorted => false;
 
     public PropertyDescriptor SortProperty => (PropertyDescriptor) null;
 
