@@ -31,9 +31,11 @@ namespace Ellevo.Connectivity {
 					KeyValuePair<Version, string>? highestVersion = null;
 
 					foreach(var versionKeyPair in versionNames) {
-						var deprecatedVersion = "deprecated".Equals(versionKeyPair.Value.GetValue(null) as string, StringComparison.OrdinalIgnoreCase);
-						if (!deprecatedVersion) {
-							GetHighestVersion(versionKeyPair, ref highestVersion);
+						using(versionKeyPair.Value) {
+							var deprecatedVersion = "deprecated".Equals(versionKeyPair.Value.GetValue(null) as string, StringComparison.OrdinalIgnoreCase);
+							if (!deprecatedVersion) {
+								GetHighestVersion(versionKeyPair, ref highestVersion);
+							}
 						}
 					}
 
@@ -76,7 +78,9 @@ namespace Ellevo.Connectivity {
 					from subKeyName in versionKey.GetSubKeyNames()
 					select new KeyValuePair<string, RegistryKey>(versionKeyPair.Key + "." + subKeyName, versionKey.OpenSubKey(subKeyName));
 				foreach(var keyPair in versionNames) {
-					GetHighestVersion(keyPair, ref highestVersion);
+					using(keyPair.Value) {
+						GetHighestVersion(keyPair, ref highestVersion);
+					}
 				}
 			}
 		}
