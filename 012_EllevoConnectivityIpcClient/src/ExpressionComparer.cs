@@ -77,7 +77,7 @@ namespace Ellevo.Connectivity.IpcClient
                         && listX.Initializers.Count == listY.Initializers.Count
                         && System.Linq.Enumerable.All(System.Linq.Enumerable.Zip(listX.Initializers, listY.Initializers, (p, q) => p.AddMethod == q.AddMethod
                             && p.Arguments.Count == q.Arguments.Count
-                            && System.Linq.Enumerable.All(System.Linq.Enumerable.Zip(p.Arguments, q.Arguments, (g, h) => g.Type == h.Type), d => d)), d => d);
+                            && System.Linq.Enumerable.All(System.Linq.Enumerable.Zip(p.Arguments, q.Arguments, (g, h) => Equals(g, h, parameterMap)), d => d)), d => d);
 
                 case ExpressionType.New:
                     var newX = (NewExpression)x;
