@@ -134,7 +134,7 @@ namespace Ellevo.Connectivity.IpcClient
                 return s;
 
             if (s.Length <= 0)
-                return "";
+                return "''";
 
             var builder = new StringBuilder(2 + s.Length*2).Append('\'');
             for (int i = 0; i < s.Length; ++i)
@@ -302,7 +302,11 @@ namespace Ellevo.Connectivity.IpcClient
                 return new ConditionNode(FieldMap<T>.GetFieldName(field), OperatorPrecedence.Leaf);
             }
 
-            return new ConditionNode(ComputeRuntimeConstant(node), OperatorPrecedence.Leaf);
+            var constant = ComputeRuntimeConstant(node);
+            if (constant == null)
+                return null;
+
+            return new ConditionNode(constant, OperatorPrecedence.Leaf);
         }
 
         protected override ConditionNode? VisitNew(NewExpression node)
