@@ -18,10 +18,12 @@ namespace Ellevo.Connectivity.IpcClient
         private sealed class UniqueDateTimeTransformer : FieldValueTransformer
         {
             private DateTime? _last;
+            private DateTime? _lastOut;
 
             public void Init()
             {
                 _last = null;
+                _lastOut = null;
             }
 
             public void Transform(ref FieldValue fieldValue)
@@ -29,7 +31,12 @@ namespace Ellevo.Connectivity.IpcClient
                 DateTime? value = fieldValue.ToDateTime();
 
                 if (_last != null && value == _last)
-                    fieldValue = new FieldValue(new DateTime(value.Value.Ticks + 1));
+                {
+                    _lastOut = new DateTime(_lastOut.Value.Ticks + 1);
+                    fieldValue = new FieldValue(_lastOut.Value);
+                }
+                else
+                    _lastOut = value;
 
                 _last = value;
             }
