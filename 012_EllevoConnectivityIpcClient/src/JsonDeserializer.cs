@@ -145,7 +145,7 @@ namespace Ellevo.Connectivity.IpcClient
                 // entry. An unrecognised type name returns null rather than throwing. The caller
                 // keeps that null in its place so later row elements still line up, and the column
                 // is left out of the table.
-                return (typeToken.Type == JTokenType.String && __knownTypesByName.TryGetValue(typeToken.Value<string>(), out columnType)) ?
+                return (typeToken != null && typeToken.Type == JTokenType.String && __knownTypesByName.TryGetValue(typeToken.Value<string>(), out columnType)) ?
                     new ColumnDesc(nameToken.Value<string>(), columnType, (int?) precisionToken, (int?) keyToken, (bool?) indexToken) : 
                     null;
             }
@@ -308,7 +308,7 @@ namespace Ellevo.Connectivity.IpcClient
                     // are dropped, so the data column wins.
                     metadataFieldsExpandedAsColumns = TryGetMetadataColumns(
                         metadataToken,
-                        () => new HashSet<string>(dataColumns.Select(column => column.Name)));
+                        () => new HashSet<string>(dataColumns.Where(column => column != null).Select(column => column.Name)));
                 }
             }
 
