@@ -333,7 +333,7 @@ namespace Ellevo.Connectivity.IpcClient
 			{
 				if (_results.Count > 0)    // Have we received the snapshot yet?
 				{
-					var newRows = ExtractRows(msg.AsBinary());
+					var newRows = ExtractRows(msg.AsBinary()).ToList();
 					using (var enumerator = newRows.GetEnumerator())
 					{
 						if (!enumerator.MoveNext())
@@ -348,7 +348,7 @@ namespace Ellevo.Connectivity.IpcClient
 							var maxItems = Math.Abs(maxItemsIntVal);
 
 							var newCount = newRows.Count();
-							var toRemove1 = maxItems - newCount;
+							var toRemove1 = newCount - maxItems;
 							if (toRemove1 > 0)
 							{
 								newCount = maxItems;
@@ -844,7 +844,7 @@ namespace Ellevo.Connectivity.IpcClient
 			throw new NotSupportedException();
 		}
 
-		bool IBindingList.IsSorted => true;
+		bool IBindingList.IsSorted => false;
 
 		/// <summary>Occurs when the list changes or an item in the list changes.</summary>
 		public event ListChangedEventHandler ListChanged;
