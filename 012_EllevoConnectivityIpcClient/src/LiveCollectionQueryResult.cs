@@ -304,10 +304,10 @@ namespace Ellevo.Connectivity.IpcClient
                     var result = DeserializeMessage(msg).ToList();
                     if (_maxItems != null)
                     {
-                        int excess = result.Count - _maxItems.Value;
+                        int excess = result.Count - Math.Abs(_maxItems.Value);
                         if (excess > 0)
                         {
-                            result.RemoveRange(0, excess);
+                            result.RemoveRange(_maxItems.Value > 0 ? 0 : result.Count - excess, excess);
                         }
                     }
                     var resultsProxy = MakeResultsProxy(_comparer, result.Count+1);
@@ -471,7 +471,7 @@ namespace Ellevo.Connectivity.IpcClient
                 {
                     using (var enumerator = DeserializeMessage(msg).GetEnumerator())
                     {
-                        for (int i = 0; i < _maxItems.Value; ++i)
+                        for (int i = 0; i < Math.Abs(_maxItems.Value); ++i)
                         {
                             if (!enumerator.MoveNext())
                             {
