@@ -151,6 +151,8 @@ namespace Ellevo.Connectivity.IpcClient
                 _result = null;
             }
             _errorMessage = null;
+            _source.ResponseReceived -= OnSourceResponseReceived;
+            _source.ResponseReceived += OnSourceResponseReceived;
             _source.Refresh();
             PropertyChanged?.Invoke(this, NotifyPropertyChangedHelpers.AllPropertiesChangedArgs);
             CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
