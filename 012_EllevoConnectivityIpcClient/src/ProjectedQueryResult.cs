@@ -23,6 +23,8 @@ namespace Ellevo.Connectivity.IpcClient
             _project = project;
             _skipErrors = skipErrors;
             source.ResponseReceived += OnSourceResponseReceived;
+            if (source.DownloadStatus == DownloadStatus.OK)
+                OnSourceResponseReceived(source);
         }
 
         private void OnSourceResponseReceived(IAsyncQueryResult<S> first)
@@ -37,6 +39,11 @@ namespace Ellevo.Connectivity.IpcClient
                     result.ResponseReceived += OnResultsResponseReceived;
                 }
                 _outstandingResults = _results.Count;
+                foreach (var r in _results)
+                {
+                    if (r.DownloadStatus == DownloadStatus.OK)
+                        _outstandingResults--;
+                }
 
                 if (_outstandingResults == 0)
                 {
@@ -61,7 +68,7 @@ namespace Ellevo.Connectivity.IpcClient
                     CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
                 }
             }
-            else
+            else if (result.DownloadStatus == DownloadStatus.Error)
             {
                 if (_skipErrors)
                 {
