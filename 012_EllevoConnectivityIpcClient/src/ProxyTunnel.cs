@@ -181,7 +181,7 @@ namespace Ellevo.Connectivity.IpcClient
                 }
                 catch { }
             };
-            timer = new Timer(somehowAction, null, 5000, Timeout.Infinite);
+            timer = new Timer(somehowAction, null, (int)timeOut.TotalMilliseconds, Timeout.Infinite);
 
             try
             {
@@ -487,9 +487,10 @@ namespace Ellevo.Connectivity.IpcClient
                                     ",realm=\"" + realm + "\"" + 
                                     ",nonce=\"" + nonce + "\"" +
                                     ",uri=\"" + resourcename + "\"" +
+                                    (qopstring == null ? "" :
                                     ",qop=auth" +
                                     ",cnonce=\"" + onceTxt + "\"" +
-                                    ",nc=\"" + onceTxt + "\"" +
+                                    ",nc=\"" + onceTxt + "\"") +
                                     ",response=\"" + response2 + "\"" +
                                     ",opaque=\"" + opaque + "\"";
 
