@@ -1,7 +1,7 @@
 /*
  * Holds the key/value parameters the server sends to the client, with keys matched
  * case-insensitively and values trimmed as they are stored. Instances come from From, which hands
- * back one shared Empty object for empty input, and can then be merged in place by UnionWith or
+ * back a new empty object for empty input, and can then be merged in place by UnionWith or
  * OverrideFrom. Callers read values raw, through a parser delegate, as a nullable bool, or as a
  * URL with a fallback. The endpoint properties build URLs from a proxy base plus paths that fall
  * back to built-in defaults when the server sends none.
@@ -263,10 +263,10 @@ namespace Ellevo.Connectivity.IpcClient
         /// <returns>An empty <see cref="ServerParameterSet"/> when <paramref name="pairs"/> contains no elements; otherwise, a new instance populated with the provided pairs.</returns>
         public static ServerParameterSet From(IEnumerable<KeyValuePair<string, string>> pairs)
         {
-            // Every empty input returns the same static Empty object rather than a new one.
+            // Every empty input returns a new empty object, so merging into it leaves Empty untouched.
             if (pairs.IsEmpty())
             {
-                return Empty;
+                return new ServerParameterSet(EmptyEnumerable<KeyValuePair<string, string>>.Instance);
             }
             return new ServerParameterSet(pairs);
         }
