@@ -163,7 +163,7 @@ namespace Ellevo.Connectivity.IpcClient
 		}
 
 		public ServerSet(ServerSetSource source, Name_Type name, IEnumerable<KeyValuePair<String, String>> attributes) :
-			this(source, AppendedList(attributes, new KeyValuePair<String, String>("NAME", name ?? throw new ArgumentNullException(nameof(name)))))
+			this(source, new[] { new KeyValuePair<String, String>("NAME", name ?? throw new ArgumentNullException(nameof(name))) }.Concat(attributes ?? Enumerable.Empty<KeyValuePair<String, String>>()))
 		{
 		}
 
