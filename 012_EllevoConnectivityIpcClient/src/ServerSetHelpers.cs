@@ -57,7 +57,9 @@ namespace Ellevo.Connectivity.IpcClient
             string environmentIdOverride = null)
         {
             if (serverSet is null)
-                return null;
+                return fallbackConnectionPoints != null && fallbackConnectionPoints.Any()
+                    ? new ConnectionPointSet(fallbackConnectionPoints, environmentIdOverride)
+                    : null;
 
             string environmentId = environmentIdOverride ?? (serverSet.Environment is null ? (string)null : serverSet.Environment.Value.Id);
             ConnectionPoint[] points = ConnectionPoint.FromServerStrings(serverSet.MtServerStrings);
