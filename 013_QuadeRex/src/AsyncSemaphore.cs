@@ -99,6 +99,9 @@ namespace QuadeRex
 
             lock ( _waitingTasksQueue )
             {
+                if ( count > (long)_waitingTasksQueue.Count + _maxCount - _count )
+                    ExceptionHelpers.ThrowSemaphoreFull( "Unable to release: no semaphore slots are taken." );
+
                 while ( count > 0 )
                 {
                     if ( _waitingTasksQueue.Count > 0 )
