@@ -45,7 +45,7 @@ namespace QuadeRex
                     if (appContextSwitches != null)
                     {
                         var value = (string)appContextSwitches.Attribute("value");
-                        var switches = value?.Split(';');
+                        var switches = (value ?? string.Empty).Split(';');
 
                         var endingItemCount = switches.Length;
                         var lastItem = switches[switches.Length - 1];
@@ -62,7 +62,7 @@ namespace QuadeRex
 
                             if (parseResult.Success)
                             {
-                                var key = parseResult.Groups["key"].Value;
+                                var key = parseResult.Groups["key"].Value.Trim();
                                 var valueAsText = parseResult.Groups["value"].Value;
 
                                 if (bool.TryParse(valueAsText, out var valueAsBool))
@@ -99,8 +99,7 @@ namespace QuadeRex
 
                     foreach (var assemblyBinding in runtimeElement.Elements(BindingRedirectsConfiguration.AssemblyBindingElementName))
                     {
-                        var dependentAssembly = assemblyBinding.Element(BindingRedirectsConfiguration.DependentAssemblyElementName);
-                        if (dependentAssembly != null)
+                        foreach (var dependentAssembly in assemblyBinding.Elements(BindingRedirectsConfiguration.DependentAssemblyElementName))
                         {
                             var assemblyIdentity = dependentAssembly?.Element(BindingRedirectsConfiguration.AssemblyIdentityElementName);
                             var bindingRedirect = dependentAssembly?.Element(BindingRedirectsConfiguration.BindingRedirectElementName);
