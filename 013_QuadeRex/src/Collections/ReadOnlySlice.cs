@@ -81,6 +81,15 @@ namespace QuadeRex.Collections
 
 		public ReadOnlySlice<T> SubSlice(int start, int length)
 		{
+			if ((uint)start > (uint)Length)
+			{
+				Slice<T>.ThrowStartOffsetOutOfRangeException(nameof(start));
+			}
+			if ((uint)length > (uint)(Length - start))
+			{
+				Slice<T>.ThrowLengthOutOfRangeException(nameof(length));
+			}
+
 			return new ReadOnlySlice<T>(
 				_array,
 				Start + start,
