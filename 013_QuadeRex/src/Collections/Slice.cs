@@ -42,7 +42,7 @@ namespace QuadeRex.Collections
 
             Length = array.Length - start;
             _array = (Length == 0) ? EmptyArray<T>.Instance : array;
-            Start = start;
+            Start = (Length == 0) ? 0 : start;
         }
 
         public Slice(T[] array, int start, int length)
@@ -56,7 +56,7 @@ namespace QuadeRex.Collections
                 ThrowLengthOutOfRangeException(nameof(length));
 
             _array = (length == 0) ? EmptyArray<T>.Instance : array;
-            Start = start;
+            Start = (length == 0) ? 0 : start;
             Length = length;
         }
 
