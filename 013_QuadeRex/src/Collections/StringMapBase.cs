@@ -336,6 +336,9 @@ namespace QuadeRex.Collections {
 
             private readonly TComparer _comparer;
 
+            /// <summary>Set when the last inserted key already had a value.</summary>
+            private bool _valueReplaced;
+
             public Builder(int hashingThreshold, TComparer comparer) {
                 _hashingThreshold = hashingThreshold;
                 _comparer = comparer;
@@ -381,8 +384,11 @@ namespace QuadeRex.Collections {
                         // Adding the item may reorder existing nodes, including the first item.
                         // That's why we must start from the root and reassign the reference.
 
+                        _valueReplaced = false;
                         AddItemToTree(ref rootNode, key, value, workingBuffer);
-                        count++;
+                        if (!_valueReplaced) {
+                            count++;
+                        }
                     }
                 }
 
@@ -460,6 +466,7 @@ namespace QuadeRex.Collections {
                         else {
                             // Exact same key, replace value and be ready to leave.
                             // Do not alter this node's pointers as we didn't change the structure.
+                            _valueReplaced = currentNode.HasValue;
                             currentNode.Value = value;
                         }
                     }
