@@ -128,6 +128,8 @@ namespace QuadeRex.Collections
                     if (cacheItem.IsExpired)
                     {
                         _cacheDictionary.Remove(key);
+                        cacheItem = default;
+                        return false;
                     }
 
                     return true;
