@@ -143,7 +143,7 @@ public static class DateHelpers
 
    public static Date? AsDate( this DateTime? dateTime )
    {
-      return dateTime == null ? new Date( ) : new Date( dateTime.Value );
+      return dateTime == null ? (Date?) null : new Date( dateTime.Value );
    }
 
    //
