@@ -134,6 +134,8 @@ namespace QuadeRex.Diagnostics
     private static TraceableFunctions GetFunctions(Type targetType)
     {
       TraceableFunctions functions;
+      lock (__functionsCache)
+      {
       if(__functionsCache.TryGetValue(targetType, out functions))
       {
         return functions;
@@ -148,6 +150,7 @@ namespace QuadeRex.Diagnostics
 
       __functionsCache.Add(targetType, functions);
       return functions;
+      }
     }
   }
 }
