@@ -125,14 +125,14 @@ namespace QuadeRex.Diagnostics
     {
       if(args == null || args.Length == 0)
       {
-        WriteLine(format);
+        Add(new TraceObject(eventType, DefaultCategory, format));
         return;
       }
 
       bool haveString = false;
       foreach(var argument in args)
       {
-        if(argument is string)
+        if(!(argument is ITraceable))
         {
           haveString = true;
           break;
