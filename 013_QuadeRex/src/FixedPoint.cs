@@ -341,7 +341,7 @@ namespace QuadeRex
         {
             unchecked
             {
-                return _value.GetHashCode() ^ _format.GetHashCode();
+                return (AsDouble() + 0d).GetHashCode();
             }
         }
 
@@ -394,6 +394,7 @@ namespace QuadeRex
             if (TryGetDenominators(_format, out var denominators))
             {
                 var v = Math.Abs(_value);
+                var sign = _value < 0 ? "-" : "";
                 if (denominators.Secondary > 1)
                 {
                     // Handle three-part denominators (i.e. 255 3'127'5)
@@ -406,14 +407,14 @@ namespace QuadeRex
                     var separator = (provider as NumberFormatInfo ?? (NumberFormatInfo)provider?.GetFormat(typeof(NumberFormatInfo)))
                         ?.CurrencyDecimalSeparator
                         ?? ".";
-                    return $"{v}'{b}{separator}{a}";
+                    return $"{sign}{v}'{b}{separator}{a}";
                 }
 
                 // Handle two-part denominators (i.e. 255 31'4)
                 var x = v % denominators.Primary;
                 v /= denominators.Primary;
 
-                return $"{v}'{x}";
+                return $"{sign}{v}'{x}";
             }
             return null;
         }
