@@ -9,7 +9,8 @@ namespace QuadeRex
         /// <summary>Computes m modulo n; n must be a positive number.</summary>
         public static int Mod(int m, int n)
         {
-            return (Math.Abs(m * n) + m) % n;
+            int r = m % n;
+            return r < 0 ? r + n : r;
         }
 
         /// <summary>Calculates the absolute value.</summary>
