@@ -72,7 +72,7 @@ namespace QuadeRex
                 return 0;
 
             if (x == y)
-                return x; //Only one number
+                return Math.Abs(x); //Only one number
 
             x = Math.Abs(x);
             y = Math.Abs(y);
