@@ -74,7 +74,7 @@ public class NotifyPropertyChangedBase : INotifyPropertyChanged
             {
                 for (int i = 0; i < multipleArgs.Length; i++)
                 {
-                    PropertyChangedEventArgs arg = multipleArgs[i];
+                    PropertyChangedEventArgs arg = multipleArgs[i] ?? NotifyPropertyChangedHelpers.AllPropertiesChangedArgs;
                     OnNotifyPropertyChangedCore(arg, handler);
                     if (NotifyPropertyChangedHelpers.IsAllPropertiesArgs(arg, true, true))
                     {
