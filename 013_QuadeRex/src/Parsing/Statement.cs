@@ -80,7 +80,7 @@ namespace QuadeRex.Parsing
             }
         }
 
-        public override bool Equals(IExpr other) => other is ConversionSpecifier rhs && Value.Equals(rhs.Value) && (ConversionFactor?.Equals(rhs.ConversionFactor) ?? true) && (CurrencySource?.Equals(rhs.CurrencySource) ?? true);
+        public override bool Equals(IExpr other) => other is ConversionSpecifier rhs && Value.Equals(rhs.Value) && System.Nullable.Equals(ConversionFactor, rhs.ConversionFactor) && string.Equals(CurrencySource, rhs.CurrencySource);
 
         public string Value { get; }
         public double? ConversionFactor { get; }
