@@ -53,7 +53,11 @@ namespace QuadeRex.Parsing
         public int EndYear { get; set; }
 
         public override bool Equals(IExpr other) => other is SymRange rhs &&
-                                                          Root.Equals(rhs.Root);
+                                                          Root.Equals(rhs.Root) &&
+                                                          object.Equals(StartMonth, rhs.StartMonth) &&
+                                                          object.Equals(EndMonth, rhs.EndMonth) &&
+                                                          StartYear == rhs.StartYear &&
+                                                          EndYear == rhs.EndYear;
     }
 
     public class FunctionCall : BaseExpr
@@ -72,7 +76,7 @@ namespace QuadeRex.Parsing
         {
             Expr = expr;
             Arguments = arguments;
-            SetPos(expr.StartPos, Arguments.Last().EndPos);
+            SetPos(expr.StartPos, Arguments.IsEmpty ? expr.EndPos : Arguments.Last().EndPos);
         }
 
         public override bool Equals(IExpr other) => other is FunctionCall rhs
