@@ -319,6 +319,11 @@ namespace QuadeRex
             public void Send(SendOrPostCallback action, object state)
             {
                 if (action == null) throw new ArgumentNullException(nameof(action));
+                if (ReferenceEquals(Thread.CurrentThread, _thread))
+                {
+                    action(state);
+                    return;
+                }
 
 #pragma warning disable IDE0067
                 using (var waitHandle = new ManualResetEventSlim())
