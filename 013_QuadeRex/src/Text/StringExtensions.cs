@@ -152,7 +152,7 @@ namespace QuadeRex.Text
             for (var j = 0; j < str.Length; j++)
             {
                 if (i >= e)
-                    return i - startIndex == length;
+                    return !requireExactLengthMatch || i - startIndex == length;
                 if (!str[j].Equals(value[i]))
                     return false;
                 i++;
