@@ -32,7 +32,7 @@ namespace Ellevo.Theming
                     // The field is readonly, so it can only be set through reflection here.
                     ValueFieldInfo.SetValue(colorNode, color.Value);
                     // Clears the cached brush so the next Brush read rebuilds it from the new
-                    // colour. Nodes that refer to this one keep their own cached brushes.
+                    // colour. Nodes that refer to this one read this node's brush, so they see it too.
                     Interlocked.Exchange(ref colorNode._brush, null);
                 }
             }
@@ -102,9 +102,7 @@ namespace Ellevo.Theming
                 {
                     case ColorNode colorNode:
                         {
-                            solidColorBrush = colorNode.Brush;
-
-                            break;
+                            return colorNode.Brush;
                         }
                     case Color color:
                         {
@@ -213,9 +211,9 @@ namespace Ellevo.Theming
             switch (_value)
             {
                 case ColorNode colorNode:
-                    return "#" + colorNode.Color + " (ref)";
+                    return colorNode.Color + " (ref)";
                 case Color color:
-                    return "#" + color;
+                    return color.ToString();
                 default:
                     throw new NotSupportedException("Unknown value type for a " + nameof(ColorNode) + ".");
             }
