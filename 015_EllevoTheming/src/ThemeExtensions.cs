@@ -290,9 +290,9 @@ namespace Ellevo.Theming
 
             if (targetTypeHandle?.Equals(StringTypeHandle) == true)
             {
-                // The "N" format follows the current culture, so 1234.5 gives "1,234.50" under
-                // en-US.
-                return value.ToString("N");
+                // The "R" format with the invariant culture keeps every digit and adds no group
+                // separators, so 1234.5 gives "1234.5".
+                return value.ToString("R", CultureInfo.InvariantCulture);
             }
 
             if (targetTypeHandle?.Equals(ThicknessTypeHandle) == true)
