@@ -47,6 +47,7 @@ namespace Ellevo.Windows.Controls.Data
 				try
 				{
 					_settings.PropertyChanged -= OnSharedSettingsPropertyChanged;
+					ClearResolutionResult();
 					LiveChainSymbols = null;
 					PriceFormat = null;
 					Analytics = null;
@@ -1283,6 +1284,8 @@ namespace Ellevo.Windows.Controls.Data
 
 			public static QuadeRex.Reflection.ReflectionUtilities.PropertyReaderFunc<BindableQuote, string> TryGetReaderFunc(BindableQuote quote, string propertyName, IValueConverter converter, object converterParameter)
 			{
+				if (converter != null)
+					return MakePropertyReaderMethod(quote, propertyName, converter, converterParameter);
 				return __fieldReaders.AddOrUpdate(
 					propertyName,
 					s => MakePropertyReaderMethod(quote, propertyName, converter, converterParameter),
