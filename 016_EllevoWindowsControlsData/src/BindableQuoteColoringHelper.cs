@@ -31,6 +31,10 @@ namespace Ellevo.Windows.Controls.Data
 			DependencyObject target, DependencyPropertyChangedEventArgs e)
 		{
 			var cell = VerifyDataGridCell(target);
+			if (!(bool)e.NewValue)
+			{
+				return;
+			}
 
 			var grid = cell.FindVisualParent<DataGrid>();
 			if (grid == null)
