@@ -286,7 +286,7 @@ namespace Ellevo.Windows.Controls.Data
                     // suppressing Last stages Last, and suppressing Last again keeps Last.
                     // Suppressing Bid after that widens the stage to AllProperties, and a null
                     // name always widens it.
-                    bool isResetAll = e.PropertyName == null || (_stagedPropertyChange.IsSet && _stagedPropertyChange.Name != null && 0 != string.Compare(_stagedPropertyChange.Name, e.PropertyName));
+                    bool isResetAll = e.PropertyName == null || (_stagedPropertyChange.IsSet && (_stagedPropertyChange.Name == null || 0 != string.Compare(_stagedPropertyChange.Name, e.PropertyName)));
                     _stagedPropertyChange = isResetAll ? PropertyChangeInfo.AllProperties
                                                        : new PropertyChangeInfo(e.PropertyName);
                     // Nothing is forwarded now; TryRaiseStagedPropertyChangeNotification raises
@@ -356,7 +356,7 @@ namespace Ellevo.Windows.Controls.Data
             set
             {
                 // All group boundary entities must have AlternationIndex = 0
-                if (_bindableQuote.InputSymbol.IsGroupingBoundaryEntity())
+                if (_bindableQuote != null && _bindableQuote.InputSymbol.IsGroupingBoundaryEntity())
                     value = 0;
 
                 // A value equal to the current one raises nothing, including a boundary entity's
