@@ -247,7 +247,7 @@ namespace Ellevo.Windows.Controls.Data
                         _optionModel = null;
                     else if (OptionAnalyticsModels.IsValidModel(value!))
                         _optionModel = value!.ToLowerInvariant();
-                    else throw new System.ArgumentException("OptionModel:value", "Invalid Option Analytics model specifier.");
+                    else throw new System.ArgumentException("Invalid Option Analytics model specifier.", "OptionModel:value");
                     // Goes through the batching path, so an Assign of several parameters can
                     // combine their notices.
                     UpdateAnalyticsParameters(OptionModelPropertyArgs);
