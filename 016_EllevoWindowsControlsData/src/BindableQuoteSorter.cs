@@ -115,18 +115,21 @@ namespace Ellevo.Windows.Controls.Data
         {
             if (quote == null)
                 return;
+            quote.SymbolChanged -= OnQuoteSymbolChanged;
             quote.PreviewPropertyChanged -= OnQuotePreviewPropertyChanged;
         }
 
         public void SortByColumns(IEnumerable<ColumnSortOrder> sortBy)
         {
             StopSortingTimer();
+            FlushUpdatedQuotes();
             _quoteComparer.SortByColumns(sortBy);
         }
 
         public void ClearSortOrder()
         {
             StopSortingTimer();
+            FlushUpdatedQuotes();
             _quoteComparer.ClearSortOrder();
             RaiseSortActivityChanged(SortingInfo.ClearedSorting);
         }
@@ -134,12 +137,14 @@ namespace Ellevo.Windows.Controls.Data
         public ColumnSortOrder AddOrToggleSortByColumn(ColumnSortOrder sortBy, bool removeAllExisting)
         {
             StopSortingTimer();
+            FlushUpdatedQuotes();
             return _quoteComparer.AddOrToggleSortByColumn(sortBy, removeAllExisting);
         }
 
         public bool RemoveSortByColumn(string columnId)
         {
             StopSortingTimer();
+            FlushUpdatedQuotes();
             return _quoteComparer.RemoveSortByColumn(columnId);
         }
 
@@ -409,7 +414,7 @@ namespace Ellevo.Windows.Controls.Data
             public int EndIndex { get; }
 
             public bool HasHeaders { get; }
-            public int Count => EndIndex - StartIndex;
+            public int Count => EndIndex - StartIndex + 1;
 
             public QuoteRange(int startIndex, int endIndex, bool hasHeaders)
             {
@@ -444,6 +449,7 @@ namespace Ellevo.Windows.Controls.Data
                 {
                     // New group started, end the last.
                     AddGroup(currentStartIndex, lastIndex, hasHeaders);
+                    hasHeaders = false;
 
                     currentStartIndex = idx;
                     lastIndex = idx;
@@ -505,6 +511,16 @@ namespace Ellevo.Windows.Controls.Data
             _sortingTimer = null;
         }
 
+        private void FlushUpdatedQuotes()
+        {
+            var pendingQuotes = _updatedQuotes.ToList();
+            _updatedQuotes.Clear();
+            foreach (var quote in pendingQuotes)
+            {
+                quote.TryRaiseStagedPropertyChangeNotification();
+            }
+        }
+
         #endregion
 
         #region Event handlers
@@ -532,7 +548,7 @@ namespace Ellevo.Windows.Controls.Data
             if (_sortingInProgress)
                 return;
             var quote = (BindableQuoteProxy)sender;
-            if (_quoteComparer.IsSorting)
+            if (IsSortingEnabled)
             {
                 if (NotifyPropertyChangedHelpers.MatchesWithAny(e, _quoteComparer.SortColumns.Select(s => s.QuoteProperty).ToArray()))
                 {
