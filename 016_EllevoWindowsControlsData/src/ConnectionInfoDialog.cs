@@ -322,6 +322,12 @@ public class ConnectionInfoDialog : WindowEx, INotifyPropertyChanged
         }
     }
 
+    protected override void OnClosed(EventArgs e)
+    {
+        _connection.StatusChanged -= OnConnectionStatusChanged;
+        base.OnClosed(e);
+    }
+
     public override void OnApplyTemplate()
     {
         base.OnApplyTemplate();
@@ -360,6 +366,7 @@ public class ConnectionInfoDialog : WindowEx, INotifyPropertyChanged
 
         bool shouldImpersonate = !string.IsNullOrEmpty(username);
         bool shouldSwitchEnv = HasEnvironments &&
+                               EnvironmentToSwitchTo != null &&
                                CurrentEnvironment != EnvironmentToSwitchTo.Name;
 
         bool hasImpersonationError = Validation.GetHasError(_impersonationTextBox);
@@ -383,7 +390,16 @@ public class ConnectionInfoDialog : WindowEx, INotifyPropertyChanged
             return;
         }
 
-        ServerSet? serverSet = GetServerSetIfNeeded();
+        ServerSet? serverSet;
+        try
+        {
+            serverSet = GetServerSetIfNeeded();
+        }
+        catch (InvalidOperationException)
+        {
+            MTErrorMessage = @"Invalid url for MT address";
+            return;
+        }
 
         Result = new ConnectionInfoDialogResult
                  {
@@ -558,7 +574,7 @@ public class ConnectionInfoDialog : WindowEx, INotifyPropertyChanged
             if (_hasEnvironments != value)
             {
                 _hasEnvironments = value;
-                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Environments)));
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(HasEnvironments)));
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(HasActions)));
             }
         }
