@@ -84,7 +84,7 @@ namespace Ellevo.Windows.Controls.Data
 					transactionHost.SetOperationText("Obtaining service host...");
 					string urlBase = await GetDataHubUrl(cancellationToken);
 					StringBuilder linkUrlBuilder = new StringBuilder(urlBase + @"?view=symboltree");
-					if (dataSourceName != null)
+					if (!string.IsNullOrEmpty(dataSourceName))
 					{
 						linkUrlBuilder.Append(@"&namespace=").Append(Uri.EscapeDataString(dataSourceName));
 						if (folderPath != null)
@@ -171,7 +171,14 @@ namespace Ellevo.Windows.Controls.Data
 							TraceExt.TraceInfo(nameof(DataHubManagerLauncher), "Launching external browser for page \"" + (loggedUrl ?? "<null>") + "\"");
 
 							process.Start();
-							process.WaitForInputIdle(); // ensure window is created, etc.?
+							try
+							{
+								process.WaitForInputIdle(); // ensure window is created, etc.?
+							}
+							catch (InvalidOperationException)
+							{
+								// no associated process or window to wait on; the page was handed off
+							}
 						}
 					}
 					catch (Exception e)
