@@ -192,6 +192,8 @@ namespace Ellevo.Windows.Controls.Data
             }
 
             _selectedItemsInCurrentSelectionCount = selected;
+
+            OnItemsSelectionChanged?.Invoke();
         }
 
 
@@ -243,7 +245,7 @@ namespace Ellevo.Windows.Controls.Data
 
                 SelectDataProvidersInternal(list, out selected);
 
-                _selectedItemsInCurrentSelectionCount = selected;
+                UpdateCounters(container);
             }
         }
 
