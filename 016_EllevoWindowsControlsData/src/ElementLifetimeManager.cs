@@ -79,6 +79,7 @@ namespace Ellevo.Windows.Controls.Data
 		
 		protected virtual void Dispose(bool disposing)
 		{
+			_element.Loaded -= OnElementLoaded;
 			Unsubscribe();
 		}
     }
