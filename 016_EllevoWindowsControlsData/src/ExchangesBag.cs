@@ -141,6 +141,8 @@ namespace Ellevo.Windows.Controls.Data
             SelectExchangesInternal(container.Select(ex => ex.Code));
 
             _selectedItemsInCurrentSelectionCount = count;
+
+            OnItemsSelectionChanged?.Invoke();
         }
 
 
@@ -205,7 +207,7 @@ namespace Ellevo.Windows.Controls.Data
 
             foreach(EItem eg in CurrentSelection) eg.Reset();
 
-            _selectedItemsInCurrentSelectionCount = _selectedExchangesSorted.Count;
+            _selectedItemsInCurrentSelectionCount = CurrentSelection.Count(ex => _selectedSet.Contains(ex.Code));
         }
 
         void OnDataProvidersSelected(HashSet<string> exchanges)
