@@ -723,12 +723,12 @@ namespace Ellevo.Windows.Controls.Data
 						var formula = await GetFormulaFromSymbolEntity(Facet, symbolEntity);
 						if (formula == null)
 						{
-							return;
+							continue;
 						}
 
 						if ((Suid?)branchToDrop.Id == formula.ParentId)
 						{
-							return;
+							continue;
 						}
 
 						if (!controlKeyDown && (formula.Visibility == branchToDrop.Visibility))
