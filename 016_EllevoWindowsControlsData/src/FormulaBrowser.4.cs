@@ -372,9 +372,17 @@ namespace Ellevo.Windows.Controls.Data
 				XmlResolver = null,
 				IgnoreWhitespace = true
 			};
-			using (XmlReader reader = XmlReader.Create(filePath, readerSettings))
+			try
 			{
-				element = XElement.Load(reader);
+				using (XmlReader reader = XmlReader.Create(filePath, readerSettings))
+				{
+					element = XElement.Load(reader);
+				}
+			}
+			catch (XmlException ex)
+			{
+				MessageDialog.Show(Window.GetWindow(this), ex.Message, "Import MarketScript formula", MessageBoxButton.OK, MessageBoxImage.Error);
+				return;
 			}
 			if (element.Name == (XName)"UDFFormula")
 			{
