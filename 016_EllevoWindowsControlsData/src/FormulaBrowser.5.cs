@@ -422,7 +422,10 @@ namespace Ellevo.Windows.Controls.Data
             Suid? parentId,
             UserDefinedFormulaVisibility? visibility)
         {
-            var folder = await TryCreateFolder(connection, branchNewName, string.Empty, parent: null, visibility: visibility);
+            var parentFolder = parentId != null
+                ? (await connection.RepositoryCache.Repository.GetFormulaFolderById(parentId.Value)) as UserDefinedFormulaSymbolTreeBranch
+                : null;
+            var folder = await TryCreateFolder(connection, branchNewName, string.Empty, parent: parentFolder, visibility: visibility);
             if (folder == null)
             {
                 return null;
@@ -436,9 +439,10 @@ namespace Ellevo.Windows.Controls.Data
                 await TryCopyFormula(connection, formula, folder.Value, visibility);
             }
 
+            var newFolder = (await connection.RepositoryCache.Repository.GetFormulaFolderById(folder.Value)) as UserDefinedFormulaSymbolTreeBranch;
             foreach (var childFolder in branchFolders)
             {
-                await TryCopyFolder(connection, childFolder, branch, visibility);
+                await TryCopyFolder(connection, childFolder, newFolder, visibility);
             }
 
             return folder;
@@ -538,6 +542,7 @@ namespace Ellevo.Windows.Controls.Data
             await (branch.ParentId == null
                 ? connection.RepositoryCache.Repository.Upsert(branch)
                 : connection.RepositoryCache.Repository.Upsert(branch));
+            var newFolderId = ((WithId) branch).Id.Value;
 
             var formulaTransaction = new List<string>();
             formulaTransaction = formulaTransaction
@@ -546,11 +551,12 @@ namespace Ellevo.Windows.Controls.Data
 
             foreach (var childSymbol in formulaTransaction)
             {
-                await connection.RepositoryCache.Repository.Move(previousParentId, newParentId, childSymbol, true);
+                await connection.RepositoryCache.Repository.Move(previousParentId, newFolderId, childSymbol, true);
             }
 
+            ((WithId) branch).StoredInstanceId = previousParentId;
             await HandleDeleteFolder(connection, branch);
-            return ((WithId) branch).Id;
+            return newFolderId;
         }
 #endif
 
