@@ -246,6 +246,8 @@ namespace Ellevo.Windows.Controls.Data
                     // is branch stable now and/or of interest? => continue with downwards recursion
                     if (_currentBranch.IsStable())
                         TryFinished(RecurseWhileAvailable());
+                    else if (_currentBranch.IsStableOrError())
+                        TryFinished(false);
                 }
                 else
                 {
