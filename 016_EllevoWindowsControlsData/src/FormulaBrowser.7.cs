@@ -84,7 +84,7 @@ public partial class FormulaBrowser : Control
 
 		var strippedMacro = FormulaUtilities.StripNamespace(formula.Symbol);
 
-		var result = await connection.MoveFormula(strippedMacro, parentId, formula.Visibility ?? UserDefinedFormulaVisibility.User, formula.Id);
+		var result = await connection.MoveFormula(strippedMacro, parentId, visibility ?? UserDefinedFormulaVisibility.User, formula.Id);
 
 		return result == true ? formula.Symbol : null;
 	}
