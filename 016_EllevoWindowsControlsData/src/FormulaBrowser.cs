@@ -303,7 +303,7 @@ namespace Ellevo.Windows.Controls.Data
                 {
                     _currentPathOpener?.Dispose();
                     _currentPathOpener = value;
-                    OpeningPathStatusValue = _currentPathOpener != null ? SynchronizationStatus.Final : SynchronizationStatus.Cached;
+                    OpeningPathStatusValue = _currentPathOpener != null ? SynchronizationStatus.Started : SynchronizationStatus.Cached;
                 }
             }
         }
