@@ -227,6 +227,7 @@ namespace Ellevo.Windows.Controls.Data
 
             if (SynchronizationStatus.Failed == historyStatus)
             {
+                Status = SynchronizationStatus.Failed;
                 ErrorMessage = _historyResult.Bars.ErrorMessage;
                 return;
             }
