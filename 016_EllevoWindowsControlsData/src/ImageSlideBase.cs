@@ -54,7 +54,7 @@ namespace Ellevo.Windows.Controls.Data
 
         private void LoadBackground(Uri imageUri)
         {
-            var syncContext = SynchronizationContext.Current;
+            var syncContext = SynchronizationContext.Current ?? new SynchronizationContext();
 
             ThreadPool.QueueUserWorkItem(obj => { LoadImageWorker(imageUri, syncContext); });
         }
