@@ -716,6 +716,7 @@ namespace Ellevo.Windows.Controls.Data
             if (((oldValue ^ newValue) & FieldToggles.BidAskSection) != 0)
             {
                 IsBidAskSectionVisible = newValue.HasFlag(FieldToggles.BidAskSection);
+                OnPropertyChanged();
             }
             else
             {
