@@ -418,7 +418,8 @@ namespace Ellevo.Windows.Controls.Data
         private static void OnCreateFormulaCommandExecuted(object sender, ExecutedRoutedEventArgs e)
         {
             var editor = sender as FormulaEditor;
-            editor?.OpenTemplate(editor.SelectedTemplate);
+            if (editor?.SelectedTemplate == null) return;
+            editor.OpenTemplate(editor.SelectedTemplate);
         }
 
         private static void OnTreeViewItemSelectionChanged(object sender, RoutedEventArgs e)
