@@ -160,7 +160,9 @@ namespace Ellevo.Windows.Controls.Data
             MultiFormulaTabController candidate = VisualTreeUtils.OriginalSourceOrVisualParent<MultiFormulaTabController>(e);
             if (candidate != null)
             {
-                e.Handled = await candidate.OnCloneTabCommandExecuted(e.Parameter as FormulaTabData);
+                Task<bool> cloneTask = candidate.OnCloneTabCommandExecuted(e.Parameter as FormulaTabData);
+                e.Handled = !cloneTask.IsCompleted || cloneTask.Result;
+                await cloneTask;
             }
         }
 
@@ -319,12 +321,18 @@ namespace Ellevo.Windows.Controls.Data
             IEnumerable<FormulaTabData> dirtyTabs = _tabs.Where(x => x.Editor.IsEdited || x.Editor.IsNew).ToList();
             if (dirtyTabs.Any())
             {
-                foreach (FormulaTabData formula in dirtyTabs)
+                if (dirtyTabs.Any(x => x.IsLazy && !x.IsLoading))
                 {
-                    if (!formula.IsLoaded)
+                    e.Cancel = true;
+                    foreach (FormulaTabData formula in dirtyTabs)
                     {
-                        await formula.LoadAsync();
+                        if (!formula.IsLoaded)
+                        {
+                            await formula.LoadAsync();
+                        }
                     }
+                    Dispatcher.BeginInvoke(new Action(() => Window.GetWindow(this)?.Close()));
+                    return;
                 }
 
                 string text = "You have unsaved changes which will be discarded. Are you sure you want to exit?";
