@@ -26,7 +26,7 @@ namespace Ellevo.Windows.Controls.Data
         {
             if (Attributes == null)
             {
-                throw new System.NullReferenceException();
+                return ProvideValueInternal(null!);
             }
 
             return ProvideValueInternal(Attributes);
