@@ -21,19 +21,19 @@ namespace Ellevo.Windows.Controls.Data
                 for (int i = 1; i < values.Length; ++i)
                 {
                     object value = values[i];
-                    if (formattable == null)
+                    if (formattable == null && value is IPriceFormattable)
                     {
                         formattable = value as IPriceFormattable;
                     }
-                    else if (!priceType.HasValue)
+                    else if (!priceType.HasValue && value is PriceFormatType)
                     {
                         priceType = value as PriceFormatType?;
                     }
-                    else if (specific == null)
+                    else if (specific == null && value is string)
                     {
                         specific = value as string;
                     }
-                    else
+                    else if (formattable != null && priceType.HasValue && specific != null)
                     {
                         break;
                     }
