@@ -586,7 +586,10 @@ namespace Ellevo.Windows.Controls.Data
             }
             else
             {
-                _numDecimals = Math.Max(EffectivePriceFormatOverride.Length - 2, 0);
+                var overrideIndex = PriceFormatOverrides.TryGetIndexOfFormat(EffectivePriceFormatOverride);
+                _numDecimals = overrideIndex.HasValue
+                                    ? Math.Max(overrideIndex.Value - 1, 0)
+                                    : Math.Max(EffectivePriceFormatOverride.Length - 2, 0);
                 Increment = 1.0 / Math.Pow(10, _numDecimals);
             }
         }
@@ -786,14 +789,14 @@ namespace Ellevo.Windows.Controls.Data
                 if (value is string s && !string.IsNullOrWhiteSpace(s))
                 {
                     var culture = System.Globalization.CultureInfo.CurrentCulture;
-                    if (double.TryParse(s, System.Globalization.NumberStyles.Float, culture ?? cultureInfo, out var val) 
-                                                    || _formattedPriceRegex.IsMatch(s))
+                    var parsed = double.TryParse(s, System.Globalization.NumberStyles.Float, culture ?? cultureInfo, out var val);
+                    if (parsed || _formattedPriceRegex.IsMatch(s))
                     {
-                        if (val < Owner.MinPrice)
+                        if (parsed && val < Owner.MinPrice)
                         {
                             return new ValidationResult(false, $"Value must not be smaller than {Owner.MinPrice.Value}");
                         }
-                        if (val > Owner.MaxPrice)
+                        if (parsed && val > Owner.MaxPrice)
                         {
                             return new ValidationResult(false, $"Value must not be greater than {Owner.MaxPrice.Value}");
                         }
