@@ -48,7 +48,7 @@ namespace Ellevo.Windows.Controls.Data
             var context = new ContextMenu();
             var item = new MenuItem{Header = "Refresh symbol properties"};
 
-            void OnClosing(object o, ContextMenuEventArgs args)
+            void OnClosing(object o, RoutedEventArgs args)
             {
                 item.Click -= OnClick;
             }
@@ -66,7 +66,7 @@ namespace Ellevo.Windows.Controls.Data
             ContextMenu = context;
             ContextMenu.IsOpen = true;
 
-            ContextMenu.ContextMenuClosing += OnClosing;   
+            ContextMenu.Closed += OnClosing;   
         }
 
         public override void OnApplyTemplate()
@@ -109,7 +109,7 @@ namespace Ellevo.Windows.Controls.Data
         private void Rebuild()
         {
             Columns.Clear();
-            var distinctProps = GetUniqueProperties(SymbolProperties);
+            var distinctProps = GetUniqueProperties(SymbolProperties ?? Enumerable.Empty<SymbolProperties>());
             IEnumerable<DataGridTextColumn> dataGridTextColumns = distinctProps.Select(GenerateColumn);
             foreach (var dataGridTextColumn in dataGridTextColumns)
             {
@@ -126,7 +126,8 @@ namespace Ellevo.Windows.Controls.Data
         {
             if (e.OldValue is SelectFromCollection<SymbolProperties> oldValue)
                  oldValue.CollectionChanged -= OnSymbolPropertiesCollectionChanged;
-            ((SelectFromCollection<SymbolProperties>) e.NewValue).CollectionChanged += OnSymbolPropertiesCollectionChanged;
+            if (e.NewValue is SelectFromCollection<SymbolProperties> newValue)
+                 newValue.CollectionChanged += OnSymbolPropertiesCollectionChanged;
             Rebuild();
         }
 
