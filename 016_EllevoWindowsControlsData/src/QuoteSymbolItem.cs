@@ -938,13 +938,14 @@ namespace Ellevo.Windows.Controls.Data
 
         #region disposing
         /// <summary>
-        /// Detaches the leaf and unit-list handlers when disposing.
+        /// Detaches the leaf, path and unit-list handlers when disposing.
         /// </summary>
         protected override void Dispose(bool disposing)
         {
             if (disposing)
             {
                 _leaf.SafeRemoveHandler(OnSymbolLeafPropertyChanged);
+                _path.PropertyChanged -= OnSymbolTreePathPropertyChanged;
                 _unitList.SafeRemoveHandler(OnUnitListPropertyChanged);
             }
             base.Dispose(disposing);
