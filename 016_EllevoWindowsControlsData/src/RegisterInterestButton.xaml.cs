@@ -38,6 +38,7 @@ namespace Ellevo.Windows.Controls.Data
                 if (string.IsNullOrEmpty(value))
                 {
                     SlideContent.SetInterest(Id, SynchronizationStatus.Unknown);
+                    SetValue(IdProperty, value);
                 }
                 else
                 {
@@ -73,7 +74,7 @@ namespace Ellevo.Windows.Controls.Data
         {
             if (!string.IsNullOrEmpty(Id))
             {
-                SlideContent.SetInterest(SlideContent.Id, SynchronizationStatus.Activity);
+                SlideContent.SetInterest(Id, SynchronizationStatus.Activity);
                 RaiseInterestRegisteredEvent();
             }
         }
