@@ -74,6 +74,8 @@ namespace Ellevo.Windows.Controls.Data
             ThrowIfNull(dataSets, nameof(dataSets));
 
             Version = version;
+            VersionString = GetOptimalVersionString(version);
+            DisplayVersionString = VersionString;
             var groups = new List<SlideGroup>();
             if (releaseNotes != null)
             {
