@@ -237,9 +237,10 @@ namespace Ellevo.Windows.Controls.Data
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
-                return null;
+                __trace.TraceError($"Unable to get {Settings.ReleaseNotesFileName}{Environment.NewLine}{ex}");
+                throw;
             }
 
             return null;
@@ -339,6 +340,10 @@ namespace Ellevo.Windows.Controls.Data
                     while ((line = await reader.ReadLineAsync()) != null)
                     {
                         var idTag = __dataSetManifestRegex.Match(line);
+                        if (!idTag.Success || idTag.Index != 0)
+                        {
+                            continue;
+                        }
                         var key = idTag.Groups[1].Value;
                         var value = line.Substring(key.Length + 2).Trim();
                         if (!Uri.IsWellFormedUriString(value, UriKind.Absolute))
@@ -410,7 +415,7 @@ namespace Ellevo.Windows.Controls.Data
                 catch (Exception ex)
                 {
                     __trace.TraceError($"Unable to get {Settings.DataSetsManifestName}{Environment.NewLine}{ex}");
-                    return EmptyEnumerable<ReleaseNotesData>.Instance;
+                    continue;
                 }
             }
 
