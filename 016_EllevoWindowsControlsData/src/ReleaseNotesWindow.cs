@@ -524,6 +524,7 @@ namespace Ellevo.Windows.Controls.Data
 				_queriesStatus.Add(id, new SlideStatus { Query = query });
 				return;
 			}
+			_queriesStatus[id].Query?.Dispose();
 			_queriesStatus[id].Query = query;
 		}
 
