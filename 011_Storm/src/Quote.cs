@@ -571,7 +571,7 @@ namespace Storm
         public UpdateValue GetFieldValue(String field)
         {
             Func<Quote, object> accessor;
-            if (Accessors.TryGetValue(field, out accessor))
+            if (Accessors.TryGetValue(Aliases.TryGetValue(field, out var alias) ? alias : field, out accessor))
             {
                 var val = accessor(this);
                 return (val != null) ? new UpdateValue(val) : UpdateValues.WaitingForData;
