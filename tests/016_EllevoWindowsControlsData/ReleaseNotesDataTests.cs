@@ -32,5 +32,14 @@ namespace Storm.Tests.EllevoWindowsControlsData
 
             Assert.Null(ReleaseNotesData.FromXml(XElement.Parse(Notes), version, new Version(6, 0, 0, 0)));
         }
+
+        [Fact]
+        public void DataSetsWithoutReleaseNotesShowTheGivenVersion()
+        {
+            var combined = new ReleaseNotesData(new ReleaseNotesData[0], new Version(5, 3, 0, 0));
+            Assert.Equal("5.3", combined.VersionString);
+            Assert.Equal("5.3", combined.DisplayVersionString);
+            Assert.Equal("Product Updates", Assert.Single(combined.Groups).Name);
+        }
     }
 }

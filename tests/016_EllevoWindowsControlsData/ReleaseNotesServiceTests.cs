@@ -77,5 +77,31 @@ namespace Storm.Tests.EllevoWindowsControlsData
                 listener.Stop();
             }
         }
+
+        [Fact]
+        public async Task NotesThatCannotBeDownloadedAreNotTakenAsAbsent()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+
+            var dismissedPath = Path.Combine(Path.GetTempPath(), "StormDismissedNotes" + Guid.NewGuid().ToString("N"));
+            var version = new Version(5, 1, 0, 0);
+            var fileService = new FileStoreService(new AvalancheStructuredClientConnector(new[] { $"http://127.0.0.1:{port}/" }, null, new global::QuadeRex.AsyncSemaphore(1)), "user", "password");
+            var service = new ReleaseNotesService(fileService, new ReleaseNotesServiceSettings
+            {
+                ReleaseNotesManifestLocation = new Uri($"http://127.0.0.1:{port}/notes/"),
+                ReleaseNotesFileName = "ReleaseNotes.xml",
+                DataSetsBaseLocation = new Uri($"http://127.0.0.1:{port}/data/"),
+                DismissedNotesVersionPath = dismissedPath,
+                FileServiceCategoryName = "ReleaseNotes",
+                CurrentVersion = version,
+                TimeoutInMilis = 5000
+            });
+
+            await Assert.ThrowsAnyAsync<Exception>(() => service.TryLoadReleaseNotesAsync(version, fileService));
+            Assert.True(service.CheckShouldAttemptToLoadReleaseNotes(version, out _));
+        }
     }
 }
