@@ -242,10 +242,10 @@ namespace Ellevo.Connectivity.IpcClient
 
 			if (_maxItems != null)
 			{
-				var toRemove = results.Count - _maxItems.Value;
+				var toRemove = results.Count - Math.Abs(_maxItems.Value);
 				if (toRemove > 0)
 				{
-					results.RemoveRange(0, toRemove);
+					results.RemoveRange(_maxItems.Value > 0 ? 0 : results.Count - toRemove, toRemove);
 				}
 			}
 			return results;
@@ -425,10 +425,10 @@ namespace Ellevo.Connectivity.IpcClient
 				}
 				if (_maxItems != null)
 				{
-					var toRemove = results.Count - _maxItems.Value;
+					var toRemove = results.Count - Math.Abs(_maxItems.Value);
 					if (toRemove > 0)
 					{
-						results.RemoveRange(0, toRemove);
+						results.RemoveRange(_maxItems.Value > 0 ? 0 : results.Count - toRemove, toRemove);
 					}
 				}
 
