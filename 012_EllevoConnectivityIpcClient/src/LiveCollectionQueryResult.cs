@@ -836,7 +836,7 @@ namespace Ellevo.Connectivity.IpcClient
         /// <summary>
         /// See <see cref="IBindingList"/>.
         /// </summary>
-        public bool IsSorted => true;
+        public bool IsSorted => false;
 
         /// <summary>
         /// See <see cref="IBindingList"/>.
