@@ -101,7 +101,7 @@ namespace Ellevo.Connectivity.IpcClient
 		/// </summary>
 		public LiveCollectionQueryWithCustomCondition<T> Where(string condition)
 		{
-			string currentCondition = GetConditionString();
+			string currentCondition = QueryUtilities.ExpressionToConditionString(_predicate, null);
 			if (string.IsNullOrEmpty(currentCondition))
 				return new LiveCollectionQueryWithCustomCondition<T>(_connection, _serviceName, _adviseRequest, _unadviseRequest, condition, _maxItems, _queryVersion, _fieldsOverride, _updateStrategy);
 
