@@ -16,7 +16,7 @@ namespace Ellevo.Connectivity.IpcClient
         /// </returns>
         public AwaitableQueryWithCustomCondition<T> Where(string condition)
         {
-            string thisCondition = GetConditionString();
+            string thisCondition = QueryUtilities.ExpressionToConditionString(_predicate, null);
             if (string.IsNullOrEmpty(thisCondition))
             {
                 return new AwaitableQueryWithCustomCondition<T>(
