@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Text;
 using Ellevo.Connectivity.IpcClient;
 using QuadeRex.Authentication;
@@ -15,6 +16,25 @@ namespace Storm.Tests.IpcClient
                 row.PriceSymbol == "O'Neil" && (row.Close > 1.5 || row.TradeDateTimeUtc >= new DateTime(2024, 1, 2, 3, 4, 5)), 3);
 
             Assert.Equal("gv.pricesymbol='O''Neil',(gv.close>1.5||gv.tradedatetimegmt>='2024/01/02 03:04:05'),gv.queryversion=3", condition);
+        }
+
+        [Fact]
+        public void EmptyStringIsQuotedAndNullValueMeansNotSet()
+        {
+            Assert.Equal("gv.pricesymbol=''", QueryUtilities.ExpressionToConditionString<KnownFields>(row => row.PriceSymbol == ""));
+
+            string symbol = null;
+            Assert.Equal("gv.pricesymbol~", QueryUtilities.ExpressionToConditionString<KnownFields>(row => row.PriceSymbol == symbol));
+        }
+
+        [Fact]
+        public void StringConditionAfterVersionedPredicateCarriesTheVersionOnce()
+        {
+            var query = new AsyncQueryWithPredicateCondition<KnownFields>(null, "Quote", "GET_DAILY", row => row.PriceSymbol == "CL", queryVersion: 3);
+            Assert.Equal("gv.pricesymbol='CL',gv.close>1,gv.queryversion=3", query.Where("gv.close>1").GetConditionString());
+
+            var live = new LiveCollectionQueryWithPredicateCondition<KnownFields>(null, "Quote", "ADVISE_QUOTE", "UNADVISE_QUOTE", row => row.PriceSymbol == "CL", queryVersion: 3);
+            Assert.Equal("gv.pricesymbol='CL',gv.close>1,gv.queryversion=3", live.Where("gv.close>1").GetConditionString());
         }
 
         [Fact]
@@ -46,6 +66,28 @@ namespace Storm.Tests.IpcClient
             var block = Gv5Serializer.ReadTable(ref reader, withColumnNames: false);
             Assert.Equal(0, reader.BytesRemaining);
             Assert.Equal(new[] { new FieldValue("CL"), new FieldValue(1.25) }, block.Data);
+        }
+
+        [Fact]
+        public void UnreadBytesAreSkippedOnAStreamThatDeliversInPieces()
+        {
+            var first = ServerMessageCodec.WriteRequest(7, "Quote", "ADVISE_QUOTE", "close", "gv.pricesymbol='CL'", default);
+            var second = ServerMessageCodec.WriteRequest(8, "Quote", "ADVISE_QUOTE", "close", "", default);
+            var stream = new PiecemealStream(first.Concat(second).ToArray());
+
+            var reader = BigEndianReader.BeginRead(stream, new byte[64], out _);
+            Assert.Equal(7, reader.ReadInt32());
+            reader.ReadRemainingBytes();
+
+            var next = BigEndianReader.BeginRead(stream, new byte[64], out _);
+            Assert.Equal(8, next.ReadInt32());
+        }
+
+        private sealed class PiecemealStream : System.IO.MemoryStream
+        {
+            public PiecemealStream(byte[] bytes) : base(bytes) { }
+
+            public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 3));
         }
     }
 }
