@@ -78,13 +78,26 @@ namespace QuadeRex.Collections
         /// Forms a slice out of the given slice, starting at 'start'.
         /// </summary>
         public Slice<T> SubSlice(int start)
-            => new Slice<T>(_array, Start + start, Length - start);
+        {
+            if (unchecked((uint)start > (uint)Length))
+                ThrowStartOffsetOutOfRangeException(nameof(start));
+
+            return new Slice<T>(_array, Start + start, Length - start);
+        }
 
         /// <summary>
         /// Forms a slice out of the given slice, starting at 'start', of given length
         /// </summary>
         public Slice<T> SubSlice(int start, int length)
-            => new Slice<T>(_array, Start + start, length);
+        {
+            if (unchecked((uint)start > (uint)Length))
+                ThrowStartOffsetOutOfRangeException(nameof(start));
+
+            if (unchecked((uint)length > (uint)(Length - start)))
+                ThrowLengthOutOfRangeException(nameof(length));
+
+            return new Slice<T>(_array, Start + start, length);
+        }
 
         /// <summary>
         /// Forms a slice out of the given slice.
