@@ -73,6 +73,11 @@ namespace QuadeRex.Collections
 
 		public ReadOnlySlice<T> SubSlice(int start)
 		{
+			if ((uint)start > (uint)Length)
+			{
+				Slice<T>.ThrowStartOffsetOutOfRangeException(nameof(start));
+			}
+
 			return new ReadOnlySlice<T>(
 				_array,
 				Start + start,
