@@ -49,6 +49,22 @@ namespace Storm.Tests.QuadeRex
         }
 
         [Fact]
+        public void SubSlicesStayInsideTheirSlice()
+        {
+            var array = new[] { 1, 2, 3, 4, 5, 6 };
+            var readOnlySlice = array.ToReadOnlySlice(1, 3);
+            var slice = array.ToSlice(1, 3);
+
+            Assert.Equal(new[] { 3, 4 }, readOnlySlice.SubSlice(1, 2));
+            Assert.Throws<ArgumentOutOfRangeException>(() => readOnlySlice.SubSlice(1, 3));
+            Assert.Throws<ArgumentOutOfRangeException>(() => readOnlySlice.SubSlice(-1, 2));
+            Assert.Throws<ArgumentOutOfRangeException>(() => slice.SubSlice(1, 3));
+            Assert.Throws<ArgumentOutOfRangeException>(() => slice.SubSlice(-1));
+            Assert.Equal(0, array.ToSlice(6).Span.Length);
+            Assert.Equal(0, ((ArraySegment<int>)array.ToSlice(2, 0)).Count);
+        }
+
+        [Fact]
         public void SuidReadsAndWritesThroughXml()
         {
             var id = Suid.FromGuid(new Guid("0f8fad5b-d9cb-469f-a165-70867728950e"));

@@ -58,6 +58,13 @@ namespace Storm.Tests.QuadeRex
         }
 
         [Fact]
+        public void NullableDateTimeWithoutValueGivesNoDate()
+        {
+            Assert.Null(((DateTime?)null).AsDate());
+            Assert.Equal(new Date(2024, 3, 8), ((DateTime?)new DateTime(2024, 3, 8, 10, 0, 0)).AsDate());
+        }
+
+        [Fact]
         public void DateStreamsStepByTheirPeriod()
         {
             var weekdays = new DailyDateStream(DaysOfWeek.Weekdays);

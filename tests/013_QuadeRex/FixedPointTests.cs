@@ -1,0 +1,21 @@
+using QuadeRex;
+using Xunit;
+
+namespace Storm.Tests.QuadeRex
+{
+    public class FixedPointTests
+    {
+        [Fact]
+        public void EqualValuesHashAlikeAndNegativeFractionsKeepTheirSign()
+        {
+            var half = FixedPoint.Fractional(3, 2);
+            var sameHalf = FixedPoint.Fractional(6, 4);
+
+            Assert.Equal(half, sameHalf);
+            Assert.Equal(half.GetHashCode(), sameHalf.GetHashCode());
+            Assert.Equal(half.GetHashCode(), FixedPoint.Decimal(3, 0.5).GetHashCode());
+            Assert.Equal("-1'1", FixedPoint.Fractional(-33, 32).ToString());
+            Assert.Equal("1'1", FixedPoint.Fractional(33, 32).ToString());
+        }
+    }
+}
