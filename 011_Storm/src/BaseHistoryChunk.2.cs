@@ -237,8 +237,8 @@ namespace Storm
                     Open = prevBar.Open + openDif,
                     High = prevBar.High + highDif,
                     Low = prevBar.Low + lowDif,
-                    OpenInterest = (long)(prevBar.OpenInterest + openInterestDif),
-                    Volume = (long)(prevBar.Volume + volumeDif),
+                    OpenInterest = (long?)(prevBar.OpenInterest + openInterestDif),
+                    Volume = (long?)(prevBar.Volume + volumeDif),
                     TradeDate = tradeDate,
                     Weight = prevBar.Weight
                 };
@@ -290,8 +290,8 @@ namespace Storm
                         Open = prevBar.Open + openDif,
                         High = prevBar.High + highDif,
                         Low = prevBar.Low + lowDif,
-                        OpenInterest = (long)(prevBar.OpenInterest + openInterestDif),
-                        Volume = (long)(prevBar.Volume + volumeDif),
+                        OpenInterest = (long?)(prevBar.OpenInterest + openInterestDif),
+                        Volume = (long?)(prevBar.Volume + volumeDif),
                         Weight = previousBar.Weight
                     };
                     bar.TradeDate = tradeDate;
