@@ -72,8 +72,8 @@ namespace Storm
 			//Ugly code
 			if (date.HasValue)
 			{
-				return DateTime.Today.AddDays(-(int)DateTime.Today.DayOfWeek).DayOfYear
-						==  date.Value.AddDays(-(int)date.Value.DayOfWeek).DayOfYear;
+				return DateTime.Today.AddDays(-(int)DateTime.Today.DayOfWeek)
+						==  date.Value.Date.AddDays(-(int)date.Value.DayOfWeek);
 			}
 			return false;
 		}
