@@ -118,7 +118,7 @@ namespace Storm
 				if (hs.Get(date, index).Status == BarFindResult.WaitingForData)
                 {
                     if (_timeline != null)
-                        _timeline.Clear();
+                        _timeline = null;
                     storagesReady = false;
                 }
             }
@@ -215,6 +215,13 @@ namespace Storm
                 // recalculated, including those asking for a fixed date.
                 if (ResetTimeLine())
                     RecalculateAllSubscriptions(initialUpdate: true, hardReset: true);
+                return;
+            }
+
+            if (_timeline == null)
+            {
+                if (ResetTimeLine())
+                    RecalculateAllSubscriptions(args.ChangeType == StorageChangeType.SizeChangedInitialUpdate, hardReset: true);
                 return;
             }
 
@@ -333,7 +340,7 @@ namespace Storm
 
 		/// <summary>
 		/// Returns the date at the anchor's position plus the index. A negative index moves back in
-		/// time; an index that passes the last entry is not checked here.
+		/// time; an index that passes the last entry gives WaitingForData.
 		/// </summary>
 		private Tuple<DateTime?, ReturnCode> Get(DateInput date, int index, bool initialUpdate)
         {
@@ -404,6 +411,9 @@ namespace Storm
 					storage.FetchMoreData();
 				return WaitingForDataResult;
 			}
+
+			if (realIndex >= _timeline.Count)
+				return WaitingForDataResult;
 
 			// If at least one bar was stored then return the requested bar
 			ReturnCode resultCode = initialUpdate ? ReturnCode.InitialUpdate : ReturnCode.Ok;
