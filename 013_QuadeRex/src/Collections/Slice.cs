@@ -42,7 +42,7 @@ namespace QuadeRex.Collections
 
             Length = array.Length - start;
             _array = (Length == 0) ? EmptyArray<T>.Instance : array;
-            Start = start;
+            Start = (Length == 0) ? 0 : start;
         }
 
         public Slice(T[] array, int start, int length)
@@ -56,7 +56,7 @@ namespace QuadeRex.Collections
                 ThrowLengthOutOfRangeException(nameof(length));
 
             _array = (length == 0) ? EmptyArray<T>.Instance : array;
-            Start = start;
+            Start = (length == 0) ? 0 : start;
             Length = length;
         }
 
@@ -78,13 +78,26 @@ namespace QuadeRex.Collections
         /// Forms a slice out of the given slice, starting at 'start'.
         /// </summary>
         public Slice<T> SubSlice(int start)
-            => new Slice<T>(_array, Start + start, Length - start);
+        {
+            if (unchecked((uint)start > (uint)Length))
+                ThrowStartOffsetOutOfRangeException(nameof(start));
+
+            return new Slice<T>(_array, Start + start, Length - start);
+        }
 
         /// <summary>
         /// Forms a slice out of the given slice, starting at 'start', of given length
         /// </summary>
         public Slice<T> SubSlice(int start, int length)
-            => new Slice<T>(_array, Start + start, length);
+        {
+            if (unchecked((uint)start > (uint)Length))
+                ThrowStartOffsetOutOfRangeException(nameof(start));
+
+            if (unchecked((uint)length > (uint)(Length - start)))
+                ThrowLengthOutOfRangeException(nameof(length));
+
+            return new Slice<T>(_array, Start + start, length);
+        }
 
         /// <summary>
         /// Forms a slice out of the given slice.
