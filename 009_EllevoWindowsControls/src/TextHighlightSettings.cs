@@ -189,27 +189,8 @@ namespace Ellevo.Windows.Controls
                 FrontBackgroundColor,
                 FrontForegroundColor,
 
-                SequenceHash(BackKeywords),
-                SequenceHash(FrontKeywords));
-        }
-
-        private static int SequenceHash(IEnumerable<string> items)
-        {
-            if (items == null)
-            {
-                return 0;
-            }
-
-            unchecked
-            {
-                int hash = 17;
-                foreach (var item in items)
-                {
-                    hash = (hash * 31) + (item?.GetHashCode() ?? 0);
-                }
-
-                return hash;
-            }
+                HashCodeUtils.Combine<string>(BackKeywords),
+                HashCodeUtils.Combine<string>(FrontKeywords));
         }
         #endregion
     }
