@@ -58,25 +58,10 @@ namespace Ellevo.Windows.Controls
 
         private static void TextHighlighterPropertyChangedCallback(DependencyObject obj, DependencyPropertyChangedEventArgs args)
         {
-            if (obj is RichTextBox rtb)
+            // The plain text is shown again, through the new highlighter or without one.
+            if (obj is RichTextBox rtb && rtb.GetValue(PlainTextProperty) is string plainText && !string.IsNullOrWhiteSpace(plainText))
             {
-                if(args.NewValue is TextHighlighter highlighter)
-                {
-                    if(rtb.GetValue(PlainTextProperty) is string plainText && !string.IsNullOrWhiteSpace(plainText))
-                    {
-                        rtb.Document.Blocks.Clear();
-                        Paragraph paragraph = new Paragraph();
-                        paragraph.Inlines.AddRange(highlighter.HighlightText(plainText));
-                        rtb.Document.Blocks.Add(paragraph);
-                    }
-                }
-                else if(rtb.GetValue(PlainTextProperty) is string text && !string.IsNullOrWhiteSpace(text))
-                {
-                    rtb.Document.Blocks.Clear();
-                    Paragraph paragraph = new Paragraph();
-                    paragraph.Inlines.Add(new Run(text));
-                    rtb.Document.Blocks.Add(paragraph);
-                }
+                PlainTextPropertyChangedCallback(rtb, new DependencyPropertyChangedEventArgs(PlainTextProperty, plainText, plainText));
             }
         }
     }
