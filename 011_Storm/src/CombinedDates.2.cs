@@ -209,19 +209,12 @@ namespace Storm
             if (!AreStoragesReady())
                 return;
 
-            if (args.ChangeType == StorageChangeType.Reset)
+            if (args.ChangeType == StorageChangeType.Reset || _timeline == null)
             {
-                // A refresh rebuilds the whole timeline and forces every subscriber to be
-                // recalculated, including those asking for a fixed date.
+                // A refresh, or a change after the timeline was dropped, rebuilds the whole timeline
+                // and forces every subscriber to be recalculated, including those asking for a fixed date.
                 if (ResetTimeLine())
-                    RecalculateAllSubscriptions(initialUpdate: true, hardReset: true);
-                return;
-            }
-
-            if (_timeline == null)
-            {
-                if (ResetTimeLine())
-                    RecalculateAllSubscriptions(args.ChangeType == StorageChangeType.SizeChangedInitialUpdate, hardReset: true);
+                    RecalculateAllSubscriptions(initialUpdate: args.ChangeType == StorageChangeType.Reset || args.ChangeType == StorageChangeType.SizeChangedInitialUpdate, hardReset: true);
                 return;
             }
 

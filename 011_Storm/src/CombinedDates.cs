@@ -146,9 +146,10 @@ namespace Storm
         }
 
         /// <summary>
-        /// A Reset rebuilds the whole timeline; any other change looks only at the last bar of the
-        /// source storage's last chunk. Example: timeline [Mar 3, Mar 4]; a new Mar 5 bar is
-        /// appended, a Mar 4 bar is found and ignored, a Mar 1 bar is inserted at ~0 = 0.
+        /// A Reset, or any change after the timeline was dropped, rebuilds the whole timeline; any
+        /// other change looks only at the last bar of the source storage's last chunk. Example:
+        /// timeline [Mar 3, Mar 4]; a new Mar 5 bar is appended, a Mar 4 bar is found and ignored,
+        /// a Mar 1 bar is inserted at ~0 = 0.
         /// </summary>
         private void OnStorageChanged(StorageChangeEventArgs<T> args)
         {
@@ -158,18 +159,11 @@ namespace Storm
                 return;
             }
 
-            if (args.ChangeType == StorageChangeType.Reset)
+            if (args.ChangeType == StorageChangeType.Reset || _timeline == null)
             {
                 if (ResetTimeLine())
                 {
-                    RecalculateAllSubscriptions(true, hardReset: true);
-                }
-            }
-            else if (_timeline == null)
-            {
-                if (ResetTimeLine())
-                {
-                    RecalculateAllSubscriptions(args.ChangeType == StorageChangeType.SizeChangedInitialUpdate, hardReset: true);
+                    RecalculateAllSubscriptions(args.ChangeType == StorageChangeType.Reset || args.ChangeType == StorageChangeType.SizeChangedInitialUpdate, hardReset: true);
                 }
             }
             else
