@@ -25,24 +25,7 @@ namespace Storm.LiveCollectionQueryCaching
 		{
 			var cacheKey = new CacheKey<T>(query.Original.OrderKey, query.Original.GetConditionString(), selector);
 
-			ResultReference reference = null;
-			lock (_lock)
-			{
-				if (!cache.TryGetValue(cacheKey, out reference))
-				{
-					var result = query.Original.Select(selector);
-
-					reference = new ResultReference
-					{
-						Count = 0,
-						Result = result
-					};
-
-					cache[cacheKey] = reference;
-				}
-				++reference.Count;
-			}
-			return new CachedLiveCollectionQueryResult<T, K, R>((Ellevo.Connectivity.IpcClient.LiveCollectionQueryResult<T, K, R>)reference.Result, cacheKey);
+			return Get(cacheKey, () => query.Original.Select(selector));
 		}
 
 		public CachedLiveCollectionQueryResult<T, K, R> Get<T, K, R>(
