@@ -114,7 +114,7 @@ namespace Storm
                        CurveDate.Equals(other.CurveDate) &&
                        FormatAsString == other.FormatAsString &&
                        IncludeEmptyTenors == other.IncludeEmptyTenors &&
-                       EqualityComparer<CurveVersionLabel>.Default.Equals(CurveVersion, other.CurveVersion);
+                       CurveVersion == other.CurveVersion;
             }
 
             public override bool Equals(object obj)
@@ -126,9 +126,8 @@ namespace Storm
             {
                 var fn = FieldName?.GetHashCode() ?? 0;
                 var date = CurveDate?.GetHashCode() ?? 0;
-                var version = EqualityComparer<CurveVersionLabel>.Default.GetHashCode(CurveVersion);
                 return HashCodeUtils.Combine(fn, date,
-                    FormatAsString.GetHashCode(), IncludeEmptyTenors.GetHashCode()) ^ version;
+                    FormatAsString.GetHashCode(), IncludeEmptyTenors.GetHashCode(), CurveVersion.GetHashCode());
 			}
         }
     }
