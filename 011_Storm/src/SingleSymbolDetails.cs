@@ -48,9 +48,7 @@ namespace Storm
                     var option = _query[newIndex];
                     foreach (var percentage in _percentageSubscriptions)
                     {
-                        var start = (percentage < 100) ? _putStartIndex : _callStartIndex;
-                        var range = _percentages.GetRange(start, (percentage < 100) ? _putLength : _callLength);
-                        if (range.Any() && start + NormalizeIndex(range, percentage) == newIndex)
+                        if (GetIndexForPercentage(percentage) == newIndex)
                         {
                             LaunchUpdates(percentage, option.ImpVol);
                         }
@@ -129,6 +127,20 @@ namespace Storm
 
         private OptionAnalytics GetOptionsForPercentage(double sub)
         {
+            var index = GetIndexForPercentage(sub);
+            if (index == null)
+            {
+                return null;
+            }
+
+            //Need this to properly update the tracking the moneyness will switch sides
+            //of the at the money strike
+            _indexToPercentage[index.Value] = sub;
+            return _query[index.Value];
+        }
+
+        private int? GetIndexForPercentage(double sub)
+        {
             var startingIndex = (sub < 100) ? _putStartIndex : _callStartIndex;
             var length = (sub < 100) ? _putLength : _callLength;
             var range = _percentages.GetRange(startingIndex, length);
@@ -138,11 +150,7 @@ namespace Storm
                 return null;
             }
 
-            var index = NormalizeIndex(range, sub);
-            //Need this to properly update the tracking the moneyness will switch sides
-            //of the at the money strike
-            _indexToPercentage[startingIndex + index] = sub;
-            return _query[startingIndex + index];
+            return startingIndex + NormalizeIndex(range, sub);
         }
 
         private static double? Format(double? d)
