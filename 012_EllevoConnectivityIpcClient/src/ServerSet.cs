@@ -163,18 +163,18 @@ namespace Ellevo.Connectivity.IpcClient
 		}
 
 		public ServerSet(ServerSetSource source, Name_Type name, IEnumerable<KeyValuePair<String, String>> attributes) :
-			this(source, new[] { new KeyValuePair<String, String>("NAME", name ?? throw new ArgumentNullException(nameof(name))) }.Concat(attributes ?? Enumerable.Empty<KeyValuePair<String, String>>()))
+			this(source, PrependedList(attributes, new KeyValuePair<String, String>("NAME", name ?? throw new ArgumentNullException(nameof(name)))))
 		{
 		}
 
-		private static IEnumerable<KeyValuePair<String, String>> AppendedList(IEnumerable<KeyValuePair<String, String>> list, KeyValuePair<String, String> element)
+		private static IEnumerable<KeyValuePair<String, String>> PrependedList(IEnumerable<KeyValuePair<String, String>> list, KeyValuePair<String, String> element)
 		{
+			yield return element;
 			if (list != null)
 			{
 				foreach (var x in list)
 					yield return x;
 			}
-			yield return element;
 		}
 
 		public IEnumerable<KeyValuePair<String, String>> UnknownAttributes
