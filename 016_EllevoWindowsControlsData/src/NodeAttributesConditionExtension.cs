@@ -24,12 +24,7 @@ namespace Ellevo.Windows.Controls.Data
 
         public override object ProvideValue(IServiceProvider serviceProvider)
         {
-            if (Attributes == null)
-            {
-                return ProvideValueInternal(null!);
-            }
-
-            return ProvideValueInternal(Attributes);
+            return ProvideValueInternal(Attributes!);
         }
         
         private static NodeAttributesCondition ProvideValueInternal(string condition)
