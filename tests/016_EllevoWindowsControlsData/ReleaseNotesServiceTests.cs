@@ -18,13 +18,34 @@ namespace Storm.Tests.EllevoWindowsControlsData
             "<notes display-version=\"5.1\"><groups><group name=\"New\"><slides><bullets><headline>What's new</headline>" +
             "<bullet>Faster tables</bullet></bullets></slides></group></groups></notes>";
 
-        [Fact]
-        public async Task NotesAreReadFromTheManifestUntilTheirVersionIsDismissed()
+        private static int FreePort()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             var port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
+            return port;
+        }
+
+        private static ReleaseNotesService MakeService(int port, string dismissedPath, Version version, out FileStoreService fileService)
+        {
+            fileService = new FileStoreService(new AvalancheStructuredClientConnector(new[] { $"http://127.0.0.1:{port}/" }, null, new global::QuadeRex.AsyncSemaphore(1)), "user", "password");
+            return new ReleaseNotesService(fileService, new ReleaseNotesServiceSettings
+            {
+                ReleaseNotesManifestLocation = new Uri($"http://127.0.0.1:{port}/notes/"),
+                ReleaseNotesFileName = "ReleaseNotes.xml",
+                DataSetsBaseLocation = new Uri($"http://127.0.0.1:{port}/data/"),
+                DismissedNotesVersionPath = dismissedPath,
+                FileServiceCategoryName = "ReleaseNotes",
+                CurrentVersion = version,
+                TimeoutInMilis = 5000
+            });
+        }
+
+        [Fact]
+        public async Task NotesAreReadFromTheManifestUntilTheirVersionIsDismissed()
+        {
+            var port = FreePort();
             using var listener = new HttpListener();
             listener.Prefixes.Add($"http://127.0.0.1:{port}/");
             listener.Start();
@@ -47,17 +68,7 @@ namespace Storm.Tests.EllevoWindowsControlsData
 
             var dismissedPath = Path.Combine(Path.GetTempPath(), "StormDismissedNotes" + Guid.NewGuid().ToString("N"));
             var version = new Version(5, 1, 0, 0);
-            var fileService = new FileStoreService(new AvalancheStructuredClientConnector(new[] { $"http://127.0.0.1:{port}/" }, null, new global::QuadeRex.AsyncSemaphore(1)), "user", "password");
-            var service = new ReleaseNotesService(fileService, new ReleaseNotesServiceSettings
-            {
-                ReleaseNotesManifestLocation = new Uri($"http://127.0.0.1:{port}/notes/"),
-                ReleaseNotesFileName = "ReleaseNotes.xml",
-                DataSetsBaseLocation = new Uri($"http://127.0.0.1:{port}/data/"),
-                DismissedNotesVersionPath = dismissedPath,
-                FileServiceCategoryName = "ReleaseNotes",
-                CurrentVersion = version,
-                TimeoutInMilis = 5000
-            });
+            var service = MakeService(port, dismissedPath, version, out var fileService);
             try
             {
                 var notes = await service.TryLoadReleaseNotesAsync(version, fileService);
@@ -81,24 +92,11 @@ namespace Storm.Tests.EllevoWindowsControlsData
         [Fact]
         public async Task NotesThatCannotBeDownloadedAreNotTakenAsAbsent()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            var port = FreePort();
 
             var dismissedPath = Path.Combine(Path.GetTempPath(), "StormDismissedNotes" + Guid.NewGuid().ToString("N"));
             var version = new Version(5, 1, 0, 0);
-            var fileService = new FileStoreService(new AvalancheStructuredClientConnector(new[] { $"http://127.0.0.1:{port}/" }, null, new global::QuadeRex.AsyncSemaphore(1)), "user", "password");
-            var service = new ReleaseNotesService(fileService, new ReleaseNotesServiceSettings
-            {
-                ReleaseNotesManifestLocation = new Uri($"http://127.0.0.1:{port}/notes/"),
-                ReleaseNotesFileName = "ReleaseNotes.xml",
-                DataSetsBaseLocation = new Uri($"http://127.0.0.1:{port}/data/"),
-                DismissedNotesVersionPath = dismissedPath,
-                FileServiceCategoryName = "ReleaseNotes",
-                CurrentVersion = version,
-                TimeoutInMilis = 5000
-            });
+            var service = MakeService(port, dismissedPath, version, out var fileService);
 
             await Assert.ThrowsAnyAsync<Exception>(() => service.TryLoadReleaseNotesAsync(version, fileService));
             Assert.True(service.CheckShouldAttemptToLoadReleaseNotes(version, out _));
