@@ -73,15 +73,7 @@ namespace QuadeRex.Collections
 
 		public ReadOnlySlice<T> SubSlice(int start)
 		{
-			if ((uint)start > (uint)Length)
-			{
-				Slice<T>.ThrowStartOffsetOutOfRangeException(nameof(start));
-			}
-
-			return new ReadOnlySlice<T>(
-				_array,
-				Start + start,
-				Length - start);
+			return SubSlice(start, Length - start);
 		}
 
 		public ReadOnlySlice<T> SubSlice(int start, int length)

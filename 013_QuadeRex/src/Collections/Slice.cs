@@ -78,12 +78,7 @@ namespace QuadeRex.Collections
         /// Forms a slice out of the given slice, starting at 'start'.
         /// </summary>
         public Slice<T> SubSlice(int start)
-        {
-            if (unchecked((uint)start > (uint)Length))
-                ThrowStartOffsetOutOfRangeException(nameof(start));
-
-            return new Slice<T>(_array, Start + start, Length - start);
-        }
+            => SubSlice(start, Length - start);
 
         /// <summary>
         /// Forms a slice out of the given slice, starting at 'start', of given length
