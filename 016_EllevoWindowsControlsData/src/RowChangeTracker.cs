@@ -45,11 +45,7 @@ namespace Ellevo.Windows.Controls.Data
 			_foregroundProperty = Control.ForegroundProperty.ToActiveProperty<DataGrid, Brush>(_dataGrid);
 			_foregroundProperty.ValueChanged += OnGridForegroundChanged;
 			_trackedRow = row;
-			_trackedRow.DataContextChanged += (s, e) =>
-			{
-				TryAddingPropertyNotificationHandler();
-				UpdateAllCells();
-			};
+			_trackedRow.DataContextChanged += OnTrackedRowDataContextChanged;
 			TryAddingPropertyNotificationHandler();
 
 			TrackCell(cell);
@@ -105,8 +101,12 @@ namespace Ellevo.Windows.Controls.Data
 			_trackedQuote.PropertyChanged -= OnQuotePropertyChanged;
 			_trackedQuote.Disposed -= OnQuoteDisposed;
 			_trackedQuote = null;
-			_foregroundProperty.ValueChanged -= OnGridForegroundChanged;
-			_foregroundProperty.Dispose();
+		}
+
+		private void OnTrackedRowDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+		{
+			TryAddingPropertyNotificationHandler();
+			UpdateAllCells();
 		}
 
 		private void OnGridForegroundChanged(DataGrid sender, Brush oldValue, Brush newValue)
@@ -298,6 +298,14 @@ namespace Ellevo.Windows.Controls.Data
 
 		public void Dispose()
 		{
+			if (_trackedQuote != null)
+			{
+				_trackedQuote.PropertyChanged -= OnQuotePropertyChanged;
+				_trackedQuote.Disposed -= OnQuoteDisposed;
+				_trackedQuote = null;
+			}
+
+			_trackedRow.DataContextChanged -= OnTrackedRowDataContextChanged;
 			_foregroundProperty.ValueChanged -= OnGridForegroundChanged;
 			_foregroundProperty.Dispose();
 		}
