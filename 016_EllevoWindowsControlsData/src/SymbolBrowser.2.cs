@@ -510,7 +510,7 @@ namespace Ellevo.Windows.Controls.Data
 				else if (tag == __renameMenuItemTag)
 				{
 					item.IsEnabled = branch.IsUserPermissioned && manageable;
-					item.Visibility = SimpleVisibleCollapsedConverter.Convert(udfNode);
+					item.Visibility = SimpleVisibleCollapsedConverter.Convert(udfNode && targetItem is ListBoxItem);
 				}
 				else if (tag == __deleteMenuItemTag || tag == __deleteSegmentSeparatorTag)
 				{
@@ -578,9 +578,9 @@ namespace Ellevo.Windows.Controls.Data
 						TryHandleCreateFolder(branch);
 						return true;
 					}
-					else if (tag == __renameMenuItemTag)
+					else if (tag == __renameMenuItemTag && item is ListBoxItem renameTarget)
 					{
-						HandleRenameUdfFolder((ListBoxItem)item);
+						HandleRenameUdfFolder(renameTarget);
 						return true;
 					}
 					else if (tag == __deleteMenuItemTag)
