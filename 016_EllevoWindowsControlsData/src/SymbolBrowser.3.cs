@@ -157,6 +157,7 @@ namespace Ellevo.Windows.Controls.Data
 					{
 						child.Loaded += OnChildLoaded;
 						_children.Add(child.Name, child);
+						child.Add(paths);
 					}
 					else
 					{
