@@ -83,17 +83,26 @@ namespace Ellevo.Windows.Controls.Data
 
                 var tcs = new TaskCompletionSource<bool>();
 
-                _treeView.ItemContainerGenerator.StatusChanged += (sender, _) =>
+                var generator = _treeView.ItemContainerGenerator;
+                EventHandler onStatusChanged = (sender, _) =>
                 {
                     if (((ItemContainerGenerator)sender).Status == GeneratorStatus.ContainersGenerated)
                     {
                         tcs.TrySetResult(true);
                     }
                 };
+                generator.StatusChanged += onStatusChanged;
 
-                TryRefresh(CurrentBranch);
+                try
+                {
+                    TryRefresh(CurrentBranch);
 
-                await tcs.Task;
+                    await tcs.Task;
+                }
+                finally
+                {
+                    generator.StatusChanged -= onStatusChanged;
+                }
 
                 return true;
             }
@@ -157,17 +166,26 @@ namespace Ellevo.Windows.Controls.Data
 
                 var tcs = new TaskCompletionSource<bool>();
 
-                _treeView.ItemContainerGenerator.StatusChanged += (sender, _) =>
+                var generator = _treeView.ItemContainerGenerator;
+                EventHandler onStatusChanged = (sender, _) =>
                 {
                     if (((ItemContainerGenerator)sender).Status == GeneratorStatus.ContainersGenerated)
                     {
                         tcs.TrySetResult(true);
                     }
                 };
+                generator.StatusChanged += onStatusChanged;
 
-                TryRefresh(parentBranch);
+                try
+                {
+                    TryRefresh(parentBranch);
 
-                await tcs.Task;
+                    await tcs.Task;
+                }
+                finally
+                {
+                    generator.StatusChanged -= onStatusChanged;
+                }
 
                 return true;
             }
