@@ -29,7 +29,7 @@ namespace Ellevo.Windows.Controls.Data
 		{
 			base.OnApplyTemplate();
 
-			_cancellationTimer = new DispatcherTimer() { Interval = new TimeSpan(2000) };
+			_cancellationTimer = new DispatcherTimer() { Interval = TimeSpan.FromMilliseconds(2000) };
 			_cancellationTimer.Tick += OnCancellationTimerTick;
 
 			_pathOpenerCancellationButton = GetTemplateChild("_pathOpenedCancellation") as Button;
@@ -566,10 +566,13 @@ namespace Ellevo.Windows.Controls.Data
 						if (targetControl != null)
 						{
 							targetControl.SetValue(Control.BackgroundProperty, Theming.Theme.ButtonElement.ToggledBackground.Brush);
-							menu.Closed += (s, args) =>
+							RoutedEventHandler? onClosed = null;
+							onClosed = (s, args) =>
 							{
 								targetControl.ClearValue(Control.BackgroundProperty);
+								menu.Closed -= onClosed;
 							};
+							menu.Closed += onClosed;
 						}
 						return;
 					}
