@@ -92,7 +92,7 @@ namespace Ellevo.Windows.Controls.Data
 			},
 			{
 				SymbolTypeEnum.FutureOption,
-				"Future"
+				"Future Option"
 			},
 			{
 				SymbolTypeEnum.ISOData,
