@@ -176,6 +176,7 @@ namespace Ellevo.Windows.Controls.Data
                 FrequencyPopup.IsOpen = true;
                 _lastPopup = FrequencyPopup;
                 FrequencyPopup.Closed += OnPopupClosed;
+                OnSymbolFrequencyPopupOpened(this, EventArgs.Empty);
             }
         }
 
