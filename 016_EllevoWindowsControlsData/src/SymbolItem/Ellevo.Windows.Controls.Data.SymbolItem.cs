@@ -120,6 +120,7 @@ namespace Ellevo.Windows.Controls.Data.SymbolItem
 						{
 							return false;
 						}
+						return true;
 					}
 					_unitConversionFactors[code] = value.Value;
 				}
