@@ -34,7 +34,7 @@ namespace Ellevo.Windows.Controls.Data
         public SymbolProperties(SymbolEntity symbol, string userDefinedLabel = null)
         {
             Symbol = symbol;
-            _userDefinedLable = userDefinedLabel;
+            _userDefinedLable = userDefinedLabel ?? _userDefinedLable;
         }
 
         public SymbolProperties(SymbolEntity symbol, MarketConnection connection, string userComment)
@@ -133,6 +133,7 @@ namespace Ellevo.Windows.Controls.Data
                 ErrorRefreshTimer = null;
                 if (result.IsEmpty())
                 {
+                    _real = new ReadOnlyMap<string, object>(EmptyEnumerable<KeyValuePair<string, object>>.Instance);
                     Status = SynchronizationStatus.Idle;
                     return;
                 }
