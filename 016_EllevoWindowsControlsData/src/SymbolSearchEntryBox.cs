@@ -1328,6 +1328,7 @@ namespace Ellevo.Windows.Controls.Data
             var old = Filter;
 
             _exchangesBag?.SelectExchanges(old?.Exchanges);
+            _dataProvidersBag?.SelectDataProviders(old?.DataProviders);
 
             foreach (var type in _symbolTypes)
                 type.Selected = false;
@@ -1348,7 +1349,7 @@ namespace Ellevo.Windows.Controls.Data
                 ShowUnpermissioned = old.ShowUnpermissioned;
             }
 
-            UpdateDisplayState(true, true, false);
+            UpdateDisplayState(true, true, _dataProvidersBag != null);
         }
 
         // public - so owner can explicitly reset
@@ -1365,10 +1366,10 @@ namespace Ellevo.Windows.Controls.Data
             }
             _dataProvidersBag?.UncheckAll();
             _dataProvidersBag?.InvokeDataProvidersSelected();
-            UpdateAllDataProvidersCheckedFlag();
+            if (_dataProvidersBag != null) UpdateAllDataProvidersCheckedFlag();
             _exchangesBag?.UncheckAll();
-            UpdateAllExchangesCheckedFlag();
-            UpdateDisplayState(true, true, true);
+            if (_exchangesBag != null) UpdateAllExchangesCheckedFlag();
+            UpdateDisplayState(true, _exchangesBag != null, _dataProvidersBag != null);
 
             if (!RequireUserConfirmation)
             {
@@ -1479,7 +1480,7 @@ namespace Ellevo.Windows.Controls.Data
 
             var typesDescription            = DescriptionBuilder("symbol type", _currentTypes, SymbolTypeResolver);
             var exchangesDescription        = DescriptionBuilder("exchange", exchanges);
-            var dataProvidersDescription    = DescriptionBuilder("data providers", providerNames);
+            var dataProvidersDescription    = DescriptionBuilder("data provider", providerNames);
 
             Filter = new SymbolSearchFilterData(
                         _currentTypes.ToArray(), typesDescription,
@@ -1544,14 +1545,14 @@ namespace Ellevo.Windows.Controls.Data
             {
                 if (e.Key == Key.Return)
                 {
-                    _searchTextBox.SelectAll();
+                    _folderFilterTextBox.SelectAll();
                     e.Handled = true;
                 }
                 else if (e.Key == Key.Escape)
                 {
-                    if (!string.IsNullOrEmpty(_searchTextBox.Text))
+                    if (!string.IsNullOrEmpty(_folderFilterTextBox.Text))
                     {
-                        _searchTextBox.Clear();
+                        _folderFilterTextBox.Clear();
                         e.Handled = true;
                     }
                 }
@@ -1724,7 +1725,8 @@ namespace Ellevo.Windows.Controls.Data
                 var showExpiredChanged = filter.ShowExpired == (_showExpiredChechBox?.IsChecked ?? true);
                 var exchangesChanged = CompareLists(filter.Exchanges, _exchangesBag?.SelectedExchangeCodes);
                 var symbolTypeChanged = CompareLists(filter.SymbolTypes, _currentTypes);
-                ApplyButtonEnabled = !exchangesChanged || !symbolTypeChanged || !showExpiredChanged || !unpermissionedButtonChanged;
+                var dataProvidersChanged = new HashSet<IDataProviderItem>(filter.DataProviders ?? Enumerable.Empty<IDataProviderItem>()).SetEquals(_dataProvidersBag?.SelectedDataProviders ?? Enumerable.Empty<IDataProviderItem>());
+                ApplyButtonEnabled = !exchangesChanged || !symbolTypeChanged || !dataProvidersChanged || !showExpiredChanged || !unpermissionedButtonChanged;
             }
 
 
