@@ -234,7 +234,7 @@ namespace Ellevo.Windows.Controls.Data
             void calcWidths()
             {
                 desiredLeftSeparatorWidth = (ShowTypes && ShowExchanges) ? LeftSeparator.DesiredSize.Width : 0;
-                desiredMiddleSeparatorWidth = (ShowExchanges && ShowDataProviders) ? MiddleSeparator.DesiredSize.Width : 0;
+                desiredMiddleSeparatorWidth = ((ShowTypes || ShowExchanges) && ShowDataProviders) ? MiddleSeparator.DesiredSize.Width : 0;
 
                 desiredTypesWidth = ShowTypes ? container.DesiredSize.Width : 0;
                 desiredExchangesWidth = ShowExchanges ? container2.DesiredSize.Width : 0;
@@ -299,7 +299,6 @@ namespace Ellevo.Windows.Controls.Data
                 calculatedRemainWidth -= width;
 
                 SetVisibility(TypesShader, true);
-                calculatedRemainWidth -= desiredLeftSeparatorWidth;
 
                 var newSize = new Size(width, calculatedHeight);
                 container.Measure(newSize);
@@ -315,7 +314,6 @@ namespace Ellevo.Windows.Controls.Data
                 calculatedRemainWidth -= width;
 
                 SetVisibility(ExchangesShader, true);
-                calculatedRemainWidth -= desiredMiddleSeparatorWidth;
 
                 var newSize = new Size(width, calculatedHeight);
                 container2.Measure(newSize);
@@ -387,9 +385,9 @@ namespace Ellevo.Windows.Controls.Data
             var targetSize = finalSize;
 
             var additionalRemainWidth = finalSize.Width - iconWidth - leftSepWidth - middleSepWidth;
-            if (additionalRemainWidth < desiredFullWidth)
+            if (additionalRemainWidth < desiredFullWidth - leftSepWidth - middleSepWidth)
             {
-                var k = additionalRemainWidth / desiredFullWidth; // distribution coefficient
+                var k = additionalRemainWidth / (desiredFullWidth - leftSepWidth - middleSepWidth); // distribution coefficient
 
                 if (container.Visibility == Visibility.Visible) { typesWidth *= k; }
                 if (container2.Visibility == Visibility.Visible) { exchangesWidth *= k; }
