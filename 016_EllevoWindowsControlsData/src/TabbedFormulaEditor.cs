@@ -350,6 +350,11 @@ namespace Ellevo.Windows.Controls.Data
             }
 
             var tab = _tabController.SelectedTab ?? _tabController.PreviewTabData;
+            if (tab is null)
+            {
+                return;
+            }
+
             if (tab.Editor.IsNew)
             {
                 OnSaveFormulaAsCommandExecuted();
