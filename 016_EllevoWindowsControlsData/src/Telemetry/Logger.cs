@@ -111,7 +111,7 @@ namespace Ellevo.Windows.Controls.Data.Telemetry
             _token = _tokenSource.Token;
             _userAgent = userAgent;
             ParseLoggerConfig(config);
-            _writerTask = Task.Factory.StartNew(WriteToFile, _token);
+            _writerTask = Task.Factory.StartNew(WriteToFile, _token).Unwrap();
             _loggerHelper = new LoggerHelper { ExternalHelper = externalHelper};
             RegisterConfiguratedEvents(trackedEvents, typeResolver);
         }
@@ -208,7 +208,7 @@ namespace Ellevo.Windows.Controls.Data.Telemetry
                         var re = (elementType?.GetFieldRecursive(@event.Name)?.GetValue(null) as RoutedEvent) ??
                             (GetType(@event.Type, typeResolver)?.GetFieldRecursive(@event.Name)?.GetValue(null) as RoutedEvent);
 
-                        if(re != null) 
+                        if(re != null && elementType != null) 
                             RegisterClassHandler(elementType, re);
                         else
                             TraceSources.TraceWarning(__trace, $"Could not register event handler for {element.Element} {@event.Name}");
@@ -270,8 +270,8 @@ namespace Ellevo.Windows.Controls.Data.Telemetry
 
         /// <summary>
         /// The token source is swapped to null before it is cancelled, so a second pass, such as
-        /// from the finalizer, skips Cancel and Dispose. The writer loop sees the cancellation only
-        /// after its current 100 ms delay, then closes the file.
+        /// from the finalizer, skips Cancel and Dispose. The writer loop sees the cancellation at
+        /// the start of its next cycle, writes what is queued, then closes the file.
         /// </summary>
         protected void Dispose(bool isDisposing)
         {
@@ -326,7 +326,7 @@ namespace Ellevo.Windows.Controls.Data.Telemetry
         /// earlier runs. Each cycle drains the queue, flushes only if something was written, waits
         /// 100 ms, checks for cancellation and then rotates the file if needed.
         /// </summary>
-        private async void WriteToFile()
+        private async Task WriteToFile()
         {
             LogHelper.CleanOutdatedLogs(_logsDir, _prefix);
             await Send();
@@ -338,6 +338,7 @@ namespace Ellevo.Windows.Controls.Data.Telemetry
             var logUIEvents = false;
             while (true)
             {
+                var cancelled = _token.IsCancellationRequested;
                 var flush = false;
                 while (_queue.TryDequeue(out var result))
                 {
@@ -353,8 +354,15 @@ namespace Ellevo.Windows.Controls.Data.Telemetry
 
                     // When file creation failed, fileStream is null and the dequeued events are
                     // not written anywhere.
-                    await (fileStream?.WriteLine(result.Item1) ?? Task.CompletedTask);
-                    flush = true;
+                    try
+                    {
+                        await (fileStream?.WriteLine(result.Item1) ?? Task.CompletedTask);
+                        flush = true;
+                    }
+                    catch (Exception e)
+                    {
+                        TraceSources.TraceWarning(__trace, "Could not write Telemetry log line, error: " + e.Message);
+                    }
                 }
 
                 if (flush)
@@ -362,9 +370,9 @@ namespace Ellevo.Windows.Controls.Data.Telemetry
 
                 await Task.Delay(100);
 
-                // Cancellation is checked after the delay without another drain, so events queued
-                // during the final delay are not written.
-                if (_token.IsCancellationRequested)
+                // Cancellation is read before the drain, so events queued before it was requested
+                // are written before the file is closed.
+                if (cancelled)
                 {
                     fileStream?.Dispose();
                     return;
@@ -376,7 +384,7 @@ namespace Ellevo.Windows.Controls.Data.Telemetry
                 {
                     if (fileStream != null)
                     {
-                        if (fileStream.IsReadyToSend(_config.MaxFileSize, _config.SendFrequency))
+                        if (_config.SendFrequency > 0 && _config.MaxFileSize > 0 && fileStream.IsReadyToSend(_config.MaxFileSize, _config.SendFrequency))
                         {
                             // The file is closed first so its closing bracket is written before
                             // Send reads the folder.
