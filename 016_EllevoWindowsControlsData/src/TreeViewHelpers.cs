@@ -137,17 +137,21 @@ namespace Ellevo.Windows.Controls.Data
                 {
                     child.BringIntoView();
                     var wasExpanded = child.IsExpanded;
+                    TreeViewItem result = null;
 
                     try
                     {
-                        if (GetTreeViewItemInternal(child, matchPredicate, allowExpand) is { } result)
+                        if ((result = GetTreeViewItemInternal(child, matchPredicate, allowExpand)) is not null)
                         {
                             return result;
                         }
                     }
                     finally
                     {
-                        child.IsExpanded = wasExpanded;
+                        if (result is null)
+                        {
+                            child.IsExpanded = wasExpanded;
+                        }
                     }
                 }
             }
