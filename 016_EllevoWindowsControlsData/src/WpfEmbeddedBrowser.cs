@@ -25,6 +25,9 @@ public class WpfEmbeddedBrowser : IBrowser {
         try {
             return await InvokeAsync_WebView(options, cancellationToken);
         }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) {
+            throw;
+        }
         catch {
             return await InvokeAsync_WebViewCompatible(options, cancellationToken);
         }
@@ -38,6 +41,7 @@ public class WpfEmbeddedBrowser : IBrowser {
         var webView = new WebView2();
         signinWindow.Closing += (s, e) => {
             webView.Dispose();
+            if (signal.CurrentCount == 0) signal.Release();
         };
         webView.NavigationStarting += (s, e) => {
             if (IsBrowserNavigatingToRedirectUri(new Uri(e.Uri))) {
@@ -59,8 +63,12 @@ public class WpfEmbeddedBrowser : IBrowser {
             signinWindow.Close();
             throw ex;
         }
-        await signal.WaitAsync(cancellationToken);
-        signinWindow.Close();
+        try {
+            await signal.WaitAsync(cancellationToken);
+        }
+        finally {
+            signinWindow.Close();
+        }
         return result;
     }
 
@@ -84,7 +92,13 @@ public class WpfEmbeddedBrowser : IBrowser {
             }
         };
         webView.Navigate(options.StartUrl);
-        await signal.WaitAsync();
+        try {
+            await signal.WaitAsync(cancellationToken);
+        }
+        catch (OperationCanceledException) {
+            signinWindow.Close();
+            throw;
+        }
         return result;
     }
 
