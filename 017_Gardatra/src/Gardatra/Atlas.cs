@@ -277,6 +277,11 @@ namespace Gardatra
 					if (testNode != null)
 						tmpList.Add(pSurfRef);
 				}
+				if (tmpList.Count() == 0)
+				{
+					areaLists.Remove(pArea);
+					break;
+				}
 				pArea.width = maxSurfaceSize;
 				pArea.height = maxSurfaceSize;
 
