@@ -74,6 +74,8 @@ namespace Gardatra
             {
 				if( GardatraAudio.channels[i].isLocked() == false && GardatraAudio.channels[i].priority <= priority && GardatraAudio.channels[i].priority <= lowest_priority ) 
                 {
+					if( GardatraAudio.channels[i].priority < lowest_priority )
+						longest_time = -1.0F;
 					lowest_priority = GardatraAudio.channels[i].priority;
 					float play_position = GardatraAudio.channels[i].getPlayPosition();
 					if( play_position > longest_time ) 
