@@ -28,6 +28,7 @@ namespace Gardatra
 
 		public static bool operator ==(cRenderMode i, cRenderMode o)
 		{
+			if ((object)i == null || (object)o == null) return (object)i == (object)o;
 			return (i.state == o.state && i.blend == o.blend);
 		}
 		public static bool operator !=(cRenderMode i, cRenderMode o)
@@ -102,6 +103,7 @@ namespace Gardatra
 
 		public static bool operator ==(cMaterial i, cMaterial o)
 		{
+			if ((object)i == null || (object)o == null) return (object)i == (object)o;
 			return (i.renderMode == o.renderMode && (object)i.pShader == (object)o.pShader && i.color == o.color && i.apTextures[0] == o.apTextures[0] && i.apTextures[1] == o.apTextures[1] && i.pLightMapTexture == o.pLightMapTexture && i.order == o.order);
 		}
 
