@@ -83,6 +83,7 @@ namespace Gardatra
 				gSystem.aTouches = new cTouchInfo[1];
 			} else {
 				gSystem.aTouches = new cTouchInfo[5];
+				MAX_SUPPORTED_TOUCHES = Math.Min (MAX_SUPPORTED_TOUCHES, gSystem.aTouches.Length);
 			}
 			for (int i = 0; i < gSystem.aTouches.Length; i++) {
 				gSystem.aTouches [i].delta = new cVec2f ();
