@@ -166,7 +166,7 @@ namespace Gardatra
 
         public void setTextureRotation(float ro)
         {
-            texRotation = MathHelper.ToRadians(ro);
+            texRotation = ro;
         }
     }
 
@@ -210,7 +210,7 @@ namespace Gardatra
         public override void        setFrame(int frame, float frac)
         {
             currentFrame = frame;
-            bActive     = getSrcSceneObj().trkActive.getValue(frame);
+            bActive     = getSrcSceneObj().trkActive.getValue(frame) && bEnabled;
             position    = getSrcSceneObj().trkPosition.getValueF(frame, frac);
             rotation    = -MathHelper.ToRadians(getSrcSceneObj().trkRotation.getValueF(frame, frac));
             scale       = getSrcSceneObj().trkScale.getValueF(frame, frac);
@@ -266,8 +266,8 @@ namespace Gardatra
             cAABox2f childBounds = ourSceneController.getBounds();
 
             bounds.pos = position + childBounds.getCentre();
-            bounds.hsize.x = scale.x * childBounds.getSizeX();
-            bounds.hsize.y = scale.y * childBounds.getSizeY();
+            bounds.hsize.x = scale.x * childBounds.getSizeX() * 0.5f;
+            bounds.hsize.y = scale.y * childBounds.getSizeY() * 0.5f;
             bounds.rotation.setRotation(rotation);
             bounds.translate(-pivot);
 
@@ -421,6 +421,7 @@ namespace Gardatra
                     newPos.y -= this.scale.y * 0.5f;
 
                 gfx.pushMatrix();
+                gfx.pushZ();
                 gfx.translateZ(depth);
                 gfx.translate(newPos.x, newPos.y);
                 gfx.scale(textScale);
@@ -439,6 +440,7 @@ namespace Gardatra
                     gfx.drawGradientString((uint)anchor, text.ToCharArray(), pColor);
 
                 gfx.popColor();
+                gfx.popZ();
                 gfx.popMatrix();
             }
         }
