@@ -167,7 +167,7 @@ namespace Gardatra
             float maxx = hsize.x;
             float maxy = hsize.y;
             cVec2f p = point - pos;
-            cVec2f local_p = rotation.transform(p);
+            cVec2f local_p = new cVec2f(cVec2f.Dot(p, rotation.xa), cVec2f.Dot(p, rotation.ya));
             if (local_p.x < minx)
                 minx = local_p.x;
             if (local_p.x > maxx)
@@ -386,21 +386,21 @@ namespace Gardatra
 	        float C = (float)System.Math.Cos(angle);
 	        float S = (float)System.Math.Sin(angle);
 	        const float One = 1.0f;
-	        float t = One+One-C;
+	        float t = One-C;
 
 	        float x = axis.x*S, y = axis.z*S, z = axis.x*axis.z, v = axis.x*axis.y;
 	        float w = axis.y*axis.z;
 
 	        xa.x = One + t*(axis.x*axis.x - One);
-	        xa.y = t * v - y;
+	        xa.y = t * v + y;
 	        xa.z = t * z - axis.y * S;
 
 	        ya.x = t * v - y;
 	        ya.y = One + t * (axis.y * axis.y - One);
 	        ya.z = t * w + x;
 
-	        za.x = t * z + y;
-	        za.y = t * w + x;
+	        za.x = t * z + axis.y * S;
+	        za.y = t * w - x;
 	        za.z = One + t * ( axis.z * axis.z - One );
             
             return this;
