@@ -73,7 +73,7 @@ namespace Gardatra
 
         ~cCollisionPoly2f()
         {
-            points.Clear(); points = null;
+            if (points != null) points.Clear(); points = null;
             for (int i = 0; i < planes.Count(); i++)
                 planes[i] = null;
 
@@ -189,6 +189,10 @@ namespace Gardatra
             calcPlanes();
             calcTris();
             calcBounds();
+            radiusSq = 0;
+            foreach (cVec2f v in points)
+                radiusSq = Math.Max(radiusSq, cVec2f.Dot(v, v));
+            radius = (float)Math.Sqrt(radiusSq);
         }
         public float getRadius()
         {
