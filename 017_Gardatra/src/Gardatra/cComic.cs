@@ -78,6 +78,7 @@ namespace Gardatra
         public void unLoadResources()
         {
             cResourceSet.RemoveResourceSet("Comic");
+            System.GC.SuppressFinalize(this);
             particleIndiciesZZZ.Clear();
 
             particles.clear();
@@ -250,6 +251,10 @@ namespace Gardatra
                         gfx2d.translate(new cVec2f(GardatraSystem.GetScreenWidth()*0.5f, GardatraSystem.GetScreenHeight()*0.5f));
                         gfx2d.scale(GardatraSystem.GetScreenWidth() / 1024f, GardatraSystem.GetScreenHeight() / 768f);
                         pMenuComic.draw(gfx2d);
+                        if (comicState == 2)
+                        {
+                            pMenuFadeIn.draw(gfx2d);
+                        }
                         gfx2d.popMatrix();
 
                         pMenuSkip.draw(gfx2d);
