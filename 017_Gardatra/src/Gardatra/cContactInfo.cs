@@ -30,8 +30,8 @@ namespace Gardatra
 		}
 		
 		public static bool operator == ( cContactInfo t, cContactInfo o )
-		{ return t.contact==o.contact; }
+		{ if ( ReferenceEquals( t, null ) || ReferenceEquals( o, null ) ) return ReferenceEquals( t, o ); return t.contact==o.contact; }
 		public static bool operator != ( cContactInfo t, cContactInfo o )
-		{ return t.contact!=o.contact; }
+		{ if ( ReferenceEquals( t, null ) || ReferenceEquals( o, null ) ) return !ReferenceEquals( t, o ); return t.contact!=o.contact; }
 	}
 }
