@@ -49,14 +49,7 @@ namespace Gardatra
 
 		~cConvexPoly2f()
 		{
-			points.Clear();
 			points = null;
-
-			for( int i=0; i<planes.Count; i++ )
-			{
-				planes[i] = null;
-			}
-			planes.Clear();
 			planes = null;
 		}
 
