@@ -465,7 +465,7 @@ namespace Gardatra
                 cVec2f[] points = { elementBounds.getCorner(0), elementBounds.getCorner(1), elementBounds.getCorner(2), elementBounds.getCorner(3) };
                 if(points.Length == 0 || (points[0].isEqual(new cVec2f()) && points[1].isEqual(new cVec2f()) && points[2].isEqual(new cVec2f()) && points[3].isEqual(new cVec2f())))
                 {
-                    return;
+                    continue;
                 }
                 gfx.pushMatrix();
                 gfx.translate(getGameObj().getPosition() * Globals.world2Gfx);
