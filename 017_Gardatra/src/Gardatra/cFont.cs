@@ -115,18 +115,21 @@ namespace Gardatra
         {
             cFont pFont = null;
             cResourceFile resFileData = new cResourceFile(data);
+            try
+            {
 
             // archive version
             uint magic = 0;
             magic = resFileData.ReadUInt32();
             if (magic != FONT_MAGIC)
             {
+                resFileData.Dispose();
                 return null;
             }
 
             uint version = 0;
             version = resFileData.ReadUInt32();
-            if (version < FONT_VERSION1) return null;
+            if (version < FONT_VERSION1) { resFileData.Dispose(); return null; }
 
             pFont = new cFont();
 
@@ -181,6 +184,12 @@ namespace Gardatra
             {
                 uint charCode = pFont.m_pCharData[i].charCode;
                 pFont.m_pOrderedCharData[(ushort)charCode] = pFont.m_pCharData[i];
+            }
+            }
+            catch
+            {
+                resFileData.Dispose();
+                throw;
             }
 
             resFileData.Dispose();
