@@ -146,6 +146,9 @@ namespace Gardatra
                                     else if (charData2.charCode == 32 || text.Length == iter2 + 1 || charData2.charCode == 10 || charData2.charCode == 13)
                                     {
                                         // end of the word
+                                        if (text.Length == iter2 + 1 && charData2.charCode > 32)
+                                            checkWidth += (int)charData2.advance;
+
                                         if (checkWidth > maxWidth)
                                         {
                                             // start new line
