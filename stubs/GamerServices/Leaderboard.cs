@@ -40,7 +40,7 @@ namespace Microsoft.Xna.Framework.GamerServices
         public LeaderboardEntry GetLeaderboard(LeaderboardIdentity id) { return new LeaderboardEntry(); }
     }
 
-    public class LeaderboardReader
+    public class LeaderboardReader : IDisposable
     {
         public LeaderboardIdentity LeaderboardIdentity { get; private set; }
         public ReadOnlyCollection<LeaderboardEntry> Entries { get; } = new ReadOnlyCollection<LeaderboardEntry>(new List<LeaderboardEntry>());
@@ -51,5 +51,7 @@ namespace Microsoft.Xna.Framework.GamerServices
         }
 
         public static LeaderboardReader EndRead(IAsyncResult result) { return (LeaderboardReader)result.AsyncState; }
+
+        public void Dispose() { }
     }
 }

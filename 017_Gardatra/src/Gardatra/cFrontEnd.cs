@@ -570,7 +570,7 @@ namespace Gardatra
 			List<string> levelStatsText = GardatraText.LoadPartStringArray("Content/res/text/frontendText.cxt", (byte)GardatraSystem.getLanguage(), 28);
 			testForCommas = GardatraText.LoadPartStringArray("Content/res/text/frontendText.cxt", (byte)GardatraSystem.getLanguage(), 29);
 			cFrontEnd.changeForCommas(ref testForCommas, usesCommas);
-			Enumerable.ToList<float>(Enumerable.Select<string, float>(testForCommas, (string x) => float.Parse(x)));
+			List<float> levelStatsScales = Enumerable.ToList<float>(Enumerable.Select<string, float>(testForCommas, (string x) => float.Parse(x)));
 			List<string> creditsElements = GardatraText.LoadPartStringArray("Content/res/text/frontendText.cxt", 0, 30);
 			List<string> creditsText = GardatraText.LoadPartStringArray("Content/res/text/frontendText.cxt", (byte)GardatraSystem.getLanguage(), 31);
 			testForCommas = GardatraText.LoadPartStringArray("Content/res/text/frontendText.cxt", (byte)GardatraSystem.getLanguage(), 32);
@@ -615,7 +615,7 @@ namespace Gardatra
 			cFrontEnd.setupTextBoxes(this.pMenuCustom, customElements, customText, this.fontMain, customScales, this.pHudColour);
 			cFrontEnd.setupTextBoxes(this.pMenuChapterSelect, chapterElements, chapterText, this.fontMain, chapterScales, this.pHudColour);
 			cFrontEnd.setupTextBoxes(this.pMenuLevelSelect, levelSelectElements, levelSelectText, this.fontMain, levelSelectScales, this.pHudColour);
-			cFrontEnd.setupTextBoxes(this.pMenuLevelStats, levelStatsElements, levelStatsText, this.fontMain, levelSelectScales, this.pHudColour);
+			cFrontEnd.setupTextBoxes(this.pMenuLevelStats, levelStatsElements, levelStatsText, this.fontMain, levelStatsScales, this.pHudColour);
 			cFrontEnd.setupTextBoxes(this.pMenuCredits, creditsElements, creditsText, this.fontMain, creditsScales, this.pHudColour);
 			cFrontEnd.setupTextBoxes(this.pMenuHelp, helpElements, helpText, this.chalkFont, helpScales, this.pWhiteColour);
 			cFrontEnd.setupTextBoxes(this.pMenuHelp, creditsElements, creditsText, this.chalkFont, creditsScales, this.pHudColour);
@@ -965,9 +965,10 @@ namespace Gardatra
 			string buttonName = "GameObj00";
 			buttonName += level;
 			cGlaControllerScene currentLevelScene = this.pMenuLevelScreen[0].getButton("GameObj000").getScene();
-			cVec2f buttonPos = this.pMenuLevelScreen[screen].getButton(buttonName).getPosition();
+			cGlaControllerScene buttonScreen = this.bChallengeMode ? this.pMenuSurvivalScreen[screen] : this.pMenuLevelScreen[screen];
+			cVec2f buttonPos = buttonScreen.getButton(buttonName).getPosition();
 			buttonPos += new cVec2f((float)GardatraSystem.GetScreenWidth() * 0.5f, (float)GardatraSystem.GetScreenHeight() * 0.5f);
-			if (this.pMenuLevelScreen[screen].getButton(buttonName).isActive())
+			if (buttonScreen.getButton(buttonName).isActive())
 			{
 				if (levelData.bComplete)
 				{
@@ -2462,12 +2463,25 @@ namespace Gardatra
 			SignedInGamer signedInGamer = Gamer.SignedInGamers[PlayerIndex.One];
 			if (signedInGamer != null)
 			{
-				this.achievements = signedInGamer.EndGetAchievements(result);
-				this.achievementIcons = new Texture2D[this.achievements.Count];
-				for (int i = 0; i < this.achievements.Count; i++)
+				AchievementCollection gamerAchievements;
+				try
 				{
-					this.achievementIcons[i] = Texture2D.FromStream(cMainGame.get().GraphicsDevice, this.achievements[i].GetPicture());
+					gamerAchievements = signedInGamer.EndGetAchievements(result);
 				}
+				catch (Exception)
+				{
+					return;
+				}
+				Texture2D[] icons = new Texture2D[gamerAchievements.Count];
+				for (int i = 0; i < gamerAchievements.Count; i++)
+				{
+					using (System.IO.Stream picture = gamerAchievements[i].GetPicture())
+					{
+						icons[i] = Texture2D.FromStream(cMainGame.get().GraphicsDevice, picture);
+					}
+				}
+				this.achievements = gamerAchievements;
+				this.achievementIcons = icons;
 			}
 		}
 
@@ -2484,6 +2498,17 @@ namespace Gardatra
 				};
 				this.achievementSubMenu = 0;
 				this.bGotAchievements = false;
+				if (this.achievementIcons != null)
+				{
+					for (int i = 0; i < this.achievementIcons.Length; i++)
+					{
+						if (this.achievementIcons[i] != null)
+						{
+							this.achievementIcons[i].Dispose();
+						}
+					}
+					this.achievementIcons = null;
+				}
 				this.bTransition = false;
 				this.fade = 0;
 				this.pMenuAchievements.resetAnimation();
@@ -2643,6 +2668,14 @@ namespace Gardatra
 				this.fade = 0;
 				this.bGetLeaderboardFailed = false;
 				this.leaderboardSubMenu = 0;
+				for (int r = 0; r < this.leaderboardReaders.Length; r++)
+				{
+					if (this.leaderboardReaders[r] != null)
+					{
+						this.leaderboardReaders[r].Dispose();
+						this.leaderboardReaders[r] = null;
+					}
+				}
 				SignedInGamer signedInGamer = Gamer.SignedInGamers[PlayerIndex.One];
 				if (signedInGamer != null)
 				{
