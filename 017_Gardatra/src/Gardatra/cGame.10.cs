@@ -30,17 +30,25 @@ namespace Gardatra {
  
             if (scene != null) {
                 List<cGlaElementZone> vZones = scene.findZones();
+                cRigidBodyController rbc = null;
                 foreach (cGlaElementZone z in vZones) {
                     if (z.getTemplateName() == "CollisionZone") {
-                        cRigidBodyController rbc = new cRigidBodyController();
-                        newObj.setRigidBodyController(rbc);
+                        bool bNew = (rbc == null);
+                        if (bNew) {
+                            rbc = new cRigidBodyController();
+                            newObj.setRigidBodyController(rbc);
+                        }
                         if (go.getPropBool("Dynamic")) {
-                            rbc.setupAsDynamicBody();
-                            rbc.setFixedRotation(true);
+                            if (bNew) {
+                                rbc.setupAsDynamicBody();
+                                rbc.setFixedRotation(true);
+                            }
                             rbc.addCollisionShape(z,0.1f,0.1f,Globals.OBJECT_COLLISION_BITS, Globals.OBJECT_WORLD_PLAYER_COLLISION_MASK);
                         } else {
-                            rbc.setupAsStaticBody();
-                            rbc.setFixedRotation(true);
+                            if (bNew) {
+                                rbc.setupAsStaticBody();
+                                rbc.setFixedRotation(true);
+                            }
                             rbc.addCollisionShape(z, 0.1f, 0.1f, Globals.OBJECT_COLLISION_BITS, Globals.PLAYER_COLLISION_BITS);
                         }
                         rbc.setLinearDamping(1.0f);
