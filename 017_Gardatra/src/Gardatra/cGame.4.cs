@@ -36,7 +36,7 @@ namespace Gardatra
             else if (stormVolume > stormVolumeAim)
             {
                 stormVolume -= 0.05f;
-                if (stormVolume > stormVolumeAim)
+                if (stormVolume < stormVolumeAim)
                 {
                     stormVolume = stormVolumeAim;
                 }
@@ -65,13 +65,13 @@ namespace Gardatra
             else if (stormPitch > stormPitchAim)
             {
                 stormPitch -= 0.05f;
-                if (stormPitch > stormPitchAim)
+                if (stormPitch < stormPitchAim)
                 {
                     stormPitch = stormPitchAim;
                 }
             }
 
-            GardatraMath.Clamp(stormPitchAim, 0.9f, 3f); 
+            stormPitchAim = GardatraMath.Clamp(stormPitchAim, 0.9f, 3f); 
 
 
 
@@ -164,7 +164,7 @@ namespace Gardatra
 
                         tvol = GardatraMath.Clamp(tvol, 0, 1);
 
-                        if (tvol > soundWindVol)
+                        if (tvol2 > soundWindVol)
                         {
                             soundWindVol = tvol2;
                         }
@@ -521,7 +521,10 @@ namespace Gardatra
                         }
                     }
                 }
-                holes[i].setActive(true);
+                if (holes[i].getType() != eHoleType.HOLE_TRIGGER)
+                {
+                    holes[i].setActive(true);
+                }
             }
 
             if (bKillPlayer || bDeath)
