@@ -619,6 +619,7 @@ namespace Gardatra {
                     cDynamicObject pDynamicObject = (cDynamicObject)pContactInfo.objB.getGameObj().getLogicController();
                     pObj.contactMade(pContactInfo.position, magnitude, false, pDynamicObject.isKiller());
                     pDynamicObject.contactMade(pContactInfo.position, magnitude, false, pObj.isKiller());
+                    return;
                 } else if (pContactInfo.objB != null && pContactInfo.objB.getGameObj().getLogicController() is cSpawnedObject) {
                     pObj.contactMade(pContactInfo.position, magnitude, false, false);
                 } else if (pContactInfo.objB != null && pContactInfo.objB.getGameObj().getLogicController() is cStorm) {
@@ -713,9 +714,9 @@ namespace Gardatra {
             if (bCanSquash && magnitude < desiredDist) {
                 force = new Microsoft.Xna.Framework.Vector2(0, 0);
             }
-            bB.ApplyForce(force, bA.GetWorldPoint(localA));
+            bB.ApplyForce(force, pB);
             force *= -1.0f;
-            bA.ApplyForce(force, bB.GetWorldPoint(localB));
+            bA.ApplyForce(force, pA);
         }
 
         #endregion
