@@ -707,7 +707,7 @@ namespace Gardatra
 							{
 								if( lastSpeed > 0 && rj.GetMotorSpeed() < 0 )
 								{
-									GardatraAudio.PlaySfxOnChannel(channelLevelEffect, soundDinoOpen.rand_element(), 1f, 1f, 0);
+									GardatraAudio.PlaySfxOnChannel(channelLevelEffect, soundDinoOpen.rand_element(), distVolMod, 1f, 0);
 									channelLevelEffect++;
 
 									if( channelLevelEffect > 11)
