@@ -71,7 +71,7 @@ namespace Gardatra
 
         public void save (string file)
         {
-                IsolatedStorageFile iso = IsolatedStorageFile.GetUserStoreForApplication ();
+                using (IsolatedStorageFile iso = IsolatedStorageFile.GetUserStoreForApplication ())
 
                 using (IsolatedStorageFileStream isoSteam = iso.CreateFile (file)) {
                         if (isoSteam != null) {
