@@ -130,7 +130,8 @@ namespace Gardatra
         {
             if (!bReusable)
                 deleteAttachments();
-            getRigidBodyController().getB2Body().SetActive(false);
+            if (getRigidBodyController() != null)
+                getRigidBodyController().getB2Body().SetActive(false);
             bDelete = true;
         }
 
