@@ -57,6 +57,7 @@ namespace Gardatra
         {
             id = inv.id;
             parami = inv.parami;
+            paramf = inv.paramf;
             text = inv.text;
             pSrcObject = inv.pSrcObject;
         }
