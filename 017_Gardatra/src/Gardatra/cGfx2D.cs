@@ -407,6 +407,7 @@ namespace Gardatra{
         public void drawGlaSpriteDepth(cGlaControllerSprite p, int anchor, int depth)
         {
             pushMatrix();
+            pushColor();
             translate(p.getPosition());
             rotate(p.getRotation());
             scale(p.getScale());
@@ -415,6 +416,7 @@ namespace Gardatra{
             implDrawSprite(p.getSprite(), anchor);
             translateZ(-depth);
             popMatrix();
+            popColor();
         }
 
         public void setColor(Microsoft.Xna.Framework.Color col)
@@ -824,6 +826,10 @@ namespace Gardatra{
             else
             {
                 start += 10 - chars;
+                if (chars > digits)
+                {
+                    NUMBERSWIDTH += (chars - digits) * (ppNumbers[0].width + spaceOffset);
+                }
             }
 
             float xStart = x;
@@ -1249,7 +1255,7 @@ namespace Gardatra{
                 Matrix.CreateTranslation(pVerts[0].x + dif.x * 0.5f, pVerts[0].y + dif.y * 0.5f, 0.0f, out positionMatrix);
                 dif.rotate(-angle);
                 dif *= 0.5f;
-                dif.x = 0.5f;
+                dif.x = 1.0f;
                 float offX = 0.0f;
                 float offY = 0.0f;
                 Matrix rotationMatrix = Matrix.Identity;
