@@ -243,6 +243,7 @@ namespace Gardatra
             gfx.pushColor();
             gfx.pushMatrix();
             gfx.translate(position.x, position.y);
+            gfx.rotate(rotation);
             foreach (cGlaControllerElement e in all_elements)
             {
                 if (viewBounds.overlaps(e.getBounds())) {
@@ -258,6 +259,7 @@ namespace Gardatra
             gfx.pushColor();
             gfx.pushMatrix();
             gfx.translate(position.x, position.y);
+            gfx.rotate(rotation);
             gfx.multColor(Microsoft.Xna.Framework.Color.Red);
             foreach (cGlaControllerElement e in all_elements)
             {
@@ -472,6 +474,7 @@ namespace Gardatra
                             if (bLooping == false)
                             {
                                 bAnimating = false;
+                                animFrame = nFrames - 1;
                             }
                             else
                             {
@@ -481,12 +484,13 @@ namespace Gardatra
                     }
                     else
                     {
-                        if (animFrame <= 0)
+                        if (animFrame < 0)
                         {
                             numTimesRun++;
                             if (bLooping == false)
                             {
                                 bAnimating = false;
+                                animFrame = 0;
                             }
                             else
                             {
@@ -526,6 +530,11 @@ namespace Gardatra
             {
                 animSpeedF *= anim_ratio;
                 bFractionalAnimation = true;
+                int nFrames = getSrcScene().getNumFrames();
+                if (animateDir > 0)
+                    animFrameF = (animFrame >= nFrames - 1) ? 0f : (float)animFrame;
+                else
+                    animFrameF = (animFrame <= 0) ? (float)nFrames : (float)animFrame;
             }
             else
             {
