@@ -187,7 +187,7 @@ namespace Gardatra
 		{
 			if ( !bLocked )
 			{
-				bActive = getSrcSprite().trkActive.getValue( frame );
+				bActive = getSrcSprite().trkActive.getValue( frame ) && bEnabled;
 				position = getSrcSprite().trkPosition.getValueF( frame, frac );
 				rotation = MathHelper.ToRadians( getSrcSprite().trkRotation.getValueF( frame, frac ) );
 				scale = getSrcSprite().trkScale.getValueF( frame, frac );
