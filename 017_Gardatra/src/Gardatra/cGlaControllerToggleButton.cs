@@ -283,6 +283,10 @@ namespace Gardatra
 			{
 				pPressedYes.setAlpha(alpha);
 			}
+			if (pNotActive != null)
+			{
+				pNotActive.setAlpha(alpha);
+			}
 			textColor.A = alpha;
 		}
 		private void setButtonSound(cSound pSoundDown, cSound pSoundUp, int channel)
