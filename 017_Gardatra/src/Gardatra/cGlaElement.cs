@@ -130,7 +130,7 @@ namespace Gardatra {
             cGlaScene s;
             string n;
             s = getPropRefScene(name);
-            if (s.name == name) {
+            if (s != null) {
                 n = s.getName();
                 return n;
             }
@@ -576,7 +576,7 @@ namespace Gardatra {
         }
         public cVec2f getScale(int frame)
         {
-            return trkScale.getValue(0);
+            return trkScale.getValue(frame);
         }
     };
     class cGlaElementMarker : cGlaElementPos {
