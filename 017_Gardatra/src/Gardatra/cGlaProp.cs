@@ -18,11 +18,13 @@ namespace Gardatra
 	    }
         public static bool operator ==(cPropInfo in1, cPropInfo in2)
         {
+            if (object.ReferenceEquals(in1, in2)) return true;
+            if (object.ReferenceEquals(in1, null) || object.ReferenceEquals(in2, null)) return false;
             return in1.type == in2.type;
         }
         public static bool operator !=(cPropInfo in1, cPropInfo in2)
         {
-            return in1.type != in2.type;
+            return !(in1 == in2);
         }
 	    private ePropType getType() 
 	    { 
