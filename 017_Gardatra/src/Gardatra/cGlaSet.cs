@@ -406,7 +406,9 @@ namespace Gardatra
                 }
                 else
                 {
+                  gameObjElement.trkScale = new cGlaTrackVec2f();
                   gameObjElement.trkScale.vKeys.Capacity = 1;
+                  gameObjElement.trkScale.vKeys.Add(new cGlaKey<cVec2f>());
                   gameObjElement.trkScale.vKeys[0].frame = 0;
                   gameObjElement.trkScale.vKeys[0].value = new cVec2f(1f, 1f);
                 }
@@ -579,8 +581,11 @@ namespace Gardatra
                 for (int eventIndex = 0; eventIndex < numEvents; ++eventIndex)
                 {
                   string elementName = Stream.readString8(rf);
+                  zoneElement.outEvents.Add(new cElementAndMsg());
                   zoneElement.outEvents[eventIndex].message = rf.ReadInt32();
-                  cGlaSet.element_ref_patches.Add(new cGlaSet.sElementRefPatch(elementName, zoneElement.outEvents[eventIndex].pElement, pScene));
+                  cGlaSet.sElementRefPatch eventPatch = new cGlaSet.sElementRefPatch(elementName, zoneElement.outEvents[eventIndex].pElement, pScene);
+                  eventPatch.pEvent = zoneElement.outEvents[eventIndex];
+                  cGlaSet.element_ref_patches.Add(eventPatch);
                 }
                 if (cGlaSet.loadVersion >= 5)
                 {
@@ -683,7 +688,15 @@ namespace Gardatra
     {
       try
       {
-        return cGlaSet.loadInternal(new cResourceFile(path), new List<string>(), groupID);
+        cResourceFile rf = new cResourceFile(path);
+        try
+        {
+          return cGlaSet.loadInternal(rf, new List<string>(), groupID);
+        }
+        finally
+        {
+          rf.Dispose();
+        }
       }
       catch (GameUpdateRequiredException)
       {
@@ -829,17 +842,21 @@ namespace Gardatra
       public string elementName;
       public cGlaScene pScene;
       public cGlaElement ppElement;
+      public cElementAndMsg pEvent;
 
       public sElementRefPatch(string elementName, cGlaElement ppElement, cGlaScene pScene)
       {
         this.elementName = elementName;
         this.pScene = pScene;
         this.ppElement = ppElement;
+        this.pEvent = (cElementAndMsg) null;
       }
 
       public void setElement(cGlaElement iel)
       {
         this.ppElement = iel;
+        if (this.pEvent != null)
+          this.pEvent.pElement = iel;
       }
     }
   }
