@@ -306,7 +306,7 @@ namespace Gardatra
 	        float cosa = (float)System.Math.Cos(angle);
 	        float sina = (float)System.Math.Sin(angle);
 	        float one = 1f;
-	        float oneMinusCosa = one+one-cosa;
+	        float oneMinusCosa = one-cosa;
 
 	        float axz = axis.x * axis.z;
 	        float axy = axis.x * axis.y;
@@ -314,15 +314,15 @@ namespace Gardatra
 	        float f1 = axis.z*sina; 
 
 	        xa.x = one + oneMinusCosa * (axis.x*axis.x - one);
-	        xa.y = oneMinusCosa*axy - axis.z*sina;
+	        xa.y = oneMinusCosa*axy + axis.z*sina;
 	        xa.z = oneMinusCosa*axz - axis.y*sina;
 	        xa.w = 0f;
 	        ya.x = oneMinusCosa*axy - f1;
 	        ya.y = one+oneMinusCosa * (axis.y*axis.y - one);
 	        ya.z = oneMinusCosa*ayz + axis.x*sina;
 	        ya.w = 0f;
-	        za.x = oneMinusCosa*axz + axis.z*sina;
-	        za.y = oneMinusCosa*ayz + axis.x*sina;
+	        za.x = oneMinusCosa*axz + axis.y*sina;
+	        za.y = oneMinusCosa*ayz - axis.x*sina;
 	        za.z = one + oneMinusCosa*(axis.z*axis.z - one);
 	        za.w = 0f;
 	        wa.x = 0.0f;
@@ -481,7 +481,7 @@ namespace Gardatra
         private cMatrix4f transpose()
         {
 	        cMatrix4f temp = this;
-	        temp.transposeTo( this );
+	        xa = temp.axisXT(); ya = temp.axisYT(); za = temp.axisZT(); wa = temp.axisWT();
 	        return this;
         }
         private cMatrix4f getTranspose()
