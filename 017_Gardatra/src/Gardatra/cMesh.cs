@@ -44,6 +44,7 @@ namespace Gardatra
 
 	        uniqueID = newID;
             lastIDUsed = newID;
+            all_meshes.Add(this);
         }
 
 	    public cMesh() { attribOffsets = new byte[14]; }
@@ -115,6 +116,15 @@ namespace Gardatra
 			    attribOffsets[(int)eVertexAtribute.ATRIB_COLOUR] = (byte)curOffset;
 			    curOffset += 4;
 		    }
+
+            for (uint set = 0; (int)eVertexAtribute.ATRIB_TEXCOORDS_0 + (int)set < (int)eVertexAtribute.ATRIB_TEXCOORDS_4; set++)
+            {
+                if (hasTexCoords(set))
+                {
+                    attribOffsets[(int)eVertexAtribute.ATRIB_TEXCOORDS_0 + (int)set] = (byte)curOffset;
+                    curOffset += 8;
+                }
+            }
 
 		    if((flags & eMeshFlags.MESH_TEXCOORDS_LIGHTMAP) != 0) 
             {
