@@ -81,7 +81,8 @@ namespace Gardatra
         {
             if(!bMoveOnce)
             {
-                updateFromPath();
+                if (pPath != null)
+                    updateFromPath();
                 bMoveOnce = true;
             }
 
