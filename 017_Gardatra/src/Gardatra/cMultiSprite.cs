@@ -164,15 +164,15 @@ namespace Gardatra
             rval.numy = Convert.ToInt32(br.readLine());
 
             //create the vectors
-            rval.sprites = new List<cSprite>(rval.numx * rval.numy);
-            rval.offsets = new List<cVec2f>(rval.numx * rval.numy);
+            rval.sprites = new List<cSprite>(new cSprite[rval.numx * rval.numy]);
+            rval.offsets = new List<cVec2f>(new cVec2f[rval.numx * rval.numy]);
 
             //load all the sprites
             for (int i = 0; i < rval.sprites.Count; i++)
             {
                 string mypath = br.readLine();
 
-                rval.sprites[i] = cResourceSet.LoadSprite(Path.GetPathRoot(path) + mypath);
+                rval.sprites[i] = cResourceSet.LoadSprite(Path.Combine(Path.GetDirectoryName(path), mypath));
             }
 
             //calc all the offsets
