@@ -368,12 +368,12 @@ namespace Gardatra
 
         public bool hasActiveParticles ()
         {
-            return pool.Count() > 0;
+            return pool.Any( p => p.isAlive() );
         }
 
         public int getNumActiveParticles()
         {
-            return pool.Count;
+            return pool.Count( p => p.isAlive() );
         }
 
         public cParticle2D addParticle ()
