@@ -15,7 +15,7 @@ namespace Gardatra
         }
         public int rand()
         {
-            return (int)(myRand = myRand * 214013 + 2531011 >> 16) & 0x7fff;
+            return (int)((myRand = myRand * 214013 + 2531011) >> 16) & 0x7fff;
         }
         public void resetMark()
         {
