@@ -125,11 +125,13 @@ namespace Gardatra
         public void addPoint(int pointX, int pointY)
         {
             // Left and Right.
+            int right = Math.Max(x + width, pointX);
+            int bottom = Math.Max(y + height, pointY);
             x = Math.Min(x, pointX);						// Extend the Left Side
             y = Math.Min(y, pointY);						// Extend the Top Side
 
-            width = Math.Max(width, pointX - x);					// Extend the Right Side
-            height = Math.Max(height, pointY - y);					        // Extend the Bottom Side
+            width = right - x;					// Extend the Right Side
+            height = bottom - y;					        // Extend the Bottom Side
         }
 
         public cVec2f getCentre()
