@@ -156,7 +156,7 @@ namespace Gardatra
         public void popMatrix()
         {
             matrixModel = matrixStack.Last();
-            matrixStack.Remove(matrixStack.Last());
+            matrixStack.RemoveAt(matrixStack.Count - 1);
             bModelMatrixDirty = true;
         }
 
