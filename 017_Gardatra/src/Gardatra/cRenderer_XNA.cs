@@ -314,7 +314,7 @@ namespace Gardatra
                 allVert.AddRange(list);
 
             graphics.GraphicsDevice.DrawUserIndexedPrimitives(PrimitiveType.TriangleList, allVert.ToArray(),
-            0, pMesh.getVerticesPtr().Count, pMesh.getIndicesPtr().ToArray(), 0, pMesh.getIndicesPtr().Count / 3);
+            0, allVert.Count, pMesh.getIndicesPtr().ToArray(), 0, pMesh.getIndicesPtr().Count / 3);
         }
 
         //-----------------------------------------------------------------------------
