@@ -36,7 +36,18 @@ namespace Gardatra
 
             while(!bReadLine)
             {
-                mread = ReadByte();
+                try
+                {
+                    mread = ReadByte();
+                }
+                catch ( EndOfStreamException )
+                {
+                    if ( buffer == null )
+                    {
+                        throw;
+                    }
+                    break;
+                }
 
                 if ( mread == NEWLINE || mread == 0 )
                 {
