@@ -502,6 +502,10 @@ namespace Gardatra
 			String ext = Path.GetExtension(pvrName);
 			pvrName = (Path.GetDirectoryName(pvrName) + Path.GetFileNameWithoutExtension(pvrName)) + "pvr";
 			Texture2D pTexture = pCurrentResSet.globalFindTexture(pvrName);
+			if (pTexture != null)
+			{
+				return pTexture;
+			}
 			// remove "content/" from the beginning and ".xnb" from end
 			filename = filename.Substring(8, filename.Length - 12);
 
