@@ -106,7 +106,7 @@ namespace Gardatra
 
         public void addForceLocal(cVec2f localPos, cVec2f localForce)
         {
-            phBody.ApplyForce(localForce.vec2(), localPos.vec2());
+            phBody.ApplyForce(vecToWorld(localForce).vec2(), posToWorld(localPos).vec2());
         }
 
         public cVec2f getVelocityFromWorldPos(cVec2f worldPos)
