@@ -1034,7 +1034,7 @@ namespace Gardatra
             gravRot += MathHelper.ToRadians(amount);
             gravRot = GardatraMath.RadRelative(gravRot);
 
-            if (gravRot == -Math.PI) gravRot = (float)Math.PI;
+            if (gravRot == -(float)Math.PI) gravRot = (float)Math.PI;
 
             if (gravRot - rotToDraw > Math.PI)
             {
