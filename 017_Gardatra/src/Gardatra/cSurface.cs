@@ -276,7 +276,7 @@ namespace Gardatra
 				return;
 			}
 
-			outputByteSize = m_w * m_h * (m_pixelBitSize/8);
+			outputByteSize = m_w * m_h * 3;
 
 			byte[] pNewPixels = new byte[outputByteSize];
 			for (uint i = 0; i < (m_w * m_h); i++)
@@ -564,7 +564,7 @@ namespace Gardatra
                      if ((a == 158 && r == 95 && g == 240) || (a == 221 && r == 0 && g == 255)) return (uint)(ePixelValue.PIXEL_HALFPIPE_45_RIGHT);
                      if (a == 77 &&  r == 178 && g == 255) return (uint)(ePixelValue.PIXEL_PASSABLE_TOP);
 
-                     throw new Exception();
+                     return 0;
 				}
 				
 			   case (uint)eFormat.RGB:
@@ -651,7 +651,7 @@ namespace Gardatra
 					}
 					case (uint)eFormat.ALPHA:
 					{
-						return 1;
+						return 8;
 					}
 					case (uint)eFormat.RGBA_DXT3:
 					{
