@@ -177,7 +177,7 @@ namespace Gardatra
         }
         public float getAngle()
         {
-            float angle = (float)Math.Acos(this.getNormal().dot(upVector));
+            float angle = (float)Math.Acos(GardatraMath.Clamp<float>(this.getNormal().dot(upVector), -1.0f, 1.0f));
             if (this.x < 0)
             {
                 angle += 2.0f * (3.1415927f - angle);
