@@ -208,7 +208,7 @@ namespace Storm.DataSource
 				}
 				else
 				{
-					Trace.TraceError(__traceCategory, ErrorMessage ?? "Unknown error.");
+					Trace.TraceError("{0}: {1}", __traceCategory, ErrorMessage ?? "Unknown error.");
 				}
 			}
 			finally
@@ -239,7 +239,7 @@ namespace Storm.DataSource
 		{
 			if (Interlocked.CompareExchange(ref _disposeState, 1, 0) == 0)
 			{
-				Trace.TraceInformation(__traceCategory, $"Disposing time series for {_symbolData}");
+				Trace.TraceInformation("{0}: {1}", __traceCategory, $"Disposing time series for {_symbolData}");
 
 				DisposableHelpers.DisposeAndNull(ref _request);
 				IsInitialized = false;
