@@ -91,7 +91,10 @@ namespace Storm.DataSource
 				{
 					FieldSpec midPoint = CreateMidPointField(highField.ValueType,
 						highField.QueryTypes & lowField.QueryTypes);
-					supportedFields.Insert(Math.Max(highFieldIndex, lowFieldIndex) + 1, midPoint);
+					int midPointIndex = Math.Max(highFieldIndex, lowFieldIndex) + 1;
+					supportedFields.Insert(midPointIndex, midPoint);
+					if (primaryFieldIndex >= midPointIndex)
+						primaryFieldIndex++;
 				}
 			}
 
