@@ -502,6 +502,7 @@ namespace Storm.DataSource
 				{
 					lock (__syncRoot)
 						__perSymbolCache[key] = exception;
+					cachedCompletionSource!.SetException(exception);
 					throw;
 				}
 
@@ -509,6 +510,7 @@ namespace Storm.DataSource
 				{
 					lock (__syncRoot)
 						__perSymbolCache[key] = stormFieldsTask.Result;
+					cachedCompletionSource!.SetResult(stormFieldsTask.Result);
 					return new(resultExtractor(stormFieldsTask.Result));
 				}
 
@@ -524,6 +526,7 @@ namespace Storm.DataSource
 						catch (Exception exception) // Note: OperationCanceledException also caught
 						{
 							__perSymbolCache[key] = exception;
+							cachedCompletionSource!.SetException(exception);
 							throw;
 						}
 					}
@@ -531,7 +534,10 @@ namespace Storm.DataSource
 
 				// Check for cancellation
 				if (stormFieldsTask.IsCanceled)
+				{
+					cachedCompletionSource!.SetCanceled();
 					ExceptionHelpers.ThrowOperationCanceled();
+				}
 
 				// stormFieldsTask is async, so kick off a task to compute; we also don't care about its completion
 				(string, AggregationType) keyCapture = key;
