@@ -69,7 +69,7 @@ namespace Ellevo.Data.TorriRix
             {
                 if (_fieldSet.Status == SynchronizationStatus.InSync)
                 {
-                    return _queryResult?.ErrorDescription ?? new InternalErrorMessage("Query not generated.");
+                    return _queryResult is not null ? _queryResult.ErrorDescription : new InternalErrorMessage("Query not generated.");
                 }
                 else if (_fieldSet.ErrorMessage != null)
                 {
