@@ -311,7 +311,7 @@ namespace Storm.Layout
 			{
 				var ranges = Enumerable.Range(
 					0, 
-					column.Height - interval + 1)
+					Math.Max(0, column.Height - interval + 1))
 				       .Select(index =>
 				       {
 					       var rangeStart = new CellReference(column[index],     _mapper.Type(ReferenceType.Column));
@@ -322,7 +322,7 @@ namespace Storm.Layout
 						       rangeEnd));
 				       });
 
-				var firstRange = Enumerable.Range(0, interval - 1).Select(index => Cell.From(string.Empty));
+				var firstRange = Enumerable.Range(0, Math.Min(interval - 1, column.Height)).Select(index => Cell.From(string.Empty));
 
 				ranges = this._preferences.Order == TimeSeriesOrder.OlderToNewer
 					? firstRange.Concat(ranges)
