@@ -239,7 +239,7 @@ namespace Storm.Layout
 				var numberOfFields = GetNumberOfFields(_selectedSymbols[i]);
 				for (var f = 0; f < numberOfFields; f++)
 				{
-					if (headerHasSingleColumn)
+					if (headerHasSingleColumn && f < _selectedSymbols[i].SelectedFields.Count)
 					{
 						selectedField = _selectedSymbols[i].SelectedFields[f];
 					}
@@ -355,6 +355,7 @@ namespace Storm.Layout
 				if (isSeasonal)
 				{
 					symbolDataColumn.Format.NumberFormat = GetFormatFromPrecision(_selectedSymbols[index].Conversions.Precision);
+					column.AddRange(GetMovingAverageColumns(symbolDataColumn));
 				}
 				else
 				{
@@ -362,7 +363,7 @@ namespace Storm.Layout
 				}
 			}
 
-			// For seasonal, no moving averages
+			// For seasonal, moving averages are added after each year above
 			if (!isSeasonal)
 			{
 				// Moving averages for non-seasonal
