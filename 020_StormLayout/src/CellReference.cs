@@ -23,7 +23,7 @@ namespace Storm.Layout
 					return _cell.Value;
 				}
 
-				var pos = _type == ReferenceType.Relative ? new Point(parentRange.Position.X, _cell.Position.X) : parentRange.Position.Offset(_cell.Position);
+				var pos = _type == ReferenceType.Relative ? new Point(parentRange.Position.X, _cell.Position.Y) : parentRange.Position.Offset(_cell.Position);
 				var type = parentRange.IsTransposed ? _type.Transpose() : _type;
 				return LayoutUtils.AddressOf(pos, type);
 			}
