@@ -218,7 +218,7 @@ namespace Storm.Layout
                 if (Parameters != null)
                     g.AddRange(Parameters);
 
-                var formula = String.Format("IF(ISERROR({0}), {1}, {0})", g.Value, _value.Value);
+                var formula = _value != null ? String.Format("IF(ISERROR({0}), {1}, {0})", g.Value, _value.Value) : g.Value;
                 return formula;
             }
         }
