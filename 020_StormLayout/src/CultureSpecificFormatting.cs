@@ -41,7 +41,7 @@ public static partial class CultureSpecificFormatting
             FieldValueType.DateLabel => EnsureCultureSpecificPatterns().Date,
             FieldValueType.TimeLabel => EnsureCultureSpecificPatterns().Time,
             FieldValueType.DateTimeLabel => EnsureCultureSpecificPatterns().DateTime,
-            FieldValueType.MonthAndYearLabel => EnsureCultureSpecificPatterns().AnnualDate,
+            FieldValueType.MonthAndYearLabel => EnsureCultureSpecificPatterns().MonthAndYear,
 
             _ => "General" // this is a default number format in excel no localized needed
         };
