@@ -6,7 +6,7 @@ namespace Storm.Layout
 {
 	public class CurveDateParser
 	{
-        private static readonly Regex _periodRegex = new Regex(@"-(\d*)(d|w|m|y)", RegexOptions.Compiled);
+        private static readonly Regex _periodRegex = new Regex(@"-(\d+)(d|w|m|y)", RegexOptions.Compiled);
 		
         // Regex for matching cell address. Supporting:
         // - Sheet!A1
