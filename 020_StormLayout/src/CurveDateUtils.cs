@@ -8,7 +8,7 @@ namespace Storm.Layout
 {
     public static class CurveDateUtils
     {
-        private static readonly Regex _periodBackRegex = new Regex(@"^-(?<periods>\d+?)(?<period>d|m|y)");
+        private static readonly Regex _periodBackRegex = new Regex(@"^-(?<periods>\d+?)(?<period>d|w|m|y)");
 
         public enum CurveDateType { Today, Latest, ExactDate, PeriodsBack, Next }
 
@@ -142,6 +142,9 @@ namespace Storm.Layout
                     case "d":
                         period_enum = DateBack.Period.Day;
                         break;
+                    case "w":
+                        period_enum = DateBack.Period.Week;
+                        break;
                     case "m":
                         period_enum = DateBack.Period.Month;
                         break;
@@ -199,6 +202,9 @@ namespace Storm.Layout
                     (bool calculated, DateTime calculatedDate) = (someresult, someresult2);
                     result = calculatedDate;
                     return calculated;
+                case "w":
+                    result = today.AddDays(-7 * Int32.Parse(regx.Groups["periods"].Value));
+                    return true;
                 case "m":
                     (bool someresult3, DateTime someresult4) = (true, today.AddMonths(-Int32.Parse(regx.Groups["periods"].Value)));
                     (bool calculated2, DateTime calculatedDate2) = (someresult3, someresult4);
