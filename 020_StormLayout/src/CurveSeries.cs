@@ -330,6 +330,8 @@ namespace Storm.Layout
 
             var curveDates = Settings.CurveDatesInSeparateRow ? new Row(internalColumns) : null;
 
+            int nameColumn = 1;
+
             var headerOutputParts = Preferences.HeaderOutputParts;
             {
                 if (Settings.CurveDatesInSeparateRow)
@@ -424,7 +426,7 @@ namespace Storm.Layout
                         else
                         {
                             names.Add(Cell.From(symbol.SelectedFieldName));
-                            cellName = new CellReference(names[j + 1], ReferenceType.Absolute);
+                            cellName = new CellReference(names[nameColumn++], ReferenceType.Absolute);
                         }
 
                         var cd = curveDate?.DateValue ?? StringValue.Empty;
@@ -451,7 +453,7 @@ namespace Storm.Layout
 
                         if (sd != null && ok)
                         {
-                            cellHeaderSymbol = cellHeaderSymbol.Append(symbol.Leaf.Symbol + " - ERROR: " + sd);
+                            cellHeaderSymbol = StringValue.From(symbol.Leaf.Symbol + " - ERROR: " + sd);
                         }
                         else
                         {
