@@ -154,7 +154,7 @@ namespace Storm.Layout
             set
             {
                 _lastUpdateTimeTicks = value;
-                _lastUpdateTime = new DateTime(value);
+                _lastUpdateTime = new DateTime(value, DateTimeKind.Utc);
             }
         }
 	}
