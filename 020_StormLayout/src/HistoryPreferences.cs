@@ -96,6 +96,7 @@ namespace Storm.Layout {
                 && this.SkipWeekendsWhenAggregating == other.SkipWeekendsWhenAggregating
                 && this.KeepExistingFormatting == other.KeepExistingFormatting
                 && this.HighLowAggregationMethod == other.HighLowAggregationMethod
+                && this.CloseAggregationMethod == other.CloseAggregationMethod
                 && this.FirstTime == other.FirstTime;
         }
 
