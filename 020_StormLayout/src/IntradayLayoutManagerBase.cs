@@ -108,7 +108,7 @@ namespace Storm.Layout
             if (sym.SelectedFields != null)
             {
                 var fieldSelectors = sym.SelectedFields.Select(field => Cell.From(field));
-                var movingAverageSelectors = _movingAverageIntervals.Select(interval => Cell.From(LayoutUtils.GetFormattedMovingAverageTitle(interval, sym.SelectedFields.First())));
+                var movingAverageSelectors = _movingAverageIntervals.Select(interval => Cell.From(LayoutUtils.GetFormattedMovingAverageTitle(interval, sym.SelectedFields.FirstOrDefault())));
                 return fieldSelectors.Concat(movingAverageSelectors);
             }
             else
