@@ -235,7 +235,11 @@ namespace Storm.Layout
                     var saveType = Resolve(attr.Type, fieldType);
                     if (saveType == SaveType.Shallow && values.TryGetValue(field.Name, out serialized))
                     {
-                        LoadObjectShallow(fieldType, field.Name, serialized, out fieldValue);
+                        object loaded;
+                        if (LoadObjectShallow(fieldType, field.Name, serialized, out loaded))
+                        {
+                            fieldValue = loaded;
+                        }
                     }
                     else if (saveType == SaveType.Shallow && attr.HasDefaultValue)
                     {
@@ -283,7 +287,7 @@ namespace Storm.Layout
                 }
                 else if (type.IsArray)
                 {
-                    var values = value.Split(',').Where(x => !string.IsNullOrEmpty(x)).ToArray();
+                    var values = value.Length == 0 ? new string[0] : value.Split(',');
                     var elementType = type.GetElementType();
                     result = LoadArray(elementType, values);
                 }
