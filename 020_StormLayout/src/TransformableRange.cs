@@ -45,7 +45,8 @@ namespace Storm.Layout
             var range = new TwoDimensionalRange(Height, Width)
                 {
                     IsTransposed = !IsTransposed,
-                    Format = Format
+                    Format = Format,
+                    Conditions = Conditions
                 };
             if (Position != null)
             {
