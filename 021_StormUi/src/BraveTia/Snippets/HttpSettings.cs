@@ -47,6 +47,10 @@ namespace BraveTia.Snippets
             catch
             {
             }
+            lock (__lock)
+            {
+                __settings = null;
+            }
         }
 
         public static HttpSettings Load()
