@@ -45,6 +45,7 @@ namespace Storm.Ui
 				// Assigning the same connection again keeps the current model and its
 				// subscription.
 				if (ReferenceEquals(_connection, value)) return;
+				if (_model != null) _model.PropertyChanged -= OnModelPropertyChanged;
 				_connection = value;
 				if (_connection != null)
 				{
@@ -64,6 +65,7 @@ namespace Storm.Ui
 					// null.
 					_model = null;
 					SelectedCalendar = null;
+					FirePropertyUpdates();
 				}
 			}
 		}
