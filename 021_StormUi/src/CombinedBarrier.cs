@@ -33,12 +33,14 @@ namespace Storm.Ui
 				_second.Status == SynchronizationStatus.Ready)
 			{
 				this._status = SynchronizationStatus.Ready;
-				this.Results = _second.Results.Select(this._converter);
+				this.Results = _first.Results.Concat(_second.Results).Select(this._converter);
 				this.FireStatusPropertyChange();
 			}
 			else if (_first.Status == SynchronizationStatus.Failed ||
 				_second.Status == SynchronizationStatus.Failed)
 			{
+				this._status = SynchronizationStatus.Failed;
+				this.FireStatusPropertyChange();
 				Dispose();
 			}
 		}
