@@ -120,13 +120,13 @@ namespace Storm.Ui
 
 		public DateTime CalendarDateFrom
 		{
-			get => (DateTime) GetValue(CalendarDateFromProperty);
+			get => ((DateTime?) GetValue(CalendarDateFromProperty)).GetValueOrDefault();
 			set => SetValue(CalendarDateFromProperty, value);
 		}
 
 		public DateTime CalendarDateTo
 		{
-			get => (DateTime) GetValue(CalendarDateToProperty);
+			get => ((DateTime?) GetValue(CalendarDateToProperty)).GetValueOrDefault();
 			set => SetValue(CalendarDateToProperty, value);
 		}
 
