@@ -86,7 +86,17 @@ internal partial class CurveSeriesFetcher
           }
           else
           {
-            symbolExpression = MakeRescaleFormula(symbol, symbolExpression, frequency, symbol.CurveDateFrequencies[CurveDate]);
+            try
+            {
+              symbolExpression = MakeRescaleFormula(symbol, symbolExpression, frequency, symbol.CurveDateFrequencies[CurveDate]);
+            }
+            catch (Exception ex)
+            {
+              Status = SynchronizationStatus.Error;
+              ErrorMessage = ex.Message ?? "Unable to resolve the curve date frequency.";
+              Data = EmptyEnumerable<FieldValues>.Instance;
+              return;
+            }
           }
         }
       }
@@ -97,7 +107,7 @@ internal partial class CurveSeriesFetcher
           connection,
           symbol.Leaf, symbolExpression,
           CurveDate,
-          symbol.SelectedVersion,
+          CurveVersion,
           from, to,
           (int)(symbol.SelectedValueType ?? 0),
           timeZone,
