@@ -40,8 +40,10 @@ namespace Storm.Ui
                     return false;
 
                 }
-                var process = new Process { StartInfo = psi };
-                return process.Start();
+                using (var process = new Process { StartInfo = psi })
+                {
+                    return process.Start();
+                }
             }
             catch (Exception ex)
             {
