@@ -33,11 +33,13 @@ namespace Ellevo.Connectivity
 					KeyValuePair<Version, string>? highestVersion = null;
 					foreach (var version in versions)
 					{
-						var versionKey = version.Value;
-						if ("deprecated".Equals(versionKey.GetValue(null) as string, StringComparison.OrdinalIgnoreCase))
-							continue;
+						using (var versionKey = version.Value)
+						{
+							if ("deprecated".Equals(versionKey.GetValue(null) as string, StringComparison.OrdinalIgnoreCase))
+								continue;
 
-						GetHighestVersion(version, ref highestVersion);
+							GetHighestVersion(version, ref highestVersion);
+						}
 					}
 
 					return highestVersion?.Value;
@@ -74,7 +76,8 @@ namespace Ellevo.Connectivity
 			{
 				var newKeys = versionKey.GetSubKeyNames().Select(subKeyName => new KeyValuePair<string, RegistryKey>(versionKeyPair.Key + "." + subKeyName, versionKey.OpenSubKey(subKeyName)));
 				foreach (var newKeyPair in newKeys)
-					GetHighestVersion(newKeyPair, ref highestVersion);
+					using (newKeyPair.Value)
+						GetHighestVersion(newKeyPair, ref highestVersion);
 			}
 		}
 
