@@ -236,15 +236,15 @@ namespace Storm.Ui {
                 case EnergyScopeModifier.None:
                     return conversionFormula;
                 case EnergyScopeModifier.Plus:
-                    return $"{conversionFormula}+{data.ModifierValue}";
+                    return FormattableString.Invariant($"{conversionFormula}+{data.ModifierValue}");
                 case EnergyScopeModifier.Minus:
-                    return $"{conversionFormula}-{data.ModifierValue}";
+                    return FormattableString.Invariant($"{conversionFormula}-{data.ModifierValue}");
                 case EnergyScopeModifier.Multiply:
-                    return $"{conversionFormula}*{data.ModifierValue}";
+                    return FormattableString.Invariant($"{conversionFormula}*{data.ModifierValue}");
                 case EnergyScopeModifier.Divide:
-                    return $"{conversionFormula}/{data.ModifierValue}";
+                    return FormattableString.Invariant($"{conversionFormula}/{data.ModifierValue}");
                 case EnergyScopeModifier.Constant:
-                    return data.ModifierValue.ToString();
+                    return data.ModifierValue?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
                 case EnergyScopeModifier.Monthly:
                     return $"={data.ConversionRatio}{"GvMonthly"}({data.GvSymbol}, {data.GvField}, {"DATE(YEAR({0}), MONTH({0}), 1)"}, , {data.GvCurr}, {data.GvUnits}, , {data.GvBlanksStrategy})";
                 default:
@@ -276,7 +276,7 @@ namespace Storm.Ui {
                     case EnergyScopeDateRange.TwoYear:
                     case EnergyScopeDateRange.FiveYears:
                         for (int i = 0; i < numberOfDates; i++) {
-                            rows.Add(string.Format(_liveDataExcelFunctions[data.Frequency], numberOfDates - i - 1));
+                            rows.Add(_liveDataExcelFunctions.TryGetValue(data.Frequency, out var liveFunction) ? string.Format(liveFunction, numberOfDates - i - 1) : $"={_dateFunctions[data.Frequency]}({symbol}, \"Date\", \"now\", -{numberOfDates - i - 1})");
                         }
 
                         break;
@@ -454,7 +454,7 @@ namespace Storm.Ui {
             {EnergyScopeFrequency.Daily, "=GvDay()-{0}"},
             {EnergyScopeFrequency.Weekly, "=GvDay()-WEEKDAY(GvDay(), 1)+1-7*{0}"},
             {EnergyScopeFrequency.Monthly, "=DATE(YEAR(GvDay()), MONTH(GvDay())-{0}, 1)"},
-            {EnergyScopeFrequency.Quarterly, "=DATE(YEAR(GvDay()), MONTH(GvDay())-MOD(MONTH(GvDay()), 3)-3*{0}-2, 1)"},
+            {EnergyScopeFrequency.Quarterly, "=DATE(YEAR(GvDay()), MONTH(GvDay())-MOD(MONTH(GvDay())-1, 3)-3*{0}, 1)"},
             {EnergyScopeFrequency.Annual, "=DATE(YEAR(GvDay())-{0}, MONTH(GvDay()), 1)"},
         };
 
