@@ -368,7 +368,6 @@ namespace Storm.Ui
             try
             {
                 if (wb.IsInplace) return true;
-                if (string.IsNullOrEmpty(wb.Path)) return true;
                 var name = wb.Name.ToLowerInvariant();
                 if (name == "object") return true;
                 if (name.Contains("workbook in")) return true;
