@@ -25,8 +25,16 @@ namespace Storm.Ui
 
             var fileLink = new Uri(_example.Link);
             GetWebClient(_example.Link)
-                .ContinueWith(x =>
+                .ContinueWith(async x =>
             {
+                if (x.IsFaulted)
+                {
+                    HandleError(x.Exception.InnerException ?? x.Exception);
+                    FireErrorMessagePropertyChange();
+                    FireStatusPropertyChange();
+                    return;
+                }
+
                 using (var client = x.Result)
                 {
                     try
@@ -38,7 +46,7 @@ namespace Storm.Ui
                             "DownloadedExamples");
                         Directory.CreateDirectory(directoryPath);
                         var localPath = Path.Combine(directoryPath, fileName);
-                        client.DownloadFile(fileLink, localPath);
+                        await client.DownloadFileTaskAsync(fileLink, localPath);
                         if (File.Exists(localPath))
                         {
                             SetFilePath(localPath);
