@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Threading;
 using System.Threading.Tasks;
 using Ellevo.Data;
 
@@ -22,6 +23,7 @@ namespace Storm.Ui
                 return;
             }
 
+            var uiScheduler = TaskScheduler.FromCurrentSynchronizationContext();
             GetWebClient(_server)
                 .ContinueWith(x =>
             {
@@ -67,16 +69,19 @@ namespace Storm.Ui
                             }
                         }
 
-                        _status = SynchronizationStatus.Ready;
-                        Results = groupDict.Values.Union(groups);
-                        FireStatusPropertyChange();
+                        Task.Factory.StartNew(() =>
+                        {
+                            _status = SynchronizationStatus.Ready;
+                            Results = groupDict.Values.Union(groups);
+                            FireStatusPropertyChange();
+                        }, CancellationToken.None, TaskCreationOptions.None, uiScheduler);
                     }
                     catch (Exception e)
                     {
-                        HandleError(e);
+                        Task.Factory.StartNew(() => HandleError(e), CancellationToken.None, TaskCreationOptions.None, uiScheduler);
                     }
                 }
-            }, TaskScheduler.FromCurrentSynchronizationContext());
+            }, TaskScheduler.Default);
         }
     }
 }
