@@ -157,8 +157,10 @@ namespace Storm.Ui
 				dateOptions.LastDate = dateOptions.GetLastDate();
 				return setResult();
 			}
-			catch
-			{ }
+			catch (Exception e)
+			{
+				ExcelUtilities.AddComment(cell, e.Message, true);
+			}
 			return EmptyEnumerable<Action>.Instance;
 		}
 
