@@ -23,6 +23,7 @@ namespace Storm.Ui.Export
 				workbook2 = workbook.Application.Workbooks.Open(settings.SavePath, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
 				WorkbookCloningMachine.RemoveGvFormulas(from i in Enumerable.Range(1, workbook.Sheets.Count)
 					select ValueTuple.Create(workbook.Sheets[i] as Microsoft.Office.Interop.Excel.Worksheet, workbook2.Sheets[i] as Microsoft.Office.Interop.Excel.Worksheet));
+				workbook2.Save();
 			}
 			else
 			{
@@ -169,7 +170,9 @@ namespace Storm.Ui.Export
 		{
 			string savePath = settings.SavePath;
 			Microsoft.Office.Interop.Excel.Application application = sheetsToCopy.First<Microsoft.Office.Interop.Excel.Worksheet>().Application;
-			string name = application.ActiveSheet.Name;
+			Microsoft.Office.Interop.Excel.Workbook source = (Microsoft.Office.Interop.Excel.Workbook)sheetsToCopy.First<Microsoft.Office.Interop.Excel.Worksheet>().Parent;
+			string name = source.ActiveSheet.Name;
+			string copiedName = sheetsToCopy.Any(s => s.Name == name) ? name : sheetsToCopy.First<Microsoft.Office.Interop.Excel.Worksheet>().Name;
 			Microsoft.Office.Interop.Excel.Workbook workbook = application.Application.Workbooks.Add(Type.Missing);
 			string text = Guid.NewGuid().ToString("N").Substring(0, 31);
 			workbook.Sheets[1].Name = text;
@@ -184,10 +187,10 @@ namespace Storm.Ui.Export
 				WorkbookCloningMachine.BreakLinks(workbook);
 			}
 			workbook.Sheets[text].Delete();
-			workbook.Sheets[name].Activate();
-			workbook.Sheets[name].Cells[1, 1].Select();
+			workbook.Sheets[copiedName].Activate();
+			workbook.Sheets[copiedName].Cells[1, 1].Select();
 			application.Application.CutCopyMode = cutCopyMode;
-			application.Sheets[name].Activate();
+			source.Sheets[name].Activate();
 			try
 			{
 				if (Path.GetExtension(savePath) == ".xlsm")
@@ -211,16 +214,19 @@ namespace Storm.Ui.Export
 					catch (Exception ex2)
 					{
 						WorkbookCloningMachine.__trace.TraceError(string.Format("Tried to save shared workbook since it already exists, but failed due to: {0}", ex2));
+						throw;
 					}
 				}
 				else
 				{
 					WorkbookCloningMachine.__trace.TraceError(string.Format("Export failed due to: {0}", ex));
+					throw;
 				}
 			}
 			if (!settings.OpenAfterExport)
 			{
 				workbook.Close(Type.Missing, Type.Missing, Type.Missing);
+				return null;
 			}
 			else
 			{
