@@ -19,7 +19,7 @@ namespace Storm.Ui
                 SavePath = destinationPath,
                 OpenAfterExport = openAfterExport,
                 BreakLinks = true,
-                RemoveStormFormulasOnly = false
+                RemoveStormFormulasOnly = removeStormFormulasOnly
             };
             if (entireWorkbook)
             {
