@@ -47,7 +47,10 @@ namespace Storm.Ui
 
             var parent = new Uri(path);
             var segments = parent.Segments.Take(parent.Segments.Length - 1).ToArray();
-            segments[segments.Length - 1] = segments[segments.Length - 1].TrimEnd('/');
+            if (segments.Length > 0)
+            {
+                segments[segments.Length - 1] = segments[segments.Length - 1].TrimEnd('/');
+            }
             return new UriBuilder(path) {Path = string.Concat(segments)}.Uri.AbsoluteUri;
         }
 
