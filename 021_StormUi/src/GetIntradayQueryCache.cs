@@ -41,7 +41,10 @@ namespace Storm.Ui
                                    chartStartDate,
                                    chartStopDate,
                                    chartStartTime,
-                                   chartStopTime);
+                                   chartStopTime)
+            {
+                MissingBarOptions = missingBarOptions
+            };
 
             if (!_queries.TryGetValue(key, out IAsyncQueryResult<DateTime> query))
             {
@@ -92,6 +95,8 @@ namespace Storm.Ui
 
             public QuadeRex.TimeOfDay? StopTime { get; }
 
+            public MissingBarOptions MissingBarOptions { get; set; }
+
             public QueryKey(string symbol,
                             ISOParams isoParams,
                             int? interval,
@@ -135,7 +140,8 @@ namespace Storm.Ui
                     && Nullable.Equals(StartDate, other.StartDate)
                     && Nullable.Equals(StopDate, other.StopDate)
                     && Nullable.Equals(StartTime, other.StartTime)
-                    && Nullable.Equals(StopTime, other.StopTime);
+                    && Nullable.Equals(StopTime, other.StopTime)
+                    && Equals(MissingBarOptions, other.MissingBarOptions);
             }
         }
     }
