@@ -16,7 +16,7 @@ namespace Storm.Ui
   {
     public event PropertyChangedEventHandler? PropertyChanged;
 
-    private readonly bool _hadInitialProperties;
+    private bool _hadInitialProperties;
     private readonly ObservableCollection<SymbolPropertiesPropertyModel> _properties = new();
 
     public SelectedSymbolsModel<SelectedPropertiesSymbol, SelectedPropertiesSymbol> SelectedSymbolsModel { get; } = new();
@@ -123,7 +123,10 @@ namespace Storm.Ui
       }
 
       if (!SelectedSymbolsModel.HasSymbols)
+      {
         _properties.Clear();
+        _hadInitialProperties = false;
+      }
     }
 
 
