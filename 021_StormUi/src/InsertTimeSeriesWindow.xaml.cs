@@ -415,7 +415,7 @@ namespace Storm.Ui
 
                 var (resolvedOptions, allOk)
                     = _dateOptions.DateOptions.ResolveDynamicRanges(
-                        DateOptions.SelectedSpecType switch {
+                        _dateOptions.DateOptions.SelectedSpecType switch {
                             HistoryRequestSpecType.LastNBars =>
                                 dt =>
                                     dt.TimeOfDay == TimeSpan.Zero
@@ -737,10 +737,10 @@ namespace Storm.Ui
             var popup = sender.FindVisualParent<Popup>();
             if (popup != null) {
                 popup.IsOpen = false;
-            }
 
-            _dateOptions.ConfigureFor(popup.DataContext as VeldeliaSymbolFrequency);
-            _dateOptions.StartFlashingBorderAnimation();
+                _dateOptions.ConfigureFor(popup.DataContext as VeldeliaSymbolFrequency);
+                _dateOptions.StartFlashingBorderAnimation();
+            }
         }
 
         private void OnSymbolFrequencyPopupOpened(object sender, EventArgs e) {
