@@ -34,7 +34,7 @@ namespace Storm.Ui
             if (e.SourceDataObject.GetDataPresent(typeof(string)))
             {
                 var text = (string)e.SourceDataObject.GetData(typeof(string));
-                if (!this.isValid(text))
+                if (!this.isValid(this.getProposedText(text)))
                 {
                     e.CancelCommand();
                 }
@@ -48,8 +48,8 @@ namespace Storm.Ui
         //Allow only valid tokens to be typed
         void IntegerTextBox_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
-            var proposedText = this.Text + e.Text;
-            if (!this.isValid(proposedText))
+            var proposedText = this.getProposedText(e.Text);
+            if (!this.isValidPrefix(proposedText))
             {
                 e.Handled = true;
             }
@@ -60,6 +60,23 @@ namespace Storm.Ui
         {
             int val;
             return Int32.TryParse(text, out val) && val >= From && val <= To;
+        }
+
+        //Text the box would hold if the given input replaced the current selection
+        private string getProposedText(string input)
+        {
+            return this.Text.Remove(this.SelectionStart, this.SelectionLength).Insert(this.SelectionStart, input);
+        }
+
+        //Text is a valid prefix if further typing can still reach a value from given range
+        private bool isValidPrefix(string text)
+        {
+            if (text == "-")
+            {
+                return From < 0;
+            }
+            int val;
+            return Int32.TryParse(text, out val) && (val >= 0 ? val <= To : val >= From);
         }
     }
 }
