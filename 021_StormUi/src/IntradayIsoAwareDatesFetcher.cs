@@ -135,22 +135,36 @@ namespace Storm.Ui
                 _timeZone = timeZoneFetcher.Results.First().Item2 ?? TimeZoneInfo.Local;
             }
 
-            _results = _symbols.Select(GetQuery);
+            _results = _symbols.Select(GetQuery).ToList();
 
-            var tasks = _results.Select(r => r.AsTask()).ToList();
-
-            while (tasks.Count > 0)
+            try
             {
-                var task = await Task.WhenAny(tasks);
-                tasks.Remove(task);
-                _done++;
-                var percent = _done * 100 / _symbols.Count();
+                var tasks = _results.Select(r => r.AsTask()).ToList();
+                var cancelTask = Task.Delay(Timeout.Infinite, ct);
 
-                progress?.Report(new FetcherProgress(percent, "Downloading intraday dates"));
+                while (tasks.Count > 0)
+                {
+                    var any = Task.WhenAny(tasks);
+                    await Task.WhenAny(any, cancelTask);
+                    CancelIfRequested(ct);
+                    var task = await any;
+                    tasks.Remove(task);
+                    _done++;
+                    var percent = _done * 100 / _symbols.Count();
 
-                var dates = await task;
+                    progress?.Report(new FetcherProgress(percent, "Downloading intraday dates"));
 
-                _dates.UnionWith(dates.Where(x => x >= _requestStartDateTime && x <= _requestStopDateTime));
+                    var dates = await task;
+
+                    _dates.UnionWith(dates.Where(x => x >= _requestStartDateTime && x <= _requestStopDateTime));
+                }
+            }
+            finally
+            {
+                foreach (IAsyncQueryResult<DateTime> query in _results)
+                {
+                    query.Dispose();
+                }
             }
 
             return _dates.Where(x =>
