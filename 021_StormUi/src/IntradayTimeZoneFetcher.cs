@@ -16,7 +16,13 @@ namespace Storm.Ui
 
         public override void Start()
         {
-            if (_connection is null) return;
+            if (_connection is null)
+            {
+                Results = Sources.Select(x => Tuple.Create(x, (TimeZoneInfo)null));
+                _status = SynchronizationStatus.FullyCompleted;
+                FireStatusPropertyChange();
+                return;
+            }
 
             var result = _connection.Resolve(Sources.First());
 
