@@ -84,7 +84,7 @@ namespace Storm.Ui
         protected T ParseTableFormula(string formula, Worksheet worksheet)
         {
             var paramsString = _tableFormulaPattern.Match(formula).Groups["params"].Value;
-            var parameters = paramsString.Replace("\"", "").Split(',').ToList();
+            var parameters = SplitTopLevel(paramsString.Replace("\"", ""));
             var paramaters = parameters.Where(s => !s.Contains("=")).ToArray();
             var optional = parameters.Where(s => s.Contains("=")).ToArray();
             var optionalDictionary = ParseOptionalParameters(optional);
@@ -92,6 +92,25 @@ namespace Storm.Ui
         }
 
         protected abstract T ParseTableFormula(string[] parameters, Dictionary<string, string> optional, Worksheet worksheet);
+
+        private static List<string> SplitTopLevel(string s)
+        {
+            var result = new List<string>();
+            var depth = 0;
+            var start = 0;
+            for (var i = 0; i < s.Length; i++)
+            {
+                if (s[i] == '(') depth++;
+                else if (s[i] == ')') depth--;
+                else if (s[i] == ',' && depth == 0)
+                {
+                    result.Add(s.Substring(start, i - start));
+                    start = i + 1;
+                }
+            }
+            result.Add(s.Substring(start));
+            return result;
+        }
 
         protected List<string> CollectSymbols(string excelRange, Worksheet worksheet)
         {
@@ -245,6 +264,7 @@ namespace Storm.Ui
                 case "1 DAY":
                     dateOptions.SelectedPeriod = AggregationType.Daily;
                     break;
+                case "1 WEEK":
                 case "1 WEEKS":
                     dateOptions.SelectedPeriod = AggregationType.Weekly;
                     break;
@@ -353,7 +373,7 @@ namespace Storm.Ui
                 {
                     symbol = "#N/A";
                 }
-                var data = new SymbolDataBuilder() { Symbol = symbol, SelectedFields = new[] { "Close" }.ToList() };
+                var data = new SymbolDataBuilder() { Symbol = symbol, SelectedFields = new[] { (f.Value2 as string) ?? "Close" }.ToList() };
                 return new SymbolData(data);
             }).ToList();
         }
