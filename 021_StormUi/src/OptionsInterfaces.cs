@@ -117,7 +117,9 @@ public abstract class InsertTimeSeriesOptionsBase : HistoryPreferences, INotifyP
 
     public bool Equals(InsertTimeSeriesOptionsBase other) =>
         (this.QuotesDirection, this.ColumnDisplay, this.Order, this.BlanksStrategy, this.IncludeAverage, this.IncludeStandardDeviation, this.MarkStaticData, this.UnitCurrencyAlwaysVisible, this.ShowDates, this.ShowSymbolNameInHeader, this.Precision, this.StaticData, this.SkipWeekendsWhenAggregating, this.FirstTime, this.TimeZoneDisplay, this.SettleForClose) ==
-        (other.QuotesDirection, other.ColumnDisplay, other.Order, other.BlanksStrategy, other.IncludeAverage, other.IncludeStandardDeviation, other.MarkStaticData, other.UnitCurrencyAlwaysVisible, other.ShowDates, other.ShowSymbolNameInHeader, other.Precision, other.StaticData, other.SkipWeekendsWhenAggregating, other.FirstTime, other.TimeZoneDisplay, other.SettleForClose);
+        (other.QuotesDirection, other.ColumnDisplay, other.Order, other.BlanksStrategy, other.IncludeAverage, other.IncludeStandardDeviation, other.MarkStaticData, other.UnitCurrencyAlwaysVisible, other.ShowDates, other.ShowSymbolNameInHeader, other.Precision, other.StaticData, other.SkipWeekendsWhenAggregating, other.FirstTime, other.TimeZoneDisplay, other.SettleForClose) &&
+        (this.IncludeMinimum, this.IncludeMaximum, this.ShowDescriptionsInHeader, this.ShowEmptyLineBelowHeader, this.KeepExistingFormatting) ==
+        (other.IncludeMinimum, other.IncludeMaximum, other.ShowDescriptionsInHeader, other.ShowEmptyLineBelowHeader, other.KeepExistingFormatting);
 
     public override int GetHashCode()
     {
