@@ -120,7 +120,7 @@ namespace Storm.Ui
 			{ PawsFrequency.Daily, "=GvWorkday(GvDay(), -{0})" },
 			{ PawsFrequency.Weekly, "=GvDay()-WEEKDAY(GvDay(), 1)+1-7*{0}" },
 			{ PawsFrequency.Monthly, "=DATE(YEAR(GvDay()), MONTH(GvDay())-{0}, 1)" },
-			{ PawsFrequency.Quarterly, "=DATE(YEAR(GvDay()), MONTH(GvDay())-MOD(MONTH(GvDay()), 3)-3*{0}-2, 1)" },
+			{ PawsFrequency.Quarterly, "=DATE(YEAR(GvDay()), MONTH(GvDay())-MOD(MONTH(GvDay())-1, 3)-3*{0}, 1)" },
 			{ PawsFrequency.Yearly, "=DATE(YEAR(GvDay())-{0}, MONTH(GvDay()), 1)" },
 		};
 
