@@ -105,7 +105,7 @@ namespace Storm.Ui
             }
             else
             {
-                int current = ProductReleases.BinarySearch(0, ProductReleases.Count, CurrentVersion, x => x.Version, Comparer<Version>.Default);
+                int current = ProductReleases.BinarySearch(0, ProductReleases.Count, CurrentVersion, x => x.Version, Comparer<Version>.Create((a, b) => Comparer<Version>.Default.Compare(b, a)));
 
                 if (ProductReleases.IsValidIndex(current))
                 {
