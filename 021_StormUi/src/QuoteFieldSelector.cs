@@ -85,6 +85,12 @@ namespace Storm.Ui
 			}
 			if (viewSpecsResolved)
 				OnViewSpecsResolved();
+			else
+				Closed += (s, args) =>
+				{
+					foreach (var spec in _viewSpecs.Values)
+						spec.PropertyChanged -= OnViewSpecPropertyChanged;
+				};
 
 			DataContext = this;
 		}
@@ -179,7 +185,7 @@ namespace Storm.Ui
 						{
 							TraceSources.TraceWarning(__trace, $"Unrecognized field - {fieldKey}");
 						}
-						else if ((supportedFields = supportedFields.Where(spec => !createdColumns.Contains((fieldKey, spec.Name)))).IsEmpty())
+						else if ((supportedFields = supportedFields.Where(spec => !createdColumns.Contains((fieldKey, spec.Name))).ToArray()).IsEmpty())
 						{
 							__trace.TraceInformation($"Skipping {column.Name} column as it was already added.");
 						}
@@ -426,8 +432,8 @@ namespace Storm.Ui
 
 		/// <summary>
 		/// A mixed group has a null AllSelected, which GetValueOrDefault reads as false, so
-		/// clicking it selects the group's fields; a fully selected group is cleared. AllSelected
-		/// is set directly rather than recalculated.
+		/// clicking it selects the group's fields; a fully selected group is cleared. Every group
+		/// in every set is then recalculated, because the states are shared.
 		/// </summary>
 		private void OnFieldGroupTitleClicked(object sender, RoutedEventArgs e)
 		{
@@ -438,7 +444,8 @@ namespace Storm.Ui
 					// Invert selection and apply to all fields in the group.
 					bool select = !fieldGroup.AllSelected.GetValueOrDefault();
 					ApplySelection(fieldGroup.DisplayedFields, select);
-					fieldGroup.AllSelected = select;
+					foreach (var group in FieldSets.SelectMany(fs => fs.FieldGroups))
+						group.RecalculateAllSelected();
 				}
 			}
 		}
@@ -503,6 +510,8 @@ namespace Storm.Ui
 				if (state != null)
 				{
 					state.Selected = false;
+					foreach (var group in state.Groups)
+						group.RecalculateAllSelected();
 					UnselectField(field);
 					break;
 				}
