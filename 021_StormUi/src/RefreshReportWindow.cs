@@ -151,6 +151,8 @@ namespace Storm.Ui
             WindowStartupLocation startupLocation = WindowStartupLocation.CenterOwner)
         {
             var window = new RefreshReportWindow(sheetRefreshReports, startDate);
+            window.Title = title;
+            window.WindowStartupLocation = startupLocation;
             return window.ShowDialog();
         }
     }
