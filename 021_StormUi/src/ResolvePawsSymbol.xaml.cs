@@ -144,6 +144,7 @@ namespace Storm.Ui
 		{
 			args.Handled = true;
 			((PawsListBoxItem) this._selectedSymbols.SelectedItem).ResolvedSymbol = args.Symbol;
+			Saved = false;
 			this._popup.IsOpen = false;
 		}
 
