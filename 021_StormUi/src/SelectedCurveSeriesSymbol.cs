@@ -42,7 +42,7 @@ namespace Storm.Ui
             _connection = connections;
             _syncContext = SynchronizationContext.Current;
             _fieldSet = FieldSetResolver.InitiateResolve(connections, symbolResolution.Symbol);
-            _status = new CombinedSynchronizationStatus(symbolResolution, _frequencyStatus);
+            _status = new CombinedSynchronizationStatus(symbolResolution, _fieldSet, _frequencyStatus);
             Init();
         }
 
@@ -179,6 +179,12 @@ namespace Storm.Ui
 
         public void Dispose()
         {
+            ResolutionResult.PropertyChanged -= OnSymbolPropertyChanged;
+            _fieldSet.PropertyChanged -= OnFieldSetPropertyChanged;
+            foreach (var provider in _dateFrequencyProviders.Values)
+                provider.PropertyChanged -= OnDateFrequencyProviderChanged;
+            _dateFrequencyProviders.Values.DisposeAll();
+            _dateFrequencyProviders.Clear();
         }
 
         public void ApplyDateRangeChanges()
