@@ -16,6 +16,10 @@ namespace Storm.Ui
             : base(leaf, connection, precision: SymbolPrecision.DailyAndIntraday)
         {
             _combinedStatus = new CombinedSynchronizationStatus(new WithSynchronizationStatus[] { _fieldInitStatus, PrecisionComponent, UnitsComponent });
+            _combinedStatus.PropertyChanged += (s, e) =>
+            {
+                OnPropertyChanged(nameof(Status));
+            };
             SelectedValueType = Ellevo.Data.ForwardCurveValueType.Price;
             var fieldSetFacet = connection?.AsFacet<FieldSetFacet>()
                      ?? throw new NotSupportedException("Data-source must support FieldSetFacet.");
