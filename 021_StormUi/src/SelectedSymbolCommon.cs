@@ -52,6 +52,7 @@ namespace Storm.Ui
             _roots = new SuppressableObservableCollection<MarketSymbol>();
             _readOnlyRoots = new ReadOnlyObservableCollectionEx<MarketSymbol>(_roots);
             _rootsLoaderStatus = new CombinedSynchronizationStatus(SynchronizationStatus.Complete);
+            _isoRange.PropertyChanged += OnIsoRangePropertyChanged;
 
             if (symbolData.LeadLag != null)
             {
