@@ -140,6 +140,10 @@ public partial class SelectedSymbolControl : UserControl
     private static async void OnDataSourceChanged(DependencyObject o, DependencyPropertyChangedEventArgs e)
     {
         var connection = (MarketConnection)o.GetValue(DataSourceProperty);
+        if (connection == null)
+        {
+            return;
+        }
         var liveExchangeRateSourceListFacet = connection.AsFacet<LiveExchangeRateSourceListFacet>();
         await liveExchangeRateSourceListFacet.SupportedExchangeRateSources;
         var sources = liveExchangeRateSourceListFacet.SupportedExchangeRateSources.Items;
@@ -228,7 +232,7 @@ public partial class SelectedSymbolControl : UserControl
             var op = (Symbol as MergedSelectedHistorySymbols).IsoOption as RangeIsoOption;
             try
             {
-                op.To = int.Parse(_toTextBox.Text + e.Text);
+                op.To = int.Parse(_toTextBox.Text.Remove(_toTextBox.SelectionStart, _toTextBox.SelectionLength).Insert(_toTextBox.SelectionStart, e.Text));
             }
             catch (Exception)
             {
