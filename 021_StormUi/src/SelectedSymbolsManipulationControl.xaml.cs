@@ -190,7 +190,7 @@ public partial class SelectedSymbolsManipulationControl : UserControl
     {
         if (_symbolPropertiesControl != null)
         {
-            _symbolPropertiesControl.PrecisionChanged = _symbolPropertiesControl.CurrencyChanged = _symbolPropertiesControl.VolatilityChanged = _symbolPropertiesControl.UnitChanged = _symbolPropertiesControl.IsoOptionsChanged = false;
+            _symbolPropertiesControl.PrecisionChanged = _symbolPropertiesControl.CurrencyChanged = _symbolPropertiesControl.VolatilityChanged = _symbolPropertiesControl.UnitChanged = _symbolPropertiesControl.IsoOptionsChanged = _symbolPropertiesControl.CurveChanged = false;
         }
     }
 }
