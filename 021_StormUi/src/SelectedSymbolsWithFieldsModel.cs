@@ -997,9 +997,11 @@ namespace Storm.Ui
 				{
 					withFields[i].SetFieldOrder(ordered);
 				}
+
+				return true;
 			}
 
-			return true;
+			return false;
 		}
 
 		private bool MoveFields(
