@@ -61,7 +61,7 @@ namespace Storm.Ui
                 _symbolsInRows = ((MutualPreferences)_preferences).QuotesDirection == QuotesDirection.SymbolsInRows;
                 if (oldDates != null && oldDates.Count > 0 && _preferences.ShowDates)
                 {
-                    var diff = _dateOptions.PrefetchedDates.GetViewBetween(oldDates.First(), oldDates.Last());
+                    var diff = new SortedSet<DateTime>(_dateOptions.PrefetchedDates.GetViewBetween(oldDates.First(), oldDates.Last()));
                     var changed = oldDates.Count != diff.Count;
                     if (!changed)
                     {
