@@ -530,12 +530,24 @@ namespace Storm
 			if (date is Microsoft.Office.Interop.Excel.Range range)
 			{
 				// Try the cell value first, then the formula
-				if (DateTime.TryParse(range.Value, out result))
+				object cellValue = range.Value;
+				if (cellValue is DateTime cellDate)
+				{
+					result = cellDate;
+					return true;
+				}
+
+				if (cellValue is double serial && TryConvertOADate(serial, out result))
 				{
 					return true;
 				}
 
-				if (DateTime.TryParse(range.Formula, out result))
+				if (DateTime.TryParse(cellValue as string, out result))
+				{
+					return true;
+				}
+
+				if (DateTime.TryParse(range.Formula as string, out result))
 				{
 					return true;
 				}
