@@ -42,7 +42,7 @@ namespace Storm
                 try
                 {
                     _worksheetFunction = __application.WorksheetFunction;
-                    ((dynamic)_worksheetFunction).RTD(__rtdSrvName, null, "updatablequote", p[0], p[1], p[2], p[3], p[4]);
+                    ((dynamic)_worksheetFunction).RTD(__rtdSrvName, _server, "updatablequote", p[0], p[1], p[2], p[3], p[4]);
 
                     return GvQuote(symbol, "Last");
                 }
@@ -251,7 +251,7 @@ namespace Storm
             {
                 var rawcurveDate = Resolve(curveDate);
                 var rawCurveVersion = Resolve(curveVersion);
-                var rawAppliedCurveDate_ = curveDate.ToString();
+                var rawAppliedCurveDate_ = Resolve(appliedCurveDate)?.ToString();
 
                 var c = rawcurveDate;
                 var cs = rawCurveVersion?.ToString();
