@@ -319,13 +319,17 @@ namespace Storm.Ui
 			private static async Task<Bitmap> LoadImageAsync(ExternalPageConfig pageConfig, int imageSuffix, Bitmap fallback)
 			{
 				var sw = Stopwatch.StartNew();
-				var imageUri = string.Format(pageConfig.ImageSizePatternUri, imageSuffix);
 				try
 				{
+					var imageUri = string.Format(pageConfig.ImageSizePatternUri, imageSuffix);
 					using (var timeoutSource = new CancellationTokenSource(TimeSpan.FromSeconds(30)))
 					using (var imageStream = await MvNet.SharedHttpClient.GetStreamAsync(imageUri).WithCancellation(timeoutSource.Token))
 					{
-						var image = new Bitmap(imageStream);
+						Bitmap image;
+						using (var streamImage = new Bitmap(imageStream))
+						{
+							image = new Bitmap(streamImage);
+						}
 						sw.Stop();
 						__trace.TraceInformation($"Successfully loaded image for {pageConfig.Name} (from {imageUri}) after {sw.Elapsed.TotalSeconds:0.##} s.");
 						return image;
