@@ -163,7 +163,6 @@ namespace Storm.Ui
 
 		private void ScheduleWorkbookRefresh(ConnectionSet connectionSet)
 		{
-			ManualRefreshRequested();
 			Excel.Workbook wb = this._application.ActiveWorkbook;
 			RefreshType refreshType = RefreshType.RefreshStaticData;
 
@@ -184,6 +183,7 @@ namespace Storm.Ui
 				refreshType = RefreshType.ForceFullRefresh;
 			}
 
+			ManualRefreshRequested();
 			var refreshGroup = new RefreshGroup(OnRefreshGroupFinished);
 			ExcelMacros.ScheduleRefreshWorkbook(this._application, wb.Name, refreshType, refreshGroup);
 			ExcelMacros.RefreshRTD(wb);
@@ -456,6 +456,12 @@ namespace Storm.Ui
 				{
 					tableUploads.Add(result);
 				}
+			}
+
+			if (tableUploads.Count == 0)
+			{
+				ShowInfoDialog(this._application, __invalidSelectionErrorMessage);
+				return;
 			}
 
 			var sheetUploads = tableUploads.GroupBy(t => t.StarCell.Worksheet.Name).Select<IGrouping<string, TableUploads>, SheetUploads>(grp => new SheetUploads(grp.Key, grp));
