@@ -287,6 +287,7 @@ namespace Storm.Ui
                     }
                     catch
                     {
+                        break;
                     }
                     continue;
                 }
