@@ -284,6 +284,7 @@ namespace Storm.Ui {
                 }
 			} catch(Exception e) {
 				TraceExt.TraceError(nameof(SymbolDataUpdate), e.ToString());
+				SetErrors(Updates.Where(update => update.Status == UpdateStatus.Ready).ToList(), e.Message);
             } finally {
                 State = UploadState.Finished;
             }
