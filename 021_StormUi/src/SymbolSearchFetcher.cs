@@ -33,7 +33,7 @@ namespace Storm.Ui
         private void OnSynchronizingSymbolPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             SymbolResolutionResult s = sender as SymbolResolutionResult;
-            if (s.Status == SynchronizationStatus.Complete)
+            if (s.Status == SynchronizationStatus.Complete || s.Status == SynchronizationStatus.Faulted)
             {
                 s.PropertyChanged -= OnSynchronizingSymbolPropertyChanged;
 
