@@ -86,7 +86,7 @@ namespace Storm.Ui
                     case nameof(SelectedSymbol.SelectedCurrencySource):
                     case nameof(SelectedSymbol.SelectedCurrency):
                         if (rec.DefaultCurrencyConversionFigured &&
-                            !(currencyCode == sym.SelectedCurrency?.Code && sym.SelectedCurrencySource is null || sym.SelectedCurrency is null))
+                            !(sym.SelectedCurrencySource is null || sym.SelectedCurrency is null))
                             _settings.DefaultCurrencyConversions[currencyCode] = new CurrencyInfo(sym.SelectedCurrencySource.Code, sym.SelectedCurrency.Code);
                         break;
                     case nameof(SelectedSymbol.SelectedUnit):
@@ -119,13 +119,15 @@ namespace Storm.Ui
                         _settings.DefaultCurrencyConversions.TryGetValue(currencyCode, out var info))
                     {
                         var exchangeRateSource = _liveExchangeRateSources.SupportedExchangeRateSources.Items.FirstOrDefault(s => s.Code == info.Source);
-                        rec.CurrencyConversionApplied = true;
                         if (exchangeRateSource != null)
+                        {
+                            rec.CurrencyConversionApplied = true;
                             using (new EventSupressionToken(this))
                             {
                                 sym.SelectedCurrencySource = exchangeRateSource;
                                 sym.SelectedCurrency = new Currency(info.Currency, info.Currency);
                             }
+                        }
                     }
                 }
             }
