@@ -413,9 +413,10 @@ namespace Storm.Ui
         private static class KeyCellConverter
         {
             /// <summary>
-            /// Integral keys widen to long and float keys widen to double, while null stays null.
+            /// Integral keys widen to long, ulong keys above long.MaxValue become double, and float
+            /// keys widen to double, while null stays null.
             /// Each key must be null or a boxed value of the listed type, or the cast throws. Types
-            /// not listed here, such as ulong?, throw even though KeyFormats has a format for them.
+            /// not listed here throw ArgumentException.
             /// </summary>
             private readonly static Dictionary<Type, Func<object, Cell>> _converters = new Dictionary<Type, Func<object, Cell>>()
             {
@@ -468,6 +469,17 @@ namespace Storm.Ui
                         var us = (ushort?)x;
                         long? l = us is null ? null : (long)us.GetValueOrDefault();
                         return new Cell(new LongValue(l));
+                    }
+                  },
+                   { typeof(ulong?), x =>
+                    {
+                        var ul = (ulong?)x;
+                        if (ul is null || ul.GetValueOrDefault() <= long.MaxValue)
+                        {
+                            long? l = ul is null ? null : (long)ul.GetValueOrDefault();
+                            return new Cell(new LongValue(l));
+                        }
+                        return new Cell(new DoubleValue((double)ul.GetValueOrDefault()));
                     }
                   },
             };
