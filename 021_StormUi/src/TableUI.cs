@@ -77,7 +77,7 @@ namespace Storm.Ui
                 if (ts.Days > 0)
                     return ts.ToString("dd\\.hh\\:mm\\:ss");
                 if (ts.Hours > 0)
-                    return ts.ToString("hh\\.mm\\:ss");
+                    return ts.ToString("hh\\:mm\\:ss");
                 if (ts.Minutes > 0)
                     return ts.ToString("mm\\:ss");
                 return ts.TotalSeconds.ToString("0.##");
