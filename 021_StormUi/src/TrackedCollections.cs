@@ -98,7 +98,7 @@ internal class TrackedDictionary<K, V> : IDictionary<K, V>
 	public void Add(KeyValuePair<K, V> item)
 	{
 		var kvp = Transform(item);
-		_elements.Add(ref kvp);
+		_elements.Add(kvp.Key, kvp.Value);
 	}
 
 	public void Clear()
