@@ -88,7 +88,7 @@ namespace Storm.Layout
         Date,
         ExpirationDate,
         Ticker,
-        Bid,
+        Mid,
         Horizontal,
         Intraday,
 
