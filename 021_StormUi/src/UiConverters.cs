@@ -185,7 +185,7 @@ namespace Storm.Ui
 				if (ts.TotalHours >= 1)
 					return $"{(int)ts.TotalHours}:{ts.Minutes:D2}:{ts.Seconds:D2}";
 
-				if (ts.TotalMinutes > 1)
+				if (ts.TotalMinutes >= 1)
 					return ts.ToString(@"%m\:ss");
 
 				return ts.TotalSeconds.ToString("0.## s");
