@@ -70,7 +70,7 @@ namespace Storm.Ui.Upload
       {
         ThrowBadFormat(cell, "Missing value");
       }
-      return cell.Value2;
+      return ((object)cell.Value2).ToString();
     }
 
     private static string ParseBool(Range cell)
@@ -175,7 +175,7 @@ namespace Storm.Ui.Upload
       string str = result;
       for (int i = 0; i < str.Length; i++)
       {
-        if (!char.IsDigit(str[i]))
+        if (!char.IsDigit(str[i]) && !(i == 0 && str[i] == '-' && str.Length > 1))
         {
           ThrowBadFormat(cell, "is not a valid integer.");
         }
