@@ -71,7 +71,7 @@ namespace Storm.Ui.Upload
 				return;
 			}
 			Window window = SelectedRange.Worksheet.Application.ActiveWindow;
-			int selectedPosition = ((Range)SelectedRange.Rows[SelectedRange.Rows.Count - 1]).Row;
+			int selectedPosition = ((Range)SelectedRange.Rows[SelectedRange.Rows.Count]).Row;
 			int visibleCount = window.VisibleRange.Rows.Count;
 			int visibilityRemaining = selectedPosition - window.ScrollRow - visibleCount;
 			if (visibilityRemaining > 0) {
@@ -128,7 +128,7 @@ namespace Storm.Ui.Upload
 			{
 				SelectedRange = SelectedRange.Resize[rowsCount];
 				Window window = SelectedRange.Worksheet.Application.ActiveWindow;
-				window.ScrollRow = Math.Max(((Range)SelectedRange.Rows[SelectedRange.Rows.Count - 1]).Row - (int)(0.8 * window.VisibleRange.Rows.Count), 1);
+				window.ScrollRow = Math.Max(((Range)SelectedRange.Rows[SelectedRange.Rows.Count]).Row - (int)(0.8 * window.VisibleRange.Rows.Count), 1);
 			}
 		}
 
@@ -139,7 +139,7 @@ namespace Storm.Ui.Upload
 			{
 				SelectedRange = SelectedRange.Resize[Type.Missing, columnsCount];
 				Window window = SelectedRange.Worksheet.Application.ActiveWindow;
-				window.ScrollColumn = Math.Max(((Range)SelectedRange.Columns[SelectedRange.Columns.Count - 1]).Column - (int)(0.8 * window.VisibleRange.Columns.Count), 1);
+				window.ScrollColumn = Math.Max(((Range)SelectedRange.Columns[SelectedRange.Columns.Count]).Column - (int)(0.8 * window.VisibleRange.Columns.Count), 1);
 			}
 		}
 
@@ -173,7 +173,7 @@ namespace Storm.Ui.Upload
 					Type.Missing, Type.Missing, Type.Missing, Type.Missing,
 					Type.Missing, Type.Missing, 8) is Range newRange)) return;
 
-				if (oldSelection.Worksheet != newRange.Worksheet)
+				if (oldSelection != null && oldSelection.Worksheet != newRange.Worksheet)
 				{
 					ShowError("You cannot pick range from a different sheet.");
 					return;
@@ -188,7 +188,7 @@ namespace Storm.Ui.Upload
 					return;
 				}
 
-				if (ExcelUtilities.FirstCell(oldSelection)[true, true] != ExcelUtilities.FirstCell(newRange)[true, true])
+				if (oldSelection != null && ExcelUtilities.FirstCell(oldSelection)[true, true] != ExcelUtilities.FirstCell(newRange)[true, true])
 				{
 					ShowError("Range goes beyound the allowed scope.");
 					return;
