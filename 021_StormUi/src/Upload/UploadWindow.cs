@@ -401,6 +401,8 @@ namespace Storm.Ui.Upload
         public void AddUpdates(IEnumerable<SheetUploads> sheetUploads)
         {
             if (sheetUploads == null) ExceptionHelpers.ThrowArgumentNull(nameof(sheetUploads));
+            foreach (SheetUploads old in _sheetUploads)
+                old.UploadStatsChanged -= OnSheetUploadStatsChanged;
             _sheetUploads.Clear();
             var count = 0;
             Predicate<object> uploadTypeFilter = (item) =>
@@ -431,6 +433,8 @@ namespace Storm.Ui.Upload
             UploadsCount = count;
             SuccessfulUploadsCount = 0;
             FailedUploadsCount = 0;
+            CancelledCount = 0;
+            LoadingCount = 0;
             Status = count > 0 ? UploadWindowStatus.Waiting : UploadWindowStatus.FinishedUpload;
             Progress = 0;
             StatusDescription = 
@@ -579,9 +583,10 @@ namespace Storm.Ui.Upload
             {
                 TraceExt.TraceInfo(nameof(UploadWindow), "Starting upload.");
                 List<System.Threading.Tasks.Task> uploads = new List<System.Threading.Tasks.Task>();
-                var connections = await DataSourceManager.Instance.GetConnection(CancellationToken.None);
-                var type = UploadTypeFilter;
                 UploadCancelTokenSource = new CancellationTokenSource();
+                var token = UploadCancelTokenSource.Token;
+                var connections = await DataSourceManager.Instance.GetConnection(token);
+                var type = UploadTypeFilter;
 
                 foreach (SheetUploads sheet in SheetUploads)
                 {
@@ -590,7 +595,7 @@ namespace Storm.Ui.Upload
                         if (type == UploadableTableType.Unknown || type == body.Type)
                         {
                             Status = UploadWindowStatus.Uploading;
-                            var up = body.UploadAsync(connections, UploadCancelTokenSource.Token);
+                            var up = body.UploadAsync(connections, token);
                             uploads.Add(up);
                         }
                     }
@@ -598,6 +603,7 @@ namespace Storm.Ui.Upload
 
                 UploadTimer = new System.Windows.Forms.Timer { Interval = __maxTimeoutBetweenSuccessiveUpdates };
                 UploadTimer.Tick += OnUploadTimeout;
+                UploadTimer.Start();
 
                 await System.Threading.Tasks.Task.WhenAll(uploads);
             }
