@@ -361,7 +361,7 @@ public static class Utilities
 		bool check0;
 		if( preStoredTableInfo.DateOptions.SelectedPeriod == AggregationType.YearsToExpiration &&
 			preStoredTableInfo.Options is IConfigurableEquatablePreferences momentumDropDown &&
-			preStoredTableInfo.Version?.Major < 19)
+			preStoredTableInfo.Version < new Version( 1, 19))
 		{
 #pragma warning disable format
             check0 = momentumDropDown.ConfigurableEquals(
@@ -503,17 +503,17 @@ public static class Utilities
 		var di = skipOptions.HasFlag(SkipOptions.Header) ? numberOfRowsInHeader : 0;
 		var dj = index;
 
-		var jj = 0;
+		var jj = dj;
 		if (preferences.QuotesDirection == QuotesDirection.InColumns)
 		{
 			(dj, di) = (di, dj);
-			(jj, numberOfRows) = (numberOfRows, jj);
+			(jj, numberOfRows) = (numberOfRows, di);
 		}
 
 		try
 		{
 			var rangeTL = cell.Offset[ di, dj];
-			var rangeBR = cell.Offset[ numberOfRows, dj];
+			var rangeBR = cell.Offset[ numberOfRows, jj];
 			return cell.Worksheet.Range[rangeTL, rangeBR];
 		}
 		catch
