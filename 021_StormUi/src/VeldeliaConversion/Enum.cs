@@ -12,7 +12,7 @@ namespace Storm.Ui.VeldeliaConversion
 
         public static T Convert(long value)
         {
-			return (T)(Object)value;
+			return (T)System.Enum.ToObject(typeof(T), value);
         }
 
         public static T FromValue(string value)
