@@ -236,7 +236,7 @@ namespace Storm.Ui.VeldeliaConversion
                 if (curvesRange.Row == 1)
                 {
                     issues.Add(Resources.VeldeliaConversion_Issues_GcbHeaderTwoRows);
-                    return (null, CreateConversionInfo(ConversionTypes.GdmCurvesTenors, cachedSheet.Worksheet, curvesRange, gdmModels, issues));
+                    return (null, CreateConversionInfo(ConversionTypes.GdmCurveSeries, cachedSheet.Worksheet, curvesRange, gdmModels, issues));
                 }                
 
                 var rangeUri = new GdmRangeUri(curvesRange.Value.ToString(), curvesRange.Formula, cachedSheet, issues);
@@ -314,7 +314,7 @@ namespace Storm.Ui.VeldeliaConversion
             catch (Exception ex)
             {
                 issues.Add("Error creating GdmCurveConfig (CurveSeries): " + ex.Message);
-                return (null, CreateConversionInfo(ConversionTypes.GdmCurvesTenors, cachedSheet.Worksheet, curvesRange, gdmModels, issues));
+                return (null, CreateConversionInfo(ConversionTypes.GdmCurveSeries, cachedSheet.Worksheet, curvesRange, gdmModels, issues));
             }
         }
 
@@ -329,7 +329,7 @@ namespace Storm.Ui.VeldeliaConversion
             if (formula != null && formula.Contains("curveindexeskind~"))
             {
                 var cikIndex = formula.IndexOf("curveindexeskind~", StringComparison.InvariantCulture);
-                if (cikIndex >= 0 && cikIndex < curvesRange.Formula.Length - 1)
+                if (cikIndex >= 0 && cikIndex + "curveindexeskind~".Length < formula.Length)
                 {
                     switch (formula[cikIndex + "curveindexeskind~".Length])
                     {
