@@ -270,11 +270,16 @@ namespace Storm.Ui.VeldeliaConversion
             }
 
             var parameters = match.Groups["parameters"].Value
-                .Split(new[] {';'}); // "replace~#N/A;reverse~1;skip~1"
+                .Split(new[] {';'}, StringSplitOptions.RemoveEmptyEntries); // "replace~#N/A;reverse~1;skip~1"
             foreach (var parameter in parameters)
             {
                 var rParameter = parameter.Split(new[] {'~'});
-                _formulaParameters.Add(rParameter[0], rParameter[1]); // {replace, #N/A} and so on
+                if (rParameter.Length < 2)
+                {
+                    continue;
+                }
+
+                _formulaParameters[rParameter[0]] = rParameter[1]; // {replace, #N/A} and so on
             }
         }
 
