@@ -146,6 +146,12 @@ namespace Storm.Ui.VeldeliaConversion
                 match = match.NextMatch();
             }
 
+            if (excelFormulas.Count == 0)
+            {
+                excelFormula = null;
+                return false;
+            }
+
             var excelFormulasWithReferences = excelFormulas.SkipLast(1)
                 .Select(f => f.Reference + "," + f.Formula + ",").ToList();
 
