@@ -176,7 +176,7 @@ namespace Storm.Ui.VeldeliaConversion
                 MarketSymbolInfo symbolInfo = null;
                 string symbol = group.First().MvSymbol;
 
-                if (!string.IsNullOrEmpty(symbol))
+                if (!string.IsNullOrEmpty(symbol) || !string.IsNullOrEmpty(group.Key.CurveTenor))
                 {
                     //  Verify the symbol code to see if it's correct
                     if (string.IsNullOrEmpty(group.Key.CurveTenor))
