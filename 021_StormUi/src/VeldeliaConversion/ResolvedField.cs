@@ -23,12 +23,12 @@ namespace Storm.Ui.VeldeliaConversion
 
         public override string ToString()
         {
-            return $"{Name} (${FieldType})";
+            return $"{Name} ({FieldType})";
         }
 
         public override int GetHashCode()
         {
-            return HashCodeUtils.Combine(Name.GetHashCode(), FieldType.GetHashCode());
+            return HashCodeUtils.Combine(Name?.GetHashCode() ?? 0, FieldType?.GetHashCode() ?? 0);
         }
 
         public override bool Equals(object obj)
