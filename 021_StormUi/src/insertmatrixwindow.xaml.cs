@@ -69,6 +69,7 @@ namespace Storm.Ui
             MarketConnection dataSource = DataSource;
             if( dataSource != null && dataSource.SupportsFacet<RootSymbolsFacet>() ) {
                 SelectedMatrixSymbol selectedSymbol = new SelectedMatrixSymbol( dataSource.ResolveFuturesRoot( symbol.Symbol ), DataSource, symbol);             
+                selectedSymbol.PropertyChanged += OnSelectedSymbolPropertyChanged;
                 _symbolsModel.Symbol = selectedSymbol;
             }
         }     
