@@ -78,15 +78,15 @@ namespace Storm
                 // folder>\new.msi".
                 var fullpath = Path.Combine(Path.GetDirectoryName(typeof(Installer).Assembly.Location), msiFilePath);
                 ShowUpdaterWindow(uninstaller, uninstallerArgs, fullpath);
-                // The existence check and the delete use the third argument as given, so a
-                // relative value resolves against the current working directory.
-                if (File.Exists(msiFilePath))
+                // The existence check and the delete use the same resolved path that was given to
+                // the window.
+                if (File.Exists(fullpath))
                 {
                     try
                     {
                         // A failed delete is caught here so it is logged as a delete error rather
                         // than as a failed execution.
-                        File.Delete(msiFilePath);
+                        File.Delete(fullpath);
                         Trace.TraceInformation("Removed msi file at " + msiFilePath);
                     }
                     catch (Exception e)
