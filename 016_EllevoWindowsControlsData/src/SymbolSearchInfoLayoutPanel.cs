@@ -287,7 +287,7 @@ namespace Ellevo.Windows.Controls.Data
             if (LeftSeparator.Visibility == Visibility.Visible) { remainWidthToSpend -= LeftSeparator.DesiredSize.Width; }
             if (MiddleSeparator.Visibility == Visibility.Visible) { remainWidthToSpend -= MiddleSeparator.DesiredSize.Width; }
 
-            var k = remainWidthToSpend / leftWidth; // distribution coefficient
+            var k = remainWidthToSpend / (leftWidth - desiredLeftSeparatorWidth - desiredMiddleSeparatorWidth); // distribution coefficient
 
             var calculatedRemainWidth = remainWidthToSpend;
             if (ShowTypes)
