@@ -400,7 +400,7 @@ namespace Ellevo.Windows.Controls.Data
 
         private async void SaveFormulaAs(FormulaTabData tab)
         {
-            if (_savingFormula)
+            if (_savingFormula || tab is null)
             {
                 return;
             }
