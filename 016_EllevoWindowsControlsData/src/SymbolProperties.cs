@@ -258,6 +258,7 @@ namespace Ellevo.Windows.Controls.Data
                     ErrorRefreshTimer = null;
                     if (result.IsEmpty())
                     {
+                        _real = new ReadOnlyMap<string, object>(EmptyEnumerable<KeyValuePair<string, object>>.Instance);
                         Status = SynchronizationStatus.Idle;
                         return;
                     }
