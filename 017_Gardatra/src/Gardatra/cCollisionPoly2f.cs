@@ -73,7 +73,7 @@ namespace Gardatra
 
         ~cCollisionPoly2f()
         {
-            if (points != null) points.Clear(); points = null;
+            points = null;
             for (int i = 0; i < planes.Count(); i++)
                 planes[i] = null;
 
