@@ -66,6 +66,7 @@ namespace Gardatra
 		public void unLoadResources()
 		{
 			cResourceSet.RemoveResourceSet("Frontend");
+			GC.SuppressFinalize(this);
 			if (this.tallyScreenElements != null)
 			{
 				for (int i = 0; i < this.tallyScreenElements.Count<string>(); i++)

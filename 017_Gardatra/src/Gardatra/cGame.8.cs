@@ -37,6 +37,7 @@ namespace Gardatra {
 
         public void unload() {
             unloadAllResources();
+            GC.SuppressFinalize(this);
         }
 
         public void initPlay() {
