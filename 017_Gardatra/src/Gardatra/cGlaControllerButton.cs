@@ -217,8 +217,8 @@ namespace Gardatra
 		public override cOBox2f getBounds()
 		{
 			cOBox2f box = new cOBox2f();
-			box.hsize.x = hitBox.getSizeX();
-			box.hsize.y = hitBox.getSizeY();
+			box.hsize.x = hitBox.getSizeX() * 0.5f;
+			box.hsize.y = hitBox.getSizeY() * 0.5f;
 			cVec2f centroid = hitBox.getCentre();
 			box.pos.x = centroid.x;
 			box.pos.y = centroid.y;
