@@ -76,6 +76,51 @@ namespace Storm.Tests.Gardatra
             Assert.Equal(2, (int)Get(barrel, "destroyableFrames"));
         }
 
+        private static Body Ball(World world, float x, float y)
+        {
+            BodyDef bd = new BodyDef();
+            bd.type = BodyType.Dynamic;
+            bd.position = new Microsoft.Xna.Framework.Vector2(x, y);
+            Body body = world.CreateBody(bd);
+            CircleShape shape = new CircleShape();
+            shape._radius = 0.1f;
+            FixtureDef fd = new FixtureDef();
+            fd.shape = shape;
+            fd.density = 1.0f;
+            body.CreateFixture(fd);
+            return body;
+        }
+
+        [Fact]
+        public void ASpringPullsTwoBodiesTogetherOnlyWhenStretchedAndWithoutSpinningThem()
+        {
+            cGame game = NewLevel();
+            World world = game.getPhWorld();
+            world.Gravity = new Microsoft.Xna.Framework.Vector2(0, 0);
+            Body a = Ball(world, 1, 0);
+            Body b = Ball(world, 3, 1);
+            // as cGame.addJoint sets a spring up: its ends the bodies' centres, its length shorter than their distance
+            Microsoft.Xna.Framework.Vector2 endA = a.GetWorldCenter();
+            Microsoft.Xna.Framework.Vector2 endB = b.GetWorldCenter();
+
+            for (int i = 0; i < 3; i++)
+            {
+                game.AddSpringForce(a, endA, b, endB, 0.05f, 0, 1.0f, false);
+                world.Step(1.0f / 30.0f, 8, 3);
+            }
+
+            Assert.InRange(a.GetAngularVelocity(), -0.001f, 0.001f);
+            Assert.InRange(b.GetAngularVelocity(), -0.001f, 0.001f);
+            Assert.True((b.GetWorldCenter() - a.GetWorldCenter()).Length() < (endB - endA).Length());
+
+            // one at its length leaves them be
+            Body c = Ball(world, 0, 5);
+            Body d = Ball(world, 2, 5);
+            game.AddSpringForce(c, c.GetWorldCenter(), d, d.GetWorldCenter(), 0.05f, 0, 2.0f, false);
+            world.Step(1.0f / 30.0f, 8, 3);
+            Assert.InRange(d.GetLinearVelocity().Length(), 0, 0.001f);
+        }
+
         [Fact]
         public void ObjectsWhoseMasksExcludeEachOtherPassThrough()
         {
