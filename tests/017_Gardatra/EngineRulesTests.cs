@@ -69,6 +69,20 @@ namespace Storm.Tests.Gardatra
             Near(0, PrimitiveTests2f.DistPointOBBox(a, new cVec2f(0.5f, 0.5f)));
         }
 
+        [Fact]
+        public void FormattedTextWrapsALastWordThatEndsPastTheWidth()
+        {
+            cFont font = (cFont)Activator.CreateInstance(typeof(cFont), true);
+            string chars = " abc";
+            for (int i = 0; i < chars.Length; i++)
+                font.m_pOrderedCharData[chars[i]] = new sCharData { index = (uint)i, charCode = chars[i], advance = 10, kerning = new sbyte[chars.Length * 2] };
+
+            // "ab " is 30 wide, the last word "c" ends at 40
+            List<string> lines = new cFormatedText(font, 35, "ab c").lines.ConvertAll(l => l.str());
+            Assert.Equal(new[] { "ab ", "c" }, lines);
+            Assert.Single(new cFormatedText(font, 45, "ab c").lines);
+        }
+
         private class Owner
         {
             public readonly List<string> log = new List<string>();
