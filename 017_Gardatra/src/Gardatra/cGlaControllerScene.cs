@@ -433,6 +433,7 @@ namespace Gardatra
                             if (bLooping == false)
                             {
                                 bAnimating = false;
+                                animFrameF = nFramesF - 1f;
                             }
                             else
                             {
@@ -448,6 +449,7 @@ namespace Gardatra
                             if (bLooping == false)
                             {
                                 bAnimating = false;
+                                animFrameF = 0f;
                             }
                             else
                             {
