@@ -654,7 +654,7 @@ namespace Gardatra
     {
       List<string> toLoad = new List<string>();
       toLoad.AddRange((IEnumerable<string>) sceneNames);
-      cResourceFile file = new cResourceFile(path);
+      using cResourceFile file = new cResourceFile(path);
       cGlaSet.loadVersion = (int) file.ReadUInt16();
       file.ReadUInt16();
       uint templatesSize = file.ReadUInt32();
