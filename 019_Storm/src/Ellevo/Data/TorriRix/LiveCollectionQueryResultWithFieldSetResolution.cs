@@ -59,7 +59,7 @@ namespace Ellevo.Data.TorriRix
             get
             {
                 if (_fieldSet.Status == SynchronizationStatus.InSync)
-                    return _queryResult?.ErrorDescription ?? new InternalErrorMessage("Query not generated.");
+                    return _queryResult is not null ? _queryResult.ErrorDescription : new InternalErrorMessage("Query not generated.");
                 if (_fieldSet.ErrorMessage != null)
                     return new QueryErrorMessage(_fieldSet.ErrorMessage);
                 return null;
