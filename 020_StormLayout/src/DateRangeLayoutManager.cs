@@ -228,7 +228,7 @@ namespace Storm.Layout
                 int symbolCount = GetNumberOfSymbolColumns(_selectedSymbols[i]);
                 for (int j = 0; j < symbolCount; j++)
                 {
-                    string name = _preferences.ShowDescriptionsInHeader && _preferences.ColumnDisplay == ColumnDisplay.None
+                    string name = _preferences.ShowDescriptionsInHeader && _preferences.ColumnDisplay == ColumnDisplay.None && j < _selectedSymbols[i].SelectedFields.Count
                                   ? _selectedSymbols[i].SelectedFields[j]
                                   : null;
                     var formulaArgs =
