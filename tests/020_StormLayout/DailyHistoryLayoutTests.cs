@@ -66,5 +66,25 @@ namespace Storm.Tests.StormLayout
             Assert.Equal("IF(ISERROR(" + close + "), 73, " + close + ")", cells["C5"]);
             Assert.Equal(new[] { "\"\"", "AVERAGE(C$3:C$4)", "AVERAGE(C$4:C$5)" }, new[] { cells["D3"], cells["D4"], cells["D5"] });
         }
+
+        [Fact]
+        public void MovingAverageLongerThanTheSeriesLeavesItsColumnBlank()
+        {
+            var options = Fake<IHistoryOptions>.With(
+                ("Preferences", Fake<IPreferences>.With(("ShowDates", true), ("ColumnDisplay", ColumnDisplay.Bold), ("ShowSymbolNameInHeader", true))),
+                ("DateOptions", Fake<IDateOptions>.With(("SelectedPeriod", AggregationType.Daily))),
+                ("Symbols", new List<SymbolData> { new SymbolData(new SymbolDataBuilder { Symbol = "CL", SelectedFields = new List<string> { "Open", "Close" } }) }),
+                ("Metadata", new List<MarketSymbol> { Fake<MarketSymbol>.With(("Symbol", "CL")) }),
+                ("TimeSeries", new List<TimeSeries> { Series(70, 71.5, 73) }),
+                ("MovingAverageIntervals", new List<int> { 5 }),
+                ("MarkerName", "GvTableInfo"),
+                ("Description", "\"History\""));
+
+            var cells = Sheet.Cells(new HistoryLayout(options).RangesFor(new Point(0, 0)));
+
+            Assert.Equal("\"MA 5\"", cells["D2"]);
+            Assert.Equal(new[] { "\"\"", "\"\"", "\"\"" }, new[] { cells["D3"], cells["D4"], cells["D5"] });
+            Assert.False(cells.ContainsKey("D6"));
+        }
     }
 }
