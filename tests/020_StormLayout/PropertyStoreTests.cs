@@ -36,5 +36,15 @@ namespace Storm.Tests.StormLayout
             Assert.All(saved.Split('&'), part => Assert.True(part.Length - 2 < 255, part));
             Assert.Equal(name, loaded.ChartName);
         }
+
+        [Fact]
+        public void ArrayWithAnEmptyEntryKeepsItsPlaces()
+        {
+            var saved = PropertyStore.Save(new ForwardCurveAndMatrixInfo { ResultFields = new[] { "Settle", null, "Volume" }, Options = new SimpleQuoteOptions() });
+            var loaded = new ForwardCurveAndMatrixInfo { Options = new SimpleQuoteOptions() };
+            loaded.Load(saved);
+
+            Assert.Equal(new[] { "Settle", null, "Volume" }, loaded.ResultFields);
+        }
     }
 }
