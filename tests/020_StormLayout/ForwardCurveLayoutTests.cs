@@ -44,5 +44,18 @@ namespace Storm.Tests.StormLayout
             Assert.Equal("IF(" + february + " <> \"\", " + february + ", #N/A)", cells["B4"]);
             Assert.Equal(8, cells.Count);
         }
+
+        [Fact]
+        public void CurveDateOfWeeksBackIsSentAsThatDay()
+        {
+            var curveDate = CurveDateParser.ParseCurveDate("\"-2w\"", "-2w");
+
+            var sent = CurveDateUtils.ToServerParam("CL", curveDate, TimeZoneDisplay.UTC);
+
+            Assert.Equal("-2w", curveDate.DateString);
+            Assert.True(DateTime.TryParseExact(sent, "yyyy/MM/dd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var day), sent);
+            // Two weeks back, moved to the Friday before when that falls on a weekend.
+            Assert.InRange((DateTime.UtcNow.Date - day).TotalDays, 14, 16);
+        }
     }
 }
