@@ -73,6 +73,10 @@ namespace Ellevo.Connectivity
 			{
 				// should be silent and not broke current operation
 			}
+			lock (__lock)
+			{
+				__settings = null;
+			}
 		}
 
 		/// <summary>
