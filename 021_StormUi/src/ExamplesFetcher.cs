@@ -27,6 +27,12 @@ namespace Storm.Ui
             GetWebClient(_server)
                 .ContinueWith(x =>
             {
+                if (x.IsFaulted)
+                {
+                    Task.Factory.StartNew(() => HandleError(x.Exception.InnerException ?? x.Exception), CancellationToken.None, TaskCreationOptions.None, uiScheduler);
+                    return;
+                }
+
                 using (var client = x.Result)
                 {
                     try
