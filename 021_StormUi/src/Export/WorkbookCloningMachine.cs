@@ -244,6 +244,7 @@ namespace Storm.Ui.Export
 			XlCutCopyMode cutCopyMode = originalWorkbook.Application.CutCopyMode;
 			originalWorkbook.Application.CutCopyMode = XlCutCopyMode.xlCut;
 			string name = originalWorkbook.ActiveSheet.Name;
+			string copiedName = sheetToClone?.Name ?? name;
 			foreach (Microsoft.Office.Interop.Excel.Worksheet worksheet in (from s in originalWorkbook.WorksheetsEx().ToList<Microsoft.Office.Interop.Excel.Worksheet>().Reverse<Microsoft.Office.Interop.Excel.Worksheet>()
 				where sheetToClone == null || s == sheetToClone
 				select s).ToList<Microsoft.Office.Interop.Excel.Worksheet>())
@@ -255,8 +256,8 @@ namespace Storm.Ui.Export
 				WorkbookCloningMachine.BreakLinks(workbook);
 			}
 			workbook.Sheets[text].Delete();
-			workbook.Sheets[name].Activate();
-			workbook.Sheets[name].Cells[1, 1].Select();
+			workbook.Sheets[copiedName].Activate();
+			workbook.Sheets[copiedName].Cells[1, 1].Select();
 			originalWorkbook.Application.CutCopyMode = cutCopyMode;
 			originalWorkbook.Sheets[name].Activate();
 			try
@@ -282,11 +283,13 @@ namespace Storm.Ui.Export
 					catch (Exception ex2)
 					{
 						WorkbookCloningMachine.__trace.TraceError(string.Format("Tried to save shared workbook since it already exists, but failed due to: {0}", ex2));
+						throw;
 					}
 				}
 				else
 				{
 					WorkbookCloningMachine.__trace.TraceError(string.Format("Export failed due to: {0}", ex));
+					throw;
 				}
 			}
 			if (!settings.OpenAfterExport)
