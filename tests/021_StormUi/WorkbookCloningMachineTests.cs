@@ -39,5 +39,30 @@ namespace Storm.Tests.StormUi
                 File.Delete(path);
             }
         }
+
+        [Fact]
+        public void ExportsAWorkbookThatIsNotTheActiveOne()
+        {
+            var app = new ApplicationClass();
+            var book = app.Workbooks.Add();
+            var sheet = (Worksheet)book.Worksheets[1];
+            sheet.Name = "Data";
+            sheet.Cells[1, 1].Value2 = 2.5;
+            var other = app.Workbooks.Add();
+            var path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".xlsx");
+            try
+            {
+                WorkbookCloningMachine.Clone(book, new ExportSettings { SavePath = path, BreakLinks = true, OpenAfterExport = true });
+
+                Assert.True(File.Exists(path));
+                var copy = (Worksheet)app.ActiveWorkbook.Worksheets["Data"];
+                Assert.NotSame(other, app.ActiveWorkbook);
+                Assert.Equal(2.5, (double)copy.Cells[1, 1].Value2);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
     }
 }
