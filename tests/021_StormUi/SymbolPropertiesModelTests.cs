@@ -26,6 +26,23 @@ namespace Storm.Tests.StormUi
             Assert.True(model.Properties.All(p => p.On) && model.AllSymbolsHaveProperties && model.HasValidSelection);
         }
 
+        [Fact]
+        public void PropertiesOfSymbolsAddedAfterAllWereRemovedAreChecked()
+        {
+            SynchronizationContext.SetSynchronizationContext(null);
+            var connection = new Connection();
+            using var model = new InsertSymbolPropertiesModel(connection, new[] { "Exchange" });
+
+            model.AddSymbols(new[] { new SelectedPropertiesSymbol("CL", connection) });
+            connection.Answer("CL", "Exchange", "Currency");
+            model.SelectedSymbolsModel.ClearSymbols();
+            model.AddSymbols(new[] { new SelectedPropertiesSymbol("NG", connection) });
+            connection.Answer("NG", "Exchange", "Unit");
+
+            Assert.Equal(new[] { "Exchange", "Unit" }, model.Properties.Select(p => p.Name));
+            Assert.True(model.Properties.All(p => p.On));
+        }
+
         private sealed class Connection : SymbolPropertiesFacet
         {
             private readonly Dictionary<string, TaskCompletionSource<IEnumerable<SymbolProperty>>> _answers = new();
