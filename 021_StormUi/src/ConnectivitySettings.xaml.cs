@@ -115,7 +115,7 @@ namespace Storm.Ui
 
 		private void OnHyperlinkNavigate(object sender, RequestNavigateEventArgs e)
 		{
-			Process.Start(e.Uri.ToString());
+			Process.Start(e.Uri.ToString())?.Dispose();
 		}
 	}
 }

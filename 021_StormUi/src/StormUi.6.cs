@@ -127,7 +127,7 @@ namespace Storm.Ui
 		private static void OpenUrl(string url)
 		{
 			if (Uri.TryCreate(url, UriKind.Absolute, out _))
-				Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+				Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose();
 		}
 
 		private sealed class ExcelWindow : WF.IWin32Window
@@ -168,7 +168,7 @@ namespace Storm.Ui
 			startInfo.ArgumentList.Add(uninstallerArgs);
 			startInfo.ArgumentList.Add(msiFilePath);
 			Trace.TraceInformation($"Starting the updater: {updater} \"{uninstaller}\" \"{uninstallerArgs}\" \"{msiFilePath}\"");
-			Process.Start(startInfo);
+			Process.Start(startInfo)?.Dispose();
 		}
 
 		/// <summary>The uninstall command that Windows keeps for the installed release (admin install first).</summary>

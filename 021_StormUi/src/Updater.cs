@@ -129,7 +129,7 @@ namespace Storm.Ui
                             .Attribute(NAME)
                             .Value;
 
-                        System.Diagnostics.Process.Start(Path.Combine(_currentDir, "Storm.Updater.exe"), setupUrl);
+                        System.Diagnostics.Process.Start(Path.Combine(_currentDir, "Storm.Updater.exe"), setupUrl)?.Dispose();
                     }
                 }
             }
