@@ -247,7 +247,7 @@ public partial class SelectedSymbolControl : UserControl
             var op = (Symbol as MergedSelectedHistorySymbols).IsoOption as RangeIsoOption;
             try
             {
-                op.From = int.Parse(_fromTextBox.Text + e.Text);
+                op.From = int.Parse(_fromTextBox.Text.Remove(_fromTextBox.SelectionStart, _fromTextBox.SelectionLength).Insert(_fromTextBox.SelectionStart, e.Text));
             }
             catch (Exception)
             {
