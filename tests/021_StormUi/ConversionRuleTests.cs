@@ -45,5 +45,14 @@ namespace Storm.Tests.StormUi
             Assert.Throws<GdmRangeUriException>(() => new GdmRangeUri("range://D/default/2020-02-01/T", null, null, issues));
             Assert.Single(issues);
         }
+
+        [Fact]
+        public void DataOptionsWithoutParametersAreRead()
+        {
+            var range = new GdmRangeUri("range://D/default/T-10D/T", "=GdmDataOptions(\"range://D/default/T-10D/T\",\"\")", null, new List<string>());
+
+            Assert.Null(range.ReplaceMissingValue);
+            Assert.False(range.Reverse);
+        }
     }
 }

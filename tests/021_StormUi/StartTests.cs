@@ -126,6 +126,16 @@ namespace Storm.Tests.StormUi
             Assert.Equal(new DateTime(2026, 7, 20), macros.GvCombineDate("20/07", "15/06", 2026.0));
         }
 
+        [Fact]
+        public void WorkdayReadsTheDateOfAStartCell()
+        {
+            var sheet = (Worksheet)new ApplicationClass().Workbooks.Add().Worksheets[1];
+            Microsoft.Office.Interop.Excel.Range start = sheet.Cells[1, 1];
+            start.Value = new DateTime(2026, 12, 18);
+
+            Assert.Equal(new DateTime(2026, 12, 23), new ExcelMacros().GvWorkday(start, 3));
+        }
+
         private sealed class Control : IRibbonControl
         {
             public Control(string id) { Id = id; }

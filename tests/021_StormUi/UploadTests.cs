@@ -24,5 +24,15 @@ namespace Storm.Tests.StormUi
             Assert.Equal((4, 3), (table.TableRange.Rows.Count, table.TableRange.Columns.Count));
             Assert.Equal(2, sheetUploads.GetCount(UploadProperty.Waiting));
         }
+
+        [Fact]
+        public void IntegerCellsKeepTheirSign()
+        {
+            var sheet = (Worksheet)new ApplicationClass().Workbooks.Add().Worksheets[1];
+            Range cell = sheet.Cells[1, 1];
+            cell.Value2 = -5;
+
+            Assert.Equal("-5", CellValueParsers.Int32Parser(cell));
+        }
     }
 }
