@@ -527,6 +527,7 @@ namespace Storm.Ui {
                 && StaticData == other.StaticData
                 && MarkStaticData == other.MarkStaticData
                 && SkipWeekendsWhenAggregating == other.SkipWeekendsWhenAggregating
+                && CloseAggregationMethod == other.CloseAggregationMethod
                 && SettleForClose == other.SettleForClose
                 && FirstTime == other.FirstTime
                 && QuotesDirection == other.QuotesDirection
