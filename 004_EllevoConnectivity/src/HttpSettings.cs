@@ -51,6 +51,10 @@ namespace Ellevo.Connectivity
             catch
             {
             }
+            lock (__lock)
+            {
+                __settings = null;
+            }
         }
 
         public static HttpSettings Load()

@@ -43,6 +43,9 @@ namespace Ellevo.Connectivity {
 				}
 			} catch {
 			}
+			lock(__lock) {
+				__settings = null;
+			}
 		}
 
 		public static HttpSettings Load() {
