@@ -65,11 +65,17 @@ namespace Gardatra
 			{
 				if (bHighlighted)
 				{
-					pPressed.draw(gfx);
+					if (pPressed != null)
+					{
+						pPressed.draw(gfx);
+					}
 				}
 				else
 				{
-					pNormal.draw(gfx);
+					if (pNormal != null)
+					{
+						pNormal.draw(gfx);
+					}
 				}
 				if (text.Length > 0)
 				{
