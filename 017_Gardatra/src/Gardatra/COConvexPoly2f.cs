@@ -41,7 +41,7 @@ namespace Gardatra
 		
 		private cVec2f toWorld( cVec2f lpos )
 		{
-			return rotation.transformT( lpos ) + pos;
+			return rotation.transform( lpos ) + pos;
 		}
 	}
 }
