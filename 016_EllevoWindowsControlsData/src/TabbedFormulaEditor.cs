@@ -350,6 +350,11 @@ namespace Ellevo.Windows.Controls.Data
             }
 
             var tab = _tabController.SelectedTab ?? _tabController.PreviewTabData;
+            if (tab is null)
+            {
+                return;
+            }
+
             if (tab.Editor.IsNew)
             {
                 OnSaveFormulaAsCommandExecuted();
@@ -395,7 +400,7 @@ namespace Ellevo.Windows.Controls.Data
 
         private async void SaveFormulaAs(FormulaTabData tab)
         {
-            if (_savingFormula)
+            if (_savingFormula || tab is null)
             {
                 return;
             }
