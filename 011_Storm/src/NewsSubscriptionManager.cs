@@ -60,7 +60,7 @@ namespace Storm
             // Remove subscriptions that have no one subscribed to them
             if (!sd.HasSubscriptions)
             {
-                _subscriptions.Remove(_subscriptions.First(kv => kv.Value == sd).Key);
+                _subscriptions.Remove(sd.Key);
                 sd.Dispose();
             }
 
@@ -79,7 +79,7 @@ namespace Storm
             if (!_subscriptions.ContainsKey (source))
             {
                 var result = Query (source, limit);
-                _subscriptions[source] = new NewsSubscriptionDetails (result);
+                _subscriptions[source] = new NewsSubscriptionDetails (result) { Key = source };
                 _subscriptions[source].PropertyChanged += OnSubscriptionPropertyChanged;
             }
             else if (limit >= _subscriptions[source].Result.Count)
