@@ -300,9 +300,7 @@ namespace Ellevo.Windows.Controls.Data
 		{
 			if (_trackedQuote != null)
 			{
-				_trackedQuote.PropertyChanged -= OnQuotePropertyChanged;
-				_trackedQuote.Disposed -= OnQuoteDisposed;
-				_trackedQuote = null;
+				OnQuoteDisposed(_trackedQuote);
 			}
 
 			_trackedRow.DataContextChanged -= OnTrackedRowDataContextChanged;
