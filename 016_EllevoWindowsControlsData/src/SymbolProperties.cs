@@ -131,12 +131,6 @@ namespace Ellevo.Windows.Controls.Data
                 var jsonResult = await propertiesFacet.GetSymbolInformation(symbol, forceRefresh: false);
                 var result = Parse(jsonResult);
                 ErrorRefreshTimer = null;
-                if (result.IsEmpty())
-                {
-                    _real = new ReadOnlyMap<string, object>(EmptyEnumerable<KeyValuePair<string, object>>.Instance);
-                    Status = SynchronizationStatus.Idle;
-                    return;
-                }
                 _real = new ReadOnlyMap<string, object>(result);
                 Status = SynchronizationStatus.Idle;
             }
@@ -256,12 +250,6 @@ namespace Ellevo.Windows.Controls.Data
                     var jsonResult = await propertiesFacet.GetSymbolInformation(symbol, forceRefresh: true);
                     var result = Parse(jsonResult);
                     ErrorRefreshTimer = null;
-                    if (result.IsEmpty())
-                    {
-                        _real = new ReadOnlyMap<string, object>(EmptyEnumerable<KeyValuePair<string, object>>.Instance);
-                        Status = SynchronizationStatus.Idle;
-                        return;
-                    }
                     _real = new ReadOnlyMap<string, object>(result);
                     Status = SynchronizationStatus.Idle;
                 }
