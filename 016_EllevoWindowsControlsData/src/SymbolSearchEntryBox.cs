@@ -1701,10 +1701,10 @@ namespace Ellevo.Windows.Controls.Data
 
         private void UpdateDisplayState(bool typesDescriptionChanged = false, bool exchangesDescriptionChanged = false, bool dataProvidersDescriptionChanged = false)
         {
-            bool CompareLists(IEnumerable<string>? left, IEnumerable<string>? right)
+            bool CompareLists<T>(IEnumerable<T>? left, IEnumerable<T>? right)
             {
-                var leftSet = new HashSet<string>(left ?? Enumerable.Empty<string>());
-                var rightSet = new HashSet<string>(right ?? Enumerable.Empty<string>());
+                var leftSet = new HashSet<T>(left ?? Enumerable.Empty<T>());
+                var rightSet = new HashSet<T>(right ?? Enumerable.Empty<T>());
                 if (leftSet.Count != rightSet.Count) return false;
                 foreach (var k in leftSet)
                 {
@@ -1725,7 +1725,7 @@ namespace Ellevo.Windows.Controls.Data
                 var showExpiredChanged = filter.ShowExpired == (_showExpiredChechBox?.IsChecked ?? true);
                 var exchangesChanged = CompareLists(filter.Exchanges, _exchangesBag?.SelectedExchangeCodes);
                 var symbolTypeChanged = CompareLists(filter.SymbolTypes, _currentTypes);
-                var dataProvidersChanged = new HashSet<IDataProviderItem>(filter.DataProviders ?? Enumerable.Empty<IDataProviderItem>()).SetEquals(_dataProvidersBag?.SelectedDataProviders ?? Enumerable.Empty<IDataProviderItem>());
+                var dataProvidersChanged = CompareLists(filter.DataProviders, _dataProvidersBag?.SelectedDataProviders);
                 ApplyButtonEnabled = !exchangesChanged || !symbolTypeChanged || !dataProvidersChanged || !showExpiredChanged || !unpermissionedButtonChanged;
             }
 
