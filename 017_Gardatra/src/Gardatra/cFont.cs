@@ -123,13 +123,12 @@ namespace Gardatra
             magic = resFileData.ReadUInt32();
             if (magic != FONT_MAGIC)
             {
-                resFileData.Dispose();
                 return null;
             }
 
             uint version = 0;
             version = resFileData.ReadUInt32();
-            if (version < FONT_VERSION1) { resFileData.Dispose(); return null; }
+            if (version < FONT_VERSION1) return null;
 
             pFont = new cFont();
 
@@ -186,13 +185,10 @@ namespace Gardatra
                 pFont.m_pOrderedCharData[(ushort)charCode] = pFont.m_pCharData[i];
             }
             }
-            catch
+            finally
             {
                 resFileData.Dispose();
-                throw;
             }
-
-            resFileData.Dispose();
 
             return pFont;
         }
