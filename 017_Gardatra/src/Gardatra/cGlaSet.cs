@@ -688,15 +688,8 @@ namespace Gardatra
     {
       try
       {
-        cResourceFile rf = new cResourceFile(path);
-        try
-        {
-          return cGlaSet.loadInternal(rf, new List<string>(), groupID);
-        }
-        finally
-        {
-          rf.Dispose();
-        }
+        using cResourceFile rf = new cResourceFile(path);
+        return cGlaSet.loadInternal(rf, new List<string>(), groupID);
       }
       catch (GameUpdateRequiredException)
       {
