@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using System.Threading;
 using System.Threading.Tasks;
 using Ellevo.Data;
 
@@ -23,13 +22,12 @@ namespace Storm.Ui
                 return;
             }
 
-            var uiScheduler = TaskScheduler.FromCurrentSynchronizationContext();
             GetWebClient(_server)
-                .ContinueWith(x =>
+                .ContinueWith(async x =>
             {
                 if (x.IsFaulted)
                 {
-                    Task.Factory.StartNew(() => HandleError(x.Exception.InnerException ?? x.Exception), CancellationToken.None, TaskCreationOptions.None, uiScheduler);
+                    HandleError(x.Exception.InnerException ?? x.Exception);
                     return;
                 }
 
@@ -37,7 +35,7 @@ namespace Storm.Ui
                 {
                     try
                     {
-                        var lines = client.DownloadString(new Uri(_server))
+                        var lines = (await client.DownloadStringTaskAsync(new Uri(_server)))
                             .Split(new[] { '\n', '\r' });
                         var groups = new List<ExampleTreeItem>();
                         var groupDict = new Dictionary<string, ExampleGroup>();
@@ -75,19 +73,16 @@ namespace Storm.Ui
                             }
                         }
 
-                        Task.Factory.StartNew(() =>
-                        {
-                            _status = SynchronizationStatus.Ready;
-                            Results = groupDict.Values.Union(groups);
-                            FireStatusPropertyChange();
-                        }, CancellationToken.None, TaskCreationOptions.None, uiScheduler);
+                        _status = SynchronizationStatus.Ready;
+                        Results = groupDict.Values.Union(groups);
+                        FireStatusPropertyChange();
                     }
                     catch (Exception e)
                     {
-                        Task.Factory.StartNew(() => HandleError(e), CancellationToken.None, TaskCreationOptions.None, uiScheduler);
+                        HandleError(e);
                     }
                 }
-            }, TaskScheduler.Default);
+            }, TaskScheduler.FromCurrentSynchronizationContext());
         }
     }
 }
