@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using Ellevo.Connectivity.AvalancheClient.FileStore;
@@ -17,15 +16,6 @@ namespace Storm.Tests.EllevoWindowsControlsData
         private const string Notes =
             "<notes display-version=\"5.1\"><groups><group name=\"New\"><slides><bullets><headline>What's new</headline>" +
             "<bullet>Faster tables</bullet></bullets></slides></group></groups></notes>";
-
-        private static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
 
         private static ReleaseNotesService MakeService(int port, string dismissedPath, Version version, out FileStoreService fileService)
         {
@@ -45,7 +35,7 @@ namespace Storm.Tests.EllevoWindowsControlsData
         [Fact]
         public async Task NotesAreReadFromTheManifestUntilTheirVersionIsDismissed()
         {
-            var port = FreePort();
+            var port = new global::QuadeRex.Authentication.OidcClient.SystemBrowser().Port;
             using var listener = new HttpListener();
             listener.Prefixes.Add($"http://127.0.0.1:{port}/");
             listener.Start();
@@ -92,7 +82,7 @@ namespace Storm.Tests.EllevoWindowsControlsData
         [Fact]
         public async Task NotesThatCannotBeDownloadedAreNotTakenAsAbsent()
         {
-            var port = FreePort();
+            var port = new global::QuadeRex.Authentication.OidcClient.SystemBrowser().Port;
 
             var dismissedPath = Path.Combine(Path.GetTempPath(), "StormDismissedNotes" + Guid.NewGuid().ToString("N"));
             var version = new Version(5, 1, 0, 0);
