@@ -1,4 +1,4 @@
-// Stand-in for the market-data server's condition reader: "gv.a='x',gv.b>=2||(..)" as the client in 012 writes it.
+// Stand-in for the market-data server's condition reader: "gv.a='x',gv.b>=2||(..)" as the client in Ellevo.Connectivity.IpcClient writes it.
 using System.Globalization;
 using System.Text;
 

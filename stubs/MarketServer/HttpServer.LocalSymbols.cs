@@ -1,4 +1,4 @@
-// Stand-in for the query service's local (proprietary) symbols and their folders (Prop.* of 002's LocalSymbolsQueries).
+// Stand-in for the query service's local (proprietary) symbols and their folders (Prop.* of Ellevo.Data.TorriRix's LocalSymbolsQueries).
 namespace MarketServer;
 
 using Row = Dictionary<string, object>;

@@ -1,4 +1,4 @@
-// Stand-in for the HTTP query service ("Avalanche") and its file store, as 004's AvalancheConnection and structured client call them.
+// Stand-in for the HTTP query service ("Avalanche") and its file store, as Ellevo.Connectivity's AvalancheConnection and structured client call them.
 using System.Globalization;
 using System.IO.Compression;
 using System.Net;

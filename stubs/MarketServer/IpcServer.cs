@@ -247,7 +247,7 @@ public sealed class IpcServer
         var rows = Project(answer.Rows, sub.Request.Fields);
         var columns = sub.Request.Fields.Length;
         List<object[]> update;
-        // collections go whole: 012's default update strategy (UpdateExisting) takes an update as the whole result
+        // collections go whole: Ellevo.Connectivity.IpcClient's default update strategy (UpdateExisting) takes an update as the whole result
         if (sub.Kind is Live.Overwrite or Live.Rows)
             update = rows.Count == sub.Sent.Count && rows.Zip(sub.Sent).All(p => p.First.SequenceEqual(p.Second)) ? new() : rows;
         else if (sub.Kind == Live.Sparse && rows.Count == sub.Sent.Count)

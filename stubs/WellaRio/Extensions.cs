@@ -1,4 +1,4 @@
-// Stand-in for WellaRio.MC.Common.Tools: the flag test and string split that VeldeliaUriBase (021) calls.
+// Stand-in for WellaRio.MC.Common.Tools: the flag test and string split that VeldeliaUriBase (Storm.Ui) calls.
 namespace WellaRio.MC.Common.Tools
 {
     public static class Extensions

@@ -1,4 +1,4 @@
-// Stand-in for Microsoft.Toolkit.Wpf.UI.Controls.WebViewCompatible: the members 016 calls, hosting a WebView2.
+// Stand-in for Microsoft.Toolkit.Wpf.UI.Controls.WebViewCompatible: the members Ellevo.Windows.Controls.Data calls, hosting a WebView2.
 using System;
 using System.Windows.Controls;
 using Microsoft.Toolkit.Win32.UI.Controls.Interop.WinRT;
