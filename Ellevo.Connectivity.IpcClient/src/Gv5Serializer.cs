@@ -1,7 +1,7 @@
 /*
  * Reads and writes GV5 tables: Int32 rows, Int32 columns, for GV6 one name per column
  * (UInt16 length + UTF-8), then row by row one value per column, each a one-byte type marker
- * (see Gv5FieldType) and its data, big-endian. The protocol notes (012_protocol.md) list the layouts.
+ * (see Gv5FieldType) and its data, big-endian. The wire protocol in the README lists the layouts.
  */
 using System;
 using System.IO;

@@ -1,5 +1,5 @@
 /*
- * The frames of the binary server protocol (see 012_protocol.md).
+ * The frames of the binary server protocol (see the wire protocol in the README).
  * Request:  Int32 length | Int32 stream id | UInt8 length + service | UInt8 length + request
  *           | UInt16 length + fields | UInt16 length + conditions | data block (GV5 table) or nothing.
  * Response: Int32 length | Int32 stream id | Int64 response code | with the error bit, UInt16 length

@@ -5,7 +5,7 @@ namespace Ellevo.Connectivity.IpcClient
     /// </summary>
     public enum TradeSession
     {
-        // the numbers of 003's TradingSession, which the connection casts to: 1 = night/Globex, 2 = day
+        // the numbers of Ellevo.Data's TradingSession, which the connection casts to: 1 = night/Globex, 2 = day
         Overnight = 1,
         Day = 2,
         Curb = 3,

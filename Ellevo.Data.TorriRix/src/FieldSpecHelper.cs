@@ -134,7 +134,7 @@ namespace Ellevo.Data.TorriRix
       _                                    => false
     };
 
-    /// <summary>The key of a historic key field that holds dates (021's trades watcher keys its bars by it), else null.</summary>
+    /// <summary>The key of a historic key field that holds dates (Storm.Ui's trades watcher keys its bars by it), else null.</summary>
     public static string ValidateIsDateTimeField(this FieldSpec? field) => field is { } spec && spec.IsDate() ? spec.Key : null;
     
     public static CustomField AsCustomField(in FieldSpec spec)

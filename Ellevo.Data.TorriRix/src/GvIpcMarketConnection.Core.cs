@@ -147,7 +147,7 @@ namespace Ellevo.Data.TorriRix
             _urlFormatter = new NewsUrlFormatter(null, serverSet.NewsPageProvider ?? AppConfig.NewsPageProvider);
             _currentUsernameGetter = GetCurrentUsername;
 
-            // The server's status comes on the creator's thread (the add-in's), as 011's bootstrap connection takes it: the
+            // The server's status comes on the creator's thread (the add-in's), as Storm's bootstrap connection takes it: the
             // creator hooks StatusChanged after setting the credentials, and a quick login was over before it listened.
             _connection.AddListener(this, SynchronizationContext.Current);
             _avalancheConnection.AddListener(this, null);

@@ -70,7 +70,7 @@ namespace Ellevo.Data.TorriRix
 			return null;
 		}
 
-		// The shared default and the value equality of 003's PriceFormatUtils, which this class hides in this namespace.
+		// The shared default and the value equality of Ellevo.Data's PriceFormatUtils, which this class hides in this namespace.
 		public static readonly PriceFormat DefaultFormatting = Ellevo.Data.PriceFormatUtils.DefaultFormatting;
 		public static bool Equals(PriceFormat pf1, PriceFormat pf2) => Ellevo.Data.PriceFormatUtils.Equals(pf1, pf2);
 

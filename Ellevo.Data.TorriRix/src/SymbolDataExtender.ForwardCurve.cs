@@ -10,7 +10,7 @@ namespace Ellevo.Data.TorriRix
 	public static partial class SymbolDataExtender
 	{
 		/// <summary>
-		/// A forward curve of a root, once (021's curve series): the field's values keyed by the key field, on the curve date
+		/// A forward curve of a root, once (Storm.Ui's curve series): the field's values keyed by the key field, on the curve date
 		/// (none: no date condition), of the version (the final one: no condition), between the dates given, with the empty tenors asked.
 		/// </summary>
 		public static Task<IEnumerable<FieldValues>> GetForwardCurveAsync(this IAsyncServerConnection connection, string symbol, string curveDate,

@@ -93,7 +93,7 @@ namespace Storm.Ui
 
 		/// <summary>
 		/// Logs in with what the login dialog returned: with single sign-on (the user's OIDC parameters name the identity provider)
-		/// the token of 005's <see cref="Authenticator"/>, else the user name and password, on the dialog's server set (none: the
+		/// the token of QuadeRex.Authentication.OidcClient's <see cref="Authenticator"/>, else the user name and password, on the dialog's server set (none: the
 		/// bootstrap service's). Once connected the session is saved as <paramref name="saveMethod"/> (the dialog's choice) says,
 		/// and a server set of Servers.xml becomes the last used one. A refused login ends in an
 		/// <see cref="AuthenticationException"/> with the server's message.

@@ -1,4 +1,4 @@
-// Stand-in for the early F# immutable list (Microsoft.FSharp.Collections.List and Primitives.Basics.List.to_array) used by the 017 SOAP tool.
+// Stand-in for the early F# immutable list (Microsoft.FSharp.Collections.List and Primitives.Basics.List.to_array) used by the SOAP tool.
 extern alias fs;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Stand-in for the early F# event API (one-argument IEvent, IEventModule.create, IDelegateEvent, IPrimitiveDelegateEvent, IEventModule.filter) used by the 017 SOAP tool.
+// Stand-in for the early F# event API (one-argument IEvent, IEventModule.create, IDelegateEvent, IPrimitiveDelegateEvent, IEventModule.filter) used by the SOAP tool.
 using Microsoft.FSharp.Core;
 
 namespace Microsoft.FSharp.Control

@@ -1,4 +1,4 @@
-// Stand-in for the early F# core types (Unit, FastFunc, Tuple, Option, Ref, IStructuralHash, CompilationMapping) that the 017 SOAP tool calls.
+// Stand-in for the early F# core types (Unit, FastFunc, Tuple, Option, Ref, IStructuralHash, CompilationMapping) that the SOAP tool calls.
 extern alias fs;
 using System;
 

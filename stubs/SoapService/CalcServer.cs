@@ -1,4 +1,4 @@
-// Stand-in SOAP web service for the 017 SOAP tool: the Calc service of Calc.wsdl over HTTP on 127.0.0.1, answers computed from each request.
+// Stand-in SOAP web service for the SOAP tool: the Calc service of Calc.wsdl over HTTP on 127.0.0.1, answers computed from each request.
 using System;
 using System.IO;
 using System.Linq;

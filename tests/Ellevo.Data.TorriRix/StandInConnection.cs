@@ -11,7 +11,7 @@ using Xunit;
 namespace Storm.Tests.EllevoDataTorriRix
 {
     /// <summary>
-    /// The market connection to the server stand-in, made as 011's DataSourceManager makes it.
+    /// The market connection to the server stand-in, made as Storm's DataSourceManager makes it.
     /// </summary>
     internal static class StandInConnection
     {
