@@ -183,7 +183,7 @@ namespace Ellevo.Windows.Controls.Data
             return retValue;
         }
 
-#if FORMULA_BROWSER_5_REPOSITORY // the same jobs over the facet build from FormulaBrowser.xaml.cs, .6.cs and .7.cs
+#if FORMULA_BROWSER_5_REPOSITORY // the same jobs over the facet build from FormulaBrowser.xaml.cs, FormulaBrowser.HelpersAndNestedTypes.cs and FormulaBrowser.CreateAndRename.cs
         private async Task<string> HandleRenameFormula(
             UserDefinedSymbolsFacet connection,
             UserDefinedFormulaSymbolTreeLeaf formula,
@@ -293,7 +293,7 @@ namespace Ellevo.Windows.Controls.Data
         }
 #endif
 
-#if FORMULA_BROWSER_5_COPIES // HandleCopyFolder and TryCopyFormula build from FormulaBrowser.6.cs
+#if FORMULA_BROWSER_5_COPIES // HandleCopyFolder and TryCopyFormula build from FormulaBrowser.HelpersAndNestedTypes.cs
         private async Task<string> TryCopyFormula(
             UserDefinedSymbolsFacet connection, 
             UserDefinedFormulaSymbolTreeLeaf formula, 
@@ -328,7 +328,7 @@ namespace Ellevo.Windows.Controls.Data
             return result;
         }
 
-#if FORMULA_BROWSER_5_REPOSITORY // the same jobs over the facet build from FormulaBrowser.xaml.cs, .6.cs and .7.cs
+#if FORMULA_BROWSER_5_REPOSITORY // the same jobs over the facet build from FormulaBrowser.xaml.cs, FormulaBrowser.HelpersAndNestedTypes.cs and FormulaBrowser.CreateAndRename.cs
         private async Task<UserDefinedFormulaSymbolTreeLeaf> HandleDeleteFormula(
             UserDefinedSymbolsFacet connection,
             UserDefinedFormulaSymbolTreeLeaf formula)
@@ -371,7 +371,7 @@ namespace Ellevo.Windows.Controls.Data
             return null;
         }
 
-#if FORMULA_BROWSER_5_REPOSITORY // the same jobs over the facet build from FormulaBrowser.xaml.cs, .6.cs and .7.cs
+#if FORMULA_BROWSER_5_REPOSITORY // the same jobs over the facet build from FormulaBrowser.xaml.cs, FormulaBrowser.HelpersAndNestedTypes.cs and FormulaBrowser.CreateAndRename.cs
         private async Task<UserDefinedFormulaSymbolTreeBranch> HandleDeleteFolder(
             UserDefinedSymbolsFacet connection,
             UserDefinedFormulaSymbolTreeBranch folder)
@@ -414,7 +414,7 @@ namespace Ellevo.Windows.Controls.Data
             return null;
         }
 
-#if FORMULA_BROWSER_5_COPIES // HandleCopyFolder and TryCopyFormula build from FormulaBrowser.6.cs
+#if FORMULA_BROWSER_5_COPIES // HandleCopyFolder and TryCopyFormula build from FormulaBrowser.HelpersAndNestedTypes.cs
         private async Task<Suid?> HandleCopyFolder(
             UserDefinedSymbolsFacet connection,
             UserDefinedFormulaSymbolTreeBranch branch,
@@ -517,7 +517,7 @@ namespace Ellevo.Windows.Controls.Data
             return parentBranch;
         }
 
-#if FORMULA_BROWSER_5_REPOSITORY // the same jobs over the facet build from FormulaBrowser.xaml.cs, .6.cs and .7.cs
+#if FORMULA_BROWSER_5_REPOSITORY // the same jobs over the facet build from FormulaBrowser.xaml.cs, FormulaBrowser.HelpersAndNestedTypes.cs and FormulaBrowser.CreateAndRename.cs
         private async Task<Suid?> HandleMoveFolder(
             UserDefinedSymbolsFacet connection,
             UserDefinedFormulaSymbolTreeBranch branch,

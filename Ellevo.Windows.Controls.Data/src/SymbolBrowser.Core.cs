@@ -23,7 +23,7 @@ namespace Ellevo.Windows.Controls.Data
 
 	/// <summary>
 	/// The class core of the symbol browser: its properties, routed events, template parts and state;
-	/// the behaviour is in SymbolBrowser.cs and SymbolBrowser.2-4.cs.
+	/// the behaviour is in SymbolBrowser.cs, SymbolBrowser.ViewEventsAndContextMenus.cs, SymbolBrowser.NestedTypesAndUdfCreation.cs and SymbolBrowser.UdfRenameAndDelete.cs.
 	/// </summary>
 	[TemplatePart(Name = "PART_TreeViewListBox", Type = typeof(ListBox))]
 	[TemplatePart(Name = "PART_SliderViewListBox", Type = typeof(ListBox))]
