@@ -93,7 +93,7 @@ namespace Gardatra
 		public const uint MESH_TEXCOORDS_0 = ( 1 << 7 );
 	}
 
-	// the pickups' types, as cPickupObject.getType() returns them: 1 sugar, 2 to 5 the keys, 6 on stickers (as cGame.9 counts them)
+	// the pickups' types, as cPickupObject.getType() returns them: 1 sugar, 2 to 5 the keys, 6 on stickers (as cGame.LevelObjects.cs counts them)
 	static class eHolePickupType
 	{
 		public const int HOLE_SUGAR = 1;
