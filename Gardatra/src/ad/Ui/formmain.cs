@@ -159,7 +159,7 @@ namespace ad.Ui
         }
         static formmain()
         {
-            mainForm = new Storm.UI.Forms.FormMainOps.er();
+            mainForm = new Storm.UI.Forms.FormMainOps.MainForm();
             createdMainForm = Storm.UI.Forms.FormMainOps.createFormMain;
             addWsForm = Storm.UI.Forms.FormAddWsOps.thisForm;
             quickEditForm = Storm.UI.Forms.FFormQuickEditOps.thisForm;
@@ -177,12 +177,12 @@ namespace ad.Ui
             addWsFormEvtWired = null;
             Storm.UI.Forms.FormMainOps.thisFormEvt.Add(new Storm.UI.Forms.FormMainOps.fc());
             thisFormEvtWired = null;
-            Microsoft.FSharp.Core.FastFunc<System.Windows.Forms.TreeViewEventArgs, Microsoft.FSharp.Core.Unit> afterSelectHandler = new Storm.UI.Forms.FormMainOps.dl();
-            Microsoft.FSharp.Control.IEventModule.filter<System.Windows.Forms.TreeViewEventArgs, Microsoft.FSharp.Control.IEvent<System.Windows.Forms.TreeViewEventArgs>>(new Storm.UI.Forms.FormMainOps.dr(), Microsoft.FSharp.Control.IEventModule.filter<System.Windows.Forms.TreeViewEventArgs, Microsoft.FSharp.Control.IDelegateEvent<System.Windows.Forms.TreeViewEventHandler, System.Windows.Forms.TreeViewEventArgs>>(new Storm.UI.Forms.FormMainOps.dz(), new Storm.UI.Forms.FormMainOps.ew())).Add(afterSelectHandler);
+            Microsoft.FSharp.Core.FastFunc<System.Windows.Forms.TreeViewEventArgs, Microsoft.FSharp.Core.Unit> afterSelectHandler = new Storm.UI.Forms.FormMainOps.WebServiceNodeAfterSelect();
+            Microsoft.FSharp.Control.IEventModule.filter<System.Windows.Forms.TreeViewEventArgs, Microsoft.FSharp.Control.IEvent<System.Windows.Forms.TreeViewEventArgs>>(new Storm.UI.Forms.FormMainOps.IsWebServiceNodeSelected(), Microsoft.FSharp.Control.IEventModule.filter<System.Windows.Forms.TreeViewEventArgs, Microsoft.FSharp.Control.IDelegateEvent<System.Windows.Forms.TreeViewEventHandler, System.Windows.Forms.TreeViewEventArgs>>(new Storm.UI.Forms.FormMainOps.IsAnyNodeSelectedForWebServices(), new Storm.UI.Forms.FormMainOps.TreeAfterSelectForWebServiceNodes())).Add(afterSelectHandler);
             afterSelectWired = null;
-            filteredAfterSelectEvent = Microsoft.FSharp.Control.IEventModule.filter<System.Windows.Forms.TreeViewEventArgs, Microsoft.FSharp.Control.IEvent<System.Windows.Forms.TreeViewEventArgs>>(new Storm.UI.Forms.FormMainOps.cy(), Microsoft.FSharp.Control.IEventModule.filter<System.Windows.Forms.TreeViewEventArgs, Microsoft.FSharp.Control.IDelegateEvent<System.Windows.Forms.TreeViewEventHandler, System.Windows.Forms.TreeViewEventArgs>>(new Storm.UI.Forms.FormMainOps.ds(), new Storm.UI.Forms.FormMainOps.dv()));
-            afterSelectEvent = Microsoft.FSharp.Control.IEventModule.filter<System.Windows.Forms.TreeViewEventArgs, Microsoft.FSharp.Control.IDelegateEvent<System.Windows.Forms.TreeViewEventHandler, System.Windows.Forms.TreeViewEventArgs>>(new Storm.UI.Forms.FormMainOps.bm(), new Storm.UI.Forms.FormMainOps.bq());
-            Storm.UI.Forms.FormMainOps.tvQuickEdit_AfterSelect_Event.Add(new Storm.UI.Forms.FormMainOps.fz());
+            filteredAfterSelectEvent = Microsoft.FSharp.Control.IEventModule.filter<System.Windows.Forms.TreeViewEventArgs, Microsoft.FSharp.Control.IEvent<System.Windows.Forms.TreeViewEventArgs>>(new Storm.UI.Forms.FormMainOps.IsWebMethodNodeSelected(), Microsoft.FSharp.Control.IEventModule.filter<System.Windows.Forms.TreeViewEventArgs, Microsoft.FSharp.Control.IDelegateEvent<System.Windows.Forms.TreeViewEventHandler, System.Windows.Forms.TreeViewEventArgs>>(new Storm.UI.Forms.FormMainOps.IsAnyNodeSelectedForWebMethods(), new Storm.UI.Forms.FormMainOps.TreeAfterSelectForWebMethodNodes()));
+            afterSelectEvent = Microsoft.FSharp.Control.IEventModule.filter<System.Windows.Forms.TreeViewEventArgs, Microsoft.FSharp.Control.IDelegateEvent<System.Windows.Forms.TreeViewEventHandler, System.Windows.Forms.TreeViewEventArgs>>(new Storm.UI.Forms.FormMainOps.IsTypedNodeSelected(), new Storm.UI.Forms.FormMainOps.TreeAfterSelectForTypedNodes());
+            Storm.UI.Forms.FormMainOps.tvQuickEdit_AfterSelect_Event.Add(new Storm.UI.Forms.FormMainOps.ArgumentNodeAfterSelect());
             quickEditSelectWired = null;
             clickHandler = new System.EventHandler(new Storm.UI.Forms.FormMainOps.bp().Invoke);
             secondClickHandler = new System.EventHandler(new Storm.UI.Forms.FormMainOps.da().Invoke);
@@ -192,7 +192,7 @@ namespace ad.Ui
             eventWired1 = null;
             ((Microsoft.FSharp.Control.IEvent<System.EventArgs>)(new Storm.UI.Forms.FormMainOps.bb())).Add(new Storm.UI.Forms.FormMainOps.gk());
             eventWired2 = null;
-            Storm.UI.Forms.FormMainOps.tvWebService_webMethodNode_AfterSelect_Event.Add(new Storm.UI.Forms.FormMainOps.ec());
+            Storm.UI.Forms.FormMainOps.tvWebService_webMethodNode_AfterSelect_Event.Add(new Storm.UI.Forms.FormMainOps.WebMethodNodeAfterSelect());
             webMethodSelectWired = null;
             ((Microsoft.FSharp.Control.IEvent<System.EventArgs>)(new Storm.UI.Forms.FormMainOps.dg())).Add(new Storm.UI.Forms.FormMainOps.fh());
             eventWired3 = null;

@@ -18,7 +18,7 @@ namespace Storm.UI.Forms
     // invoke, time the call, log request and response and run the response through the XSL.
     internal static class FormMainOps
     {
-        internal static readonly FFormMain createFormMain = new er();
+        internal static readonly FFormMain createFormMain = new MainForm();
 
         // Selected web service address and web method.
         internal static Microsoft.FSharp.Core.Tuple<string, Option<Microsoft.FSharp.Core.Tuple<string, MethodInfo>>> ayg;
@@ -396,20 +396,20 @@ namespace Storm.UI.Forms
         }
 
         // The main form.
-        internal sealed class er : FFormMain { }
+        internal sealed class MainForm : FFormMain { }
 
         // Tree selection: the events, their filters and handlers.
-        internal sealed class ew : EventOf<TreeViewEventHandler, TreeViewEventArgs> { public ew() : base(createFormMain.tvWebServices, "AfterSelect") { } }
-        internal sealed class dv : EventOf<TreeViewEventHandler, TreeViewEventArgs> { public dv() : base(createFormMain.tvWebServices, "AfterSelect") { } }
-        internal sealed class bq : EventOf<TreeViewEventHandler, TreeViewEventArgs> { public bq() : base(createFormMain.tvWebServices, "AfterSelect") { } }
-        internal sealed class dz : NodeIs { public dz() : base(node => true) { } }
-        internal sealed class ds : NodeIs { public ds() : base(node => true) { } }
-        internal sealed class bm : NodeIs { public bm() : base(node => node.Tag is TreeNodeType) { } }
-        internal sealed class dr : NodeIs { public dr() : base(node => isOfType(node, TreeNodeType.WebService)) { } }
-        internal sealed class cy : NodeIs { public cy() : base(node => isOfType(node, TreeNodeType.WebMethod)) { } }
-        internal sealed class dl : Act<TreeViewEventArgs> { public dl() : base(e => selectWebService(e.Node)) { } }
-        internal sealed class ec : Act<TreeViewEventArgs> { public ec() : base(e => selectWebMethod(e.Node)) { } }
-        internal sealed class fz : Act<TreeViewEventArgs> { public fz() : base(e => selectedArgument = e.Node.Index) { } }
+        internal sealed class TreeAfterSelectForWebServiceNodes : EventOf<TreeViewEventHandler, TreeViewEventArgs> { public TreeAfterSelectForWebServiceNodes() : base(createFormMain.tvWebServices, "AfterSelect") { } }
+        internal sealed class TreeAfterSelectForWebMethodNodes : EventOf<TreeViewEventHandler, TreeViewEventArgs> { public TreeAfterSelectForWebMethodNodes() : base(createFormMain.tvWebServices, "AfterSelect") { } }
+        internal sealed class TreeAfterSelectForTypedNodes : EventOf<TreeViewEventHandler, TreeViewEventArgs> { public TreeAfterSelectForTypedNodes() : base(createFormMain.tvWebServices, "AfterSelect") { } }
+        internal sealed class IsAnyNodeSelectedForWebServices : NodeIs { public IsAnyNodeSelectedForWebServices() : base(node => true) { } }
+        internal sealed class IsAnyNodeSelectedForWebMethods : NodeIs { public IsAnyNodeSelectedForWebMethods() : base(node => true) { } }
+        internal sealed class IsTypedNodeSelected : NodeIs { public IsTypedNodeSelected() : base(node => node.Tag is TreeNodeType) { } }
+        internal sealed class IsWebServiceNodeSelected : NodeIs { public IsWebServiceNodeSelected() : base(node => isOfType(node, TreeNodeType.WebService)) { } }
+        internal sealed class IsWebMethodNodeSelected : NodeIs { public IsWebMethodNodeSelected() : base(node => isOfType(node, TreeNodeType.WebMethod)) { } }
+        internal sealed class WebServiceNodeAfterSelect : Act<TreeViewEventArgs> { public WebServiceNodeAfterSelect() : base(e => selectWebService(e.Node)) { } }
+        internal sealed class WebMethodNodeAfterSelect : Act<TreeViewEventArgs> { public WebMethodNodeAfterSelect() : base(e => selectWebMethod(e.Node)) { } }
+        internal sealed class ArgumentNodeAfterSelect : Act<TreeViewEventArgs> { public ArgumentNodeAfterSelect() : base(e => selectedArgument = e.Node.Index) { } }
 
         // Form events.
         internal sealed class fe : Act<IWebSvc>
