@@ -173,9 +173,9 @@ namespace ad.Ui
             mainFormLogEvt = ((Storm.Types.ILog)Storm.UI.Forms.FormMainOps.createFormMain).LogEvt;
             defaultOutputEvent = Storm.UI.Forms.FormMainOps.csf.Item2;
             defaultOutputTrigger = Storm.UI.Forms.FormMainOps.csf.Item1;
-            Storm.UI.Forms.FormMainOps.addwsFormEvt.Add(new Storm.UI.Forms.FormMainOps.fe());
+            Storm.UI.Forms.FormMainOps.addwsFormEvt.Add(new Storm.UI.Forms.FormMainOps.WebServiceAdded());
             addWsFormEvtWired = null;
-            Storm.UI.Forms.FormMainOps.thisFormEvt.Add(new Storm.UI.Forms.FormMainOps.fc());
+            Storm.UI.Forms.FormMainOps.thisFormEvt.Add(new Storm.UI.Forms.FormMainOps.MainFormLoad());
             thisFormEvtWired = null;
             Microsoft.FSharp.Core.FastFunc<System.Windows.Forms.TreeViewEventArgs, Microsoft.FSharp.Core.Unit> afterSelectHandler = new Storm.UI.Forms.FormMainOps.WebServiceNodeAfterSelect();
             Microsoft.FSharp.Control.IEventModule.filter<System.Windows.Forms.TreeViewEventArgs, Microsoft.FSharp.Control.IEvent<System.Windows.Forms.TreeViewEventArgs>>(new Storm.UI.Forms.FormMainOps.IsWebServiceNodeSelected(), Microsoft.FSharp.Control.IEventModule.filter<System.Windows.Forms.TreeViewEventArgs, Microsoft.FSharp.Control.IDelegateEvent<System.Windows.Forms.TreeViewEventHandler, System.Windows.Forms.TreeViewEventArgs>>(new Storm.UI.Forms.FormMainOps.IsAnyNodeSelectedForWebServices(), new Storm.UI.Forms.FormMainOps.TreeAfterSelectForWebServiceNodes())).Add(afterSelectHandler);
@@ -196,11 +196,11 @@ namespace ad.Ui
             webMethodSelectWired = null;
             ((Microsoft.FSharp.Control.IEvent<System.EventArgs>)(new Storm.UI.Forms.FormMainOps.dg())).Add(new Storm.UI.Forms.FormMainOps.fh());
             eventWired3 = null;
-            ((Microsoft.FSharp.Control.IEvent<System.Windows.Forms.PropertyValueChangedEventArgs>)(new Storm.UI.Forms.FormMainOps.de())).Add(new Storm.UI.Forms.FormMainOps.db());
+            ((Microsoft.FSharp.Control.IEvent<System.Windows.Forms.PropertyValueChangedEventArgs>)(new Storm.UI.Forms.FormMainOps.WebServiceGridValueChangedEvent())).Add(new Storm.UI.Forms.FormMainOps.WebServiceGridValueChanged());
             propertyChangeWired1 = null;
-            ((Microsoft.FSharp.Control.IEvent<System.Windows.Forms.PropertyValueChangedEventArgs>)(new Storm.UI.Forms.FormMainOps.bo())).Add(new Storm.UI.Forms.FormMainOps.bl());
+            ((Microsoft.FSharp.Control.IEvent<System.Windows.Forms.PropertyValueChangedEventArgs>)(new Storm.UI.Forms.FormMainOps.MiscGridValueChangedEvent())).Add(new Storm.UI.Forms.FormMainOps.MiscGridValueChanged());
             propertyChangeWired2 = null;
-            ((Microsoft.FSharp.Control.IEvent<System.Windows.Forms.PropertyValueChangedEventArgs>)(new Storm.UI.Forms.FormMainOps.fx())).Add(new Storm.UI.Forms.FormMainOps.fv());
+            ((Microsoft.FSharp.Control.IEvent<System.Windows.Forms.PropertyValueChangedEventArgs>)(new Storm.UI.Forms.FormMainOps.ConfigGridValueChangedEvent())).Add(new Storm.UI.Forms.FormMainOps.ConfigGridValueChanged());
             propertyChangeWired3 = null;
             ((Microsoft.FSharp.Control.IEvent<System.EventArgs>)(new Storm.UI.Forms.FormMainOps.ft())).Add(new Storm.UI.Forms.FormMainOps.ge());
             eventWired4 = null;

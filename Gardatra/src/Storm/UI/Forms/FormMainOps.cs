@@ -412,9 +412,9 @@ namespace Storm.UI.Forms
         internal sealed class ArgumentNodeAfterSelect : Act<TreeViewEventArgs> { public ArgumentNodeAfterSelect() : base(e => selectedArgument = e.Node.Index) { } }
 
         // Form events.
-        internal sealed class fe : Act<IWebSvc>
+        internal sealed class WebServiceAdded : Act<IWebSvc>
         {
-            public fe() : base(webSvc =>
+            public WebServiceAdded() : base(webSvc =>
             {
                 webServices[webSvc.bdi] = webSvc;
                 formmain.addWebServiceToTree(createFormMain, webSvc);
@@ -422,9 +422,9 @@ namespace Storm.UI.Forms
             }) { }
         }
 
-        internal sealed class fc : Act<EventArgs>
+        internal sealed class MainFormLoad : Act<EventArgs>
         {
-            public fc() : base(e =>
+            public MainFormLoad() : base(e =>
             {
                 FastFunc<LogMessage, Unit> toLog = new Act<LogMessage>(formmain.logManager.Log);
                 formmain.defaultOutputEvent.Add(toLog);
@@ -436,12 +436,12 @@ namespace Storm.UI.Forms
         }
 
         // Property grids.
-        internal sealed class de : EventOf<PropertyValueChangedEventHandler, PropertyValueChangedEventArgs> { public de() : base(createFormMain.pgWebService, "PropertyValueChanged") { } }
-        internal sealed class bo : EventOf<PropertyValueChangedEventHandler, PropertyValueChangedEventArgs> { public bo() : base(createFormMain.pgMisc, "PropertyValueChanged") { } }
-        internal sealed class fx : EventOf<PropertyValueChangedEventHandler, PropertyValueChangedEventArgs> { public fx() : base(FFormConfigOps.thisForm.pgConfig, "PropertyValueChanged") { } }
-        internal sealed class db : Act<PropertyValueChangedEventArgs> { public db() : base(e => log(LogTypeEnum.Info, "Web service " + e.ChangedItem.Label + " = " + e.ChangedItem.Value)) { } }
-        internal sealed class bl : Act<PropertyValueChangedEventArgs> { public bl() : base(e => log(LogTypeEnum.Info, "Web method " + e.ChangedItem.Label + " = " + e.ChangedItem.Value)) { } }
-        internal sealed class fv : Act<PropertyValueChangedEventArgs> { public fv() : base(e => log(LogTypeEnum.Info, "Default " + e.ChangedItem.Label + " = " + e.ChangedItem.Value)) { } }
+        internal sealed class WebServiceGridValueChangedEvent : EventOf<PropertyValueChangedEventHandler, PropertyValueChangedEventArgs> { public WebServiceGridValueChangedEvent() : base(createFormMain.pgWebService, "PropertyValueChanged") { } }
+        internal sealed class MiscGridValueChangedEvent : EventOf<PropertyValueChangedEventHandler, PropertyValueChangedEventArgs> { public MiscGridValueChangedEvent() : base(createFormMain.pgMisc, "PropertyValueChanged") { } }
+        internal sealed class ConfigGridValueChangedEvent : EventOf<PropertyValueChangedEventHandler, PropertyValueChangedEventArgs> { public ConfigGridValueChangedEvent() : base(FFormConfigOps.thisForm.pgConfig, "PropertyValueChanged") { } }
+        internal sealed class WebServiceGridValueChanged : Act<PropertyValueChangedEventArgs> { public WebServiceGridValueChanged() : base(e => log(LogTypeEnum.Info, "Web service " + e.ChangedItem.Label + " = " + e.ChangedItem.Value)) { } }
+        internal sealed class MiscGridValueChanged : Act<PropertyValueChangedEventArgs> { public MiscGridValueChanged() : base(e => log(LogTypeEnum.Info, "Web method " + e.ChangedItem.Label + " = " + e.ChangedItem.Value)) { } }
+        internal sealed class ConfigGridValueChanged : Act<PropertyValueChangedEventArgs> { public ConfigGridValueChanged() : base(e => log(LogTypeEnum.Info, "Default " + e.ChangedItem.Label + " = " + e.ChangedItem.Value)) { } }
 
         // Clicks.
         internal sealed class cu : EventOf<EventHandler, EventArgs> { public cu() : base(createFormMain.mnuAddWebService, "Click") { } }
