@@ -444,17 +444,17 @@ namespace Storm.UI.Forms
         internal sealed class ConfigGridValueChanged : Act<PropertyValueChangedEventArgs> { public ConfigGridValueChanged() : base(e => log(LogTypeEnum.Info, "Default " + e.ChangedItem.Label + " = " + e.ChangedItem.Value)) { } }
 
         // Clicks.
-        internal sealed class cu : EventOf<EventHandler, EventArgs> { public cu() : base(createFormMain.mnuAddWebService, "Click") { } }
-        internal sealed class bb : EventOf<EventHandler, EventArgs> { public bb() : base(createFormMain.tsbAddWebService, "Click") { } }
-        internal sealed class dg : EventOf<EventHandler, EventArgs> { public dg() : base(createFormMain.mnuRemoveWebService, "Click") { } }
-        internal sealed class ft : EventOf<EventHandler, EventArgs> { public ft() : base(createFormMain.mnuExit, "Click") { } }
-        internal sealed class fm : EventOf<EventHandler, EventArgs> { public fm() : base(createFormMain.mnuConfig, "Click") { } }
-        internal sealed class eg : EventOf<EventHandler, EventArgs> { public eg() : base(createFormMain.mnuQuickEdit, "Click") { } }
-        internal sealed class dw : EventOf<EventHandler, EventArgs> { public dw() : base(createFormMain.btnEditArgument, "Click") { } }
-        internal sealed class df : EventOf<EventHandler, EventArgs> { public df() : base(createFormMain.tsbClearLog, "Click") { } }
-        internal sealed class cq : EventOf<EventHandler, EventArgs> { public cq() : base(createFormMain.btnApplyXsl, "Click") { } }
-        internal sealed class bf : EventOf<EventHandler, EventArgs> { public bf() : base(createFormMain.mnuAbout, "Click") { } }
-        internal sealed class gf : EventOf<EventHandler, EventArgs> { public gf() : base(FormAddWsOps.thisForm.btnBrowse, "Click") { } }
+        internal sealed class AddWebServiceMenuClickEvent : EventOf<EventHandler, EventArgs> { public AddWebServiceMenuClickEvent() : base(createFormMain.mnuAddWebService, "Click") { } }
+        internal sealed class AddWebServiceToolButtonClickEvent : EventOf<EventHandler, EventArgs> { public AddWebServiceToolButtonClickEvent() : base(createFormMain.tsbAddWebService, "Click") { } }
+        internal sealed class RemoveWebServiceMenuClickEvent : EventOf<EventHandler, EventArgs> { public RemoveWebServiceMenuClickEvent() : base(createFormMain.mnuRemoveWebService, "Click") { } }
+        internal sealed class ExitMenuClickEvent : EventOf<EventHandler, EventArgs> { public ExitMenuClickEvent() : base(createFormMain.mnuExit, "Click") { } }
+        internal sealed class ConfigMenuClickEvent : EventOf<EventHandler, EventArgs> { public ConfigMenuClickEvent() : base(createFormMain.mnuConfig, "Click") { } }
+        internal sealed class QuickEditMenuClickEvent : EventOf<EventHandler, EventArgs> { public QuickEditMenuClickEvent() : base(createFormMain.mnuQuickEdit, "Click") { } }
+        internal sealed class EditArgumentButtonClickEvent : EventOf<EventHandler, EventArgs> { public EditArgumentButtonClickEvent() : base(createFormMain.btnEditArgument, "Click") { } }
+        internal sealed class ClearLogToolButtonClickEvent : EventOf<EventHandler, EventArgs> { public ClearLogToolButtonClickEvent() : base(createFormMain.tsbClearLog, "Click") { } }
+        internal sealed class ApplyXslButtonClickEvent : EventOf<EventHandler, EventArgs> { public ApplyXslButtonClickEvent() : base(createFormMain.btnApplyXsl, "Click") { } }
+        internal sealed class AboutMenuClickEvent : EventOf<EventHandler, EventArgs> { public AboutMenuClickEvent() : base(createFormMain.mnuAbout, "Click") { } }
+        internal sealed class AddWsBrowseButtonClickEvent : EventOf<EventHandler, EventArgs> { public AddWsBrowseButtonClickEvent() : base(FormAddWsOps.thisForm.btnBrowse, "Click") { } }
         internal sealed class fb : EventOf<EventHandler, EventArgs> { public fb() : base(FormAddWsOps.thisForm.btnAdd, "Click") { } }
         internal sealed class bu : EventOf<EventHandler, EventArgs> { public bu() : base(FormAddWsOps.thisForm.btnCancel, "Click") { } }
         internal sealed class bs : EventOf<EventHandler, EventArgs> { public bs() : base(FFormQuickEditOps.thisForm.btnOk, "Click") { } }
