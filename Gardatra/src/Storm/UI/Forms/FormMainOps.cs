@@ -455,16 +455,16 @@ namespace Storm.UI.Forms
         internal sealed class ApplyXslButtonClickEvent : EventOf<EventHandler, EventArgs> { public ApplyXslButtonClickEvent() : base(createFormMain.btnApplyXsl, "Click") { } }
         internal sealed class AboutMenuClickEvent : EventOf<EventHandler, EventArgs> { public AboutMenuClickEvent() : base(createFormMain.mnuAbout, "Click") { } }
         internal sealed class AddWsBrowseButtonClickEvent : EventOf<EventHandler, EventArgs> { public AddWsBrowseButtonClickEvent() : base(FormAddWsOps.thisForm.btnBrowse, "Click") { } }
-        internal sealed class fb : EventOf<EventHandler, EventArgs> { public fb() : base(FormAddWsOps.thisForm.btnAdd, "Click") { } }
-        internal sealed class bu : EventOf<EventHandler, EventArgs> { public bu() : base(FormAddWsOps.thisForm.btnCancel, "Click") { } }
-        internal sealed class bs : EventOf<EventHandler, EventArgs> { public bs() : base(FFormQuickEditOps.thisForm.btnOk, "Click") { } }
-        internal sealed class cx : EventOf<EventHandler, EventArgs> { public cx() : base(FFormQuickEditOps.thisForm.btnCancel, "Click") { } }
-        internal sealed class gm : EventOf<EventHandler, EventArgs> { public gm() : base(FFormConfigOps.thisForm.btnOk, "Click") { } }
-        internal sealed class ce : EventOf<EventHandler, EventArgs> { public ce() : base(FFormConfigOps.thisForm.btnCancel, "Click") { } }
-        internal sealed class cb : EventOf<EventHandler, EventArgs> { public cb() : base(createFormMain.tsbInvoke, "Click") { } }
-        internal sealed class bz : EventOf<EventHandler, EventArgs> { public bz() : base(createFormMain.mnuClearOutput, "Click") { } }
-        internal sealed class bw : EventOf<EventHandler, EventArgs> { public bw() : base(createFormMain.mnuRefresh, "Click") { } }
-        internal sealed class cz : EventOf<EventHandler, EventArgs> { public cz() : base(createFormMain.btnInvoke, "Click") { } }
+        internal sealed class AddWsButtonClickEvent : EventOf<EventHandler, EventArgs> { public AddWsButtonClickEvent() : base(FormAddWsOps.thisForm.btnAdd, "Click") { } }
+        internal sealed class AddWsCancelButtonClickEvent : EventOf<EventHandler, EventArgs> { public AddWsCancelButtonClickEvent() : base(FormAddWsOps.thisForm.btnCancel, "Click") { } }
+        internal sealed class QuickEditOkButtonClickEvent : EventOf<EventHandler, EventArgs> { public QuickEditOkButtonClickEvent() : base(FFormQuickEditOps.thisForm.btnOk, "Click") { } }
+        internal sealed class QuickEditCancelButtonClickEvent : EventOf<EventHandler, EventArgs> { public QuickEditCancelButtonClickEvent() : base(FFormQuickEditOps.thisForm.btnCancel, "Click") { } }
+        internal sealed class ConfigOkButtonClickEvent : EventOf<EventHandler, EventArgs> { public ConfigOkButtonClickEvent() : base(FFormConfigOps.thisForm.btnOk, "Click") { } }
+        internal sealed class ConfigCancelButtonClickEvent : EventOf<EventHandler, EventArgs> { public ConfigCancelButtonClickEvent() : base(FFormConfigOps.thisForm.btnCancel, "Click") { } }
+        internal sealed class InvokeToolButtonClickEvent : EventOf<EventHandler, EventArgs> { public InvokeToolButtonClickEvent() : base(createFormMain.tsbInvoke, "Click") { } }
+        internal sealed class ClearOutputMenuClickEvent : EventOf<EventHandler, EventArgs> { public ClearOutputMenuClickEvent() : base(createFormMain.mnuClearOutput, "Click") { } }
+        internal sealed class RefreshMenuClickEvent : EventOf<EventHandler, EventArgs> { public RefreshMenuClickEvent() : base(createFormMain.mnuRefresh, "Click") { } }
+        internal sealed class InvokeButtonClickEvent : EventOf<EventHandler, EventArgs> { public InvokeButtonClickEvent() : base(createFormMain.btnInvoke, "Click") { } }
 
         internal sealed class cn : Act<EventArgs> { public cn() : base(e => FormAddWsOps.thisForm.Show(createFormMain)) { } }
         internal sealed class gk : Act<EventArgs> { public gk() : base(e => FormAddWsOps.thisForm.Show(createFormMain)) { } }
