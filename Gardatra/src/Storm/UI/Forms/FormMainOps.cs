@@ -466,16 +466,16 @@ namespace Storm.UI.Forms
         internal sealed class RefreshMenuClickEvent : EventOf<EventHandler, EventArgs> { public RefreshMenuClickEvent() : base(createFormMain.mnuRefresh, "Click") { } }
         internal sealed class InvokeButtonClickEvent : EventOf<EventHandler, EventArgs> { public InvokeButtonClickEvent() : base(createFormMain.btnInvoke, "Click") { } }
 
-        internal sealed class cn : Act<EventArgs> { public cn() : base(e => FormAddWsOps.thisForm.Show(createFormMain)) { } }
-        internal sealed class gk : Act<EventArgs> { public gk() : base(e => FormAddWsOps.thisForm.Show(createFormMain)) { } }
-        internal sealed class fh : Act<EventArgs> { public fh() : base(e => removeWebService()) { } }
-        internal sealed class ge : Act<EventArgs> { public ge() : base(e => createFormMain.Close()) { } }
-        internal sealed class fk : Act<EventArgs> { public fk() : base(e => showConfig()) { } }
-        internal sealed class cp : Act<EventArgs> { public cp() : base(e => createFormMain.tabMain.SelectedTab = createFormMain.tabQuickEditRawData) { } }
-        internal sealed class dp : Act<EventArgs> { public dp() : base(e => editArgument()) { } }
-        internal sealed class dc : Act<EventArgs> { public dc() : base(e => createFormMain.rtbLog.Clear()) { } }
-        internal sealed class cm : Act<EventArgs> { public cm() : base(e => applyXsl()) { } }
-        internal sealed class bc : Act<EventArgs> { public bc() : base(e => MessageBox.Show(createFormMain, "Calls the web methods of a proxy assembly and logs each request and response.", createFormMain.Text)) { } }
+        internal sealed class AddWebServiceMenuClick : Act<EventArgs> { public AddWebServiceMenuClick() : base(e => FormAddWsOps.thisForm.Show(createFormMain)) { } }
+        internal sealed class AddWebServiceToolButtonClick : Act<EventArgs> { public AddWebServiceToolButtonClick() : base(e => FormAddWsOps.thisForm.Show(createFormMain)) { } }
+        internal sealed class RemoveWebServiceMenuClick : Act<EventArgs> { public RemoveWebServiceMenuClick() : base(e => removeWebService()) { } }
+        internal sealed class ExitMenuClick : Act<EventArgs> { public ExitMenuClick() : base(e => createFormMain.Close()) { } }
+        internal sealed class ConfigMenuClick : Act<EventArgs> { public ConfigMenuClick() : base(e => showConfig()) { } }
+        internal sealed class QuickEditMenuClick : Act<EventArgs> { public QuickEditMenuClick() : base(e => createFormMain.tabMain.SelectedTab = createFormMain.tabQuickEditRawData) { } }
+        internal sealed class EditArgumentButtonClick : Act<EventArgs> { public EditArgumentButtonClick() : base(e => editArgument()) { } }
+        internal sealed class ClearLogToolButtonClick : Act<EventArgs> { public ClearLogToolButtonClick() : base(e => createFormMain.rtbLog.Clear()) { } }
+        internal sealed class ApplyXslButtonClick : Act<EventArgs> { public ApplyXslButtonClick() : base(e => applyXsl()) { } }
+        internal sealed class AboutMenuClick : Act<EventArgs> { public AboutMenuClick() : base(e => MessageBox.Show(createFormMain, "Calls the web methods of a proxy assembly and logs each request and response.", createFormMain.Text)) { } }
         internal sealed class fn : Act<EventArgs>
         {
             public fn() : base(e =>
