@@ -476,9 +476,9 @@ namespace Storm.UI.Forms
         internal sealed class ClearLogToolButtonClick : Act<EventArgs> { public ClearLogToolButtonClick() : base(e => createFormMain.rtbLog.Clear()) { } }
         internal sealed class ApplyXslButtonClick : Act<EventArgs> { public ApplyXslButtonClick() : base(e => applyXsl()) { } }
         internal sealed class AboutMenuClick : Act<EventArgs> { public AboutMenuClick() : base(e => MessageBox.Show(createFormMain, "Calls the web methods of a proxy assembly and logs each request and response.", createFormMain.Text)) { } }
-        internal sealed class fn : Act<EventArgs>
+        internal sealed class AddWsBrowseButtonClick : Act<EventArgs>
         {
-            public fn() : base(e =>
+            public AddWsBrowseButtonClick() : base(e =>
             {
                 using (OpenFileDialog dialog = new OpenFileDialog { Filter = "Proxy assemblies (*.dll;*.exe)|*.dll;*.exe" })
                 {
@@ -489,9 +489,9 @@ namespace Storm.UI.Forms
                 }
             }) { }
         }
-        internal sealed class eh : Act<EventArgs>
+        internal sealed class AddWsButtonClick : Act<EventArgs>
         {
-            public eh() : base(e =>
+            public AddWsButtonClick() : base(e =>
             {
                 try
                 {
@@ -504,29 +504,29 @@ namespace Storm.UI.Forms
                 }
             }) { }
         }
-        internal sealed class ed : Act<EventArgs> { public ed() : base(e => FormAddWsOps.thisForm.Hide()) { } }
-        internal sealed class fu : Act<EventArgs> { public fu() : base(e => applyArgument()) { } }
-        internal sealed class cr : Act<EventArgs> { public cr() : base(e => FFormQuickEditOps.thisForm.Hide()) { } }
-        internal sealed class gj : Act<EventArgs>
+        internal sealed class AddWsCancelButtonClick : Act<EventArgs> { public AddWsCancelButtonClick() : base(e => FormAddWsOps.thisForm.Hide()) { } }
+        internal sealed class QuickEditOkButtonClick : Act<EventArgs> { public QuickEditOkButtonClick() : base(e => applyArgument()) { } }
+        internal sealed class QuickEditCancelButtonClick : Act<EventArgs> { public QuickEditCancelButtonClick() : base(e => FFormQuickEditOps.thisForm.Hide()) { } }
+        internal sealed class ConfigOkButtonClick : Act<EventArgs>
         {
-            public gj() : base(e =>
+            public ConfigOkButtonClick() : base(e =>
             {
                 defaultMiscConfig = (MiscConfigItems)FFormConfigOps.thisForm.pgConfig.SelectedObject;
                 FFormConfigOps.thisForm.Hide();
             }) { }
         }
-        internal sealed class ex : Act<EventArgs> { public ex() : base(e => FFormConfigOps.thisForm.Hide()) { } }
-        internal sealed class gc : Act<EventArgs> { public gc() : base(e => invoke()) { } }
-        internal sealed class ch : Act<EventArgs>
+        internal sealed class ConfigCancelButtonClick : Act<EventArgs> { public ConfigCancelButtonClick() : base(e => FFormConfigOps.thisForm.Hide()) { } }
+        internal sealed class InvokeToolButtonClick : Act<EventArgs> { public InvokeToolButtonClick() : base(e => invoke()) { } }
+        internal sealed class ClearOutputMenuClick : Act<EventArgs>
         {
-            public ch() : base(e =>
+            public ClearOutputMenuClick() : base(e =>
             {
                 createFormMain.rtbRequest.Clear();
                 createFormMain.rtbResponse.Clear();
                 createFormMain.rtbOutput.Clear();
             }) { }
         }
-        internal sealed class du : Act<EventArgs> { public du() : base(e => reloadWebService()) { } }
+        internal sealed class RefreshMenuClick : Act<EventArgs> { public RefreshMenuClick() : base(e => reloadWebService()) { } }
 
         // Handlers taken as delegates.
         internal sealed class bp
