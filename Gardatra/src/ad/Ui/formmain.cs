@@ -184,8 +184,8 @@ namespace ad.Ui
             afterSelectEvent = Microsoft.FSharp.Control.IEventModule.filter<System.Windows.Forms.TreeViewEventArgs, Microsoft.FSharp.Control.IDelegateEvent<System.Windows.Forms.TreeViewEventHandler, System.Windows.Forms.TreeViewEventArgs>>(new Storm.UI.Forms.FormMainOps.IsTypedNodeSelected(), new Storm.UI.Forms.FormMainOps.TreeAfterSelectForTypedNodes());
             Storm.UI.Forms.FormMainOps.tvQuickEdit_AfterSelect_Event.Add(new Storm.UI.Forms.FormMainOps.ArgumentNodeAfterSelect());
             quickEditSelectWired = null;
-            clickHandler = new System.EventHandler(new Storm.UI.Forms.FormMainOps.bp().Invoke);
-            secondClickHandler = new System.EventHandler(new Storm.UI.Forms.FormMainOps.da().Invoke);
+            clickHandler = new System.EventHandler(new Storm.UI.Forms.FormMainOps.InvokeHandler().Invoke);
+            secondClickHandler = new System.EventHandler(new Storm.UI.Forms.FormMainOps.EditArgumentHandler().Invoke);
             ((Microsoft.FSharp.Control.IPrimitiveDelegateEvent<System.EventHandler>)(new Storm.UI.Forms.FormMainOps.InvokeButtonClickEvent())).AddHandler(Storm.UI.Forms.FormMainOps.invHandler);
             invHandlerWired = null;
             ((Microsoft.FSharp.Control.IEvent<System.EventArgs>)(new Storm.UI.Forms.FormMainOps.AddWebServiceMenuClickEvent())).Add(new Storm.UI.Forms.FormMainOps.AddWebServiceMenuClick());
@@ -236,7 +236,7 @@ namespace ad.Ui
             eventWired19 = null;
             ((Microsoft.FSharp.Control.IEvent<System.EventArgs>)(new Storm.UI.Forms.FormMainOps.RefreshMenuClickEvent())).Add(new Storm.UI.Forms.FormMainOps.RefreshMenuClick());
             eventWired20 = null;
-            threadExceptionHandler = new System.Threading.ThreadExceptionEventHandler(new Storm.UI.Forms.FormMainOps.eu().Invoke);
+            threadExceptionHandler = new System.Threading.ThreadExceptionEventHandler(new Storm.UI.Forms.FormMainOps.ThreadExceptionHandler().Invoke);
             System.Windows.Forms.Application.ThreadException += Storm.UI.Forms.FormMainOps.globalHandler;
             globalHandlerWired = null;
         }

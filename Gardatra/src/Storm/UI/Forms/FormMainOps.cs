@@ -34,8 +34,8 @@ namespace Storm.UI.Forms
         internal static readonly IEvent<IWebSvc> addwsFormEvt = addedWebSvc.Item2;
         internal static readonly IEvent<EventArgs> thisFormEvt = new EventOf<EventHandler, EventArgs>(createFormMain, "Load");
         internal static readonly IEvent<TreeViewEventArgs> tvQuickEdit_AfterSelect_Event = new EventOf<TreeViewEventHandler, TreeViewEventArgs>(createFormMain.tvQuickEdit, "AfterSelect");
-        internal static readonly EventHandler invHandler = new EventHandler(new bp().Invoke);
-        internal static readonly System.Threading.ThreadExceptionEventHandler globalHandler = new System.Threading.ThreadExceptionEventHandler(new eu().Invoke);
+        internal static readonly EventHandler invHandler = new EventHandler(new InvokeHandler().Invoke);
+        internal static readonly System.Threading.ThreadExceptionEventHandler globalHandler = new System.Threading.ThreadExceptionEventHandler(new ThreadExceptionHandler().Invoke);
 
         internal static readonly Generic.Dictionary<string, IWebSvc> webServices = new Generic.Dictionary<string, IWebSvc>();
         internal static readonly Generic.Dictionary<string, WebMethodNode> webMethodNodes = new Generic.Dictionary<string, WebMethodNode>();
@@ -529,7 +529,7 @@ namespace Storm.UI.Forms
         internal sealed class RefreshMenuClick : Act<EventArgs> { public RefreshMenuClick() : base(e => reloadWebService()) { } }
 
         // Handlers taken as delegates.
-        internal sealed class bp
+        internal sealed class InvokeHandler
         {
             public void Invoke(object sender, EventArgs e)
             {
@@ -537,7 +537,7 @@ namespace Storm.UI.Forms
             }
         }
 
-        internal sealed class da
+        internal sealed class EditArgumentHandler
         {
             public void Invoke(object sender, EventArgs e)
             {
@@ -545,7 +545,7 @@ namespace Storm.UI.Forms
             }
         }
 
-        internal sealed class eu
+        internal sealed class ThreadExceptionHandler
         {
             public void Invoke(object sender, ThreadExceptionEventArgs e)
             {
