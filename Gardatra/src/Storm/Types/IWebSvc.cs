@@ -33,14 +33,14 @@ namespace Storm.Types
 
         public virtual FastFunc<FastFunc<MethodInfo, string>, WebMethodInvoke> InvokeWebMethod(WebMethodInvoke wmInvoke)
         {
-            return new WebSvcImpl.dq(this, wmInvoke);
+            return new WebSvcImpl.TimedWebMethodCall(this, wmInvoke);
         }
 
         public virtual HttpWebClientProtocol ConfiguredClientProxy
         {
             get
             {
-                System.Type proxyType = Array.Find(this.bdj.GetTypes(), new WebSvcImpl.dn().Invoke);
+                System.Type proxyType = Array.Find(this.bdj.GetTypes(), new WebSvcImpl.IsProxyClass().Invoke);
                 HttpWebClientProtocol cli = (HttpWebClientProtocol)Activator.CreateInstance(proxyType);
                 cli.Url = this.bdi;
                 cli.AllowAutoRedirect = true;

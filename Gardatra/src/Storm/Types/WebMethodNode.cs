@@ -56,7 +56,7 @@ namespace Storm.Types
   		}
         public int CompareTo(WebMethodNode obj)
         {
-             return ((this == obj) ? 0 : ad.Type.iwebsvc.bfu(this, obj));
+             return ((this == obj) ? 0 : ad.Type.iwebsvc.compareWebMethodNodes(this, obj));
         }
 
   		public int GetStructuralHashCode(ref int nRemainingNodes)

@@ -24,11 +24,11 @@ namespace Storm.Types
         }
 
         // The public methods that the proxy classes among the given types declare.
-        internal static List<Microsoft.FSharp.Core.Tuple<string, MethodInfo>> bfr<A>(FastFunc<A, List<System.Type>> types, A source)
+        internal static List<Microsoft.FSharp.Core.Tuple<string, MethodInfo>> proxyClassMethods<A>(FastFunc<A, List<System.Type>> types, A source)
         {
             return List<Microsoft.FSharp.Core.Tuple<string, MethodInfo>>.OfSeq(
                 from t in types.Invoke(source)
-                where new dn().Invoke(t)
+                where new IsProxyClass().Invoke(t)
                 from m in t.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly)
                 select new Microsoft.FSharp.Core.Tuple<string, MethodInfo>(m.Name, m));
         }
@@ -44,7 +44,7 @@ namespace Storm.Types
 
         // A web method is one that the proxy calls over SOAP.
         [Serializable]
-        internal sealed class jl : FastFunc<Microsoft.FSharp.Core.Tuple<string, MethodInfo>, bool>
+        internal sealed class IsWebMethod : FastFunc<Microsoft.FSharp.Core.Tuple<string, MethodInfo>, bool>
         {
             public override bool Invoke(Microsoft.FSharp.Core.Tuple<string, MethodInfo> method)
             {
@@ -55,7 +55,7 @@ namespace Storm.Types
 
         // A proxy class is a concrete HTTP web-client protocol.
         [Serializable]
-        internal sealed class dn : FastFunc<System.Type, bool>
+        internal sealed class IsProxyClass : FastFunc<System.Type, bool>
         {
             public override bool Invoke(System.Type t)
             {
@@ -65,12 +65,12 @@ namespace Storm.Types
 
         // Calls the named web method through the function given, timing the call and keeping what went over the wire.
         [Serializable]
-        internal sealed class dq : FastFunc<FastFunc<MethodInfo, string>, WebMethodInvoke>
+        internal sealed class TimedWebMethodCall : FastFunc<FastFunc<MethodInfo, string>, WebMethodInvoke>
         {
             private readonly IWebSvc webSvc;
             private readonly WebMethodInvoke wmInvoke;
 
-            public dq(IWebSvc webSvc, WebMethodInvoke wmInvoke)
+            public TimedWebMethodCall(IWebSvc webSvc, WebMethodInvoke wmInvoke)
             {
                 this.webSvc = webSvc;
                 this.wmInvoke = wmInvoke;

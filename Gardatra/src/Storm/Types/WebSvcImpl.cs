@@ -18,7 +18,7 @@ namespace Storm.Types
                 try
                 {
                     WebSvcImpl.logTrigger = ((ILog)this).LogEvt.Item1;
-                    reflectedInfo.contents = WebSvcImpl.bfr<Assembly>(typesInAssembly, bdj);
+                    reflectedInfo.contents = WebSvcImpl.proxyClassMethods<Assembly>(typesInAssembly, bdj);
                     result = true;
                 }
                 catch (Exception ex)
@@ -33,11 +33,11 @@ namespace Storm.Types
             {
                 get
                 {
-                    List<Microsoft.FSharp.Core.Tuple<string, MethodInfo>> result = reflectedInfo.contents.Filter(new WebSvcImpl.jl());
+                    List<Microsoft.FSharp.Core.Tuple<string, MethodInfo>> result = reflectedInfo.contents.Filter(new WebSvcImpl.IsWebMethod());
                     if (result.Length < 1)
                     {
                         ReadAssembly();
-                        result = reflectedInfo.contents.Filter(new WebSvcImpl.jl());
+                        result = reflectedInfo.contents.Filter(new WebSvcImpl.IsWebMethod());
                     }
                     return result;
                 }

@@ -9,7 +9,7 @@ namespace ad.Types
     {
         internal static nint _init;
 
-        internal static readonly global::Storm.Types.Configuration.ConfigReader configReader = new Storm.Types.Configuration.ConfigReaderImpl.he();
+        internal static readonly global::Storm.Types.Configuration.ConfigReader configReader = new Storm.Types.Configuration.ConfigReaderImpl.AppSettingsConfigReader();
         
         
         [Serializable()] internal class Forwarder<T> : FastFunc<string, T> {

@@ -366,7 +366,7 @@ namespace FSoapBits.Types
             public override
                 FastFunc<FastFunc<MethodInfo, string>, WebMethodInvoke> InvokeWebMethod(WebMethodInvoke wmInvoke)
             {
-                return new WebSvcImpl.dq(this, wmInvoke);
+                return new WebSvcImpl.TimedWebMethodCall(this, wmInvoke);
             }
 
             public override bool ReadAssembly()
@@ -403,7 +403,7 @@ namespace FSoapBits.Types
                 {
                     var patternInput = ((ILog)(object)this).LogEvt;
                     logTrigger = patternInput.Item1;
-                    var typet = ListModule.find<System.Type>(new WebSvcImpl.dn(), typesInAssembly);
+                    var typet = ListModule.find<System.Type>(new WebSvcImpl.IsProxyClass(), typesInAssembly);
                     HttpWebClientProtocol cli = FSoapBits.Utilities.GenHelper.cast<object, HttpWebClientProtocol>(Activator.CreateInstance(typet));
                     cli.AllowAutoRedirect = true;
                     cli.CookieContainer = new CookieContainer();

@@ -11,7 +11,7 @@ namespace Storm.Types.Configuration
 
     public class ConfigReaderImpl
     {
-        internal sealed class he : ConfigReader
+        internal sealed class AppSettingsConfigReader : ConfigReader
         {
             public override FastFunc<string, T> Setting<T>(FastFunc<string, T> parse)
             {
