@@ -21,14 +21,14 @@ namespace Storm.UI.Forms
         internal static readonly FFormMain createFormMain = new MainForm();
 
         // Selected web service address and web method.
-        internal static Microsoft.FSharp.Core.Tuple<string, Option<Microsoft.FSharp.Core.Tuple<string, MethodInfo>>> ayg;
+        internal static Microsoft.FSharp.Core.Tuple<string, Option<Microsoft.FSharp.Core.Tuple<string, MethodInfo>>> selectedServiceAndMethod;
 
         // Last call of the selected web method.
-        internal static Option<WebMethodInvoke> ayh;
+        internal static Option<WebMethodInvoke> lastInvoke;
 
         // Request and response output, and the default (log) output.
-        internal static readonly Microsoft.FSharp.Core.Tuple<FastFunc<LogMessage, Unit>, IEvent<LogMessage>> csi = IEventModule.create<LogMessage>();
-        internal static readonly Microsoft.FSharp.Core.Tuple<FastFunc<LogMessage, Unit>, IEvent<LogMessage>> csf = IEventModule.create<LogMessage>();
+        internal static readonly Microsoft.FSharp.Core.Tuple<FastFunc<LogMessage, Unit>, IEvent<LogMessage>> requestResponseOutput = IEventModule.create<LogMessage>();
+        internal static readonly Microsoft.FSharp.Core.Tuple<FastFunc<LogMessage, Unit>, IEvent<LogMessage>> defaultOutput = IEventModule.create<LogMessage>();
 
         private static readonly Microsoft.FSharp.Core.Tuple<FastFunc<IWebSvc, Unit>, IEvent<IWebSvc>> addedWebSvc = IEventModule.create<IWebSvc>();
         internal static readonly IEvent<IWebSvc> addwsFormEvt = addedWebSvc.Item2;
@@ -56,7 +56,7 @@ namespace Storm.UI.Forms
 
         private static void log(LogTypeEnum logType, string text)
         {
-            csf.Item1.Invoke(new LogMessage(logType, text));
+            defaultOutput.Item1.Invoke(new LogMessage(logType, text));
         }
 
         internal static IWebSvc addWebService(string url, string proxyAssemblyPath)
@@ -106,7 +106,7 @@ namespace Storm.UI.Forms
 
         private static void selectWebService(TreeNode node)
         {
-            ayg = new Microsoft.FSharp.Core.Tuple<string, Option<Microsoft.FSharp.Core.Tuple<string, MethodInfo>>>(node.Name, null);
+            selectedServiceAndMethod = new Microsoft.FSharp.Core.Tuple<string, Option<Microsoft.FSharp.Core.Tuple<string, MethodInfo>>>(node.Name, null);
             createFormMain.pgWebService.SelectedObject = serviceConfig(webServices[node.Name]);
             createFormMain.pgMisc.SelectedObject = null;
             createFormMain.tvQuickEdit.Nodes.Clear();
@@ -123,10 +123,10 @@ namespace Storm.UI.Forms
                     method = m.Item2;
                 }
             }
-            ayg = new Microsoft.FSharp.Core.Tuple<string, Option<Microsoft.FSharp.Core.Tuple<string, MethodInfo>>>(webSvc.bdi,
+            selectedServiceAndMethod = new Microsoft.FSharp.Core.Tuple<string, Option<Microsoft.FSharp.Core.Tuple<string, MethodInfo>>>(webSvc.bdi,
                 new Option<Microsoft.FSharp.Core.Tuple<string, MethodInfo>>(new Microsoft.FSharp.Core.Tuple<string, MethodInfo>(node.Name, method)));
             WebMethodNode methodNode = webMethodNode(webSvc, node.Name, method);
-            ayh = methodNode.LastRunsParameters.Invoke == null ? null : new Option<WebMethodInvoke>(methodNode.LastRunsParameters.Invoke);
+            lastInvoke = methodNode.LastRunsParameters.Invoke == null ? null : new Option<WebMethodInvoke>(methodNode.LastRunsParameters.Invoke);
             createFormMain.pgWebService.SelectedObject = methodNode.WebServiceConfig;
             createFormMain.pgMisc.SelectedObject = methodNode.MiscConfig;
             showArguments(methodNode, method);
@@ -150,14 +150,14 @@ namespace Storm.UI.Forms
 
         private static Microsoft.FSharp.Core.Tuple<WebMethodNode, MethodInfo> selectedWebMethod()
         {
-            Option<Microsoft.FSharp.Core.Tuple<string, MethodInfo>> selected = ayg == null ? null : ayg.Item2;
+            Option<Microsoft.FSharp.Core.Tuple<string, MethodInfo>> selected = selectedServiceAndMethod == null ? null : selectedServiceAndMethod.Item2;
             if (selected == null)
             {
                 log(LogTypeEnum.Error, "Select a web method first");
                 return null;
             }
             return new Microsoft.FSharp.Core.Tuple<WebMethodNode, MethodInfo>(
-                webMethodNode(webServices[ayg.Item1], selected._Some1.Item1, selected._Some1.Item2), selected._Some1.Item2);
+                webMethodNode(webServices[selectedServiceAndMethod.Item1], selected._Some1.Item1, selected._Some1.Item2), selected._Some1.Item2);
         }
 
         private static void editArgument()
@@ -204,12 +204,12 @@ namespace Storm.UI.Forms
             }
             WebMethodNode node = selected.Item1;
             formmain.logManager.Started(node.Name);
-            new DelegatingBgWorker<IWebSvc, WebMethodInvoke>(new InvokeCall(node), new InvokeDone(node), csf.Item1).Run(webServices[ayg.Item1]);
+            new DelegatingBgWorker<IWebSvc, WebMethodInvoke>(new InvokeCall(node), new InvokeDone(node), defaultOutput.Item1).Run(webServices[selectedServiceAndMethod.Item1]);
         }
 
         private static void applyXsl()
         {
-            if (ayh == null)
+            if (lastInvoke == null)
             {
                 return;
             }
@@ -220,7 +220,7 @@ namespace Storm.UI.Forms
                 XslCompiledTransform xsl = new XslCompiledTransform();
                 xsl.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, xslFile));
                 StringWriter output = new StringWriter();
-                using (XmlReader response = XmlReader.Create(new StringReader(ayh._Some1.SoapResponse)))
+                using (XmlReader response = XmlReader.Create(new StringReader(lastInvoke._Some1.SoapResponse)))
                 {
                     xsl.Transform(response, null, output);
                 }
@@ -239,7 +239,7 @@ namespace Storm.UI.Forms
             {
                 webServices.Remove(node.Name);
                 node.Remove();
-                ayg = null;
+                selectedServiceAndMethod = null;
                 log(LogTypeEnum.Info, "Removed " + node.Name);
             }
         }
@@ -247,7 +247,7 @@ namespace Storm.UI.Forms
         private static void reloadWebService()
         {
             IWebSvc webSvc;
-            if (ayg != null && webServices.TryGetValue(ayg.Item1, out webSvc) && webSvc.ReadAssembly())
+            if (selectedServiceAndMethod != null && webServices.TryGetValue(selectedServiceAndMethod.Item1, out webSvc) && webSvc.ReadAssembly())
             {
                 formmain.addWebServiceToTree(createFormMain, webSvc);
             }
@@ -294,11 +294,11 @@ namespace Storm.UI.Forms
                 {
                     WebMethodInvoke call = result.Item1._Some1;
                     this.node.LastRunsParameters.Invoke = call;
-                    ayh = result.Item1;
+                    lastInvoke = result.Item1;
                     createFormMain.rtbRequest.Text = call.SoapRequest;
                     createFormMain.rtbResponse.Text = call.SoapResponse;
-                    csi.Item1.Invoke(new LogMessage(LogTypeEnum.Request, call.SoapRequest));
-                    csi.Item1.Invoke(new LogMessage(LogTypeEnum.Response, call.SoapResponse));
+                    requestResponseOutput.Item1.Invoke(new LogMessage(LogTypeEnum.Request, call.SoapRequest));
+                    requestResponseOutput.Item1.Invoke(new LogMessage(LogTypeEnum.Response, call.SoapResponse));
                     log(LogTypeEnum.Info, call.Name + " sent " + call.ReqDate.ToString("u") + ", answered in " + call.Elapsed.TotalMilliseconds.ToString("0") + " ms");
                     applyXsl();
                 }
