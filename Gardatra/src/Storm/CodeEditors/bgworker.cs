@@ -42,7 +42,7 @@ namespace Storm.CodeEditors
             // Methods
             public override Unit Invoke(LogMessage msg)
             {
-                this.@this.bmb.Post(new SendOrPostCallback(new bgworker.LogPostCallback<A, B>(this.@this, msg).Invoke), null);
+                this.@this.syncContext.Post(new SendOrPostCallback(new bgworker.LogPostCallback<A, B>(this.@this, msg).Invoke), null);
                 return null;
             }
 
@@ -62,19 +62,19 @@ namespace Storm.CodeEditors
                 if (funcArgs != null)
                 {
                     A arg = funcArgs._Some1;
-                    System.ComponentModel.BackgroundWorker bworker = this.@this.bmc;
+                    System.ComponentModel.BackgroundWorker bworker = this.@this.backgroundWorker;
 
                     IEvent<RunWorkerCompletedEventArgs> iEvent0
                         = new Storm.CodeEditors.bgworker.RunWorkerCompletedEvent(bworker);
 
                     iEvent0.Add(new Storm.CodeEditors.bgworker.CompletedHandler<A, B>(this.@this));
-                    bworker = this.@this.bmc;
+                    bworker = this.@this.backgroundWorker;
 
                     IEvent<DoWorkEventArgs> iEvent1
                         = new Storm.CodeEditors.bgworker.DoWorkEvent(bworker);
 
                     iEvent1.Add(new bgworker.DoWorkHandler<A, B>(this.@this, arg));
-                    this.@this.bmc.RunWorkerAsync();
+                    this.@this.backgroundWorker.RunWorkerAsync();
                 }
 
                 return unit0;
@@ -172,7 +172,7 @@ namespace Storm.CodeEditors
             // Methods
             public override Unit Invoke(RunWorkerCompletedEventArgs complArgs)
             {
-                return this.@this.bmh.Invoke(complArgs);
+                return this.@this.onCompleted.Invoke(complArgs);
             }
 
             // Fields
@@ -188,7 +188,7 @@ namespace Storm.CodeEditors
             // Methods
             internal void Invoke(object state)
             {
-                this.@this.bmj.Invoke(this.msg);
+                this.@this.log.Invoke(this.msg);
             }
 
             // Fields
@@ -203,7 +203,7 @@ namespace Storm.CodeEditors
             // Methods
             public override Unit Invoke(LogMessage msg)
             {
-                return this.@this.blz.Invoke(msg);
+                return this.@this.postLog.Invoke(msg);
             }
 
             // Fields
@@ -225,14 +225,14 @@ namespace Storm.CodeEditors
                     item.Item2.Add(new Storm.CodeEditors.bgworker.LogRelay<A, B>(this.@this));
                 }
 
-                this.@this.bly = new Option<B>(this.@this.bml.Invoke(arg));
-                this.@this.bmd = DateTime.Now;
+                this.@this.result = new Option<B>(this.@this.work.Invoke(arg));
+                this.@this.endTime = DateTime.Now;
                 dArgs.Result = new Microsoft.FSharp.Core.Tuple<Option<B>, double>(
                     // Result on thread
-                    this.@this.bly,
+                    this.@this.result,
 
                     // ET
-                    (double)(this.@this.bmd - this.@this.bme).TotalSeconds);
+                    (double)(this.@this.endTime - this.@this.startTime).TotalSeconds);
 
                 return null;
             }

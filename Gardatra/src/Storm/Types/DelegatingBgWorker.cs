@@ -10,28 +10,28 @@ namespace Storm.Types
     // answers the result with the seconds it took.
     public class DelegatingBgWorker<A, B>
     {
-        internal readonly SynchronizationContext bmb;
-        internal readonly BackgroundWorker bmc = new BackgroundWorker();
-        internal DateTime bmd;
-        internal DateTime bme;
-        internal Option<B> bly;
-        internal readonly FastFunc<A, B> bml;
-        internal readonly FastFunc<RunWorkerCompletedEventArgs, Unit> bmh;
-        internal readonly FastFunc<LogMessage, Unit> bmj;
-        internal readonly FastFunc<LogMessage, Unit> blz;
+        internal readonly SynchronizationContext syncContext;
+        internal readonly BackgroundWorker backgroundWorker = new BackgroundWorker();
+        internal DateTime endTime;
+        internal DateTime startTime;
+        internal Option<B> result;
+        internal readonly FastFunc<A, B> work;
+        internal readonly FastFunc<RunWorkerCompletedEventArgs, Unit> onCompleted;
+        internal readonly FastFunc<LogMessage, Unit> log;
+        internal readonly FastFunc<LogMessage, Unit> postLog;
 
         public DelegatingBgWorker(FastFunc<A, B> work, FastFunc<Microsoft.FSharp.Core.Tuple<Option<B>, double>, Unit> completed, FastFunc<LogMessage, Unit> log)
         {
-            this.bmb = SynchronizationContext.Current ?? new SynchronizationContext();
-            this.bml = work;
-            this.bmj = log;
-            this.blz = new bgworker.LogPoster<A, B> { @this = this };
-            this.bmh = new Completed(this, completed);
+            this.syncContext = SynchronizationContext.Current ?? new SynchronizationContext();
+            this.work = work;
+            this.log = log;
+            this.postLog = new bgworker.LogPoster<A, B> { @this = this };
+            this.onCompleted = new Completed(this, completed);
         }
 
         public void Run(A arg)
         {
-            this.bme = DateTime.Now;
+            this.startTime = DateTime.Now;
             new bgworker.StartWorker<A, B> { @this = this }.Invoke(new Option<A>(arg));
         }
 
@@ -53,8 +53,8 @@ namespace Storm.Types
                 {
                     return this.completed.Invoke((Microsoft.FSharp.Core.Tuple<Option<B>, double>)complArgs.Result);
                 }
-                this.worker.bmj.Invoke(new LogMessage(LogTypeEnum.Error, complArgs.Error.ToString()));
-                return this.completed.Invoke(new Microsoft.FSharp.Core.Tuple<Option<B>, double>(null, (DateTime.Now - this.worker.bme).TotalSeconds));
+                this.worker.log.Invoke(new LogMessage(LogTypeEnum.Error, complArgs.Error.ToString()));
+                return this.completed.Invoke(new Microsoft.FSharp.Core.Tuple<Option<B>, double>(null, (DateTime.Now - this.worker.startTime).TotalSeconds));
             }
         }
     }
