@@ -94,7 +94,7 @@ namespace Storm.Tests.SoapTool
         {
             public override string Invoke(IWebSvc webSvc)
             {
-                return new string(webSvc.bdi.Reverse().ToArray());
+                return new string(webSvc.url.Reverse().ToArray());
             }
         }
 

@@ -7,7 +7,7 @@ namespace b
     internal class Main
     {
         // Running the program: the main form, until it closes.
-        internal static Unit ms
+        internal static Unit runMainForm
         {
             get
             {
@@ -22,7 +22,7 @@ namespace b
         [STAThread]
         private static void Main()
         {
-            Unit done = global::Main.FSoapBits.so;
+            Unit done = global::Main.FSoapBits.start;
         }
     }
 }

@@ -9,15 +9,15 @@ using Microsoft.FSharp.Core;
 
 namespace Storm.Types
 {
-    // A web service read from its proxy assembly: bdi is its address, bdj the proxy assembly.
+    // A web service read from its proxy assembly.
     [Serializable]
     public abstract class IWebSvc : ILog
     {
         private readonly Microsoft.FSharp.Core.Tuple<FastFunc<LogMessage, Unit>, IEvent<LogMessage>> logEvt = IEventModule.create<LogMessage>();
 
-        public string bdi;
+        public string url;
 
-        public Assembly bdj;
+        public Assembly proxyAssembly;
 
         internal readonly Ref<List<Microsoft.FSharp.Core.Tuple<string, MethodInfo>>> reflectedInfo =
             new Ref<List<Microsoft.FSharp.Core.Tuple<string, MethodInfo>>>(List<Microsoft.FSharp.Core.Tuple<string, MethodInfo>>.Empty);
@@ -40,9 +40,9 @@ namespace Storm.Types
         {
             get
             {
-                System.Type proxyType = Array.Find(this.bdj.GetTypes(), new WebSvcImpl.IsProxyClass().Invoke);
+                System.Type proxyType = Array.Find(this.proxyAssembly.GetTypes(), new WebSvcImpl.IsProxyClass().Invoke);
                 HttpWebClientProtocol cli = (HttpWebClientProtocol)Activator.CreateInstance(proxyType);
-                cli.Url = this.bdi;
+                cli.Url = this.url;
                 cli.AllowAutoRedirect = true;
                 cli.CookieContainer = new CookieContainer();
                 return cli;

@@ -20,7 +20,7 @@ namespace Storm.Types
 
         public static IWebSvc createWebSvc(string url, Assembly proxyAssembly)
         {
-            return new ReflectedWebSvc { bdi = url, bdj = proxyAssembly };
+            return new ReflectedWebSvc { url = url, proxyAssembly = proxyAssembly };
         }
 
         // The public methods that the proxy classes among the given types declare.

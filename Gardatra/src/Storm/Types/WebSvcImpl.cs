@@ -18,7 +18,7 @@ namespace Storm.Types
                 try
                 {
                     WebSvcImpl.logTrigger = ((ILog)this).LogEvt.Item1;
-                    reflectedInfo.contents = WebSvcImpl.proxyClassMethods<Assembly>(typesInAssembly, bdj);
+                    reflectedInfo.contents = WebSvcImpl.proxyClassMethods<Assembly>(typesInAssembly, proxyAssembly);
                     result = true;
                 }
                 catch (Exception ex)

@@ -117,12 +117,12 @@ namespace ad.Ui
 
         internal static void addWebServiceToTree(Storm.UI.Forms.FFormMain form, Storm.Types.IWebSvc webService) {
             System.Windows.Forms.TreeNode rootNode = form.tvWebServices.Nodes[0];
-            bool exists = (((System.Array)(rootNode.Nodes.Find(webService.bdi, true))).Length > 0);
+            bool exists = (((System.Array)(rootNode.Nodes.Find(webService.url, true))).Length > 0);
             if (exists) {
-                rootNode.Nodes.RemoveByKey(webService.bdi);
+                rootNode.Nodes.RemoveByKey(webService.url);
             }
-            System.Windows.Forms.TreeNode serviceNode = new System.Windows.Forms.TreeNode(webService.bdi, 6, 6);
-            serviceNode.Name = webService.bdi;
+            System.Windows.Forms.TreeNode serviceNode = new System.Windows.Forms.TreeNode(webService.url, 6, 6);
+            serviceNode.Name = webService.url;
             serviceNode.Tag = Storm.Types.TreeNodeType.WebService;
             System.Windows.Forms.TreeNode[] methodNodes;
             Microsoft.FSharp.Collections.List<Microsoft.FSharp.Core.Tuple<string, System.Reflection.MethodInfo>> methods = webService.ReflectedWebMethods;
@@ -153,7 +153,7 @@ namespace ad.Ui
                 this.url = url;
             }
             public override bool Invoke( Storm.Types.IWebSvc service) {
-                string serviceUrl = service.bdi;
+                string serviceUrl = service.url;
                 return string.Equals(serviceUrl, url);
             }
         }

@@ -13,9 +13,9 @@ public class Main
 {
     public class FSoapBits
     {
-        public static Unit so
+        public static Unit start
         {
-            get { return b.Main.ms; }
+            get { return b.Main.runMainForm; }
         }
     }
 }

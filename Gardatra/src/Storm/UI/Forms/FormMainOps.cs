@@ -72,7 +72,7 @@ namespace Storm.UI.Forms
 
         internal static WebMethodNode webMethodNode(IWebSvc webSvc, string name, MethodInfo method)
         {
-            string key = webSvc.bdi + "#" + name;
+            string key = webSvc.url + "#" + name;
             WebMethodNode node;
             if (!webMethodNodes.TryGetValue(key, out node))
             {
@@ -96,10 +96,10 @@ namespace Storm.UI.Forms
         private static WsConfigItems serviceConfig(IWebSvc webSvc)
         {
             WsConfigItems config;
-            if (!serviceConfigs.TryGetValue(webSvc.bdi, out config))
+            if (!serviceConfigs.TryGetValue(webSvc.url, out config))
             {
-                config = new WsConfigItems(webSvc.bdi, defaultTimeoutMs);
-                serviceConfigs[webSvc.bdi] = config;
+                config = new WsConfigItems(webSvc.url, defaultTimeoutMs);
+                serviceConfigs[webSvc.url] = config;
             }
             return config;
         }
@@ -123,7 +123,7 @@ namespace Storm.UI.Forms
                     method = m.Item2;
                 }
             }
-            selectedServiceAndMethod = new Microsoft.FSharp.Core.Tuple<string, Option<Microsoft.FSharp.Core.Tuple<string, MethodInfo>>>(webSvc.bdi,
+            selectedServiceAndMethod = new Microsoft.FSharp.Core.Tuple<string, Option<Microsoft.FSharp.Core.Tuple<string, MethodInfo>>>(webSvc.url,
                 new Option<Microsoft.FSharp.Core.Tuple<string, MethodInfo>>(new Microsoft.FSharp.Core.Tuple<string, MethodInfo>(node.Name, method)));
             WebMethodNode methodNode = webMethodNode(webSvc, node.Name, method);
             lastInvoke = methodNode.LastRunsParameters.Invoke == null ? null : new Option<WebMethodInvoke>(methodNode.LastRunsParameters.Invoke);
@@ -416,9 +416,9 @@ namespace Storm.UI.Forms
         {
             public WebServiceAdded() : base(webSvc =>
             {
-                webServices[webSvc.bdi] = webSvc;
+                webServices[webSvc.url] = webSvc;
                 formmain.addWebServiceToTree(createFormMain, webSvc);
-                log(LogTypeEnum.Info, "Added " + webSvc.bdi + " (" + webSvc.ReflectedWebMethods.Length + " web methods)");
+                log(LogTypeEnum.Info, "Added " + webSvc.url + " (" + webSvc.ReflectedWebMethods.Length + " web methods)");
             }) { }
         }
 
