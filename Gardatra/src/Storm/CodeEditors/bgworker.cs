@@ -232,7 +232,7 @@ namespace Storm.CodeEditors
                     this.@this.result,
 
                     // ET
-                    (double)(this.@this.endTime - this.@this.startTime).TotalSeconds);
+                    (this.@this.endTime - this.@this.startTime).TotalSeconds);
 
                 return null;
             }
