@@ -197,7 +197,7 @@ namespace Ellevo.Connectivity.IpcClient
             if (!nextMessageIsInitial && message.ResponseCode.IsStreamTermination && !message.ResponseCode.IsError && this._connectionInstance != null)
             {
               this.SendRequest();
-              this.ServerDisconnected?.Invoke((object) this);
+              this.ServerDisconnected?.Invoke(this);
             }
             else
             {
@@ -243,7 +243,7 @@ namespace Ellevo.Connectivity.IpcClient
       PropertyChangedEventHandler propertyChanged = this.PropertyChanged;
       if (propertyChanged == null)
         return;
-      NotifyPropertyChangedHelpers.RaiseAllPropertiesChanged(propertyChanged, (object) this);
+      NotifyPropertyChangedHelpers.RaiseAllPropertiesChanged(propertyChanged, this);
     }
 
     /// <summary>
@@ -294,8 +294,7 @@ namespace Ellevo.Connectivity.IpcClient
       while (row < payload.Rows)
       {
         yield return payload.Data.ToReadOnlySlice<FieldValue>(row * payload.Columns, payload.Columns);
-        int num = row + 1;
-        row = num;
+        ++row;
       }
     }
 
@@ -425,9 +424,9 @@ namespace Ellevo.Connectivity.IpcClient
       if (propertyChanged != null)
       {
         PropertyChangedEventArgs e = new PropertyChangedEventArgs("ErrorDescription");
-        propertyChanged((object) this, e);
+        propertyChanged(this, e);
         e = new PropertyChangedEventArgs("DownloadStatus");
-        propertyChanged((object) this, e);
+        propertyChanged(this, e);
       }
       this.FireReset();
     }
@@ -450,9 +449,9 @@ namespace Ellevo.Connectivity.IpcClient
     /// </summary>
     private void FireReset()
     {
-      this.CollectionChanged?.Invoke((object) this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
-      this.PropertyChanged?.Invoke((object) this, new PropertyChangedEventArgs("Count"));
-      this.ListChanged?.Invoke((object) this, new ListChangedEventArgs(ListChangedType.Reset, -1));
+      this.CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
+      this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Count"));
+      this.ListChanged?.Invoke(this, new ListChangedEventArgs(ListChangedType.Reset, -1));
     }
 
     private string ToDebugString()
@@ -518,7 +517,7 @@ namespace Ellevo.Connectivity.IpcClient
         PropertyChangedEventHandler propertyChanged = this.PropertyChanged;
         if (propertyChanged == null)
           return;
-        NotifyPropertyChangedHelpers.Invoke(propertyChanged, (object) this, "DownloadStatus");
+        NotifyPropertyChangedHelpers.Invoke(propertyChanged, this, "DownloadStatus");
       }
     }
 
@@ -534,7 +533,7 @@ namespace Ellevo.Connectivity.IpcClient
         PropertyChangedEventHandler propertyChanged = this.PropertyChanged;
         if (propertyChanged == null)
           return;
-        NotifyPropertyChangedHelpers.Invoke(propertyChanged, (object) this, "ErrorDescription");
+        NotifyPropertyChangedHelpers.Invoke(propertyChanged, this, "ErrorDescription");
       }
     }
 
@@ -547,7 +546,7 @@ namespace Ellevo.Connectivity.IpcClient
 
     object IList.this[int index]
     {
-      get => (object) this[index];
+      get => this[index];
       set => throw new NotSupportedException();
     }
 
@@ -577,7 +576,7 @@ namespace Ellevo.Connectivity.IpcClient
 
     public bool IsFixedSize => false;
 
-    public object SyncRoot => (object) this;
+    public object SyncRoot => this;
 
     public bool IsSynchronized => false;
 
@@ -647,7 +646,7 @@ namespace Ellevo.Connectivity.IpcClient
         this.ListChanged = (ListChangedEventHandler) null;
         this.Disconnect();
         this._disposed = true;
-        GC.SuppressFinalize((object) this);
+        GC.SuppressFinalize(this);
       }
     }
 
