@@ -54,7 +54,7 @@ namespace Ellevo.Presentation
 						return (T)frozen;
 				}
 
-				return (T)result;
+				return result;
 			}
 
 			return defaultValue;
@@ -142,7 +142,7 @@ namespace Ellevo.Presentation
 			{
 				for (var entryEnumerator = resourceDictionary.GetEnumerator(); entryEnumerator.MoveNext();)
 				{
-					var e = (DictionaryEntry)entryEnumerator.Entry;
+					var e = entryEnumerator.Entry;
 					entry = e;
 					FreezeOrSealResource(e.Value);
 				}
