@@ -71,7 +71,7 @@ namespace Ellevo.Data.TorriRix
       _status.PropertyChanged += OnStatusChanged;
     }
 
-    public ReadOnlyMap<string, object> Metadata => (ReadOnlyMap<string, object>) _table.Result?.Metadata ?? EmptyReadOnlyMap<string, object>.Instance;
+    public ReadOnlyMap<string, object> Metadata => _table.Result?.Metadata ?? EmptyReadOnlyMap<string, object>.Instance;
     public int Rows => _table.Result?.Count ?? 0;
     public int Columns => _columns == null ? 0 : _customColumns.Length + _columns.Length;
 
