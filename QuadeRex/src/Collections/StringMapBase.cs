@@ -12,7 +12,7 @@ namespace QuadeRex.Collections {
         protected readonly Node[] IndexedTree;
 
         // Clears the sign bit so that the hash modulo is never negative.
-        protected const int HashCodeMask = unchecked((int) 0x7FFFFFFF);
+        protected const int HashCodeMask = unchecked(0x7FFFFFFF);
 
         protected StringMapBase(IEnumerable<KeyValuePair<string, T>> values, int hashingThreshold, TComparer comparer) {
             ExceptionHelpers.ThrowIfNull(values, nameof(values));
