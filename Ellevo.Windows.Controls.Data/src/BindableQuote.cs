@@ -868,7 +868,7 @@ namespace Ellevo.Windows.Controls.Data
 
 				private static Func<Quote, object> GetterMethod<T>(Field<T> field)
 				{
-					return quote => (object)quote.Get(field);
+					return quote => quote.Get(field);
 				}
 
 				private static readonly MethodInfo FormatterMethodTemplate =

@@ -465,7 +465,7 @@ namespace Ellevo.Windows.Controls.Data
         public string ContactSupportUrl
         {
             get => (string)this.GetValue(LoginDialog.ContactSupportUrlProperty);
-            set => this.SetValue(LoginDialog.ContactSupportUrlProperty, (object)value);
+            set => this.SetValue(LoginDialog.ContactSupportUrlProperty, value);
         }
 
         //// NON DEPENDENCY PROPERTIES
