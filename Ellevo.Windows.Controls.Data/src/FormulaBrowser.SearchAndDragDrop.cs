@@ -693,12 +693,12 @@ namespace Ellevo.Windows.Controls.Data
 				if (operation is FolderEntity folderEntity)
 				{
 					var draggedBranch = this.CurrentRoot?.FindChildNoLoad(folderEntity.FolderId);
-					if (draggedBranch == null || ((Suid?)branchToDrop.Id == draggedBranch.ParentId))
+					if (draggedBranch == null || (branchToDrop.Id == draggedBranch.ParentId))
 					{
 						return;
 					}
 
-					if (!controlKeyDown && ((UserDefinedFormulaVisibility?)draggedBranch.Visibility == branchToDrop.Visibility))
+					if (!controlKeyDown && (draggedBranch.Visibility == branchToDrop.Visibility))
 					{
 						if (!CheckIsValidMoveFolderOperation(draggedBranch, branchToDrop))
 						{
@@ -726,7 +726,7 @@ namespace Ellevo.Windows.Controls.Data
 							continue;
 						}
 
-						if ((Suid?)branchToDrop.Id == formula.ParentId)
+						if (branchToDrop.Id == formula.ParentId)
 						{
 							continue;
 						}

@@ -448,7 +448,7 @@ namespace Ellevo.Windows.Controls.Data
                 var retval = Quote?.Status;
                 if (retval != default(SynchronizationStatus)) { _stickyStatus = retval; }
 
-                return (SynchronizationStatus?)_stickyStatus ?? retval ?? SynchronizationStatus.Synchronizing;
+                return _stickyStatus ?? retval ?? SynchronizationStatus.Synchronizing;
             }
         }
 
