@@ -50,8 +50,7 @@ namespace Ellevo.Windows.Controls.Data
 				{
 					return type == typeof(SingleSymbolEntity);
 				}
-				bool flag = FormulaUtilities.IsInlineFormula(input);
-				if (flag)
+				if (FormulaUtilities.IsInlineFormula(input))
 				{
 					return type == typeof(SingleSymbolEntity);
 				}
