@@ -25,8 +25,7 @@ namespace Ellevo.Windows.Controls.Data
 		{
 			if (value is SynchronizationStatus)
 			{
-				SynchronizationStatus value2 = (SynchronizationStatus)value;
-				return _converter(value2);
+				return _converter((SynchronizationStatus)value);
 			}
 			return DependencyProperty.UnsetValue;
 		}
