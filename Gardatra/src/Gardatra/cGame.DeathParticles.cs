@@ -18,7 +18,7 @@ namespace Gardatra
             cParticle2D particle;
             switch (type)
             {
-                case (int)cGameObj.TYPE_WOOD_CRATE_SPAWN:
+                case cGameObj.TYPE_WOOD_CRATE_SPAWN:
 
                     dist = (this.viewPos - pos * Globals.gfx2World).getLength();
                     vol = (1.0f - (dist * Globals.world2Gfx) / (Dimensions.VIEW_WIDTH / 2));
@@ -71,7 +71,7 @@ namespace Gardatra
                     }
                     break;
 
-                case (int)cGameObj.TYPE_WOOD_BARREL_EXPLOSIVE_SPAWN:
+                case cGameObj.TYPE_WOOD_BARREL_EXPLOSIVE_SPAWN:
 
                     dist = (this.viewPos - pos * Globals.gfx2World).getLength();
                     vol = (1.0f - (dist * Globals.world2Gfx) / (Dimensions.VIEW_WIDTH / 2));
@@ -125,7 +125,7 @@ namespace Gardatra
                     }
                     break;
 
-                case (int)cGameObj.TYPE_WOOD_PLANK_SPAWN:
+                case cGameObj.TYPE_WOOD_PLANK_SPAWN:
 
                     dist = (this.viewPos - pos * Globals.gfx2World).getLength();
                     vol = (1.0f - (dist * Globals.world2Gfx) / (Dimensions.VIEW_WIDTH / 2));
@@ -180,7 +180,7 @@ namespace Gardatra
                     }
                     break;
 
-                case (int)cGameObj.TYPE_ROCK_CRATE_SPAWN:
+                case cGameObj.TYPE_ROCK_CRATE_SPAWN:
 
                     dist = (this.viewPos - pos * Globals.gfx2World).getLength();
                     vol = (1.0f - (dist * Globals.world2Gfx) / (Dimensions.VIEW_WIDTH / 2));
@@ -254,7 +254,7 @@ namespace Gardatra
                     }
                     break;
 
-                case (int)cGameObj.TYPE_ROCK_BARREL_EXPLOSIVE_SPAWN:
+                case cGameObj.TYPE_ROCK_BARREL_EXPLOSIVE_SPAWN:
 
                     dist = (this.viewPos - pos * Globals.gfx2World).getLength();
                     vol = (1.0f - (dist * Globals.world2Gfx) / (Dimensions.VIEW_WIDTH / 2));
@@ -324,7 +324,7 @@ namespace Gardatra
                     }
                     break;
 
-                case (int)cGameObj.TYPE_ROCK_DYNAMITE_SPAWN:
+                case cGameObj.TYPE_ROCK_DYNAMITE_SPAWN:
 
                     dist = (this.viewPos - pos * Globals.gfx2World).getLength();
                     vol = (1.0f - (dist * Globals.world2Gfx) / (Dimensions.VIEW_WIDTH / 2));
@@ -370,7 +370,7 @@ namespace Gardatra
                     }
                     break;
 
-                case (int)cGameObj.TYPE_WATER_CLOUD_PARTICLE_SPAWN:
+                case cGameObj.TYPE_WATER_CLOUD_PARTICLE_SPAWN:
 
                     dist = (this.viewPos - pos * Globals.gfx2World).getLength();
                     vol = (1.0f - (dist * Globals.world2Gfx) / ((Dimensions.VIEW_WIDTH * 1.5f) / 2));
@@ -422,7 +422,7 @@ namespace Gardatra
                     }
                     break;
 
-                case (int)cGameObj.TYPE_ICE_LOG_SPAWN:
+                case cGameObj.TYPE_ICE_LOG_SPAWN:
 
                     dist = (this.viewPos - pos * Globals.gfx2World).getLength();
                     vol = (1.0f - (dist * Globals.world2Gfx) / (Dimensions.VIEW_WIDTH / 2));
@@ -457,7 +457,7 @@ namespace Gardatra
                     }
                     break;
 
-                case (int)cGameObj.TYPE_WOOD_ROPE_SPAWN:
+                case cGameObj.TYPE_WOOD_ROPE_SPAWN:
 
                     //  Burst of particles
                     for (int i = 0; i < 20; i++)
@@ -481,7 +481,7 @@ namespace Gardatra
                     }
                     break;
 
-                case (int)cGameObj.TYPE_WOOD_BEANBAG_SPAWN:
+                case cGameObj.TYPE_WOOD_BEANBAG_SPAWN:
                     
                     GardatraAudio.PlaySfxOnChannel(channelExplode, this.soundBeanbagHit_wood.rand_element(), 1, 1.0f, 0);
                     channelExplode++;
@@ -525,8 +525,8 @@ namespace Gardatra
                     }
                     break;
 
-                case (int)cGameObj.TYPE_LAVA_CRATE_SPAWN:
-                case (int)cGameObj.TYPE_LAVA_BARREL_SPAWN:
+                case cGameObj.TYPE_LAVA_CRATE_SPAWN:
+                case cGameObj.TYPE_LAVA_BARREL_SPAWN:
 
                     dist = (this.viewPos - pos * Globals.gfx2World).getLength();
                     vol = (1.0f - (dist * Globals.world2Gfx) / (Dimensions.VIEW_WIDTH / 2));
@@ -604,7 +604,7 @@ namespace Gardatra
                     break;
 
                 // Space dies when hit -----------------------
-                case (int)cGameObj.TYPE_SPACE_CIRCLE_SPAWN:
+                case cGameObj.TYPE_SPACE_CIRCLE_SPAWN:
 
                     dist = (this.viewPos - pos * Globals.gfx2World).getLength();
                     vol = (1.0f - (dist * Globals.world2Gfx) / (Dimensions.VIEW_WIDTH / 2));
@@ -635,7 +635,7 @@ namespace Gardatra
                     }
                     break;
 
-                case (int)cGameObj.TYPE_SPACE_SQUARE_SPAWN:
+                case cGameObj.TYPE_SPACE_SQUARE_SPAWN:
 
                     dist = (this.viewPos - pos * Globals.gfx2World).getLength();
                     vol = (1.0f - (dist * Globals.world2Gfx) / (Dimensions.VIEW_WIDTH / 2));
@@ -666,7 +666,7 @@ namespace Gardatra
                     }
                     break;
 
-                case (int)cGameObj.TYPE_SPACE_TRIANGLE_SPAWN:
+                case cGameObj.TYPE_SPACE_TRIANGLE_SPAWN:
 
                     dist = (this.viewPos - pos * Globals.gfx2World).getLength();
                     vol = (1.0f - (dist * Globals.world2Gfx) / (Dimensions.VIEW_WIDTH / 2));
@@ -696,7 +696,7 @@ namespace Gardatra
                     }
                     break;
 
-                case (int)cGameObj.TYPE_SPACE_HEXAGON_SPAWN:
+                case cGameObj.TYPE_SPACE_HEXAGON_SPAWN:
 
                     dist = (this.viewPos - pos * Globals.gfx2World).getLength();
                     vol = (1.0f - (dist * Globals.world2Gfx) / (Dimensions.VIEW_WIDTH / 2));
@@ -726,7 +726,7 @@ namespace Gardatra
                     }
                     break;
 
-                case (int)cGameObj.TYPE_FIRE_SPAWN:
+                case cGameObj.TYPE_FIRE_SPAWN:
 
                     if (pos.y < 1)
                     {
@@ -749,7 +749,7 @@ namespace Gardatra
                     }
                     break;
 
-                case (int)cGameObj.TYPE_HEARTS_PARTICLE_SPAWN:
+                case cGameObj.TYPE_HEARTS_PARTICLE_SPAWN:
 
                     //  Burst of particles
                     for (int i = 0; i < 16; i++)
@@ -776,12 +776,12 @@ namespace Gardatra
                     }
                     break;
 
-                case (int)cGameObj.TYPE_WOOD_SAW_SPAWN:
+                case cGameObj.TYPE_WOOD_SAW_SPAWN:
                     
                     caseSparkSaw(pos, vel);
                     break;
 
-                case (int)cGameObj.TYPE_METAL_SAW_SPAWN:
+                case cGameObj.TYPE_METAL_SAW_SPAWN:
                     
                     caseSparkSaw(pos, vel);
                     break;
