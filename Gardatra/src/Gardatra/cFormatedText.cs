@@ -208,7 +208,7 @@ namespace Gardatra
 
             if (newLine.Length > 0)
             {
-                lines.Add(new cFormattedLine(newLine, new cVec2f(0.0f, (int)formatedHeight)));
+                lines.Add(new cFormattedLine(newLine, new cVec2f(0.0f, formatedHeight)));
                 formatedHeight += lineHeight;
             }
         }

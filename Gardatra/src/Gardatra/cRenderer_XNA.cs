@@ -152,7 +152,7 @@ namespace Gardatra
 
             if (bShadowMapping)
             {
-                setTexture((int)1, pShadowMapTexutre);
+                setTexture(1, pShadowMapTexutre);
             }
         }
 

@@ -100,7 +100,7 @@ namespace Gardatra
 
         public void transform(cVec2f[] pSrc, List<VertexPositionColorTexture> pDest)
         {
-            int vertexCount = (int)Math.Min((int)pSrc.Length, (int)pDest.Count);
+            int vertexCount = Math.Min(pSrc.Length, pDest.Count);
 
             if ((flags | (int)eTransform2Flag.FLAG_TRANSLATION) == (int)eTransform2Flag.FLAG_TRANSLATION)
             {
