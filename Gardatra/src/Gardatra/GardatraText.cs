@@ -71,8 +71,7 @@ namespace Gardatra
                 if (filestring[i] == '^')
                 {
                     i += ReadString(filestring.Substring(i + 1), out tempString, '~');
-                    int num = int.Parse(tempString);
-                    if (num == languageNum)
+                    if (int.Parse(tempString) == languageNum)
                         bFound = true;
                 }
             }
