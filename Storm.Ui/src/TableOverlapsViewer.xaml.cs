@@ -25,7 +25,7 @@ namespace Storm.Ui
             _cells.ItemsSource = overlaps.GetNonBlankCells()
                 .Select(cell => new
                 {
-                    Address = (string)cell.Address[false, false],
+                    Address = cell.Address[false, false],
                     Content = cell.HasFormula == true ? (string)cell.Formula : (string)cell.Text
                 })
                 .ToList();
