@@ -23,7 +23,7 @@ namespace Microsoft.FSharp.Tools.FsYacc
             {
                 return string.CompareOrdinal(this.GetType().ToString(), obj.GetType().ToString());
             }
-            return LanguagePrimitives.HashCompare.StructuralComparisonGeneric<object>(((AcceptExceptionException) this).data0, ((AcceptExceptionException) obj).data0);
+            return LanguagePrimitives.HashCompare.StructuralComparisonGeneric<object>(this.data0, ((AcceptExceptionException) obj).data0);
         }
 
         public int GetStructuralHashCode(ref int nRemainingNodes)
@@ -32,7 +32,7 @@ namespace Microsoft.FSharp.Tools.FsYacc
             nRemainingNodes--;
             if (nRemainingNodes != 0)
             {
-                num = LanguagePrimitives.HashCompare.StructuralHashParamGeneric<object>(((AcceptExceptionException) this).data0, ref nRemainingNodes) + (num << 1);
+                num = LanguagePrimitives.HashCompare.StructuralHashParamGeneric<object>(this.data0, ref nRemainingNodes) + (num << 1);
             }
             return num;
         }
