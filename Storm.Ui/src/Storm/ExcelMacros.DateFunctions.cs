@@ -161,7 +161,7 @@ namespace Storm
 		[StormRtdFormula]
 		public object GvCombineSymbolGroupDates(object period, object symbols, object barDate, params object[] optional)
 		{
-			return this.InvokeRtd(_server, (object) "combinedates", period, symbols, barDate, optional);
+			return this.InvokeRtd(_server, "combinedates", period, symbols, barDate, optional);
 		}
 
 		/// <summary>Aggregates a date by symbol group for intraday time frames.</summary>
@@ -173,7 +173,7 @@ namespace Storm
 		[StormRtdFormula]
 		public object GvCombineSymbolGroupDatesIntraday(object compression, object symbols, object barDate, params object[] optional)
 		{
-			return this.InvokeRtd(_server, (object) "combinedatesintraday", compression, symbols, barDate, optional);
+			return this.InvokeRtd(_server, "combinedatesintraday", compression, symbols, barDate, optional);
 		}
 
 		/// <summary>Gets the date or weekday to take daily data from, which is either today's or now's weekday, the previous one or the one lying before the previous one.</summary>
@@ -674,7 +674,7 @@ namespace Storm
 		/// <returns>The result.</returns>
 		private object History(string type, object symbol, object field, object date, params object[] optional)
 		{
-			return this.InvokeRtd(_server, (object) type, symbol, field, date, optional);
+			return this.InvokeRtd(_server, type, symbol, field, date, optional);
 		}
 	}
 }
