@@ -17,7 +17,7 @@ namespace Gardatra
     {        
         public void addPickup(cGlaElementGameObj go, cVec2f posOffset, float rotOffset)
         {
-            cGlaScene scene = (cGlaScene)go.getPropRefScene("scene");
+            cGlaScene scene = go.getPropRefScene("scene");
 
             cGameObj obj = new cGameObj(this);
 
@@ -153,7 +153,7 @@ namespace Gardatra
                 go = stickerObject;
             }
 
-            cGlaScene scene = (cGlaScene)go.getPropRefScene("scene");
+            cGlaScene scene = go.getPropRefScene("scene");
 
             cGameObj obj = new cGameObj(this);
 
@@ -227,7 +227,7 @@ namespace Gardatra
 
         public void addRespawn(cGlaElementGameObj go, cVec2f posOffset, float rotOffset)
         {
-            cGlaScene scene = (cGlaScene)go.getPropRefScene("scene");
+            cGlaScene scene = go.getPropRefScene("scene");
 
             cGameObj obj = new cGameObj(this);
 
@@ -309,7 +309,7 @@ namespace Gardatra
                 return;
             }
 
-            cGlaScene scene = (cGlaScene)go.getPropRefScene("scene");
+            cGlaScene scene = go.getPropRefScene("scene");
 
             cGameObj obj = new cGameObj(this);
 
@@ -409,7 +409,7 @@ namespace Gardatra
 
         public void addDynamicObject(cGlaElementGameObj go, cVec2f posOffset, float rotOffset, string parentScene)
         {
-            cGlaScene scene = (cGlaScene)go.getPropRefScene("scene");
+            cGlaScene scene = go.getPropRefScene("scene");
 
             cGameObj obj = new cGameObj(this);
 
