@@ -87,7 +87,7 @@ namespace Gardatra
 	    {
 		    flags = cflags;
 		    numVerts = cnumVerts;
-		    numIndices =(uint) cnumIndices;
+		    numIndices = cnumIndices;
 
 		    startIndex =(uint) 0;
 
@@ -107,13 +107,13 @@ namespace Gardatra
 
 		    if((flags & eMeshFlags.MESH_NORMALS) != 0) 
             {
-			    attribOffsets[(int)eVertexAtribute.ATRIB_NORMAL] = (byte)curOffset;
+			    attribOffsets[(int)eVertexAtribute.ATRIB_NORMAL] = curOffset;
 			    curOffset += 12;
 		    }
 
 		    if((flags & eMeshFlags.MESH_COLORS) != 0) 
             {
-			    attribOffsets[(int)eVertexAtribute.ATRIB_COLOUR] = (byte)curOffset;
+			    attribOffsets[(int)eVertexAtribute.ATRIB_COLOUR] = curOffset;
 			    curOffset += 4;
 		    }
 
@@ -121,26 +121,26 @@ namespace Gardatra
             {
                 if (hasTexCoords(set))
                 {
-                    attribOffsets[(int)eVertexAtribute.ATRIB_TEXCOORDS_0 + (int)set] = (byte)curOffset;
+                    attribOffsets[(int)eVertexAtribute.ATRIB_TEXCOORDS_0 + (int)set] = curOffset;
                     curOffset += 8;
                 }
             }
 
 		    if((flags & eMeshFlags.MESH_TEXCOORDS_LIGHTMAP) != 0) 
             {
-			    attribOffsets[(int)eVertexAtribute.ATRIB_TEXCOORDS_4] = (byte)curOffset;
+			    attribOffsets[(int)eVertexAtribute.ATRIB_TEXCOORDS_4] = curOffset;
 			    curOffset += 8;
 		    }
 
 		    if((flags & eMeshFlags.MESH_INDICIES) != 0) 
             {
-			    attribOffsets[(int)eVertexAtribute.ATRIB_BONE_IDS] = (byte)curOffset;
+			    attribOffsets[(int)eVertexAtribute.ATRIB_BONE_IDS] = curOffset;
 			    curOffset += 4;
 		    }
 
 		    if((flags & eMeshFlags.MESH_WEIGHTS) != 0) 
             {
-			    attribOffsets[(int)eVertexAtribute.ATRIB_BONE_WIEGHTS] = (byte)curOffset;
+			    attribOffsets[(int)eVertexAtribute.ATRIB_BONE_WIEGHTS] = curOffset;
 			    curOffset += 16;
 		    }
 
