@@ -2035,7 +2035,7 @@ namespace Gardatra
 					if (GardatraSystem.IsButtonPressed(1u))
 					{
 						this.bLevelSelectSlide = true;
-						this.levelSelectVelocity = (float)GardatraSystem.GetMouseDelta().x;
+						this.levelSelectVelocity = GardatraSystem.GetMouseDelta().x;
 						if (Math.Abs(this.levelSelectVelocity) < 4f)
 						{
 							this.levelSelectVelocity = 0f;

@@ -805,7 +805,7 @@ namespace Gardatra{
 
             while (number != 0)
             {
-                charNumbers[uindex] = (UInt32)(number % 10);
+                charNumbers[uindex] = number % 10;
                 number /= 10;
                 if (ppNumbers != null)
                 {

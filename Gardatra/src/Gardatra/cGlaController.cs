@@ -85,7 +85,7 @@ namespace Gardatra
         public cVec2f getMousePosLocal()
         {
             cVec2f mpos = GardatraSystem.GetTouchCoord(0);
-            return toLocal(new cVec2f((float)mpos.x, (float)mpos.y));
+            return toLocal(new cVec2f(mpos.x, mpos.y));
         }
 
         public virtual void resetGUI() { }

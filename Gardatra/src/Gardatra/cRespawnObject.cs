@@ -86,7 +86,7 @@ namespace Gardatra
 						particle.setPosition( getGameObj().getPosition()*Globals.world2Gfx );
 						particle.setLifeDuration(30);
 						particle.setSize( 1, 1 );
-						particle.setRotationAndSpeed( GardatraMath.Randf((float)MathHelper.Pi*2.0f), GardatraMath.Randf(-0.2f, 0.2f) );
+						particle.setRotationAndSpeed( GardatraMath.Randf(MathHelper.Pi*2.0f), GardatraMath.Randf(-0.2f, 0.2f) );
 						particle.setDepth(3600);
 						particle.finalise( 256u | 512u );
 					}
