@@ -36,7 +36,7 @@ namespace Storm.Layout
                 // ToOADate counts days from 30 December 1899 and stores the time of day as a
                 // fraction, so noon on 1 January 2020 gives "43831.5". A null date gives an empty
                 // string rather than null.
-                return ((DateTime?)_value)?.ToOADate().ToString(CultureInfo.InvariantCulture) ?? "";
+                return _value?.ToOADate().ToString(CultureInfo.InvariantCulture) ?? "";
             }
         }
     }
