@@ -148,8 +148,8 @@ namespace Storm
                 nT.Open = prev.Open + openDelta;
                 nT.High = prev.High + highDelta;
                 nT.Low = prev.Low + lowDelta;
-                nT.OpenInterest = (long?)(prev.OpenInterest + oiDelta);
-                nT.Volume = (long?)(prev.Volume + volumeDelta);
+                nT.OpenInterest = prev.OpenInterest + oiDelta;
+                nT.Volume = prev.Volume + volumeDelta;
                 nT.TradeDate = tradeDate;
                 nT.Weight = prev.Weight;
                 
