@@ -47,7 +47,7 @@ namespace Storm.Ui
                     Type.Missing, SelectedAddress ?? Type.Missing, Type.Missing, Type.Missing,
                     Type.Missing, Type.Missing, 8) is Range cell)
             {
-                SelectedAddress = $"'{((Worksheet)cell.Worksheet).Name}'!{cell.Address[true, true]}";
+                SelectedAddress = $"'{cell.Worksheet.Name}'!{cell.Address[true, true]}";
             }
         }
     }

@@ -18,7 +18,7 @@ namespace Storm.Ui.VeldeliaConversion
         private void InitDatesSheet()
         {
             Worksheet next = _cachedBook.WorkBook.Sheets.Add(After: _cachedBook.OriginalSheets.Last().Worksheet);
-            _worksheet = (Worksheet)next;
+            _worksheet = next;
             _worksheet.Name = "Reference Dates";
         }
 
