@@ -29,7 +29,7 @@ base(new MockReadyBarrier<string, string, Tuple<string, TimeZoneInfo>>(source, x
         }
 
         public IntradayCombinedFetcher(AsyncServerConnection connection, MarketConnection marketConnection, IEnumerable<SelectedSymbol> symbols, DateTime startDateTime, DateTime stopDateTime, int minutes) :
-    this(connection, marketConnection, symbols.Select(s => ((MarketSymbol)s.Leaf).Symbol), startDateTime, stopDateTime, minutes)
+    this(connection, marketConnection, symbols.Select(s => s.Leaf.Symbol), startDateTime, stopDateTime, minutes)
         {
         }
 
@@ -40,7 +40,7 @@ base(new MockReadyBarrier<string, string, Tuple<string, TimeZoneInfo>>(source, x
         }
 
         public IntradayCombinedFetcher(AsyncServerConnection connection, IEnumerable<SelectedSymbol> symbols, DateTime startDateTime, DateTime stopDateTime, int minutes, TimeZoneInfo info) :
-    this(connection, symbols.Select(s => ((MarketSymbol)s.Leaf).Symbol), startDateTime, stopDateTime, minutes, info)
+    this(connection, symbols.Select(s => s.Leaf.Symbol), startDateTime, stopDateTime, minutes, info)
         {
         }
 

@@ -19,7 +19,7 @@ namespace Storm.Ui
                 new ChainedBarrier<SelectedSymbol, SelectedSymbol, SelectedSymbol, string>(
                     new SymbolSearchFetcher<SelectedSymbol>(symbols),
                     new SymbolPrecisionFetcher<SelectedSymbol>(symbols),
-                    x => ((MarketSymbol)x.Leaf).Symbol),
+                    x => x.Leaf.Symbol),
                 new IntradayCombinedFetcher(
                     connection,
                     marketConnection,
@@ -66,7 +66,7 @@ namespace Storm.Ui
                 new ChainedBarrier<SelectedSymbol, SelectedSymbol, SelectedSymbol, string>(
                     new SymbolSearchFetcher<SelectedSymbol>(symbols),
                     new SymbolPrecisionFetcher<SelectedSymbol>(symbols),
-                    x => ((MarketSymbol)x.Leaf).Symbol),
+                    x => x.Leaf.Symbol),
                 new IntradayCombinedFetcher(
                     connection,
                     symbols,
