@@ -88,7 +88,7 @@ namespace Storm.Layout
         Date,
         ExpirationDate,
         Ticker,
-        Mid,
+        Bid,
         Horizontal,
         Intraday,
 

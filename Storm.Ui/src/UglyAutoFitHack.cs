@@ -51,7 +51,7 @@ namespace Storm.Ui
 				var conversions = preferences.UnitCurrencyAlwaysVisible ? metadata.DefaultConversions() : null;
 
 				string unitCurrencyDescription = null;
-				if (preferences.ColumnDisplay == ColumnDisplay.Mid && preferences.ShowDescriptionsInHeader)
+				if (preferences.ColumnDisplay == ColumnDisplay.Bid && preferences.ShowDescriptionsInHeader)
 				{
 					unitCurrencyDescription = "Mid Point";
 				}
