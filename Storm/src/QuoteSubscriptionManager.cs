@@ -146,17 +146,7 @@ namespace Storm
 
       _subscriptions.Remove(topicId);
 
-      if (_syncContextKey.IsCurrentContext())
-      {
-        RemoveQuote(topicId, sub);
-      }
-      else
-      {
-        ((SynchronizationContext)_syncContextKey).Post(_ =>
-        {
-          RemoveQuote(topicId, sub);
-        }, null);
-      }
+      RemoveQuote(topicId, sub);
 
       return true;
     }
