@@ -87,11 +87,11 @@ namespace Storm
                         // A failed delete is caught here so it is logged as a delete error rather
                         // than as a failed execution.
                         File.Delete(fullpath);
-                        Trace.TraceInformation("Removed msi file at " + msiFilePath);
+                        Trace.TraceInformation("Removed msi file at " + fullpath);
                     }
                     catch (Exception e)
                     {
-                        Trace.TraceError($"Unable to delete msi at {msiFilePath}{Environment.NewLine}{e}");
+                        Trace.TraceError($"Unable to delete msi at {fullpath}{Environment.NewLine}{e}");
                     }
                 }
             }
