@@ -117,8 +117,7 @@ namespace Storm
 				// waiting clears an existing timeline, so the next ready pass has to rebuild it.
 				if (hs.Get(date, index).Status == BarFindResult.WaitingForData)
                 {
-                    if (_timeline != null)
-                        _timeline = null;
+                    _timeline = null;
                     storagesReady = false;
                 }
             }

@@ -83,10 +83,7 @@ namespace Storm
                 // storage change recomputes it.
                 if (s.Get(date, index).Status == BarFindResult.WaitingForData)
                 {
-                    if (_timeline != null)
-                    {
-                        _timeline = null;
-                    }
+                    _timeline = null;
                     storagesReady = false;
                 }
             }
