@@ -164,10 +164,6 @@ namespace Storm.DataSource.Series
 			{
 				firstIndex = 0;
 			}
-			if (lastIndex >= subscribers.Length)
-			{
-				lastIndex = subscribers.Length - 1;
-			}
 			if (firstIndex <= lastIndex)
 			{
 				return subscribers.ToReadOnlySlice(firstIndex, lastIndex - firstIndex + 1);
