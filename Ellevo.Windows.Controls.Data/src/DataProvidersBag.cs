@@ -241,9 +241,7 @@ namespace Ellevo.Windows.Controls.Data
             {
                 UncheckAll();
 
-                int selected = 0;
-
-                SelectDataProvidersInternal(list, out selected);
+                SelectDataProvidersInternal(list, out _);
 
                 UpdateCounters(container);
             }
