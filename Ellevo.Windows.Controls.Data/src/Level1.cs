@@ -716,12 +716,8 @@ namespace Ellevo.Windows.Controls.Data
             if (((oldValue ^ newValue) & FieldToggles.BidAskSection) != 0)
             {
                 IsBidAskSectionVisible = newValue.HasFlag(FieldToggles.BidAskSection);
-                OnPropertyChanged();
             }
-            else
-            {
-                OnPropertyChanged();
-            }
+            OnPropertyChanged();
         }
 
         private void OnIsBidAskSectionVisibleChanged(bool newValue)
