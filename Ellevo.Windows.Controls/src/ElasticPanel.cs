@@ -559,13 +559,6 @@ namespace Ellevo.Windows.Controls {
 				base(visualParent, logicalParent) {
 			}
 			/// <summary>
-			/// Gets the number of <see cref="FrameworkElement"/>s in the collection.
-			/// </summary>
-			public int FrameworkElementCount {
-				get;
-				private set;
-			}
-			/// <summary>
 			/// Adds an element to the end of the collection.
 			/// </summary>
 			public override int Add(UIElement element) {
@@ -612,7 +605,6 @@ namespace Ellevo.Windows.Controls {
 			/// Called when the collection has changed.
 			/// </summary>
 			private void OnCollectionChanged() {
-				FrameworkElementCount = this.OfType<FrameworkElement>().Where(ShouldArrangeElement).Count();
 				CollectionChanged?.Invoke();
 			}
 		}
