@@ -81,28 +81,7 @@ namespace Ellevo.Windows.Controls.Data
                     this.OpeningPathStatusValue = SynchronizationStatus.Success;
                 }
 
-                var tcs = new TaskCompletionSource<bool>();
-
-                var generator = _treeView.ItemContainerGenerator;
-                EventHandler onStatusChanged = (sender, _) =>
-                {
-                    if (((ItemContainerGenerator)sender).Status == GeneratorStatus.ContainersGenerated)
-                    {
-                        tcs.TrySetResult(true);
-                    }
-                };
-                generator.StatusChanged += onStatusChanged;
-
-                try
-                {
-                    TryRefresh(CurrentBranch);
-
-                    await tcs.Task;
-                }
-                finally
-                {
-                    generator.StatusChanged -= onStatusChanged;
-                }
+                await RefreshAndWaitForContainersAsync(CurrentBranch);
 
                 return true;
             }
@@ -117,6 +96,33 @@ namespace Ellevo.Windows.Controls.Data
                     MessageBoxImage.Error);
 
                 return false;
+            }
+        }
+
+        // Refreshes the node and waits until the tree view has generated its containers again.
+        private async Task RefreshAndWaitForContainersAsync(object? node)
+        {
+            var tcs = new TaskCompletionSource<bool>();
+
+            var generator = _treeView.ItemContainerGenerator;
+            EventHandler onStatusChanged = (sender, _) =>
+            {
+                if (((ItemContainerGenerator)sender).Status == GeneratorStatus.ContainersGenerated)
+                {
+                    tcs.TrySetResult(true);
+                }
+            };
+            generator.StatusChanged += onStatusChanged;
+
+            try
+            {
+                TryRefresh(node);
+
+                await tcs.Task;
+            }
+            finally
+            {
+                generator.StatusChanged -= onStatusChanged;
             }
         }
 
@@ -164,28 +170,7 @@ namespace Ellevo.Windows.Controls.Data
                     this.OpeningPathStatusValue = SynchronizationStatus.Success;
                 }
 
-                var tcs = new TaskCompletionSource<bool>();
-
-                var generator = _treeView.ItemContainerGenerator;
-                EventHandler onStatusChanged = (sender, _) =>
-                {
-                    if (((ItemContainerGenerator)sender).Status == GeneratorStatus.ContainersGenerated)
-                    {
-                        tcs.TrySetResult(true);
-                    }
-                };
-                generator.StatusChanged += onStatusChanged;
-
-                try
-                {
-                    TryRefresh(parentBranch);
-
-                    await tcs.Task;
-                }
-                finally
-                {
-                    generator.StatusChanged -= onStatusChanged;
-                }
+                await RefreshAndWaitForContainersAsync(parentBranch);
 
                 return true;
             }
