@@ -360,7 +360,7 @@ namespace Storm
 			foreach (var pair in _historySubscriptionsMap.ToList())
 			{
 				var hist = pair.Value;
-				if (!hist.HasSubscriptionForRequestID(combinedID) || !hist.Unsubscribe(combinedID) || hist.HasSubscribers)
+				if (!hist.Unsubscribe(combinedID) || hist.HasSubscribers)
 					continue;
 				var storage = hist.Storage;
 				hist.Dispose();
