@@ -178,10 +178,7 @@ namespace Ellevo.Connectivity.IpcClient
             if (msg.ResponseCode.IsInternalParsingError)
             {
                 Trace.TraceWarning($"Detected response-parsing error on stream {msg.StreamId} ({_serviceName}/{_requestName}/{_fields}/{_conditions})");
-                UpdateStatus(DownloadStatus.Error, ErrorMessageHelper.FromResponse(in msg));
-                RaiseResponseReceived();
-                CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
-                return;
+                // A parsing error is always an error too, so it falls through to that clause below.
             }
 
             if (_response.ResponseCode.IsError)
