@@ -113,10 +113,7 @@ namespace QuadeRex
                     }
                     else
                     {
-                        if ( _count >= _maxCount )
-                            ExceptionHelpers.ThrowSemaphoreFull( "Unable to release: no semaphore slots are taken." );
-                        else
-                            _count++;
+                        _count++;
                     }
 
                     count--;
