@@ -44,7 +44,7 @@ namespace Ellevo.Connectivity.IpcClient
 
         public override int GetHashCode()
         {
-            return HashCodeUtils.Combine(Name?.GetHashCode() ?? 0, Id?.GetHashCode() ?? 0);
+            return HashCodeUtils.Combine(Name, Id);
         }
 
         /// <summary>
