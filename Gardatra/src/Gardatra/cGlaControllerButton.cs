@@ -216,15 +216,7 @@ namespace Gardatra
 		// get the box for checking for buttons off the screen
 		public override cOBox2f getBounds()
 		{
-			cOBox2f box = new cOBox2f();
-			box.hsize.x = hitBox.getSizeX() * 0.5f;
-			box.hsize.y = hitBox.getSizeY() * 0.5f;
-			cVec2f centroid = hitBox.getCentre();
-			box.pos.x = centroid.x;
-			box.pos.y = centroid.y;
-			box.rotation = new cMatrix2f();
-			box.rotation.setIdentity();
-			return box;
+			return new cOBox2f(hitBox);
 		}
 		private void playButtonSound(int state)
 		{
