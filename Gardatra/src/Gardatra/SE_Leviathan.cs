@@ -167,7 +167,7 @@ namespace Gardatra
             float maxx = hsize.x;
             float maxy = hsize.y;
             cVec2f p = point - pos;
-            cVec2f local_p = new cVec2f(cVec2f.Dot(p, rotation.xa), cVec2f.Dot(p, rotation.ya));
+            cVec2f local_p = rotation.transformT(p);
             if (local_p.x < minx)
                 minx = local_p.x;
             if (local_p.x > maxx)
