@@ -44,7 +44,6 @@ namespace Gardatra
 
 	        uniqueID = newID;
             lastIDUsed = newID;
-            all_meshes.Add(this);
         }
 
 	    public cMesh() { attribOffsets = new byte[14]; }
