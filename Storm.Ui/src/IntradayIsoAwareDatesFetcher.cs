@@ -146,7 +146,7 @@ namespace Storm.Ui
                 {
                     var any = Task.WhenAny(tasks);
                     await Task.WhenAny(any, cancelTask);
-                    CancelIfRequested(ct);
+                    ct.ThrowIfCancellationRequested();
                     var task = await any;
                     tasks.Remove(task);
                     _done++;
@@ -170,19 +170,6 @@ namespace Storm.Ui
             return _dates.Where(x =>
                                     TimeZoneInfo.ConvertTimeFromUtc(x, _timeZone) >= _startDate
                                     && TimeZoneInfo.ConvertTimeFromUtc(x, _timeZone) <= _stopDate);
-        }
-
-        private void CancelIfRequested(CancellationToken ct)
-        {
-            if (ct.IsCancellationRequested)
-            {
-                foreach (IAsyncQueryResult<DateTime> query in _results)
-                {
-                    query.Dispose();
-                }
-
-                ct.ThrowIfCancellationRequested();
-            }
         }
     }
 }
