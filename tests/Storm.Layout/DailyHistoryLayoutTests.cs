@@ -41,20 +41,21 @@ namespace Storm.Tests.StormLayout
                     ("Time", date),
                     ("Get", (Func<Field<double?>, double?>)(field => closes[Dates.IndexOf(date)] - (field == Fields.Open ? 1 : 0)))))))));
 
+        /// <summary>A daily history of CL's open and close with one moving average of the close.</summary>
+        private static IHistoryOptions Options(int movingAverage) => Fake<IHistoryOptions>.With(
+            ("Preferences", Fake<IPreferences>.With(("ShowDates", true), ("ColumnDisplay", ColumnDisplay.Bold), ("ShowSymbolNameInHeader", true))),
+            ("DateOptions", Fake<IDateOptions>.With(("SelectedPeriod", AggregationType.Daily))),
+            ("Symbols", new List<SymbolData> { new SymbolData(new SymbolDataBuilder { Symbol = "CL", SelectedFields = new List<string> { "Open", "Close" } }) }),
+            ("Metadata", new List<MarketSymbol> { Fake<MarketSymbol>.With(("Symbol", "CL")) }),
+            ("TimeSeries", new List<TimeSeries> { Series(70, 71.5, 73) }),
+            ("MovingAverageIntervals", new List<int> { movingAverage }),
+            ("MarkerName", "GvTableInfo"),
+            ("Description", "\"History\""));
+
         [Fact]
         public void DailyHistoryPutsMarkerHeadersDatesValuesFormulasAndTheMovingAverageOfTheClose()
         {
-            var options = Fake<IHistoryOptions>.With(
-                ("Preferences", Fake<IPreferences>.With(("ShowDates", true), ("ColumnDisplay", ColumnDisplay.Bold), ("ShowSymbolNameInHeader", true))),
-                ("DateOptions", Fake<IDateOptions>.With(("SelectedPeriod", AggregationType.Daily))),
-                ("Symbols", new List<SymbolData> { new SymbolData(new SymbolDataBuilder { Symbol = "CL", SelectedFields = new List<string> { "Open", "Close" } }) }),
-                ("Metadata", new List<MarketSymbol> { Fake<MarketSymbol>.With(("Symbol", "CL")) }),
-                ("TimeSeries", new List<TimeSeries> { Series(70, 71.5, 73) }),
-                ("MovingAverageIntervals", new List<int> { 2 }),
-                ("MarkerName", "GvTableInfo"),
-                ("Description", "\"History\""));
-
-            var cells = Sheet.Cells(new HistoryLayout(options).RangesFor(new Point(0, 0)));
+            var cells = Sheet.Cells(new HistoryLayout(Options(2)).RangesFor(new Point(0, 0)));
 
             Assert.StartsWith("GvTableInfo(\"History\", ", cells["A1"]);
             Assert.Equal(new[] { "\"CL\"", "\"CL\"", "\"CL\"" }, new[] { cells["B1"], cells["C1"], cells["D1"] });
@@ -70,17 +71,7 @@ namespace Storm.Tests.StormLayout
         [Fact]
         public void MovingAverageLongerThanTheSeriesLeavesItsColumnBlank()
         {
-            var options = Fake<IHistoryOptions>.With(
-                ("Preferences", Fake<IPreferences>.With(("ShowDates", true), ("ColumnDisplay", ColumnDisplay.Bold), ("ShowSymbolNameInHeader", true))),
-                ("DateOptions", Fake<IDateOptions>.With(("SelectedPeriod", AggregationType.Daily))),
-                ("Symbols", new List<SymbolData> { new SymbolData(new SymbolDataBuilder { Symbol = "CL", SelectedFields = new List<string> { "Open", "Close" } }) }),
-                ("Metadata", new List<MarketSymbol> { Fake<MarketSymbol>.With(("Symbol", "CL")) }),
-                ("TimeSeries", new List<TimeSeries> { Series(70, 71.5, 73) }),
-                ("MovingAverageIntervals", new List<int> { 5 }),
-                ("MarkerName", "GvTableInfo"),
-                ("Description", "\"History\""));
-
-            var cells = Sheet.Cells(new HistoryLayout(options).RangesFor(new Point(0, 0)));
+            var cells = Sheet.Cells(new HistoryLayout(Options(5)).RangesFor(new Point(0, 0)));
 
             Assert.Equal("\"MA 5\"", cells["D2"]);
             Assert.Equal(new[] { "\"\"", "\"\"", "\"\"" }, new[] { cells["D3"], cells["D4"], cells["D5"] });
