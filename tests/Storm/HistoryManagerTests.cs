@@ -101,29 +101,11 @@ namespace Storm.Tests.Storm
             Assert.Equal(69.52, Number(await topics.Settled(2)), 6);
             Assert.Equal(UpdateValues.Error, await topics.Settled(3));
             Assert.Equal(new DateTime(2026, 11, 20), (await topics.Settled(4)).Value);
-        }
 
-        [Fact]
-        public async Task ACombinedDatesIndexPastTheLastDateWaitsForData()
-        {
-            var connection = Connect();
-            HistoryManager manager = null;
-            On(() => manager = new HistoryManager(connection.Connection, connection, new NullLog()));
-            using var _ = manager;
-            var topics = new Topics();
-            manager.NewUpdate += topics.Set;
-            void Subscribe(int id, string date, string index)
-            {
-                var combined = FormulaParser.ParseCombinedDates(new[] { "combinedates", "d", "CL.Z26|ACME", date, index });
-                On(() => topics.First(id, manager.SubscribeToCombinedDates(RTD.RequestType.Daily, RequestID.Make(id), combined.Symbols, combined.BarDate, combined.Index)));
-            }
-
-            Subscribe(1, "2026-11-19", "1");
-            Assert.Equal(new DateTime(2026, 11, 20), (await topics.Settled(1)).Value);
-
+            // An index past the joined days' last date waits for data.
             UpdateValue pastTheEnd = default;
             var combinedPastTheEnd = FormulaParser.ParseCombinedDates(new[] { "combinedates", "d", "CL.Z26|ACME", "2026-11-19", "5000" });
-            On(() => pastTheEnd = manager.SubscribeToCombinedDates(RTD.RequestType.Daily, RequestID.Make(2), combinedPastTheEnd.Symbols, combinedPastTheEnd.BarDate, combinedPastTheEnd.Index));
+            On(() => pastTheEnd = manager.SubscribeToCombinedDates(RTD.RequestType.Daily, RequestID.Make(5), combinedPastTheEnd.Symbols, combinedPastTheEnd.BarDate, combinedPastTheEnd.Index));
             Assert.Equal(UpdateValues.WaitingForData, pastTheEnd);
         }
 
