@@ -315,14 +315,14 @@ namespace Ellevo.Windows.Controls
         {
             LongUpDown updown = sender as LongUpDown;
 
-            if (updown != null && updown.MinValue.HasValue && baseValue is long)
+            if (updown != null && updown.MaxValue.HasValue && baseValue is long)
             {
                 long value = (long)baseValue;
-                long minValue = updown.MinValue.Value;
+                long maxValue = updown.MaxValue.Value;
 
-                if (minValue > value)
+                if (value > maxValue)
                 {
-                    return minValue;
+                    return maxValue;
                 }
             }
             return baseValue;
@@ -338,14 +338,14 @@ namespace Ellevo.Windows.Controls
         {
             LongUpDown updown = sender as LongUpDown;
 
-            if (updown != null && updown.MaxValue.HasValue && baseValue is long)
+            if (updown != null && updown.MinValue.HasValue && baseValue is long)
             {
                 long value = (long)baseValue;
-                long maxValue = updown.MaxValue.Value;
+                long minValue = updown.MinValue.Value;
 
-                if (maxValue < value)
+                if (value < minValue)
                 {
-                    return maxValue;
+                    return minValue;
                 }
             }
             return baseValue;
