@@ -102,24 +102,33 @@ namespace Ellevo.Windows.Controls
 
 						normalItem.Measure( constraint );
 						var normalItemDesiredSize = normalItem.DesiredSize;
-						normalItemDesiredSize.Width += TabBarSelector.TabGapSize;
-						panelDesiredSize.Width += normalItemDesiredSize.Width;
+						if( horizontal )
+						{
+							normalItemDesiredSize.Width += TabBarSelector.TabGapSize;
+							panelDesiredSize.Width += normalItemDesiredSize.Width;
+						}
+						else
+						{
+							normalItemDesiredSize.Height += TabBarSelector.TabGapSize;
+							panelDesiredSize.Height += normalItemDesiredSize.Height;
+						}
 						var overflowOrder = TabBarSelector.TabArranger.OverflowOrder( true ).Reverse();
 
 						foreach( var overflowIndex in overflowOrder )
 						{
-							if( panelDesiredSize.Width <= maxExtent )
+							if( ( horizontal ? panelDesiredSize.Width : panelDesiredSize.Height ) <= maxExtent )
 								break;
 							normalItem = children[ overflowIndex ];
 							normalItemDesiredSize = normalItem.DesiredSize;
-							normalItemDesiredSize.Width += TabBarSelector.TabGapSize;
 
 							if( horizontal )
 							{
+								normalItemDesiredSize.Width += TabBarSelector.TabGapSize;
 								panelDesiredSize.Width = Math.Max( panelDesiredSize.Width - normalItemDesiredSize.Width, 0 );
 							}
 							else
 							{
+								normalItemDesiredSize.Height += TabBarSelector.TabGapSize;
 								panelDesiredSize.Height = Math.Max( panelDesiredSize.Height - normalItemDesiredSize.Height, 0 );
 							}
 
