@@ -46,9 +46,9 @@ namespace Ellevo.Windows.Controls
             }
         }
 
-        public static string GetTextHighlighter(DependencyObject obj)
+        public static TextHighlighter GetTextHighlighter(DependencyObject obj)
         {
-            return obj.GetValue(TextHighlighterProperty) as string;
+            return obj.GetValue(TextHighlighterProperty) as TextHighlighter;
         }
 
         public static void SetTextHighlighter(DependencyObject obj, TextHighlighter value)
