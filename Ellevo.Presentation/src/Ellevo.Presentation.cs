@@ -220,7 +220,7 @@ namespace Ellevo.Presentation
             }
         }
 
-        public static bool TrySetClipboardData(IDataObject data, bool copy = true, int attempts = 3, int timeout = 100, string traceCategory = null) => TrySetClipboardDataInternal(data, copy, attempts, null, timeout, traceCategory);
+        public static bool TrySetClipboardData(IDataObject data, bool copy = true, int attempts = 3, int timeout = 100, string traceCategory = null) => TrySetClipboardDataInternal(data, copy, attempts, Dispatcher.FromThread(Thread.CurrentThread), timeout, traceCategory);
         public static bool TrySetClipboardData(Dispatcher dispatcher, IDataObject data, bool copy = true, int attempts = 3, int timeout = 100, string traceCategory = null) => TrySetClipboardDataInternal(data, copy, attempts, dispatcher, timeout, traceCategory);
 
         public static bool TrySetClipboardText(Dispatcher dispatcher, string text) => TrySetClipboardData(dispatcher, new DataObject(DataFormats.Text, text));
