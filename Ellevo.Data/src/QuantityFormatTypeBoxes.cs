@@ -19,7 +19,7 @@ namespace Ellevo.Data
 				case QuantityFormatType.Suffix:
 					return Suffix;
 			}
-			return new NotSupportedException($"Unsupported ${nameof(QuantityFormatType)} value - {formatType}");
+			throw new NotSupportedException($"Unsupported {nameof(QuantityFormatType)} value - {formatType}");
 		}
 
 		/// <summary>

@@ -82,5 +82,11 @@ namespace Storm.Tests.EllevoData
             Assert.False(TargetRollover.TryParse(text, out var rollover));
             Assert.Null(rollover);
         }
+
+        [Fact]
+        public void BoxingACombinedQuantityFormatTypeThrows()
+        {
+            Assert.Throws<System.NotSupportedException>(() => (QuantityFormatType.DigitGrouping | QuantityFormatType.Suffix).Box());
+        }
     }
 }
