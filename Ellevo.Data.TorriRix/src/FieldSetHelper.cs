@@ -301,7 +301,7 @@ namespace Ellevo.Data.TorriRix
 				case MvFieldType.Size:
 					return FieldValueType.Size;
 				case MvFieldType.FieldArray:
-					return FieldValueType.Yield;
+					return FieldValueType.Unknown;
 				default:
 					throw new InvalidEnumArgumentException($@"Unexpected {nameof(MvFieldType)} value '{fieldType.Value}' for field '{fieldName ?? @"null"}'.");
 			}

@@ -134,5 +134,11 @@ namespace Storm.Tests.EllevoDataTorriRix
             WaitUntil(() => search.Status != SynchronizationStatus.Synchronizing);
             Assert.Equal((SynchronizationStatus.Stable, (MarketSymbol)null), On(() => (search.Status, search.Result)));
         }
+
+        [Fact]
+        public void AFieldOfAnArrayOfValuesIsNotTakenForAYield()
+        {
+            Assert.Equal(FieldValueType.Unknown, global::Ellevo.Data.TorriRix.FieldSetHelper.MapFieldValueType("Strip", global::Ellevo.Connectivity.IpcClient.MvFieldType.FieldArray));
+        }
     }
 }
