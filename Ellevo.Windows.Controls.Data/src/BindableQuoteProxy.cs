@@ -64,7 +64,7 @@ namespace Ellevo.Windows.Controls.Data
 
 
         #region Construction ...
-        public BindableQuoteProxy() : this((BindableQuote)null, null)
+        public BindableQuoteProxy() : this((BindableQuote)null, new BindableQuoteSharedSettings())
         {
         }
 
