@@ -240,6 +240,7 @@ namespace Ellevo.Windows.Controls.Data
                 }
 
                 _isLoaded = true;
+                _lazyFormulaLoader = null;
                 Status = SynchronizationStatus.Ok;
             }
             catch (Exception e)
@@ -252,7 +253,6 @@ namespace Ellevo.Windows.Controls.Data
             finally
             {
                 _isLoading  = false;
-                _lazyFormulaLoader = null;
                 FirePropertyChanged(nameof(IsLoading));
                 FirePropertyChanged(nameof(IsLoaded));
             }
