@@ -398,10 +398,10 @@ namespace Ellevo.Windows.Controls.Data
                         case AggregationType.Weekly:
                             return $"{editorValue.Value} weeks back";
                         case AggregationType.Monthly:
-                        case AggregationType.Yearly:
                             return $"{editorValue.Value} months back";
                         case AggregationType.Quarterly:
                             return $"{editorValue.Value * 3} months back";
+                        case AggregationType.Yearly:
                         case AggregationType.Custom_5_Yearly:
                             return $"{editorValue.Value} years back";
                         case AggregationType.CustomByMinute:
