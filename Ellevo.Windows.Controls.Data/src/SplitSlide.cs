@@ -134,7 +134,7 @@ namespace Ellevo.Windows.Controls.Data
                     header,
                     subHeader,
                     buttonContent ?? "I'm interested",
-                    dataReleaseId,
+                    dataReleaseId ?? string.Empty,
                     showInterestButton);
             }
 
