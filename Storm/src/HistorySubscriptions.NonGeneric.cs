@@ -570,7 +570,7 @@ namespace Storm
 			{
 				bool needNotify = false;
 				// The date index is only rekeyed when the resolved trade date moves; notification
-				// is also limited to that case.
+				// follows FetchBar (a new status, chunk or bar).
 				var before = sub.LastBarDate;
 				sub.FetchBar(_storage, out needNotify);
 				var after = sub.LastBarDate;
@@ -581,18 +581,18 @@ namespace Storm
 						RemoveFromDateIndex(before.Value, intern);
 					if(after.HasValue)
 						AddToDateIndex(after.Value, intern);
-					if(needNotify)
+				}
+				if(needNotify)
+				{
+					foreach(var val in sub.Subscriptions)
 					{
-						foreach(var val in sub.Subscriptions)
-						{
-							var save = val;
-							// Initial updates are re-tagged with the InitialUpdate return code
-							// while keeping the value.
-							if(initialUpdate)
-								OnNewUpdate( save.ID, new UpdateValue(save.Value.Value, ReturnCode.InitialUpdate) );
-							else
-								OnNewUpdate( save.ID, save.Value );
-						}
+						var save = val;
+						// Initial updates are re-tagged with the InitialUpdate return code
+						// while keeping the value.
+						if(initialUpdate)
+							OnNewUpdate( save.ID, new UpdateValue(save.Value.Value, ReturnCode.InitialUpdate) );
+						else
+							OnNewUpdate( save.ID, save.Value );
 					}
 				}
 			}

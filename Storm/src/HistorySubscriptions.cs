@@ -221,22 +221,21 @@ namespace Storm
 
                     if (sPair.LastBarDate != null)
                         AddToDateIndex(sPair.LastBarDate.Value, key);
+                }
 
-
-                    if (notify)
+                if (notify)
+                {
+                    //we've got something for all the subs to check unfortunately...
+                    foreach (var sub in sPair.Subscriptions)
                     {
-                        //we've got something for all the subs to check unfortunately...
-                        foreach (var sub in sPair.Subscriptions)
+                        var subscr = sub; //need to copy it because it's Value type...
+                        if (initialUpdate)
                         {
-                            var subscr = sub; //need to copy it because it's Value type...
-                            if (initialUpdate)
-                            {
-                                OnNewUpdate(subscr.ID, new UpdateValue(subscr.Value.Value, ReturnCode.InitialUpdate));
-                            }
-                            else
-                            {
-                                OnNewUpdate(subscr.ID, subscr.Value);
-                            }
+                            OnNewUpdate(subscr.ID, new UpdateValue(subscr.Value.Value, ReturnCode.InitialUpdate));
+                        }
+                        else
+                        {
+                            OnNewUpdate(subscr.ID, subscr.Value);
                         }
                     }
                 }

@@ -94,12 +94,14 @@ namespace Storm.Tests.Storm
             Subscribe(1, "daily", "CL.Z26", "close", "2026-09-03", "0");
             Subscribe(2, "daily", "CL.Z26", "close", "2026-09-03", "-1");
             Subscribe(3, "daily", "CL.Z26", "nosuchfield", "2026-09-03", "0");
+            Subscribe(6, "daily", "CL.Z26", "close", "2026-09-03", "-5000"); // waits for the earlier days, then is out of bounds
             var combined = FormulaParser.ParseCombinedDates(new[] { "combinedates", "d", "CL.Z26|ACME", "2026-11-19", "1" });
             On(() => topics.First(4, manager.SubscribeToCombinedDates(RTD.RequestType.Daily, RequestID.Make(4), combined.Symbols, combined.BarDate, combined.Index)));
 
             Assert.Equal(70.39, Number(await topics.Settled(1)), 6);
             Assert.Equal(69.52, Number(await topics.Settled(2)), 6);
             Assert.Equal(UpdateValues.Error, await topics.Settled(3));
+            Assert.Equal(UpdateValues.OutOfBounds, await topics.Settled(6));
             Assert.Equal(new DateTime(2026, 11, 20), (await topics.Settled(4)).Value);
 
             // An index past the joined days' last date waits for data.
