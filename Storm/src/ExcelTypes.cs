@@ -443,8 +443,8 @@ namespace Storm {
     }
 
     internal class ManualTriggersSubscriptionManager {
-        // major -> minor -> name -> topicId
-        private readonly Dictionary<int, Dictionary<int, Dictionary<string, RequestID>>> _majorEntries = new Dictionary<int, Dictionary<int, Dictionary<string, RequestID>>>();
+        // major -> minor -> name -> topicIds
+        private readonly Dictionary<int, Dictionary<int, Dictionary<string, HashSet<RequestID>>>> _majorEntries = new Dictionary<int, Dictionary<int, Dictionary<string, HashSet<RequestID>>>>();
 
         private readonly Dictionary<RequestID, (int major, int minor, string name)> _dispose = new Dictionary<RequestID, (int major, int minor, string name)>();
 
@@ -454,16 +454,18 @@ namespace Storm {
         public UpdateValue Subscribe(RequestID topicId, int major, int minor, string name) {
             if (_majorEntries.TryGetValue(major, out var minorEntries)) {
                 if (minorEntries.TryGetValue(minor, out var nameEntries)) {
-                    nameEntries[name] = topicId;
+                    if (!nameEntries.TryGetValue(name, out var topicIds))
+                        nameEntries[name] = topicIds = new HashSet<RequestID>();
+                    topicIds.Add(topicId);
                 }
                 else {
-                    nameEntries = new Dictionary<string, RequestID> { [name] = topicId };
+                    nameEntries = new Dictionary<string, HashSet<RequestID>> { [name] = new HashSet<RequestID> { topicId } };
                     minorEntries.Add(minor, nameEntries);
                 }
             }
             else {
-                Dictionary<string, RequestID> nameEntries = new Dictionary<string, RequestID> { [name] = topicId };
-                minorEntries = new Dictionary<int, Dictionary<string, RequestID>>{{minor, nameEntries}};
+                Dictionary<string, HashSet<RequestID>> nameEntries = new Dictionary<string, HashSet<RequestID>> { [name] = new HashSet<RequestID> { topicId } };
+                minorEntries = new Dictionary<int, Dictionary<string, HashSet<RequestID>>>{{minor, nameEntries}};
                 _majorEntries.Add(major, minorEntries);
             }
             _dispose[topicId] = (major, minor, name);
@@ -476,7 +478,10 @@ namespace Storm {
                 _dispose.Remove(reqId) &&
                 _majorEntries.TryGetValue(subscription.major, out var minorEntries) &&
                 minorEntries.TryGetValue(subscription.minor, out var namesList) &&
-                namesList.Remove(subscription.name)) {
+                namesList.TryGetValue(subscription.name, out var topicIds) &&
+                topicIds.Remove(reqId)) {
+                    if (topicIds.Count == 0)
+                        namesList.Remove(subscription.name);
                     if (namesList.Count == 0) {
                         minorEntries.Remove(subscription.minor);
                         if (minorEntries.Count == 0) {
@@ -491,14 +496,14 @@ namespace Storm {
         
         public void Notify(int major, in UpdateValue value) {
             if (_majorEntries.TryGetValue(major, out var entry)) {
-                var requests = entry.Values.SelectMany(n => n.Values);
+                var requests = entry.Values.SelectMany(n => n.Values.SelectMany(t => t));
                 NewUpdates?.Invoke(requests, value);
             }
         }
 
         public void Notify(int major, int minor, in UpdateValue value) {
             if (_majorEntries.TryGetValue(major, out var minorEntries) && minorEntries.TryGetValue(minor, out var namesList)) {
-                var requests = namesList.Values;
+                var requests = namesList.Values.SelectMany(t => t);
                 NewUpdates?.Invoke(requests, value);
             }
         }
@@ -506,8 +511,7 @@ namespace Storm {
         public void Notify(int major, int minor, string name, in UpdateValue value) {
             if (_majorEntries.TryGetValue(major, out var minorEntries) &&
                 minorEntries.TryGetValue(minor, out var nameEntries) &&
-                nameEntries.TryGetValue(name, out var request)) {
-                var requests = request.AsEnumerable();
+                nameEntries.TryGetValue(name, out var requests)) {
                 NewUpdates?.Invoke(requests, value);
             }
         }

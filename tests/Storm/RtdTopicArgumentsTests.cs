@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Ellevo.Data;
 using Xunit;
 
@@ -38,6 +39,24 @@ namespace Storm.Tests.Storm
             Assert.Null(tables.GetAddress("Sheet1", TableSubscriptionManager.TableType.History));
             Assert.False(tables.Unsubscribe(RequestID.Make(2)));
             Assert.Equal(new[] { "$A$1" }, tables.GetAddress("Sheet1", TableSubscriptionManager.TableType.Matrix));
+        }
+
+        [Fact]
+        public void TwoTopicsOfOneManualTriggerAreBothNotifiedUntilEachLeaves()
+        {
+            var triggers = new ManualTriggersSubscriptionManager();
+            var notified = new List<RequestID>();
+            triggers.NewUpdates += (IEnumerable<RequestID> ids, in UpdateValue value) => notified.AddRange(ids);
+            triggers.Subscribe(RequestID.Make(1), 1, 2, "go");
+            triggers.Subscribe(RequestID.Make(2), 1, 2, "go");
+
+            triggers.Notify(1, 2, "go", new UpdateValue((object)1));
+            Assert.Equal(new[] { RequestID.Make(1), RequestID.Make(2) }, notified);
+
+            Assert.True(triggers.Unsubscribe(RequestID.Make(1)));
+            notified.Clear();
+            triggers.Notify(1, new UpdateValue((object)2));
+            Assert.Equal(new[] { RequestID.Make(2) }, notified);
         }
     }
 }
