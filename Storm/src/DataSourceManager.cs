@@ -142,7 +142,7 @@ namespace Storm.DataSource {
         private static void OnConnectionStatusChanged(QuadeRex.ReconnectReason reason) {
             if (connection.AllOk) {
                 if (DataSourceCreated != null) {
-                    tcs.SetResult(true);
+                    SetResult(true);
                     DataSourceCreated();
                 }
                 connection.StatusChanged -= OnConnectionStatusChanged;
