@@ -36,10 +36,10 @@ namespace Storm.Layout
                     .Where(date => dateOptions.Normalize(date) != dateOptions.Normalize(DateTime.Today));
 		    }
 
-			dateGenerator = dateGenerator.Take(dateOptions.NumOfPeriods.Value);
-
 			if (dateOptions.Holidays != null)
 				dateGenerator = dateGenerator.Where(x => !dateOptions.Holidays.Contains(x));
+
+			dateGenerator = dateGenerator.Take(dateOptions.NumOfPeriods.Value);
 
 			return new FixedDateMaker(dateGenerator.Reverse());
 		}

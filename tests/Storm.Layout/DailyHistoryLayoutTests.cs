@@ -77,5 +77,14 @@ namespace Storm.Tests.StormLayout
             Assert.Equal(new[] { "\"\"", "\"\"", "\"\"" }, new[] { cells["D3"], cells["D4"], cells["D5"] });
             Assert.False(cells.ContainsKey("D6"));
         }
+
+        [Fact]
+        public void LastPeriodsLeaveOutHolidaysAndStillGiveTheirNumberOfDates()
+        {
+            var options = Fake<IDateOptions>.With(("SelectedPeriod", AggregationType.Daily), ("DailyLastMode", DailyLastMode.CalendarDays),
+                ("EndDate", new DateTime(2027, 1, 6)), ("NumOfPeriods", 3), ("Holidays", new SortedSet<DateTime> { new DateTime(2027, 1, 5) }));
+
+            Assert.Equal(new[] { new DateTime(2027, 1, 3), new DateTime(2027, 1, 4), new DateTime(2027, 1, 6) }, HistoryDateMaker.For(options).GetDates());
+        }
     }
 }
