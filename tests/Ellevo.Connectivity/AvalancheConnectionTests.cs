@@ -243,5 +243,14 @@ namespace Storm.Tests.EllevoConnectivity
             Assert.Same(revisions, await Task.WhenAny(revisions, Task.Delay(TimeSpan.FromSeconds(20))));
             Assert.Empty(await revisions);
         }
+
+        [Fact]
+        public async Task FileStoreListsRevisionsThroughAConnectorMadeWithoutASemaphore()
+        {
+            using var peer = new Peer((request, body) => (200, "<Results><Result><Row><Field Name=\"errorCode\">0</Field></Row></Result></Results>"));
+            using var service = new FileStoreService(new AvalancheStructuredClientConnector(new[] { peer.Address }), new BearerToken("token"));
+
+            Assert.Empty(await service.ListRevisionsAsync("Workbooks", "Book1.xlsx"));
+        }
     }
 }

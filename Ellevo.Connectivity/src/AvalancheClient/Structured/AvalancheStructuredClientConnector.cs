@@ -61,7 +61,7 @@ namespace Ellevo.Connectivity.AvalancheClient.Structured
             if (!servers.Any())
                 ExceptionHelpers.ThrowArgument(nameof(servers), "Empty server addresses list.");
 
-            ConnectionSemaphore = avalancheConnectionSemaphore ?? throw new ArgumentNullException(nameof(avalancheConnectionSemaphore));
+            ConnectionSemaphore = avalancheConnectionSemaphore ?? new AsyncSemaphore(AvalancheConnection.DefaultConnectionLimit);
             _serverAddresses = servers.ToArray();
             _requestFormat = requestFormat;
             Environment = string.IsNullOrEmpty(environment) ? null : environment;
