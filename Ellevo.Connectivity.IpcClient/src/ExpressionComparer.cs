@@ -173,6 +173,45 @@ namespace Ellevo.Connectivity.IpcClient
                     var constantY = (ConstantExpression)y;
                     return object.Equals(constantX.Value, constantY.Value);
 
+                case ExpressionType.ArrayLength:
+                case ExpressionType.Convert:
+                case ExpressionType.ConvertChecked:
+                case ExpressionType.Negate:
+                case ExpressionType.NegateChecked:
+                case ExpressionType.Not:
+                case ExpressionType.OnesComplement:
+                case ExpressionType.Quote:
+                case ExpressionType.TypeAs:
+                case ExpressionType.UnaryPlus:
+                    var unaryX = (UnaryExpression)x;
+                    var unaryY = (UnaryExpression)y;
+                    return unaryX.Method == unaryY.Method
+                        && Equals(unaryX.Operand, unaryY.Operand, parameterMap);
+
+                case ExpressionType.TypeIs:
+                    var typeIsX = (TypeBinaryExpression)x;
+                    var typeIsY = (TypeBinaryExpression)y;
+                    return typeIsX.TypeOperand == typeIsY.TypeOperand
+                        && Equals(typeIsX.Expression, typeIsY.Expression, parameterMap);
+
+                case ExpressionType.Invoke:
+                    var invokeX = (InvocationExpression)x;
+                    var invokeY = (InvocationExpression)y;
+                    if (Equals(invokeX.Expression, invokeY.Expression, parameterMap)
+                        && invokeX.Arguments.Count == invokeY.Arguments.Count)
+                        return System.Linq.Enumerable.All(System.Linq.Enumerable.Zip(invokeX.Arguments, invokeY.Arguments, (p, q) => Equals(p, q, parameterMap)), d => d);
+                    else
+                        return false;
+
+                case ExpressionType.NewArrayInit:
+                case ExpressionType.NewArrayBounds:
+                    var arrayX = (NewArrayExpression)x;
+                    var arrayY = (NewArrayExpression)y;
+                    if (arrayX.Expressions.Count == arrayY.Expressions.Count)
+                        return System.Linq.Enumerable.All(System.Linq.Enumerable.Zip(arrayX.Expressions, arrayY.Expressions, (p, q) => Equals(p, q, parameterMap)), d => d);
+                    else
+                        return false;
+
                 default:
                     return false;
             }

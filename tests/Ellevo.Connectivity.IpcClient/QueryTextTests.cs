@@ -83,6 +83,15 @@ namespace Storm.Tests.IpcClient
             Assert.Equal(8, next.ReadInt32());
         }
 
+        [Fact]
+        public void SelectorWithConversionsInvocationAndArrayEqualsItsOwnCopy()
+        {
+            static System.Linq.Expressions.Expression<Func<int, object[]>> Make() =>
+                x => new object[] { -x, (long)x, ((Func<int, int>)(y => y * 2))(x), new[] { 1 }.AsQueryable().Count(v => v > x) };
+
+            Assert.True(ExpressionComparer.Instance.Equals(Make(), Make()));
+        }
+
         private sealed class PiecemealStream : System.IO.MemoryStream
         {
             public PiecemealStream(byte[] bytes) : base(bytes) { }
