@@ -169,10 +169,9 @@ namespace Ellevo.Connectivity.IpcClient
     {
       if (!this._disposed && !this._nonsensicalMessageReceived)
       {
-        // The flag is read and cleared before routing, so only the first message after SendRequest
-        // counts as the snapshot, even if it is stray or an error.
+        // The flag is read before routing and cleared once the message is of the current stream,
+        // so the first such message after SendRequest counts as the snapshot, even if it is an error.
         bool nextMessageIsInitial = this._nextMessageIsInitial;
-        this._nextMessageIsInitial = false;
         if (TraceSwitches.DecodedResponses.TraceInfo)
           TraceHelpers.TraceDecodedResponse(message, string.Format("Received {0} for stream {1}: {2}/{3}/{4}/{5}", nextMessageIsInitial ? (object) "response" : (object) "update", (object) message.StreamId, (object) this._serviceName, (object) this._adviseRequest, (object) this._fields, (object) this._condition));
         if (message.StreamId != this._currentConnectionInstanceStreamId)
@@ -181,6 +180,7 @@ namespace Ellevo.Connectivity.IpcClient
         }
         else
         {
+          this._nextMessageIsInitial = false;
           if (message.ResponseCode.IsInternalParsingError)
           {
             Trace.TraceWarning(string.Format("Disconnecting stream {0} due to update parsing error ({1}/{2}/{3}/{4})", (object) message.StreamId, (object) this._serviceName, (object) this._adviseRequest, (object) this._fields, (object) this._condition));

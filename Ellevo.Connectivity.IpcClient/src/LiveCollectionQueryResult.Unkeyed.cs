@@ -179,7 +179,6 @@ namespace Ellevo.Connectivity.IpcClient
 			if (IsDisposed || _nonsensicalMessageReceived)
 				return;
 			var isInitial = _nextMessageIsInitial;
-			_nextMessageIsInitial = false;
 
 			if (TraceSwitches.DecodedResponses.TraceInfo)
 			{
@@ -196,6 +195,7 @@ namespace Ellevo.Connectivity.IpcClient
 				Trace.TraceError($"Stray response message in {nameof(LiveCollectionQueryResult<T, R>)}: expected {_currentConnectionInstanceStreamId} but got {msg.StreamId}");
 				return;
 			}
+			_nextMessageIsInitial = false;
 
 			// We abort the results if the update is incorrectly parsed.
 			if (msg.ResponseCode.IsInternalParsingError)

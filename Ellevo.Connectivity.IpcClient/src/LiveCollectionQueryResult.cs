@@ -234,7 +234,6 @@ namespace Ellevo.Connectivity.IpcClient
                 return;
             }
             bool initial = _nextMessageIsInitial; 
-            _nextMessageIsInitial = false;
 			
 			if (TraceSwitches.DecodedResponses.TraceInfo)
             {
@@ -254,6 +253,7 @@ namespace Ellevo.Connectivity.IpcClient
                     nameof(LiveCollectionQueryResult<T,K,R>), _currentConnectionInstanceStreamId, msg.StreamId));
                 return;
             }
+            _nextMessageIsInitial = false;
             if (msg.ResponseCode.IsInternalParsingError)
             {
                 Trace.TraceWarning(string.Format("Disconnecting stream {0} due to update parsing error ({1}/{2}/{3}/{4})",

@@ -112,14 +112,14 @@ namespace Ellevo.Connectivity.IpcClient
         }
 
         /// <summary>
-        /// The flag is consumed before any check, so even a stray or erroneous first message makes
-        /// the next one count as an update.
+        /// The flag is consumed once the message is known to be of the current stream, so a stray
+        /// message leaves it set, while an erroneous first message makes the next one count as an
+        /// update.
         /// </summary>
         private void OnMessage(in ResponseMessage msg)
         {
             if(_isCauterized || _isDisposed) { return; }
             var isFirst = _nextMessageIsInitial;
-            _nextMessageIsInitial = false;
             if(TraceSwitches.DecodedResponses.TraceInfo)
             {
                 TraceHelpers.TraceDecodedResponse(in msg,
@@ -132,6 +132,7 @@ namespace Ellevo.Connectivity.IpcClient
                     "Stray response message in " + nameof(LiveDynamicQuery<T>) + ": expected " + _currentConnectionInstanceStreamId + " but got " + msg.StreamId);
                 return;
             }
+            _nextMessageIsInitial = false;
             if(msg.ResponseCode.IsInternalParsingError)
             {
                 Trace.TraceWarning(

@@ -119,8 +119,6 @@ namespace Ellevo.Connectivity.IpcClient
 
             var firstResponse = _nextMessageIsInitial;
 
-            _nextMessageIsInitial = false;
-
             if (TraceSwitches.DecodedResponses.TraceInfo)
                 TraceHelpers.TraceDecodedResponse(in msg, $"Received {(firstResponse ? "response" : "update")} for stream {msg.StreamId}: {_serviceName}/{_adviseRequest}/{_fieldsString}/{_conditionString}");
 
@@ -130,6 +128,8 @@ namespace Ellevo.Connectivity.IpcClient
                 // we do not cauterize this
                 return;
             }
+
+            _nextMessageIsInitial = false;
 
             if (msg.ResponseCode.IsInternalParsingError)
             {

@@ -41,6 +41,48 @@ namespace Storm.Tests.IpcClient
             Assert.True(link.Closed.Wait(TimeSpan.FromSeconds(10)), "the link stayed open after its send failed");
         }
 
+        [Fact]
+        public void StrayMessageOfTheLastStreamLeavesTheNextResponseTheFirst()
+        {
+            SynchronizationContext.SetSynchronizationContext(null);
+            var oldLink = new QuietLink();
+            var newLink = new QuietLink();
+            using var oldInstance = new AsyncServerConnectionInstance(oldLink, new ConnectionDetails());
+            using var newInstance = new AsyncServerConnectionInstance(newLink, new ConnectionDetails());
+            var query = new LiveDynamicQueryResult<object, LiveValue>(new QuietConnection(), "Quote", "ADVISE_QUOTE", "UNADVISE_QUOTE", "gv.pricesymbol='CL'", new[] { "close" }, _ => new LiveValue());
+            var row = new BinaryPayload(1, 1, new[] { new FieldValue(1.5) });
+
+            query.OnConnected(oldInstance, global::QuadeRex.ReconnectReason.Initial);
+            query.OnDisconnected(global::QuadeRex.ReconnectReason.ConnectionLost);
+            query.OnConnected(newInstance, global::QuadeRex.ReconnectReason.ConnectionLost);
+            oldInstance.Dispatch(new ResponseMessage(0, oldLink.NextStreamId(), new ResponseCode(0), null, row));
+            newInstance.Dispatch(new ResponseMessage(0, newLink.NextStreamId(), new ResponseCode(0), null, row));
+
+            Assert.Equal(DownloadStatus.OK, query.Result.DownloadStatus);
+        }
+
+        private sealed class LiveValue : LiveDynamicObjectBase { }
+
+        private sealed class QuietConnection : IAsyncServerConnection
+        {
+            public void AddListener(AsyncServerConnectionListener listener, SynchronizationContext context) { }
+            public void RemoveListener(AsyncServerConnectionListener listener) { }
+            public void SetAuthData(global::QuadeRex.Authentication.AuthData authData, bool setAnonymous) { }
+        }
+
+        private sealed class QuietLink : ISingleServerConnection
+        {
+            private readonly System.Collections.Concurrent.BlockingCollection<int> _streamIds = new();
+            public int NextStreamId() => _streamIds.TryTake(out var id, TimeSpan.FromSeconds(10)) ? id : throw new TimeoutException("nothing was sent");
+            public string Host => "127.0.0.1";
+            public int Port => 1;
+            public bool PasswordExpired => false;
+            public void Send(int streamId, string serviceName, string requestName, string fields, string conditions, ArraySegment<byte> dataBlock)
+                => _streamIds.Add(streamId);
+            public void SendHeartbeat(int id) { }
+            public void Dispose() { }
+        }
+
         private sealed class PendingDownload : IDownloadStatus
         {
             public DownloadStatus DownloadStatus => DownloadStatus.Waiting;
