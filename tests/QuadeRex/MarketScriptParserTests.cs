@@ -25,6 +25,15 @@ namespace Storm.Tests.QuadeRex
         }
 
         [Fact]
+        public void ParsesOperatorsOfOnePrecedenceLeftToRight()
+        {
+            var tenLessTwo = new BinaryOp(BinaryOperatorType.Substract, new IntConstant(10), new IntConstant(2));
+            Assert.True(new BinaryOp(BinaryOperatorType.Add, tenLessTwo, new IntConstant(3)).Equals(MarketScriptParser.ParseOrThrow("10-2+3")));
+            var eightByFour = new BinaryOp(BinaryOperatorType.Divide, new IntConstant(8), new IntConstant(4));
+            Assert.True(new BinaryOp(BinaryOperatorType.Multiply, eightByFour, new IntConstant(2)).Equals(MarketScriptParser.ParseOrThrow("8/4*2")));
+        }
+
+        [Fact]
         public void ReportsASyntaxErrorWithItsPosition()
         {
             var result = MarketScriptParser.Parse("avg(high, 10");
