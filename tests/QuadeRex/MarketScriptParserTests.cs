@@ -31,6 +31,7 @@ namespace Storm.Tests.QuadeRex
             Assert.True(new BinaryOp(BinaryOperatorType.Add, tenLessTwo, new IntConstant(3)).Equals(MarketScriptParser.ParseOrThrow("10-2+3")));
             var eightByFour = new BinaryOp(BinaryOperatorType.Divide, new IntConstant(8), new IntConstant(4));
             Assert.True(new BinaryOp(BinaryOperatorType.Multiply, eightByFour, new IntConstant(2)).Equals(MarketScriptParser.ParseOrThrow("8/4*2")));
+            Assert.True(new BinaryOp(BinaryOperatorType.LessThanEqual, new Identifier("a"), new Identifier("b")).Equals(MarketScriptParser.ParseOrThrow("a <= b")));
         }
 
         [Fact]

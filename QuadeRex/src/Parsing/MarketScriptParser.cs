@@ -223,10 +223,7 @@ namespace QuadeRex.Parsing
                         Operator.InfixL(Add).And(Operator.InfixL(Sub)),
                         Operator.InfixL(Equal),
                         Operator.InfixL(NotEqual),
-                        Operator.InfixL(LessThan),
-                        Operator.InfixL(LessThanEqual),
-                        Operator.InfixL(GreaterThan),
-                        Operator.InfixL(GreaterThanEqual),
+                        Operator.InfixL(LessThanEqual).And(Operator.InfixL(LessThan)).And(Operator.InfixL(GreaterThanEqual)).And(Operator.InfixL(GreaterThan)),
                         Operator.InfixL(And),
                         Operator.InfixL(Or)
                     }
