@@ -69,7 +69,7 @@ namespace QuadeRex
             int shift;
 
             if (x == 0 || y == 0)
-                return 0;
+                return Math.Abs(x + y); //gcd(0, y) is |y|
 
             if (x == y)
                 return Math.Abs(x); //Only one number

@@ -17,5 +17,12 @@ namespace Storm.Tests.QuadeRex
             Assert.Equal("-1'1", FixedPoint.Fractional(-33, 32).ToString());
             Assert.Equal("1'1", FixedPoint.Fractional(33, 32).ToString());
         }
+
+        [Fact]
+        public void GcdWithAZeroIsTheOtherNumber()
+        {
+            Assert.Equal(6, MathUtilities.GetGCD(0, -6));
+            Assert.Equal(4, MathUtilities.GetGCD(4, 0));
+        }
     }
 }
