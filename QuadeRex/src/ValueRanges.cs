@@ -240,7 +240,7 @@ namespace QuadeRex
             {
                 if (val < 0)
                 {
-                    return this._converter.CeilAndConvert(val);
+                    return this._converter.FloorAndConvert(val);
                 }
 
                 return this._converter.FloorAndConvert(val);
@@ -250,7 +250,7 @@ namespace QuadeRex
             {
                 if (val < 0)
                 {
-                    return this._converter.FloorAndConvert(val);
+                    return this._converter.CeilAndConvert(val);
                 }
 
                 return this._converter.CeilAndConvert(val);

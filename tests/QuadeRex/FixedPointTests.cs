@@ -24,5 +24,11 @@ namespace Storm.Tests.QuadeRex
             Assert.Equal(6, MathUtilities.GetGCD(0, -6));
             Assert.Equal(4, MathUtilities.GetGCD(4, 0));
         }
+
+        [Fact]
+        public void HalvingANegativeWholeRangeKeepsItsBounds()
+        {
+            Assert.Equal(ValueRanges.From(-3, -2), ValueRanges.From(-3, -2).Multiply(0.5));
+        }
     }
 }
