@@ -23,6 +23,10 @@ namespace Storm.Tests.Gardatra
             Near(q.x, p.x);
             Near(q.y, p.y);
             Near((float)Math.Sqrt(5), p.getLength());
+
+            cMatrix2f t = new cMatrix2f();
+            m.transposeTo(ref t);
+            Near(m.xa.y, t.ya.x);
         }
 
         [Fact]

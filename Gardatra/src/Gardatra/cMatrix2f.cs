@@ -130,7 +130,7 @@ namespace Gardatra
 			return this;
 		}
 
-		public void transposeTo(cMatrix2f o)
+		public void transposeTo(ref cMatrix2f o)
 		{
 			cMatrix2f me = this;
 			o.xa.x = me.xa.x; o.ya.x = me.xa.y;
