@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using Storm.UI.Forms;
 using Xunit;
@@ -21,6 +22,9 @@ namespace Storm.Tests.SoapTool
         [Fact]
         public void AddServiceEditArgumentsInvokeAndLogRequestAndResponse()
         {
+            // As under the program's message loop, the worker's completion comes back to this thread (through DoEvents)
+            // rather than to a pool thread that would write the text boxes while the loop below reads them.
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             FFormMain form = ad.Ui.formmain.createdMainForm;
             form.Show();
             FFormAddWS addWs = FormAddWsOps.thisForm;
