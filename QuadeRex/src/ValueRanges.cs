@@ -238,21 +238,11 @@ namespace QuadeRex
 
             private T ConvertLowerBound(double val)
             {
-                if (val < 0)
-                {
-                    return this._converter.FloorAndConvert(val);
-                }
-
                 return this._converter.FloorAndConvert(val);
             }
 
             private T ConvertUpperBound(double val)
             {
-                if (val < 0)
-                {
-                    return this._converter.CeilAndConvert(val);
-                }
-
                 return this._converter.CeilAndConvert(val);
             }
 
