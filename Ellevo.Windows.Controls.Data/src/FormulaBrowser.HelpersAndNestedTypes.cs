@@ -121,7 +121,7 @@ namespace Ellevo.Windows.Controls.Data
 
         private async Task<string> TryCopyFormula(UserDefinedSymbolsFacet connection, UserDefinedFormulaSymbolTreeLeaf formula, Suid? parentId, UserDefinedFormulaVisibility? visibility)
         {
-            var copiedFormula = await connection.CreateFormula(formula, parentId, true);
+            var copiedFormula = await connection.CreateFormula(new UserDefinedFormulaLeaf(formula) { Visibility = visibility ?? formula.Visibility }, parentId, true);
             if (copiedFormula != true)
             {
                 return null;
