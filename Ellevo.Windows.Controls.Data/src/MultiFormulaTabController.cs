@@ -229,7 +229,14 @@ namespace Ellevo.Windows.Controls.Data
 
         protected virtual bool OnCloseAllTabsCommandExecuted()
         {
-            _tabs.Clear();
+            foreach (FormulaTabData tab in _tabs.ToList())
+            {
+                if (!RemoveTab(tab, true))
+                {
+                    return true;
+                }
+            }
+            SelectedTab = null;
             return true;
         }
 
