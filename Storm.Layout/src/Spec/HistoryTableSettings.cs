@@ -5,7 +5,7 @@
  * converter. Equality compares every option by value and accepts any IPreferences implementation.
  * The == operator goes through Equals(object), so comparing two instances, or an instance with
  * null, follows the same rules. ShowDates and both header flags start as true, and the other
- * auto-properties start at their type's default, so Precision starts as null.
+ * auto-properties start at their type's default, so Precision starts as SymbolPrecision.Ones.
  */
 using System;
 using System.Collections.Generic;
@@ -94,7 +94,7 @@ namespace Storm.Layout.Spec {
 		/// <summary>Gets or sets a value indicating whether to add an empty line below the table header.</summary>
 		public bool ShowEmptyLineBelowHeader { get; set; }
 
-		/// <summary>Gets or sets the precision for displayed numbers. May be null if inherited.</summary>
+		/// <summary>Gets or sets the precision for displayed numbers.</summary>
 		[JsonConverter(typeof(PrecisionConverter))]
 		public SymbolPrecision Precision { get; set; }
 
