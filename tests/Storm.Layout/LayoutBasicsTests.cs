@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Ellevo.Data;
 using Storm.Layout;
+using Storm.Layout.Spec;
 using Xunit;
 
 namespace Storm.Tests.StormLayout
@@ -43,6 +44,14 @@ namespace Storm.Tests.StormLayout
             Assert.Equal(new[] { nameof(PerAggregationTypePrimaryFieldProxy.FieldName) }, changes);
             Assert.Equal("Close", source[AggregationType.Daily]);
             Assert.Equal("Settle", source[AggregationType.Monthly]);
+        }
+
+        [Fact]
+        public void HistoryTableSettingsDifferingInHighLowAggregationAreNotEqual()
+        {
+            var average = new HistoryTableSettings { HighLowAggregationMethod = HighLowAggregationMethod.Average };
+
+            Assert.False(average.Equals(new HistoryTableSettings()));
         }
     }
 }

@@ -122,6 +122,7 @@ namespace Storm.Layout.Spec {
 			&& this.StaticData == settings.StaticData
 			&& this.MarkStaticData == settings.MarkStaticData
 			&& this.SkipWeekendsWhenAggregating == settings.SkipWeekendsWhenAggregating
+			&& this.HighLowAggregationMethod == settings.HighLowAggregationMethod
 			&& this.CloseAggregationMethod == settings.CloseAggregationMethod
 			&& this.SettleForClose == settings.SettleForClose
 			&& this.FirstTime == settings.FirstTime
