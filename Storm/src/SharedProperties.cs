@@ -51,7 +51,7 @@ namespace Storm
                 if (AppDomain.CurrentDomain.IsFinalizingForUnload())
                     return;
 
-                _reporter.QuickReport(args.Exception, showUi: true);
+                CrashReporter.QuickReport(args.Exception, showUi: true);
                 args.Handled = true;
             }
             catch
