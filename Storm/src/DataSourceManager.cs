@@ -141,8 +141,8 @@ namespace Storm.DataSource {
 
         private static void OnConnectionStatusChanged(QuadeRex.ReconnectReason reason) {
             if (connection.AllOk) {
+                SetResult(true);
                 if (DataSourceCreated != null) {
-                    SetResult(true);
                     DataSourceCreated();
                 }
                 connection.StatusChanged -= OnConnectionStatusChanged;
