@@ -1015,11 +1015,12 @@ namespace Storm
             {
                 indexOf = 3;
             }
-            var vol = args.GetStringOrNull(indexOf + 2);// volatility
+            var contr = args.GetStringOrNull(indexOf + 1);// contract price
+            var vol = args.GetStringOrNull(indexOf + 2);// underlying price
             var basedOn = args.GetStringOrNull(indexOf + 3); // basedOn
             var stdPr = args.GetStringOrNull(indexOf + 4);// stdPrice
             var theoPr = args.GetStringOrNull(indexOf + 5);// theoPrice
-            if (!Enum.TryParse(vol, true, out PriceSelection priceSelection))
+            if (!Enum.TryParse(contr, true, out PriceSelection priceSelection))
             {
                 priceSelection = PriceSelection.Default;
             }

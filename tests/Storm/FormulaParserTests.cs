@@ -37,5 +37,16 @@ namespace Storm.Tests.Storm
             Assert.Equal(new DateTime(2026, 9, 3), daily.BarDate.Date.Date);
             Assert.Equal(-1, daily.BarDate.Index);
         }
+
+        [Fact]
+        public void ReadsTheContractAndUnderlyingPriceSelectionsOfAQuoteAfterItsOptionTag()
+        {
+            const string formula = "=Storm.ExcelMacros.GvOptionAnalytics(\"CL.G27C60\",\"delta\",\"\",\"\",\"Hundredths\",\"<oa>\",\"Settle\",\"Bid\",\"BS\")";
+
+            var quote = FormulaParser.ParseQuote(formula, SymbolPrecision.Hundredths, FormulaParser.ResolveSymbol, out _);
+
+            Assert.Equal(PriceSelection.Settle, quote.OptionAnalyticsParameters.ContractPriceSelection);
+            Assert.Equal(PriceSelection.Bid, quote.OptionAnalyticsParameters.UnderlierPriceSelection);
+        }
     }
 }
