@@ -55,7 +55,7 @@ namespace Storm
 
 		/// <summary>
 		/// Set once Interpolate runs; from then on a change to a bar that maps to more than one
-		/// slot re-interpolates instead of copying.
+		/// slot is copied into its own slot only and the rest is re-interpolated.
 		/// </summary>
 		private bool _interpolate;
 
@@ -159,7 +159,16 @@ namespace Storm
 								   FireStorageChange(StorageChangeType.Reset);
 							}
 							else
+							{
+								// The bar's own slot is the one with its date; the span is then
+								// re-interpolated around the new values.
+								_filledCollection[mappedIndices.First(x => _filledCollection[x].TradeDate?.Date == Collection[ev.NewIndex].TradeDate?.Date)] = Collection[ev.NewIndex];
 								DoInterpolate(_filledCollection, mappedIndices);
+								if (mappedIndices.Count <= 10)
+									mappedIndices.ForEach(x => BarChanged.Fire(this, _filledCollection[x].TradeDate));
+								else
+									FireStorageChange(StorageChangeType.Reset);
+							}
 						}
 						
 					}

@@ -122,6 +122,10 @@ namespace Storm
                     {
                         this._filledCollection[mappedIndices.Last()] = this.Collection[ev.NewIndex];
                         this.DoInterpolate(this._filledCollection, mappedIndices);
+                        if (mappedIndices.Count <= 10)
+                            mappedIndices.ForEach(x => this.BarChanged?.Invoke(this, this._filledCollection[x].TradeDate));
+                        else
+                            FireStorageChange(StorageChangeType.Reset);
                     }
                 }
             }

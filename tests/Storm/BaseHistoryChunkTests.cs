@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
+using Ellevo.Connectivity.IpcClient;
 using Xunit;
 
 namespace Storm.Tests.Storm
@@ -22,6 +25,46 @@ namespace Storm.Tests.Storm
             Assert.Equal(new double?[] { 12 }, skipWeekends.Select(b => b.Close));
             Assert.All(skipWeekends, b => Assert.Null(b.Open));
             Assert.All(skipWeekends, b => Assert.Null(b.OpenInterest));
+        }
+
+        private sealed class LiveBars : BindingList<HistoryBar>, IIndexedQuery<HistoryBar>, IDownloadStatus, IDisposable
+        {
+            public DownloadStatus DownloadStatus => DownloadStatus.Done;
+            public ErrorMessage ErrorDescription => null;
+            public event PropertyChangedEventHandler PropertyChanged { add { } remove { } }
+            public void Dispose() { }
+        }
+
+        private sealed class LiveBarsChunk : LiveChunk<LiveBars, HistoryBar>
+        {
+            private sealed class Data : IChunkData<HistoryBar>
+            {
+                public DateTime Begin { get; init; }
+                public DateTime? End => null;
+                public IAsyncQueryResult<HistoryBar> MakeCheckQuery() => null;
+            }
+
+            public LiveBarsChunk(LiveBars bars, DateTime begin) : base(bars, new Data { Begin = begin }, false) { }
+        }
+
+        [Fact]
+        public void ALiveChangeOfABarAfterAnInterpolatedGapIsReported()
+        {
+            var bars = new LiveBars
+            {
+                new HistoryBar { TradeDate = new DateTime(2026, 12, 1), Close = 10 },
+                new HistoryBar { TradeDate = new DateTime(2026, 12, 4), Close = 16 },
+            };
+            var chunk = new LiveBarsChunk(bars, new DateTime(2026, 12, 1));
+            bars.ResetBindings();
+            chunk.FillInterpolate(null, null, Enumerable.Empty<HistoryBar>(), new DateTime(2026, 12, 4));
+            var changed = new List<DateTime?>();
+            chunk.BarChanged += (sender, date) => changed.Add(date);
+
+            bars[1] = new HistoryBar { TradeDate = new DateTime(2026, 12, 4), Close = 22 };
+
+            Assert.Equal(22.0, chunk[3].Close);
+            Assert.Contains(new DateTime(2026, 12, 4), changed);
         }
     }
 }
