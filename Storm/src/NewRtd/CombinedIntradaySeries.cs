@@ -118,7 +118,8 @@ namespace Storm.NewRtd
 			}
 
 			/// <summary>
-			/// Only lowers or keeps the offset; a larger offset throws before any state changes.
+			/// Only lowers or keeps the offset; a larger offset throws before any state changes. The
+			/// shared offset stays at what the other reference dates subscribed.
 			/// </summary>
 			public void ReduceRequiredOffset(CombinedIntradaySeries owner, RefDateTime refDate, int offset)
 			{
@@ -132,7 +133,7 @@ namespace Storm.NewRtd
 					this._subscribedOffsets[refDate] = offset;
 				}
 
-				this.RequiredOffset = offset;
+				this.RequiredOffset = Math.Max(offset, this._subscribedOffsets.Values.DefaultIfEmpty(-1).Max());
 				this.Series.ReduceRequiredOffset(owner, refDate, offset);
 			}
 
