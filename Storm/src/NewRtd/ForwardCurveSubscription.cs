@@ -341,6 +341,7 @@ namespace Storm.NewRtd
                 {
                     customFields.Add(new CustomField(__closeFidKey, CustomFieldType.Close));
                     settleIndex = valueFieldIndex++;
+                    _closeIndex = settleIndex;
                 }
 
                 _fieldInfos.Add(__settleFieldName, (settleIndex, FidField.GetFieldValueTypeMapping(FieldValueType.Decimal)));
