@@ -147,7 +147,6 @@ namespace Storm
             double deltaOi = (double)((lastBar.OpenInterest ?? 0) - (startBar.OpenInterest ?? 0)) / denominator;
             double deltaVolume = (double)((lastBar.Volume ?? 0) - (startBar.Volume ?? 0)) / denominator;
             var prevBar = startBar;
-            var tradeDate = startBar.TradeDate.Value.AddDays(1);
             for (var i = 1; i < mappedIndices.Count - 1; i++)
             {
                 var newBar = new Bar
@@ -159,11 +158,10 @@ namespace Storm
                     OpenInterest = (long?)((prevBar.OpenInterest) + deltaOi),
                     Volume = (long?)(prevBar.Volume + deltaVolume),
                     Weight = prevBar.Weight,
-                    TradeDate = tradeDate
+                    TradeDate = filledCollection[mappedIndices[i]].TradeDate
                 };
                 prevBar = newBar;
                 filledCollection[mappedIndices[i]] = prevBar;
-                tradeDate = tradeDate.AddDays(1);
             }
         }
 
@@ -347,6 +345,8 @@ namespace Storm
                 }
                 bars.Add(bar);
                 _mappingCollection.Add(new List<int>());
+                if (interpolatedCount > 0 && barsCount > 0)
+                    _mappingCollection.Last().Add(barsCount - 1);
                 for (var i = 0; i < interpolatedCount + 1; i++)
                 {
                     _mappingCollection.Last().Add(barsCount + i);
