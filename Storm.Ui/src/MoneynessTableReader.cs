@@ -28,6 +28,7 @@ namespace Storm.Ui
 				ExceptionHelpers.ThrowArgument($"Given range ({range.Address[Type.Missing, Type.Missing, XlReferenceStyle.xlA1, true]}) is not a Moneyness table.");
 
 			var infoObject = new MoneynessInfo { Options = new InsertQuoteOptions() };
+			PropertyStore.Load(infoObject, info);
 			var rowWise = ((MutualPreferences)infoObject.Options).QuotesDirection == QuotesDirection.RowWise;
 			var fields = DetectMoneynessFields(cell, rowWise);
 			return ReaderFrom(range, infoObject, fields.Count());

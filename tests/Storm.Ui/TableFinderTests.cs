@@ -35,5 +35,17 @@ namespace Storm.Tests.StormUi
             Assert.False(TableFinder.TryGetFormula(other, out _, out _));
             Assert.False(TableFinder.TryGetFormula(empty, out _, out _));
         }
+
+        [Fact]
+        public void MoneynessReaderTakesTheTableInfoFromItsMarker()
+        {
+            var sheet = (Worksheet)new ApplicationClass().Workbooks.Add().Worksheets[1];
+            var info = new MoneynessInfo { NumberOfDates = 3, Options = new InsertQuoteOptions { QuotesDirection = QuotesDirection.Horizontal } };
+            sheet.Cells[1, 1].Formula = "=GvMoneynessInfo(\"" + PropertyStore.Save(info).Trim('"') + "\")";
+
+            var reader = MoneynessTableReader.From(sheet.Cells[1, 1]);
+
+            Assert.Equal((3, QuotesDirection.Horizontal), (reader.Info.NumberOfDates, reader.Info.Options.QuotesDirection));
+        }
     }
 }
