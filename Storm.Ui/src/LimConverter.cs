@@ -388,7 +388,7 @@ namespace Storm.Ui
 
             lim.Order = optional.GetOrDefault("sort", TimeSeriesOrder.EndToBegin, s => s == "descend" ? TimeSeriesOrder.EndToBegin : TimeSeriesOrder.BeginToEnd);
             lim.Direction = optional.GetOrDefault("plot", QuotesDirection.Vertical, s => s == "vertical" ? QuotesDirection.Vertical : QuotesDirection.Horizontal);
-            lim.DateOptions = optional.GetOrDefault("fill_opt", DailyLastMode.IncludeData, GetLastDailyMode);
+            lim.DateOptions = optional.GetOrDefault("skip_opt", DailyLastMode.IncludeData, GetLastDailyMode);
             lim.BlanksStrategy = optional.GetOrDefault("fill_opt", BlanksStrategy.Default, GetBlanksStrategy);
             return lim;
         }

@@ -1,4 +1,7 @@
 using System.Collections.Generic;
+using Microsoft.Office.Interop.Excel;
+using Storm.Layout;
+using Storm.Ui;
 using Storm.Ui.VeldeliaConversion;
 using Xunit;
 
@@ -53,6 +56,20 @@ namespace Storm.Tests.StormUi
 
             Assert.Null(range.ReplaceMissingValue);
             Assert.False(range.Reverse);
+        }
+
+        private sealed class LimProbe : LimConverter
+        {
+            public LimTableData Parse(string formula, Worksheet sheet) => ParseTableFormula(formula, sheet);
+        }
+
+        [Fact]
+        public void LimSkipOptionSetsTheDailyLastMode()
+        {
+            var sheet = (Worksheet)new ApplicationClass().Workbooks.Add().Worksheets[1];
+            var lim = new LimProbe().Parse("=LIMSR(A2:B2,A3:B3,\"daily\",\"1/1/2020\",\"1/1/2021\",\"fill_opt=FILL_FORWARD\",\"skip_opt=SKIP_ANY_NAN\")", sheet);
+
+            Assert.Equal((DailyLastMode.IncludeAll, BlanksStrategy.PrevValue), (lim.DateOptions, lim.BlanksStrategy));
         }
     }
 }
