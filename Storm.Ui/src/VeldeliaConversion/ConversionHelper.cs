@@ -286,7 +286,7 @@ namespace Storm.Ui.VeldeliaConversion
             try
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                var fetcher = new CurveSeriesFetcher(_connectionSet, frequency, symbols, timeZone, displayDates: true, skipWeekends, from, to);
+                var fetcher = new CurveSeriesFetcher(_connectionSet, frequency, symbols, timeZone, displayDates, skipWeekends, from, to);
                 var result = await fetcher.Start(null, cancellationToken);
                 cancellationToken.ThrowIfCancellationRequested();
 
