@@ -297,14 +297,7 @@ namespace Storm.Ui
         {
             if (obj is DateOptionsControl @this && !@this.IntradaySupported)
             {
-                foreach (var item in @this._aggregationChooser.Items)
-                {
-                    if (item is FrameworkContentElement element && (AggregationType)element.Tag == AggregationType.Intraday)
-                    {
-                        @this._aggregationChooser.Items.Remove(element);
-                        break;
-                    }
-                }
+                @this._aggregationChooser.Items.Filter = item => (AggregationType)item != AggregationType.Intraday;
             }
         }
 
