@@ -265,7 +265,7 @@ namespace Ellevo.Presentation
             {
                 return FromInvariantString(s);
             }
-            catch (NotSupportedException)
+            catch (Exception e) when (e is NotSupportedException || e is FormatException)
             {
                 return null;
             }
