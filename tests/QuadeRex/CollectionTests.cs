@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Xml.Linq;
 using QuadeRex;
 using QuadeRex.Collections;
+using QuadeRex.Diagnostics;
 using Xunit;
 
 namespace Storm.Tests.QuadeRex
@@ -77,6 +78,16 @@ namespace Storm.Tests.QuadeRex
             Assert.Equal(id, Suid.FromString("0F8FAD5B-D9CB-469F-A165-70867728950E"));
             Assert.False(Suid.TryParse("", out _));
             Assert.Throws<FormatException>(() => Suid.FromString(""));
+        }
+
+        [Fact]
+        public void TraceTailListenerKeepsANullObjectAsAnEmptyTrace()
+        {
+            var listener = new TraceTailListener(4);
+
+            listener.WriteLine((object)null);
+
+            Assert.Equal("", listener[0].ToString());
         }
     }
 }

@@ -73,6 +73,7 @@ namespace QuadeRex.Diagnostics
 
     public static TraceProxy MakeProxy(object target, TraceEventType defaultTraceType, string defaultCategory)
     {
+      target ??= string.Empty;
       var targetType = target.GetType();
       var traceableFunc = GetFunctions(targetType);
 
