@@ -86,7 +86,7 @@ namespace Ellevo.Data.TorriRix
         private readonly Dictionary<SyncContextKey, TimeZones> _perThreadTimeZones = new Dictionary<SyncContextKey, TimeZones>();
         private readonly PerThreadLiveList<TimeZoneData> _timeZoneData;
 
-        private readonly Dictionary<string, PerThreadLiveList<UserDefinedFormulaInfo>> _udfCache = new Dictionary<string, PerThreadLiveList<UserDefinedFormulaInfo>>();
+        private readonly Dictionary<(string Name, string Namespace, bool IncludeNamespace), PerThreadLiveList<UserDefinedFormulaInfo>> _udfCache = new Dictionary<(string Name, string Namespace, bool IncludeNamespace), PerThreadLiveList<UserDefinedFormulaInfo>>();
         private readonly PerThreadLiveList<UserDefinedFormulaInfo> _curveFormulas;
         private readonly PerThreadLiveList<UserDefinedFormulaSymbolTreeLeaf> _userDefinedSymbols;
         private UdfTreeRootNode _udfTreeRoot;

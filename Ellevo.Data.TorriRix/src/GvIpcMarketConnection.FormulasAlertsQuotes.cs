@@ -51,13 +51,14 @@ namespace Ellevo.Data.TorriRix
 
         #region UDF Cache 
         /// <summary>
-        /// Try to remove the given formula (UDF) from the cache
+        /// Try to remove the given formula (UDF) from the cache, in each namespace it was asked in
         /// </summary>
         /// <param name="formulaName"></param>
         private void ClearUdfCache(string formulaName)
         {
             lock (_udfCache)
-                _udfCache.Remove(formulaName);
+                foreach (var key in _udfCache.Keys.Where(key => key.Name == formulaName).ToList())
+                    _udfCache.Remove(key);
         }
 
         /// <summary>
@@ -122,10 +123,10 @@ namespace Ellevo.Data.TorriRix
             var createQuery = new Func<IAsyncQueryResult<UserDefinedFormulaInfo>>(() => MarketScriptQueries.FindFormula(_avalancheConnection, formulaName, formulaSearchType: UserDefinedFormulaSearchType.Exact, marketScriptNamespace, includeNameSpace));
             lock (_udfCache)
             {
-                if (!_udfCache.TryGetValue(formulaName, out result))
+                if (!_udfCache.TryGetValue((formulaName, marketScriptNamespace, includeNameSpace), out result))
                 {
                     result = new PerThreadLiveList<UserDefinedFormulaInfo>(createQuery);  // Note the query/hub are not initialized and instantiated yet.
-                    _udfCache.Add(formulaName, result);
+                    _udfCache.Add((formulaName, marketScriptNamespace, includeNameSpace), result);
                 }
             }
             return result.Value;

@@ -136,6 +136,16 @@ namespace Storm.Tests.EllevoDataTorriRix
         }
 
         [Fact]
+        public void FormulaAskedInAnotherNamespaceIsNotTheAnswerOfTheFirst()
+        {
+            var connection = Create(_server);
+
+            using var inUser = On(() => connection.GetFormula("CL_SPREAD", "USER", true));
+            using var inShared = On(() => connection.GetFormula("CL_SPREAD", "SHARED", true));
+            Assert.NotSame(inUser, inShared);
+        }
+
+        [Fact]
         public void AFieldOfAnArrayOfValuesIsNotTakenForAYield()
         {
             Assert.Equal(FieldValueType.Unknown, global::Ellevo.Data.TorriRix.FieldSetHelper.MapFieldValueType("Strip", global::Ellevo.Connectivity.IpcClient.MvFieldType.FieldArray));
