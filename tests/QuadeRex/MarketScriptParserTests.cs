@@ -57,6 +57,15 @@ namespace Storm.Tests.QuadeRex
         }
 
         [Fact]
+        public void ValidFromDateThatCannotBeReadIsASyntaxError()
+        {
+            var statement = Assert.IsType<Statement>(MarketScriptParser.Parse("close; [validfrom:\"2024-01-31\"]").Value);
+
+            Assert.Equal(new System.DateTime(2024, 1, 31), Assert.IsType<ValidFromUntilAttribute>(Assert.Single(statement.Attributes)).Value);
+            Assert.False(MarketScriptParser.Parse("close; [validfrom:\"31st of Jan\"]").Success);
+        }
+
+        [Fact]
         public void ParsesAStatementInCSVUpToACommaButNotAStrayCharacter()
         {
             Assert.True(MarketScriptParser.ParseStatementInCSV("CL.F27 - CL.G27, CL.H27").Success);

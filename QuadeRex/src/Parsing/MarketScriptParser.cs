@@ -360,12 +360,12 @@ namespace QuadeRex.Parsing
         static Parser<char, IExpr> PrecisionAttribute => WithPosition(Hash.Then(Num.Select<IExpr>(x => new PrecisionSpecifier(x))));
 
         static Parser<char, IExpr> ValidFromAttribute
-                   => WithPosition(Tok(Parser.String("validfrom")).Then(Colon).Then(QuotedSymbol)
+                   => WithPosition(Tok(Parser.String("validfrom")).Then(Colon).Then(QuotedSymbol.Assert(x => DateTime.TryParse(((Symref)x).Name, out _), "date"))
                                   .Select<IExpr>(x => new ValidFromUntilAttribute(((Symref)x).Name, true))
                                   .Labelled("valid-from"));
 
         static Parser<char, IExpr> ValidUntilAttribute
-            => WithPosition(Tok(Parser.String("validuntil")).Then(Colon).Then(QuotedSymbol)
+            => WithPosition(Tok(Parser.String("validuntil")).Then(Colon).Then(QuotedSymbol.Assert(x => DateTime.TryParse(((Symref)x).Name, out _), "date"))
                            .Select<IExpr>(x => new ValidFromUntilAttribute(((Symref)x).Name, false))
                            .Labelled("valid-until"));
 
