@@ -199,6 +199,16 @@ namespace Storm.Tests.EllevoConnectivity
         }
 
         [Fact]
+        public void BlockingRequestWithABodyKeepsTheMethodItWasMadeWith()
+        {
+            using var peer = new Peer((request, body) => (200, "[\"CL\"]"));
+
+            using var favorites = AvalancheQueries.GetCurveBuilderFavorites(Connect(peer.Address)).Blocking.Select();
+
+            Assert.Equal(("GET", "[\"CL\"]"), (Assert.Single(peer.Requests).Method, favorites.GetResult()));
+        }
+
+        [Fact]
         public void JsonRowsReadANullValueAndStepOverANestedObject()
         {
             using var peer = new Peer((request, body) => (200, "{\"result\":[{\"symbol\":\"NGF7\",\"name\":null,\"exchange\":{\"name\":\"NYMEX\"}}]}"));

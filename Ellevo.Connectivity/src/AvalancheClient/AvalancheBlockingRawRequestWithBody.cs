@@ -10,6 +10,7 @@ namespace Ellevo.Connectivity.AvalancheClient
         readonly string _command;
         readonly Expression<Func<T, bool>> _predicate;
         readonly RequestFormat _format;
+        readonly RequestMethod _method = RequestMethod.Post;
         readonly AvalancheRequestTag[] _tags;
         readonly string _requestBody;
         readonly string _contentType;
@@ -23,9 +24,10 @@ namespace Ellevo.Connectivity.AvalancheClient
             this._contentType = bodyFormat;
         }
 
-        internal AvalancheBlockingRawRequestWithBody(IAvalancheConnection connection, string command, Expression<Func<T, bool>> predicate, RequestFormat format, System.Collections.Generic.IEnumerable<AvalancheRequestTag> tags, string body, string contentType)
+        internal AvalancheBlockingRawRequestWithBody(IAvalancheConnection connection, string command, Expression<Func<T, bool>> predicate, RequestFormat format, RequestMethod method, System.Collections.Generic.IEnumerable<AvalancheRequestTag> tags, string body, string contentType)
             : this(connection, command, format, contentType)
         {
+            this._method = method;
             this._predicate = predicate;
             this._tags = tags is null ? null : System.Linq.Enumerable.ToArray(tags);
             this._requestBody = body;
@@ -34,7 +36,7 @@ namespace Ellevo.Connectivity.AvalancheClient
         public AvalancheBlockingRawRequestWithBody<T> Where(Expression<Func<T, bool>> predicate)
         {
             Expression<Func<T, bool>> predicate2 = Ellevo.Connectivity.IpcClient.PredicateUtils.And(_predicate, predicate);
-            return new AvalancheBlockingRawRequestWithBody<T>(_connection, _command, predicate2, _format, _tags, this._requestBody, this._contentType);
+            return new AvalancheBlockingRawRequestWithBody<T>(_connection, _command, predicate2, _format, _method, _tags, this._requestBody, this._contentType);
         }
 
         public AvalancheBlockingRawRequestWithBody<T> WhereIf(bool condition, Expression<Func<T, bool>> predicate)
@@ -53,6 +55,7 @@ namespace Ellevo.Connectivity.AvalancheClient
                 this._command,
                 this._predicate,
                 this._format,
+                this._method,
                 this._tags?.Concat(tags) ?? tags,
                 this._requestBody,
                 this._contentType);
@@ -60,7 +63,7 @@ namespace Ellevo.Connectivity.AvalancheClient
 
         public AvalancheBlockingRawRequestWithBody<T> AsFormat(RequestFormat requestFormat)
         {
-            return new AvalancheBlockingRawRequestWithBody<T>(this._connection, this._command, this._predicate, requestFormat, this._tags, this._requestBody, this._contentType);
+            return new AvalancheBlockingRawRequestWithBody<T>(this._connection, this._command, this._predicate, requestFormat, this._method, this._tags, this._requestBody, this._contentType);
         }
 
         public IAvalancheResponse<string> Select()
@@ -85,10 +88,10 @@ namespace Ellevo.Connectivity.AvalancheClient
                     throw new ArgumentException(string.Format("Invalid query parameter name: {0}", parameter.Name));
             }
 
-            return new AvalancheBlockingRawResponse<T, R>(this._connection, this._command, parameters, deserializer, this._format, this._tags, this._requestBody, this._contentType);
+            return new AvalancheBlockingRawResponse<T, R>(this._connection, this._command, parameters, deserializer, this._format, this._method, this._tags, this._requestBody, this._contentType);
         }
 
-        public AvalancheRawRequestWithBody<T> Async => new AvalancheRawRequestWithBody<T>(this._connection, this._command, this._predicate, this._format, RequestMethod.Get, this._tags, this._requestBody, this._contentType);
+        public AvalancheRawRequestWithBody<T> Async => new AvalancheRawRequestWithBody<T>(this._connection, this._command, this._predicate, this._format, this._method, this._tags, this._requestBody, this._contentType);
 
         public static AvalancheBlockingRawRequestWithBody<T> operator &(AvalancheBlockingRawRequestWithBody<T> query, Expression<Func<T, bool>> predicate)
         {

@@ -34,10 +34,11 @@ namespace Ellevo.Connectivity.AvalancheClient
             , IEnumerable<QueryParameter> parameters
             , Func<Stream, int, R> deserializer
             , RequestFormat format
+            , RequestMethod method
             , IEnumerable<AvalancheRequestTag> tags
             , string requestBody
             , string contentType)
-            : base(connection, command, parameters, format, RequestMethod.Post, tags)
+            : base(connection, command, parameters, format, method, tags)
         {
             _deserialzer = deserializer;
             this._requestBody = requestBody;

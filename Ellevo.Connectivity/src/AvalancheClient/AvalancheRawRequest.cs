@@ -244,7 +244,7 @@ namespace Ellevo.Connectivity.AvalancheClient
         }
         public AvalancheBlockingRawRequestWithBody<T> Blocking
         {
-            get { return new AvalancheBlockingRawRequestWithBody<T>(_connection, _command, _predicate, _format, _tags, _requestBody, _contentType); }
+            get { return new AvalancheBlockingRawRequestWithBody<T>(_connection, _command, _predicate, _format, _requestMethod, _tags, _requestBody, _contentType); }
         }
     }
 
