@@ -48,7 +48,7 @@ namespace Storm.Tests.Storm
         }
 
         [Fact]
-        public void ALiveChangeOfABarAfterAnInterpolatedGapIsReported()
+        public void ALiveChangeOfABarAfterAnInterpolatedGapReinterpolatesTheGapFromTheBarBeforeItAndIsReported()
         {
             var bars = new LiveBars
             {
@@ -63,26 +63,9 @@ namespace Storm.Tests.Storm
 
             bars[1] = new HistoryBar { TradeDate = new DateTime(2026, 12, 4), Close = 22 };
 
-            Assert.Equal(22.0, chunk[3].Close);
-            Assert.Contains(new DateTime(2026, 12, 4), changed);
-        }
-
-        [Fact]
-        public void ALiveChangeOfABarAfterAnInterpolatedGapReinterpolatesTheGapFromTheBarBeforeIt()
-        {
-            var bars = new LiveBars
-            {
-                new HistoryBar { TradeDate = new DateTime(2026, 12, 1), Close = 10 },
-                new HistoryBar { TradeDate = new DateTime(2026, 12, 4), Close = 16 },
-            };
-            var chunk = new LiveBarsChunk(bars, new DateTime(2026, 12, 1));
-            bars.ResetBindings();
-            chunk.FillInterpolate(null, null, Enumerable.Empty<HistoryBar>(), new DateTime(2026, 12, 4));
-
-            bars[1] = new HistoryBar { TradeDate = new DateTime(2026, 12, 4), Close = 22 };
-
             Assert.Equal(new double?[] { 10, 14, 18, 22 }, Enumerable.Range(0, chunk.Count).Select(i => chunk[i].Close));
             Assert.Equal(new DateTime(2026, 12, 3), chunk[2].TradeDate);
+            Assert.Contains(new DateTime(2026, 12, 4), changed);
         }
     }
 }
