@@ -359,13 +359,15 @@ namespace QuadeRex.Parsing
 
         static Parser<char, IExpr> PrecisionAttribute => WithPosition(Hash.Then(Num.Select<IExpr>(x => new PrecisionSpecifier(x))));
 
+        static Parser<char, IExpr> QuotedDate => QuotedSymbol.Assert(x => DateTime.TryParse(((Symref)x).Name, out _), "date");
+
         static Parser<char, IExpr> ValidFromAttribute
-                   => WithPosition(Tok(Parser.String("validfrom")).Then(Colon).Then(QuotedSymbol.Assert(x => DateTime.TryParse(((Symref)x).Name, out _), "date"))
+                   => WithPosition(Tok(Parser.String("validfrom")).Then(Colon).Then(QuotedDate)
                                   .Select<IExpr>(x => new ValidFromUntilAttribute(((Symref)x).Name, true))
                                   .Labelled("valid-from"));
 
         static Parser<char, IExpr> ValidUntilAttribute
-            => WithPosition(Tok(Parser.String("validuntil")).Then(Colon).Then(QuotedSymbol.Assert(x => DateTime.TryParse(((Symref)x).Name, out _), "date"))
+            => WithPosition(Tok(Parser.String("validuntil")).Then(Colon).Then(QuotedDate)
                            .Select<IExpr>(x => new ValidFromUntilAttribute(((Symref)x).Name, false))
                            .Labelled("valid-until"));
 
