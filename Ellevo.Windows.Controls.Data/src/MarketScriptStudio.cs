@@ -161,7 +161,7 @@ namespace Ellevo.Windows.Controls.Data
         {
             if (e.Key == Key.F1)
             {
-                Process.Start(new ProcessStartInfo(_helpHyperlink.NavigateUri.AbsoluteUri));
+                Process.Start(new ProcessStartInfo(_helpHyperlink.NavigateUri.AbsoluteUri) { UseShellExecute = true });
                 e.Handled = true;
             }
         }
@@ -257,7 +257,7 @@ namespace Ellevo.Windows.Controls.Data
 
         private void OnHelpRequested(object sender, RequestNavigateEventArgs e)
         {
-            Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri));
+            Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri) { UseShellExecute = true });
             e.Handled = true;
         }
 
