@@ -263,7 +263,7 @@ namespace Ellevo.Data.TorriRix
         {
             if (status == SynchronizationStatus.OK)
             {
-                if (otherStatus == SynchronizationStatus.OK || otherStatus == SynchronizationStatus.Error)
+                if (otherStatus == SynchronizationStatus.OK)
                 {
                     _onResult?.Invoke(A, B);
                     SignalDoneAndDispose();
@@ -275,11 +275,6 @@ namespace Ellevo.Data.TorriRix
                 {
                     SignalDoneAndDispose();
                     return;
-                }
-                if (otherStatus == SynchronizationStatus.OK)
-                {
-                    _onResult?.Invoke(A, B);
-                    SignalDoneAndDispose();
                 }
             }
         }
