@@ -24,7 +24,7 @@ namespace Ellevo.Data
             ShortNames.Quarterly + "|" +
             ShortNames.Annual + "|" +
             ShortNames.Hourly + "|" +
-            ShortNames.Minutely + @"):(?<interval>\d+)|(" +
+            ShortNames.Minutely + @"):(?<interval>\d+)(,D:(?<interval_week_start>[1-7]))?|(" +
             ShortNames.Weekly + @", (?<week_start>D[1-7])))";
 
         private static class ShortNames
@@ -144,12 +144,13 @@ namespace Ellevo.Data
             {
                 var shortNameGroup = groups["short_name"];
                 var intervalGroup = groups["interval"];
+                var intervalWeekStartGroup = groups["interval_week_start"];
 
                 if (shortNameGroup.Success && intervalGroup.Success)
                 {
                     if (int.TryParse(intervalGroup.Value, out var intervalInt) && TryGetAggregationFromShortName(shortNameGroup.Value.ToUpperInvariant(), out var frequency))
                     {
-                        result = new VeldeliaSymbolFrequency(frequency, intervalInt);
+                        result = new VeldeliaSymbolFrequency(frequency, intervalInt, intervalWeekStartGroup.Success ? (VeldeliaWeeklyFrequencyDay)int.Parse(intervalWeekStartGroup.Value) : DefaultWeekStart);
                         return true;
                     }
 

@@ -84,6 +84,17 @@ namespace Storm.Tests.EllevoData
         }
 
         [Fact]
+        public void WeeklyFrequencyKeepsItsWeekStartThroughSerializeAndParse()
+        {
+            var weekly = new VeldeliaSymbolFrequency(VeldeliaSymbolFrequencyType.Weekly, 2, VeldeliaWeeklyFrequencyDay.Wednesday);
+
+            Assert.True(VeldeliaSymbolFrequency.TryParse(weekly.Serialized(), out var parsed));
+            Assert.Equal(weekly, parsed);
+            Assert.True(VeldeliaSymbolFrequency.TryParse("DW, D3", out var native));
+            Assert.Equal(new VeldeliaSymbolFrequency(VeldeliaSymbolFrequencyType.Weekly, 1, VeldeliaWeeklyFrequencyDay.Wednesday), native);
+        }
+
+        [Fact]
         public void BoxingACombinedQuantityFormatTypeThrows()
         {
             Assert.Throws<System.NotSupportedException>(() => (QuantityFormatType.DigitGrouping | QuantityFormatType.Suffix).Box());
