@@ -299,7 +299,7 @@ namespace Ellevo.Data
             }
         }
 
-        public class AggregatedLiveSyncStatus : WithSynchronizationStatus
+        public class AggregatedLiveSyncStatus : WithSynchronizationStatus, IDisposable
         {
             WithSynchronizationStatus[] _wrapped;
             public AggregatedLiveSyncStatus(params WithSynchronizationStatus[] wrapped)
@@ -327,6 +327,14 @@ namespace Ellevo.Data
             public SynchronizationStatus Status { get; private set; }
 
             public event PropertyChangedEventHandler PropertyChanged;
+
+            public void Dispose()
+            {
+                foreach (var w in _wrapped)
+                {
+                    w.PropertyChanged -= Status_PropertyChanged;
+                }
+            }
         }
 
         // Awaiter for objects with a synchronization status.

@@ -30,6 +30,21 @@ namespace Storm.Tests.EllevoData
             Assert.Contains("xyz9", result.ErrorMessage);
         }
 
+        [Fact]
+        public void DisposedAggregatedLiveStatusNoLongerFollowsItsSources()
+        {
+            var source = new SynchronizationStatusSource();
+            var aggregate = WithSynchronizationStatusHelpers.GetAggregatedLiveSyncStatus(source);
+            var changes = 0;
+            aggregate.PropertyChanged += (sender, args) => changes++;
+
+            source.Source = WithSynchronizationStatusHelpers.Synchronizing;
+            ((IDisposable)aggregate).Dispose();
+            source.Source = WithSynchronizationStatusHelpers.Stable;
+
+            Assert.Equal(1, changes);
+        }
+
         /// <summary>A connection whose exact symbol search knows a few symbols, case-insensitively.</summary>
         private sealed class Connection : SymbolSearchFacet
         {
