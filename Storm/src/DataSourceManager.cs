@@ -73,7 +73,8 @@ namespace Storm.DataSource {
                 return;
             }
             if (!connectionStarted) {
-                tcs = new Tasks.TaskCompletionSource<bool>();
+                if (tcs.Task.IsCompleted)
+                    tcs = new Tasks.TaskCompletionSource<bool>();
                 connectionStarted = true;
                 if (set == null) {
                     set = await GetServerSetFromBootstrap(authData);

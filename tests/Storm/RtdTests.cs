@@ -19,6 +19,7 @@ namespace Storm.Tests.Storm
     public class RtdTests : IClassFixture<MarketServerFixture>, IDisposable
     {
         private static Task<ConnectionSet> _login;
+        private static Task _waitedBeforeLogin;
         private readonly MarketServerFixture _server;
         // The spreadsheet's one thread, shared as the login is: the connection's updates come back on it.
         private static readonly ThreadPoolSynchronizationContext _context = SpreadsheetThread.Context;
@@ -32,8 +33,12 @@ namespace Storm.Tests.Storm
             // The test's own thread stays off the context: work on it runs one item at a time.
             On(() => _rtd.ServerStart(_callback));
             lock (typeof(RtdTests))
-                On(() => _login ??= DataSourceManager.Instance.Connect(ServerSet.From(ServerSetSource.File, ("NAME", "Stand-in"),
-                    ("MT", $"bin://127.0.0.1:{_server.BinaryAddress.Port}"), ("AVALANCHE", _server.HttpAddress)), SecureCredentials.TryMake("alice", "pw")));
+                On(() =>
+                {
+                    _waitedBeforeLogin ??= DataSourceManager.WaitForConnection(); // asked before the login supplies its credentials
+                    _login ??= DataSourceManager.Instance.Connect(ServerSet.From(ServerSetSource.File, ("NAME", "Stand-in"),
+                        ("MT", $"bin://127.0.0.1:{_server.BinaryAddress.Port}"), ("AVALANCHE", _server.HttpAddress)), SecureCredentials.TryMake("alice", "pw"));
+                });
         }
 
         public void Dispose() => On(() => _rtd.ServerTerminate());
@@ -74,6 +79,14 @@ namespace Storm.Tests.Storm
                     return value;
             }
             throw new TimeoutException($"topic {topicId} got no value");
+        }
+
+        [Fact]
+        public async Task AWaitForConnectionAskedBeforeTheLoginEndsWhenItConnects()
+        {
+            await _login.WaitAsync(TimeSpan.FromSeconds(60));
+
+            Assert.True(_waitedBeforeLogin.IsCompletedSuccessfully);
         }
 
         [Fact]
