@@ -285,7 +285,7 @@ namespace Storm.NewRtd
           var currentList = _liveCollections[listIndex].LiveData;
           --listIndex;
           int i = first ? inCollectionIndex : currentList.Count - 1;
-          for (; i >= 0; --i)
+          for (; i >= 0 && currentList[i].Time!.Value <= to; --i)
           {
             yield return currentList[i];
           }
