@@ -312,7 +312,7 @@ namespace Storm.NewRtd
         do
         {
           var currentList = _liveCollections[inCollectionIndex].LiveData;
-          for (; listIndex < currentList.Count; ++listIndex)
+          for (; listIndex < currentList.Count && currentList[listIndex].Time!.Value >= from; ++listIndex)
           {
             yield return currentList[listIndex];
           }
