@@ -217,7 +217,8 @@ namespace Storm.DataSource {
                 }
                 connectionStarted = false;
                 credentialsFired = false;
-                tcs = new Tasks.TaskCompletionSource<bool>();
+                if (tcs.Task.IsCompleted)
+                    tcs = new Tasks.TaskCompletionSource<bool>();
             }
         }
 
