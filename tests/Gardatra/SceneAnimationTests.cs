@@ -1,3 +1,8 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using Gardatra;
 using Xunit;
 
@@ -39,6 +44,50 @@ namespace Storm.Tests.Gardatra
             scene.updateAnimation();
             Assert.True(scene.isAnimating());
             Assert.Equal(0, scene.getFrame());
+        }
+
+        // The game reads its files through the title container, which takes paths under the program's folder.
+        private static string WriteContent(string name, byte[] data)
+        {
+            File.WriteAllBytes(Path.Combine(AppContext.BaseDirectory, name), data);
+            return name;
+        }
+
+        private static void WriteString8(BinaryWriter w, string s)
+        {
+            w.Write((byte)s.Length);
+            foreach (char c in s) w.Write((byte)c);
+        }
+
+        [Fact]
+        public void AClippedSpriteTurnsTheWayAPlainSpriteDoes()
+        {
+            MemoryStream data = new MemoryStream();
+            BinaryWriter w = new BinaryWriter(data);
+            w.Write((ushort)2); w.Write((ushort)0); w.Write(0u);  // version 2, no templates
+            w.Write((ushort)0);
+            w.Write((ushort)1); w.Write(0u); WriteString8(w, "scene");
+            w.Write((ushort)0); WriteString8(w, ""); w.Write((short)1); w.Write((ushort)0);
+            w.Write((short)2);
+            foreach (byte type in new byte[] { 1, 9 })  // a sprite and a clipped sprite, each turned 30 degrees at frame 0
+            {
+                w.Write(type); WriteString8(w, "s" + type);
+                w.Write((ushort)0); w.Write((ushort)0);
+                w.Write((ushort)1); w.Write(0); w.Write(30f);
+                for (int track = 0; track < (type == 9 ? 6 : 4); track++) w.Write((ushort)0);
+            }
+            string path = WriteContent("clipped-sprite.cgla", data.ToArray());
+            try
+            {
+                cGlaScene scene = cGlaSet.load(path, 0).findScene("scene");
+                float plain = ((cGlaElementSprite)scene.findElement("s1")).getRotation(0);
+                Assert.Equal(-30f, plain);
+                Assert.Equal(plain, ((cGlaElementSprite)scene.findElement("s9")).getRotation(0));
+            }
+            finally
+            {
+                File.Delete(Path.Combine(AppContext.BaseDirectory, path));
+            }
         }
 
         [Fact]

@@ -471,7 +471,7 @@ namespace Gardatra
                 clipSpriteElement.trkPosition = cGlaSet.loadVec2fTrack(rf);
                 if (cGlaSet.loadVersion == 1)
                   cGlaSet.skipFloatTrack(rf);
-                clipSpriteElement.trkRotation = cGlaSet.loadFloatTrack(rf);
+                clipSpriteElement.trkRotation = cGlaSet.loadRotationTrack(rf);
                 clipSpriteElement.trkScale = cGlaSet.loadVec2fTrack(rf);
                 clipSpriteElement.trkPivot = cGlaSet.loadVec2fTrack(rf);
                 clipSpriteElement.trkColor = cGlaSet.loadColorTrack(rf);
