@@ -91,6 +91,34 @@ namespace Storm.Tests.Gardatra
         }
 
         [Fact]
+        public void AMultiSpriteCentresEachSpriteInItsPlace()
+        {
+            // two sprites side by side, 10 and 20 wide, found already loaded in the current resource set
+            cSpriteSet sprites = (cSpriteSet)RuntimeHelpers.GetUninitializedObject(typeof(cSpriteSet));
+            cResourceSet set = (cResourceSet)RuntimeHelpers.GetUninitializedObject(typeof(cResourceSet));
+            GC.SuppressFinalize(sprites);
+            GC.SuppressFinalize(set);
+            typeof(cSpriteSet).GetField("mapPathSprite", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(sprites,
+                new Dictionary<string, cSprite> { { "a", new cSprite(null, 0, 0, 10, 10) }, { "b", new cSprite(null, 0, 0, 20, 10) } });
+            typeof(cResourceSet).GetField("pSpriteSet", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(set, sprites);
+            FieldInfo current = typeof(cResourceSet).GetField("pCurrentResSet", BindingFlags.Static | BindingFlags.NonPublic);
+            object before = current.GetValue(null);
+            current.SetValue(null, set);
+            string path = WriteContent("multi-sprite.txt", System.Text.Encoding.ASCII.GetBytes("30\n10\n2\n1\na\nb\n"));
+            try
+            {
+                object multi = typeof(cMultiSprite).GetMethod("load", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { path });
+                List<cVec2f> offsets = (List<cVec2f>)typeof(cMultiSprite).GetField("offsets", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(multi);
+                Assert.Equal(new[] { -10f, 0f, 5f, 0f }, new[] { offsets[0].x, offsets[0].y, offsets[1].x, offsets[1].y });
+            }
+            finally
+            {
+                current.SetValue(null, before);
+                File.Delete(Path.Combine(AppContext.BaseDirectory, path));
+            }
+        }
+
+        [Fact]
         public void ARectangleGrownToAPointAboveLeftKeepsItsFarEdges()
         {
             cRect2i r = new cRect2i(10, 10, 5, 5);

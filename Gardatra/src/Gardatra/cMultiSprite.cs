@@ -187,6 +187,8 @@ namespace Gardatra
                     cVec2f pos = rval.offsets[cur];
                     cSprite pSprite = rval.sprites[cur];
                     float w = pSprite.getWidth();
+                    pos.x = xPos + w * 0.5f;
+                    rval.offsets[cur] = pos;
 
                     xPos += pSprite.getWidth();
                 }
@@ -202,6 +204,8 @@ namespace Gardatra
                     cVec2f pos = rval.offsets[cur];
                     cSprite pSprite = rval.sprites[cur];
                     float h = pSprite.getHeight();
+                    pos.y = yPos + h * 0.5f;
+                    rval.offsets[cur] = pos;
 
                     yPos += pSprite.getHeight();
                 }
