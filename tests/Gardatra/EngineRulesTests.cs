@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using Gardatra;
 using Xunit;
 
@@ -27,6 +28,24 @@ namespace Storm.Tests.Gardatra
             cMatrix2f t = new cMatrix2f();
             m.transposeTo(ref t);
             Near(m.xa.y, t.ya.x);
+        }
+
+        // The 3x3 and 4x4 matrices keep their helpers to themselves: called here as their own code calls them.
+        private static object[] Call(object target, string name, params object[] args)
+        {
+            MethodInfo method = Array.Find(target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic),
+                m => m.Name == name && m.GetParameters().Length == args.Length);
+            method.Invoke(target, args);
+            return args;
+        }
+
+        [Fact]
+        public void MatrixHelpersWriteTheirResultIntoTheCallersValue()
+        {
+            object r = new cMatrix3f();
+            Call(r, "setRotateZ", 0.5f);
+            object t3 = Call(r, "transposeTo", new cMatrix3f())[0];
+            Near((float)Math.Sin(0.5), ((cVec3f)typeof(cMatrix3f).GetField("ya", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(t3)).x);
         }
 
         [Fact]

@@ -427,7 +427,7 @@ namespace Gardatra
             return m;
         }
 
-        void transposeTo(cMatrix3f o)
+        void transposeTo(ref cMatrix3f o)
         {
             o.xa.x = xa.x; o.ya.x = xa.y; o.za.x = xa.z;
             o.xa.y = ya.x; o.ya.y = ya.y; o.za.y = ya.z;
