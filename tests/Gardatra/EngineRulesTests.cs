@@ -46,6 +46,11 @@ namespace Storm.Tests.Gardatra
             Call(r, "setRotateZ", 0.5f);
             object t3 = Call(r, "transposeTo", new cMatrix3f())[0];
             Near((float)Math.Sin(0.5), ((cVec3f)typeof(cMatrix3f).GetField("ya", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(t3)).x);
+
+            // scales by 2, 3 and 4, and moves by 5, 6 and 7
+            cMatrix4f m = new cMatrix4f(new cVec4f(2, 0, 0, 0), new cVec4f(0, 3, 0, 0), new cVec4f(0, 0, 4, 0), new cVec4f(5, 6, 7, 1));
+            cMatrix4f t = (cMatrix4f)Call(m, "transposeTo", new cMatrix4f())[0];
+            Near(5, t.xa.w);
         }
 
         [Fact]

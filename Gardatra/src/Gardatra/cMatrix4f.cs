@@ -448,7 +448,7 @@ namespace Gardatra
 			                         za2, za3, za4 );
             
         }
-	    private void transposeTo( cMatrix4f o )
+	    private void transposeTo( ref cMatrix4f o )
         {
 	        o.xa.x = this.xa.x;
 	        o.ya.x = this.xa.y;
