@@ -51,6 +51,9 @@ namespace Storm.Tests.Gardatra
             cMatrix4f m = new cMatrix4f(new cVec4f(2, 0, 0, 0), new cVec4f(0, 3, 0, 0), new cVec4f(0, 0, 4, 0), new cVec4f(5, 6, 7, 1));
             cMatrix4f t = (cMatrix4f)Call(m, "transposeTo", new cMatrix4f())[0];
             Near(5, t.xa.w);
+            cMatrix4f adj = (cMatrix4f)Call(m, "adjointTo", new cMatrix4f())[0];
+            Near(12, adj.xa.x);
+            Near(24, adj.wa.w);
         }
 
         [Fact]

@@ -376,7 +376,7 @@ namespace Gardatra
 		          - b1 * det2x2( a2, a3, c2, c3 )
 		          + c1 * det2x2( a2, a3, b2, b3 );
         }
-	    private void adjointTo( cMatrix4f result )
+	    private void adjointTo( ref cMatrix4f result )
         {
             float xa2 = this.xa.x; float xa3, xa4, xa5;
             float ya2 = this.xa.y; float ya3, ya4, ya5;
