@@ -54,6 +54,8 @@ namespace Storm.Tests.Gardatra
             cMatrix4f adj = (cMatrix4f)Call(m, "adjointTo", new cMatrix4f())[0];
             Near(12, adj.xa.x);
             Near(24, adj.wa.w);
+            cVec3f v = (cVec3f)Call(m, "transformVector", new cVec3f(1, 1, 1))[0];
+            Near(4, v.z);
         }
 
         [Fact]

@@ -500,7 +500,7 @@ namespace Gardatra
         {
 	        return new cVec3f( xa.x*src.x+xa.y*src.y+xa.z*src.z+wa.x, ya.x*src.x+ya.y*src.y+ya.z*src.z+wa.y, za.x*src.x+za.y*src.y+za.z*src.z+wa.z );
         }
-        private void transformVector( cVec3f inv )
+        private void transformVector( ref cVec3f inv )
         {
 	        cVec3f src = inv;
 	        inv.x = xa.x*src.x+ya.x*src.y+za.x*src.z;
