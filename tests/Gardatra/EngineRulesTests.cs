@@ -56,6 +56,8 @@ namespace Storm.Tests.Gardatra
             Near(24, adj.wa.w);
             cVec3f v = (cVec3f)Call(m, "transformVector", new cVec3f(1, 1, 1))[0];
             Near(4, v.z);
+            cVec4f p = (cVec4f)Call(m, "transform", new cVec4f(1, 1, 1, 1), new cVec4f())[1];
+            Near(11, p.z);
         }
 
         [Fact]

@@ -519,7 +519,7 @@ namespace Gardatra
         {
 
         }
-        private void transform( cVec4f src, cVec4f outv )
+        private void transform( cVec4f src, out cVec4f outv )
         {
 	        outv.x = xa.x*src.x+ya.x*src.y+za.x*src.z+wa.x*src.w;
 	        outv.y = xa.y*src.x+ya.y*src.y+za.y*src.z+wa.y*src.w;
