@@ -189,6 +189,13 @@ namespace Gardatra
         }
 
         //-----------------------------------------------------------------------------
+        private static Matrix toMatrix(cMatrix4f m)
+        {
+            return new Matrix(m.xa.x, m.xa.y, m.xa.z, m.xa.w, m.ya.x, m.ya.y, m.ya.z, m.ya.w,
+                              m.za.x, m.za.y, m.za.z, m.za.w, m.wa.x, m.wa.y, m.wa.z, m.wa.w);
+        }
+
+        //-----------------------------------------------------------------------------
         private void activeTexture(int tex)
         {
         }
@@ -298,7 +305,13 @@ namespace Gardatra
             if (effect == null)
             {
                 effect = new BasicEffect(cMainGame.get().GraphicsDevice);
+                effect.VertexColorEnabled = true;
             }
+            effect.World = toMatrix(matrixModel);
+            effect.View = toMatrix(matrixView);
+            effect.Projection = toMatrix(matrixProjection);
+            effect.TextureEnabled = pMaterial.apTextures[0] != null;
+            effect.Texture = pMaterial.apTextures[0];
             effect.Techniques[0].Passes[0].Apply();
 
             updateMatricies();
