@@ -398,7 +398,16 @@ namespace Gardatra
         public override void clearBuffers(uint bits)
         {
             GraphicsDevice device = graphics.GraphicsDevice;
-            device.Clear(clearColour);
+            ClearOptions options = 0;
+            if ((bits & (uint)eClear.CE_CLEAR_COLOR_BUFFER) != 0)
+            {
+                options |= ClearOptions.Target;
+            }
+            if ((bits & (uint)eClear.CE_CLEAR_DEPTH_BUFFER) != 0)
+            {
+                options |= ClearOptions.DepthBuffer;
+            }
+            device.Clear(options, clearColour, 1.0f, 0);
         }
 
         //-----------------------------------------------------------------------------
