@@ -121,12 +121,13 @@ namespace Ellevo.Data.TorriRix
         {
             PerThreadLiveList<UserDefinedFormulaInfo> result;
             var createQuery = new Func<IAsyncQueryResult<UserDefinedFormulaInfo>>(() => MarketScriptQueries.FindFormula(_avalancheConnection, formulaName, formulaSearchType: UserDefinedFormulaSearchType.Exact, marketScriptNamespace, includeNameSpace));
+            var key = (formulaName, marketScriptNamespace, includeNameSpace);
             lock (_udfCache)
             {
-                if (!_udfCache.TryGetValue((formulaName, marketScriptNamespace, includeNameSpace), out result))
+                if (!_udfCache.TryGetValue(key, out result))
                 {
                     result = new PerThreadLiveList<UserDefinedFormulaInfo>(createQuery);  // Note the query/hub are not initialized and instantiated yet.
-                    _udfCache.Add((formulaName, marketScriptNamespace, includeNameSpace), result);
+                    _udfCache.Add(key, result);
                 }
             }
             return result.Value;
